@@ -138,7 +138,7 @@ public class ChallengeVisualController : MonoBehaviour
     {
         // Once the platform is back to idle after a failure, clear the failed visuals.
         if (State == VisualState.Failed && platform != null &&
-            platform.State == TimedChallengePlatform.TrialState.Idle)
+            platform.State == TimedChallengePlatform.ChallengeState.Inactive)
         {
             State = VisualState.Inactive;
             SetAll(0f, 0f, 0f);

@@ -240,7 +240,7 @@ public class CustomizeScreen : UITKScreen
         SyncFromModel();
 
         if (!Application.isBatchMode)
-            TELVOVIO.Audio.AudioManager.Instance.PlayMusic(CustomizeTrack, fade: 1.2f, loop: true);
+            TELVOVIO.Audio.AudioManager.Instance.PlayMusic(CustomizeTrack, fade: 1.2f, resume: true);
 
         // Once more a frame later, after the screen has shown.
         Root?.schedule.Execute(SyncFromModel);
@@ -255,7 +255,7 @@ public class CustomizeScreen : UITKScreen
             // still playing, so music that has since changed is left alone.
             var home = s.name == "Home" && TELVOVIO.Audio.AudioManager.Instance.CurrentMusic == CustomizeTrack;
             if (home)
-                TELVOVIO.Audio.AudioManager.Instance.PlayMusic("MainMenu", fade: 1.2f, loop: true);
+                TELVOVIO.Audio.AudioManager.Instance.PlayMusic("MainMenu", fade: 1.2f, resume: true);
         }
 
         if (manager != null)

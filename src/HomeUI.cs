@@ -333,7 +333,7 @@ public class HomeUI : MonoBehaviour, IUITKHost
         if (MonthlyChallengeRun.JustCompleted || MonthlyChallengeStatus.RewardReady)
         {
             MonthlyChallengeRun.JustCompleted = false;
-            ChallengesScreen.RequestRewardReveal(autoOpen: true);
+            ChallengesScreen.RequestRewardReveal(backToLobby: true);
             Router.ShowTab(screen);
             return;
         }

@@ -982,7 +982,7 @@ public class HudScreen : UITKScreen
         int snapshot = (int)state * 2 + (MonthlyChallengeRun.DevMonth ? 1 : 0);
         if (!Changed(ref _shownChallenge, snapshot) || _challengeChip == null) return;
 
-        bool shown = state != ChallengeRunState.Idle;
+        bool shown = state != ChallengeRunState.Inactive;
         _challengeChip.EnableInClassList(HiddenClass, !shown);
         if (!shown) return;
 
@@ -991,7 +991,7 @@ public class HudScreen : UITKScreen
         _challengeChip.EnableInClassList(ChallengeWaitingClass, state == ChallengeRunState.Waiting);
         _challengeChip.EnableInClassList(ChallengeStartedClass, state == ChallengeRunState.Started);
         _challengeChip.EnableInClassList(ChallengeCompletedClass, state == ChallengeRunState.Completed);
-        _challengeChip.EnableInClassList(ChallengeDoneClass, state == ChallengeRunState.Done);
+        _challengeChip.EnableInClassList(ChallengeDoneClass, state == ChallengeRunState.Dodged);
         _challengeChip.EnableInClassList(ChallengeTestClass, MonthlyChallengeRun.DevMonth);
     }
 
@@ -1009,7 +1009,7 @@ public class HudScreen : UITKScreen
             case ChallengeRunState.Waiting: return L10n.Get("hud.challenge.state.waiting");
             case ChallengeRunState.Started: return L10n.Get("hud.challenge.state.started");
             case ChallengeRunState.Completed: return L10n.Get("hud.challenge.state.completed");
-            case ChallengeRunState.Done: return L10n.Get("hud.challenge.state.done");
+            case ChallengeRunState.Dodged: return L10n.Get("hud.challenge.state.done");
             default: return "";
         }
     }

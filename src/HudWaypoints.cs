@@ -99,7 +99,7 @@ public class HudWaypoints
         // While a monthly challenge runs, the marks keep a larger distance from the top.
         float left = LeftMargin + safe.Left;
         float right = RightMargin + safe.Right;
-        float top = (MonthlyChallengeRun.State == MonthlyChallengeState.Idle ? TopMargin : ChallengeTopMargin) + safe.Top;
+        float top = (MonthlyChallengeRun.State == ChallengeRunState.Inactive ? TopMargin : ChallengeTopMargin) + safe.Top;
         float bottom = BottomMargin + safe.Bottom;
         // Skip the frame while layout is unresolved or too small to fit the margins.
         if (camera == null || float.IsNaN(size.x) || size.x < left + right + 1f || size.y < top + bottom + 1f) return;

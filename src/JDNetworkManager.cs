@@ -194,7 +194,7 @@ public class JDNetworkManager : NetworkManager
         if (overlay == null) return;
 
         overlay.Show(enteringOffline
-            ? LoadingOverlay.Reason.ReturningHome
+            ? LoadingOverlay.Reason.ReturnHome
             : LoadingOverlay.Reason.MatchStarting);
 
         overlay.TrackMirrorSceneLoad(enteringOffline);

@@ -1,5 +1,6 @@
 using System;
 using TELVOVIO.Audio;
+using Kart.Matches;
 using Mirror;
 using UI;
 using UnityEngine;

@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using Kart.Matches;
 using Mirror;
 using UnityEngine;
 using UnityEngine.SceneManagement;

@@ -20,7 +20,7 @@ public class PausePopup : UITKPopup
         Button resume = root.Q<Button>("Resume");
         if (resume != null) resume.clicked += () => Router?.HideCurrent();
         Button quit = root.Q<Button>("Quit");
-        if (quit != null) quit.clicked += () => MatchUI.Instance?.ConfirmLeave(leaving: true);
+        if (quit != null) quit.clicked += () => MatchUI.Instance?.ConfirmLeave(fromPause: true);
         Button settings = root.Q<Button>("Settings");
         if (settings != null) settings.clicked += () => MatchUI.Instance?.ShowSettings();
 

@@ -874,7 +874,7 @@ public class TimedChallengePlatform : MonoBehaviour
         if (_checkpoints == null) _checkpoints = FindFirstObjectByType<BeaconCheckpoints>();
         if (_checkpoints != null)
         {
-            _checkpoints.RespawnAtCheckpoint(snapCamera: true);
+            _checkpoints.RespawnAtCheckpoint(ignoreLock: true);
             // Fall respawn is restored only after the teleport, so the respawn itself cannot
             // trigger a second one.
             _checkpoints.SuppressFallRespawn = false;

@@ -155,7 +155,7 @@ public class WindGustLane : MonoBehaviour
         // Skips the push while the smoothed strength is near zero, including the tail of calm.
         if (_level < 0.05f) return;
         PlayerController local = PlayerController.Local;
-        if (local == null || local.CurrentState != PlayerController.PlayerState.Active) return;
+        if (local == null || local.CurrentState != PlayerController.CharacterState.Default) return;
 
         Vector3 lp = transform.InverseTransformPoint(local.transform.position);
         // Player must be inside the box horizontally and between 1 m below its base and its top

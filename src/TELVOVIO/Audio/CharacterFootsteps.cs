@@ -77,7 +77,7 @@ namespace TELVOVIO.Audio
                 // frame is also skipped because _wasGrounded was refreshed there.
                 if (!_wasGrounded && _airTime > 0.25f && playLanding)
                 {
-                    AudioManager.Instance.PlayFootstep(_surface, transform.position, heavy: true, 1.2f);
+                    AudioManager.Instance.PlayFootstep(_surface, transform.position, running: true, 1.2f);
                     // Over heavyLandAir plays the heavy clip if one is set, else over 0.6 s the
                     // normal one; between 0.25 and 0.6 s only the heavy footstep plays.
                     string landing = _airTime > heavyLandAir && !string.IsNullOrEmpty(heavyLandSfx) ? heavyLandSfx

@@ -71,7 +71,7 @@ namespace TELVOVIO.Audio
                 AudioClip clank = moving ? startClip : stopClip;
                 if (clank != null)
                     AudioManager.Instance.PlayClip(clank, AudioChannel.Sfx, clankVolume, spatialBlend: 1f,
-                        pos: transform.position, maxDistance: maxDistance);
+                        position: transform.position, maxDistance: maxDistance);
                 if (moving && loop != null && !_src.isPlaying) _src.Play();
             }
             // Uses the unclamped frame time, so a zero frame doesn't advance the fade.

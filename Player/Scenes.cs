@@ -1,0 +1,37 @@
+// The scenes the game loads, built from the game's real components with their serialized fields set,
+// as the Unity player would load them from the build.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+public static class Scenes
+{
+    public static bool KeepRunningWithoutInput;
+    static readonly Dictionary<string, Action> s_builders = new Dictionary<string, Action>
+    {
+        ["Splash"] = BuildSplash,
+    };
+
+    public static void Install()
+    {
+        SceneManager.BuildScenes = new[] { "Splash", "Home", "AvatarCustomization", "Map_2" };
+        EngineLoop.SceneBuilder = name =>
+        {
+            if (!s_builders.TryGetValue(name, out var build)) return false;
+            Debug.Log($"[Player] loading scene {name}");
+            build();
+            return true;
+        };
+    }
+
+    public static string First(string[] args) => "Splash";
+
+    static void BuildSplash()
+    {
+        var go = new GameObject("SplashManager");
+        var splash = go.AddComponent<SplashManager>();
+        splash.sceneName = "Home";
+        splash.nextSceneLoadDelay = 1.5f;
+    }
+}

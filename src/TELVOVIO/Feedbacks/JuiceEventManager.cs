@@ -1,0 +1,45 @@
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace TELVOVIO.Feedbacks
+{
+    /// <summary>
+    /// Routes juice events by their struct type: listeners register for one event type and
+    /// receive every event of that type triggered afterwards, in registration order.
+    /// </summary>
+    public static class JuiceEventManager
+    {
+        private static readonly Dictionary<Type, List<object>> Listeners = new Dictionary<Type, List<object>>();
+
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
+        private static void RuntimeInitialization()
+        {
+            Listeners.Clear();
+        }
+
+        public static void AddListener<TEvent>(JuiceEventListener<TEvent> listener) where TEvent : struct
+        {
+            if (listener == null) return;
+            if (!Listeners.TryGetValue(typeof(TEvent), out List<object> list))
+                Listeners[typeof(TEvent)] = list = new List<object>();
+            if (!list.Contains(listener)) list.Add(listener);
+        }
+
+        public static void RemoveListener<TEvent>(JuiceEventListener<TEvent> listener) where TEvent : struct
+        {
+            if (listener == null || !Listeners.TryGetValue(typeof(TEvent), out List<object> list)) return;
+            list.Remove(listener);
+            if (list.Count == 0) Listeners.Remove(typeof(TEvent));
+        }
+
+        /// <summary>Delivers the event to every listener of its type.</summary>
+        public static void TriggerEvent<TEvent>(TEvent juiceEvent) where TEvent : struct
+        {
+            if (!Listeners.TryGetValue(typeof(TEvent), out List<object> list)) return;
+            // A copy, so a listener may unsubscribe while being called.
+            foreach (object listener in list.ToArray())
+                ((JuiceEventListener<TEvent>)listener).OnJuiceEvent(juiceEvent);
+        }
+    }
+}

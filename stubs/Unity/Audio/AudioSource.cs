@@ -1,0 +1,157 @@
+// Stand-in for UnityEngine.AudioSource / AudioListener / AudioRolloffMode: holds playback state (clip, time,
+// volume, one-shots) and advances time each frame; sounds nothing.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
+
+    public partial class AudioSource : Behaviour
+    {
+        public partial struct OneShot { public AudioClip clip; public float volumeScale; public float startTime; }
+
+        static readonly List<AudioSource> s_live = new List<AudioSource>();
+        static bool s_hooked;
+
+        AudioClip _clip;
+        float _time;
+        bool _playing, _paused;
+        readonly List<(AudioClip clip, float left)> _shots = new List<(AudioClip, float)>();
+
+        /// <summary>Every PlayOneShot call on this source, in order (tests read what was played).</summary>
+        public readonly List<OneShot> OneShots = new List<OneShot>();
+
+        public float volume = 1f;
+        public float pitch = 1f;
+        public bool loop;
+        public bool mute;
+        public bool playOnAwake = true;
+        public float spatialBlend;
+        public float minDistance = 1f;
+        public float maxDistance = 500f;
+        public AudioRolloffMode rolloffMode = AudioRolloffMode.Logarithmic;
+        public float dopplerLevel = 1f;
+        public float spread;
+        public int priority = 128;
+        public bool ignoreListenerPause;
+        public Audio.AudioMixerGroup outputAudioMixerGroup;
+
+        public AudioClip clip { get => _clip; set { if (_clip != value) { _clip = value; _time = 0f; } } }
+
+        public float time
+        {
+            get => _time;
+            set => _time = Mathf.Max(0f, _clip != null ? Mathf.Min(value, _clip.length) : value);
+        }
+
+        public bool isPlaying => isActiveAndEnabled && ((_playing && !_paused) || _shots.Count > 0);
+
+        public void Play()
+        {
+            if (_clip == null || !isActiveAndEnabled) return;
+            // A stopped source starts at `time` (0 unless set); Play on a playing or paused source restarts it.
+            if (_playing || _time >= _clip.length) _time = 0f;
+            _playing = true; _paused = false;
+            Hook();
+        }
+
+        public void PlayScheduled(double time) => Play();
+
+        public void Stop() { _playing = false; _paused = false; _time = 0f; _shots.Clear(); }
+        public void Pause() { if (_playing) _paused = true; }
+        public void UnPause() { if (_playing) _paused = false; else if (_clip != null && _time > 0f) { _playing = true; _paused = false; Hook(); } }
+
+        public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
+
+        public void PlayOneShot(AudioClip clip, float volumeScale)
+        {
+            if (clip == null || !isActiveAndEnabled) return;
+            OneShots.Add(new OneShot { clip = clip, volumeScale = volumeScale, startTime = Time.time });
+            _shots.Add((clip, clip.length));
+            Hook();
+        }
+
+        public static void PlayClipAtPoint(AudioClip clip, Vector3 position) => PlayClipAtPoint(clip, position, 1f);
+
+        public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume)
+        {
+            if (clip == null) return;
+            var go = new GameObject("One shot audio");
+            go.transform.position = position;
+            var src = go.AddComponent<AudioSource>();
+            src.clip = clip;
+            src.spatialBlend = 1f;
+            src.volume = volume;
+            src.Play();
+            Object.Destroy(go, clip.length * (Time.timeScale < 0.01f ? 0.01f : Time.timeScale));
+        }
+
+        void Hook()
+        {
+            if (!s_live.Contains(this)) s_live.Add(this);
+            if (s_hooked) return;
+            s_hooked = true;
+            EngineLoop.PreLateUpdate += TickAll;
+            EngineLoop.ResetHooks += () => s_live.Clear();
+        }
+
+        internal override void OnEngineEnable()
+        {
+            base.OnEngineEnable();
+            if (playOnAwake && _clip != null) Play();
+        }
+
+        internal override void OnEngineDisable()
+        {
+            base.OnEngineDisable();
+            Stop();
+            s_live.Remove(this);
+        }
+
+        internal override void CopyStateFrom(Component source, Func<object, object> remap)
+        {
+            Cloner.CopyAllFields(source, this, remap);
+            _playing = false; _paused = false; _time = 0f;   // a copy starts silent (playOnAwake starts it)
+        }
+
+        static void TickAll()
+        {
+            float dt = Time.deltaTime;
+            for (int i = s_live.Count - 1; i >= 0; i--)
+            {
+                if (i >= s_live.Count) continue;
+                var s = s_live[i];
+                if (s == null) { s_live.RemoveAt(i); continue; }
+                s.Tick(dt);
+            }
+        }
+
+        void Tick(float dt)
+        {
+            if (AudioListener.pause && !ignoreListenerPause) return;
+            float step = dt * Mathf.Abs(pitch);
+            for (int i = _shots.Count - 1; i >= 0; i--)
+            {
+                float left = _shots[i].left - step;
+                if (left <= 0f) _shots.RemoveAt(i); else _shots[i] = (_shots[i].clip, left);
+            }
+            if (_playing && !_paused && _clip != null)
+            {
+                float len = _clip.length;
+                _time += step;
+                if (_time >= len)
+                {
+                    if (loop && len > 0f) _time %= len;
+                    else { _playing = false; _time = 0f; }
+                }
+            }
+        }
+    }
+
+    public partial class AudioListener : Behaviour
+    {
+        public static float volume = 1f;
+        public static bool pause;
+    }
+}

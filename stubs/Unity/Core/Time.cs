@@ -1,0 +1,54 @@
+// Stand-in for UnityEngine.Time, advanced by the shared player loop.
+namespace UnityEngine
+{
+    public static partial class Time
+    {
+        internal static float s_time, s_unscaled, s_fixedTime, s_dt, s_udt, s_fixedUnscaled, s_levelLoad;
+        internal static bool s_inFixed;
+        static float s_timeScale = 1f;
+        static int s_frame;
+        static readonly System.Diagnostics.Stopwatch s_real = System.Diagnostics.Stopwatch.StartNew();
+        static double s_realOffset;
+
+        public static float time => s_inFixed ? s_fixedTime : s_time;
+        public static double timeAsDouble => time;
+        public static float unscaledTime => s_unscaled;
+        public static double unscaledTimeAsDouble => s_unscaled;
+        public static float deltaTime => s_inFixed ? fixedDeltaTime : s_dt;
+        public static float unscaledDeltaTime => s_udt;
+        public static float smoothDeltaTime => s_dt;
+        public static float fixedDeltaTime { get; set; } = 0.02f;
+        public static float fixedUnscaledDeltaTime => fixedDeltaTime;
+        public static float fixedTime => s_fixedTime;
+        public static double fixedTimeAsDouble => s_fixedTime;
+        public static float fixedUnscaledTime => s_fixedUnscaled;
+        public static float maximumDeltaTime { get; set; } = 0.3333333f;
+        public static float timeScale { get => s_timeScale; set => s_timeScale = Mathf.Max(0f, value); }
+        public static int frameCount => s_frame;
+        public static bool inFixedTimeStep => s_inFixed;
+        public static float timeSinceLevelLoad => s_time - s_levelLoad;
+        public static double timeSinceLevelLoadAsDouble => timeSinceLevelLoad;
+        /// <summary>Loop time (unscaled) plus the real seconds that passed since the frame began, as a wall clock would.</summary>
+        public static float realtimeSinceStartup => (float)realtimeSinceStartupAsDouble;
+        public static double realtimeSinceStartupAsDouble => s_unscaled + s_realOffset;
+        public static int captureFramerate { get; set; }
+
+        internal static void BeginFrame(float dt)
+        {
+            s_frame++;
+            s_udt = dt;
+            s_unscaled += dt;
+            s_dt = Mathf.Min(dt, maximumDeltaTime) * s_timeScale;
+            s_time += s_dt;
+        }
+        internal static void EndFrame() { }
+        internal static void BeginFixed() { s_inFixed = true; s_fixedTime += fixedDeltaTime; s_fixedUnscaled += fixedDeltaTime; }
+        internal static void EndFixed() { s_inFixed = false; }
+        internal static void LevelLoaded() { s_levelLoad = s_time; }
+        internal static void Reset()
+        {
+            s_time = s_unscaled = s_fixedTime = s_dt = s_udt = s_fixedUnscaled = s_levelLoad = 0; s_frame = 0; s_timeScale = 1f; s_inFixed = false;
+            fixedDeltaTime = 0.02f;
+        }
+    }
+}

@@ -1,0 +1,101 @@
+// Stand-in for UnityEngine.AnimationCurve and Keyframe: Hermite curves through keys with tangents,
+// held at the end values outside the keys (Unity's default ClampForever).
+using System;
+using System.Collections.Generic;
+using Newtonsoft.Json;
+
+namespace UnityEngine
+{
+    public enum WeightedMode { None = 0, In = 1, Out = 2, Both = 3 }
+
+    [Serializable, JsonObject(MemberSerialization.Fields)]
+    public partial struct Keyframe
+    {
+        public float time, value, inTangent, outTangent, inWeight, outWeight;
+        public WeightedMode weightedMode;
+
+        public Keyframe(float time, float value) : this(time, value, 0f, 0f) { }
+        public Keyframe(float time, float value, float inTangent, float outTangent)
+        {
+            this.time = time; this.value = value; this.inTangent = inTangent; this.outTangent = outTangent;
+            inWeight = outWeight = 1f / 3f; weightedMode = WeightedMode.None;
+        }
+    }
+
+    [Serializable, JsonObject(MemberSerialization.Fields)]
+    public partial class AnimationCurve
+    {
+        [JsonProperty("m_Curve")] private List<Keyframe> m_Keys = new List<Keyframe>();
+
+        public AnimationCurve() { }
+        public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
+
+        public Keyframe[] keys
+        {
+            get => m_Keys.ToArray();
+            set
+            {
+                m_Keys = new List<Keyframe>(value ?? Array.Empty<Keyframe>());
+                m_Keys.Sort((a, b) => a.time.CompareTo(b.time));
+            }
+        }
+        public int length => m_Keys.Count;
+        public Keyframe this[int index] => m_Keys[index];
+
+        public int AddKey(float time, float value) => AddKey(new Keyframe(time, value));
+        public int AddKey(Keyframe key)
+        {
+            for (int i = 0; i < m_Keys.Count; i++) if (m_Keys[i].time == key.time) return -1;
+            int at = 0;
+            while (at < m_Keys.Count && m_Keys[at].time < key.time) at++;
+            m_Keys.Insert(at, key);
+            return at;
+        }
+        public int MoveKey(int index, Keyframe key)
+        {
+            m_Keys.RemoveAt(index);
+            int at = 0;
+            while (at < m_Keys.Count && m_Keys[at].time < key.time) at++;
+            m_Keys.Insert(at, key);
+            return at;
+        }
+        public void RemoveKey(int index) => m_Keys.RemoveAt(index);
+        public void ClearKeys() => m_Keys.Clear();
+
+        public float Evaluate(float time)
+        {
+            int n = m_Keys.Count;
+            if (n == 0) return 0f;
+            if (n == 1) return m_Keys[0].value;
+            float t0 = m_Keys[0].time, t1 = m_Keys[n - 1].time;
+            if (time <= t0) return m_Keys[0].value;
+            if (time >= t1) return m_Keys[n - 1].value;
+            int i = 0;
+            while (i < n - 2 && time >= m_Keys[i + 1].time) i++;
+            return Segment(m_Keys[i], m_Keys[i + 1], time);
+        }
+
+        static float Segment(Keyframe a, Keyframe b, float time)
+        {
+            float dt = b.time - a.time;
+            if (dt <= 0f) return b.value;
+            if (float.IsInfinity(a.outTangent) || float.IsInfinity(b.inTangent)) return a.value;
+            float s = (time - a.time) / dt, s2 = s * s, s3 = s2 * s;
+            float m0 = a.outTangent * dt, m1 = b.inTangent * dt;
+            return (2f * s3 - 3f * s2 + 1f) * a.value + (s3 - 2f * s2 + s) * m0 + (-2f * s3 + 3f * s2) * b.value + (s3 - s2) * m1;
+        }
+
+        public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
+        {
+            if (timeStart == timeEnd) return new AnimationCurve(new Keyframe(timeStart, valueStart));
+            float slope = (valueEnd - valueStart) / (timeEnd - timeStart);
+            return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, slope), new Keyframe(timeEnd, valueEnd, slope, 0f));
+        }
+        public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd)
+        {
+            if (timeStart == timeEnd) return new AnimationCurve(new Keyframe(timeStart, valueStart));
+            return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, 0f), new Keyframe(timeEnd, valueEnd, 0f, 0f));
+        }
+        public static AnimationCurve Constant(float timeStart, float timeEnd, float value) => Linear(timeStart, value, timeEnd, value);
+    }
+}

@@ -1,0 +1,88 @@
+// Stand-in for Mirror's attributes, enums and built-in network messages. Without a weaver the attributes only
+// mark members: NetworkBehaviour reads [SyncVar] hooks by reflection, and the remote-command path reads
+// [Command]; in host mode a Command/Rpc call is a plain method call on the one shared object.
+using System;
+using UnityEngine;
+
+namespace Mirror
+{
+    public interface NetworkMessage { }
+
+    public enum NetworkManagerMode { Offline, ServerOnly, ClientOnly, Host }
+    public enum SceneOperation : byte { Normal, LoadAdditive, UnloadAdditive }
+    public enum PlayerSpawnMethod { Random, RoundRobin }
+    public enum SyncMode { Observers, Owner }
+    public enum SyncDirection { ServerToClient, ClientToServer }
+    public enum TransportError : byte { DnsResolve, Refused, Timeout, Congestion, InvalidReceive, InvalidSend, ConnectionClosed, Unexpected }
+
+    public static class Channels
+    {
+        public const int Reliable = 0;
+        public const int Unreliable = 1;
+    }
+
+    [AttributeUsage(AttributeTargets.Method)]
+    public class CommandAttribute : Attribute { public int channel = Channels.Reliable; public bool requiresAuthority = true; }
+    [AttributeUsage(AttributeTargets.Method)]
+    public class ClientRpcAttribute : Attribute { public int channel = Channels.Reliable; public bool includeOwner = true; }
+    [AttributeUsage(AttributeTargets.Method)]
+    public class TargetRpcAttribute : Attribute { public int channel = Channels.Reliable; }
+    [AttributeUsage(AttributeTargets.Field)]
+    public class SyncVarAttribute : PropertyAttribute { public string hook; }
+    [AttributeUsage(AttributeTargets.Method | AttributeTargets.Constructor)]
+    public class ServerAttribute : Attribute { }
+    [AttributeUsage(AttributeTargets.Method | AttributeTargets.Constructor)]
+    public class ServerCallbackAttribute : Attribute { }
+    [AttributeUsage(AttributeTargets.Method)]
+    public class ClientAttribute : Attribute { }
+    [AttributeUsage(AttributeTargets.Method)]
+    public class ClientCallbackAttribute : Attribute { }
+
+    // ---- built-in messages ----------------------------------------------------------------------------
+    public struct ReadyMessage : NetworkMessage { }
+    public struct NotReadyMessage : NetworkMessage { }
+    public struct AddPlayerMessage : NetworkMessage { }
+    public struct SceneMessage : NetworkMessage
+    {
+        public string sceneName;
+        public SceneOperation sceneOperation;
+        public bool customHandling;
+    }
+    /// <summary>What a remote client is told when an object is spawned for it.</summary>
+    public struct SpawnMessage : NetworkMessage
+    {
+        public uint netId;
+        public bool isLocalPlayer;
+        public bool isOwner;
+        public ulong sceneId;
+        public uint assetId;
+        public Vector3 position;
+        public Quaternion rotation;
+        public Vector3 scale;
+    }
+    public struct ObjectDestroyMessage : NetworkMessage { public uint netId; }
+    /// <summary>A changed [SyncVar] as a remote observer receives it.</summary>
+    public struct SyncVarMessage : NetworkMessage
+    {
+        public uint netId;
+        public byte componentIndex;
+        public string field;
+        public object value;
+    }
+    /// <summary>A Command a client sends: the component's method by name with its arguments.</summary>
+    public struct CommandMessage : NetworkMessage
+    {
+        public uint netId;
+        public byte componentIndex;
+        public string functionName;
+        public object[] args;
+    }
+    /// <summary>A ClientRpc/TargetRpc as a remote client receives it.</summary>
+    public struct RpcMessage : NetworkMessage
+    {
+        public uint netId;
+        public byte componentIndex;
+        public string functionName;
+        public object[] args;
+    }
+}

@@ -1,0 +1,208 @@
+// Stand-in for UnityEngine.UIElements (UI Toolkit): manipulators (Manipulator, PointerManipulator with activation
+// filters, Clickable — a press and release on its target, a ClickEvent, or a submit invokes it), pointer and
+// mouse capture helpers, and the VisualElement extension methods.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine.UIElements
+{
+    public enum MouseButton { LeftMouse = 0, RightMouse = 1, MiddleMouse = 2 }
+
+    public partial interface IManipulator
+    {
+        VisualElement target { get; set; }
+    }
+
+    public abstract partial class Manipulator : IManipulator
+    {
+        VisualElement _target;
+        protected abstract void RegisterCallbacksOnTarget();
+        protected abstract void UnregisterCallbacksFromTarget();
+        public VisualElement target
+        {
+            get => _target;
+            set
+            {
+                if (_target != null) UnregisterCallbacksFromTarget();
+                _target = value;
+                if (_target != null) RegisterCallbacksOnTarget();
+            }
+        }
+    }
+
+    public partial struct ManipulatorActivationFilter : IEquatable<ManipulatorActivationFilter>
+    {
+        public MouseButton button { get; set; }
+        public int clickCount { get; set; }
+        public bool Matches(IPointerEvent e) => e != null && (int)button == (e.button < 0 ? 0 : e.button) && (clickCount == 0 || e.clickCount >= clickCount);
+        public bool Equals(ManipulatorActivationFilter o) => button == o.button && clickCount == o.clickCount;
+        public override bool Equals(object obj) => obj is ManipulatorActivationFilter f && Equals(f);
+        public override int GetHashCode() => (int)button ^ clickCount;
+        public static bool operator ==(ManipulatorActivationFilter a, ManipulatorActivationFilter b) => a.Equals(b);
+        public static bool operator !=(ManipulatorActivationFilter a, ManipulatorActivationFilter b) => !a.Equals(b);
+    }
+
+    public abstract partial class PointerManipulator : Manipulator
+    {
+        ManipulatorActivationFilter _current;
+        public List<ManipulatorActivationFilter> activators { get; } = new List<ManipulatorActivationFilter>();
+
+        protected bool CanStartManipulation(IPointerEvent e)
+        {
+            foreach (var a in activators)
+                if (a.Matches(e)) { _current = a; return true; }
+            return false;
+        }
+        protected bool CanStopManipulation(IPointerEvent e) => e != null && (e.button < 0 ? 0 : e.button) == (int)_current.button;
+    }
+
+    public partial class Clickable : PointerManipulator
+    {
+        readonly long _delay, _interval;
+        int _pointerId = PointerId.invalidPointerId;
+        int _upFrame = -1;
+        IVisualElementScheduledItem _repeater;
+
+        public event Action<EventBase> clickedWithEventInfo;
+        public event Action clicked;
+        protected bool active { get; set; }
+        public Vector2 lastMousePosition { get; private set; }
+
+        public Clickable(Action handler, long delay, long interval) : this(handler) { _delay = delay; _interval = interval; }
+        public Clickable(Action<EventBase> handler) : this((Action)null) { if (handler != null) clickedWithEventInfo += handler; }
+        public Clickable(Action handler)
+        {
+            if (handler != null) clicked += handler;
+            activators.Add(new ManipulatorActivationFilter { button = MouseButton.LeftMouse });
+        }
+
+        protected override void RegisterCallbacksOnTarget()
+        {
+            target.RegisterCallback<PointerDownEvent>(OnPointerDown);
+            target.RegisterCallback<PointerUpEvent>(OnPointerUp);
+            target.RegisterCallback<PointerCancelEvent>(OnPointerCancel);
+            target.RegisterCallback<PointerCaptureOutEvent>(OnCaptureOut);
+            target.RegisterCallback<ClickEvent>(OnClick);
+            target.RegisterCallback<NavigationSubmitEvent>(OnSubmit);
+        }
+
+        protected override void UnregisterCallbacksFromTarget()
+        {
+            target.UnregisterCallback<PointerDownEvent>(OnPointerDown);
+            target.UnregisterCallback<PointerUpEvent>(OnPointerUp);
+            target.UnregisterCallback<PointerCancelEvent>(OnPointerCancel);
+            target.UnregisterCallback<PointerCaptureOutEvent>(OnCaptureOut);
+            target.UnregisterCallback<ClickEvent>(OnClick);
+            target.UnregisterCallback<NavigationSubmitEvent>(OnSubmit);
+            Stop();
+        }
+
+        protected void Invoke(EventBase evt)
+        {
+            clicked?.Invoke();
+            clickedWithEventInfo?.Invoke(evt);
+        }
+
+        void OnPointerDown(PointerDownEvent evt)
+        {
+            if (active || !CanStartManipulation(evt)) return;
+            active = true;
+            _pointerId = evt.pointerId;
+            lastMousePosition = evt.localPosition;
+            target.CapturePointer(evt.pointerId);
+            if (_interval > 0)
+                _repeater = target.schedule.Execute(() => { if (active) Invoke(null); }).Every(_interval).StartingIn(_delay);
+        }
+
+        void OnPointerUp(PointerUpEvent evt)
+        {
+            if (!active || evt.pointerId != _pointerId || !CanStopManipulation(evt)) return;
+            var t = target;
+            Stop();
+            if (t.HasPointerCapture(evt.pointerId)) t.ReleasePointer(evt.pointerId);
+            if (_interval > 0) return;
+            var wb = t.worldBound;
+            bool inside = wb.width <= 0 || wb.height <= 0
+                          || (evt.position.x >= wb.xMin && evt.position.x <= wb.xMax && evt.position.y >= wb.yMin && evt.position.y <= wb.yMax);
+            if (!inside) return;
+            _upFrame = Time.frameCount;
+            Invoke(evt);
+        }
+
+        void OnPointerCancel(PointerCancelEvent evt)
+        {
+            if (!active || evt.pointerId != _pointerId) return;
+            var t = target;
+            Stop();
+            if (t.HasPointerCapture(evt.pointerId)) t.ReleasePointer(evt.pointerId);
+        }
+
+        void OnCaptureOut(PointerCaptureOutEvent evt) { if (active && evt.pointerId == _pointerId) Stop(); }
+
+        // A click that the press and release just handled is not a second click.
+        void OnClick(ClickEvent evt)
+        {
+            if (_upFrame == Time.frameCount) { _upFrame = -1; return; }
+            if (active || !CanStartManipulation(evt)) return;
+            Invoke(evt);
+        }
+
+        void OnSubmit(NavigationSubmitEvent evt) => Invoke(evt);
+
+        void Stop()
+        {
+            active = false;
+            _pointerId = PointerId.invalidPointerId;
+            _repeater?.Pause();
+            _repeater = null;
+        }
+    }
+
+    public static partial class PointerCaptureHelper
+    {
+        static Panel PanelOf(IEventHandler h) => (h as VisualElement)?._panel;
+        public static bool HasPointerCapture(this IEventHandler handler, int pointerId)
+            => PanelOf(handler)?.GetCapturingElement(pointerId) == handler && handler != null;
+        public static void CapturePointer(this IEventHandler handler, int pointerId) => PanelOf(handler)?.Capture(handler, pointerId);
+        public static void ReleasePointer(this IEventHandler handler, int pointerId) => PanelOf(handler)?.Release(handler, pointerId);
+        public static IEventHandler GetCapturingElement(this IPanel panel, int pointerId) => (panel as Panel)?.GetCapturingElement(pointerId);
+        public static void ReleasePointer(this IPanel panel, int pointerId)
+        {
+            var p = panel as Panel;
+            var h = p?.GetCapturingElement(pointerId);
+            if (h != null) p.Release(h, pointerId);
+        }
+    }
+
+    public static partial class MouseCaptureController
+    {
+        public static bool IsMouseCaptured() { foreach (var p in Panel.Live) if (p.GetCapturingElement(PointerId.mousePointerId) != null) return true; return false; }
+        public static bool HasMouseCapture(this IEventHandler handler) => handler.HasPointerCapture(PointerId.mousePointerId);
+        public static void CaptureMouse(this IEventHandler handler) => handler.CapturePointer(PointerId.mousePointerId);
+        public static void ReleaseMouse(this IEventHandler handler) => handler.ReleasePointer(PointerId.mousePointerId);
+    }
+
+    public static partial class VisualElementExtensions
+    {
+        public static void AddManipulator(this VisualElement ele, IManipulator manipulator)
+        {
+            if (manipulator != null) manipulator.target = ele;
+        }
+        public static void RemoveManipulator(this VisualElement ele, IManipulator manipulator)
+        {
+            if (manipulator != null && manipulator.target == ele) manipulator.target = null;
+        }
+        public static Vector2 WorldToLocal(this VisualElement ele, Vector2 p) => p - ele.worldBound.position;
+        public static Vector2 LocalToWorld(this VisualElement ele, Vector2 p) => p + ele.worldBound.position;
+        public static Rect WorldToLocal(this VisualElement ele, Rect r) => new Rect(r.position - ele.worldBound.position, r.size);
+        public static Rect LocalToWorld(this VisualElement ele, Rect r) => new Rect(r.position + ele.worldBound.position, r.size);
+        public static Vector2 ChangeCoordinatesTo(this VisualElement src, VisualElement dest, Vector2 point) => dest.WorldToLocal(src.LocalToWorld(point));
+        public static Rect ChangeCoordinatesTo(this VisualElement src, VisualElement dest, Rect rect) => dest.WorldToLocal(src.LocalToWorld(rect));
+        public static void StretchToParentSize(this VisualElement elem)
+        {
+            var s = elem.style;
+            s.position = Position.Absolute;
+            s.left = 0; s.top = 0; s.right = 0; s.bottom = 0;
+        }
+    }
+}

@@ -1,0 +1,112 @@
+// Stand-in for UnityEngine.UIElements (UI Toolkit): element schedulers (schedule.Execute(...).StartingIn/Every/
+// Until/ForDuration, Pause/Resume), run each frame from the shared loop in unscaled milliseconds while the
+// element is on a panel.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine.UIElements
+{
+    public partial struct TimerState : IEquatable<TimerState>
+    {
+        public long start { get; set; }
+        public long now { get; set; }
+        public long deltaTime => now - start;
+        public bool Equals(TimerState o) => start == o.start && now == o.now;
+        public override bool Equals(object obj) => obj is TimerState t && Equals(t);
+        public override int GetHashCode() => start.GetHashCode() ^ now.GetHashCode();
+        public static bool operator ==(TimerState a, TimerState b) => a.Equals(b);
+        public static bool operator !=(TimerState a, TimerState b) => !a.Equals(b);
+    }
+
+    public partial interface IVisualElementScheduledItem
+    {
+        VisualElement element { get; }
+        bool isActive { get; }
+        void Resume();
+        void Pause();
+        void ExecuteLater(long delayMs);
+        IVisualElementScheduledItem StartingIn(long delayMs);
+        IVisualElementScheduledItem Every(long intervalMs);
+        IVisualElementScheduledItem Until(Func<bool> stopCondition);
+        IVisualElementScheduledItem ForDuration(long durationMs);
+    }
+
+    public partial interface IVisualElementScheduler
+    {
+        // No Execute(Action<TimerState>): src never calls it, and without it Execute(delegate { ... }) resolves.
+        IVisualElementScheduledItem Execute(Action updateEvent);
+    }
+
+    internal sealed partial class ElementScheduler : IVisualElementScheduler
+    {
+        readonly VisualElement _owner;
+        internal readonly List<ScheduledItem> Items = new List<ScheduledItem>();
+        public ElementScheduler(VisualElement owner) { _owner = owner; }
+        internal static long NowMs => (long)Math.Round(Time.unscaledTimeAsDouble * 1000.0);
+
+        public IVisualElementScheduledItem Execute(Action updateEvent) => Add(new ScheduledItem(_owner, null, updateEvent));
+        ScheduledItem Add(ScheduledItem item) { item.Resume(); return item; }
+    }
+
+    internal sealed partial class ScheduledItem : IVisualElementScheduledItem
+    {
+        readonly Action<TimerState> _timer;
+        readonly Action _action;
+        long _delay, _interval, _duration = -1;
+        Func<bool> _until;
+        long _startMs, _lastMs;
+        bool _ran;
+
+        public VisualElement element { get; }
+        public bool isActive { get; private set; }
+
+        public ScheduledItem(VisualElement element, Action<TimerState> timer, Action action) { this.element = element; _timer = timer; _action = action; }
+
+        List<ScheduledItem> Home => element.Scheduler.Items;
+
+        public void Resume()
+        {
+            if (isActive) return;
+            isActive = true;
+            _startMs = ElementScheduler.NowMs;
+            _ran = false;
+            if (!Home.Contains(this)) Home.Add(this);
+        }
+        public void Pause()
+        {
+            if (!isActive) return;
+            isActive = false;
+            Home.Remove(this);
+        }
+        public void ExecuteLater(long delayMs) { _delay = delayMs; Pause(); Resume(); }
+        public IVisualElementScheduledItem StartingIn(long delayMs) { _delay = delayMs; return this; }
+        public IVisualElementScheduledItem Every(long intervalMs) { _interval = intervalMs < 0 ? 0 : intervalMs; _repeat = true; return this; }
+        public IVisualElementScheduledItem Until(Func<bool> stopCondition) { _until = stopCondition; _repeat = true; return this; }
+        public IVisualElementScheduledItem ForDuration(long durationMs) { _duration = durationMs; _repeat = true; return this; }
+        bool _repeat;
+
+        // Called once a frame while the element is on a panel.
+        internal void Tick(long now)
+        {
+            if (!isActive) return;
+            if (_until != null)
+            {
+                bool stop;
+                try { stop = _until(); } catch (Exception e) { Debug.LogException(e); stop = true; }
+                if (stop) { Pause(); return; }
+            }
+            if (_duration >= 0 && now - _startMs > _delay + _duration) { Pause(); return; }
+            if (!_ran) { if (now - _startMs < _delay) return; }
+            else if (now - _lastMs < _interval) return;
+            var state = new TimerState { start = _ran ? _lastMs : _startMs, now = now };
+            _lastMs = now;
+            _ran = true;
+            try
+            {
+                if (_timer != null) _timer(state); else _action?.Invoke();
+            }
+            catch (Exception e) { Debug.LogException(e); }
+            if (!_repeat) Pause();
+        }
+    }
+}
