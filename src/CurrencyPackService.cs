@@ -18,7 +18,7 @@ public static class CurrencyPackService
     /// <summary>
     /// Returns an empty sequence before loading, so callers can enumerate without a null check.
     /// </summary>
-    public static IEnumerable<CurrencyPackDto> Packs => _packs ?? new CurrencyPackDto[0];
+    public static IEnumerable<CurrencyPackDto> Packs => _packs ?? new List<CurrencyPackDto>();
     // Mirrors the website's grants flag - null/missing means off.
     public static bool GrantsEnabled { get; private set; }
     public static string LastError { get; private set; }

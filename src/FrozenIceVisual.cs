@@ -118,6 +118,15 @@ public class FrozenIceVisual : MonoBehaviour
         enabled = false;
     }
 
+    /// <summary>
+    /// The runner this ice belongs to was frozen: from now on the ice follows its freezes.
+    /// </summary>
+    public void Bind(PlayerController pc)
+    {
+        _pc = pc;
+        enabled = true;
+    }
+
     private void OnDisable()
     {
         // Disabling hides the ice and drops the tint at once, with no thaw.

@@ -300,6 +300,8 @@ public class HomeUI : MonoBehaviour, IUITKHost
     // Login, guest re-entry and the entry validation all land here.
     private void AfterSignedIn()
     {
+        // Not awaited: it waits for the home screen to settle by itself.
+        _ = ShowChallengeNewsAsync();
     }
 
     private async Task ShowChallengeNewsAsync()

@@ -9,8 +9,20 @@ public static class LoginProviders
     public static IReadOnlyList<ILoginProvider> All => Registered;
 
     /// <summary>
-    /// Nothing in the shown code adds to this list, so All is empty unless providers are registered
-    /// elsewhere.
+    /// Filled by the platform's sign-in integrations through <see cref="Register"/>, one provider per key.
     /// </summary>
     private static readonly List<ILoginProvider> Registered = new List<ILoginProvider>();
+
+    /// <summary>Offers a provider; one registered earlier under the same key is replaced.</summary>
+    public static void Register(ILoginProvider provider)
+    {
+        if (provider == null || string.IsNullOrEmpty(provider.ProviderKey)) return;
+        Registered.RemoveAll(p => p.ProviderKey == provider.ProviderKey);
+        Registered.Add(provider);
+    }
+
+    public static void Unregister(string providerKey)
+    {
+        Registered.RemoveAll(p => p.ProviderKey == providerKey);
+    }
 }

@@ -6,10 +6,10 @@ using UnityEngine.SceneManagement;
 
 /// <summary>
 /// The server's side of one match. When a team wins (MatchGoalArbiter) or is left alone because
-/// every runner of the other teams dropped, it tells the clients, reports the result to Nakama
-/// (<c>rpc_gs_match_end</c>) and holds the result for <see cref="resultHoldSeconds"/> so the
-/// clients can read it and head home; then it reloads the map, taking anyone still connected with
-/// it, and the server is ready for its next match. If everyone leaves, it reloads at once.
+/// every runner of the other teams dropped, it tells the clients and holds the result for
+/// <see cref="resultHoldSeconds"/> so the clients can read it and head home; then it reloads the
+/// map, taking anyone still connected with it, and the server is ready for its next match. If
+/// everyone leaves, it reloads at once.
 /// </summary>
 [DisallowMultipleComponent]
 public class MatchLifecycle : NetworkBehaviour
@@ -46,7 +46,6 @@ public class MatchLifecycle : NetworkBehaviour
         WinningTeam = winningTeam;
         Debug.Log($"MatchLifecycle: team {winningTeam} won; holding the result for {resultHoldSeconds:0.#} s.");
 
-        ReportResult(winningTeam);
         ScheduleReset(resultHoldSeconds);
     }
 
@@ -93,27 +92,6 @@ public class MatchLifecycle : NetworkBehaviour
         GameManager.RaiseMatchWon(winningTeam);
     }
 
-    private void ReportResult(int winningTeam)
-    {
-        if (!NakamaServerApi.Instance.IsConfigured) return;
-
-        string matchId = null;
-        foreach (var authed in MirrorTicketAuthenticator.Authed.Values)
-            if (!string.IsNullOrEmpty(authed.MatchId)) { matchId = authed.MatchId; break; }
-
-        var payload = new MatchEndPayload
-        {
-            server_id = GameServerBootstrap.ServerId,
-            match_id = matchId ?? string.Empty,
-            winning_team = winningTeam,
-        };
-        StartCoroutine(NakamaServerApi.Instance.Rpc("rpc_gs_match_end", JsonUtility.ToJson(payload),
-            (ok, reply) =>
-            {
-                if (!ok) Debug.LogWarning("MatchLifecycle: match result not recorded - " + reply);
-            }));
-    }
-
     private void ScheduleReset(float seconds)
     {
         if (_reset != null) StopCoroutine(_reset);
@@ -129,13 +107,5 @@ public class MatchLifecycle : NetworkBehaviour
         string scene = SceneManager.GetActiveScene().name;
         Debug.Log($"MatchLifecycle: reloading '{scene}' for the next match.");
         manager.ServerChangeScene(scene);
-    }
-
-    [System.Serializable]
-    private class MatchEndPayload
-    {
-        public string server_id;
-        public string match_id;
-        public int winning_team;
     }
 }

@@ -9,10 +9,10 @@ using UnityEngine;
 [DisallowMultipleComponent]
 public class PlayerAnimationSync : NetworkBehaviour
 {
-    [Tooltip("The runner's Animator; found on this object or its children when left empty.")]
+    [Tooltip("The runner's Animator; the one on this object when left empty.")]
     [SerializeField] private Animator animator;
 
-    private Animator Anim => animator != null ? animator : (animator = GetComponentInChildren<Animator>(true));
+    private Animator Anim => animator != null ? animator : (animator = GetComponent<Animator>());
 
     private static bool Online => NetworkClient.active || NetworkServer.active;
 

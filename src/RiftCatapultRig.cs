@@ -321,7 +321,7 @@ public class RiftCatapultRig {
             void Face(Vector3 normal, Vector3 uAxis, Vector3 vAxis, float uLen, float vLen) {
                 int b = v.Count;
                 var c = centre + rot * Vector3.Scale(normal, h);
-                var a = rot * uAxis * (uLen * .5f), q = rot * vAxis * (vLen * .5f);
+                var a = rot * uAxis * (uLen * .5f); var q = rot * vAxis * (vLen * .5f);
                 v.Add(c - a - q); v.Add(c + a - q); v.Add(c + a + q); v.Add(c - a + q);
                 var wn = rot * normal;
                 for (int i = 0; i < 4; i++) n.Add(wn);

@@ -12,7 +12,21 @@ namespace TELVOVIO.Audio
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
         static void Install()
         {
+            // Unsubscribed first, so a play session without a domain reload never hears twice.
+            MushroomJumperBounce.OnBounced -= OnMushroomBounce;
+            MushroomJumperBounce.OnBounced += OnMushroomBounce;
+            MushroomKingLauncher.OnCharge -= OnKingCharge;
+            MushroomKingLauncher.OnCharge += OnKingCharge;
+            MushroomKingLauncher.OnLaunch -= OnKingLaunch;
+            MushroomKingLauncher.OnLaunch += OnKingLaunch;
+            NavBeacon.OnReached -= OnBeaconReached;
+            NavBeacon.OnReached += OnBeaconReached;
+            _kingCharge = null;
+            _kingChargeClip = null;
         }
+
+        // A headless server has nobody to hear anything.
+        static bool Silent => Application.isBatchMode;
 
         // the king's charge plays through this source so the launch can cut it short, and this is
         // which clip that source is wearing, so an end that doesn't own it won't stop it.
@@ -22,37 +36,62 @@ namespace TELVOVIO.Audio
         /// <summary>2D SFX that follows the racer's settings (its faction's sound bank).</summary>
         public static AudioSource PlayFor(PlayerController who, string sfx, Vector3 at, float volumeScale = 1f, float pitch = 1f)
         {
-            return null;
+            // The local racer hears its own sounds up close; anyone else's come from where they are.
+            bool mine = who != null && (who == PlayerController.Local || who.IsLocalOwner);
+            return mine ? Play2D(sfx, volumeScale, pitch) : PlayAt(sfx, at, volumeScale, pitch);
         }
 
         /// <summary>3D SFX on the sfx channel, so the SFX mute and volume apply to it.</summary>
         public static AudioSource PlayAt(string sfx, Vector3 at, float volumeScale = 1f, float pitch = 1f)
         {
-            return null;
+            if (Silent || string.IsNullOrEmpty(sfx)) return null;
+            return AudioManager.Instance.PlaySfx(sfx, at, volumeScale, pitch);
         }
 
         public static void Music(string track, string then = null, float fade = 0.5f)
         {
+            if (Silent || string.IsNullOrEmpty(track)) return;
+            if (string.IsNullOrEmpty(then)) AudioManager.Instance.PlayMusic(track, fade);
+            else AudioManager.Instance.PlayMusicThen(track, then, fade);
         }
 
         // a looped one-shot that stops after the given seconds
         public static void PlayLoopAt(string sfx, Vector3 at, float seconds, float fadeOut = 1f)
         {
+            if (Silent || string.IsNullOrEmpty(sfx)) return;
+            AudioManager.Instance.PlaySfxLoop(sfx, at, seconds, fadeOut);
         }
 
         /// <summary>A looped 2D one-shot that stops after the given seconds.</summary>
         public static void PlayLoop2D(string sfx, float seconds, float fadeOut = 0.5f)
         {
+            if (Silent || string.IsNullOrEmpty(sfx)) return;
+            AudioManager.Instance.PlaySfxLoop(sfx, null, seconds, fadeOut);
         }
 
-        public static AudioClip Clip(string sfx) => null;
+        public static AudioClip Clip(string sfx)
+        {
+            AudioLibrary.SfxEntry entry = Entry(sfx);
+            return entry != null ? entry.clips[UnityEngine.Random.Range(0, entry.clips.Length)] : null;
+        }
+
+        // The library entry with at least one clip, or null (also on a headless server).
+        static AudioLibrary.SfxEntry Entry(string sfx)
+        {
+            if (Silent || string.IsNullOrEmpty(sfx)) return null;
+            AudioLibrary.SfxEntry entry = AudioManager.Instance.Library?.GetSfx(sfx);
+            return entry != null && entry.clips != null && entry.clips.Length > 0 ? entry : null;
+        }
 
         /// <summary>
         /// A looping emitter on a world object. Returns null when no clip was attached.
         /// </summary>
         public static LoopEmitter AttachLoop(GameObject go, string sfx)
         {
-            return null;
+            if (go == null) return null;
+            AudioLibrary.SfxEntry entry = Entry(sfx);
+            if (entry == null) return null;
+            return LoopEmitter.Attach(go, entry.clips[0], entry.volume, entry.maxDistance, entry.pitch);
         }
 
         /// <summary>
@@ -60,7 +99,8 @@ namespace TELVOVIO.Audio
         /// </summary>
         public static AudioSource Play2D(string sfx, float volumeScale = 1f, float pitch = 1f)
         {
-            return null;
+            if (Silent || string.IsNullOrEmpty(sfx)) return null;
+            return AudioManager.Instance.PlaySfx(sfx, null, volumeScale, pitch);
         }
 
         // --- mushrooms -----------------------------------------------------------
@@ -115,6 +155,8 @@ namespace TELVOVIO.Audio
 
         static void OnBeaconReached(NavBeacon b)
         {
+            if (b == null) return;
+            PlayAt("beacon_reached", b.transform.position);
         }
     }
 }

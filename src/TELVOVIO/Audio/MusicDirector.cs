@@ -17,11 +17,15 @@ namespace TELVOVIO.Audio
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
         static void Install()
         {
+            SceneManager.activeSceneChanged -= OnSceneChanged;
+            SceneManager.activeSceneChanged += OnSceneChanged;
         }
 
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
         static void FirstScene()
         {
+            // The first scene was active before anything listened, so it is handled here.
+            OnSceneChanged(default, SceneManager.GetActiveScene());
         }
 
         static void OnSceneChanged(Scene from, Scene to)

@@ -116,6 +116,7 @@ namespace UnityEngine
             if (sortMode == FindObjectsSortMode.InstanceID) list = list.OrderBy(o => o._instanceId);
             return list.ToArray();
         }
+        public static T[] FindObjectsByType<T>() where T : Object => FindObjectsByType<T>(FindObjectsInactive.Exclude, FindObjectsSortMode.None);
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive) where T : Object => FindObjectsByType<T>(findObjectsInactive, FindObjectsSortMode.None);
         public static Object[] FindObjectsByType(Type type, FindObjectsSortMode sortMode) => AllLive(false).Where(type.IsInstanceOfType).ToArray();
         public static Object[] FindObjectsByType(Type type, FindObjectsInactive inactive, FindObjectsSortMode sortMode) => AllLive(inactive == FindObjectsInactive.Include).Where(type.IsInstanceOfType).ToArray();

@@ -60,7 +60,7 @@ namespace UnityEngine.UIElements
         public bool emojiFallbackSupport { get; set; } = true;
         public bool isElided => false;
 
-        internal override Vector2 MeasureContent(float fontSize) => MeasureText(text, fontSize);
+        internal override Vector2 MeasureContent() => string.IsNullOrEmpty(text) ? Vector2.zero : MeasureText(text, resolvedStyle.fontSize);
 
         internal static Vector2 MeasureText(string s, float fontSize)
         {
@@ -396,7 +396,7 @@ namespace UnityEngine.UIElements
             text = ToText(newValue);
         }
 
-        internal override Vector2 MeasureContent(float fontSize) => new Vector2(fontSize * 6f, fontSize * 1.25f);
+        internal override Vector2 MeasureContent() { float fs = resolvedStyle.fontSize; return new Vector2(fs * 6f, fs * 1.25f); }
     }
 
     public partial class TextField : TextInputBaseField<string>

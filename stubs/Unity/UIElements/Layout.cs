@@ -9,7 +9,20 @@ namespace UnityEngine.UIElements
     {
         internal int _measurePass = -1;
         internal Vector2 _measured;
+        internal LayoutBox _box;
         internal virtual void AfterLayout() { }
+    }
+
+    // The layout-relevant styles of one element, read once per layout pass.
+    internal sealed class LayoutBox
+    {
+        public int Pass = -1, Chain = -1, Inline = -1;
+        public Length? Width, Height, MinWidth, MinHeight, MaxWidth, MaxHeight, Left, Top, Right, Bottom, Basis;
+        public Length? PadL, PadR, PadT, PadB, MarL, MarR, MarT, MarB;
+        public float BorL, BorR, BorT, BorB, Grow, Shrink;
+        public bool Displayed, Absolute, Row, Reverse;
+        public Align AlignItems, AlignSelf;
+        public Justify Justify;
     }
 
     internal static partial class LayoutEngine
@@ -26,40 +39,49 @@ namespace UnityEngine.UIElements
             LayoutChildren(root);
         }
 
-        static float? Px(VisualElement e, string prop, float reference)
+        static LayoutBox Box(VisualElement e)
         {
-            var (kw, val) = e.ResolveValue(prop);
-            if (kw != StyleKeyword.Undefined || !(val is Length l)) return null;
-            if (l.unit == LengthUnit.Percent && float.IsNaN(reference)) return null;
-            return l.Resolve(reference);
+            var b = e._box ??= new LayoutBox();
+            if (b.Pass == s_pass) return b;
+            b.Pass = s_pass;
+            int chain = e.ChainStamp();
+            if (b.Chain == chain && b.Inline == e._inlineVersion) return b;
+            b.Chain = chain;
+            b.Inline = e._inlineVersion;
+            Length? L(string p) { var (kw, v) = e.ResolveValue(p); return kw == StyleKeyword.Undefined && v is Length l ? l : (Length?)null; }
+            float F(string p) { var (kw, v) = e.ResolveValue(p); return kw == StyleKeyword.Undefined && v is float f ? f : 0f; }
+            b.Width = L("width"); b.Height = L("height");
+            b.MinWidth = L("min-width"); b.MinHeight = L("min-height"); b.MaxWidth = L("max-width"); b.MaxHeight = L("max-height");
+            b.Left = L("left"); b.Top = L("top"); b.Right = L("right"); b.Bottom = L("bottom"); b.Basis = L("flex-basis");
+            b.PadL = L("padding-left"); b.PadR = L("padding-right"); b.PadT = L("padding-top"); b.PadB = L("padding-bottom");
+            b.MarL = L("margin-left"); b.MarR = L("margin-right"); b.MarT = L("margin-top"); b.MarB = L("margin-bottom");
+            b.BorL = F("border-left-width"); b.BorR = F("border-right-width"); b.BorT = F("border-top-width"); b.BorB = F("border-bottom-width");
+            b.Grow = F("flex-grow"); b.Shrink = F("flex-shrink");
+            b.Displayed = (DisplayStyle)e.ResolveValue("display").val != DisplayStyle.None;
+            b.Absolute = (Position)e.ResolveValue("position").val == Position.Absolute;
+            var dir = (FlexDirection)e.ResolveValue("flex-direction").val;
+            b.Row = dir == FlexDirection.Row || dir == FlexDirection.RowReverse;
+            b.Reverse = dir == FlexDirection.RowReverse || dir == FlexDirection.ColumnReverse;
+            b.AlignItems = (Align)e.ResolveValue("align-items").val;
+            b.AlignSelf = (Align)e.ResolveValue("align-self").val;
+            b.Justify = (Justify)e.ResolveValue("justify-content").val;
+            return b;
         }
-        static float Num(VisualElement e, string prop)
-        {
-            var (kw, val) = e.ResolveValue(prop);
-            return kw == StyleKeyword.Undefined && val is float f ? f : 0f;
-        }
-        static T En<T>(VisualElement e, string prop) => (T)e.ResolveValue(prop).val;
-        static bool IsRow(VisualElement e)
-        {
-            var d = En<FlexDirection>(e, "flex-direction");
-            return d == FlexDirection.Row || d == FlexDirection.RowReverse;
-        }
-        static bool IsReverse(VisualElement e)
-        {
-            var d = En<FlexDirection>(e, "flex-direction");
-            return d == FlexDirection.RowReverse || d == FlexDirection.ColumnReverse;
-        }
-        static bool Displayed(VisualElement e) => En<DisplayStyle>(e, "display") != DisplayStyle.None;
-        static bool Absolute(VisualElement e) => En<Position>(e, "position") == Position.Absolute;
-        static float Pad(VisualElement e, string side, float reference) => (Px(e, "padding-" + side, reference) ?? 0f) + Num(e, "border-" + side + "-width");
-        static float Margin(VisualElement e, string side, float reference) => Px(e, "margin-" + side, reference) ?? 0f;
 
-        static float Clamp(VisualElement e, string dim, float value, float reference)
+        static float? Px(Length? l, float reference)
         {
-            var max = Px(e, "max-" + dim, reference);
-            if (max.HasValue && value > max.Value) value = max.Value;
-            var min = Px(e, "min-" + dim, reference);
-            if (min.HasValue && value < min.Value) value = min.Value;
+            if (!l.HasValue) return null;
+            if (l.Value.unit == LengthUnit.Percent && float.IsNaN(reference)) return null;
+            return l.Value.Resolve(reference);
+        }
+        static float Or0(Length? l, float reference) => Px(l, reference) ?? 0f;
+
+        static float Clamp(Length? min, Length? max, float value, float reference)
+        {
+            var mx = Px(max, reference);
+            if (mx.HasValue && value > mx.Value) value = mx.Value;
+            var mn = Px(min, reference);
+            if (mn.HasValue && value < mn.Value) value = mn.Value;
             return value < 0 ? 0 : value;
         }
 
@@ -67,19 +89,20 @@ namespace UnityEngine.UIElements
         static Vector2 Intrinsic(VisualElement e)
         {
             if (e._measurePass == s_pass) return e._measured;
-            float padW = Pad(e, "left", float.NaN) + Pad(e, "right", float.NaN);
-            float padH = Pad(e, "top", float.NaN) + Pad(e, "bottom", float.NaN);
-            var text = e.MeasureContent(e.resolvedStyle.fontSize);
-            bool row = IsRow(e);
+            var b = Box(e);
+            float padW = Or0(b.PadL, float.NaN) + Or0(b.PadR, float.NaN) + b.BorL + b.BorR;
+            float padH = Or0(b.PadT, float.NaN) + Or0(b.PadB, float.NaN) + b.BorT + b.BorB;
+            var text = e.MeasureContent();
             float cw = 0, ch = 0;
             for (int i = 0; i < e.hierarchy.childCount; i++)
             {
                 var c = e.hierarchy[i];
-                if (!Displayed(c) || Absolute(c)) continue;
+                var cb = Box(c);
+                if (!cb.Displayed || cb.Absolute) continue;
                 var s = Preferred(c, float.NaN, float.NaN);
-                float mw = Margin(c, "left", float.NaN) + Margin(c, "right", float.NaN);
-                float mh = Margin(c, "top", float.NaN) + Margin(c, "bottom", float.NaN);
-                if (row) { cw += s.x + mw; ch = Mathf.Max(ch, s.y + mh); }
+                float mw = Or0(cb.MarL, float.NaN) + Or0(cb.MarR, float.NaN);
+                float mh = Or0(cb.MarT, float.NaN) + Or0(cb.MarB, float.NaN);
+                if (b.Row) { cw += s.x + mw; ch = Mathf.Max(ch, s.y + mh); }
                 else { ch += s.y + mh; cw = Mathf.Max(cw, s.x + mw); }
             }
             e._measurePass = s_pass;
@@ -89,15 +112,18 @@ namespace UnityEngine.UIElements
 
         static Vector2 Preferred(VisualElement e, float refW, float refH)
         {
-            float w = Px(e, "width", refW) ?? Intrinsic(e).x;
-            float h = Px(e, "height", refH) ?? Intrinsic(e).y;
-            return new Vector2(Clamp(e, "width", w, refW), Clamp(e, "height", h, refH));
+            var b = Box(e);
+            float w = Px(b.Width, refW) ?? Intrinsic(e).x;
+            float h = Px(b.Height, refH) ?? Intrinsic(e).y;
+            return new Vector2(Clamp(b.MinWidth, b.MaxWidth, w, refW), Clamp(b.MinHeight, b.MaxHeight, h, refH));
         }
 
         static void LayoutChildren(VisualElement e)
         {
             var r = e._layout;
-            float pl = Pad(e, "left", r.width), pr = Pad(e, "right", r.width), pt = Pad(e, "top", r.width), pb = Pad(e, "bottom", r.width);
+            var b = Box(e);
+            float pl = Or0(b.PadL, r.width) + b.BorL, pr = Or0(b.PadR, r.width) + b.BorR;
+            float pt = Or0(b.PadT, r.width) + b.BorT, pb = Or0(b.PadB, r.width) + b.BorB;
             float ix = pl, iy = pt, iw = Mathf.Max(0, r.width - pl - pr), ih = Mathf.Max(0, r.height - pt - pb);
 
             var flow = new List<VisualElement>();
@@ -105,35 +131,37 @@ namespace UnityEngine.UIElements
             for (int i = 0; i < e.hierarchy.childCount; i++)
             {
                 var c = e.hierarchy[i];
-                if (!Displayed(c)) { c._laidOut = false; c._layout = new Rect(c._layout.x, c._layout.y, 0, 0); continue; }
+                var cb = Box(c);
+                if (!cb.Displayed) { c._laidOut = false; c._layout = new Rect(c._layout.x, c._layout.y, 0, 0); continue; }
                 c._laidOut = true;
-                (Absolute(c) ? abs : flow).Add(c);
+                (cb.Absolute ? abs : flow).Add(c);
             }
 
             if (e.hierarchy.parent is ScrollView sv && sv.contentViewport == e)
             {
+                bool horizontal = sv.mode == ScrollViewMode.Horizontal;
                 foreach (var c in flow)
                 {
-                    float w = Px(c, "width", iw) ?? (sv.mode == ScrollViewMode.Horizontal ? Mathf.Max(iw, Intrinsic(c).x) : iw);
-                    float h = Px(c, "height", ih) ?? (sv.mode == ScrollViewMode.Horizontal ? ih : Intrinsic(c).y);
+                    var cb = Box(c);
+                    float w = Px(cb.Width, iw) ?? (horizontal ? Mathf.Max(iw, Intrinsic(c).x) : iw);
+                    float h = Px(cb.Height, ih) ?? (horizontal ? ih : Intrinsic(c).y);
                     c._layout = new Rect(ix - sv.scrollOffset.x, iy - sv.scrollOffset.y, w, h);
                 }
             }
-            else LayoutFlow(e, flow, ix, iy, iw, ih);
+            else LayoutFlow(b, flow, ix, iy, iw, ih);
 
+            float boxW = r.width - b.BorL - b.BorR, boxH = r.height - b.BorT - b.BorB;
             foreach (var c in abs)
             {
-                float l = Px(c, "left", iw) ?? float.NaN, rt = Px(c, "right", iw) ?? float.NaN;
-                float t = Px(c, "top", ih) ?? float.NaN, b = Px(c, "bottom", ih) ?? float.NaN;
-                float boxW = r.width - Num(e, "border-left-width") - Num(e, "border-right-width");
-                float boxH = r.height - Num(e, "border-top-width") - Num(e, "border-bottom-width");
-                float ml = Margin(c, "left", iw), mr = Margin(c, "right", iw), mt = Margin(c, "top", iw), mb = Margin(c, "bottom", iw);
-                float w = Px(c, "width", iw) ?? (!float.IsNaN(l) && !float.IsNaN(rt) ? boxW - l - rt - ml - mr : Intrinsic(c).x);
-                float h = Px(c, "height", ih) ?? (!float.IsNaN(t) && !float.IsNaN(b) ? boxH - t - b - mt - mb : Intrinsic(c).y);
-                w = Clamp(c, "width", w, iw); h = Clamp(c, "height", h, ih);
-                float bl = Num(e, "border-left-width"), bt = Num(e, "border-top-width");
-                float x = !float.IsNaN(l) ? bl + l + ml : !float.IsNaN(rt) ? bl + boxW - rt - mr - w : ix + ml;
-                float y = !float.IsNaN(t) ? bt + t + mt : !float.IsNaN(b) ? bt + boxH - b - mb - h : iy + mt;
+                var cb = Box(c);
+                float? l = Px(cb.Left, iw), rt = Px(cb.Right, iw), t = Px(cb.Top, ih), bt = Px(cb.Bottom, ih);
+                float ml = Or0(cb.MarL, iw), mr = Or0(cb.MarR, iw), mt = Or0(cb.MarT, iw), mb = Or0(cb.MarB, iw);
+                float w = Px(cb.Width, iw) ?? (l.HasValue && rt.HasValue ? boxW - l.Value - rt.Value - ml - mr : Intrinsic(c).x);
+                float h = Px(cb.Height, ih) ?? (t.HasValue && bt.HasValue ? boxH - t.Value - bt.Value - mt - mb : Intrinsic(c).y);
+                w = Clamp(cb.MinWidth, cb.MaxWidth, w, iw);
+                h = Clamp(cb.MinHeight, cb.MaxHeight, h, ih);
+                float x = l.HasValue ? b.BorL + l.Value + ml : rt.HasValue ? b.BorL + boxW - rt.Value - mr - w : ix + ml;
+                float y = t.HasValue ? b.BorT + t.Value + mt : bt.HasValue ? b.BorT + boxH - bt.Value - mb - h : iy + mt;
                 c._layout = new Rect(x, y, w, h);
             }
 
@@ -142,13 +170,12 @@ namespace UnityEngine.UIElements
             e.AfterLayout();
         }
 
-        static void LayoutFlow(VisualElement e, List<VisualElement> flow, float ix, float iy, float iw, float ih)
+        static void LayoutFlow(LayoutBox parent, List<VisualElement> flow, float ix, float iy, float iw, float ih)
         {
             int n = flow.Count;
             if (n == 0) return;
-            bool row = IsRow(e), reverse = IsReverse(e);
+            bool row = parent.Row;
             float innerMain = row ? iw : ih, innerCross = row ? ih : iw;
-            var parentAlign = En<Align>(e, "align-items");
             var main = new float[n]; var cross = new float[n];
             var m0 = new float[n]; var m1 = new float[n]; var c0 = new float[n]; var c1 = new float[n];
             var aligns = new Align[n];
@@ -156,35 +183,33 @@ namespace UnityEngine.UIElements
             for (int i = 0; i < n; i++)
             {
                 var c = flow[i];
-                float ml = Margin(c, "left", iw), mr = Margin(c, "right", iw), mt = Margin(c, "top", iw), mb = Margin(c, "bottom", iw);
+                var cb = Box(c);
+                float ml = Or0(cb.MarL, iw), mr = Or0(cb.MarR, iw), mt = Or0(cb.MarT, iw), mb = Or0(cb.MarB, iw);
                 m0[i] = row ? ml : mt; m1[i] = row ? mr : mb; c0[i] = row ? mt : ml; c1[i] = row ? mb : mr;
-                string mainDim = row ? "width" : "height", crossDim = row ? "height" : "width";
-                var basis = Px(c, "flex-basis", innerMain);
-                main[i] = basis ?? Px(c, mainDim, innerMain) ?? (row ? Intrinsic(c).x : Intrinsic(c).y);
-                main[i] = Clamp(c, mainDim, main[i], innerMain);
-                var self = En<Align>(c, "align-self");
-                aligns[i] = self == Align.Auto ? parentAlign : self;
-                var crossPx = Px(c, crossDim, innerCross);
+                main[i] = Px(cb.Basis, innerMain) ?? Px(row ? cb.Width : cb.Height, innerMain) ?? (row ? Intrinsic(c).x : Intrinsic(c).y);
+                main[i] = row ? Clamp(cb.MinWidth, cb.MaxWidth, main[i], innerMain) : Clamp(cb.MinHeight, cb.MaxHeight, main[i], innerMain);
+                aligns[i] = cb.AlignSelf == Align.Auto ? parent.AlignItems : cb.AlignSelf;
+                var crossPx = Px(row ? cb.Height : cb.Width, innerCross);
                 cross[i] = crossPx ?? (aligns[i] == Align.Stretch ? innerCross - c0[i] - c1[i] : (row ? Intrinsic(c).y : Intrinsic(c).x));
-                cross[i] = Clamp(c, crossDim, cross[i], innerCross);
+                cross[i] = row ? Clamp(cb.MinHeight, cb.MaxHeight, cross[i], innerCross) : Clamp(cb.MinWidth, cb.MaxWidth, cross[i], innerCross);
                 used += main[i] + m0[i] + m1[i];
-                grow += Num(c, "flex-grow");
-                shrinkWeight += Num(c, "flex-shrink") * main[i];
+                grow += cb.Grow;
+                shrinkWeight += cb.Shrink * main[i];
             }
             float free = innerMain - used;
             if (free > 0 && grow > 0)
             {
-                for (int i = 0; i < n; i++) main[i] += free * Num(flow[i], "flex-grow") / grow;
+                for (int i = 0; i < n; i++) main[i] += free * Box(flow[i]).Grow / grow;
                 free = 0;
             }
             else if (free < 0 && shrinkWeight > 0)
             {
-                for (int i = 0; i < n; i++) main[i] = Mathf.Max(0, main[i] + free * Num(flow[i], "flex-shrink") * main[i] / shrinkWeight);
+                for (int i = 0; i < n; i++) main[i] = Mathf.Max(0, main[i] + free * Box(flow[i]).Shrink * main[i] / shrinkWeight);
                 free = 0;
             }
             float start = 0, gap = 0;
             if (free > 0)
-                switch (En<Justify>(e, "justify-content"))
+                switch (parent.Justify)
                 {
                     case Justify.Center: start = free / 2; break;
                     case Justify.FlexEnd: start = free; break;
@@ -196,9 +221,10 @@ namespace UnityEngine.UIElements
             for (int i = 0; i < n; i++)
             {
                 var c = flow[i];
+                var cb = Box(c);
                 float pos = cursor + m0[i];
                 cursor = pos + main[i] + m1[i] + gap;
-                if (reverse) pos = innerMain - pos - main[i];
+                if (parent.Reverse) pos = innerMain - pos - main[i];
                 float cpos = aligns[i] switch
                 {
                     Align.Center => (innerCross - cross[i]) / 2,
@@ -208,9 +234,8 @@ namespace UnityEngine.UIElements
                 float x = row ? pos : cpos, y = row ? cpos : pos;
                 float w = row ? main[i] : cross[i], h = row ? cross[i] : main[i];
                 // Relative offsets move the element from its place in the flow.
-                float? l = Px(c, "left", iw), t = Px(c, "top", ih);
-                x += l ?? -(Px(c, "right", iw) ?? 0);
-                y += t ?? -(Px(c, "bottom", ih) ?? 0);
+                x += Px(cb.Left, iw) ?? -(Px(cb.Right, iw) ?? 0);
+                y += Px(cb.Top, ih) ?? -(Px(cb.Bottom, ih) ?? 0);
                 c._layout = new Rect(ix + x, iy + y, w, h);
             }
         }

@@ -246,7 +246,15 @@ namespace UnityEngine.UIElements
         public float flexGrow => V<float>("flex-grow");
         public float flexShrink => V<float>("flex-shrink");
         public Wrap flexWrap => V<Wrap>("flex-wrap");
-        public float fontSize => Len("font-size", _e.hierarchy.parent?.resolvedStyle.fontSize ?? 12f);
+        public float fontSize
+        {
+            get
+            {
+                var (kw, val) = _e.ResolveValue("font-size");
+                if (kw != StyleKeyword.Undefined || !(val is Length l)) return 12f;
+                return l.unit == LengthUnit.Percent ? l.Resolve(_e.hierarchy.parent?.resolvedStyle.fontSize ?? 12f) : l.value;
+            }
+        }
         public Justify justifyContent => V<Justify>("justify-content");
         public float marginBottom => Len("margin-bottom", ParentW);
         public float marginLeft => Len("margin-left", ParentW);

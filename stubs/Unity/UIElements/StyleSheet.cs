@@ -247,13 +247,13 @@ namespace UnityEngine.UIElements
             _sheetChain = chain;
             _sheetDecls = new Dictionary<string, string>();
             _customDecls = new Dictionary<string, string>();
-            var chain = new List<VisualElement>();
-            for (var e = this; e != null; e = e.hierarchy.parent) chain.Add(e);
+            var owners = new List<VisualElement>();
+            for (var e = this; e != null; e = e.hierarchy.parent) owners.Add(e);
             var hits = new List<(int spec, int sheet, int rule, UssRule r)>();
             int sheetIndex = 0;
-            for (int c = chain.Count - 1; c >= 0; c--)
+            for (int c = owners.Count - 1; c >= 0; c--)
             {
-                var owner = chain[c];
+                var owner = owners[c];
                 if (owner._styleSheets == null) continue;
                 foreach (var sheet in owner._styleSheets)
                 {

@@ -341,7 +341,8 @@ namespace UnityEngine.UIElements
         // Resolved values, kept while neither the matched rules nor the inline style change. Inherited values
         // are not kept here: they are asked of the parent, which keeps its own.
         Dictionary<string, (StyleKeyword, object)> _resolveCache;
-        int _resolveChain = -1, _resolveInline = -1, _inlineVersion;
+        int _resolveChain = -1, _resolveInline = -1;
+        internal int _inlineVersion;
 
         internal (StyleKeyword kw, object val) ResolveValue(string prop)
         {
@@ -478,6 +479,6 @@ namespace UnityEngine.UIElements
         }
 
         // The text an element shows, for sizing and for the text dump.
-        internal virtual Vector2 MeasureContent(float fontSize) => Vector2.zero;
+        internal virtual Vector2 MeasureContent() => Vector2.zero;
     }
 }
