@@ -1,5 +1,5 @@
 // The scenes the game loads, built from the game's real components with their serialized fields set,
-// as the Unity player would load them from the build.
+// as the Unity player would load them from the build. Each scene's builder lives in its own file.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -11,10 +11,15 @@ public static class Scenes
     static readonly Dictionary<string, Action> s_builders = new Dictionary<string, Action>
     {
         ["Splash"] = BuildSplash,
+        ["Home"] = HomeScene.Build,
+        ["AvatarCustomization"] = CustomizerScene.Build,
+        ["Map_2"] = MatchScene.Build,
     };
 
+    /// <summary>Makes the engine build these scenes when the game loads them (the start and the tests).</summary>
     public static void Install()
     {
+        PlatformSignIn.Install();
         SceneManager.BuildScenes = new[] { "Splash", "Home", "AvatarCustomization", "Map_2" };
         EngineLoop.SceneBuilder = name =>
         {

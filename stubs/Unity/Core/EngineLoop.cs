@@ -415,6 +415,7 @@ namespace UnityEngine
             Time.Reset();
             SceneManager.Reset();
             PlayerPrefs.ResetInMemory();
+            Resources.Reset();
             ResetHooks?.Invoke();
         }
     }

@@ -109,7 +109,7 @@ namespace UnityEngine
             }
             return null;
         }
-        internal static void Reset() => s_cache.Clear();
+        internal static void Reset() { s_cache.Clear(); Registered.Clear(); }
     }
 
     public partial class ResourceRequest : AsyncOperation

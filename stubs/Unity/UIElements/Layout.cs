@@ -14,7 +14,7 @@ namespace UnityEngine.UIElements
     }
 
     // The layout-relevant styles of one element, read once per layout pass.
-    internal sealed class LayoutBox
+    internal sealed partial class LayoutBox
     {
         public int Pass = -1, Chain = -1, Inline = -1;
         public Length? Width, Height, MinWidth, MinHeight, MaxWidth, MaxHeight, Left, Top, Right, Bottom, Basis;

@@ -1,23 +1,11 @@
-// Stand-in for UnityEngine.UIElements (UI Toolkit): element schedulers (schedule.Execute(...).StartingIn/Every/
-// Until/ForDuration, Pause/Resume), run each frame from the shared loop in unscaled milliseconds while the
-// element is on a panel.
+// Stand-in for UnityEngine.UIElements (UI Toolkit): element schedulers (schedule.Execute(action).StartingIn/Every/
+// Until/ForDuration, Pause/Resume/ExecuteLater), run each frame from the shared loop in unscaled milliseconds
+// while the element is on a panel.
 using System;
 using System.Collections.Generic;
 
 namespace UnityEngine.UIElements
 {
-    public partial struct TimerState : IEquatable<TimerState>
-    {
-        public long start { get; set; }
-        public long now { get; set; }
-        public long deltaTime => now - start;
-        public bool Equals(TimerState o) => start == o.start && now == o.now;
-        public override bool Equals(object obj) => obj is TimerState t && Equals(t);
-        public override int GetHashCode() => start.GetHashCode() ^ now.GetHashCode();
-        public static bool operator ==(TimerState a, TimerState b) => a.Equals(b);
-        public static bool operator !=(TimerState a, TimerState b) => !a.Equals(b);
-    }
-
     public partial interface IVisualElementScheduledItem
     {
         VisualElement element { get; }
@@ -44,13 +32,12 @@ namespace UnityEngine.UIElements
         public ElementScheduler(VisualElement owner) { _owner = owner; }
         internal static long NowMs => (long)Math.Round(Time.unscaledTimeAsDouble * 1000.0);
 
-        public IVisualElementScheduledItem Execute(Action updateEvent) => Add(new ScheduledItem(_owner, null, updateEvent));
+        public IVisualElementScheduledItem Execute(Action updateEvent) => Add(new ScheduledItem(_owner, updateEvent));
         ScheduledItem Add(ScheduledItem item) { item.Resume(); return item; }
     }
 
     internal sealed partial class ScheduledItem : IVisualElementScheduledItem
     {
-        readonly Action<TimerState> _timer;
         readonly Action _action;
         long _delay, _interval, _duration = -1;
         Func<bool> _until;
@@ -60,7 +47,7 @@ namespace UnityEngine.UIElements
         public VisualElement element { get; }
         public bool isActive { get; private set; }
 
-        public ScheduledItem(VisualElement element, Action<TimerState> timer, Action action) { this.element = element; _timer = timer; _action = action; }
+        public ScheduledItem(VisualElement element, Action action) { this.element = element; _action = action; }
 
         List<ScheduledItem> Home => element.Scheduler.Items;
 
@@ -98,13 +85,9 @@ namespace UnityEngine.UIElements
             if (_duration >= 0 && now - _startMs > _delay + _duration) { Pause(); return; }
             if (!_ran) { if (now - _startMs < _delay) return; }
             else if (now - _lastMs < _interval) return;
-            var state = new TimerState { start = _ran ? _lastMs : _startMs, now = now };
             _lastMs = now;
             _ran = true;
-            try
-            {
-                if (_timer != null) _timer(state); else _action?.Invoke();
-            }
+            try { _action?.Invoke(); }
             catch (Exception e) { Debug.LogException(e); }
             if (!_repeat) Pause();
         }

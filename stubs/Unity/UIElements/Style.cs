@@ -383,7 +383,7 @@ namespace UnityEngine.UIElements
 
     internal enum PropKind { Length, Float, Int, Color, Enum, Translate, Rotate, Scale, Background }
 
-    internal sealed class PropInfo
+    internal sealed partial class PropInfo
     {
         public PropKind Kind; public Type EnumType; public bool Inherited; public object Initial; public StyleKeyword InitialKeyword;
     }

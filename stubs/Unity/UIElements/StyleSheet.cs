@@ -120,14 +120,14 @@ namespace UnityEngine.UIElements
         }
     }
 
-    internal sealed class UssRule
+    internal sealed partial class UssRule
     {
         public int Index;
         public readonly List<UssSelector> Selectors = new List<UssSelector>();
         public readonly List<(string prop, string value)> Decls = new List<(string, string)>();
     }
 
-    internal sealed class UssCompound
+    internal sealed partial class UssCompound
     {
         public string Type, Id;
         public readonly List<string> Classes = new List<string>();
@@ -152,7 +152,7 @@ namespace UnityEngine.UIElements
         }
     }
 
-    internal sealed class UssSelector
+    internal sealed partial class UssSelector
     {
         public readonly List<UssCompound> Parts = new List<UssCompound>();
         public readonly List<bool> ChildOf = new List<bool>(); // ChildOf[i]: Parts[i+1] must be a direct child of Parts[i]

@@ -62,7 +62,7 @@ namespace UnityEngine.UIElements
     }
 
     // transform reads and writes the element's translate/rotate/scale styles.
-    internal sealed class ElementTransform : ITransform
+    internal sealed partial class ElementTransform : ITransform
     {
         readonly VisualElement _e;
         public ElementTransform(VisualElement e) { _e = e; }
