@@ -125,10 +125,13 @@ public static class PlayerPrefab
             Serialized.Set(pc, "groundMask", (LayerMask)ground);
             Serialized.Set(pc, "climbableMask", (LayerMask)ground);
             Serialized.Set(pc, "ledgeMask", (LayerMask)ground);
+            // The hand ray sits just under the hanging hands (1.55 m), so a hang re-finds its wall every step.
+            Serialized.Set(pc, "ledgeGrabHeight", 1.5f);
 
             root.AddComponent<PlayerInputController>();
             root.AddComponent<PlayerPowerUpSync>();
             root.AddComponent<PlayerAvatarSync>();
+            CustomizerScene.AddAvatar(root.transform);
             root.AddComponent<PlayerAnimationSync>();
             root.AddComponent<PlayerPushSync>();
             root.AddComponent<SmokeBombThrower>();
@@ -214,7 +217,7 @@ public static class PlayerPrefab
             Hook();
             if (s_controller != null) return s_controller;
             var d = Data;
-            var c = ScriptableObject.CreateInstance<RuntimeAnimatorController>();
+            var c = new RuntimeAnimatorController();
             c.name = "PlayerAnimator";
             foreach (var p in d.parameters)
             {

@@ -30,7 +30,14 @@ public static class Scenes
         };
     }
 
-    public static string First(string[] args) => "Splash";
+    /// <summary>The first scene: the splash, or for a dedicated game server (-server) the lobby scene "Home", where
+    /// GameServerBootstrap starts the Mirror server on the network rig; a server keeps running without input.</summary>
+    public static string First(string[] args)
+    {
+        if (Array.IndexOf(args ?? Array.Empty<string>(), "-server") < 0) return "Splash";
+        KeepRunningWithoutInput = true;
+        return "Home";
+    }
 
     static void BuildSplash()
     {

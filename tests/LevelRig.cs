@@ -1,6 +1,7 @@
 // Test helper for the level mechanics (areas G, H): builds a mechanic's object as a level holds it
 // (fields set before Awake, as the scene file does), static ground, and reads what was heard.
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 
@@ -42,12 +43,45 @@ public static class LevelRig
         return b;
     }
 
-    // A library sound ("coin", "trap_snap" ...) is playing on some source (AudioManager plays "sfx_<name>[_n]").
-    public static bool Heard(string sfx) => UnityEngine.Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None)
-        .Any(s => s.isPlaying && ((s.clip != null && Named(s.clip, sfx)) || s.OneShots.Any(o => Named(o.clip, sfx))));
+    // A library sound ("coin", "trap_snap" ...) was played since the test began (AudioManager plays "sfx_<name>[_n]").
+    public static bool Heard(string sfx) { Listen(); Ears(); return s_heard.Any(c => c == "sfx_" + sfx || c.StartsWith("sfx_" + sfx + "_") || c == sfx); }
 
-    static bool Named(AudioClip c, string sfx) => c != null && (c.name == "sfx_" + sfx || c.name.StartsWith("sfx_" + sfx + "_") || c.name == sfx);
+    static readonly HashSet<string> s_heard = new HashSet<string>();
+    static bool s_listening;
+    public static void Listen()
+    {
+        if (s_listening) return;
+        s_listening = true;
+        EngineLoop.PostLateUpdate += Ears;
+        EngineLoop.ResetHooks += s_heard.Clear;
+    }
+    static void Ears()
+    {
+        foreach (var s in UnityEngine.Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None))
+        {
+            if (s.isPlaying && s.clip != null) s_heard.Add(s.clip.name);
+            foreach (var o in s.OneShots) if (o.clip != null) s_heard.Add(o.clip.name);
+        }
+    }
 
     // The real runner, offline (drives itself as the local player), standing at pos.
-    public static PlayerController Runner(Vector3 pos) => PlayerPrefab.SpawnOffline(pos, Quaternion.identity);
+    public static PlayerController Runner(Vector3 pos, float yaw = 0f)
+    {
+        if (Camera.main == null) PlayerPrefab.BuildCameraRig();
+        var pc = PlayerPrefab.SpawnOffline(pos, Quaternion.Euler(0f, yaw, 0f));
+        EngineLoop.Step();                                   // Start: it takes its input and the camera
+        return pc;
+    }
+
+    // The runner as a LAN host's own player: server + local client in this process (NetworkTime runs).
+    public static PlayerController HostRunner(Vector3 pos, float yaw = 0f)
+    {
+        if (Camera.main == null) PlayerPrefab.BuildCameraRig();
+        Mirror.NetworkServer.Listen(4);
+        Mirror.NetworkClient.ConnectHost();
+        var go = UnityEngine.Object.Instantiate(PlayerPrefab.Get(), pos, Quaternion.Euler(0f, yaw, 0f));
+        Mirror.NetworkServer.AddPlayerForConnection(Mirror.NetworkServer.localConnection, go);
+        EngineLoop.Step();
+        return go.GetComponent<PlayerController>();
+    }
 }

@@ -117,7 +117,8 @@ public sealed partial class Server : IDisposable, IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
-        await App.StopAsync();
-        await App.DisposeAsync();
+        // ConfigureAwait(false): Dispose blocks the caller, which may be the game loop's thread.
+        await App.StopAsync().ConfigureAwait(false);
+        await App.DisposeAsync().ConfigureAwait(false);
     }
 }

@@ -64,6 +64,7 @@ namespace UnityEngine
             using (EngineLoop.Batch())
             {
                 clone = Cloner.CloneHierarchy(srcGo);
+                EngineLoop.Refresh(clone);   // the copy wakes when the batch ends
                 clone.name = srcGo.name + "(Clone)";
                 if (parent != null) clone.transform.SetParent(parent, worldStays);
                 if (pos.HasValue) clone.transform.position = pos.Value;

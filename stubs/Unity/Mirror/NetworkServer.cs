@@ -39,6 +39,7 @@ namespace Mirror
             active = true;
             if (!s_handlers.ContainsKey(typeof(ReadyMessage))) RegisterHandler<ReadyMessage>((c, m) => SetClientReady(c));
             RegisterHandler<CommandMessage>(OnCommandMessage);
+            Debug.Log($"Server: listening on port {listenPort}.");
         }
 
         public static void Shutdown()

@@ -21,23 +21,19 @@ namespace UnityEngine
     public partial class Collider : Component
     {
         // GameObject.CreatePrimitive gives the primitive its collider, as the engine does.
-        [System.Runtime.CompilerServices.ModuleInitializer]
-        internal static void InstallPrimitiveColliders()
+        internal static void AddPrimitiveCollider(GameObject go, PrimitiveType type)
         {
-            EngineLoop.PrimitiveFactory += (go, type) =>
+            switch (type)
             {
-                switch (type)
-                {
-                    case PrimitiveType.Cube: go.AddComponent<BoxCollider>(); break;
-                    case PrimitiveType.Sphere: go.AddComponent<SphereCollider>(); break;
-                    case PrimitiveType.Capsule: go.AddComponent<CapsuleCollider>(); break;
-                    case PrimitiveType.Cylinder: go.AddComponent<CapsuleCollider>(); break;
-                    default:
-                        var mf = go.GetComponent<MeshFilter>();
-                        go.AddComponent<MeshCollider>().sharedMesh = mf != null && mf.sharedMesh != null ? mf.sharedMesh : Mesh.Primitive(type);
-                        break;
-                }
-            };
+                case PrimitiveType.Cube: go.AddComponent<BoxCollider>(); break;
+                case PrimitiveType.Sphere: go.AddComponent<SphereCollider>(); break;
+                case PrimitiveType.Capsule: go.AddComponent<CapsuleCollider>(); break;
+                case PrimitiveType.Cylinder: go.AddComponent<CapsuleCollider>(); break;
+                default:
+                    var mf = go.GetComponent<MeshFilter>();
+                    go.AddComponent<MeshCollider>().sharedMesh = mf != null && mf.sharedMesh != null ? mf.sharedMesh : Mesh.Primitive(type);
+                    break;
+            }
         }
 
         bool _enabled = true;

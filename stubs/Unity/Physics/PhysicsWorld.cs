@@ -43,6 +43,7 @@ namespace UnityEngine
         internal static void Install()
         {
             EngineLoop.FixedStepPhysics += Step;
+            EngineLoop.PrimitiveFactory += Collider.AddPrimitiveCollider;
             EngineLoop.ResetHooks += Reset;
         }
 

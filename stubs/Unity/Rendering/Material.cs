@@ -199,7 +199,13 @@ namespace UnityEngine
         public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
         public void SetVector(int nameID, Vector4 value) => _values[nameID] = value;
         public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
-        public Vector4 GetVector(int nameID) => MaterialValues.ToVector(Raw(nameID));
+        public Vector4 GetVector(int nameID)
+        {
+            var v = Raw(nameID);
+            // A texture's "<name>_ST" (scale, offset) reads (1, 1, 0, 0) until set, as the engine gives it.
+            if (v == null && Shader.IDToName(nameID) is string n && n.EndsWith("_ST") && HasProperty(n.Substring(0, n.Length - 3))) return new Vector4(1f, 1f, 0f, 0f);
+            return MaterialValues.ToVector(v);
+        }
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
         public void SetFloat(int nameID, float value) => _values[nameID] = value;
         public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));

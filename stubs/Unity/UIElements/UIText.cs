@@ -113,7 +113,9 @@ namespace UnityEngine.UIElements
         {
             foreach (var r in Roots.Reverse())
             {
-                var e = r.Query<VisualElement>(name).ToList().FirstOrDefault(Shown);
+                // One that takes the pointer before one that lets it through (a HUD read-out under a popup's button).
+                var shown = r.Query<VisualElement>(name).ToList().Where(Shown).ToList();
+                var e = shown.FirstOrDefault(x => x.pickingMode == PickingMode.Position) ?? shown.FirstOrDefault();
                 if (e != null) return e;
             }
             return null;
@@ -139,13 +141,14 @@ namespace UnityEngine.UIElements
             while (target != null && target.pickingMode == PickingMode.Ignore) target = target.hierarchy.parent;
             target ??= element;
             if (target.panel == null) return false;
+            bool enabled = element.enabledInHierarchy;   // as it was when tapped: the click may disable it
             var wb = target.worldBound;
             var pos = new Vector3(wb.center.x, wb.center.y, 0);
             int id = PointerId.mousePointerId;
             target.SendEvent(new PointerDownEvent { target = target, pointerId = id, button = 0, pressedButtons = 1, position = pos, clickCount = 1 });
             target.SendEvent(new PointerUpEvent { target = target, pointerId = id, button = 0, pressedButtons = 0, position = pos, clickCount = 1 });
             target.SendEvent(new ClickEvent { target = target, pointerId = id, button = 0, position = pos, clickCount = 1 });
-            return element.enabledInHierarchy;
+            return enabled;
         }
 
         /// <summary>Types into the shown field called name on the front-most panel that has one.</summary>
