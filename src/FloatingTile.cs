@@ -127,7 +127,7 @@ public class FloatingTile : MonoBehaviour, IMoverController
                 return;
             }
             _respawnT += deltaTime;
-            if (_respawnT >= respawnSeconds) { ResetToHome(); GameplayAudio.PlayAt("platform_appear", _home); }
+            if (_respawnT >= respawnSeconds) { ResetToHome(); GameplayAudio.PlayAt("platform_appear", _home); goalPosition = _home; goalRotation = _homeRot; return; }
             // While waiting to respawn, the tile is parked 40 m below home.
             goalPosition = _home + Vector3.down * 40f; goalRotation = _homeRot;
             return;

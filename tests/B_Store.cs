@@ -1,7 +1,11 @@
-// Area B test rig: the Home scene on the in-process backend, signed in as a guest from the sign-in screen.
+// Jobs B1–B14: the gear shop, the legacy store, the coin/jewel pack stores, the premium pass and purchase restore,
+// run from the Home scene on the in-process backend, signed in as a guest from the sign-in screen.
 using System;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using UnityEngine;
+using UnityEngine.Purchasing;
 using UnityEngine.SceneManagement;
 using UnityEngine.UIElements;
 using Xunit;
@@ -12,6 +16,7 @@ public abstract class BTest : EngineTest
     protected static HomeUI Home => HomeUI.Instance;
     protected static UITKScreenRouter Router => Home?.Router;
 
+    /// <summary>The game from its Home scene on a fresh backend; signed in as a guest unless told not to.</summary>
     protected void StartHome(bool signIn = true, Action<Backend.BackendSettings> configure = null)
     {
         Backend = TestBackend.Start(configure);
@@ -19,43 +24,77 @@ public abstract class BTest : EngineTest
         Resources.Registered["OnlineConfig"] = () => config;
         Scenes.Install();
         SceneManager.LoadScene("Home");
-        System.IO.File.AppendAllText("/tmp/areaB/trace.txt", "loaded\n");
-        Until(() => UIText.Click("English"));
-        System.IO.File.AppendAllText("/tmp/areaB/trace.txt", "current " + Router.Current.ScreenName + "\n");
+        Until(() => Router?.Current != null);
+        EngineLoop.RunUntil(() => UIText.Click("English"), 1f);
         if (!signIn) return;
         Until(() => UIText.Click("Guest"));
-        System.IO.File.AppendAllText("/tmp/areaB/trace.txt", "clicked\n");
         Until(() => LaravelSession.IsLoggedIn && Router.Current.ScreenName != "SignIn" && !Router.IsSwitching);
-        System.IO.File.AppendAllText("/tmp/areaB/trace.txt", "signed in\n");
     }
 
     protected static void Until(Func<bool> condition, float seconds = 5f) =>
         Assert.True(EngineLoop.RunUntil(condition, seconds), "timed out");
 
-    /// <summary>Clicks a top-bar (or any shown) element by name and waits for the screen change to land.</summary>
+    protected static T Wait<T>(Task<T> task)
+    {
+        Until(() => task.IsCompleted);
+        return task.GetAwaiter().GetResult();
+    }
+
+    protected static void Wait(Task task)
+    {
+        Until(() => task.IsCompleted);
+        task.GetAwaiter().GetResult();
+    }
+
+    /// <summary>Clicks a shown element by name once presses count, and waits for the screen change to land.</summary>
     protected static void Open(string nav, string screen)
     {
-        EngineLoop.Run(0.6f);
+        Until(() => Router.CanClick);
         Assert.True(UIText.Click(nav), nav);
         Until(() => Router.Current?.ScreenName == screen && !Router.IsSwitching);
     }
 
+    protected static void Click(string name) => Until(() => UIText.Click(name));
     protected static VisualElement Screen(string name) => Router.ScreenByName(name).Root;
     protected static string Text(VisualElement root, string name) => root.Q<TextElement>(name)?.text;
-    protected static long AccountId => LaravelSession.UserId;
-    protected Backend.Account Me => Backend.Server.State.Accounts[AccountId];
+    protected static string Text(string name) => (UIText.Find(null, name) as TextElement)?.text;
+    protected static bool Hidden(VisualElement e) => e.resolvedStyle.display == DisplayStyle.None;
+    protected Backend.Account Me => Backend.Server.State.Accounts[LaravelSession.UserId];
 
     public override void Dispose()
     {
         base.Dispose();
-        Backend?.Dispose();
+        // Kestrel's stop would otherwise wait on the game loop's context, which nothing pumps any more.
+        var context = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(null);
+        try { Backend?.Dispose(); }
+        finally { SynchronizationContext.SetSynchronizationContext(context); }
     }
 }
 
 public class B_StoreTests : BTest
 {
     [Fact]
-    public void B2_ShopScreen_ShowsGearGridWithServerPrices()
+    public void B1_ShopService_FetchesCatalogueAndLooksUpPricesBySku()
+    {
+        StartHome();
+        int loaded = 0;
+        ShopService.Loaded += () => loaded++;
+        Wait(ShopService.EnsureLoadedAsync());
+        Assert.True(ShopService.IsLoaded);
+        Assert.Equal(1, loaded);
+        Assert.Equal(150, ShopService.CoinPrice("GlueGloves"));
+        Assert.Null(ShopService.CoinPrice("InvisibleCloak"));
+        Assert.Equal(6, ShopService.DiamondPrice("InvisibleCloak"));
+        Assert.Null(ShopService.Find("Nope"));
+        Assert.Equal(5, ShopService.Items.Count());
+        Assert.True(ShopService.EnsureLoadedAsync().IsCompleted);
+        ShopService.Invalidate();
+        Assert.Null(ShopService.Find("Dash"));
+    }
+
+    [Fact]
+    public void B2_ShopScreen_ShowsGearGridWithServerPricesAndTabs()
     {
         StartHome();
         Open("NavShop", "Shop");
@@ -65,6 +104,78 @@ public class B_StoreTests : BTest
         Assert.Equal(8, cards.Count);
         Assert.Equal(new[] { "150", "200", "6", "100", "80" }, cards.Take(5).Select(c => c.Q<Label>("Amount").text));
         Assert.True(cards[2].Q("Currency").ClassListContains("st-card__currency--gem"));
+        Assert.True(cards[0].Q("Currency").ClassListContains("st-card__currency--coin"));
         Assert.All(cards.Skip(5), c => Assert.True(c.ClassListContains("st-card--soon")));
+
+        // The server's balance drops: the cards it no longer covers are marked short.
+        Me.Coins = 90;
+        Wait(WalletService.RefreshAsync());
+        cards = grid.Query<Button>("Card").ToList();
+        Assert.Equal(new[] { true, true, false, true, false }, cards.Take(5).Select(c => c.ClassListContains("st-card--short")));
+
+        // Another tab: only placeholders, and the highlight moves.
+        Click("TabHats");
+        Assert.True(Screen("Shop").Q("TabHats").ClassListContains("is-selected"));
+        Assert.False(Screen("Shop").Q("TabGear").ClassListContains("is-selected"));
+        Assert.All(grid.Query<Button>("Card").ToList(), c => Assert.True(c.ClassListContains("st-card--soon")));
+    }
+
+    [Fact]
+    public void B3_ShopScreen_BuysOneGearChargeForCoinsAndRefusesWhenShort()
+    {
+        StartHome();
+        Open("NavShop", "Shop");
+        var grid = Screen("Shop").Q("Grid");
+        Until(() => grid.Q<Label>("Amount")?.text == "150");
+        long coins = Me.Coins;
+        int charges = GearCharges.Get(PowerUp.Sticky);
+
+        UIText.Click(grid.Query<Button>("Card").First());
+        Until(() => Me.Coins == coins - 150);
+        Assert.Equal(charges + 1, GearCharges.Get(PowerUp.Sticky));
+        Assert.Equal((int)coins - 150, Wallet.Coins);
+        Assert.Equal($"Bought 1 Glue Gloves. You have {charges + 1}.", Text(Screen("Shop"), "Status"));
+
+        // Not enough coins: refused here, nothing sent, nothing granted.
+        Me.Coins = 50;
+        Wait(WalletService.RefreshAsync());
+        UIText.Click(grid.Query<Button>("Card").First());
+        EngineLoop.Run(0.3f);
+        Assert.Equal(50, Me.Coins);
+        Assert.Equal(charges + 1, GearCharges.Get(PowerUp.Sticky));
+        Assert.Equal("Not enough coins for Glue Gloves.", Text(Screen("Shop"), "Status"));
+    }
+
+    [Fact]
+    public void B7_CurrencyStoreScreen_BuysPackThroughWebsiteAndGoesBack()
+    {
+        StartHome();
+        Open("NavCoinStore", "CoinStore");
+        var store = Screen("CoinStore");
+        Until(() => store.Q<Label>("Price")?.text == "FREE (DEV)");
+        long coins = Me.Coins;
+        UIText.Click(store.Query<Button>("Card").AtIndex(3)); // gold: 12,000 coins
+        Until(() => Text(store, "Footer") == "Added 12,000 coins.");
+        Assert.Equal(coins + 12000, Me.Coins);
+        Assert.Equal((coins + 12000).ToString("N0"), Text(store, "CoinBalance"));
+        Click("Back");
+        Until(() => Router.Current.ScreenName != "CoinStore" && !Router.IsSwitching);
+    }
+
+    [Fact]
+    public void B14_SeasonPassScreen_ShowsPassAndPurchaseIsRefusedUnpaid()
+    {
+        StartHome();
+        Open("NavChallenges", "Challenges");
+        Until(() => !Hidden(Screen("Challenges").Q("PremiumButton")));
+        Click("PremiumButton");
+        Until(() => Router.Current.ScreenName == "SeasonPass" && !Router.IsSwitching);
+        var pass = Screen("SeasonPass");
+        Until(() => Text(pass, "BuyPrice") == "AED 20" && pass.Q<Button>("BuyPremium").enabledSelf);
+        Assert.False(Hidden(pass.Q("EndsPill")));
+        Click("BuyPremium");
+        Until(() => Text(pass, "Status") == "Purchase cancelled.");
+        Assert.False(Backend.Server.State.Accounts[LaravelSession.UserId].Months.Values.Any(m => m.Premium));
+        Assert.True(Hidden(pass.Q("Owned")));
     }
 }

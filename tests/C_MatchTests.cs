@@ -47,8 +47,12 @@ public abstract class CMatchTest : EngineTest
     /// <summary>Puts the runner at a point of the map (a teleport, as a respawn does).</summary>
     protected static void Put(Vector3 at) => Runner.Motor.SetPosition(at);
 
-    /// <summary>Shown text of the named label in the match document.</summary>
-    protected static string Text(string name) => (UIText.Find(null, name) as TextElement)?.text;
+    /// <summary>The shown element called name on any live panel, front-most first; null when none is shown.</summary>
+    protected static VisualElement Shown(string name) =>
+        UIText.Roots.Reverse().Select(r => UIText.Find(r, name)).FirstOrDefault(e => e != null && UIText.Dump(e).Length > 0);
+
+    /// <summary>Text of the shown label called name.</summary>
+    protected static string Text(string name) => (Shown(name) as TextElement)?.text;
 
     public override void Dispose()
     {
@@ -65,7 +69,7 @@ public class C_MatchTests : CMatchTest
         StartSolo(skipIntro: false);
         // Hidden while the intro plays; SKIP is offered in solo.
         Until(() => Kart.Matches.MatchIntroCutscene.IsPlaying);
-        Assert.Null(UIText.Find(null, "Hud"));
+        Assert.Null(Shown("Hud"));
         Assert.True(UIText.Click("SkipIntro"));
         Until(() => Current == "Hud");
         Assert.True(MatchSession.ClockRunning);

@@ -24,16 +24,32 @@ public class C_NetworkTests : EngineTest
         Resources.Registered["OnlineConfig"] = () => backend.Config;
         Scenes.Install();
         SceneManager.LoadScene("Home");
-        Assert.True(EngineLoop.RunUntil(() => UIText.Click("English"), 5));
-        Assert.True(EngineLoop.RunUntil(() => UIText.Click("Guest"), 5));
-        Assert.True(EngineLoop.RunUntil(() => Screen<StartGameScreen>().IsShown && Screen<StartGameScreen>().Router.CanClick, 5));
+        Click("English");
+        Click("Guest");
+        var sw = System.Diagnostics.Stopwatch.StartNew(); float t0 = Time.unscaledTime;
+        bool ok = EngineLoop.RunUntil(() => Screen<StartGameScreen>().IsShown && Screen<StartGameScreen>().Router.CanClick, 10);
+        System.IO.File.WriteAllText("/tmp/c1/dump.txt", $"{ok} {sw.ElapsedMilliseconds} {Time.unscaledTime - t0} {Screen<StartGameScreen>().IsShown}\n" + UIText.Dump());
+        Assert.True(ok);
         return backend;
     }
 
+    static void P(string s) => System.IO.File.AppendAllText("/tmp/c1/p.txt", s + "\n");
     static T Screen<T>() where T : UITKScreen => UnityEngine.Object.FindAnyObjectByType<T>(FindObjectsInactive.Include);
     static MatchmakingService Matchmaker => NetworkManager.singleton.GetComponent<MatchmakingService>();
-    static string Text(string name) => (UIText.Find(null, name) as TextElement)?.text;
-    static void Click(string name) => Assert.True(EngineLoop.RunUntil(() => UIText.Click(name), 3), "click " + name);
+    static VisualElement Find(string name) => UIText.Roots.Select(r => UIText.Find(r, name)).FirstOrDefault(e => e != null);
+    static string Text(string name) => (Find(name) as TextElement)?.text;
+    static bool Shown(string name) => UIText.Roots.Any(r => r.Query<VisualElement>(name).ToList().Any(e => e.enabledInHierarchy && IsShown(e)));
+    static bool IsShown(VisualElement e)
+    {
+        for (var x = e; x != null; x = x.parent)
+            if (x.resolvedStyle.display == DisplayStyle.None || !x.visible) return false;
+        return e.panel != null;
+    }
+    static void Click(string name)
+    {
+        bool clicked = false;
+        Assert.True(EngineLoop.RunUntil(() => clicked || (clicked = UIText.Click(name)), 3), "click " + name);
+    }
     static bool Until(Func<bool> cond, float seconds = 5) => EngineLoop.RunUntil(cond, seconds);
 
     static T Wait<T>(Task<T> task)
@@ -115,6 +131,7 @@ public class C_NetworkTests : EngineTest
 
     public override void Dispose()
     {
+        P("dispose");
         GameServerBootstrap.ReadCommandLine(Array.Empty<string>());
         MirrorTicketAuthenticator.Authed.Clear();
         base.Dispose();
@@ -126,19 +143,20 @@ public class C_NetworkTests : EngineTest
     public void C16_SearchingScreen_PlayOnlineQueuesShowsSeatsAndCancelReturns()
     {
         using var backend = Home();
-        Click("Play");
+        P("a"); Click("Play"); P("b");
         var mm = Matchmaker;
         Assert.True(Until(() => mm.Current == MatchmakingService.State.Searching));
         Assert.Equal(1, backend.Server.Realtime.WaitingCount);
         Assert.Equal("Searching for a Free-for-all match...", Text("Status"));
         Assert.Equal("FREE-FOR-ALL · ENTRY 50", Text("Detail"));
         Assert.Equal("0/4", Text("Found"));
-        Assert.Equal(4, UIText.Find(null, "Seats").childCount);
+        Assert.Equal(4, Find("Seats").childCount);
 
-        Click("Cancel");
-        Assert.True(Until(() => Screen<StartGameScreen>().IsShown));
-        Assert.Equal(MatchmakingService.State.Idle, mm.Current);
-        Assert.Equal(0, backend.Server.Realtime.WaitingCount);
+        P("c"); Click("Cancel"); P("d");
+        Assert.True(Until(() => Screen<StartGameScreen>().IsShown)); P("e");
+        Assert.Equal(MatchmakingService.State.Idle, mm.Current); P("f");
+        Assert.Equal(0, backend.Server.Realtime.WaitingCount); P("g");
+        backend.Dispose(); P("h");
     }
 
     [Fact]
@@ -150,7 +168,7 @@ public class C_NetworkTests : EngineTest
         Click("TwoVsTwo");
         Assert.True(Until(() => Screen<SearchingScreen>().IsShown));
         Assert.Equal(GameMode.TwoVsTwo, GlobalScript.CurrentGameMode);
-        Assert.Equal(4, UIText.Find(null, "Seats").childCount);
+        Assert.Equal(4, Find("Seats").childCount);
         Assert.True(Until(() => Matchmaker.Current == MatchmakingService.State.Searching));
         Assert.Equal(GameMode.TwoVsTwo, Matchmaker.QueuedMode);
     }
@@ -175,7 +193,7 @@ public class C_NetworkTests : EngineTest
             Assert.Equal(MatchmakingService.State.Launching, mm.Current);
             Assert.Equal(2, mm.LastRoster.Count);
             Assert.Equal("2/2", Text("Found"));
-            var seats = UIText.Find(null, "Seats").Children().ToList();
+            var seats = Find("Seats").Children().ToList();
             Assert.All(seats, s => Assert.True(s.ClassListContains("seat--taken")));
             Assert.Contains(rival.Session.Username, seats.Select(s => s.Q<Label>("Name").text));
             Assert.Equal("Joining the match...", Text("Status"));

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using KinematicCharacterController;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
@@ -40,8 +39,11 @@ public class G_LevelTests2 : EngineTest
         EngineLoop.Run(0.2f);
         Assert.True(lift.HasRider && !lift.IsMoving);                       // boarding delay
         Assert.True(EngineLoop.RunUntil(() => lift.IsMoving, 0.5f));
-        Assert.True(EngineLoop.RunUntil(() => Heard("crate_motor"), 1f));   // the motor after the rope take-up
+        float dip = 0;
+        Assert.True(EngineLoop.RunUntil(() => { dip = Mathf.Min(dip, lift.transform.position.y); return Heard("crate_motor"); }, 1f)); // the motor after the rope take-up
         Assert.True(Heard("crate_start") && lift.IsPlayerAboard);
+        Assert.True(dip < -0.008f);                                         // bounced as the rope took the load
+        Assert.NotEqual(Quaternion.identity, lift.visual.localRotation);    // and swayed
         Assert.True(EngineLoop.RunUntil(() => lift.CurrentStation == BeanstalkPulleyLift.Station.Top, 4f));
         Assert.True(EngineLoop.RunUntil(() => Heard("crate_stop"), 0.5f));
         Assert.InRange(pc.transform.position.y, 9.8f, 10.3f);              // carried round the bend to the top
@@ -242,5 +244,221 @@ public class G_LevelTests2 : EngineTest
         EngineLoop.Run(0.9f);
         Assert.Equal(0.5f, spin.Speed01, 1);                                // winding down over 1.8 s
         Assert.True(EngineLoop.RunUntil(() => spin.Speed01 == 0f, 1.2f));
+    }
+
+    [Fact]
+    public void G15_DustDevil_WandersUpToRunnerAndTossesHimBack()
+    {
+        Ground(Vector3.zero, new Vector3(40, 1, 40));
+        var devil = Build<DustDevil>("DustDevil", new Vector3(8, 3, 0), d => { d.waypoints.Add(new Vector3(0, 0, 0)); d.waypoints.Add(new Vector3(8, 0, 0)); d.speed = 6f; });
+        var pc = Runner(new Vector3(0, 0.05f, 0));
+        var columns = devil.GetComponentsInChildren<ParticleSystem>();
+        Assert.Equal(3, columns.Length);
+        Assert.All(columns, c => Assert.True(c.isPlaying));
+        EngineLoop.Run(0.2f);
+        Assert.Equal(0f, devil.transform.position.y, 3);                    // hugs the ground
+        Vector3 v = Vector3.zero;
+        Assert.True(EngineLoop.RunUntil(() => (v = pc.CurrentVelocity).y > 3f, 2f));
+        Assert.True(devil.transform.position.x < 3f);
+        Assert.True(v.z < -5f && new Vector2(v.x, v.z).magnitude > 10f, v.ToString()); // thrown back down the path
+        Assert.True(Heard("hazard_toss"));
+        EngineLoop.RunUntil(() => pc.IsGrounded && pc.CurrentVelocity.y <= 0f, 3f);
+        pc.Motor.SetPosition(devil.transform.position);                    // straight back in: the cooldown spares him
+        EngineLoop.Step();
+        Assert.True(pc.CurrentVelocity.y < 3f);
+    }
+
+    [Fact]
+    public void G19_FloatingTile_LeansUnderRiderThenCollapsingTileWarnsFallsAndRespawns()
+    {
+        Ground(new Vector3(0, -6, 0), new Vector3(20, 1, 20), "Lakebed");
+        var tile = Deck<FloatingTile>("Tile", Vector3.zero, new Vector3(4, 0.5f, 4), t =>
+        {
+            t.gameObject.AddComponent<MeshRenderer>();
+            t.behaviour = FloatingTile.Behaviour.Collapsing; t.settleSeconds = 0.4f; t.warningSeconds = 0.6f; t.dropSeconds = 0.5f; t.respawnSeconds = 0.5f;
+        });
+        EngineLoop.Run(0.5f);
+        Assert.NotEqual(Vector3.zero, tile.transform.position);             // drifting, no rider
+        Assert.InRange(tile.transform.position.y, -0.13f, 0.13f);
+        var pc = Runner(new Vector3(1.3f, 0.05f, 0));
+        EngineLoop.Run(0.3f);
+        Assert.True(tile.PlayerOn && pc.IsRidingMover);
+        Assert.True(tile.transform.TransformPoint(1.5f, 0, 0).y < tile.transform.TransformPoint(-1.5f, 0, 0).y - 0.15f); // leans to his side
+        Assert.True(EngineLoop.RunUntil(() => Heard("platform_rattle"), 0.5f));
+        var block = new MaterialPropertyBlock();
+        EngineLoop.Run(0.3f);
+        tile.GetComponent<Renderer>().GetPropertyBlock(block);
+        Assert.True(block.GetColor("_BaseColor").b < 0.95f);                // greying as a warning
+        Assert.True(EngineLoop.RunUntil(() => tile.Collapsed, 0.6f));
+        Assert.False(tile.GetComponent<Collider>().enabled);
+        Assert.True(Heard("platform_crumble"));
+        Assert.True(EngineLoop.RunUntil(() => pc.IsGrounded && pc.transform.position.y < -5f, 2f)); // dropped into the lake
+        Assert.True(EngineLoop.RunUntil(() => !tile.GetComponent<Renderer>().enabled, 1f));
+        Assert.True(EngineLoop.RunUntil(() => Heard("platform_appear"), 1f));
+        Assert.False(tile.Collapsed);
+        Assert.True(tile.GetComponent<Collider>().enabled && tile.GetComponent<Renderer>().enabled);
+        Assert.True(Vector3.Distance(tile.transform.position, Vector3.zero) < 0.3f, tile.transform.position.ToString()); // back at home
+    }
+
+    // The pod as imported (z up): three hinged petals round a mouth trigger.
+    static FlowerTrap Flower(System.Action<FlowerTrap> set) => Build<FlowerTrap>("FlowerPod", Vector3.zero, f =>
+    {
+        f.transform.rotation = Quaternion.Euler(-90, 0, 0);
+        f.petalPivots = Enumerable.Range(0, 3).Select(i => Child(f, $"Petal{i}", Quaternion.Euler(0, 0, i * 120) * new Vector3(1.5f, 0, 0))).ToArray();
+        f.hingeAxes = Enumerable.Range(0, 3).Select(i => Quaternion.Euler(0, 0, i * 120) * Vector3.up).ToArray();
+        f.mouth = f.gameObject.AddComponent<SphereCollider>(); f.mouth.radius = 1.5f; f.mouth.center = new Vector3(0, 0, 1);
+        f.openDuration = 1f; f.closeTime = 0.3f; f.closedDuration = 1f; f.openTime = 0.3f; f.warningTime = 0.5f;
+        set(f);
+    });
+
+    [Fact]
+    public void G21_FlowerTrap_TimedPodSwallowsHoldsAndReleasesRunner()
+    {
+        Ground(Vector3.zero, new Vector3(20, 1, 20));
+        var flower = Flower(f => f.activation = FlowerTrap.Activation.Timed);
+        var heard = new List<string>();
+        FlowerTrap.OnTrapped = (f, p) => heard.Add("trapped"); FlowerTrap.OnReleased = (f, p) => heard.Add("released");
+        try
+        {
+            var pc = HostRunner(new Vector3(0, 0.05f, 0.3f));                // a match: the cycle runs on NetworkTime
+            var body = pc.GetComponentsInChildren<Renderer>().Where(r => r.enabled).ToList();
+            Assert.NotEmpty(body);
+            Assert.True(EngineLoop.RunUntil(() => flower.IsTrapping, 3f));
+            Assert.Equal(FlowerTrap.Phase.Closed, flower.CurrentPhase);
+            Assert.InRange(Vector3.Angle(flower.petalPivots[1].forward, flower.transform.forward), 87f, 89f); // petals shut
+            Assert.All(body, r => Assert.False(r.enabled));                 // swallowed out of sight
+            Assert.False(pc.Motor.enabled);
+            Assert.True(Vector3.Distance(pc.transform.position, new Vector3(0, 0.6f, 0)) < 0.01f, pc.transform.position.ToString());
+            InputDriver.Set("Move", 0, 1);                                  // struggling does nothing
+            EngineLoop.Run(0.3f);
+            Assert.True(Vector3.Distance(pc.transform.position, new Vector3(0, 0.6f, 0)) < 0.01f);
+            InputDriver.Release("Move");
+            Assert.True(EngineLoop.RunUntil(() => !flower.IsTrapping, 1.2f));
+            Assert.Equal(FlowerTrap.Phase.Opening, flower.CurrentPhase);
+            Assert.All(body, r => Assert.True(r.enabled));
+            Assert.True(pc.Motor.enabled && pc.transform.position.y > 2.5f); // spat out on top of the pod
+            Assert.True(PlayerPrefab.Actions.FindActionMap("Player", true).FindAction("Move", true).enabled);
+            Assert.Equal(new[] { "trapped", "released" }, heard);
+        }
+        finally { FlowerTrap.OnTrapped = null; FlowerTrap.OnReleased = null; }
+    }
+
+    [Fact]
+    public void G24_HelicopterRider_SpinsUpLiftsFliesPathBankingThenReturnsAndWindsDown()
+    {
+        Ground(new Vector3(14, 6, 10), new Vector3(4, 1, 4), "Helipad");
+        var heli = Build<HelicopterRider>("Helicopter", new Vector3(0, 3, 0), h =>
+        {
+            var deck = Child(h, "HeliDeck", new Vector3(0, -0.2f, 0)).gameObject.AddComponent<BoxCollider>(); deck.size = new Vector3(3, 0.4f, 4);
+            Child(Child(h, "HeliTilt", Vector3.zero), "Rotor", Vector3.up * 2).gameObject.AddComponent<Animator>();
+            h.pathRoot = new GameObject("HeliPath").transform;
+            Child(h.pathRoot, "Wp1", new Vector3(10, 4.5f, 0)); Child(h.pathRoot, "Wp2", new Vector3(10, 4.5f, 10));
+            h.activationDelay = 0.5f; h.spinUpTime = 0.5f; h.takeoffTime = 0.5f; h.travelDuration = 2.5f;
+            h.returnDelay = 0.5f; h.returnDuration = 2f; h.spinDownTime = 0.5f;
+        });
+        var rotor = heli.GetComponentInChildren<Animator>();
+        var pc = Runner(new Vector3(0, 3.05f, 0));
+        EngineLoop.Run(0.4f);
+        Assert.True(heli.IsPlayerAboard);
+        Assert.Equal(0f, rotor.speed);                                      // waits out the delay
+        Assert.True(EngineLoop.RunUntil(() => heli.transform.position.y > 4f, 1.5f)); // spun up, lifting
+        Assert.True(rotor.speed > 0.6f);
+        Assert.Equal(0f, heli.transform.position.x, 2);                     // straight up before it sets off
+        bool tipped = false, banked = false, east = false;
+        Assert.True(EngineLoop.RunUntil(() =>
+        {
+            var e = heli.tiltNode.localEulerAngles;
+            tipped |= Mathf.DeltaAngle(0, e.x) > 3f; banked |= Mathf.Abs(Mathf.DeltaAngle(0, e.z)) > 3f;
+            east |= Mathf.DeltaAngle(0, heli.transform.eulerAngles.y) > 60f;
+            return Vector3.Distance(heli.transform.position, new Vector3(10, 6, 10)) < 0.25f;
+        }, 3.5f), heli.transform.position.ToString());
+        Assert.True(tipped && banked);                                      // nose down cruising, banked through the turn
+        Assert.True(east);                                                  // nose along the first leg (+x), then
+        Assert.InRange(Mathf.DeltaAngle(0, heli.transform.eulerAngles.y), -40f, 40f); // round toward the last (+z)
+        Assert.True(pc.IsRidingMover && Vector3.Distance(pc.transform.position, heli.transform.position) < 2.5f, pc.transform.position.ToString());
+        pc.Motor.SetPosition(new Vector3(14, 6.05f, 10));                   // hops off onto the pad
+        Assert.True(EngineLoop.RunUntil(() => !heli.IsEngaged, 4f));        // flown home, landed
+        Assert.True(Vector3.Distance(heli.transform.position, new Vector3(0, 3, 0)) < 0.01f);
+        Assert.True(EngineLoop.RunUntil(() => heli.Rotor01 == 0f && rotor.speed == 0f, 1f)); // wound down
+    }
+
+    // ---- rules the jobs rest on ----
+
+    [Fact]
+    public void BoatRide_RefusesWithoutKeyThenHullStopsAtBankWithoutEmbedding()
+    {
+        Ground(new Vector3(5, 0, 0), new Vector3(6, 1, 20), "Shore");
+        Ground(new Vector3(0, 4, 14), new Vector3(20, 6, 1), "Bank");      // face at z = 13.5
+        new GameObject("HUD", typeof(RectTransform), typeof(Canvas));
+        var quest = Build<PondQuest>("PondQuest", Vector3.zero);
+        var boat = Build<BoatRide>("Boat", Vector3.zero, b =>
+        {
+            var t = b.gameObject.AddComponent<BoxCollider>(); t.isTrigger = true; t.size = new Vector3(4.4f, 2, 13.4f); t.center = Vector3.up;
+        });
+        var pc = Runner(new Vector3(2.8f, 0.05f, -3));
+        InputDriver.Set("Move", -1, 0);
+        Assert.True(EngineLoop.RunUntil(() => ToastText() == "The boat needs its key. Find the oar.", 1f));
+        InputDriver.Set("Move", 1, 0); EngineLoop.Run(0.4f);                // back out onto the shore
+        quest.GiveBoatKey();
+        InputDriver.Set("Move", -1, 0); EngineLoop.Run(0.5f);
+        Assert.False(boat.IsOccupied);                                      // the refusal's cooldown
+        InputDriver.Set("Move", 1, 0); EngineLoop.Run(1f);
+        InputDriver.Set("Move", -1, 0);
+        Assert.True(EngineLoop.RunUntil(() => boat.IsOccupied, 1f));
+        InputDriver.Set("Move", 0, 1);                                      // row hard at the bank
+        float vz = 0;
+        EngineLoop.RunUntil(() => (vz = Mathf.Max(vz, boat.Velocity.z)) > 0 && boat.Velocity.z <= 0f, 6f);
+        Assert.True(vz > 2f, vz.ToString());
+        EngineLoop.Run(1f);                                                 // and keeps pushing
+        Assert.InRange(boat.transform.position.z, 6.6f, 6.95f);             // held off the bank by its keel capsule (bow 6.7 m ahead)
+    }
+
+    [Fact]
+    public void FlowerTrap_StepOnShutsAfterWarningAndWaitsForReleasedRunnerToLeave()
+    {
+        Ground(Vector3.zero, new Vector3(20, 1, 20));
+        var flower = Flower(f => { f.activation = FlowerTrap.Activation.StepOn; f.stepCloseDelay = 0.8f; f.rearmDelay = 0.3f; f.closedDuration = 0.5f; });
+        var pc = Runner(new Vector3(4, 0.05f, 0));
+        EngineLoop.Run(2f);
+        Assert.Equal(FlowerTrap.Phase.Open, flower.CurrentPhase);           // no timer: waits for a step
+        InputDriver.Set("Move", -1, 0);
+        Assert.True(EngineLoop.RunUntil(() => pc.transform.position.x < 0.3f, 2f));
+        InputDriver.Release("Move");
+        bool shivered = false;
+        Assert.True(EngineLoop.RunUntil(() => (shivered |= flower.CurrentPhase == FlowerTrap.Phase.Open && flower.petalPivots[0].localRotation != Quaternion.identity) && flower.IsTrapping, 1.5f));
+        Assert.True(shivered);
+        Assert.True(EngineLoop.RunUntil(() => !flower.IsTrapping, 1f));
+        Assert.True(EngineLoop.RunUntil(() => pc.IsGrounded, 1.5f));        // fell back into the open pod
+        EngineLoop.Run(1.5f);
+        Assert.False(flower.IsTrapping || flower.Closure > 0f);            // not re-armed on the same runner
+        InputDriver.Set("Move", 1, 0);                                      // out, then in again
+        Assert.True(EngineLoop.RunUntil(() => pc.transform.position.x > 2.5f, 2f));
+        InputDriver.Set("Move", -1, 0);
+        Assert.True(EngineLoop.RunUntil(() => pc.transform.position.x < 0.5f, 2f));
+        InputDriver.Release("Move");
+        Assert.True(EngineLoop.RunUntil(() => flower.IsTrapping, 1.5f));
+    }
+
+    [Fact]
+    public void DebrisRoller_WaitsForRunnerOnStripAndDropsPiecesOffTheEnd()
+    {
+        Ground(new Vector3(0, 0, 10), new Vector3(80, 1, 22), "Road");      // ends at z = -1
+        GameObject rock;
+        using (EngineLoop.BuildPrefab(out rock, "Debris")) GameObject.CreatePrimitive(PrimitiveType.Cube).transform.SetParent(rock.transform, false);
+        var roller = Build<DebrisRoller>("Rumble", Vector3.zero, d =>
+        {
+            d.top = Child(d, "Top", new Vector3(0, 0, 20)); d.bottom = Child(d, "Bottom", Vector3.zero);
+            d.lanes = new[] { 8f }; d.debrisPrefabs = new[] { rock }; d.rollSpeed = 25f; d.interval = new Vector2(20f, 20f);
+        });
+        var pc = Runner(new Vector3(30, 0.05f, 10));                        // beside the strip
+        EngineLoop.Run(3f);
+        Assert.Equal(2, roller.transform.childCount);
+        pc.Motor.SetPosition(new Vector3(0, 0.05f, 10));
+        EngineLoop.Step();
+        Assert.Equal(3, roller.transform.childCount);                       // overdue: launched on stepping on
+        var piece = roller.transform.GetChild(2);
+        Assert.True(EngineLoop.RunUntil(() => piece.position.y < -5f, 3f)); // rolled past the end and fell
+        Assert.False(pc.IsKnockedBack || pc.CurrentVelocity.y > 1f);        // not his lane
+        Assert.True(EngineLoop.RunUntil(() => piece == null, 4f));
     }
 }

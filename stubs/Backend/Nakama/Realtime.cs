@@ -49,7 +49,10 @@ public partial class Realtime
             var session = new SocketSession { Id = Guid.NewGuid().ToString(), User = user, Socket = await http.WebSockets.AcceptWebSocketAsync() };
             _sessions[session.Id] = session;
             Task writer = WriteLoop(session);
-            try { await ReadLoop(session, http.RequestAborted); }
+            // Ends with the connection or when the server stops (a stopping server waits for open sockets).
+            using var stop = CancellationTokenSource.CreateLinkedTokenSource(http.RequestAborted,
+                http.RequestServices.GetRequiredService<IHostApplicationLifetime>().ApplicationStopping);
+            try { await ReadLoop(session, stop.Token); }
             catch (Exception e) when (e is WebSocketException || e is OperationCanceledException) { }
             finally
             {
