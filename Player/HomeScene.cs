@@ -4,7 +4,6 @@
 // view (Assets/UI/<Name>.uxml) — the menu films behind it and the 3D stage for the screens with a shot.
 // The store/progression screens (HomeScene.Store.cs) and the play screens (HomeScene.Play.cs) add
 // themselves through the two hooks below.
-using Unity.Cinemachine;
 using UnityEngine;
 using UnityEngine.UIElements;
 using UnityEngine.Video;
@@ -89,44 +88,6 @@ public static partial class HomeScene
         return film;
     }
 
-    // The 3D stage behind the Customize screen: its camera (framed by the lens-shift extension) and the
-    // backdrop kept in frame under that camera's zoom and shift. Off until that screen is up.
-    static HomeStage BuildStage()
-    {
-        var stage = new GameObject("HomeStage").AddComponent<HomeStage>();
-        var shot = new GameObject("CustomizeShot");
-        shot.transform.SetParent(stage.transform, false);
-
-        var cameraGo = new GameObject("StageCamera");
-        cameraGo.transform.SetParent(shot.transform, false);
-        var camera = cameraGo.AddComponent<Camera>();
-        cameraGo.AddComponent<CinemachineBrain>();
-
-        var reference = new GameObject("StageFraming").AddComponent<CinemachineCamera>();
-        reference.transform.SetParent(shot.transform, false);
-        reference.transform.localPosition = new Vector3(0f, 1.2f, -6f);
-        var vcam = new GameObject("StageVcam").AddComponent<CinemachineCamera>();
-        vcam.transform.SetParent(shot.transform, false);
-        vcam.transform.localPosition = new Vector3(0f, 1.2f, -4.5f);
-        vcam.Lens.FieldOfView = 40f;
-        vcam.Priority.Value = 10;
-        vcam.gameObject.AddComponent<StageLensShift>();
-
-        var backdrop = new GameObject("StageBackdrop");
-        backdrop.transform.SetParent(shot.transform, false);
-        backdrop.transform.localPosition = new Vector3(0f, 2f, 8f);
-        backdrop.AddComponent<MeshFilter>();
-        backdrop.AddComponent<MeshRenderer>();
-        var view = backdrop.AddComponent<StageBackdropView>();
-        Serialized.Set(view, "reference", reference);
-        Serialized.Set(view, "stageCamera", camera);
-
-        shot.SetActive(false);
-        Serialized.Set(stage, "shots", new[]
-        {
-            new HomeStage.Shot { screen = "Customize", view = shot },
-            new HomeStage.Shot { screen = "Leaderboard" },
-        });
-        return stage;
-    }
+    // The 3D stage behind the screens with their own shot; the store part gives the Leaderboard its view.
+    static HomeStage BuildStage() => new GameObject("HomeStage").AddComponent<HomeStage>();
 }

@@ -69,6 +69,16 @@ public static class PlayerPrefab
     {
         Hook();
         if (s_prefab != null) return s_prefab;
+        // The smoke bomb's assets: the bomb in flight and its landing burst (a one-shot with a "Stars" flash).
+        GameObject bomb, burst;
+        using (EngineLoop.BuildPrefab(out bomb, "SmokeBomb")) bomb.AddComponent<MeshRenderer>();
+        using (EngineLoop.BuildPrefab(out burst, "CFX_SmokeBurst"))
+        {
+            burst.AddComponent<ParticleSystem>();
+            var stars = new GameObject("Stars");
+            stars.transform.SetParent(burst.transform, false);
+            stars.AddComponent<ParticleSystem>();
+        }
         using (EngineLoop.BuildPrefab(out var root, "Player"))
         {
             s_prefab = root;
@@ -131,10 +141,21 @@ public static class PlayerPrefab
             root.AddComponent<PlayerInputController>();
             root.AddComponent<PlayerPowerUpSync>();
             root.AddComponent<PlayerAvatarSync>();
+            root.AddComponent<PlayerNetworkEvents>();
             CustomizerScene.AddAvatar(root.transform);
             root.AddComponent<PlayerAnimationSync>();
             root.AddComponent<PlayerPushSync>();
-            root.AddComponent<SmokeBombThrower>();
+            var smoke = root.AddComponent<SmokeBombThrower>();
+            Serialized.Set(smoke, "bombPrefab", bomb);
+            Serialized.Set(smoke, "burstPrefab", burst);
+            Serialized.Set(smoke, "arcMaterial", ProjectMaterial("TELVOVIO/AimTrajectory", "M_AimTrajectory"));
+            Serialized.Set(smoke, "ringMaterial", ProjectMaterial("TELVOVIO/NavArrow", "M_SmokeRing"));
+            Serialized.Set(smoke, "trailMaterial", ProjectMaterial("Universal Render Pipeline/Particles/Unlit", "M_SmokeTrail"));
+            Serialized.Set(smoke, "cloudMaterial", ProjectMaterial("Universal Render Pipeline/Particles/Unlit", "M_SmokeCloud"));
+            // The ice a frozen runner is trapped in (PlayerController.ApplyFrozen binds it).
+            var ice = root.AddComponent<FrozenIceVisual>();
+            Serialized.Set(ice, "crustMaterial", ProjectMaterial("TELVOVIO/IceCrystal", "M_IceCrust"));
+            Serialized.Set(ice, "shardMaterial", ProjectMaterial("TELVOVIO/IceCrystal", "M_IceShards"));
             root.AddComponent<CharacterVFX>();
             root.AddComponent<CharacterFootsteps>();
             root.AddComponent<CharacterActionAudio>();
@@ -142,6 +163,8 @@ public static class PlayerPrefab
         }
         return s_prefab;
     }
+
+    static Material ProjectMaterial(string shader, string name) => new Material(Shader.Register(shader)) { name = name };
 
     /// <summary>A local runner in solo (no network), as Map_2 solo practice spawns it.</summary>
     public static PlayerController SpawnOffline(Vector3 position, Quaternion rotation = default)
@@ -155,6 +178,9 @@ public static class PlayerPrefab
     /// <summary>Main Camera (CinemachineBrain) and the third-person Cinemachine camera bound to the local runner.</summary>
     public static ThirdPersonCameraController BuildCameraRig()
     {
+        // Built as one scene load: Awake runs once the rig is whole, so the axis controller starts with
+        // the rig's Look Orbit controllers instead of making default ones of its own.
+        using var load = EngineLoop.Batch();
         var main = new GameObject("Main Camera");
         main.tag = "MainCamera";
         main.AddComponent<Camera>();

@@ -227,13 +227,13 @@ public class FriendsScreen : UITKScreen
             return;
         }
 
+        await LoadAsync();
+
         // If the other side had already asked, the server can accept straight away, so this
         // message differs from a plain request.
         SetStatus(result.Data?.Status == "accepted"
             ? L10n.Get("friends.now_friend", person.Username)
             : L10n.Get("friends.request_sent", person.Username));
-
-        await LoadAsync();
     }
 
     void ConfirmBlock(FriendCardDto person)

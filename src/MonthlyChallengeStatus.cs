@@ -55,6 +55,19 @@ public static class MonthlyChallengeStatus
     private static bool _hooked;
     private static bool _sending;
 
+    // Statics survive entering play mode when domain reload is off: a new session starts with no
+    // snapshot, no dev month and no refresh left on the wire from the last one.
+    [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
+    private static void ClearStatics()
+    {
+        Updated = null;
+        Current = null;
+        DevMonth = null;
+        _refreshing = null;
+        _refreshAgain = false;
+        _sending = false;
+    }
+
     public static void MarkNewsSeen()
     {
         string month = Current?.Month?.Key;

@@ -1,8 +1,73 @@
+// Area A: the Home scene (built by Player's HomeScene) on the in-process backend; the legacy uGUI home joined
+// to its host through the engine stand-in; sign-in, account, settings and language.
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using Mirror;
+using TMPro;
 using UnityEngine;
 using UnityEngine.SceneManagement;
+using UnityEngine.UIElements;
 using Xunit;
+using Button = UnityEngine.UIElements.Button;
 
-public class A_HomeTests : EngineTest
+public abstract class ATest : EngineTest
+{
+    protected TestBackend Backend;
+    protected static HomeUI Home => HomeUI.Instance;
+    protected static UITKScreenRouter Router => Home?.Router;
+    protected static VisualElement Root => Home.GetComponent<PanelRenderer>().rootVisualElement;
+
+    protected void StartBackend(Action<Backend.BackendSettings> configure = null)
+    {
+        Backend = TestBackend.Start(configure);
+        var config = Backend.Config;
+        Resources.Registered["OnlineConfig"] = () => config;
+        Scenes.Install();
+    }
+
+    /// <summary>Loads the Home scene as Splash does and waits for the menu to be up (the opening film over).</summary>
+    protected void StartHome(bool languageChosen = true)
+    {
+        if (Backend == null) StartBackend();
+        if (languageChosen) PlayerPrefs.SetInt("settings.languageChosen", 1);
+        SceneManager.LoadScene("Home");
+        Until(() => Router?.Current != null && !Root.ClassListContains("home--intro") && !Router.IsSwitching);
+    }
+
+    protected void SignInAsGuest()
+    {
+        Assert.True(UIText.Click("Guest"));
+        Until(() => LaravelSession.IsLoggedIn && Router.Current.ScreenName == "StartGame" && !Router.IsSwitching);
+    }
+
+    protected static void Until(Func<bool> condition, float seconds = 5f) =>
+        Assert.True(EngineLoop.RunUntil(condition, seconds), "timed out");
+
+    protected static T Await<T>(Task<T> task) { Until(() => task.IsCompleted); return task.Result; }
+
+    /// <summary>Clicks a shown element by name and waits for the screen change to land.</summary>
+    protected static void Open(string nav, string screen)
+    {
+        EngineLoop.Run(0.6f);
+        Assert.True(UIText.Click(nav), nav);
+        Until(() => Router.Current?.ScreenName == screen && !Router.IsSwitching);
+    }
+
+    protected static VisualElement Screen(string name) => Router.ScreenByName(name).Root;
+    protected static VisualElement Popup(string name) => Home.Popups.PopupByName(name).Root;
+    protected static string Text(VisualElement root, string name) => root.Q<TextElement>(name)?.text;
+    protected static bool Hidden(VisualElement e) => e.ClassListContains("is-hidden");
+    protected Backend.Account Me => Backend.Server.State.Accounts[LaravelSession.UserId];
+
+    public override void Dispose()
+    {
+        base.Dispose();
+        Backend?.Dispose();
+    }
+}
+
+public class A_HomeTests : ATest
 {
     [Fact]
     public void A1_SplashManager_LoadsNextSceneAfterDelay()
@@ -17,5 +82,92 @@ public class A_HomeTests : EngineTest
         EngineLoop.Run(0.2f);
         Assert.Equal("Home", built);
         Assert.Equal("Home", SceneManager.GetActiveScene().name);
+    }
+
+    [Fact]
+    public void A4_HomeUI_BuildsDocumentRoutersChromeAndBackdropAndRebuildsInPlace()
+    {
+        StartHome();
+        Assert.Equal("SignIn", Router.Current.ScreenName);
+        Assert.Same(Root.Q("Screens"), Screen("SignIn").parent);
+        Assert.Same(Root.Q("Popups"), Popup("Message").parent);
+        // The top bar is down over the sign-in screen, which does not show it.
+        Assert.Equal(DisplayStyle.None, Root.Q("TopBar").style.display.value);
+        // The backdrop is the loop's picture once the opening film is over.
+        var loop = GameObject.Find("LoopPlayer").GetComponent<UnityEngine.Video.VideoPlayer>();
+        Assert.Same(loop.targetTexture, Root.Q("Video").style.backgroundImage.value.renderTexture);
+
+        SignInAsGuest();
+        Open("NavProfile", "Profile");
+        var oldProfile = Screen("Profile");
+        Home.GetComponent<PanelRenderer>().Reload();
+        EngineLoop.Step();
+        Assert.Equal("Profile", Router.Current.ScreenName);
+        Assert.NotSame(oldProfile, Screen("Profile"));
+        Assert.Equal(DisplayStyle.Flex, Root.Q("TopBar").style.display.value);
+        Assert.Equal("500", Text(Root, "CoinBalance"));
+    }
+
+    [Fact]
+    public void A5_HomeUI_FirstRunShowsSignInWithLanguagePick()
+    {
+        StartHome(languageChosen: false);
+        Assert.Equal("SignIn", Router.Current.ScreenName);
+        Assert.Equal("LanguagePick", Home.Popups.Current?.PopupName);
+        Assert.True(Screen("SignIn").Q("Guest").enabledInHierarchy);
+    }
+
+    [Fact]
+    public void A5_HomeUI_CachedSessionIsCheckedAndAnExpiredOneHandledByAccountKind()
+    {
+        StartHome();
+        SignInAsGuest();
+        // Restart with the session cached: straight to the start screen, and /me refreshes the user.
+        Me.Username = "Renamed_1";
+        SceneManager.LoadScene("Home");
+        Until(() => Router?.Current?.ScreenName == "StartGame" && LaravelSession.Username == "Renamed_1");
+
+        // A guest whose token expired signs in again silently with the device id.
+        string old = LaravelSession.Token;
+        Backend.Server.State.Tokens.Remove(old);
+        SceneManager.LoadScene("Home");
+        Until(() => LaravelSession.IsLoggedIn && LaravelSession.Token != old);
+        Assert.Equal("StartGame", Router.Current.ScreenName);
+        Assert.Equal("Renamed_1", LaravelSession.Username);
+
+        // An email account whose token expired drops to sign-in.
+        Me.IsGuest = false;
+        LaravelSession.UpdateUser(new UserDto { Username = "Renamed_1", IsGuest = false });
+        Backend.Server.State.Tokens.Remove(LaravelSession.Token);
+        SceneManager.LoadScene("Home");
+        Until(() => !LaravelSession.IsLoggedIn && Router?.Current?.ScreenName == "SignIn");
+    }
+
+    [Fact]
+    public void A5_HomeUI_PendingRequeueLandsOnTheQueueScreen()
+    {
+        StartHome();
+        SignInAsGuest();
+        GlobalScript.CurrentGameMode = GameMode.TwoVsTwo;
+        MatchExit.Requeue();
+        Until(() => Router?.Current?.ScreenName == "Searching");
+        Assert.Equal(GameMode.TwoVsTwo, GlobalScript.CurrentGameMode);
+        Assert.False(MatchExit.TakePendingRequeue(out _));
+    }
+
+    [Fact]
+    public void A10_AuthFlow_GuestSignInSavesSessionConnectsNakamaLoadsWalletAndCompletes()
+    {
+        StartHome();
+        int completed = 0;
+        AuthFlow.Completed += () => completed++;
+        SignInAsGuest();
+        Assert.Equal(1, completed);
+        Assert.True(LaravelSession.IsGuest);
+        Assert.Equal(Me.NakamaCustomId, LaravelSession.NakamaCustomId);
+        Assert.True(NakamaConnection.Instance.IsConnected);
+        Assert.Equal(Me.NakamaCustomId, Backend.Server.State.NakamaUsers[NakamaConnection.Instance.UserId].CustomId);
+        Assert.Equal(500, Wallet.Coins);
+        Assert.Equal(Me.Username, LaravelSession.Username);
     }
 }

@@ -26,14 +26,10 @@ public class C_NetworkTests : EngineTest
         SceneManager.LoadScene("Home");
         Click("English");
         Click("Guest");
-        var sw = System.Diagnostics.Stopwatch.StartNew(); float t0 = Time.unscaledTime;
-        bool ok = EngineLoop.RunUntil(() => Screen<StartGameScreen>().IsShown && Screen<StartGameScreen>().Router.CanClick, 10);
-        System.IO.File.WriteAllText("/tmp/c1/dump.txt", $"{ok} {sw.ElapsedMilliseconds} {Time.unscaledTime - t0} {Screen<StartGameScreen>().IsShown}\n" + UIText.Dump());
-        Assert.True(ok);
+        Assert.True(Until(() => Screen<StartGameScreen>().IsShown && Screen<StartGameScreen>().Router.CanClick, 10));
         return backend;
     }
 
-    static void P(string s) => System.IO.File.AppendAllText("/tmp/c1/p.txt", s + "\n");
     static T Screen<T>() where T : UITKScreen => UnityEngine.Object.FindAnyObjectByType<T>(FindObjectsInactive.Include);
     static MatchmakingService Matchmaker => NetworkManager.singleton.GetComponent<MatchmakingService>();
     static VisualElement Find(string name) => UIText.Roots.Select(r => UIText.Find(r, name)).FirstOrDefault(e => e != null);
@@ -51,6 +47,14 @@ public class C_NetworkTests : EngineTest
         Assert.True(EngineLoop.RunUntil(() => clicked || (clicked = UIText.Click(name)), 3), "click " + name);
     }
     static bool Until(Func<bool> cond, float seconds = 5) => EngineLoop.RunUntil(cond, seconds);
+
+    /// <summary>Start screen → Modes → the mode's button, once the router takes clicks.</summary>
+    static void PickMode(string button)
+    {
+        Click("Modes");
+        Assert.True(Until(() => Screen<ModeSelectionScreen>().IsShown && Screen<ModeSelectionScreen>().Router.CanClick));
+        Click(button);
+    }
 
     static T Wait<T>(Task<T> task)
     {
@@ -104,6 +108,9 @@ public class C_NetworkTests : EngineTest
         Scenes.Install();
         GameServerBootstrap.ReadCommandLine(new[] { "-server", "-port", "7777", "-serverId", "gs-test" });
         SceneManager.LoadScene("Home");
+        EngineLoop.Step();
+        // What GameServerBootstrap's load hook adds once the first scene is in (it runs once a process).
+        new GameObject("GameServerBootstrap").AddComponent<GameServerBootstrap>();
         Assert.True(Until(() => SceneManager.GetActiveScene().name == "Map_2" && NetworkServer.active && !NetworkServer.isLoadingScene));
         if (TeamSpawnPoint.All.Count == 0)
         {
@@ -131,7 +138,7 @@ public class C_NetworkTests : EngineTest
 
     public override void Dispose()
     {
-        P("dispose");
+       
         GameServerBootstrap.ReadCommandLine(Array.Empty<string>());
         MirrorTicketAuthenticator.Authed.Clear();
         base.Dispose();
@@ -143,7 +150,7 @@ public class C_NetworkTests : EngineTest
     public void C16_SearchingScreen_PlayOnlineQueuesShowsSeatsAndCancelReturns()
     {
         using var backend = Home();
-        P("a"); Click("Play"); P("b");
+        Click("Play");
         var mm = Matchmaker;
         Assert.True(Until(() => mm.Current == MatchmakingService.State.Searching));
         Assert.Equal(1, backend.Server.Realtime.WaitingCount);
@@ -152,20 +159,17 @@ public class C_NetworkTests : EngineTest
         Assert.Equal("0/4", Text("Found"));
         Assert.Equal(4, Find("Seats").childCount);
 
-        P("c"); Click("Cancel"); P("d");
-        Assert.True(Until(() => Screen<StartGameScreen>().IsShown)); P("e");
-        Assert.Equal(MatchmakingService.State.Idle, mm.Current); P("f");
-        Assert.Equal(0, backend.Server.Realtime.WaitingCount); P("g");
-        backend.Dispose(); P("h");
+        Click("Cancel");
+        Assert.True(Until(() => Screen<StartGameScreen>().IsShown));
+        Assert.Equal(MatchmakingService.State.Idle, mm.Current);
+        Assert.Equal(0, backend.Server.Realtime.WaitingCount);
     }
 
     [Fact]
     public void C15_ModeSelectionScreen_PicksModeAndOpensQueue()
     {
         using var backend = Home();
-        Click("Modes");
-        Assert.True(Until(() => Screen<ModeSelectionScreen>().IsShown && Screen<ModeSelectionScreen>().Router.CanClick));
-        Click("TwoVsTwo");
+        PickMode("TwoVsTwo");
         Assert.True(Until(() => Screen<SearchingScreen>().IsShown));
         Assert.Equal(GameMode.TwoVsTwo, GlobalScript.CurrentGameMode);
         Assert.Equal(4, Find("Seats").childCount);
@@ -182,8 +186,7 @@ public class C_NetworkTests : EngineTest
         MatchmakingService.OnMatchReady += onReady;
         try
         {
-            Click("Modes");
-            Click("OneVsOne");
+            PickMode("OneVsOne");
             var mm = Matchmaker;
             Assert.True(Until(() => mm.Current == MatchmakingService.State.Searching));
             using var rival = Rival.Connect(backend);
@@ -211,8 +214,7 @@ public class C_NetworkTests : EngineTest
     public void C4_MatchmakingService_HandsOffAfterIntroAndReportsFailedConnect()
     {
         using var backend = Home(s => s.GameServerPort = 7791, intro: 2f);
-        Click("Modes");
-        Click("OneVsOne");
+        PickMode("OneVsOne");
         var mm = Matchmaker;
         Assert.True(Until(() => mm.Current == MatchmakingService.State.Searching));
         using var rival = Rival.Connect(backend);
@@ -229,5 +231,430 @@ public class C_NetworkTests : EngineTest
         Assert.False(NetworkClient.active);
         // A failure leaves its message up instead of going back.
         Assert.True(Screen<SearchingScreen>().IsShown);
+    }
+
+    [Fact]
+    public void C1_MatchmakingService_WidensTierWindowUntilARivalFits()
+    {
+        using var backend = Home();
+        PickMode("OneVsOne");
+        var mm = Matchmaker;
+        Assert.True(Until(() => mm.Current == MatchmakingService.State.Searching));
+        // A rival two tiers up whose own query takes any tier: only a window of ±2 around ours (tier 0) lets it in.
+        using var rival = Rival.Connect(backend);
+        rival.Queue("1v1", 2, tier: 2);
+        EngineLoop.Run(14f, 0.1f);
+        Assert.Equal(2, backend.Server.Realtime.WaitingCount);
+        Assert.True(Until(() => Text("Status") == "Widening the search...", 3));
+        EngineLoop.Run(12f, 0.1f);
+        Assert.Equal(MatchmakingService.State.Searching, mm.Current);
+        Assert.True(Until(() => mm.Current == MatchmakingService.State.Launching, 8));
+    }
+
+    [Fact]
+    public void C1_MatchmakingService_TimesOutAndCanQueueAgain()
+    {
+        using var backend = Home();
+        var said = new List<string>();
+        Action<string> onStatus = said.Add;
+        MatchmakingService.OnStatus += onStatus;
+        try
+        {
+            PickMode("OneVsOne");
+            var mm = Matchmaker;
+            Assert.True(Until(() => mm.Current == MatchmakingService.State.Searching));
+            Assert.True(Until(() => mm.Current == MatchmakingService.State.Failed, 70));
+            Assert.Equal(new[] { "Connecting...", "Searching for a 1v1 match...", "Widening the search...", "Widening the search...",
+                "Searching all ranks...", "No match found. Try again in a moment." }, said);
+            Assert.True(Until(() => backend.Server.Realtime.WaitingCount == 0));
+            mm.Queue(GameMode.OneVsOne);
+            Assert.True(Until(() => mm.Current == MatchmakingService.State.Searching));
+        }
+        finally { MatchmakingService.OnStatus -= onStatus; }
+    }
+
+    [Fact]
+    public void C2_MatchmakingService_PartyQueueAsMemberWaitsAndLeaderErrorLeavesStateAlone()
+    {
+        using var backend = Home();
+        var mm = Matchmaker;
+        var task = mm.QueueAsPartyLeaderAsync(GameMode.TwoVsTwo, "party-1");
+        Assert.True(Until(() => task.IsCompleted));
+        Assert.True(task.IsFaulted);
+        Assert.Equal(MatchmakingService.State.Idle, mm.Current);
+
+        mm.EnterPartyQueue(GameMode.TwoVsTwo);
+        Assert.Equal(MatchmakingService.State.Searching, mm.Current);
+        Assert.Equal(GameMode.TwoVsTwo, GlobalScript.CurrentGameMode);
+        EngineLoop.Run(61f, 0.25f);
+        Assert.Equal(MatchmakingService.State.Failed, mm.Current);
+    }
+
+    [Fact]
+    public void C5_MatchmakingService_ServerCancelFailsWithReasonAndCleansUp()
+    {
+        using var backend = Home(s => s.GameServerHost = "");
+        string error = null; int closed = 0;
+        Action<string> onError = e => error = e; Action onClosed = () => closed++;
+        MatchmakingService.OnError += onError; MatchmakingService.OnLobbyClosed += onClosed;
+        try
+        {
+            PickMode("OneVsOne");
+            var mm = Matchmaker;
+            Assert.True(Until(() => mm.Current == MatchmakingService.State.Searching));
+            using var rival = Rival.Connect(backend);
+            rival.Queue("1v1", 2);
+            Assert.True(Until(() => mm.Current == MatchmakingService.State.Failed));
+            Assert.Equal("No game server is free right now.", error);
+            Assert.Equal(1, closed);
+            Assert.Equal(error, Text("Status"));
+            Assert.True(Screen<SearchingScreen>().IsShown);
+        }
+        finally { MatchmakingService.OnError -= onError; MatchmakingService.OnLobbyClosed -= onClosed; }
+    }
+
+    [Fact]
+    public void C5_MatchmakingService_QuitToHomeFromAnotherSceneLoadsHome()
+    {
+        using var backend = Home();
+        GlobalScript.CurrentGameMode = GameMode.Solo;
+        LoadingOverlay.Instance.LoadScene("Map_2", LoadingOverlay.Reason.Solo);
+        Assert.True(Until(() => SceneManager.GetActiveScene().name == "Map_2"));
+        EngineLoop.Run(1f);
+        Matchmaker.QuitToHome();
+        Assert.True(Until(() => SceneManager.GetActiveScene().name == "Home"));
+        Assert.Equal(MatchmakingService.State.Idle, Matchmaker.Current);
+    }
+
+    [Fact]
+    public void C7_LobbyManager_QueuesWithFeeLineAndQuitClosesPanel()
+    {
+        using var backend = Home();
+        // The legacy home's 1v1 queue panel, opened by activating it.
+        var panel = new GameObject("Matchmaking1v1");
+        panel.SetActive(false);
+        var lobby = panel.AddComponent<LobbyManager>();
+        lobby.player1 = new GameObject("P1"); lobby.player2 = new GameObject("P2");
+        lobby.statusText = new GameObject("Status").AddComponent<TMPro.TextMeshProUGUI>();
+        lobby.entryFeeText = new GameObject("Fee").AddComponent<TMPro.TextMeshProUGUI>();
+        panel.SetActive(true);
+        Assert.True(Until(() => Matchmaker.Current == MatchmakingService.State.Searching));
+        Assert.True(lobby.player1.activeSelf);
+        Assert.False(lobby.player2.activeSelf);
+        Assert.Equal("Entry costs 50 coins", lobby.entryFeeText.text);
+        Assert.Equal("Searching for a 1v1 match...", lobby.statusText.text);
+
+        lobby.QuitButton();
+        Assert.True(Until(() => !panel.activeSelf));
+        Assert.Equal(0, backend.Server.Realtime.WaitingCount);
+    }
+
+    [Fact]
+    public void C20_MatchFees_GateQueueingOnWallet()
+    {
+        using var backend = Home();
+        var check = Wait(MatchFees.CheckAsync(GameMode.FiveVsFive));
+        Assert.Equal((100L, true), (check.Fee, check.CanQueue));
+        lock (backend.Server.State.Sync) backend.Server.State.Accounts.Values.Single().Coins = 20;
+        Assert.True(Wait(WalletService.RefreshAsync()));
+        PickMode("OneVsOne");
+        Assert.True(Until(() => Text("Status") == "Entry costs 50 coins for 1v1; you have 20."));
+        EngineLoop.Run(0.5f);
+        Assert.Equal(MatchmakingService.State.Idle, Matchmaker.Current);
+        Assert.Equal(0, backend.Server.Realtime.WaitingCount);
+    }
+
+    [Fact]
+    public void C17_StartGameScreen_SoloPracticeAndCustomizer()
+    {
+        using var backend = Home();
+        var start = Screen<StartGameScreen>();
+        bool hasScreen = start.Router.ScreenByName("Customize") != null;
+        Click("Customize");
+        if (hasScreen) Assert.True(Until(() => start.Router.Current?.ScreenName == "Customize"));
+        else
+        {
+            Assert.True(Until(() => SceneManager.GetActiveScene().name == "AvatarCustomization"));
+            SceneManager.LoadScene("Home");
+            Assert.True(Until(() => Screen<StartGameScreen>() != null && Screen<StartGameScreen>().IsShown && Screen<StartGameScreen>().Router.CanClick, 10));
+        }
+        if (hasScreen) { start.Router.Back(); Assert.True(Until(() => start.IsShown && start.Router.CanClick)); }
+        Click("SoloPractice");
+        Assert.True(Until(() => SceneManager.GetActiveScene().name == "Map_2"));
+        Assert.Equal(GameMode.Solo, GlobalScript.CurrentGameMode);
+        Assert.Equal(MatchmakingService.State.Idle, Matchmaker.Current);
+    }
+
+    [Fact]
+    public void C18_StartGameScreen_RankCardFollowsProfile()
+    {
+        using var backend = Home();
+        ProfileService.Publish(new UserDto
+        {
+            Username = "runner",
+            Progression = new ProgressionDto { Level = 4, Tier = "gold", Ranked = true, Xp = 300, NextLevelXp = 1200 },
+        });
+        Assert.Equal("4", Text("Level"));
+        Assert.Equal("RANK GOLD", Text("Rank"));
+        Assert.Equal("Next: level 5", Text("NextRank"));
+        Assert.Equal("900 XP to promote", Text("ToPromote"));
+        Assert.Equal(Length.Percent(25f), Find("CardXpFill").style.width.value);
+        Assert.False(Find("ChallengeCard").ClassListContains("is-hidden"));
+        Assert.Equal("NOT DONE", Text("ChallengeState"));
+    }
+
+    [Fact]
+    public void C8_JDNetworkManager_SpawnsEachTicketAtItsTeamsPoint()
+    {
+        using var backend = TestBackend.Start();
+        var (a, b, ra, rb) = Matched(backend);
+        using (ra) using (rb)
+        {
+            GameServer(backend);
+            foreach (var (id, asg) in new[] { (21, a), (22, b) })
+            {
+                var conn = Join(id, asg.ticket);
+                conn.Receive(new ReadyMessage());
+                conn.Receive(new AddPlayerMessage());
+                Assert.NotNull(conn.identity);
+                Assert.Equal($"Player [T{asg.team}:{asg.slot}]", conn.identity.name);
+                Assert.Equal(TeamSpawnPoint.Find(asg.team, asg.slot).position, conn.identity.transform.position);
+            }
+        }
+    }
+
+    [Fact]
+    public void C9_JDNetworkManager_DropForgetsIdentityAndLobbySceneStopsPushing()
+    {
+        using var backend = TestBackend.Start();
+        var (a, b, ra, rb) = Matched(backend);
+        using (ra) using (rb)
+        {
+            var server = GameServer(backend);
+            var conn = Join(21, a.ticket);
+            conn.Receive(new ReadyMessage());
+            conn.Receive(new AddPlayerMessage());
+            var player = conn.identity.gameObject;
+            conn.Disconnect();
+            EngineLoop.Step();
+            Assert.False(MirrorTicketAuthenticator.Authed.ContainsKey(21));
+            Assert.True(player == null);
+
+            server.ServerChangeScene("Home");
+            Assert.True(Until(() => SceneManager.GetActiveScene().name == "Home" && !NetworkServer.isLoadingScene));
+            Assert.Equal("", NetworkManager.networkSceneName);
+            var late = Join(22, b.ticket);
+            Assert.Equal(100, Code(late));
+            Assert.Empty(late.Sent.OfType<SceneMessage>());
+        }
+    }
+
+    [Fact]
+    public void C11_MirrorTicketAuthenticator_AcceptsAnIssuedTicketAndRecordsIdentity()
+    {
+        using var backend = TestBackend.Start();
+        var (a, b, ra, rb) = Matched(backend);
+        using (ra) using (rb)
+        {
+            GameServer(backend);
+            var conn = Join(21, a.ticket);
+            Assert.Equal(100, Code(conn));
+            Assert.True(conn.isAuthenticated);
+            var who = MirrorTicketAuthenticator.Authed[21];
+            Assert.Equal((ra.Session.UserId, a.team, a.slot, a.matchId, "1v1"), (who.UserId, who.Team, who.Slot, who.MatchId, who.Mode));
+        }
+    }
+
+    [Fact]
+    public void C11_MirrorTicketAuthenticator_RejectsUsedUnknownMissingAndMismatchedTickets()
+    {
+        using var backend = TestBackend.Start();
+        var (a, b, ra, rb) = Matched(backend);
+        using (ra) using (rb)
+        {
+            GameServer(backend);
+            Assert.Equal(100, Code(Join(21, a.ticket)));
+            foreach (var (id, ticket, why) in new[] { (22, a.ticket, "invalid ticket"), (23, "forged", "invalid ticket"), (24, "", "missing ticket") })
+            {
+                var conn = Join(id, ticket);
+                var reply = conn.Sent.OfType<MirrorTicketAuthenticator.AuthResponseMessage>().Single();
+                Assert.Equal((200, why), (reply.Code, reply.Message));
+                Assert.True(conn.disconnected);
+                Assert.False(MirrorTicketAuthenticator.Authed.ContainsKey(id));
+            }
+            var liar = new NetworkConnectionToClient(25, "10.0.0.25");
+            NetworkServer.ConnectRemote(liar);
+            liar.Receive(new MirrorTicketAuthenticator.AuthRequestMessage { Ticket = b.ticket, UserId = ra.Session.UserId });
+            Assert.True(Until(() => liar.disconnected));
+            Assert.Equal("identity mismatch", liar.Sent.OfType<MirrorTicketAuthenticator.AuthResponseMessage>().Single().Message);
+        }
+    }
+
+    [Fact]
+    public void C12_MirrorTicketAuthenticator_ClientPresentsItsTicketAndIsSpawned()
+    {
+        using var backend = TestBackend.Start();
+        var (a, b, ra, rb) = Matched(backend);
+        using (ra) using (rb)
+        {
+            var server = GameServer(backend);
+            ((MirrorTicketAuthenticator)server.authenticator).SetClientCredentials(a.ticket, ra.Session.UserId);
+            server.StartClient();
+            Assert.True(Until(() => NetworkClient.localPlayer != null));
+            Assert.True(NetworkClient.connection.isAuthenticated);
+            Assert.Equal(TeamSpawnPoint.Find(a.team, a.slot).position, NetworkClient.localPlayer.transform.position);
+        }
+    }
+
+    [Fact]
+    public void C13_GameServerLauncher_ConnectsToTheAssignedAddressWithTheTicket()
+    {
+        using var backend = TestBackend.Start();
+        Resources.Registered["OnlineConfig"] = () => backend.Config;
+        var rig = NetworkRig.Build(backend.Config);
+        EngineLoop.Step();
+        var launcher = rig.GetComponent<GameServerLauncher>();
+        Assert.False(launcher.Connect(new MatchAssignment { host = "10.1.2.3", port = 7800 }));
+        Assert.False(NetworkClient.active);
+
+        Assert.True(launcher.Connect(new MatchAssignment { host = "10.1.2.3", port = 7800, ticket = "t-1" }));
+        Assert.True(NetworkClient.isConnecting);
+        Assert.Equal("10.1.2.3", NetworkManager.singleton.networkAddress);
+        Assert.Equal(7800, ((kcp2k.KcpTransport)Transport.active).port);
+        EngineLoop.Step();
+        Assert.False(NetworkClient.active);
+    }
+
+    [Fact]
+    public void C14_NetworkDiscoveryButtons_LanHostStartsAMatchAndIsFound()
+    {
+        Scenes.Install();
+        var lan = NetworkRig.BuildLan();
+        EngineLoop.Step();
+        var buttons = lan.GetComponent<NetworkDiscoveryButtons>();
+        int updates = 0;
+        buttons.OnServersUpdated = new UnityEngine.Events.UnityEvent();
+        buttons.OnServersUpdated.AddListener(() => updates++);
+        Assert.True(Screens.Click("LanHost"));
+        Assert.True(Until(() => NetworkClient.localPlayer != null));
+        Assert.Equal("Map_2", SceneManager.GetActiveScene().name);
+        Assert.True(NetworkServer.active);
+
+        buttons.FindServers();
+        Assert.True(Until(() => buttons.DiscoveredCount == 1));
+        var found = buttons.DiscoveredServers.Single();
+        Assert.Equal(7777, found.uri.Port);
+        var list = lan.transform.Find("LanPanel/LanServers");
+        Assert.Equal(1, list.childCount);
+        Assert.Equal("127.0.0.1", list.GetChild(0).GetComponentInChildren<TMPro.TMP_Text>().text);
+        Assert.True(updates >= 2);
+    }
+
+    [Fact]
+    public void C19_MatchSession_ClockRunsFromStartAndFreezesAtFinish()
+    {
+        MatchSession.Begin();
+        Assert.Equal(MatchSession.StartingLives, MatchSession.Lives);
+        MatchSession.StartClock();
+        EngineLoop.Run(2f);
+        MatchSession.Finish(0);
+        float at = MatchSession.Elapsed;
+        Assert.InRange(at, 1.95f, 2.05f);
+        EngineLoop.Run(1f);
+        MatchSession.Finish(1);
+        Assert.Equal(at, MatchSession.Elapsed);
+        Assert.True(MatchSession.IsOver);
+        Assert.True(MatchSession.Won);
+        MatchSession.End();
+    }
+
+    [Fact]
+    public void C21_VoiceChatService_StaysInertWithItsChannelNames()
+    {
+        VoiceChatService.EnsureExists();
+        var voice = VoiceChatService.Instance;
+        Assert.True(voice.JoinForMatchAsync("m1", 1).IsCompletedSuccessfully);
+        Assert.False(voice.IsConnected);
+        Assert.True(voice.IsMuted);
+        Assert.Equal("jd-m1-t1", VoiceChatService.ChannelFor("m1", 1));
+        Assert.Equal("jd-m1", VoiceChatService.ChannelFor("m1"));
+        SceneManager.LoadScene("Empty");
+        EngineLoop.Step();
+        Assert.Same(voice, VoiceChatService.Instance);
+    }
+
+    [Fact]
+    public void C22_VoiceIcon_TakesItsStateFromMarkup()
+    {
+        var tree = VisualTreeAsset.Parse("<ui:UXML xmlns:ui=\"UnityEngine.UIElements\"><VoiceIcon name=\"Mic\" muted=\"false\" icon-color=\"#FF0000\" /></ui:UXML>");
+        var icon = tree.Instantiate().Q<VoiceIcon>("Mic");
+        Assert.False(icon.Muted);
+        Assert.Equal(Color.red, icon.IconColor);
+        Assert.Equal(PickingMode.Ignore, icon.pickingMode);
+    }
+
+    [Fact]
+    public void C27_GameModeExtensions_KeysSizesAndNamesRoundTrip()
+    {
+        foreach (var mode in new[] { GameMode.OneVsOne, GameMode.TwoVsTwo, GameMode.FiveVsFive, GameMode.FreeForAll })
+            Assert.Equal(mode, GameModeExtensions.FromModeKey(mode.ToModeKey()));
+        Assert.Null(GameMode.Solo.ToModeKey());
+        Assert.Equal(GameMode.Solo, GameModeExtensions.FromModeKey("duel"));
+        Assert.Equal(new[] { 2, 4, 10, 4, 1 }, new[] { GameMode.OneVsOne, GameMode.TwoVsTwo, GameMode.FiveVsFive, GameMode.FreeForAll, GameMode.Solo }.Select(m => m.PlayerCount()));
+        Assert.Equal(new[] { false, true, true, false }, new[] { GameMode.OneVsOne, GameMode.TwoVsTwo, GameMode.FiveVsFive, GameMode.FreeForAll }.Select(m => m.HasTeammates()));
+        Assert.False(GameMode.FreeForAll.IsTeamMode());
+        Assert.Equal("Free-for-all", GameMode.FreeForAll.DisplayName());
+    }
+
+    [Fact]
+    public void C6_MatchDtos_AssignmentValidityAndTeamLists()
+    {
+        Assert.False(new MatchAssignment { host = "h", port = 0, ticket = "t" }.IsValid);
+        Assert.False(new MatchAssignment { host = "h", port = 7777, ticket = "" }.IsValid);
+        Assert.True(JsonUtility.FromJson<MatchAssignment>("{\"host\":\"h\",\"port\":7777,\"ticket\":\"t\"}").IsValid);
+        var roster = JsonUtility.FromJson<MatchRoster>("{\"mode\":\"2v2\",\"players\":[{\"userId\":\"a\",\"team\":1,\"slot\":1},{\"userId\":\"b\",\"team\":0,\"slot\":0},{\"userId\":\"c\",\"team\":1,\"slot\":0}]}");
+        Assert.Equal(new[] { "c", "a" }, roster.Team(1).Select(p => p.userId));
+        Assert.Equal("a", roster.players[0].userId);
+        Assert.Equal(0, new MatchRoster { players = null }.Count);
+    }
+
+    [Fact]
+    public void C23_MatchChat_ServerChecksRateLimitsAndScopesToTeam()
+    {
+        using var backend = TestBackend.Start();
+        var (a, b, ra, rb) = Matched(backend);
+        using (ra) using (rb)
+        {
+            GameServer(backend);
+            var chat = MatchChat.Instance;
+            if (chat == null)
+            {
+                // The map's chat object, a scene network object the server spawns.
+                var go = new GameObject("MatchChat", typeof(NetworkIdentity));
+                chat = go.AddComponent<MatchChat>();
+                NetworkServer.Spawn(go);
+            }
+            var ca = Join(31, a.ticket);
+            var cb = Join(32, b.ticket);
+            ca.Receive(new ReadyMessage());
+            cb.Receive(new ReadyMessage());
+            Assert.Equal(2, MatchChat.OnlineCount);
+
+            ca.SendCommand(chat, "CmdSend", "  hi\nteam</noparse>  ", true);
+            ca.SendCommand(chat, "CmdSend", "too soon", false);
+            RpcMessage[] Rpcs(NetworkConnectionToClient c) => c.Sent.OfType<RpcMessage>().Where(m => m.functionName.EndsWith("Receive")).ToArray();
+            var mine = Rpcs(ca).Single();
+            Assert.Equal("TargetReceive", mine.functionName);
+            Assert.Equal(new object[] { ra.Session.UserId, ra.Session.Username, a.team, MatchChat.UnknownAvatar, "hi team", true }, mine.args);
+            Assert.Empty(Rpcs(cb));
+
+            EngineLoop.Run(1.1f);
+            ca.SendCommand(chat, "CmdSend", "gg", false);
+            Assert.Equal("RpcReceive", Rpcs(cb).Single().functionName);
+            Assert.Equal("gg", Rpcs(cb).Single().args[4]);
+
+            cb.Disconnect();
+            Assert.Equal(1, MatchChat.OnlineCount);
+        }
     }
 }

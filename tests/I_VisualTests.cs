@@ -369,7 +369,7 @@ public class I_VisualTests : EngineTest
         r.GetPropertyBlock(b);
         Assert.Equal(0.8f, b.GetFloat("_Opacity"), 2);
         // A cloaked runner casts none.
-        pc.GetComponentInChildren<SkinnedMeshRenderer>().enabled = false;
+        foreach (var body in pc.GetComponentsInChildren<SkinnedMeshRenderer>()) body.enabled = false;
         EngineLoop.Step();
         Assert.False(r.enabled);
     }

@@ -113,12 +113,12 @@ public sealed partial class Server : IDisposable, IAsyncDisposable
         NakamaPort = ports.Count > 1 ? ports[1] : ports[0];
     }
 
-    public void Dispose() => DisposeAsync().AsTask().GetAwaiter().GetResult();
+    // Run off the caller's synchronization context: the caller may be the game loop's thread, which blocks here.
+    public void Dispose() => Task.Run(() => DisposeAsync().AsTask()).GetAwaiter().GetResult();
 
     public async ValueTask DisposeAsync()
     {
-        // ConfigureAwait(false): Dispose blocks the caller, which may be the game loop's thread.
-        await App.StopAsync().ConfigureAwait(false);
-        await App.DisposeAsync().ConfigureAwait(false);
+        await App.StopAsync();
+        await App.DisposeAsync();
     }
 }

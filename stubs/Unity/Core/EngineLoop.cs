@@ -400,7 +400,7 @@ namespace UnityEngine
             {
                 if (Time.unscaledTime - start > timeoutSeconds && wall.Elapsed.TotalSeconds > Math.Min(timeoutSeconds, 5)) return false;
                 Step(dt);
-                if (s_context.Queue.IsEmpty && !cond()) Thread.Sleep(0);
+                if (s_context.Queue.IsEmpty) Thread.Sleep(0);
             }
             return true;
         }

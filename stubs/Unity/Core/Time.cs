@@ -45,9 +45,10 @@ namespace UnityEngine
         internal static void BeginFixed() { s_inFixed = true; s_fixedTime += fixedDeltaTime; s_fixedUnscaled += fixedDeltaTime; }
         internal static void EndFixed() { s_inFixed = false; }
         internal static void LevelLoaded() { s_levelLoad = s_time; }
+        // The clocks run on across a reset, as a process's clocks do: statics that remember a time stay valid.
         internal static void Reset()
         {
-            s_time = s_unscaled = s_fixedTime = s_dt = s_udt = s_fixedUnscaled = s_levelLoad = 0; s_frame = 0; s_timeScale = 1f; s_inFixed = false;
+            s_dt = s_udt = 0; s_timeScale = 1f; s_inFixed = false;
             fixedDeltaTime = 0.02f;
         }
     }

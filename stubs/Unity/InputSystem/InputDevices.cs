@@ -190,6 +190,7 @@ namespace UnityEngine.InputSystem
             rightTrigger = Add(new ButtonControl(), "rightTrigger");
             startButton = Add(new ButtonControl(), "start");
             selectButton = Add(new ButtonControl(), "select");
+            Add(new StickControl(), "dpad");   // the d-pad: up/down/left/right read off its two axes
         }
 
         public override void MakeCurrent() => current = this;

@@ -144,12 +144,12 @@ namespace UnityEngine.Purchasing
             s_armed[productId] = s_armed.TryGetValue(productId, out int n) ? n + 1 : 1;
         }
 
-        /// <summary>Forgets armed purchases and the store's unconfirmed orders, and disconnects.</summary>
+        /// <summary>Forgets armed purchases and the store's unconfirmed orders. The connection stays, as the game's
+        /// static store client (connected once per process) expects.</summary>
         public static void Reset()
         {
             s_armed.Clear();
             Unconfirmed.Clear();
-            State = ConnectionState.Disconnected;
         }
 
         internal static bool TakeArmed(string productId)
