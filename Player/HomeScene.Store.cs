@@ -123,12 +123,29 @@ public static partial class HomeScene
             Serialized.Set(item, "pointsText", Text("Points", row.transform));
             Serialized.Set(item, "tierLabel", Text("Tier", row.transform));
             Serialized.Set(item, "rankFormat", "#{0}");
+            // Blank placeholder art: six avatars, and a badge per tier (Noob, Pro, Legend, Titan).
+            Serialized.Set(item, "avatarImage", Ui("Avatar", row.transform).AddComponent<Image>());
+            Serialized.Set(item, "avatarIcons", Placeholders("Avatar", 6));
+            Serialized.Set(item, "tierBadge", Ui("TierBadge", row.transform).AddComponent<Image>());
+            Serialized.Set(item, "tierBadges", Placeholders("TierBadge", 4));
             var you = Ui("You", row.transform);
             Text("YouText", you.transform, "YOU");
             you.SetActive(false);
             Serialized.Set(item, "selfHighlight", you);
             return item;
         }
+    }
+
+    static List<Sprite> Placeholders(string name, int count)
+    {
+        var sprites = new List<Sprite>();
+        for (int i = 0; i < count; i++)
+        {
+            var sprite = Sprite.Create(new Texture2D(4, 4), new Rect(0, 0, 4, 4), new Vector2(0.5f, 0.5f));
+            sprite.name = name + i;
+            sprites.Add(sprite);
+        }
+        return sprites;
     }
 
     /// <summary>

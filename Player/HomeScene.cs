@@ -18,14 +18,15 @@ public static partial class HomeScene
         var config = Resources.Load<OnlineConfig>("OnlineConfig");
         NetworkRig.Build(config);
 
-        var ui = new GameObject("HomeUI");
-        ui.AddComponent<PanelRenderer>().visualTreeAsset = VisualTreeAsset.Load("Home");
-        var home = ui.AddComponent<HomeUI>();
-
+        // The films come first in the scene, so their players are live when the document first binds them.
         var loop = new RenderTexture(1920, 1080, 0) { name = "HomeLoop" };
         var film = BuildFilm(loop);
         var intro = new GameObject("HomeIntro").AddComponent<HomeIntro>();
         Serialized.Set(intro, "film", film);
+
+        var ui = new GameObject("HomeUI");
+        ui.AddComponent<PanelRenderer>().visualTreeAsset = VisualTreeAsset.Load("Home");
+        var home = ui.AddComponent<HomeUI>();
         Serialized.Set(home, "menuVideo", loop);
         Serialized.Set(home, "intro", intro);
         Serialized.Set(home, "stage", BuildStage());

@@ -53,8 +53,9 @@ public class RespawnPresentation : MonoBehaviour
     void Start()
     {
         _cp = Object.FindAnyObjectByType<BeaconCheckpoints>();
-        // Subscribes only for the local owner, so remote players never lock this client's input.
-        if (_cp != null && _pc != null && _pc.IsLocalOwner) _cp.Respawned += OnRespawned;
+        // Plays only for the local owner (checked at the respawn: ownership resolves in the first Update),
+        // so remote players never lock this client's input.
+        if (_cp != null && _pc != null) _cp.Respawned += OnRespawned;
     }
 
     void OnDestroy()
@@ -65,7 +66,7 @@ public class RespawnPresentation : MonoBehaviour
         RestoreInput();                  // never strand input if torn down mid-effect
     }
 
-    void OnRespawned(int _) { Play(gateInput: true); }
+    void OnRespawned(int _) { if (_pc.IsLocalOwner) Play(gateInput: true); }
 
     /// Run the shared presentation. gateInput=true suspends player input for the whole
     /// sequence so the body can't be steered while still invisible.

@@ -92,7 +92,7 @@ public class SettingScreen : UITKScreen
             _blocked.clicked += () =>
             {
                 UITKScreen screen = Router?.ScreenByName(BlockedPlayersScreenName);
-                if (screen != null) Router.ChangeScreen(screen);
+                if (screen != null) Router.ChangeScreen(screen, true);
             };
         _restore = root.Q<Button>("RestorePurchases");
         if (_restore != null) _restore.clicked += () => RestoreAsync();

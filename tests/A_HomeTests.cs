@@ -10,6 +10,7 @@ using UnityEngine.SceneManagement;
 using UnityEngine.UIElements;
 using Xunit;
 using Button = UnityEngine.UIElements.Button;
+using Object = UnityEngine.Object;
 
 public abstract class ATest : EngineTest
 {
@@ -39,6 +40,29 @@ public abstract class ATest : EngineTest
     {
         Assert.True(UIText.Click("Guest"));
         Until(() => LaravelSession.IsLoggedIn && Router.Current.ScreenName == "StartGame" && !Router.IsSwitching);
+    }
+
+    /// <summary>Quits and starts the game again: a fresh engine on the same data folder (PlayerPrefs kept).</summary>
+    protected void Restart()
+    {
+        PlayerPrefs.Save();
+        EngineLoop.Reset();
+        EngineLoop.Initialize();
+        var config = Backend.Config;
+        Resources.Registered["OnlineConfig"] = () => config;
+        Scenes.Install();
+    }
+
+    /// <summary>After a sign-in the landing chain puts up the daily login, then the new month's notice: both dismissed.</summary>
+    protected static void DismissLanding()
+    {
+        if (!EngineLoop.RunUntil(() => Home.Popups.Current?.PopupName == "DailyRewards" && Home.Popups.Current.IsShown, 5))
+            Assert.Fail($"DBG {Home.Popups.Current?.PopupName} {Router.Current?.ScreenName} {FreeJewelsService.DailyReady} {FreeJewelsService.Current != null} {typeof(FreeJewelsService).GetField("_inFlight", System.Reflection.BindingFlags.NonPublic|System.Reflection.BindingFlags.Static).GetValue(null) is System.Threading.Tasks.Task t ? t.Status.ToString() : "none"} {MonthlyChallengeStatus.Current != null} {typeof(MonthlyChallengeStatus).GetField("_refreshing", System.Reflection.BindingFlags.NonPublic|System.Reflection.BindingFlags.Static).GetValue(null) is System.Threading.Tasks.Task t2 ? t2.Status.ToString() : "none"} {ModerationService.IsBanned} {LoadingOverlay.Exists && LoadingOverlay.Instance.IsUp}");
+        Home.Popups.HideCurrent();
+        Until(() => Home.Popups.Current?.PopupName == "Message" && Home.Popups.Current.IsShown);
+        EngineLoop.Run(0.3f);
+        Assert.True(UIText.Click(Popup("Message"), "Secondary"));
+        Until(() => Home.Popups.Current == null);
     }
 
     protected static void Until(Func<bool> condition, float seconds = 5f) =>
@@ -149,7 +173,8 @@ public class A_HomeTests : ATest
         StartHome();
         SignInAsGuest();
         GlobalScript.CurrentGameMode = GameMode.TwoVsTwo;
-        MatchExit.Requeue();
+        MatchExit.Requeue();          // from the match's result screen: home, with a request for a new match
+        SceneManager.LoadScene("Home");
         Until(() => Router?.Current?.ScreenName == "Searching");
         Assert.Equal(GameMode.TwoVsTwo, GlobalScript.CurrentGameMode);
         Assert.False(MatchExit.TakePendingRequeue(out _));
@@ -169,5 +194,89 @@ public class A_HomeTests : ATest
         Assert.Equal(Me.NakamaCustomId, Backend.Server.State.NakamaUsers[NakamaConnection.Instance.UserId].CustomId);
         Assert.Equal(500, Wallet.Coins);
         Assert.Equal(Me.Username, LaravelSession.Username);
+    }
+
+    [Fact]
+    public void A6_HomeUI_ReactsToBanChangesMatchmakingErrorsAndLocale()
+    {
+        StartHome();
+        SignInAsGuest();
+        DismissLanding();
+        Backend.Server.State.BanAccount(Me.Id, "cheating", TimeSpan.FromHours(2));
+        Await(ModerationService.RefreshBanAsync());
+        Assert.Equal("Banned", Home.Popups.Current?.PopupName);
+        Assert.Equal("cheating", Text(Popup("Banned"), "Reason"));
+        Backend.Server.State.Unban(Me.Id);
+        Await(ModerationService.RefreshBanAsync());
+        Until(() => Home.Popups.Current == null);
+
+        Backend.Config.nakamaPort = 1;   // the game server is down
+        NetworkManager.singleton.GetComponent<MatchmakingService>().Queue(GameMode.OneVsOne);
+        Until(() => Home.Popups.Current?.PopupName == "Message");
+        Assert.True(Popup("Message").ClassListContains("popup--error"));
+        Assert.Equal(L10n.Get("common.server_unreachable"), Text(Popup("Message"), "Body"));
+
+        L10n.Select("ar");
+        Until(() => Root.languageDirection == LanguageDirection.RTL);
+        Assert.True(Root.Q(className: "jd-root").ClassListContains("lang--rtl"));
+    }
+
+    [Fact]
+    public void A7_HomeUI_LandingShowsDailyLoginThenTheMonthsChallengeNotice()
+    {
+        StartHome();
+        SignInAsGuest();
+        Until(() => Home.Popups.Current?.PopupName == "DailyRewards");
+        Home.Popups.HideCurrent();
+        Until(() => Home.Popups.Current?.PopupName == "Message" && Home.Popups.Current.IsShown);
+        var notice = Popup("Message");
+        Assert.Equal(L10n.Get("popup.challenge_new.title"), Text(notice, "Title"));
+        Assert.True(notice.ClassListContains("popup--update"));
+        EngineLoop.Run(0.3f);
+        Assert.True(UIText.Click(notice, "Primary"));
+        Until(() => Router.Current.ScreenName == "Challenges");
+        Assert.False(MonthlyChallengeStatus.IsNewsUnseen);
+    }
+
+    [Fact]
+    public void A8_HomeFilm_PlaysTheIntroThenLoopsAndATapSkipsIt()
+    {
+        StartBackend();
+        SceneManager.LoadScene("Home");
+        EngineLoop.Run(0.2f);
+        var film = Object.FindFirstObjectByType<HomeFilm>();
+        var intro = GameObject.Find("IntroPlayer").GetComponent<UnityEngine.Video.VideoPlayer>();
+        var loop = GameObject.Find("LoopPlayer").GetComponent<UnityEngine.Video.VideoPlayer>();
+        // A fresh session opens on the intro, holding the menu out of sight; its soundtrack is silent.
+        Assert.True(film.IsIntroPlaying && intro.isPlaying);
+        Assert.EndsWith("Home_Start.mp4", intro.url);
+        Assert.True(Root.ClassListContains("home--intro"));
+        Assert.False(UIText.Click("Guest"));
+        Assert.Equal(0f, intro.GetDirectAudioVolume(0));
+        int finished = 0;
+        film.IntroFinished += () => finished++;
+        Until(() => !film.IsIntroPlaying);             // the one-second placeholder film ends by itself
+        Assert.Equal(1, finished);
+        Assert.False(Root.ClassListContains("home--intro"));
+        Assert.Same(loop.targetTexture, Root.Q("Video").style.backgroundImage.value.renderTexture);
+        EngineLoop.Run(0.1f);
+        Assert.True(loop.isPlaying && loop.isLooping && !intro.isPlaying);
+        Assert.False(film.WantsIntro);
+
+        film.PlayIntro();
+        EngineLoop.Run(0.1f);
+        Assert.True(UIText.Click(Root.Q("Video")));     // a tap skips
+        Assert.Equal(2, finished);
+        Assert.False(film.IsIntroPlaying);
+        film.Pause();
+        Assert.False(loop.isPlaying);
+        film.Resume();
+        Assert.True(loop.isPlaying);
+
+        // Seen once this session: the next visit plays the loop alone.
+        SceneManager.LoadScene("Home");
+        EngineLoop.Run(0.1f);
+        Assert.False(Object.FindFirstObjectByType<HomeFilm>().IsIntroPlaying);
+        Assert.False(Root.ClassListContains("home--intro"));
     }
 }

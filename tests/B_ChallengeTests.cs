@@ -274,4 +274,210 @@ public class B_ChallengeTests : BTest
         Assert.Null(ChallengeAreas.Find("Drifting_Rocks"));
         Assert.Null(ChallengeAreas.Find(null));
     }
+
+    // A ring island as the map holds it: the platform over its island (a floor and, when asked, a coin to collect)
+    // and, beside it, its visual controller with the meshes and materials its setup assigns.
+    static (TimedChallengePlatform, ChallengeVisualController) RingIsland(Vector3 at, bool coin, float seconds = 2f)
+    {
+        using (EngineLoop.Batch())
+        {
+            var go = new GameObject("RingIsland");
+            go.transform.position = at;
+            var island = new GameObject("Island").transform;
+            island.SetParent(go.transform, false);
+            var floor = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            floor.transform.SetParent(island, false);
+            floor.transform.localScale = new Vector3(10f, 1f, 10f);
+            if (coin)
+            {
+                var c = new GameObject("Coin");
+                c.transform.SetParent(island, false);
+                c.transform.localPosition = new Vector3(2f, 1f, 0f);
+                c.AddComponent<SphereCollider>().isTrigger = true;
+                c.AddComponent<MapCoin>();
+            }
+            var platform = go.AddComponent<TimedChallengePlatform>();
+            platform.islandRoot = island;
+            platform.boundaryRadius = 6f;
+            platform.autoActivate = false;
+            platform.challengeDuration = seconds;
+            platform.fallDuration = 0.3f; platform.fadeStart = 0.1f; platform.fadeOutDuration = 0.1f; platform.fadeInDuration = 0.1f; platform.resetDelay = 0.2f;
+            var fx = go.AddComponent<ChallengeVisualController>();
+            var lit = Shader.Find("Universal Render Pipeline/Lit");
+            fx.ringMesh = new Mesh(); fx.discMesh = new Mesh(); fx.leafMesh = new Mesh();
+            fx.ringMaterial = new Material(lit); fx.discMaterial = new Material(lit); fx.sparkMaterial = new Material(lit); fx.leafMaterial = new Material(lit);
+            return (platform, fx);
+        }
+    }
+
+    static Color RingColor(ChallengeVisualController fx) =>
+        fx.transform.Find("~ChallengeVisuals/Ring").GetComponent<MeshRenderer>().material.GetColor("_BaseColor");
+
+    static bool Emitting(ChallengeVisualController fx, string path) =>
+        fx.transform.Find("~ChallengeVisuals/" + path).GetComponent<ParticleSystem>().isEmitting;
+
+    [Fact]
+    public void B28_ChallengeVisualController_PlaysActivateUrgencyAndFailOnItsPlatform()
+    {
+        var (platform, fx) = RingIsland(Vector3.zero, coin: true);
+        EngineLoop.Step();
+        var visuals = fx.transform.Find("~ChallengeVisuals").gameObject;
+        Assert.Equal(ChallengeVisualController.VisualState.Inactive, fx.State);
+        Assert.False(visuals.activeSelf);
+
+        platform.Activate();
+        EngineLoop.Step();
+        Assert.Equal(ChallengeVisualController.VisualState.Activating, fx.State);
+        Assert.True(visuals.activeSelf && Emitting(fx, "RisingMotes") && !Emitting(fx, "EdgeSparks"));
+        Until(() => fx.State == ChallengeVisualController.VisualState.Active);
+        Assert.True(Emitting(fx, "EdgeSparks") && Emitting(fx, "Orbit_0/Leaves"));
+        float calm = RingColor(fx).r;
+        Assert.InRange(RingColor(fx).a, 0.7f, 1f);
+
+        // The last second: the ring turns to the edge colour.
+        Until(() => platform.TimeRemaining < 0.4f);
+        EngineLoop.Step();
+        Assert.True(RingColor(fx).r < calm - 0.3f);
+
+        Until(() => fx.State == ChallengeVisualController.VisualState.Failing);
+        Assert.False(Emitting(fx, "EdgeSparks") || Emitting(fx, "RisingMotes"));
+        Until(() => fx.State == ChallengeVisualController.VisualState.Failed);
+        Assert.Equal(0f, RingColor(fx).a);
+        Until(() => platform.State == TimedChallengePlatform.ChallengeState.Inactive);
+        EngineLoop.Step();
+        Assert.Equal(ChallengeVisualController.VisualState.Inactive, fx.State);
+        Assert.False(visuals.activeSelf);
+    }
+
+    [Fact]
+    public void B28_ChallengeVisualController_CompletesAndIgnoresOtherPlatforms()
+    {
+        var (a, fxA) = RingIsland(Vector3.zero, coin: false);
+        var (_, fxB) = RingIsland(new Vector3(50f, 0f, 0f), coin: false);
+        EngineLoop.Step();
+        a.Activate();
+        EngineLoop.Step();
+        // No coin to collect: cleared on the first live frame, which cuts the activation short.
+        Until(() => fxA.State == ChallengeVisualController.VisualState.Completing);
+        Assert.Equal(TimedChallengePlatform.ChallengeState.Completed, a.State);
+        Until(() => fxA.State == ChallengeVisualController.VisualState.Completed);
+        Assert.False(fxA.transform.Find("~ChallengeVisuals").gameObject.activeSelf);
+        Assert.False(Emitting(fxA, "Orbit_1/Leaves"));
+        Assert.Equal(ChallengeVisualController.VisualState.Inactive, fxB.State);
+    }
+
+    /// <summary>A rival on another device queueing for the same 1v1 over its own Nakama socket.</summary>
+    Nakama.ISocket QueueRival()
+    {
+        return Wait(System.Threading.Tasks.Task.Run(async () =>
+        {
+            var client = new Nakama.Client("http", "127.0.0.1", Backend.Config.nakamaPort, Backend.Config.nakamaServerKey);
+            var socket = Nakama.Socket.From(client);
+            socket.ReceivedMatchmakerMatched += m => _ = socket.JoinMatchAsync(m);
+            await socket.ConnectAsync(await client.AuthenticateDeviceAsync(Guid.NewGuid().ToString()));
+            await socket.AddMatchmakerAsync("+properties.mode:1v1 +properties.queue:random", 2, 2,
+                new System.Collections.Generic.Dictionary<string, string> { ["mode"] = "1v1", ["queue"] = "random" },
+                new System.Collections.Generic.Dictionary<string, double> { ["mmr"] = 1000, ["tier_rank"] = 0 });
+            return socket;
+        }));
+    }
+
+    [Fact]
+    public void B26_MonthlyChallengeRun_TracksStartAndFinishInALiveMatchAndQueuesTheFinish()
+    {
+        StartHome();
+        Backend.Config.matchIntroSeconds = 30f;
+        Open("Modes", "ModeSelection");
+        Click("OneVsOne");
+        var mm = Mirror.NetworkManager.singleton.GetComponent<MatchmakingService>();
+        Until(() => mm.Current == MatchmakingService.State.Searching);
+        var rival = QueueRival();
+        Until(() => mm.Current == MatchmakingService.State.Launching);
+        var assignment = mm.Assignment;
+
+        // The game server for this ticket runs in this process: the client joins it as its host, and once the
+        // ticket is accepted the server brings it into the match map, as a dedicated server does.
+        var manager = Mirror.NetworkManager.singleton;
+        ((MirrorTicketAuthenticator)manager.authenticator).SetClientCredentials(assignment.ticket, NakamaConnection.Instance.UserId);
+        manager.onlineScene = "";
+        manager.autoCreatePlayer = false;
+        manager.StartHost();
+        Until(() => mm.Current == MatchmakingService.State.InGame);
+        manager.autoCreatePlayer = true;
+        manager.ServerChangeScene(NetworkRig.MatchSceneName);
+        Until(() => MatchSession.Player != null, 10f);
+        Until(() => MonthlyChallengeRun.State == ChallengeRunState.Waiting, 10f);
+        var area = MonthlyChallengeRun.Area;
+        Assert.Equal(MonthlyChallengeStatus.Current.Challenge.Key, area.Key);
+        // The map's islands under the two markers.
+        foreach (var at in new[] { area.StartMarker, area.FinishMarker })
+        {
+            var island = new GameObject("Island").AddComponent<BoxCollider>();
+            island.size = new Vector3(6f, 1f, 6f);
+            island.transform.position = at + Vector3.down;
+        }
+        Assert.Equal(area.StartMarker, MonthlyChallengeRun.MarkerTarget);
+
+        MatchSession.Player.Motor.SetPosition(area.StartMarker);
+        Until(() => MonthlyChallengeRun.State == ChallengeRunState.Started, 3f);
+        Assert.Equal(area.FinishMarker, MonthlyChallengeRun.MarkerTarget);
+        MatchSession.Player.Motor.SetPosition(area.FinishMarker);
+        Until(() => MonthlyChallengeRun.State == ChallengeRunState.Completed, 3f);
+        Assert.True(MonthlyChallengeRun.JustCompleted);
+        Assert.True(MonthlyChallengeStatus.HasQueuedCompletion(MonthKey));
+
+        // The next refresh hands the finish to the server, which checks the match was played.
+        Wait(MonthlyChallengeStatus.RefreshAsync());
+        Assert.Equal(assignment.matchId, Progress().CompletedMatchId);
+        Assert.True(MonthlyChallengeStatus.CompletedThisMonth);
+        Assert.False(MonthlyChallengeStatus.HasQueuedCompletion(MonthKey));
+        rival.CloseAsync();
+    }
+
+    [Fact]
+    public void B26_MonthlyChallengeStatus_QueuedFinishWaitsForItsMatchAndRefusedOnesAreDropped()
+    {
+        StartHome();
+        string key = Wait(MonthlyChallengeService.FetchAsync()).Data.Challenge.Key;
+        // Finished before the server heard of the match: kept (once only) and sent again.
+        MonthlyChallengeStatus.QueueCompletion("m-late", MonthKey, key);
+        MonthlyChallengeStatus.QueueCompletion("m-late", MonthKey, key);
+        Wait(MonthlyChallengeStatus.RefreshAsync());
+        Assert.True(MonthlyChallengeStatus.HasQueuedCompletion(MonthKey));
+        Assert.False(MonthlyChallengeStatus.CompletedThisMonth);
+        Backend.Server.State.Matches["m-late"] = new Backend.MatchRecord { Id = "m-late", Assigned = true, Seats = { new Backend.MatchSeat { AccountId = Me.Id } } };
+        Wait(MonthlyChallengeStatus.RefreshAsync());
+        Assert.True(MonthlyChallengeStatus.CompletedThisMonth);
+        Assert.False(MonthlyChallengeStatus.HasQueuedCompletion(MonthKey));
+
+        // A match the server never knows is given up after three tries; another month's track at once.
+        Me.Months.Clear();
+        MonthlyChallengeStatus.QueueCompletion("m-ghost", MonthKey, key);
+        for (int i = 0; i < 2; i++) Wait(MonthlyChallengeStatus.RefreshAsync());
+        Assert.True(MonthlyChallengeStatus.HasQueuedCompletion(MonthKey));
+        Wait(MonthlyChallengeStatus.RefreshAsync());
+        Assert.False(MonthlyChallengeStatus.HasQueuedCompletion(MonthKey));
+        MonthlyChallengeStatus.QueueCompletion("m-late", MonthKey, "beanstalk_x");
+        Wait(MonthlyChallengeStatus.RefreshAsync());
+        Assert.False(MonthlyChallengeStatus.HasQueuedCompletion(MonthKey));
+        Assert.False(MonthlyChallengeStatus.CompletedThisMonth);
+    }
+
+    [Fact]
+    public void B26_MonthlyChallengeRun_StaysInactiveInSoloPractice()
+    {
+        StartHome();
+        Wait(MonthlyChallengeStatus.RefreshAsync());
+        Click("SoloPractice");
+        Until(() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == "Map_2" && MatchSession.Player != null);
+        var area = ChallengeAreas.Find(MonthlyChallengeStatus.Current.Challenge.Key);
+        var island = new GameObject("Island").AddComponent<BoxCollider>();
+        island.size = new Vector3(6f, 1f, 6f);
+        island.transform.position = area.StartMarker + Vector3.down;
+        MatchSession.Player.Motor.SetPosition(area.StartMarker);
+        EngineLoop.Run(1f);
+        Assert.Equal(ChallengeRunState.Inactive, MonthlyChallengeRun.State);
+        Assert.Null(MonthlyChallengeRun.MarkerTarget);
+        Assert.False(MonthlyChallengeRun.Active);
+    }
 }

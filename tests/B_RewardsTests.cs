@@ -181,4 +181,75 @@ public class B_RewardsTests : BTest2
         Assert.True(FreeJewelsService.DailyReady);
         Assert.Equal(0, FreeJewelsService.Current.Ads.Watched);
     }
+
+    string Today => Backend.Server.State.Now.Date.AddDays(Me.DayOffset).ToString("yyyy-MM-dd");
+
+    [Fact]
+    public void B17_DailyRewardsPopup_AClaimAlreadyTakenElsewhereIsRefusedAndRedrawn()
+    {
+        StartHome();
+        Until(() => Popup?.PopupName == "DailyRewards" && UIText.Find(Popup.Root, "Claim") != null);
+        var root = Popup.Root;
+        long jewels = Me.Diamonds;
+        lock (Backend.Server.State.Sync) { Me.LastDailyDay = Today; Me.StreakDay = 1; Me.Streak = 1; }
+        Press("Claim");
+        Until(() => Text(root, "Status") == "Today's reward is already claimed." && !Hidden(root.Q("Status")));
+        Until(() => UIText.Find(root, "Claim") == null && Cards(root, "dr-card__foot").First() == "CLAIMED");
+        Assert.Equal(jewels, Me.Diamonds);
+    }
+
+    [Fact]
+    public void B18_FreeJewelsPopup_UnfinishedAdsPayNothingAndTheLadderSaysWhenAdsAreOffOrDone()
+    {
+        var root = OpenFreeJewels();
+        long jewels = Me.Diamonds;
+        Press(root.Q<Button>(className: "fj-row__watch"));
+        RewardedAds.Close();
+        Until(() => Text(root, "Status") == "Watch the whole ad to earn the jewels.");
+        EngineLoop.Run(0.2f);
+        Assert.Equal((jewels, 0), (Me.Diamonds, Me.AdsWatched));
+        Assert.True(root.Q<Button>(className: "fj-row__watch").enabledSelf);
+
+        // Reopened on a dropped snapshot: drawn from the cached one, a stale info line would stay up.
+        void Reopen()
+        {
+            Press("NoThanks");
+            Until(() => Popup == null);
+            FreeJewelsService.Invalidate();
+            Home.Popups.Show("FreeJewels");
+        }
+        Backend.Server.State.Settings.AdsEnabled = false;
+        Reopen();
+        Until(() => Text(root, "Status") == "Ads are not available right now.");
+        Assert.Equal(new[] { "locked", "locked", "locked" }, Rows(root));
+        Assert.Null(root.Q<Button>(className: "fj-row__watch"));
+
+        Backend.Server.State.Settings.AdsEnabled = true;
+        lock (Backend.Server.State.Sync) { Me.AdsDay = Today; Me.AdsWatched = 9; }
+        Reopen();
+        Until(() => Text(root, "Status") == "All ads watched today. Come back tomorrow!");
+        Assert.Equal(new[] { "done", "done", "done" }, Rows(root));
+        Assert.Equal(("Round 3 of 3", true), (Text(root, "RoundsNote"), Hidden(root.Q("RoundsNote"))));
+        Assert.Equal("Watched today: 9/9", Text(root, "Today"));
+    }
+
+    [Fact]
+    public void B19_FreeJewelsPopup_RefusesOwnUnknownAndBlankCodes()
+    {
+        var root = OpenFreeJewels();
+        Until(() => Text(root, "Code") == Me.AccountCode);
+        UIText.Type(root, "CodeField", Me.AccountCode);
+        Press("Apply");
+        Until(() => Text(root, "Status") == "You cannot use your own code.");
+        UIText.Type(root, "CodeField", "NOSUCHCODE");
+        Press("Apply");
+        Until(() => Text(root, "Status") == "That code does not exist.");
+        // A blank code is not sent: the last message stays.
+        UIText.Type(root, "CodeField", "   ");
+        Press("Apply");
+        EngineLoop.Run(0.2f);
+        Assert.Equal("That code does not exist.", Text(root, "Status"));
+        Assert.Null(Me.InvitedBy);
+        Assert.False(Hidden(root.Q("Enter")));
+    }
 }

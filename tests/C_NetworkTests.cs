@@ -546,7 +546,7 @@ public class C_NetworkTests : EngineTest
         Assert.Equal(7777, found.uri.Port);
         var list = lan.transform.Find("LanPanel/LanServers");
         Assert.Equal(1, list.childCount);
-        Assert.Equal("127.0.0.1", list.GetChild(0).GetComponentInChildren<TMPro.TMP_Text>().text);
+        Assert.Equal("127.0.0.1", list.GetChild(0).GetComponentInChildren<TMPro.TMP_Text>(true).text);   // the panel hides once the host's runner joins
         Assert.True(updates >= 2);
     }
 

@@ -483,7 +483,7 @@ public class E_PlayerTests2 : EngineTest
         Assert.True(UIText.Click(row));
         Assert.Equal(1, taps);
         Down(row, 1, 100, 100);                                        // up within 14 px: a tap
-        row.SendEvent(new PointerUpEvent { target = row, pointerId = 1, position = new Vector3(110, 110) });
+        row.SendEvent(new PointerUpEvent { target = row, pointerId = 1, position = new Vector3(108, 108) });
         Assert.Equal(2, taps);
         Down(row, 1, 100, 100);                                        // a scroll drag is not
         row.SendEvent(new PointerUpEvent { target = row, pointerId = 1, position = new Vector3(100, 115) });
@@ -501,15 +501,15 @@ public class E_PlayerTests2 : EngineTest
 
     // ---------------------------------------------------------------- E52-E53: the jump-arc guide
 
-    // A route 4.5 m up along +z over blocks (top heights): a step up, a gap, a drop, a jump pad in a
-    // gap, a 1 m crack, and a wall too tall to jump; the void below is 20 m down.
+    // A route 4.5 m up along +z over blocks (top heights): a step up, a gap, a drop, a jump pad low in a
+    // gap, a 0.5 m crack, and a wall too tall to jump; the void below is 20 m down.
     static BuddyPath JumpCourse()
     {
         LevelRig.Ground(new Vector3(0, -20, 40), new Vector3(40, 1, 120), "Void");
         void Block(float z0, float z1, float top) => LevelRig.Ground(new Vector3(0, top, (z0 + z1) / 2), new Vector3(6, 1, z1 - z0), $"Block {z0}");
-        Block(-4, 10, 1f); Block(10, 18, 2.5f); Block(21, 28, 2.5f); Block(28, 34, 0.8f);
-        Block(40, 50, 0.8f); Block(51, 60, 0.8f); Block(60, 70, 4.3f);
-        LevelRig.Build<JumpPad>("Pad", new Vector3(0, 0.3f, 37), p => { var b = p.GetComponent<BoxCollider>(); b.size = new Vector3(2, 1, 2); b.isTrigger = true; }, typeof(BoxCollider));
+        Block(-4, 10.25f, 1f); Block(10.25f, 18.25f, 2.5f); Block(21.25f, 28.25f, 2.5f); Block(28.25f, 34.25f, 0.8f);
+        Block(40.25f, 50.25f, 0.8f); Block(50.75f, 60.25f, 0.8f); Block(60.25f, 70, 4.3f);
+        LevelRig.Build<JumpPad>("Pad", new Vector3(0, -0.5f, 37.25f), p => { var b = p.GetComponent<BoxCollider>(); b.size = new Vector3(2, 1, 2); b.isTrigger = true; }, typeof(BoxCollider));
         var path = new GameObject("Route").AddComponent<BuddyPath>();
         foreach (float z in new[] { 0f, 35f, 70f })
         {
@@ -528,7 +528,7 @@ public class E_PlayerTests2 : EngineTest
         var jumps = guide.JumpsOn(path);
         Assert.Same(jumps, guide.JumpsOn(path));                       // found once, cached
         var summary = jumps.Select(j => (j.s0, j.s1, j.bounce)).ToList();
-        Assert.Equal(new[] { (9.5f, 10f, false), (17.5f, 21f, false), (27.5f, 28f, false), (33.5f, 37f, false), (37f, 40f, true) }, summary);
+        Assert.Equal(new[] { (10f, 10.5f, false), (18f, 21.5f, false), (28f, 28.5f, false), (34f, 37f, false), (37f, 40.5f, true) }, summary);
         var step = jumps[0];
         Assert.Equal(1f, step.from.y, 2);
         Assert.Equal(2.5f, step.to.y, 2);
@@ -566,14 +566,16 @@ public class E_PlayerTests2 : EngineTest
         var path = JumpCourse();
         var guide = new GameObject("JumpArcs").AddComponent<JumpArcGuide>();
         var pip = Buddy();
+        EngineLoop.Step();                                             // the jumps are found before the runner comes
         PlayerPrefab.BuildCameraRig();
-        var pc = PlayerPrefab.SpawnOffline(new Vector3(0, 1, 2));
+        var pc = PlayerPrefab.SpawnOffline(new Vector3(0, 1, 5));
         Assert.True(EngineLoop.RunUntil(() => pip.CurrentState == BuddyGuide.State.Lead && guide.Showing == 2, 3f));
         var jumps = guide.JumpsOn(path);
         var lines = Enumerable.Range(0, 4).Select(i => guide.transform.Find("Arc" + i).GetComponent<LineRenderer>()).ToArray();
         var shown = lines.Where(l => l.enabled).ToList();
-        Assert.Equal(2, shown.Count);                                  // the step and the gap, within 14 m
-        Assert.Equal(new[] { jumps[0].to, jumps[1].to }, shown.Select(l => l.GetPosition(l.positionCount - 1) - Vector3.up * 0.15f).OrderBy(v => v.z));
+        Assert.Equal(2, shown.Count);                                  // the step and the gap, within 14 m; not the drop
+        List<Vector3> Ends() => lines.Where(l => l.enabled).Select(l => l.GetPosition(l.positionCount - 1) - Vector3.up * 0.15f).OrderBy(v => v.z).ToList();
+        Assert.True(Near(jumps[0].to, Ends()[0]) && Near(jumps[1].to, Ends()[1]));
         EngineLoop.Run(0.3f);
         Assert.Equal(1f, shown[0].startColor.a, 2);                    // faded in over 0.25 s
         Assert.Equal(new Color(0.25f, 0.85f, 1f, 1f), shown[0].startColor);
@@ -583,9 +585,12 @@ public class E_PlayerTests2 : EngineTest
         Assert.Equal(1f, block.GetFloat("_Alpha"), 2);
         Assert.True(ring.enabled);
 
-        pc.Motor.SetPosition(new Vector3(0, 2.5f, 24));                // on past the first two
-        Assert.True(EngineLoop.RunUntil(() => lines.Count(l => l.enabled && l.startColor.a > 0.99f) == 2
-            && lines.Any(l => l.enabled && l.startColor == new Color(1f, 0.62f, 0.18f, 1f)), 3f));   // the bounce, in orange
-        Assert.Equal(2, lines.Count(l => l.enabled));
+        pc.Motor.SetPosition(new Vector3(0, 0.85f, 30));               // on past the step, the gap and the drop:
+        Assert.True(EngineLoop.RunUntil(() => Ends().Count == 2 && Near(jumps[3].to, Ends()[0]) && Near(jumps[4].to, Ends()[1])
+            && lines.All(l => !l.enabled || l.startColor.a > 0.99f), 3f));   // onto the pad, and the bounce off it
+        Assert.Contains(lines, l => l.enabled && l.startColor == new Color(1f, 0.62f, 0.18f, 1f));   // the bounce in orange
+        pc.Motor.SetPosition(new Vector3(0, 0.85f, 55));               // nothing left ahead
+        Assert.True(EngineLoop.RunUntil(() => guide.Showing == 0, 2f));
+        Assert.DoesNotContain(lines, l => l.enabled);
     }
 }

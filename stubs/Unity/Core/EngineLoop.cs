@@ -408,6 +408,9 @@ namespace UnityEngine
         /// <summary>Destroys every object and clears all engine state (tests call it between cases).</summary>
         public static void Reset()
         {
+            // Work already handed to the main thread (a finished request's continuation, and what it hands on) runs
+            // first: dropped, it would leave a static's pending task unfinished for good in the process.
+            for (int i = 0; i < 8 && !s_context.Queue.IsEmpty; i++) s_context.Pump();
             foreach (var go in s_objects.ToArray()) if (!go._destroyed && go.transform._parent == null) DestroyNow(go);
             s_objects.Clear(); s_assets.Clear(); s_live.Clear(); s_pendingStart.Clear(); s_destroyQueue.Clear();
             s_coroutines.Clear(); s_invokes.Clear(); s_batchDirty.Clear(); s_batch = 0; s_prefabDepth = 0;
@@ -416,6 +419,7 @@ namespace UnityEngine
             SceneManager.Reset();
             PlayerPrefs.ResetInMemory();
             Resources.Reset();
+            RuntimeInit.Reset();
             ResetHooks?.Invoke();
         }
     }

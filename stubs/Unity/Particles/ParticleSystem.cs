@@ -91,7 +91,7 @@ namespace UnityEngine
         int _cycle;
         bool[] _burstFired = new bool[0];
         int[] _burstCycles = new int[0];
-        Vector3 _lastPos; bool _hasLastPos;
+        Vector3 _lastPos; bool _hasLastPos, _prewarmDue;
         System.Random _rng;
 
         public bool useAutoRandomSeed = true;
@@ -137,7 +137,7 @@ namespace UnityEngine
             if (!_playing) { _time = 0f; _cycle = 0; ResetBursts(); }
             _playing = true; _emitting = true; _hasLastPos = false;
             Hook();
-            if (_main.prewarm && _main.loop) for (float t = 0f; t < _main.duration; t += 1f / 30f) Advance(1f / 30f);
+            _prewarmDue = true;   // at the system's first update, as Unity does, so settings made after Play count
         }
 
         public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
@@ -329,6 +329,12 @@ namespace UnityEngine
             {
                 if (ps == null) { s_live.Remove(ps); continue; }
                 if (ps._paused || !ps.gameObject.activeInHierarchy) continue;
+                if (ps._prewarmDue)
+                {
+                    ps._prewarmDue = false;
+                    if (ps._main.prewarm && ps._main.loop && ps._playing)
+                        for (float t = 0f; t < ps._main.duration; t += 1f / 30f) ps.Advance(1f / 30f);
+                }
                 ps.Advance((ps._main.useUnscaledTime ? Time.unscaledDeltaTime : Time.deltaTime) * ps._main.simulationSpeed);
                 if (!ps._playing && ps._particles.Count == 0) s_live.Remove(ps);
             }

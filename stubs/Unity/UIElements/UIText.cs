@@ -15,6 +15,15 @@ namespace UnityEngine.UIElements
         /// <summary>The roots of the live panels, back to front.</summary>
         public static IReadOnlyList<VisualElement> Roots => Panel.Ordered().Select(p => p.visualTree).ToList();
 
+        /// <summary>What the element's generateVisualContent painted at its last repaint: the vertices of its meshes
+        /// (element-local positions and tints), in the order written; empty when it has not painted.</summary>
+        public static IReadOnlyList<Vertex> Painted(VisualElement e)
+            => e?.LastPaint == null ? Array.Empty<Vertex>() : e.LastPaint.Meshes.SelectMany(m => m.Vertices).ToArray();
+
+        /// <summary>What the element's painter2D recorded at its last repaint (path and stroke/fill operations, in order).</summary>
+        public static IReadOnlyList<string> PaintOps(VisualElement e)
+            => e?.LastPaint == null ? Array.Empty<string>() : e.LastPaint.painter2D.Ops.ToArray();
+
         /// <summary>Every live panel's dump, back to front.</summary>
         public static string Dump()
         {
