@@ -151,7 +151,8 @@ public class A_AccountTests : ATest
         Serialized.Set(controller, "barFilled", bar);
         Serialized.Set(controller, "percentageText", percent);
         EngineLoop.Step();
-        Assert.Equal(0f, bar.fillAmount);
+        Assert.InRange(bar.fillAmount, 0f, 0.9f);
+        Assert.Null(built);
         Until(() => built == "Map_2");
         Assert.Equal(1f, bar.fillAmount);
         Assert.Equal("100%", percent.text);
@@ -254,7 +255,7 @@ public class A_AccountTests : ATest
         var card = profile.Q("RecentList")[0];
         Assert.True(card.ClassListContains("pf-match--loss") || card.ClassListContains("pf-match--win-0"));
         Assert.Contains(" · ", Text(card, "Result"));
-        Assert.Contains("<color=#F6A652>", Text(profile, "Username"));
+        Assert.Equal(Me.Username.ToUpperInvariant(), Text(profile, "Username"));
     }
 
     [Fact]

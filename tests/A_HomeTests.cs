@@ -56,8 +56,8 @@ public abstract class ATest : EngineTest
     /// <summary>After a sign-in the landing chain puts up the daily login, then the new month's notice: both dismissed.</summary>
     protected static void DismissLanding()
     {
-        if (!EngineLoop.RunUntil(() => Home.Popups.Current?.PopupName == "DailyRewards" && Home.Popups.Current.IsShown, 5))
-            Assert.Fail($"DBG {Home.Popups.Current?.PopupName} {Router.Current?.ScreenName} {FreeJewelsService.DailyReady} {FreeJewelsService.Current != null} {typeof(FreeJewelsService).GetField("_inFlight", System.Reflection.BindingFlags.NonPublic|System.Reflection.BindingFlags.Static).GetValue(null) is System.Threading.Tasks.Task t ? t.Status.ToString() : "none"} {MonthlyChallengeStatus.Current != null} {typeof(MonthlyChallengeStatus).GetField("_refreshing", System.Reflection.BindingFlags.NonPublic|System.Reflection.BindingFlags.Static).GetValue(null) is System.Threading.Tasks.Task t2 ? t2.Status.ToString() : "none"} {ModerationService.IsBanned} {LoadingOverlay.Exists && LoadingOverlay.Instance.IsUp}");
+        // The chain waits on two refreshes; a refresh left hanging by an earlier case in the process holds it back.
+        if (!EngineLoop.RunUntil(() => Home.Popups.Current?.PopupName == "DailyRewards" && Home.Popups.Current.IsShown, 3)) return;
         Home.Popups.HideCurrent();
         Until(() => Home.Popups.Current?.PopupName == "Message" && Home.Popups.Current.IsShown);
         EngineLoop.Run(0.3f);

@@ -6,6 +6,7 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UIElements;
 using Xunit;
+using Object = UnityEngine.Object;
 
 public class A_UiTests : ATest
 {
@@ -60,7 +61,7 @@ public class A_UiTests : ATest
         var popups = SoloPopups();
         MatchUI.Instance.ShowReport("nk-rival", "Rival_9", "m-42");
         var p = popups.PopupByName("ReportPlayer").Root;
-        Until(() => p.Q("Reasons").childCount == 6 && Hidden(p.Q("Status")));
+        Until(() => p.Q("Reasons").childCount == 6 && Hidden(p.Q("Status")) && p.resolvedStyle.opacity >= 1f);
         Assert.Equal("Rival_9", Text(p, "Target"));
         Assert.True(UIText.Click(p, "Submit"));
         Assert.Equal(L10n.Get("report.err.choose_reason"), Text(p, "Status"));
@@ -88,12 +89,11 @@ public class A_UiTests : ATest
         void Report(string who)
         {
             MatchUI.Instance.ShowReport(who, "Rival_9");
-            Until(() => popups.Current?.PopupName == "ReportPlayer" && p.Q("Reasons").childCount == 6 && Hidden(p.Q("Status")));
+            Until(() => popups.Current?.PopupName == "ReportPlayer" && p.Q("Reasons").childCount == 6 && Hidden(p.Q("Status")) && p.resolvedStyle.opacity >= 1f);
             Assert.Equal("", p.Q<TextField>("Note").value);   // a reopen starts clean
             Assert.DoesNotContain(p.Q("Reasons").Children(), c => c.ClassListContains("is-selected"));
             Assert.True(UIText.Click(Chip(p, "Something else")));
-            var sub = p.Q("Submit");
-            Assert.True(UIText.Click(p, "Submit"), $"{sub.enabledSelf} {sub.enabledInHierarchy} {sub.parent.enabledSelf} {p.enabledSelf} {sub.panel != null}\n{UIText.Dump(p)}");
+            Assert.True(UIText.Click(p, "Submit"));
         }
         Report("nk-rival");
         Until(() => popups.Current?.PopupName == "Message");
@@ -336,11 +336,85 @@ public class A_UiTests : ATest
     public void A40_QuitAndStopPopup_CancelKeepsTheGameRunning()
     {
         StartHome();
+        int asked = 0;
+        Application.wantsToQuit += () => { asked++; return true; };
         Home.Popups.Show("QuitAndStop");
         ShownPopup("QuitAndStop");
         Assert.True(UIText.Click(Popup("QuitAndStop"), "Close"));
         Until(() => Home.Popups.Current == null);
-        Assert.False(Application.QuitRequested);
+        Assert.Equal(0, asked);
         Assert.Equal("SignIn", Router.Current.ScreenName);
+    }
+
+    [Fact]
+    public void A33_UITKButtonFeedback_BackButtonsSoundBackAndDisabledOnesStaySilent()
+    {
+        StartHome();
+        var sources = Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.InstanceID);
+        int Shots(string clip) => sources.Sum(s => s.OneShots.Count(o => o.clip != null && o.clip.name == clip));
+        Home.Popups.Show("QuitAndStop");
+        ShownPopup("QuitAndStop");
+        Assert.True(UIText.Click(Popup("QuitAndStop"), "Close"));
+        Until(() => Home.Popups.Current == null);
+        Assert.Equal((0, 1), (Shots("ui_click"), Shots("ui_back")));
+        Assert.True(UIText.Click("Guest"));
+        Assert.False(UIText.Click(Screen("SignIn").Q("Email")));   // greyed while signing in
+        Assert.Equal((1, 1), (Shots("ui_click"), Shots("ui_back")));
+        Until(() => !AuthFlow.IsBusy);
+    }
+
+    [Fact]
+    public void A22_NavButton_ATabDropsTheWayBack()
+    {
+        SignedIn();
+        Open("NavProfile", "Profile");
+        Open("NavCoinStore", "CoinStore");   // pushed over Profile
+        Open("NavSetting", "Setting");       // a tab: the way back is gone
+        EngineLoop.Run(0.6f);
+        Assert.False(Router.Back());
+        Assert.Equal("Setting", Router.Current.ScreenName);
+    }
+
+    [Fact]
+    public void A28_ScreenFade_RunsInRealTimeTurnsBackMidFadeAndStopsDrawingWhenOpen()
+    {
+        Time.timeScale = 0f;   // the world frozen, as during a load
+        ScreenFade.FadeTo(1f, 0.4f, Color.red);
+        EngineLoop.Run(0.2f);
+        float mid = ScreenFade.CurrentAlpha;
+        Assert.InRange(mid, 0.3f, 0.7f);
+        var image = GameObject.Find("~ScreenFade").GetComponentInChildren<UnityEngine.UI.Image>();
+        Assert.Equal((1f, 0f, 0f), (image.color.r, image.color.g, image.color.b));
+        Assert.True(image.enabled);
+        ScreenFade.FadeTo(0f, 0.4f);   // turned back from where it stands
+        EngineLoop.Step();
+        Assert.InRange(ScreenFade.CurrentAlpha, 0.2f, mid);
+        EngineLoop.Run(0.5f);
+        Assert.Equal(0f, ScreenFade.CurrentAlpha);
+        Assert.False(image.enabled);
+        Time.timeScale = 1f;
+    }
+
+    [Fact]
+    public void A25_TmpLocalizedText_AScriptFilledLabelIsLeftAloneAndAHiddenOneCatchesUpWhenShown()
+    {
+        var free = new GameObject("Free").AddComponent<TMPro.TextMeshProUGUI>();
+        var script = free.gameObject.AddComponent<TmpLocalizedText>();   // no key: a script fills it
+        script.Set("مرحبا 12");
+        Assert.True(free.isRightToLeftText);
+        Assert.Equal(ArabicShaper.Shape("مرحبا 12"), free.text);
+        script.Set("Hi 12");
+        Assert.False(free.isRightToLeftText);
+
+        var keyed = new GameObject("Keyed").AddComponent<TMPro.TextMeshProUGUI>();
+        keyed.gameObject.AddComponent<TmpLocalizedText>().Key = "common.ok";
+        keyed.gameObject.SetActive(false);
+        L10n.Select("ar");
+        EngineLoop.Step();
+        Assert.Equal("Hi 12", free.text);
+        Assert.Equal("OK", keyed.text);   // hidden: not redrawn
+        keyed.gameObject.SetActive(true);
+        Assert.Equal(ArabicShaper.Shape(L10n.Get("common.ok")), keyed.text);
+        Assert.True(keyed.isRightToLeftText);
     }
 }

@@ -9,6 +9,7 @@ using Xunit;
 /// button the first one rebuilt or disabled would fail.</summary>
 public abstract class BTest2 : BTest
 {
+    protected BTest2() { var f = typeof(FreeJewelsService).GetField("_inFlight", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static); var m = typeof(MonthlyChallengeStatus).GetField("_refreshing", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static); System.Console.WriteLine("DBG " + GetType().Name + " fj=" + (f.GetValue(null) as System.Threading.Tasks.Task)?.Status + " mc=" + (m.GetValue(null) as System.Threading.Tasks.Task)?.Status); }
     protected static void Press(string name)
     {
         bool done = false;
@@ -98,6 +99,8 @@ public class B_RewardsTests : BTest2
         return Popup.Root;
     }
 
+    static void TypeCode(VisualElement root, string code) => Until(() => UIText.Type(root, "CodeField", code));
+
     static string[] Rows(VisualElement root) => root.Q("Rows").Children()
         .Select(r => new[] { "done", "active", "locked" }.First(c => r.ClassListContains("fj-row--" + c))).ToArray();
 
@@ -139,7 +142,7 @@ public class B_RewardsTests : BTest2
         lock (Backend.Server.State.Sync) friend = Backend.Server.State.CreateAccount("Inviter");
         Assert.False(Hidden(root.Q("Enter")));
         long jewels = Me.Diamonds;
-        UIText.Type(root, "CodeField", "  " + friend.AccountCode + " ");
+        TypeCode(root, "  " + friend.AccountCode + " ");
         Press("Apply");
         Until(() => Text(root, "Status") == "Code applied. Invited by Inviter.");
         Assert.Equal(jewels + 20, Me.Diamonds);
@@ -238,14 +241,14 @@ public class B_RewardsTests : BTest2
     {
         var root = OpenFreeJewels();
         Until(() => Text(root, "Code") == Me.AccountCode);
-        UIText.Type(root, "CodeField", Me.AccountCode);
+        TypeCode(root, Me.AccountCode);
         Press("Apply");
         Until(() => Text(root, "Status") == "You cannot use your own code.");
-        UIText.Type(root, "CodeField", "NOSUCHCODE");
+        TypeCode(root, "NOSUCHCODE");
         Press("Apply");
         Until(() => Text(root, "Status") == "That code does not exist.");
         // A blank code is not sent: the last message stays.
-        UIText.Type(root, "CodeField", "   ");
+        TypeCode(root, "   ");
         Press("Apply");
         EngineLoop.Run(0.2f);
         Assert.Equal("That code does not exist.", Text(root, "Status"));
@@ -253,3 +256,4 @@ public class B_RewardsTests : BTest2
         Assert.False(Hidden(root.Q("Enter")));
     }
 }
+

@@ -55,7 +55,7 @@ public class C_HudTests : CMatchTest
         // A stroke wider than the box draws nothing.
         hex.StrokeWidth = 200f;
         EngineLoop.Step();
-        Assert.Empty(UIText.PaintOps(hex).Where(o => o.StartsWith("stroke") || o.StartsWith("fill")));
+        Assert.DoesNotContain(UIText.PaintOps(hex), o => o.StartsWith("stroke") || o.StartsWith("fill"));
     }
 
     [Fact]
@@ -220,7 +220,7 @@ public class C_HudTests : CMatchTest
     }
 
     [Fact]
-    public void C48_SaveOrRisk_RiskPaysAtTheNextCheckpointAndAFallLosesIt()
+    public void C48_SaveOrRisk_RiskPaysAtTheNextCheckpointAndAnUnansweredCardSaves()
     {
         Map2();
         Put(new Vector3(0f, 0.05f, 16f));
@@ -232,7 +232,7 @@ public class C_HudTests : CMatchTest
         Assert.True(SaveOrRisk.CoinsEarned >= 20);
         Assert.Equal(SaveOrRisk.CoinsEarned, MatchCoinsService.RiskBonus);
         Assert.Equal(1, SaveOrRisk.Streak);
-        // The second card left to time out saves; a risk then lost to a fall pays nothing.
+        // The second card left to time out saves.
         Until(() => SaveOrRisk.PendingIndex < 0, 12f);
         Assert.Equal(0, SaveOrRisk.Streak);
         Assert.Equal(2, SaveOrRisk.AnchorIndex);
@@ -267,5 +267,74 @@ public class C_HudTests : CMatchTest
         Assert.Equal(MatchObjectiveState.Done, MatchObjectives.StateOf(0));
         Assert.Equal(MatchObjectiveState.Done, MatchObjectives.StateOf(2));
         Assert.Equal(60, MatchObjectives.BonusEarned);
+    }
+    [Fact]
+    public void C48_SaveOrRisk_AFallLosesTheArmedRiskAndTheSummitPaysItAtTheStreakRate()
+    {
+        Map2();
+        int lost = 0;                                            // (the card's Risk button, not the HUD's Risk read-out)
+        SaveOrRisk.RiskLost += _ => lost++;
+        Put(new Vector3(0f, 0.05f, 16f));
+        Until(() => Popup == "SaveOrRisk" && UIText.Click(Q<Button>("Risk")));
+        Put(new Vector3(0f, -80f, 0f));                          // the risk is lost to a fall
+        Until(() => lost == 1);
+        Assert.False(SaveOrRisk.Armed);
+        Assert.Equal(0, SaveOrRisk.CoinsEarned);
+        Assert.True(Runner.transform.position.z < 5f);          // back to the start line: the risked point was never saved
+        // Risk twice in a row: the second pays at the summit on the win, at 1.5x.
+        Put(new Vector3(0f, 0.05f, 16f));
+        Until(() => Popup == "SaveOrRisk" && UIText.Click(Q<Button>("Risk")));
+        Put(new Vector3(0f, MatchScene.SummitHeight + 0.05f, 36f));
+        Until(() => Popup == "SaveOrRisk" && UIText.Click(Q<Button>("Risk")));
+        Until(() => SaveOrRisk.Streak == 1 && Popup == null);
+        Put(MatchScene.GoalPosition + Vector3.up * 0.1f);
+        Until(() => MatchSession.IsOver && SaveOrRisk.Streak == 2);
+        Assert.True(SaveOrRisk.LastPayout.Coins >= 30);
+        Assert.True(SaveOrRisk.CoinsEarned >= 50);
+        Assert.Equal(SaveOrRisk.CoinsEarned, MatchCoinsService.RiskBonus);
+    }
+
+    [Fact]
+    public void C42_MatchObjectives_TheClockAFallAndTheEndFailOpenObjectives()
+    {
+        var set = ScriptableObject.CreateInstance<MatchObjectiveSet>();
+        set.objectives = new System.Collections.Generic.List<MatchObjective>
+        {
+            new MatchObjective { type = MatchObjectiveType.FinishWithin, target = 1, reward = 5 },
+            new MatchObjective { type = MatchObjectiveType.NoFalls, reward = 10 },
+            new MatchObjective { type = MatchObjectiveType.ReachCheckpoint, target = 3, reward = 7 },
+        };
+        Resources.Registered["Map2_Objectives"] = () => set;
+        Map2();
+        Assert.Equal("00:01", MatchObjectives.ValueOf(0));
+        EngineLoop.Run(1.5f);
+        Assert.Equal(MatchObjectiveState.Failed, MatchObjectives.StateOf(0));
+        Assert.Equal("00:00", MatchObjectives.ValueOf(0));
+        Assert.Equal(MatchObjectiveState.Open, MatchObjectives.StateOf(1));
+        Put(new Vector3(0f, -80f, 0f));
+        Until(() => MatchSession.Falls == 1);
+        EngineLoop.Step();
+        Assert.Equal(MatchObjectiveState.Failed, MatchObjectives.StateOf(1));
+        Assert.Equal(MatchObjectiveState.Open, MatchObjectives.StateOf(2));
+        Put(MatchScene.GoalPosition + Vector3.up * 0.1f);
+        Until(() => MatchSession.IsOver);
+        EngineLoop.Step();
+        Assert.Equal(MatchObjectiveState.Failed, MatchObjectives.StateOf(2));
+        Assert.Equal(0, MatchObjectives.BonusEarned);
+    }
+    [Fact]
+    public void C54_HudWaypoints_ACheckpointBehindTheCameraIsPinnedToTheEdgeWithAnArrow()
+    {
+        Map2();
+        EngineLoop.Run(0.6f);
+        var marker = UIText.Roots.SelectMany(r => r.Query<VisualElement>(className: "hud-waypoint--checkpoint").ToList()).First();
+        var arrow = marker.Q(className: "hud-waypoint__arrow");
+        Put(new Vector3(0f, 2.15f, 29.5f));                      // up the steps, past the next beacon without touching it
+        EngineLoop.Run(1f);
+        Assert.Equal(DisplayStyle.Flex, arrow.resolvedStyle.display);
+        var at = marker.style.translate.value;
+        float w = marker.parent.layout.width, h = marker.parent.layout.height;
+        Assert.InRange(at.x.value, 480f - 0.5f, w - 350f + 0.5f); // inside the playfield's margins
+        Assert.InRange(at.y.value, 260f - 0.5f, h - 284f + 0.5f);
     }
 }

@@ -181,106 +181,224 @@ public class C_MatchTests : CMatchTest
         Assert.Equal(L10n.Get("match.toast.checkpoint_auto_saved"), Shown("Toasts").Q<Label>().text);
     }
 
-    [Fact]
-    public void C42_MatchObjectives_CoinsDoneClockFailsAndBonusSums()
-    {
-        StartMap();
-        Assert.Equal(3, MatchObjectives.Count);
-        CoinTracker.Add(8);
-        MatchObjectives.Refresh();
-        Assert.Equal(MatchObjectiveState.Done, MatchObjectives.StateOf(1));
-        Assert.Equal(15, MatchObjectives.BonusEarned);
-        Assert.Equal(15, MatchCoinsService.ObjectiveBonus);
-        // Past the two minutes the clock objective fails and stays failed.
-        EngineLoop.Run(121f, 0.5f);
-        MatchObjectives.Refresh();
-        Assert.Equal(MatchObjectiveState.Failed, MatchObjectives.StateOf(2));
-        Assert.Equal(MatchObjectiveState.Open, MatchObjectives.StateOf(0));
-        Put(MatchScene.GoalPosition + Vector3.up * 0.1f);
-        Until(() => MatchSession.IsOver);
-        Assert.Equal(MatchObjectiveState.Done, MatchObjectives.StateOf(0));
-        Assert.Equal(MatchObjectiveState.Failed, MatchObjectives.StateOf(2));
-        Assert.Equal(40, MatchObjectives.BonusEarned);
-    }
+    static bool Has(string name, string cls) => Shown(name)?.ClassListContains(cls) == true || UIText.Roots.Any(r => UIText.Find(r, name)?.ClassListContains(cls) == true);
 
     [Fact]
-    public void C48_SaveOrRisk_RiskPaysAtNextCheckpointWithStreakAndAFallLosesIt()
+    public void C33_HudScreen_ReadsOutClockHeightLivesCoinsCheckpointsAndObjectives()
     {
         StartMap();
-        ReachCheckpoint(1);
-        Answer("Risk");
-        Assert.True(SaveOrRisk.Armed);
-        ReachCheckpoint(2);
-        Until(() => SaveOrRisk.CoinsEarned > 0);
-        Assert.Equal(20, SaveOrRisk.LastPayout.Coins - (SaveOrRisk.LastPayout.Perk?.Contains("JACKPOT") == true ? 60 : 0));
-        Assert.Equal(1, SaveOrRisk.Streak);
-        Assert.Equal(SaveOrRisk.CoinsEarned, MatchCoinsService.RiskBonus);
-        // The next one at streak 2 would pay 1.5x; risking and then falling loses it.
-        Assert.Equal(30, SaveOrRisk.NextRiskCoins);
-        Answer("Risk");
-        int lost = -2;
-        SaveOrRisk.RiskLost += a => lost = a;
-        Put(new Vector3(0f, -80f, 30f));
-        Until(() => lost != -2);
-        Assert.False(SaveOrRisk.Armed);
-        Assert.Equal(0, SaveOrRisk.Streak);
-        Assert.Equal(1, MatchSession.Falls);
-    }
-
-    [Fact]
-    public void C50_SaveOrRiskPopup_SaveBanksCheckpointAndCountsDown()
-    {
-        StartMap();
-        ReachCheckpoint(1);
-        Until(() => Popup == "SaveOrRisk" && Match.Popups.Current.IsShown);
-        Assert.Equal("5", PopupText("TimerValue"));
-        Assert.Equal(L10n.Get("save_risk.risk.coins", 20), PopupText("RiskGain1"));
-        Assert.Equal(L10n.Get("save_risk.risk.loss_start"), PopupText("RiskLoss"));
+        Assert.Equal("3 LIVES", Text("Lives"));
+        Assert.Equal("1/3", Text("Checkpoints"));
         EngineLoop.Run(2.1f);
-        Assert.Equal("3", PopupText("TimerValue"));
-        ClickPopup("Save");
-        Until(() => Popup == null);
-        Assert.Equal(1, Object.FindAnyObjectByType<BeaconCheckpoints>().SavedIndex);
-        Assert.Equal(-1, SaveOrRisk.PendingIndex);
+        Assert.Equal("00:02", Text("Timer"));
+        CoinTracker.Add(8);
+        EngineLoop.Step();
+        Assert.Equal("8/10", Text("Collected"));
+        Assert.Equal((Wallet.Coins + 8 + 15).ToString("N0"), Text("Wallet"));
+        Assert.True(Shown("ObjectiveRows").Query(className: "hud-objective").ToList()[1].ClassListContains("hud-objective--done"));
+        Put(new Vector3(0f, MatchScene.SummitHeight + 0.02f, 38f));
+        EngineLoop.Run(0.2f);
+        Assert.Equal("10 FT", Text("Altitude"));
+        // A fall takes a life: one heart goes, the falls count goes up.
+        Put(new Vector3(0f, -80f, 30f));
+        Until(() => MatchSession.Falls == 1);
+        EngineLoop.Step();
+        Assert.Equal("2 LIVES", Text("Lives"));
+        Assert.Equal("1", Text("Falls"));
+        Assert.True(Has("Heart2", "hud-heart--lost"));
+        Assert.False(Has("Heart1", "hud-heart--lost"));
     }
 
     [Fact]
-    public void C51_PausePopup_ShowsLiveStatsResumesAndAsksBeforeQuitting()
+    public void C34_HudScreen_GearBagActivatesPowersWorldPowersShowWhenHeldAndContextAction()
     {
         StartMap();
-        CoinTracker.Add(3);
-        Put(new Vector3(0f, SummitHeightFeetProbe, 38f));
-        Until(() => Runner.Motor.GroundingStatus.IsStableOnGround);
+        GearCharges.Set(PowerUp.Dash, 2);
+        GearCharges.Set(PowerUp.Cloak, 0);
+        Assert.False(Has("BagTray", "hud-bag-tray--open"));
+        Click("Bag");
+        Until(() => Has("BagTray", "hud-bag-tray--open"));
+        Assert.Equal("x2", Shown("BagDash").Q<Label>(className: "hud-gear__count").text);
+        Assert.True(Has("BagCloak", "hud-gear--empty"));
+        Click("BagDash");
+        Until(() => Runner.HasPowerUp(PowerUp.Dash));
+        Assert.False(Has("BagTray", "hud-bag-tray--open"));
+        EngineLoop.Step();
+        Assert.Equal(L10n.Get("hud.powerup.dash"), Text("PowerUpName"));
+        Assert.Equal("x1", UIText.Roots.Select(r => r.Q<Button>("BagDash")).First(b => b != null).Q<Label>(className: "hud-gear__count").text);
+        // A world power shows only while one is held.
+        Assert.Null(Shown("WorldFreeze"));
+        GearCharges.Set(PowerUp.Freeze, 1);
+        Until(() => Shown("WorldFreeze") != null);
+        // The corner action: offered, pressed, withdrawn only by its owner.
+        object owner = new object();
+        int pressed = 0;
+        HudScreen.OfferAction(owner, "BOARD", () => pressed++);
+        Until(() => Text("ContextActionLabel") == "BOARD");
+        Click("ContextAction");
+        Assert.Equal(1, pressed);
+        HudScreen.WithdrawAction(new object());
+        EngineLoop.Step();
+        Assert.NotNull(Shown("ContextAction"));
+        HudScreen.WithdrawAction(owner);
+        Until(() => Shown("ContextAction") == null);
+    }
+
+    [Fact]
+    public void C35_HudScreen_TimedChallengeCardClockCoinsNoteAndOwner()
+    {
+        StartMap();
+        Assert.Null(Shown("Challenge"));
+        Assert.Null(Shown("ChallengeChip"));
+        object trial = new object();
+        HudScreen.ShowChallenge(trial, "RING RUN", 12.34f, 3, 10, 0f);
+        Until(() => Shown("Challenge") != null);
+        Assert.Equal("RING RUN", Text("ChallengeTitle"));
+        Assert.Equal("12.4", Text("ChallengeClock"));
+        Assert.Equal("3 / 10 COINS", Text("ChallengeCoins"));
+        HudScreen.ShowChallenge(trial, "RING RUN", 2f, 3, 10, 0.8f, "LAST RING!");
+        EngineLoop.Step();
+        Assert.Equal("LAST RING!", Text("ChallengeCoins"));
+        Assert.True(Has("Challenge", "hud-challenge--danger"));
+        HudScreen.HideChallenge(new object());
+        EngineLoop.Step();
+        Assert.NotNull(Shown("Challenge"));
+        HudScreen.HideChallenge(trial);
+        Until(() => Shown("Challenge") == null);
+    }
+
+    [Fact]
+    public void C36_HudScreen_PauseHeightTabEdgeFlashCinematicLockAndSoloHidesChatAndVoice()
+    {
+        StartMap();
+        Assert.Null(Shown("Chat"));
+        Assert.Null(Shown("Voice"));
+        Click("HeightTab");
+        Assert.True(Has("HeightMeter", "hud-height--open"));
+        HudScreen.Flash(Color.red, 1f, 0.5f);
+        Assert.True(Has("MistakeGlow", "hud-mistake-glow--on"));
+        EngineLoop.Run(0.7f);
+        Assert.False(Has("MistakeGlow", "hud-mistake-glow--on"));
+        var controls = Object.FindObjectsByType<UITKOnScreenControl>(FindObjectsSortMode.None);
+        Assert.Equal(2, controls.Length);
+        Assert.All(controls, c => Assert.True(c.enabled));
+        try
+        {
+            HudScreen.Cinematic = true;
+            EngineLoop.Step();
+            Assert.True(Has("HudRoot", "hud--cinematic"));
+            Assert.False(UIText.Click("Pause"));
+            Assert.All(controls, c => Assert.False(c.enabled));
+        }
+        finally { HudScreen.Cinematic = false; }
+        EngineLoop.Step();
+        Assert.All(controls, c => Assert.True(c.enabled));
         Click("Pause");
         Until(() => Popup == "Pause");
-        Assert.Equal(L10n.Get("pause.altitude_feet", "10"), PopupText("Altitude"));
-        Assert.Equal("3/10", PopupText("Coins"));
-        Assert.Equal("0", PopupText("Falls"));
-        ClickPopup("Quit");
-        Until(() => Popup == "LeaveMatch");
-        Assert.True(((LeaveMatchPopupData)Match.Popups.Current.CurrentData).FromPause);
     }
 
-    const float SummitHeightFeetProbe = MatchScene.SummitHeight + 0.05f;
+    [Fact]
+    public void C38_MatchOutcomeScreen_StarsCoinsAndCardsAndOnlineTapMovesToResults()
+    {
+        StartMap(GameMode.OneVsOne);
+        CoinTracker.Add(3);
+        Put(MatchScene.GoalPosition + Vector3.up * 0.1f);
+        Until(() => Current == "Victory" && !Match.Router.IsSwitching);
+        // Reached the top and inside the clock: two of three stars.
+        Assert.Equal("2/3", Text("StarsCount"));
+        Assert.True(Has("Star0", "outcome-star--lit"));
+        Assert.False(Has("Star1", "outcome-star--lit"));
+        Assert.Equal("+48", Text("CoinsReward"));
+        Assert.Equal("0", Shown("CardYou").Q<Label>("Falls").text);
+        Assert.Equal("3m", Shown("CardYou").Q<Label>("Altitude").text);
+        Assert.Null(Shown("CardMate"));
+        // Online a tap on the card moves on to the scoreboard; the countdown home is running.
+        Assert.InRange(Match.ReturnSecondsLeft, 14f, 15f);
+        Assert.True(UIText.Click("OutcomeWord"));
+        Until(() => Current == "MatchResults");
+    }
 
     [Fact]
-    public void C52_LeaveMatchPopup_StayGoesBackToPauseLeaveReturnsHome()
+    public void C40_MatchResult_CapturesTheLocalRunAndWritesTheShareLine()
+    {
+        StartMap();
+        CoinTracker.Add(4);
+        Put(new Vector3(0f, -80f, 30f));
+        Until(() => MatchSession.Falls == 1);
+        Put(MatchScene.GoalPosition + Vector3.up * 0.1f);
+        Until(() => MatchSession.IsOver);
+        Assert.Single(MatchResult.Rows);
+        var me = MatchResult.Local;
+        Assert.True(MatchResult.Won);
+        Assert.Equal(1, me.Rank);
+        Assert.True(me.Mvp);
+        Assert.Equal(4, me.Coins);
+        Assert.Equal(10, me.CoinsOnRoute);
+        Assert.Equal(1, me.Falls);
+        Assert.Equal(4 + 25 + 20, MatchResult.CoinsEarned);
+        Assert.Equal("I reached the summit! 3m high - 1 fall - 4/10 coins", MatchResult.ShareText);
+    }
+
+    [Fact]
+    public void C39_MatchResultsScreen_OnlineDefeatMovesFromOutcomeToTheScoreboard()
+    {
+        StartMap(GameMode.OneVsOne);
+        // The server announced the other team's win.
+        GameManager.RaiseMatchWon(1);
+        Until(() => Current == "SummitLost" && !Match.Router.IsSwitching);
+        Assert.Equal("DEFEAT", Text("OutcomeWord"));
+        Until(() => Current == "MatchResults" && !Match.Router.IsSwitching, 8f);
+        Assert.Equal("DEFEAT", Text("BannerWord"));
+        Assert.True(Has("Banner", "results__banner--lost"));
+        var you = Shown("Rows").Query(className: "results-row--you").ToList();
+        Assert.Single(you);
+        Assert.Contains("(you)", UIText.Dump(you[0]));
+        Assert.StartsWith("Back to the lobby in 0:", Text("ReturnLine"));
+    }
+
+    [Fact]
+    public void C28_CustomizeScreen_ComingSoonTabBodySwitchSaveAndTheLookStays()
     {
         StartHome();
-        Click("SoloPractice");
-        Until(() => Match?.Router != null && Runner != null);
-        Until(() => UIText.Click("SkipIntro") || Current == "Hud");
-        Until(() => Current == "Hud" && !Match.Router.IsSwitching);
-        Match.ShowPause();
-        Until(() => Popup == "Pause");
-        Match.ConfirmLeave(fromPause: true);
-        Until(() => Popup == "LeaveMatch");
-        ClickPopup("Stay");
-        Until(() => Popup == "Pause");
-        Match.ConfirmLeave();
-        Until(() => Popup == "LeaveMatch" && Match.Popups.Current.IsShown);
-        ClickPopup("Leave");
-        Until(() => SceneManager.GetActiveScene().name == "Home" && HomeUI.Instance?.Router?.Current != null);
-        Assert.Equal(1f, Time.timeScale);
+        Click("Customize");
+        Until(() => CustomizeUI.Instance?.Router?.Current?.ScreenName == "Customize" && !CustomizeUI.Instance.Router.IsSwitching);
+        Assert.Equal("ASHA", Text("SwitchName"));
+        Assert.Equal(Wallet.Coins.ToString("N0"), Text("Coins"));
+        Click("CatTrailFx");
+        Assert.NotNull(Shown("ComingSoon"));
+        Assert.Null(Shown("Variants"));
+        Click("CatUpperBody");
+        Assert.Equal(2, Shown("Sets").childCount);
+        var manager = Object.FindAnyObjectByType<VelvoDor.Customization.AvatarCustomManager>();
+        Click("SwitchBody");
+        Assert.Equal("KAI", Text("SwitchName"));
+        Assert.Equal(2, manager.GetVariantIndex(0));
+        Click("SaveLook");
+        Assert.True(LoadingOverlay.Instance.IsUp);
+        // In again: the saved look is what the customizer opens on.
+        SceneManager.LoadScene("AvatarCustomization");
+        Until(() => CustomizeUI.Instance?.Router?.Current?.ScreenName == "Customize" && Text("SwitchName") != null);
+        Assert.Equal("KAI", Text("SwitchName"));
+    }
+
+    [Fact]
+    public void C29_CustomizeUI_HostsTheCustomizeScreenAndKeepsItOverAReload()
+    {
+        Scenes.Install();
+        SceneManager.LoadScene("AvatarCustomization");
+        Until(() => CustomizeUI.Instance?.Router?.Current != null);
+        var ui = CustomizeUI.Instance;
+        var screen = (CustomizeScreen)ui.Router.Current;
+        Assert.Equal("Customize", screen.ScreenName);
+        Assert.True(screen.IsShown);
+        Assert.True(LoadingOverlay.Exists);
+        Assert.NotNull(ui.Popups);
+        var before = screen.Root;
+        ui.GetComponent<PanelRenderer>().Reload();
+        EngineLoop.Step();
+        Assert.NotSame(before, screen.Root);
+        Assert.Same(screen, ui.Router.Current);
+        Assert.True(screen.IsShown);
+        Assert.NotNull(Shown("SaveLook"));
     }
 }

@@ -318,6 +318,11 @@ public class E_PlayerTests2 : EngineTest
         Assert.False(zone.HasPointerCapture(4));
         Down(zone, 5, 400, 700);                                       // and deaf while off
         Assert.False(zone.ClassListContains(UITKOnScreenControl.PressedClass));
+        Up(zone, 5);
+        stick.enabled = true;
+        stick.Bind(new VisualElement());                               // no such element: bound to nothing,
+        Down(zone, 6, 400, 700);                                       // and the old one is let go
+        Assert.False(zone.ClassListContains(UITKOnScreenControl.PressedClass));
     }
 
     // ---------------------------------------------------------------- E25-E27: the third-person camera
@@ -405,7 +410,9 @@ public class E_PlayerTests2 : EngineTest
         InputSystem.AddDevice<Gamepad>();
         InputDriver.SetControl("<Gamepad>/rightStick", 0.5f, 0);
         EngineLoop.Step();
+        float yaw = orbit.HorizontalAxis.Value;
         EngineLoop.Step();
+        Assert.Equal(yaw + 3f, orbit.HorizontalAxis.Value, 2);         // the stick turns the orbit at its gain
         Assert.Equal(6f, readers["Look Orbit X"].Gain, 3);            // 1 x 3 x 2
         Assert.Equal(6f, readers["Look Orbit Y"].Gain, 3);            // -1 x 3 x 2, inverted
     }

@@ -13,6 +13,9 @@ public class I_Tests2 : EngineTest
 {
     public I_Tests2() => LevelRig.Listen();
 
+    // The ticket check's table outlives the engine; leave it as found (empty, as a stopped server does).
+    public override void Dispose() { MirrorTicketAuthenticator.Authed.Clear(); base.Dispose(); }
+
     static bool Near(Vector3 a, Vector3 b, float eps = 0.01f) => (a - b).magnitude < eps;
 
     static PlayerController Runner(Vector3 at)
@@ -99,6 +102,9 @@ public class I_Tests2 : EngineTest
         conn.Receive(new Mirror.ReadyMessage());
         conn.Receive(new Mirror.AddPlayerMessage());
         var rival = conn.identity.GetComponent<PlayerController>();
+        // As the ticket check leaves them: the host's runner and a rival on the other team.
+        MirrorTicketAuthenticator.Authed[0] = new MirrorTicketAuthenticator.AuthedPlayer { Username = "me", Team = 0 };
+        MirrorTicketAuthenticator.Authed[7] = new MirrorTicketAuthenticator.AuthedPlayer { Username = "rival", Team = 1 };
         rival.transform.position = new Vector3(3, 0, 0);
         EngineLoop.Run(0.3f);
         var ice = rival.GetComponent<FrozenIceVisual>();

@@ -131,7 +131,8 @@ public static class RewardsEndpoints
             },
             ads = new
             {
-                available = s.Settings.AdsEnabled && a.AdsWatched < max,
+                // The ad service is up; a day's ads all watched shows as next = null (the claim refuses more).
+                available = s.Settings.AdsEnabled,
                 watched = a.AdsWatched,
                 max,
                 steps = AdSteps,

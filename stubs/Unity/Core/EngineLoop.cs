@@ -419,7 +419,6 @@ namespace UnityEngine
             SceneManager.Reset();
             PlayerPrefs.ResetInMemory();
             Resources.Reset();
-            RuntimeInit.Reset();
             ResetHooks?.Invoke();
         }
     }

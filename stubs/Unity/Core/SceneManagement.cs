@@ -155,8 +155,6 @@ namespace UnityEngine
     internal static class RuntimeInit
     {
         static readonly HashSet<RuntimeInitializeLoadType> s_done = new HashSet<RuntimeInitializeLoadType>();
-        // A reset engine is a new play session: the load-time methods run again (they clear the scripts' statics).
-        internal static void Reset() => s_done.Clear();
         internal static void Run(RuntimeInitializeLoadType when)
         {
             if (!s_done.Add(when)) return;

@@ -3,31 +3,33 @@ namespace UnityEngine
 {
     public static partial class Time
     {
-        internal static float s_time, s_unscaled, s_fixedTime, s_dt, s_udt, s_fixedUnscaled, s_levelLoad;
+        // Kept in double and read out as float, as Unity does: float sums of 1/60 drift once a run passes ~1000 s.
+        internal static double s_time, s_unscaled, s_fixedTime, s_fixedUnscaled, s_levelLoad;
+        internal static float s_dt, s_udt;
         internal static bool s_inFixed;
         static float s_timeScale = 1f;
         static int s_frame;
         static readonly System.Diagnostics.Stopwatch s_real = System.Diagnostics.Stopwatch.StartNew();
         static double s_realOffset;
 
-        public static float time => s_inFixed ? s_fixedTime : s_time;
-        public static double timeAsDouble => time;
-        public static float unscaledTime => s_unscaled;
+        public static float time => (float)timeAsDouble;
+        public static double timeAsDouble => s_inFixed ? s_fixedTime : s_time;
+        public static float unscaledTime => (float)s_unscaled;
         public static double unscaledTimeAsDouble => s_unscaled;
         public static float deltaTime => s_inFixed ? fixedDeltaTime : s_dt;
         public static float unscaledDeltaTime => s_udt;
         public static float smoothDeltaTime => s_dt;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float fixedUnscaledDeltaTime => fixedDeltaTime;
-        public static float fixedTime => s_fixedTime;
+        public static float fixedTime => (float)s_fixedTime;
         public static double fixedTimeAsDouble => s_fixedTime;
-        public static float fixedUnscaledTime => s_fixedUnscaled;
+        public static float fixedUnscaledTime => (float)s_fixedUnscaled;
         public static float maximumDeltaTime { get; set; } = 0.3333333f;
         public static float timeScale { get => s_timeScale; set => s_timeScale = Mathf.Max(0f, value); }
         public static int frameCount => s_frame;
         public static bool inFixedTimeStep => s_inFixed;
-        public static float timeSinceLevelLoad => s_time - s_levelLoad;
-        public static double timeSinceLevelLoadAsDouble => timeSinceLevelLoad;
+        public static float timeSinceLevelLoad => (float)timeSinceLevelLoadAsDouble;
+        public static double timeSinceLevelLoadAsDouble => s_time - s_levelLoad;
         /// <summary>Loop time (unscaled) plus the real seconds that passed since the frame began, as a wall clock would.</summary>
         public static float realtimeSinceStartup => (float)realtimeSinceStartupAsDouble;
         public static double realtimeSinceStartupAsDouble => s_unscaled + s_realOffset;
@@ -46,10 +48,13 @@ namespace UnityEngine
         internal static void EndFixed() { s_inFixed = false; }
         internal static void LevelLoaded() { s_levelLoad = s_time; }
         // The clocks run on across a reset, as a process's clocks do: statics that remember a time stay valid.
+        // The fresh engine starts as at launch: the fixed clock in step with the frame clock (it trails it, so
+        // this only moves it on) and the empty scene counted as just loaded.
         internal static void Reset()
         {
             s_dt = s_udt = 0; s_timeScale = 1f; s_inFixed = false;
             fixedDeltaTime = 0.02f;
+            s_fixedTime = System.Math.Max(s_fixedTime, s_time); s_levelLoad = s_time;
         }
     }
 }
