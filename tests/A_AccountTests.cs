@@ -318,8 +318,7 @@ public class A_AccountTests : ATest
         SignedInHome();
         Open("NavSetting", "Setting");
         var screen = Screen("Setting");
-        Until(() => Text(screen, "AccountName") == Me.Username);
-        Assert.StartsWith("ID " + Me.AccountCode, Text(screen, "AccountMeta"));
+        Until(() => Text(screen, "AccountName") == Me.Username && (Text(screen, "AccountMeta") ?? "").StartsWith("ID " + Me.AccountCode));
         Assert.True(Hidden(screen.Q("LinkedAccounts")));            // a guest gets the connect button instead
 
         UIText.Type(screen, "Music", "0.25");

@@ -193,7 +193,7 @@ public class B_ChallengeTests : BTest
         Progress().CompletedMatchId = "m-new";
         OpenChallenges();
         string lastName = ChallengeText.MonthName(last);
-        Assert.Equal($"Your reward from {lastName} is waiting.", Text(Mc, "State"));
+        Until(() => Text(Mc, "State") == $"Your reward from {lastName} is waiting.");
         Click("Card2");
         Until(() => Mc.Q("Reveal").ClassListContains("mc-reveal--shown"));
         Assert.StartsWith(lastName + " · ", Text(Mc, "RevealKicker"));

@@ -5,11 +5,9 @@ using UnityEngine;
 using UnityEngine.UIElements;
 using Xunit;
 
-/// <summary>BTest plus a press that taps once: RunUntil may test its condition twice a frame, and a second tap on a
-/// button the first one rebuilt or disabled would fail.</summary>
+/// <summary>BTest plus a press that taps an element once, as soon as it can be tapped (a popup still fading in).</summary>
 public abstract class BTest2 : BTest
 {
-    protected BTest2() { var f = typeof(FreeJewelsService).GetField("_inFlight", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static); var m = typeof(MonthlyChallengeStatus).GetField("_refreshing", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static); System.Console.WriteLine("DBG " + GetType().Name + " fj=" + (f.GetValue(null) as System.Threading.Tasks.Task)?.Status + " mc=" + (m.GetValue(null) as System.Threading.Tasks.Task)?.Status); }
     protected static void Press(string name)
     {
         bool done = false;

@@ -203,13 +203,15 @@ public class C_MatchTests2 : CMatchTest
         LoadingOverlay.EnsureExists();
         LanHost();
         var logs = new List<string>();
-        Application.logMessageReceived += (m, _, _) => logs.Add(m);
+        Application.LogCallback log = (m, _, _) => logs.Add(m);
+        Application.logMessageReceived += log;
         var manager = NetworkManager.singleton;
         manager.autoCreatePlayer = false;                        // the match asks for its runner itself
         var before = NetworkClient.localPlayer;
         bool covered = false;
         manager.ServerChangeScene("Map_2");                      // the map restarts under the cover
         Until(() => (covered |= LoadingOverlay.Instance.IsUp) && NetworkClient.localPlayer != null && NetworkClient.localPlayer != before);
+        Application.logMessageReceived -= log;
         Assert.Contains("JDNetworkManager: requested player spawn in 'Map_2'.", logs);
         Until(() => !LoadingOverlay.Instance.IsUp);
     }

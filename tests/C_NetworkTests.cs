@@ -211,6 +211,24 @@ public class C_NetworkTests : EngineTest
     }
 
     [Fact]
+    public void C37_MatchStartScreen_RevealsBothLineupsWithTheCountdownOnAssignment()
+    {
+        using var backend = Home(intro: 5f);
+        PickMode("OneVsOne");
+        var mm = Matchmaker;
+        Assert.True(Until(() => mm.Current == MatchmakingService.State.Searching));
+        using var rival = Rival.Connect(backend);
+        rival.Queue("1v1", 2);
+
+        Assert.True(Until(() => HomeUI.Instance.Router.Current?.ScreenName == "MatchStart" && !HomeUI.Instance.Router.IsSwitching));
+        Assert.Equal(GameMode.OneVsOne.DisplayName(), Text("ModeName"));
+        Assert.Matches(@"^STARTS IN 0:0[1-5]$", Text("Countdown"));
+        var names = Find("LeftLineup").Query<Label>("Name").ToList().Concat(Find("RightLineup").Query<Label>("Name").ToList()).Select(l => l.text).ToList();
+        Assert.Contains(rival.Session.Username, names);
+        Assert.Single(Find("MatchStart").Query<VisualElement>(className: "match-start__seat--you").ToList());
+    }
+
+    [Fact]
     public void C4_MatchmakingService_HandsOffAfterIntroAndReportsFailedConnect()
     {
         using var backend = Home(s => s.GameServerPort = 7791, intro: 2f);
@@ -225,12 +243,13 @@ public class C_NetworkTests : EngineTest
         Assert.True(Until(() => mm.Current != MatchmakingService.State.Launching));
         Assert.True(Time.realtimeSinceStartup >= launchAt);
         Assert.Equal(MatchmakingService.State.Failed, mm.Current);
-        Assert.Equal("Could not reach 127.0.0.1:7791.", Text("Status"));
+        // The line-up screen gives way and the failure is told in the home's message popup.
+        Assert.True(Until(() => Text("Body") == "Could not reach 127.0.0.1:7791."));
         Assert.Equal("127.0.0.1", NetworkManager.singleton.networkAddress);
         Assert.Equal(7791, ((kcp2k.KcpTransport)Transport.active).port);
         Assert.False(NetworkClient.active);
-        // A failure leaves its message up instead of going back.
-        Assert.True(Screen<SearchingScreen>().IsShown);
+        // The line-up screen hands back to its exit screen.
+        Assert.True(Until(() => HomeUI.Instance.Router.Current?.ScreenName == "StartGame"));
     }
 
     [Fact]

@@ -439,7 +439,7 @@ public class E_PlayerTests : EngineTest
         GearCharges.Set(PowerUp.Freeze, 1);
         host.ActivatePowerUp(PowerUp.Freeze);
         Assert.True(other.IsFrozen);
-        Assert.InRange(other.FrozenRemaining, 9.5f, 10f);
+        Assert.InRange(other.FrozenRemaining, 9.5f, 10.01f);   // (Time.time + 10) - Time.time rounds in float
         Assert.False(host.IsFrozen);
 
         // The other racer freezes us: the runner stops and gears are refused while frozen.
@@ -517,7 +517,7 @@ public class E_PlayerTests : EngineTest
         Assert.True(far.IsFrozen);
         Assert.Equal((PowerUp.Freeze, false, "rival"), notices.Single());
         conn.SendCommand(near.GetComponent<PlayerPowerUpSync>(), "CmdFreezeNearest", 99f);   // capped at 15 s
-        Assert.InRange(far.FrozenRemaining, 14.5f, 15f);
+        Assert.InRange(far.FrozenRemaining, 14.5f, 15.01f);
         Assert.False(host.IsFrozen);
     }
 

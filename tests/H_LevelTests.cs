@@ -105,9 +105,9 @@ public class H_LevelTests : EngineTest
         var (q, _, gem, socket, bridge) = Pond();
         gem.gameObject.SetActive(false);                                   // no gem on the way
         var pc = Runner(new Vector3(0, 0.05f, 10.5f));
-        EngineLoop.Run(2f);
+        // The hint comes on every 90th frame that has a physics step: 50 fps frames each have one.
+        Assert.True(EngineLoop.RunUntil(() => Object.FindAnyObjectByType<TextMeshProUGUI>(FindObjectsInactive.Include)?.text == "There is a socket here. It wants a gem.", 3f, 0.02f));
         Assert.False(q.GemPlaced);
-        Assert.Equal("There is a socket here. It wants a gem.", Object.FindAnyObjectByType<TextMeshProUGUI>(FindObjectsInactive.Include).text);
         q.GiveGem();
         Assert.True(EngineLoop.RunUntil(() => q.GemPlaced, 1f));
         Assert.True(socket.seatedGem.activeSelf);

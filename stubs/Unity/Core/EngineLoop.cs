@@ -408,18 +408,22 @@ namespace UnityEngine
         /// <summary>Destroys every object and clears all engine state (tests call it between cases).</summary>
         public static void Reset()
         {
-            // Work already handed to the main thread (a finished request's continuation, and what it hands on) runs
-            // first: dropped, it would leave a static's pending task unfinished for good in the process.
+            // Work handed to the main thread (a finished request's continuation, and what it hands on) is never
+            // dropped: lost, it would leave a static's pending task unfinished for good in the process. What is
+            // there runs now; what arrives later runs in the next frames.
             for (int i = 0; i < 8 && !s_context.Queue.IsEmpty; i++) s_context.Pump();
             foreach (var go in s_objects.ToArray()) if (!go._destroyed && go.transform._parent == null) DestroyNow(go);
             s_objects.Clear(); s_assets.Clear(); s_live.Clear(); s_pendingStart.Clear(); s_destroyQueue.Clear();
             s_coroutines.Clear(); s_invokes.Clear(); s_batchDirty.Clear(); s_batch = 0; s_prefabDepth = 0;
-            while (s_context.Queue.TryDequeue(out _)) { }
             Time.Reset();
             SceneManager.Reset();
             PlayerPrefs.ResetInMemory();
             Resources.Reset();
             ResetHooks?.Invoke();
+            // The next frame is a new play session: the [RuntimeInitializeOnLoadMethod] hooks run again, as
+            // Unity runs them on entering play mode without a domain reload (the scripts' statics stay).
+            s_initialized = false;
+            RuntimeInit.ResetForPlay();
         }
     }
 }

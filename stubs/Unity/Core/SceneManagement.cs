@@ -37,7 +37,7 @@ namespace UnityEngine.SceneManagement
         internal static readonly HashSet<int> s_loaded = new HashSet<int>();
         static int s_nextHandle = 1, s_active;
         internal static int s_loadingHandle;
-        static bool s_firstLoadDone;
+        internal static bool s_firstLoadDone;
         sealed class Pending { public string name; public LoadSceneMode mode; public AsyncOperation op; }
         static readonly List<Pending> s_pending = new List<Pending>();
 
@@ -155,6 +155,7 @@ namespace UnityEngine
     internal static class RuntimeInit
     {
         static readonly HashSet<RuntimeInitializeLoadType> s_done = new HashSet<RuntimeInitializeLoadType>();
+        internal static void ResetForPlay() { s_done.Clear(); UnityEngine.SceneManagement.SceneManager.s_firstLoadDone = false; }
         internal static void Run(RuntimeInitializeLoadType when)
         {
             if (!s_done.Add(when)) return;
