@@ -8,6 +8,13 @@ using Xunit;
 /// <summary>BTest plus a press that taps an element once, as soon as it can be tapped (a popup still fading in).</summary>
 public abstract class BTest2 : BTest
 {
+    /// <summary>Home signed in, once the landing's own reads (which carry the wallet) are in: the daily popup is up.</summary>
+    protected void StartHomeSettled(System.Action<Backend.BackendSettings> configure = null)
+    {
+        StartHome(configure: configure);
+        Until(() => HomeUI.Instance.Popups.Current?.PopupName == "DailyRewards");
+    }
+
     protected static void Press(string name)
     {
         bool done = false;

@@ -124,6 +124,8 @@ public class B_StoreTests : BTest
     public void B3_ShopScreen_BuysOneGearChargeForCoinsAndRefusesWhenShort()
     {
         StartHome();
+        // The landing's late wallet refresh comes with the daily popup; the balance this test sets must follow it.
+        Until(() => HomeUI.Instance.Popups.Current?.PopupName == "DailyRewards");
         Open("NavShop", "Shop");
         var grid = Screen("Shop").Q("Grid");
         Until(() => grid.Q<Label>("Amount")?.text == "150");

@@ -40,10 +40,10 @@ public class B_StoreTests2 : BTest2
         Assert.Equal((1f, true), (Panel("Gear").alpha, Panel("Gear").blocksRaycasts));
         Assert.Equal((0f, false), (Panel("Hats").alpha, Panel("Hats").interactable));
         Assert.Equal(("Glue Gloves", "150", "x10"), (Tmp(t, "GearPanel/GearCard0/Name"), Tmp(t, "GearPanel/GearCard0/Price"), Tmp(t, "GearPanel/GearCard0/Owned")));
-        Assert.Equal("Stamina Juice", Tmp(t, "GearPanel/GearCard4/Name"));
+        Assert.Equal("Stamina Juice", Tmp(t, "GearPanel/GearCard3/Name"));
         Assert.False(t.Find("GearPanel/GearCard0/ComingSoon").gameObject.activeSelf);
         // The catalogue's placeholder, the shells past its end and a tab with no catalogue: coming soon, not pressable.
-        foreach (var card in new[] { "GearPanel/GearCard5", "GearPanel/GearCard7", "HatsPanel/HatsCard0" })
+        foreach (var card in new[] { "GearPanel/GearCard4", "GearPanel/GearCard7", "HatsPanel/HatsCard0" })
         {
             Assert.True(t.Find(card + "/ComingSoon").gameObject.activeSelf);
             Assert.False(t.Find(card).GetComponent<UnityEngine.UI.Button>().interactable);
@@ -63,10 +63,11 @@ public class B_StoreTests2 : BTest2
     [Fact]
     public void B5_StoreScreen_BuysOneChargeForCoinsAndRaisesPurchaseEvents()
     {
-        StartHome();
+        StartHomeSettled(c => c.StartingCoins = 200);
         var store = Object.Instantiate(HomeScene.LegacyStorePrefab());
         EngineLoop.Step();
         var t = store.transform;
+        UnityEngine.UI.Button Card(int i) => t.Find("GearPanel/GearCard" + i).GetComponent<UnityEngine.UI.Button>();
         System.Collections.Generic.List<string> bought = new(), refused = new();
         System.Action<StoreCatalog.Entry> ok = e => bought.Add(e.itemId), no = e => refused.Add(e.itemId);
         StoreScreen.OnPurchased += ok;
@@ -74,22 +75,21 @@ public class B_StoreTests2 : BTest2
         try
         {
             int charges = GearCharges.Get(PowerUp.Sticky);
-            t.Find("GearPanel/GearCard0").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+            Card(0).onClick.Invoke();
             Assert.Equal(new[] { "GlueGloves" }, bought);
             Assert.Equal(charges + 1, GearCharges.Get(PowerUp.Sticky));
             Assert.Equal("x" + (charges + 1), Tmp(t, "GearPanel/GearCard0/Owned"));
-            Assert.Equal(350, Wallet.Coins);
-            Until(() => Me.Coins == 350);
+            Assert.Equal(50, Wallet.Coins);
+            Until(() => Me.Coins == 50);
 
             // A placeholder does nothing; a price over the balance is refused and raises the failure.
-            t.Find("GearPanel/GearCard5").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
-            Until(() => Wallet.Coins == 350);
-            Me.Coins = 120;
-            Wait(WalletService.RefreshAsync());
-            t.Find("GearPanel/GearCard0").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+            Card(4).onClick.Invoke();
+            Card(0).onClick.Invoke();
             Assert.Equal("GlueGloves", Assert.Single(bought));
             Assert.Equal("GlueGloves", Assert.Single(refused));
-            Assert.Equal((120, charges + 1), (Wallet.Coins, GearCharges.Get(PowerUp.Sticky)));
+            Assert.Equal((50, charges + 1), (Wallet.Coins, GearCharges.Get(PowerUp.Sticky)));
+            EngineLoop.Run(0.2f);
+            Assert.Equal(50, Me.Coins);
         }
         finally
         {
@@ -103,7 +103,7 @@ public class B_StoreTests2 : BTest2
     [Fact]
     public void B6_CurrencyStoreScreen_ShowsPacksBalancesAndDevGrants()
     {
-        StartHome();
+        StartHomeSettled();
         Open("NavJewelStore", "JewelStore");
         var store = Screen("JewelStore");
         Until(() => Text(store, "Price") == "FREE (DEV)");
@@ -138,7 +138,7 @@ public class B_StoreTests2 : BTest2
     [Fact]
     public void B9_JewelStoreScreen_LaddersJewelPacksAndBuysDiamondsProductIds()
     {
-        StartHome();
+        StartHomeSettled();
         Open("NavJewelStore", "JewelStore");
         var store = Screen("JewelStore");
         Assert.Equal(new[] { "10 JEWELS", "25 JEWELS", "50 JEWELS", "100 JEWELS", "250 JEWELS", "500 JEWELS" }, Labels(store, "Amount"));
@@ -154,7 +154,7 @@ public class B_StoreTests2 : BTest2
     [Fact]
     public void B10_CurrencyPackService_LoadsPacksBuysAndDevGrants()
     {
-        StartHome();
+        StartHomeSettled();
         CurrencyPackService.Invalidate();
         int loaded = 0;
         CurrencyPackService.Loaded += () => loaded++;
