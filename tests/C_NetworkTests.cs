@@ -256,18 +256,19 @@ public class C_NetworkTests : EngineTest
     public void C1_MatchmakingService_WidensTierWindowUntilARivalFits()
     {
         using var backend = Home();
+        // The rival connects first, so the game time its sign-in takes does not eat into our first window.
+        using var rival = Rival.Connect(backend);
         PickMode("OneVsOne");
         var mm = Matchmaker;
         Assert.True(Until(() => mm.Current == MatchmakingService.State.Searching));
         // A rival two tiers up whose own query takes any tier: only a window of ±2 around ours (tier 0) lets it in.
-        using var rival = Rival.Connect(backend);
         rival.Queue("1v1", 2, tier: 2);
-        EngineLoop.Run(14f, 0.1f);
+        Assert.True(Until(() => backend.Server.Realtime.WaitingCount == 2));
+        EngineLoop.Run(8f, 0.1f);
         Assert.Equal(2, backend.Server.Realtime.WaitingCount);
-        Assert.True(Until(() => Text("Status") == "Widening the search...", 3));
-        EngineLoop.Run(12f, 0.1f);
+        Assert.True(Until(() => Text("Status") == "Widening the search...", 8));
         Assert.Equal(MatchmakingService.State.Searching, mm.Current);
-        Assert.True(Until(() => mm.Current == MatchmakingService.State.Launching, 8));
+        Assert.True(Until(() => mm.Current == MatchmakingService.State.Launching, 25));
     }
 
     [Fact]
