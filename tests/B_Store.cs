@@ -2,7 +2,6 @@
 // run from the Home scene on the in-process backend, signed in as a guest from the sign-in screen.
 using System;
 using System.Linq;
-using System.Threading;
 using System.Threading.Tasks;
 using UnityEngine;
 using UnityEngine.Purchasing;
@@ -64,11 +63,7 @@ public abstract class BTest : EngineTest
     public override void Dispose()
     {
         base.Dispose();
-        // Kestrel's stop would otherwise wait on the game loop's context, which nothing pumps any more.
-        var context = SynchronizationContext.Current;
-        SynchronizationContext.SetSynchronizationContext(null);
-        try { Backend?.Dispose(); }
-        finally { SynchronizationContext.SetSynchronizationContext(context); }
+        Backend?.Dispose();
     }
 }
 

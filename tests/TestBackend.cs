@@ -20,12 +20,5 @@ public sealed class TestBackend : IDisposable
 
     public static TestBackend Start(Action<Backend.BackendSettings> configure = null) => new TestBackend(configure);
 
-    // Kestrel's stop must not post its continuations to the game loop's context, which nothing pumps then.
-    public void Dispose()
-    {
-        var context = System.Threading.SynchronizationContext.Current;
-        System.Threading.SynchronizationContext.SetSynchronizationContext(null);
-        try { Server.Dispose(); }
-        finally { System.Threading.SynchronizationContext.SetSynchronizationContext(context); }
-    }
+    public void Dispose() => Server.Dispose();
 }
