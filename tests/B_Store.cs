@@ -146,7 +146,7 @@ public class B_StoreTests : BTest
     [Fact]
     public void B7_CurrencyStoreScreen_BuysPackThroughWebsiteAndGoesBack()
     {
-        StartHome();
+        StartHome(configure: c => c.GrantsEnabled = true);
         Open("NavCoinStore", "CoinStore");
         var store = Screen("CoinStore");
         Until(() => store.Q<Label>("Price")?.text == "FREE (DEV)");

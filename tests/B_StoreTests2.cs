@@ -14,7 +14,7 @@ public class B_StoreTests2 : BTest2
 {
     const string Pass = "jd_monthly_premium";
 
-    // The pack catalogue and its grants flag are cached for the process; a test with grants off must not leave them.
+    // The pack catalogue and its grants flag are cached for the process; a test with grants on must not leave them.
     public override void Dispose()
     {
         CurrencyPackService.Invalidate();
@@ -103,7 +103,7 @@ public class B_StoreTests2 : BTest2
     [Fact]
     public void B6_CurrencyStoreScreen_ShowsPacksBalancesAndDevGrants()
     {
-        StartHomeSettled();
+        StartHomeSettled(c => c.GrantsEnabled = true);
         Open("NavJewelStore", "JewelStore");
         var store = Screen("JewelStore");
         Until(() => Text(store, "Price") == "FREE (DEV)");
@@ -122,7 +122,7 @@ public class B_StoreTests2 : BTest2
     [Fact]
     public void B8_CoinStoreScreen_LaddersCoinPacksAndBuysCoinsProductIds()
     {
-        StartHome();
+        StartHome(configure: c => c.GrantsEnabled = true);
         Open("NavCoinStore", "CoinStore");
         var store = Screen("CoinStore");
         Assert.Equal(new[] { "1,000 COINS", "2,500 COINS", "5,500 COINS", "12,000 COINS", "25,000 COINS", "50,000 COINS" }, Labels(store, "Amount"));
@@ -138,7 +138,7 @@ public class B_StoreTests2 : BTest2
     [Fact]
     public void B9_JewelStoreScreen_LaddersJewelPacksAndBuysDiamondsProductIds()
     {
-        StartHomeSettled();
+        StartHomeSettled(c => c.GrantsEnabled = true);
         Open("NavJewelStore", "JewelStore");
         var store = Screen("JewelStore");
         Assert.Equal(new[] { "10 JEWELS", "25 JEWELS", "50 JEWELS", "100 JEWELS", "250 JEWELS", "500 JEWELS" }, Labels(store, "Amount"));
@@ -154,7 +154,7 @@ public class B_StoreTests2 : BTest2
     [Fact]
     public void B10_CurrencyPackService_LoadsPacksBuysAndDevGrants()
     {
-        StartHomeSettled();
+        StartHomeSettled(c => c.GrantsEnabled = true);
         CurrencyPackService.Invalidate();
         int loaded = 0;
         CurrencyPackService.Loaded += () => loaded++;
@@ -177,7 +177,7 @@ public class B_StoreTests2 : BTest2
     [Fact]
     public void B10_CurrencyPacks_RefusedBeforeSignInWhenGrantsOffAndForUnknownPacks()
     {
-        StartHome(signIn: false, configure: c => c.GrantsEnabled = false);
+        StartHome(signIn: false);
         CurrencyPackService.Invalidate();
         Wait(CurrencyPackService.EnsureLoadedAsync());
         Assert.False(CurrencyPackService.IsLoaded);
@@ -215,9 +215,10 @@ public class B_StoreTests2 : BTest2
     public void B11_PremiumPassStore_ConnectsAndFetchesThePassWithItsPrice()
     {
         StartHome();
+        StoreStandIn.SetPrice(Pass, "$4.99");
         OpenPass();
         Until(() => PremiumPassStore.IsReady);
-        Assert.Equal("$1.99", PremiumPassStore.LocalizedPrice);
+        Assert.Equal("$4.99", PremiumPassStore.LocalizedPrice);
         Assert.True(Wait(PremiumPassStore.InitializeAsync(Pass)));
     }
 

@@ -11,7 +11,7 @@ public static class RewardedAds
     public const string ProviderName = "standin";
 
     /// <summary>How long a stand-in ad plays, in real seconds.</summary>
-    public static float DurationSeconds = 3f;
+    private const float DurationSeconds = 3f;
 
     /// <summary>An ad is on screen.</summary>
     public static bool IsShowing => _showing != null;
@@ -38,7 +38,7 @@ public static class RewardedAds
 
     private static async Task PlayAsync(TaskCompletionSource<RewardedAdResult> tcs)
     {
-        float endAt = Time.realtimeSinceStartup + Mathf.Max(0f, DurationSeconds);
+        float endAt = Time.realtimeSinceStartup + DurationSeconds;
         // Checked each frame on the main thread, as an SDK's callback would arrive.
         while (_showing == tcs && Time.realtimeSinceStartup < endAt) await Task.Yield();
         Finish(tcs, completed: true);

@@ -78,7 +78,6 @@ public sealed partial class Server : IDisposable, IAsyncDisposable
         FriendsEndpoints.Map(app, s);
         LeaderboardEndpoints.Map(app, s);
         MatchEndpoints.Map(app, s);
-        TestHooks.Map(app, s);
         NakamaApi.Map(app, s, server.Realtime);
         server.Realtime.Map(app);
         app.MapFallback((HttpContext http) =>

@@ -14,10 +14,9 @@ public partial class BackendSettings
     public string MatchScene = "Map_2";
     public double MatchJoinTimeoutSeconds = 15;
     public bool DevEndpoints = true;
-    public bool GrantsEnabled = true;
+    public bool GrantsEnabled = false;
     public bool AdsEnabled = true;
     public bool ReturnDevCodes = true;
-    public bool TestHooks = false;
     public long StartingCoins = 500;
     public long StartingDiamonds = 20;
     public int MatchCoinsMax = 200;

@@ -10,9 +10,7 @@ public partial class BackendState
     public readonly object Sync = new();
     public readonly BackendSettings Settings;
 
-    /// <summary>Tests may move the server's clock.</summary>
-    public TimeSpan ClockOffset;
-    public DateTime Now => DateTime.UtcNow + ClockOffset;
+    public DateTime Now => DateTime.UtcNow;
 
     public readonly Dictionary<long, Account> Accounts = new();
     public readonly Dictionary<string, long> Tokens = new();
@@ -91,16 +89,13 @@ public partial class BackendState
         nakamaUserId != null && NakamaUsers.TryGetValue(nakamaUserId, out var user) && user.AccountId.HasValue
             ? Accounts.GetValueOrDefault(user.AccountId.Value) : null;
 
-    public NakamaUser NakamaUserOf(Account account) =>
-        NakamaUsers.Values.FirstOrDefault(u => u.AccountId == account.Id);
-
     /// <summary>The ban in force, or null once a timed ban has run out.</summary>
     public Ban ActiveBan(Account account) =>
         account.Ban != null && (account.Ban.Permanent || account.Ban.Until == null || account.Ban.Until > Now) ? account.Ban : null;
 
     public bool IsBlockedEitherWay(Account a, Account b) => a.Blocked.Contains(b.Id) || b.Blocked.Contains(a.Id);
 
-    // ----- test hooks (only tests and the /_test routes call these) -----
+    // ----- test hooks (only tests call these) -----
 
     /// <summary>Bans an account: a strike; the PermanentAfter-th strike, or a null duration, is permanent.</summary>
     public Ban BanAccount(long accountId, string reason, TimeSpan? duration)
@@ -121,19 +116,4 @@ public partial class BackendState
     {
         lock (Sync) Accounts[accountId].Ban = null;
     }
-
-    /// <summary>Decides a pending appeal; an accepted one lifts the ban.</summary>
-    public void ResolveAppeal(long accountId, bool accept, string note = null)
-    {
-        lock (Sync)
-        {
-            Ban ban = Accounts[accountId].Ban;
-            if (ban?.Appeal == null) throw new InvalidOperationException("no appeal to resolve");
-            ban.Appeal.Status = accept ? "accepted" : "rejected";
-            ban.Appeal.ResolutionNote = note;
-            if (accept) Accounts[accountId].Ban = null;
-        }
-    }
-
-    public Account FindAccount(string usernameOrCode) { lock (Sync) return ByName(usernameOrCode) ?? ByCode(usernameOrCode); }
 }

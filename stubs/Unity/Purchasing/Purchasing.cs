@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine.Purchasing (Unity IAP v5: UnityIAPServices, StoreController, orders, products).
-// A platform store that takes no payment: it connects, prices every product asked for, answers every
-// purchase as cancelled by the user and every restore with nothing. Only a test's call to
+// A platform store that takes no payment: it connects, fetches every product asked for, answers every
+// purchase as cancelled by the user and every restore with nothing. A product has no price unless a test's
+// call to StoreStandIn.SetPrice(productId, price) gives it one. Only a test's call to
 // StoreStandIn.SucceedNextPurchase(productId) lets the next purchase of that product go through, with a
 // fresh receipt; such an order stays with the store until confirmed and is re-delivered by FetchPurchases.
 using System;
@@ -12,11 +13,11 @@ using System.Threading.Tasks;
 namespace UnityEngine.Purchasing
 {
     public enum ConnectionState { Disconnected, Connecting, Connected }
-    public enum ProductType { Consumable, NonConsumable, Subscription }
+    public enum ProductType { Consumable }
     public enum PurchaseFailureReason
     {
-        PurchasingUnavailable, ExistingPurchasePending, ProductUnavailable, SignatureInvalid,
-        UserCancelled, PaymentDeclined, DuplicateTransaction, Unknown
+        PurchasingUnavailable, ExistingPurchasePending, ProductUnavailable,
+        UserCancelled, PaymentDeclined, Unknown
     }
 
     public partial class ProductDefinition
@@ -26,27 +27,23 @@ namespace UnityEngine.Purchasing
         public ProductType type { get; }
     }
 
+    // The price the store asks now: what a test set for the product, else none.
     public partial class ProductMetadata
     {
-        public string localizedPriceString { get; internal set; }
-        public string localizedTitle { get; internal set; }
-        public string localizedDescription { get; internal set; }
-        public string isoCurrencyCode { get; internal set; }
-        public decimal localizedPrice { get; internal set; }
+        internal string productId;
+        public string localizedPriceString => StoreStandIn.PriceOf(productId);
     }
 
     public partial class Product
     {
         public ProductDefinition definition { get; internal set; }
         public ProductMetadata metadata { get; internal set; }
-        public bool availableToPurchase { get; internal set; }
     }
 
     public partial class CartItem
     {
-        public CartItem(Product product, int quantity = 1) { Product = product; Quantity = quantity; }
+        public CartItem(Product product) { Product = product; }
         public Product Product { get; }
-        public int Quantity { get; }
     }
 
     public partial interface ICart { IReadOnlyList<CartItem> Items(); }
@@ -77,7 +74,7 @@ namespace UnityEngine.Purchasing
     }
     public partial class PendingOrder : Order { public PendingOrder(ICart cart, IOrderInfo info) : base(cart, info) { } }
     public partial class ConfirmedOrder : Order { public ConfirmedOrder(ICart cart, IOrderInfo info) : base(cart, info) { } }
-    public partial class DeferredOrder : Order { public DeferredOrder(ICart cart, IOrderInfo info) : base(cart, info) { } }
+    public partial class DeferredOrder { }
     public partial class FailedOrder : Order
     {
         public FailedOrder(ICart cart, PurchaseFailureReason reason, string details) : base(cart, new OrderInfo(null, null))
@@ -88,26 +85,15 @@ namespace UnityEngine.Purchasing
         public string Details { get; }
     }
 
-    public partial class Orders
-    {
-        public Orders(IReadOnlyList<ConfirmedOrder> confirmed, IReadOnlyList<PendingOrder> pending, IReadOnlyList<DeferredOrder> deferred)
-        {
-            ConfirmedOrders = confirmed; PendingOrders = pending; DeferredOrders = deferred;
-        }
-        public IReadOnlyList<ConfirmedOrder> ConfirmedOrders { get; }
-        public IReadOnlyList<PendingOrder> PendingOrders { get; }
-        public IReadOnlyList<DeferredOrder> DeferredOrders { get; }
-    }
+    public partial class Orders { }
 
     public partial class StoreConnectionFailureDescription
     {
-        public StoreConnectionFailureDescription(string message) { Message = message; }
         public string Message { get; }
     }
     public partial class ProductFetchFailed
     {
-        public ProductFetchFailed(List<ProductDefinition> failed, string reason) { FailedFetchProducts = failed; FailureReason = reason; }
-        public List<ProductDefinition> FailedFetchProducts { get; }
+        public ProductFetchFailed(string reason) { FailureReason = reason; }
         public string FailureReason { get; }
     }
     public partial class PurchasesFetchFailureDescription
@@ -131,6 +117,7 @@ namespace UnityEngine.Purchasing
     public static partial class StoreStandIn
     {
         static readonly Dictionary<string, int> s_armed = new Dictionary<string, int>();
+        static readonly Dictionary<string, string> s_prices = new Dictionary<string, string>();
         internal static readonly List<PendingOrder> Unconfirmed = new List<PendingOrder>();
         internal static ConnectionState State = ConnectionState.Disconnected;
         static int s_serial;
@@ -144,11 +131,20 @@ namespace UnityEngine.Purchasing
             s_armed[productId] = s_armed.TryGetValue(productId, out int n) ? n + 1 : 1;
         }
 
-        /// <summary>Forgets armed purchases and the store's unconfirmed orders. The connection stays, as the game's
+        /// <summary>The store asks <paramref name="localizedPriceString"/> (e.g. "$4.99") for <paramref name="productId"/>.</summary>
+        public static void SetPrice(string productId, string localizedPriceString)
+        {
+            s_prices[productId] = localizedPriceString;
+        }
+
+        internal static string PriceOf(string productId) => productId != null && s_prices.TryGetValue(productId, out string p) ? p : null;
+
+        /// <summary>Forgets prices, armed purchases and the store's unconfirmed orders. The connection stays, as the game's
         /// static store client (connected once per process) expects.</summary>
         public static void Reset()
         {
             s_armed.Clear();
+            s_prices.Clear();
             Unconfirmed.Clear();
         }
 
@@ -159,19 +155,8 @@ namespace UnityEngine.Purchasing
             return true;
         }
 
-        internal static Product Price(ProductDefinition def) => new Product
-        {
-            definition = def,
-            availableToPurchase = true,
-            metadata = new ProductMetadata
-            {
-                localizedPrice = 1.99m,
-                isoCurrencyCode = "USD",
-                localizedPriceString = "$1.99",
-                localizedTitle = def.id,
-                localizedDescription = def.id,
-            },
-        };
+        internal static Product Fetch(ProductDefinition def) =>
+            new Product { definition = def, metadata = new ProductMetadata { productId = def.id } };
 
         // A receipt in Unity IAP's unified form: {"Store", "TransactionID", "Payload"}.
         internal static OrderInfo NewReceipt(string productId)
@@ -232,19 +217,19 @@ namespace UnityEngine.Purchasing
 
         public Product GetProductById(string id) => id != null && _products.TryGetValue(id, out var p) ? p : null;
 
-        // The store knows its catalogue: products are priced at once once connected.
+        // The store knows its catalogue: products are fetched at once once connected.
         public void FetchProducts(List<ProductDefinition> products)
         {
             var defs = products?.ToList() ?? new List<ProductDefinition>();
             if (StoreStandIn.State != ConnectionState.Connected)
             {
-                EngineLoop.Post(() => OnProductsFetchFailed?.Invoke(new ProductFetchFailed(defs, "PurchasingUnavailable")));
+                EngineLoop.Post(() => OnProductsFetchFailed?.Invoke(new ProductFetchFailed("PurchasingUnavailable")));
                 return;
             }
             var fetched = new List<Product>();
             foreach (var def in defs.Where(d => d != null && !string.IsNullOrEmpty(d.id)))
             {
-                var p = StoreStandIn.Price(def);
+                var p = StoreStandIn.Fetch(def);
                 _products[def.id] = p;
                 fetched.Add(p);
             }
@@ -262,7 +247,7 @@ namespace UnityEngine.Purchasing
                     return;
                 }
                 var pending = StoreStandIn.Unconfirmed.ToList();
-                OnPurchasesFetched?.Invoke(new Orders(new List<ConfirmedOrder>(), pending, new List<DeferredOrder>()));
+                OnPurchasesFetched?.Invoke(new Orders());
                 foreach (var order in pending) OnPurchasePending?.Invoke(order);
             });
         }
