@@ -149,12 +149,17 @@ public partial class Realtime
         }
     }
 
-    /// <summary>Cancels matches whose players did not all join in time; run by the server's timer.</summary>
+    /// <summary>Forms matches from the waiting tickets, oldest first, and cancels matches whose players did not all
+    /// join in time; run by the server's timer.</summary>
     public void Tick()
     {
         lock (_s.Sync)
+        {
+            foreach (WaitingTicket t in _waiting.ToList())
+                if (_waiting.Contains(t)) TryForm(t);
             foreach (MatchRecord match in _s.Matches.Values.Where(m => !m.Over && _s.Now > m.JoinDeadline).ToList())
                 Cancel(match, "a player timed out before the match started");
+        }
     }
 
     /// <summary>rpc_gs_validate_ticket: a ticket this server issued, redeemed once; anything else is refused.</summary>

@@ -1,6 +1,7 @@
 // Stand-in for Nakama's matchmaker: tickets with string/numeric properties and a query
 // ("+properties.mode:1v1 +properties.queue:random +properties.tier_rank:>=0 …"; "+" required,
-// "-" excluded, ranges >=, <=, >, <). A match forms as soon as enough mutually matching tickets of
+// "-" excluded, ranges >=, <=, >, <). As Nakama's matchmaker runs on an interval, matches form on the
+// server's tick (after each matchmaker_add was answered) once enough mutually matching tickets of
 // different users wait; each is sent matchmaker_matched for the authoritative match it starts.
 using System.Globalization;
 using System.Text.Json.Nodes;
@@ -41,7 +42,6 @@ public partial class Realtime
         foreach (var p in m["string_properties"] as JsonObject ?? new JsonObject()) ticket.Strings[p.Key] = (string)p.Value;
         foreach (var p in m["numeric_properties"] as JsonObject ?? new JsonObject()) ticket.Numbers[p.Key] = (double)p.Value;
         _waiting.Add(ticket);
-        TryForm(ticket);
         return ticket.Ticket;
     }
 
