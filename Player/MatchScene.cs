@@ -3,9 +3,10 @@
 // points, the route (BeaconNavigator + BeaconCheckpoints over a chain of NavBeacons: the start line, then two
 // checkpoints that ask Save or Risk), coins along it, the summit goal (VPlatformGoal), an AreaTitle over the
 // summit, the intro fly-over (MatchIntroCutscene), the server's match objects (MatchGoalArbiter, MatchLifecycle on
-// one scene NetworkIdentity), and the match overlay: MatchUI on its PanelRenderer (Assets/UI/Match.uxml) with its
-// screens (Hud, Victory, SummitLost, MatchResults, Setting) and popups (Message, Pause, LeaveMatch, ReportPlayer,
-// SaveOrRisk) as children, each from its own view. Its objectives and Save-or-Risk rules are Resources assets.
+// one scene NetworkIdentity), the match's chat (MatchChat on a scene NetworkIdentity of its own), and the match
+// overlay: MatchUI on its PanelRenderer (Assets/UI/Match.uxml) with its screens (Hud, Victory, SummitLost,
+// MatchResults, Setting) and popups (Message, Pause, LeaveMatch, ReportPlayer, SaveOrRisk) as children, each from its
+// own view. Its objectives and Save-or-Risk rules are Resources assets.
 // Solo practice (no network running) places the runner itself at team 0's spawn, as the scene's own runner drives
 // itself locally; online the network manager spawns the runners at the same points.
 using Kart.Matches;
@@ -21,7 +22,7 @@ public static partial class MatchScene
 
     public static void Build()
     {
-        var rig = PlayerPrefab.BuildCameraRig();
+        PlayerPrefab.BuildCameraRig();
         new GameObject("Sun").AddComponent<Light>().type = LightType.Directional;
 
         var gm = new GameObject("GameManager").AddComponent<GameManager>();
@@ -38,7 +39,7 @@ public static partial class MatchScene
                 sp.transform.position = SpawnPosition + new Vector3((team == 0 ? -1f : 1f) * (1.5f + slot * 1.5f), 0f, 0f);
             }
 
-        var route = BuildRoute();
+        BuildRoute();
         BuildCoins();
 
         var goal = new GameObject("SummitGoal");
@@ -74,16 +75,12 @@ public static partial class MatchScene
         authority.AddComponent<MatchGoalArbiter>();
         authority.AddComponent<MatchLifecycle>();
 
+        new GameObject("MatchChat", typeof(NetworkIdentity)).AddComponent<MatchChat>();
+
         BuildMatchUI();
 
         // Solo: the map's own runner, driven locally (no network is running).
-        if (!NetworkServer.active && !NetworkClient.active)
-        {
-            var runner = PlayerPrefab.SpawnOffline(SpawnPosition);
-            if (runner.GetComponent<RespawnPresentation>() == null) runner.gameObject.AddComponent<RespawnPresentation>();
-        }
-        _ = rig;
-        _ = route;
+        if (!NetworkServer.active && !NetworkClient.active) PlayerPrefab.SpawnOffline(SpawnPosition);
     }
 
     static void BuildGround()

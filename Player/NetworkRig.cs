@@ -24,6 +24,8 @@ public static partial class NetworkRig
         var manager = Manager(go);
         var auth = go.AddComponent<MirrorTicketAuthenticator>();
         manager.authenticator = auth;
+        // JDNetworkManager asks for the player itself once the client lands in the match scene.
+        manager.autoCreatePlayer = false;
         Serialized.Set(go.AddComponent<MatchmakingService>(), "config", config);
         go.AddComponent<GameServerLauncher>();
         return go;

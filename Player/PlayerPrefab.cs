@@ -101,6 +101,7 @@ public static class PlayerPrefab
             animator.applyRootMotion = true;
 
             root.AddComponent<NetworkIdentity>();
+            root.AddComponent<NetworkTransform>();
 
             // Body: the avatar's skinned meshes (the cloak and x-ray work on these).
             var body = new GameObject("Body");
@@ -160,6 +161,7 @@ public static class PlayerPrefab
             root.AddComponent<CharacterFootsteps>();
             root.AddComponent<CharacterActionAudio>();
             root.AddComponent<AudioSource>();
+            root.AddComponent<RespawnPresentation>();
         }
         return s_prefab;
     }

@@ -1,9 +1,12 @@
 // The start: plays the Unity player's part. Builds scene "Splash", runs the player loop at 60 frames a
 // second, builds each scene SceneManager.LoadScene asks for (Scenes.cs), prints the log, and reads
 // commands from standard input: click NAME, type NAME TEXT, input ACTION VALUE…, wait SECONDS, show, quit.
+// -profile NAME keeps this copy's saved data (device id, session, settings) in a folder of its own, so a second
+// client on the same machine is another player.
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.IO;
 using System.Threading;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -14,6 +17,9 @@ public static class Program
 
     public static int Main(string[] args)
     {
+        int profile = Array.IndexOf(args, "-profile");
+        if (profile >= 0 && profile + 1 < args.Length)
+            Application.persistentDataPath = Path.Combine(Application.persistentDataPath, "profiles", args[profile + 1]);
         Scenes.Install();
         EngineLoop.Initialize();
         SceneManager.LoadScene(Scenes.First(args));

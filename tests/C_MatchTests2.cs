@@ -222,12 +222,7 @@ public class C_MatchTests2 : CMatchTest
         LanHost();
         Until(() => Current == "Hud" || UIText.Click("SkipIntro"), 8f);
         Until(() => Current == "Hud");
-        if (MatchChat.Instance == null)
-        {
-            var go = new GameObject("MatchChat", typeof(NetworkIdentity));
-            go.AddComponent<MatchChat>();
-            NetworkServer.Spawn(go);
-        }
+        Assert.True(MatchChat.Instance.isServer);                // the map's own chat, spawned with the scene
         Until(() => UIText.Click("Chat"));
         Until(() => Shown("ChatPanel") != null);
         Assert.Equal("MATCH CHAT", Text("ChatTitle"));

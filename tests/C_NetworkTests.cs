@@ -3,10 +3,15 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Mirror;
 using Nakama;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UIElements;
@@ -46,7 +51,9 @@ public class C_NetworkTests : EngineTest
         bool clicked = false;
         Assert.True(EngineLoop.RunUntil(() => clicked || (clicked = UIText.Click(name)), 3), "click " + name);
     }
-    static bool Until(Func<bool> cond, float seconds = 5) => EngineLoop.RunUntil(cond, seconds);
+    // The backend's matchmaker forms matches on its own clock (a tick every 250 ms), so a wait gives it real time: a
+    // frame at most every millisecond keeps the game's clock within about 17 times the wall clock.
+    static bool Until(Func<bool> cond, float seconds = 5) => EngineLoop.RunUntil(() => { Thread.Sleep(1); return cond(); }, seconds);
 
     /// <summary>Start screen → Modes → the mode's button, once the router takes clicks.</summary>
     static void PickMode(string button)
@@ -112,16 +119,6 @@ public class C_NetworkTests : EngineTest
         // What GameServerBootstrap's load hook adds once the first scene is in (it runs once a process).
         new GameObject("GameServerBootstrap").AddComponent<GameServerBootstrap>();
         Assert.True(Until(() => SceneManager.GetActiveScene().name == "Map_2" && NetworkServer.active && !NetworkServer.isLoadingScene));
-        if (TeamSpawnPoint.All.Count == 0)
-        {
-            // The map's markers for the two sides of a 1v1.
-            for (int team = 0; team < 2; team++)
-            {
-                var point = new GameObject($"Spawn T{team}").AddComponent<TeamSpawnPoint>();
-                point.teamId = team;
-                point.transform.position = new Vector3(team * 10f, 1f, 0f);
-            }
-        }
         return (JDNetworkManager)NetworkManager.singleton;
     }
 
@@ -135,6 +132,81 @@ public class C_NetworkTests : EngineTest
     }
 
     static byte Code(NetworkConnectionToClient conn) => conn.Sent.OfType<MirrorTicketAuthenticator.AuthResponseMessage>().First().Code;
+
+    static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+
+    /// <summary>The dedicated game server as its own process (the start with -server), checking tickets with the backend.</summary>
+    sealed class GameServerProcess : IDisposable
+    {
+        readonly System.Diagnostics.Process _process;
+        readonly ConcurrentQueue<string> _lines = new ConcurrentQueue<string>();
+        public string Log => string.Join("\n", _lines);
+
+        GameServerProcess(System.Diagnostics.Process process) => _process = process;
+
+        public static GameServerProcess Start(TestBackend backend, int port)
+        {
+            var info = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardInput = true };
+            foreach (var arg in new[] { typeof(Program).Assembly.Location, "-server", "-port", port.ToString(), "-serverId", "gs-wire",
+                "-nakamaUrl", $"http://127.0.0.1:{backend.Config.nakamaPort}", "-nakamaKey", backend.Server.State.Settings.HttpKey })
+                info.ArgumentList.Add(arg);
+            info.Environment["GAME_PERSISTENT_DATA"] = Application.persistentDataPath;
+            var server = new GameServerProcess(System.Diagnostics.Process.Start(info));
+            server._process.OutputDataReceived += (_, e) => { if (e.Data != null) server._lines.Enqueue(e.Data); };
+            server._process.BeginOutputReadLine();
+            Assert.True(SpinWait.SpinUntil(() => server._lines.Contains("[Player] loading scene Map_2"), 30000), server.Log);
+            return server;
+        }
+
+        public void Dispose() { _process.Kill(true); _process.WaitForExit(); _process.Dispose(); }
+    }
+
+    /// <summary>A bare client of the game server's wire: frames of a 4-byte length, then "type, assembly", a line break and the message's JSON.</summary>
+    sealed class WireClient : IDisposable
+    {
+        readonly TcpClient _tcp = new TcpClient();
+        public readonly ConcurrentQueue<(string type, JObject body)> Got = new ConcurrentQueue<(string, JObject)>();
+
+        public WireClient(int port)
+        {
+            _tcp.Connect(IPAddress.Loopback, port);
+            new Thread(Read) { IsBackground = true }.Start();
+        }
+
+        public void Send<T>(T message) where T : struct, NetworkMessage
+        {
+            var body = Encoding.UTF8.GetBytes(typeof(T).FullName + ", " + typeof(T).Assembly.GetName().Name + "\n" + JsonConvert.SerializeObject(message));
+            _tcp.GetStream().Write(BitConverter.GetBytes(body.Length).Concat(body).ToArray());
+        }
+
+        void Read()
+        {
+            var stream = _tcp.GetStream();
+            var head = new byte[4];
+            try
+            {
+                while (true)
+                {
+                    stream.ReadExactly(head);
+                    var body = new byte[BitConverter.ToInt32(head)];
+                    stream.ReadExactly(body);
+                    var text = Encoding.UTF8.GetString(body);
+                    int split = text.IndexOf('\n');
+                    Got.Enqueue((text.Substring(0, split), JObject.Parse(text.Substring(split + 1))));
+                }
+            }
+            catch (Exception e) when (e is System.IO.IOException || e is ObjectDisposedException) { }
+        }
+
+        public void Dispose() => _tcp.Dispose();
+    }
 
     public override void Dispose()
     {
@@ -511,18 +583,38 @@ public class C_NetworkTests : EngineTest
     }
 
     [Fact]
-    public void C12_MirrorTicketAuthenticator_ClientPresentsItsTicketAndIsSpawned()
+    public void C12_MirrorTicketAuthenticator_ClientOfTheGameServerProcessIsSpawnedAtItsPointAndSeenMoving()
     {
-        using var backend = TestBackend.Start();
+        int port = FreePort();
+        using var backend = TestBackend.Start(s => s.GameServerPort = port);
         var (a, b, ra, rb) = Matched(backend);
-        using (ra) using (rb)
+        using (ra) using (rb) using (var server = GameServerProcess.Start(backend, port))
         {
-            var server = GameServer(backend);
-            ((MirrorTicketAuthenticator)server.authenticator).SetClientCredentials(a.ticket, ra.Session.UserId);
-            server.StartClient();
-            Assert.True(Until(() => NetworkClient.localPlayer != null));
+            Resources.Registered["OnlineConfig"] = () => backend.Config;
+            Scenes.Install();
+            var manager = NetworkRig.Build(backend.Config).GetComponent<JDNetworkManager>();
+            EngineLoop.Step();
+            ((MirrorTicketAuthenticator)manager.authenticator).SetClientCredentials(a.ticket, ra.Session.UserId);
+            ((kcp2k.KcpTransport)manager.transport).port = (ushort)port;
+            manager.networkAddress = a.host;
+            manager.StartClient();
+            Assert.True(Until(() => NetworkClient.localPlayer != null, 20), server.Log);
+            Assert.Equal("Map_2", SceneManager.GetActiveScene().name);
             Assert.True(NetworkClient.connection.isAuthenticated);
-            Assert.Equal(TeamSpawnPoint.Find(a.team, a.slot).position, NetworkClient.localPlayer.transform.position);
+            var runner = NetworkClient.localPlayer;
+            Assert.Equal(TeamSpawnPoint.Find(a.team, a.slot).position, runner.transform.position);
+
+            // The rival joins as a bare client of the wire and watches the server's copy of our runner.
+            using var rival = new WireClient(port);
+            rival.Send(new MirrorTicketAuthenticator.AuthRequestMessage { Ticket = b.ticket });
+            Assert.True(Until(() => rival.Got.Any(m => m.type.Contains("AuthResponseMessage")), 10), server.Log);
+            rival.Send(new ReadyMessage());
+            Assert.True(Until(() => rival.Got.Any(m => m.type.Contains("SpawnMessage") && (uint)m.body["netId"] == runner.netId), 10));
+
+            Screens.Input("Move", new[] { "0", "1" });
+            float startZ = runner.transform.position.z;
+            Assert.True(Until(() => runner.transform.position.z > startZ + 2f && rival.Got.Any(m =>
+                m.type.Contains("TransformMessage") && (uint)m.body["netId"] == runner.netId && (float)m.body["position"]["z"] > startZ + 1f), 10), server.Log);
         }
     }
 
@@ -647,13 +739,6 @@ public class C_NetworkTests : EngineTest
         {
             GameServer(backend);
             var chat = MatchChat.Instance;
-            if (chat == null)
-            {
-                // The map's chat object, a scene network object the server spawns.
-                var go = new GameObject("MatchChat", typeof(NetworkIdentity));
-                chat = go.AddComponent<MatchChat>();
-                NetworkServer.Spawn(go);
-            }
             var ca = Join(31, a.ticket);
             var cb = Join(32, b.ticket);
             ca.Receive(new ReadyMessage());

@@ -59,6 +59,8 @@ namespace Mirror
         public Vector3 position;
         public Quaternion rotation;
         public Vector3 scale;
+        /// <summary>Each NetworkBehaviour's [SyncVar] values, in field order.</summary>
+        public object[] payload;
     }
     public struct ObjectDestroyMessage : NetworkMessage { public uint netId; }
     /// <summary>A changed [SyncVar] as a remote observer receives it.</summary>
@@ -76,6 +78,14 @@ namespace Mirror
         public byte componentIndex;
         public string functionName;
         public object[] args;
+    }
+    /// <summary>A runner's pose: from its owner to the server, and from the server to the other clients.</summary>
+    public struct TransformMessage : NetworkMessage
+    {
+        public uint netId;
+        public byte componentIndex;
+        public Vector3 position;
+        public Quaternion rotation;
     }
     /// <summary>A ClientRpc/TargetRpc as a remote client receives it.</summary>
     public struct RpcMessage : NetworkMessage

@@ -1,7 +1,8 @@
-// Stand-in for Mirror.NetworkBehaviour. No weaver: in host mode a [Command]/[ClientRpc]/[TargetRpc] call is a plain
-// call on the one shared object. [SyncVar] fields are polled after LateUpdate: a changed value fires its hook
-// (old, new) on the host's client and is sent to ready remote connections (SyncVarMessage). Commands from remote
-// connections (CommandMessage) are invoked here with Mirror's authority check and the sender filled in.
+// Stand-in for Mirror.NetworkBehaviour. Calls of [Command]/[ClientRpc]/[TargetRpc] methods are routed by the run-time
+// weaver (Weaver.cs). [SyncVar] fields are polled after LateUpdate: a changed value fires its hook (old, new) on the
+// host's client and is sent to ready remote connections (SyncVarMessage), whose copies take it and fire the hook.
+// Commands from remote connections (CommandMessage) are invoked here with Mirror's authority check and the sender
+// filled in; Rpcs a client of another process receives (RpcMessage) are invoked on its copy.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -85,6 +86,33 @@ namespace Mirror
                 _syncSlots.Add(new SyncSlot { field = field, hook = hook, last = field.GetValue(this) });
         }
 
+        /// <summary>The [SyncVar] values a spawn carries, in field order.</summary>
+        internal object[] SyncVarValues() => SyncFieldsOf(GetType()).Select(f => f.field.GetValue(this)).ToArray();
+
+        /// <summary>A copy takes the state its spawn carries, without hooks.</summary>
+        internal void ApplySpawnState(object values)
+        {
+            var fields = SyncFieldsOf(GetType());
+            var list = Wire.As(values, typeof(object[])) as object[] ?? Array.Empty<object>();
+            for (int i = 0; i < fields.Length && i < list.Length; i++)
+                fields[i].field.SetValue(this, Wire.As(list[i], fields[i].field.FieldType));
+            SnapshotSyncVars();
+        }
+
+        /// <summary>A copy takes a changed [SyncVar] value and fires its hook.</summary>
+        internal void ApplySyncVar(string field, object value)
+        {
+            if (_syncSlots.Count == 0) SnapshotSyncVars();
+            var slot = _syncSlots.FirstOrDefault(x => x.field.Name == field);
+            if (slot == null) { Debug.LogWarning($"{GetType().Name} has no [SyncVar] {field}."); return; }
+            object old = slot.field.GetValue(this), now = Wire.As(value, slot.field.FieldType);
+            slot.field.SetValue(this, now);
+            slot.last = now;
+            if (slot.hook == null || Equals(old, now)) return;
+            try { slot.hook.Invoke(this, new[] { old, now }); }
+            catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e, this); }
+        }
+
         internal void PollSyncVars()
         {
             if (_syncSlots.Count == 0 && SyncFieldsOf(GetType()).Length > 0) SnapshotSyncVars();
@@ -140,7 +168,7 @@ namespace Mirror
                 if (i == ps.Length - 1 && typeof(NetworkConnection).IsAssignableFrom(ps[i].ParameterType))
                     call[i] = sender;
                 else if (given < args.Length)
-                    call[i] = args[given++];
+                    call[i] = Wire.As(args[given++], ps[i].ParameterType);
                 else if (ps[i].HasDefaultValue)
                     call[i] = ps[i].DefaultValue;
                 else
@@ -152,6 +180,24 @@ namespace Mirror
             try { Weaver.InvokeDirect(method, target, call); }
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e, target); }
             catch (ArgumentException e) { Debug.LogWarning($"Command {functionName}: {e.Message}"); }
+        }
+
+        // ---- Rpcs a client of another process receives --------------------------------------------------------
+        internal static void InvokeRpc(NetworkBehaviour target, string functionName, object[] args)
+        {
+            var method = target.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
+                .FirstOrDefault(m => m.Name == functionName && (m.IsDefined(typeof(ClientRpcAttribute)) || m.IsDefined(typeof(TargetRpcAttribute))));
+            if (method == null) { Debug.LogWarning($"Rpc {functionName} not found on {target.GetType().Name} [netId={target.netId}]"); return; }
+            var ps = method.GetParameters();
+            args ??= Array.Empty<object>();
+            int skip = method.IsDefined(typeof(TargetRpcAttribute)) && ps.Length > 0 && typeof(NetworkConnection).IsAssignableFrom(ps[0].ParameterType) ? 1 : 0;
+            var call = new object[ps.Length];
+            if (skip == 1 && ps[0].ParameterType.IsInstanceOfType(NetworkClient.connection)) call[0] = NetworkClient.connection;
+            for (int i = skip; i < ps.Length; i++)
+                call[i] = i - skip < args.Length ? Wire.As(args[i - skip], ps[i].ParameterType) : ps[i].HasDefaultValue ? ps[i].DefaultValue : null;
+            try { Weaver.InvokeDirect(method, target, call); }
+            catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e, target); }
+            catch (ArgumentException e) { Debug.LogWarning($"Rpc {functionName}: {e.Message}"); }
         }
     }
 }

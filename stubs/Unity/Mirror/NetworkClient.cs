@@ -1,6 +1,8 @@
-// Stand-in for Mirror.NetworkClient: the client of this process. It can only reach a server of this process
-// (host mode, or StartServer + StartClient toward this machine at the listening port); a connect toward any
-// other address is reported on the next frame as a failed connect (OnErrorEvent, then OnDisconnectedEvent).
+// Stand-in for Mirror.NetworkClient: the client of this process. It reaches a server of this process (host mode, or
+// StartServer + StartClient toward this machine at the listening port) directly, and a server of another process on
+// this machine over the transport's loopback wire (Wire.cs), where it keeps its own copies of the spawned objects; a
+// connect that finds no server, or toward another machine, is reported on the next frame as a failed connect
+// (OnErrorEvent, then OnDisconnectedEvent).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -91,6 +93,14 @@ namespace Mirror
             s_pendingConnect = false;
             if (s_state != ConnectState.Connecting) return;
             if (ServerListensAt(serverAddress, s_port)) { ConnectLocal(); return; }
+            var link = s_port != 0 && IsThisMachine(serverAddress) ? WireLink.Connect(s_port) : null;
+            if (link != null)
+            {
+                ((NetworkConnectionToServer)connection).link = link;
+                s_state = ConnectState.Connected;
+                OnConnectedEvent?.Invoke();
+                return;
+            }
             string why = $"Client: could not connect to {serverAddress}:{s_port}: no server answered.";
             Debug.LogWarning(why);
             OnErrorEvent?.Invoke(TransportError.Timeout, why);
@@ -135,10 +145,11 @@ namespace Mirror
             s_state = ConnectState.Disconnected;
             ready = false;
             if (connection != null) connection.isReady = false;
+            (connection as NetworkConnectionToServer)?.link?.Close();
             s_fromServer.Clear();
             s_toServer.Clear();
             foreach (var identity in spawned.Values.OrderByDescending(i => i.netId).ToList())
-                if (identity != null) identity.HostClientStop();
+                if (identity != null) { identity.HostClientStop(); if (!identity.isServer) DestroyCopy(identity); }
             spawned.Clear();
             localPlayer = null;
             OnDisconnectedEvent?.Invoke();
@@ -175,6 +186,11 @@ namespace Mirror
         {
             if (!s_handlers.ContainsKey(typeof(NotReadyMessage)))
                 RegisterHandler<NotReadyMessage>(_ => { ready = false; if (connection != null) connection.isReady = false; });
+            RegisterHandler<SpawnMessage>(OnSpawn);
+            RegisterHandler<ObjectDestroyMessage>(OnObjectDestroy);
+            RegisterHandler<SyncVarMessage>(OnSyncVar);
+            RegisterHandler<RpcMessage>(OnRpc);
+            RegisterHandler<TransformMessage>(NetworkTransform.OnClientMessage);
         }
 
         public static void RegisterHandler<T>(Action<T> handler, bool requireAuthentication = true) where T : struct, NetworkMessage
@@ -199,6 +215,20 @@ namespace Mirror
         internal static void EnqueueFromServer(NetworkMessage message)
         {
             if (isConnected) s_fromServer.Enqueue(message);
+        }
+
+        /// <summary>Handles what the server of another process sent, in order (held while a scene loads).</summary>
+        internal static void PumpWire()
+        {
+            var link = (connection as NetworkConnectionToServer)?.link;
+            if (link == null || !isConnected) return;
+            bool closed = link.Closed;
+            while (isConnected && !isLoadingScene && link.Inbox.TryDequeue(out var text))
+            {
+                var message = Wire.Decode(text);
+                if (message != null) Handle(message);
+            }
+            if (closed && isConnected && link.Inbox.IsEmpty) OnTransportDisconnected();
         }
 
         /// <summary>Delivers the messages between the host's client and the server, in order.</summary>
@@ -234,6 +264,69 @@ namespace Mirror
             }
             if (connection != null) connection.lastMessageTime = Time.unscaledTimeAsDouble;
             handler.invoke(message);
+        }
+
+        // ---- copies of the server's objects (a client of another process) -----------------------------------
+        static void OnSpawn(SpawnMessage msg)
+        {
+            if (spawned.TryGetValue(msg.netId, out var known) && known != null)
+            {
+                if (msg.isOwner && !known.isOwned) { known.isOwned = true; foreach (var b in known.NetworkBehaviours) b.OnStartAuthority(); }
+                return;
+            }
+            NetworkIdentity identity;
+            if (msg.sceneId != 0)
+            {
+                identity = EngineLoop.AllGameObjects().Where(g => !g._destroyQueued).Select(g => g.GetComponent<NetworkIdentity>())
+                    .FirstOrDefault(i => i != null && i.isSceneObject && !i.isClient && i.SceneIdOf() == msg.sceneId);
+                if (identity == null) { Debug.LogError($"Spawn scene object not found for {msg.sceneId:X}. Make sure that client and server use exactly the same project."); return; }
+                identity.transform.localPosition = msg.position;
+                identity.transform.localRotation = msg.rotation;
+                identity.transform.localScale = msg.scale;
+                identity.gameObject.SetActive(true);
+            }
+            else
+            {
+                if (!prefabs.TryGetValue(msg.assetId, out var prefab)) { Debug.LogError($"Failed to spawn server object, did you forget to add it to the NetworkManager? assetId={msg.assetId} netId={msg.netId}"); return; }
+                identity = UnityEngine.Object.Instantiate(prefab, msg.position, msg.rotation).GetComponent<NetworkIdentity>();
+                identity.transform.localScale = msg.scale;
+            }
+            identity.netId = msg.netId;
+            identity.sceneId = msg.sceneId;
+            var behaviours = identity.NetworkBehaviours;
+            for (int i = 0; i < behaviours.Length && msg.payload != null && i < msg.payload.Length; i++)
+                behaviours[i].ApplySpawnState(msg.payload[i]);
+            identity.HostClientStart(msg.isLocalPlayer, msg.isOwner);
+        }
+
+        static void OnObjectDestroy(ObjectDestroyMessage msg)
+        {
+            if (!spawned.TryGetValue(msg.netId, out var identity) || identity == null) return;
+            identity.HostClientStop();
+            DestroyCopy(identity);
+        }
+
+        static void DestroyCopy(NetworkIdentity identity)
+        {
+            if (identity == null) return;
+            if (identity.isSceneObject) { identity.ResetState(); identity.gameObject.SetActive(false); }
+            else UnityEngine.Object.Destroy(identity.gameObject);
+        }
+
+        static void OnSyncVar(SyncVarMessage msg)
+        {
+            if (spawned.TryGetValue(msg.netId, out var identity) && identity != null && msg.componentIndex < identity.NetworkBehaviours.Length)
+                identity.NetworkBehaviours[msg.componentIndex].ApplySyncVar(msg.field, msg.value);
+        }
+
+        static void OnRpc(RpcMessage msg)
+        {
+            if (!spawned.TryGetValue(msg.netId, out var identity) || identity == null || msg.componentIndex >= identity.NetworkBehaviours.Length)
+            {
+                Debug.LogWarning($"Could not find target object with netId:{msg.netId} for RPC call {msg.functionName}");
+                return;
+            }
+            NetworkBehaviour.InvokeRpc(identity.NetworkBehaviours[msg.componentIndex], msg.functionName, msg.args);
         }
 
         // ---- ready / player ------------------------------------------------------------------------------

@@ -1,7 +1,8 @@
-// Stand-in for Mirror's connections. No wire: a remote client is a NetworkConnectionToClient that tests
-// drive (NetworkServer.ConnectRemote(conn), conn.Receive(msg), conn.SendCommand(...)); what the server sends
-// it is kept in conn.Sent. The host's own client talks to the server through LocalConnectionToClient /
-// NetworkConnectionToServer, whose messages are delivered on the next network update of the loop.
+// Stand-in for Mirror's connections. A client of another process is a connection on the loopback wire (Wire.cs); a
+// remote client may also be a NetworkConnectionToClient that tests drive (NetworkServer.ConnectRemote(conn),
+// conn.Receive(msg), conn.SendCommand(...)), what the server sends it kept in conn.Sent. The host's own client
+// talks to the server through LocalConnectionToClient / NetworkConnectionToServer, whose messages are delivered on
+// the next network update of the loop.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -100,9 +101,15 @@ namespace Mirror
     public partial class NetworkConnectionToServer : NetworkConnection
     {
         internal LocalConnectionToClient connectionToClient;
+        /// <summary>The wire to a server of another process.</summary>
+        internal WireLink link;
         public override string address => NetworkClient.serverAddress;
 
-        internal override void Deliver(NetworkMessage message) => NetworkClient.EnqueueToServer(message);
+        internal override void Deliver(NetworkMessage message)
+        {
+            if (link != null) link.Send(message);
+            else NetworkClient.EnqueueToServer(message);
+        }
 
         public override void Disconnect() => NetworkClient.Disconnect();
     }

@@ -51,6 +51,16 @@ namespace Mirror
             return h == 0 ? 1u : h;
         }
 
+        /// <summary>The scene's name and the object's place in it (root name, then child indices and names): the same in
+        /// every process that builds the scene.</summary>
+        internal ulong SceneIdOf()
+        {
+            string path = "";
+            for (var t = transform; t != null; t = t.parent)
+                path = (t.parent != null ? "/" + t.GetSiblingIndex() + ":" : "") + t.name + path;
+            return ((ulong)StableHash(gameObject.scene.name) << 32) | StableHash(path);
+        }
+
         internal void ResetState()
         {
             netId = 0; sceneId = 0; isServer = false; isClient = false; isOwned = false; connectionToClient = null; _serverStarted = false;
@@ -68,7 +78,7 @@ namespace Mirror
         {
             netId = id;
             isServer = true;
-            if (isSceneObject && sceneId == 0) sceneId = ((ulong)StableHash(gameObject.scene.name) << 32) | (uint)GetInstanceID();
+            if (isSceneObject && sceneId == 0) sceneId = SceneIdOf();
             if (owner != null) { connectionToClient = owner; owner.owned.Add(this); }
             else if (connectionToClient != null) connectionToClient.owned.Add(this);
             if (connectionToClient is LocalConnectionToClient && NetworkClient.isConnected && connectionToClient.identity == this)

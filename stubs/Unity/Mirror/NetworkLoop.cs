@@ -1,6 +1,6 @@
 // Stand-in for Mirror's hooks into the player loop: after EarlyUpdate the pending client connect is resolved,
-// discovery runs and host messages are delivered; after LateUpdate host messages are delivered again and
-// [SyncVar] fields are polled. EngineLoop.ResetHooks clears all of Mirror's static state.
+// the wire's messages are handled, discovery runs and host messages are delivered; after LateUpdate host messages
+// are delivered again and [SyncVar] fields are polled. EngineLoop.ResetHooks clears all of Mirror's static state.
 using UnityEngine;
 
 namespace Mirror
@@ -22,6 +22,7 @@ namespace Mirror
         static void EarlyUpdate()
         {
             NetworkClient.ResolvePendingConnect();
+            Wire.Pump();
             Discovery.NetworkDiscovery.Tick();
             NetworkClient.Flush();
         }

@@ -1,6 +1,7 @@
-// Stand-in for Mirror.NetworkServer: the server of this process. Connections are the host's local one and the
-// remote ones tests hand it (ConnectRemote); messages reach the handlers registered for their type; spawning
-// gives objects a netId and their server/client callbacks, and tells ready remote connections (SpawnMessage).
+// Stand-in for Mirror.NetworkServer: the server of this process. Connections are the host's local one, the clients
+// of other processes on the transport's loopback wire (Wire.cs) and the remote ones tests hand it (ConnectRemote);
+// messages reach the handlers registered for their type; spawning gives objects a netId and their server/client
+// callbacks, and tells ready remote connections (SpawnMessage, with the [SyncVar] state).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -39,12 +40,15 @@ namespace Mirror
             active = true;
             if (!s_handlers.ContainsKey(typeof(ReadyMessage))) RegisterHandler<ReadyMessage>((c, m) => SetClientReady(c));
             RegisterHandler<CommandMessage>(OnCommandMessage);
+            RegisterHandler<TransformMessage>(NetworkTransform.OnServerMessage);
+            if (!dontListen && listenPort != 0) Wire.Listen(listenPort);
             Debug.Log($"Server: listening on port {listenPort}.");
         }
 
         public static void Shutdown()
         {
             if (active) DisconnectAll();
+            Wire.StopListening();
             foreach (var identity in spawned.Values.ToList()) CleanupSpawned(identity);
             spawned.Clear();
             active = false;
@@ -67,6 +71,7 @@ namespace Mirror
 
         internal static void ResetStatics()
         {
+            Wire.StopListening();
             s_handlers.Clear(); connections.Clear(); spawned.Clear();
             active = false; dontListen = false; isLoadingScene = false; maxConnections = 0; localConnection = null;
             OnConnectedEvent = null; OnDisconnectedEvent = null; listenPort = 0; s_nextNetId = 1; startTime = 0;
@@ -221,6 +226,7 @@ namespace Mirror
                 position = t.localPosition,
                 rotation = t.localRotation,
                 scale = t.localScale,
+                payload = identity.NetworkBehaviours.Select(b => (object)b.SyncVarValues()).ToArray(),
             });
         }
 

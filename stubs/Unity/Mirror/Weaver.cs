@@ -1,7 +1,7 @@
 // Stand-in for Mirror's weaver, done at run time. When the Harmony library (Lib.Harmony, assembly 0Harmony) is
 // loadable, each [Command]/[ClientRpc]/[TargetRpc]/[Server]/[Client] method of the game's NetworkBehaviours gets a
 // prefix that routes the call as Mirror's woven code does: a Command runs on the server with the host's connection
-// as sender; a ClientRpc runs on the host's client unless includeOwner=false excludes it, and reaches ready remote
+// as sender, or from a client of another process goes over the wire as a CommandMessage; a ClientRpc runs on the host's client unless includeOwner=false excludes it, and reaches ready remote
 // connections as RpcMessage; a TargetRpc runs on the host's client only when aimed at it, else reaches that remote
 // connection. Without Harmony these calls stay plain method calls on the one shared object.
 using System;
@@ -112,10 +112,22 @@ namespace Mirror
             if (!NetworkClient.active) { Debug.LogError($"Command {name} called on {nb.name} without an active client."); return false; }
             if (!NetworkClient.ready) { Debug.LogError($"Command {name} called on {nb.name} while NetworkClient is not ready.\nThis may be ignored if client intentionally set NotReady."); return false; }
             if (attr.requiresAuthority && !(nb.isLocalPlayer || nb.isOwned)) { Debug.LogWarning($"Command {name} called on {nb.name} without authority."); return false; }
+            var ps = __originalMethod.GetParameters();
+            if (!nb.isServer && (NetworkClient.connection as NetworkConnectionToServer)?.link != null)
+            {
+                bool hasSender = ps.Length > 0 && typeof(NetworkConnection).IsAssignableFrom(ps[ps.Length - 1].ParameterType);
+                NetworkClient.Send(new CommandMessage
+                {
+                    netId = nb.netId,
+                    componentIndex = (byte)nb.ComponentIndex,
+                    functionName = __originalMethod.Name,
+                    args = hasSender ? __args.Take(ps.Length - 1).ToArray() : __args.ToArray(),
+                });
+                return false;
+            }
             var sender = NetworkServer.localConnection;
             if (sender == null || !nb.isServer) { Debug.LogWarning($"Spawned object not found when handling Command message {name} netId={nb.netId}"); return false; }
             if (attr.requiresAuthority && nb.connectionToClient != sender) { Debug.LogWarning($"Command for object without authority [netId={nb.netId}]"); return false; }
-            var ps = __originalMethod.GetParameters();
             if (ps.Length > 0 && typeof(NetworkConnection).IsAssignableFrom(ps[ps.Length - 1].ParameterType))
                 __args[ps.Length - 1] = sender;
             return true;
