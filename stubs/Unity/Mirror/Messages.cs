@@ -1,6 +1,6 @@
-// Stand-in for Mirror's attributes, enums and built-in network messages. Without a weaver the attributes only
-// mark members: NetworkBehaviour reads [SyncVar] hooks by reflection, and the remote-command path reads
-// [Command]; in host mode a Command/Rpc call is a plain method call on the one shared object.
+// Stand-in for Mirror's attributes, enums and built-in network messages. The attributes mark members: the run-time
+// weaver (Weaver.cs) routes [Command]/[ClientRpc]/[TargetRpc] calls, NetworkBehaviour reads [SyncVar] fields and
+// hooks by reflection, and the remote paths find Commands and Rpcs by name.
 using System;
 using UnityEngine;
 

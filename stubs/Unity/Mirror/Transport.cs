@@ -1,5 +1,5 @@
-// Stand-in for Mirror's Transport, PortTransport and kcp2k.KcpTransport. No sockets: the transport only holds the
-// port a server listens on and a client connects to, and gives discovery the server's Uri.
+// Stand-in for Mirror's Transport, PortTransport and kcp2k.KcpTransport: the transport holds the port a server
+// listens on and a client connects to (the loopback wire at that port is Wire.cs), and gives discovery the server's Uri.
 using System;
 using UnityEngine;
 

@@ -1,9 +1,9 @@
 // Stand-in for Mirror's weaver, done at run time. When the Harmony library (Lib.Harmony, assembly 0Harmony) is
 // loadable, each [Command]/[ClientRpc]/[TargetRpc]/[Server]/[Client] method of the game's NetworkBehaviours gets a
 // prefix that routes the call as Mirror's woven code does: a Command runs on the server with the host's connection
-// as sender, or from a client of another process goes over the wire as a CommandMessage; a ClientRpc runs on the host's client unless includeOwner=false excludes it, and reaches ready remote
-// connections as RpcMessage; a TargetRpc runs on the host's client only when aimed at it, else reaches that remote
-// connection. Without Harmony these calls stay plain method calls on the one shared object.
+// as sender, or from a client of another process goes over the wire as a CommandMessage; a ClientRpc runs on the
+// host's client unless includeOwner=false excludes it, and reaches ready remote connections as RpcMessage; a
+// TargetRpc runs on the host's client only when aimed at it, else reaches that remote connection. Without Harmony these calls stay plain method calls on the one shared object.
 using System;
 using System.Collections.Generic;
 using System.Linq;
