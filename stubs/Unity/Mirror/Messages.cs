@@ -1,6 +1,6 @@
-// Stand-in for Mirror's attributes, enums and built-in network messages. Without a weaver the attributes only
-// mark members: NetworkBehaviour reads [SyncVar] hooks by reflection, and the remote-command path reads
-// [Command]; in host mode a Command/Rpc call is a plain method call on the one shared object.
+// Stand-in for Mirror's attributes, enums and built-in network messages. The attributes mark members: the run-time
+// weaver (Weaver.cs) routes [Command]/[ClientRpc]/[TargetRpc] calls, NetworkBehaviour reads [SyncVar] fields and
+// hooks by reflection, and the remote paths find Commands and Rpcs by name.
 using System;
 using UnityEngine;
 
@@ -59,6 +59,8 @@ namespace Mirror
         public Vector3 position;
         public Quaternion rotation;
         public Vector3 scale;
+        /// <summary>Each NetworkBehaviour's [SyncVar] values, in field order.</summary>
+        public object[] payload;
     }
     public struct ObjectDestroyMessage : NetworkMessage { public uint netId; }
     /// <summary>A changed [SyncVar] as a remote observer receives it.</summary>
@@ -76,6 +78,14 @@ namespace Mirror
         public byte componentIndex;
         public string functionName;
         public object[] args;
+    }
+    /// <summary>A runner's pose: from its owner to the server, and from the server to the other clients.</summary>
+    public struct TransformMessage : NetworkMessage
+    {
+        public uint netId;
+        public byte componentIndex;
+        public Vector3 position;
+        public Quaternion rotation;
     }
     /// <summary>A ClientRpc/TargetRpc as a remote client receives it.</summary>
     public struct RpcMessage : NetworkMessage
