@@ -27,6 +27,7 @@ public class SignInScreen : UITKScreen
         {
             _guest.clicked += () => AuthFlow.RunAsync(AuthFlow.GuestAsync);
         }
+        if (_email != null) _email.clicked += () => GetComponentInParent<IUITKHost>()?.Popups?.Show("EmailLogin");
         // Handlers are wired even though these buttons are hidden below, so unhiding them needs no
         // other change.
         WireProvider(google, "google_play");

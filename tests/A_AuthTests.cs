@@ -127,7 +127,7 @@ public class A_AuthTests : ATest
     public void A12_EmailLoginPopup_RefusesAnEmptyEmailThenRegistersAndSignsIn()
     {
         StartHome();
-        Home.Popups.Show("EmailLogin");   // nothing in the first commit opens it (SignInScreen's Email button has no handler)
+        Assert.True(UIText.Click("Email"));
         EngineLoop.Run(0.3f);
         var popup = Popup("EmailLogin");
         var dialog = popup.Q("Dialog");

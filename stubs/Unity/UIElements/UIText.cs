@@ -122,9 +122,10 @@ namespace UnityEngine.UIElements
         {
             foreach (var r in Roots.Reverse())
             {
-                // One that takes the pointer before one that lets it through (a HUD read-out under a popup's button).
+                // One that takes the pointer before one that lets it through (a HUD read-out under a popup's button);
+                // of those, the one drawn last, on top (a popup's button over a screen's element of the same name).
                 var shown = r.Query<VisualElement>(name).ToList().Where(Shown).ToList();
-                var e = shown.FirstOrDefault(x => x.pickingMode == PickingMode.Position) ?? shown.FirstOrDefault();
+                var e = shown.LastOrDefault(x => x.pickingMode == PickingMode.Position) ?? shown.LastOrDefault();
                 if (e != null) return e;
             }
             return null;
