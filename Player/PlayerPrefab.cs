@@ -187,7 +187,7 @@ public static class PlayerPrefab
         main.AddComponent<AudioListener>();
         main.AddComponent<CinemachineBrain>();
 
-        var vcamGo = new GameObject("PlayerFollowCamera");
+        var vcamGo = new GameObject("ThirdPersonCam");
         var vcam = vcamGo.AddComponent<CinemachineCamera>();
         var orbital = vcamGo.AddComponent<CinemachineOrbitalFollow>();
         orbital.Radius = 6f;

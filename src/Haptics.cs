@@ -8,9 +8,6 @@ using UnityEngine.InputSystem;
 /// </summary>
 public static class Haptics
 {
-    /// <summary>Strength (0..1) of the pulse running now, 0 when none.</summary>
-    public static float CurrentStrength => Time.unscaledTime < _until ? _strength : 0f;
-
     private static float _strength;
     private static float _until;
     private static Runner _runner;

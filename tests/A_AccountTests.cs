@@ -209,9 +209,10 @@ public class A_AccountTests : ATest
         StartHome();
         var ui = Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.InstanceID);
         int Clicks() => ui.Sum(s => s.OneShots.Count(o => o.clip != null && o.clip.name == "ui_click"));
+        var pad = UnityEngine.InputSystem.InputSystem.AddDevice<UnityEngine.InputSystem.Gamepad>();
         Assert.True(UIText.Click("Email"));
         Assert.Equal(1, Clicks());
-        Assert.True(Haptics.CurrentStrength > 0f);
+        Assert.True(pad.HighFrequencyMotorSpeed > 0f);
         Assert.True(UIText.Click(Screen("SignIn").Q("Heading")));   // not a button: silent
         Assert.Equal(1, Clicks());
     }

@@ -245,16 +245,16 @@ public class F_FeedbackTests : EngineTest
     [Fact]
     public void F49_CharacterVFX_BoostPushesFovAndRumbles()
     {
-        var main = new GameObject("Main Camera") { tag = "MainCamera" }; main.AddComponent<Camera>();
-        var vcam = new GameObject("ThirdPersonCam").AddComponent<CinemachineCamera>();
-        var lens = vcam.Lens; lens.FieldOfView = 60f; vcam.Lens = lens;
+        var vcam = PlayerPrefab.BuildCameraRig().GetComponent<CinemachineCamera>();
+        float fov = vcam.Lens.FieldOfView;
+        var pad = UnityEngine.InputSystem.InputSystem.AddDevice<UnityEngine.InputSystem.Gamepad>();
         var vfx = Body(Vector3.zero);
         EngineLoop.Run(0.3f);
         for (int i = 0; i < 30; i++) { vfx.transform.position += Vector3.forward * 0.25f; EngineLoop.Step(); }
-        Assert.True(vcam.Lens.FieldOfView > 60f);
-        Assert.True(Haptics.CurrentStrength > 0f);
+        Assert.True(vcam.Lens.FieldOfView > fov);
+        Assert.True(pad.HighFrequencyMotorSpeed > 0f);
         EngineLoop.Run(1.5f);
-        Assert.Equal(60f, vcam.Lens.FieldOfView, 2);
+        Assert.Equal(fov, vcam.Lens.FieldOfView, 2);
     }
 
     [Fact]
