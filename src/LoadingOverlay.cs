@@ -34,13 +34,12 @@ public class LoadingOverlay : MonoBehaviour
 
     private Reason _reason;
     private bool _held;
-    private float _alpha;
     private Coroutine _loading;
     private Coroutine _tracking;
     private bool _sceneChanged;
 
     /// <summary>True while the cover is up, including its fade out.</summary>
-    public bool IsUp => _held || _alpha > 0f;
+    public bool IsUp => _held || ScreenFade.CurrentAlpha > 0f;
 
     /// <summary>Makes the session's overlay if there is none yet.</summary>
     public static void EnsureExists()
@@ -74,7 +73,7 @@ public class LoadingOverlay : MonoBehaviour
     {
         _reason = reason;
         _held = true;
-        _alpha = 1f;
+        ScreenFade.FadeTo(1f, 0f);
     }
 
     /// <summary>
@@ -103,12 +102,7 @@ public class LoadingOverlay : MonoBehaviour
     public void Complete()
     {
         _held = false;
-    }
-
-    private void Update()
-    {
-        if (_held || _alpha <= 0f) return;
-        _alpha = fadeSeconds > 0f ? Mathf.MoveTowards(_alpha, 0f, Time.unscaledDeltaTime / fadeSeconds) : 0f;
+        ScreenFade.FadeTo(0f, fadeSeconds);
     }
 
     private IEnumerator Load(string sceneName)

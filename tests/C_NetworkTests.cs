@@ -400,7 +400,9 @@ public class C_NetworkTests : EngineTest
         }
         if (hasScreen) { start.Router.Back(); Assert.True(Until(() => start.IsShown && start.Router.CanClick)); }
         Click("SoloPractice");
+        Assert.Equal(1f, ScreenFade.CurrentAlpha);   // the cover is up over the change, and comes down once Map_2 is in
         Assert.True(Until(() => SceneManager.GetActiveScene().name == "Map_2"));
+        Assert.True(Until(() => ScreenFade.CurrentAlpha == 0f));
         Assert.Equal(GameMode.Solo, GlobalScript.CurrentGameMode);
         Assert.Equal(MatchmakingService.State.Idle, Matchmaker.Current);
     }
