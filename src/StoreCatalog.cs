@@ -15,16 +15,8 @@ public class StoreCatalog : ScriptableObject
         [Tooltip("What the store sells: GlueGloves, DoubleJumpShoes, Dash, InvisibleCloak, StaminaJuice. Empty: a placeholder card.")]
         public string itemId;
 
-        [Tooltip("The card's title.")]
-        public string displayName;
-
-        public Sprite icon;
-
         [Tooltip("Price in coins.")]
         public int price;
-
-        [Tooltip("The gear whose charges the card counts as owned.")]
-        public PowerUp gear;
 
         public bool IsPlaceholder => string.IsNullOrEmpty(itemId);
     }

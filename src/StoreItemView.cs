@@ -13,7 +13,6 @@ public class StoreItemView : MonoBehaviour
     [SerializeField] private TMP_Text nameText;
     [SerializeField] private TMP_Text priceText;
     [SerializeField] private TMP_Text ownedText;
-    [SerializeField] private Image icon;
     [SerializeField] private Button button;
 
     [Tooltip("Shown instead of the item on an empty or placeholder card.")]
@@ -38,13 +37,8 @@ public class StoreItemView : MonoBehaviour
         Entry = entry;
         bool real = IsReal;
 
-        if (nameText != null) nameText.text = real ? (string.IsNullOrEmpty(entry.displayName) ? entry.itemId : entry.displayName) : string.Empty;
+        if (nameText != null) nameText.text = real ? entry.itemId : string.Empty;
         if (priceText != null) priceText.text = real ? entry.price.ToString("N0") : string.Empty;
-        if (icon != null)
-        {
-            icon.sprite = real ? entry.icon : null;
-            icon.enabled = real && entry.icon != null;
-        }
         if (comingSoon != null) comingSoon.SetActive(!real);
         if (button != null) button.interactable = real;
 
@@ -55,6 +49,6 @@ public class StoreItemView : MonoBehaviour
     public void RefreshOwned()
     {
         if (ownedText == null) return;
-        ownedText.text = IsReal ? "x" + GearCharges.Get(Entry.gear) : string.Empty;
+        ownedText.text = IsReal && StoreScreen.TryResolvePowerUp(Entry.itemId, out PowerUp gear) ? "x" + GearCharges.Get(gear) : string.Empty;
     }
 }

@@ -205,7 +205,7 @@ public class StoreScreen : MonoBehaviour
     /// The catalog's item id mapped to the thing it grants. One place, so adding
     /// a purchasable power up is a line here.
     /// </summary>
-    private static bool TryResolvePowerUp(string itemId, out PowerUp powerUp)
+    public static bool TryResolvePowerUp(string itemId, out PowerUp powerUp)
     {
         switch (itemId)
         {

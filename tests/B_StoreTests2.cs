@@ -39,8 +39,8 @@ public class B_StoreTests2 : BTest2
         Assert.Equal(0, store.ActiveTab);
         Assert.Equal((1f, true), (Panel("Gear").alpha, Panel("Gear").blocksRaycasts));
         Assert.Equal((0f, false), (Panel("Hats").alpha, Panel("Hats").interactable));
-        Assert.Equal(("Glue Gloves", "150", "x10"), (Tmp(t, "GearPanel/GearCard0/Name"), Tmp(t, "GearPanel/GearCard0/Price"), Tmp(t, "GearPanel/GearCard0/Owned")));
-        Assert.Equal("Stamina Juice", Tmp(t, "GearPanel/GearCard3/Name"));
+        Assert.Equal(("GlueGloves", "150", "x10"), (Tmp(t, "GearPanel/GearCard0/Name"), Tmp(t, "GearPanel/GearCard0/Price"), Tmp(t, "GearPanel/GearCard0/Owned")));
+        Assert.Equal("StaminaJuice", Tmp(t, "GearPanel/GearCard3/Name"));
         Assert.False(t.Find("GearPanel/GearCard0/ComingSoon").gameObject.activeSelf);
         // The catalogue's placeholder, the shells past its end and a tab with no catalogue: coming soon, not pressable.
         foreach (var card in new[] { "GearPanel/GearCard4", "GearPanel/GearCard7", "HatsPanel/HatsCard0" })
