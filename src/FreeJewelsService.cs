@@ -98,11 +98,9 @@ public static class FreeJewelsService
     {
         // The check and the assignment are not locked, so the single-request rule holds only while
         // callers run on one thread.
-        if (_inFlight != null) return _inFlight;
-        Task fetch = FetchAsync();
-        // A fetch that finished at once has already cleared _inFlight; keeping it would block every later refresh.
-        if (!fetch.IsCompleted) _inFlight = fetch;
-        return fetch;
+        if (_inFlight != null && !_inFlight.IsCompleted) return _inFlight;
+        _inFlight = FetchAsync();
+        return _inFlight;
     }
 
     static async Task FetchAsync()

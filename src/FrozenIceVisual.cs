@@ -115,16 +115,8 @@ public class FrozenIceVisual : MonoBehaviour
     private void Awake()
     {
         // Starts disabled; the ice is built on the first freeze.
+        _pc = GetComponent<PlayerController>();
         enabled = false;
-    }
-
-    /// <summary>
-    /// The runner this ice belongs to was frozen: from now on the ice follows its freezes.
-    /// </summary>
-    public void Bind(PlayerController pc)
-    {
-        _pc = pc;
-        enabled = true;
     }
 
     private void OnDisable()

@@ -16,13 +16,7 @@ public static class LoginProviders
     /// <summary>Offers a provider; one registered earlier under the same key is replaced.</summary>
     public static void Register(ILoginProvider provider)
     {
-        if (provider == null || string.IsNullOrEmpty(provider.ProviderKey)) return;
         Registered.RemoveAll(p => p.ProviderKey == provider.ProviderKey);
         Registered.Add(provider);
-    }
-
-    public static void Unregister(string providerKey)
-    {
-        Registered.RemoveAll(p => p.ProviderKey == providerKey);
     }
 }

@@ -1346,7 +1346,7 @@ public class PlayerController : MonoBehaviour, ICharacterController, IStamina
         _frozenUntil = Mathf.Max(_frozenUntil, Time.time + seconds);
         _jumpRequested = false; // nothing buffered steps in mid-freeze
         CancelSmokeAim();       // no snap-launch the instant the freeze lifts
-        if (TryGetComponent(out FrozenIceVisual ice)) ice.Bind(this); // the ice grows round this runner
+        if (TryGetComponent(out FrozenIceVisual ice)) ice.enabled = true; // the ice grows round this runner
     }
     internal void ClearFrozen()
     {

@@ -13,7 +13,7 @@ using UnityEngine.InputSystem;
 ///               a star shower and a core flare.
 /// Input can be suspended for the whole sequence, so the player cannot steer through a
 /// body that is still invisible.
-/// Only the local player listens to the Respawned event.
+/// Every player listens to the Respawned event; only the local owner plays it.
 /// </summary>
 [DisallowMultipleComponent]
 public class RespawnPresentation : MonoBehaviour

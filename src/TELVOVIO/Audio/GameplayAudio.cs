@@ -88,7 +88,6 @@ namespace TELVOVIO.Audio
         /// </summary>
         public static LoopEmitter AttachLoop(GameObject go, string sfx)
         {
-            if (go == null) return null;
             AudioLibrary.SfxEntry entry = Entry(sfx);
             if (entry == null) return null;
             return LoopEmitter.Attach(go, entry.clips[0], entry.volume, entry.maxDistance, entry.pitch);
@@ -155,7 +154,6 @@ namespace TELVOVIO.Audio
 
         static void OnBeaconReached(NavBeacon b)
         {
-            if (b == null) return;
             PlayAt("beacon_reached", b.transform.position);
         }
     }
