@@ -47,7 +47,6 @@ public static partial class CustomizerScene
 
         var mode = model.AddComponent<AvatarCustomizerMode>();
         Serialized.Set(mode, "target", runner.transform);
-        Serialized.Set(mode, "showWhileActive", new[] { studio });
 
         var fx = new GameObject("EquipFX").AddComponent<AvatarEquipFX>();
         Serialized.Set(fx, "manager", manager);

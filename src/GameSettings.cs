@@ -21,9 +21,6 @@ public static class GameSettings
     private const string KMatchInvites = "settings.matchInvites";
     private const string KBlockVoiceChat = "settings.blockVoiceChat";
 
-    /// <summary>A setting changed.</summary>
-    public static event Action Changed;
-
     private static bool _loaded, _flushHooked;
     private static HapticIntensity _haptics;
     private static float _camera;
@@ -39,7 +36,6 @@ public static class GameSettings
             if (_haptics == value) return;
             _haptics = value;
             PlayerPrefs.SetInt(KHaptics, (int)value);
-            Changed?.Invoke();
         }
     }
 
@@ -54,7 +50,6 @@ public static class GameSettings
             if (Mathf.Approximately(_camera, value)) return;
             _camera = value;
             PlayerPrefs.SetFloat(KCamera, value);
-            Changed?.Invoke();
         }
     }
 
@@ -96,6 +91,5 @@ public static class GameSettings
         if (field == value) return;
         field = value;
         PlayerPrefs.SetInt(key, value ? 1 : 0);
-        Changed?.Invoke();
     }
 }

@@ -23,9 +23,7 @@ public class MatchLifecycle : NetworkBehaviour
     [Tooltip("Real seconds before an empty server reloads the map.")]
     [Min(0f)] public float emptyResetSeconds = 1f;
 
-    public bool Ended { get; private set; }
-    public int WinningTeam { get; private set; } = -1;
-
+    private bool _ended;
     private Coroutine _reset;
 
     private void Awake()
@@ -41,9 +39,8 @@ public class MatchLifecycle : NetworkBehaviour
     /// <summary>Server: the match is decided. Later calls are ignored.</summary>
     public void EndMatch(int winningTeam)
     {
-        if (!NetworkServer.active || Ended) return;
-        Ended = true;
-        WinningTeam = winningTeam;
+        if (!NetworkServer.active || _ended) return;
+        _ended = true;
         Debug.Log($"MatchLifecycle: team {winningTeam} won; holding the result for {resultHoldSeconds:0.#} s.");
 
         ScheduleReset(resultHoldSeconds);
@@ -73,7 +70,7 @@ public class MatchLifecycle : NetworkBehaviour
             return;
         }
 
-        if (Ended) return;
+        if (_ended) return;
 
         bool dropperKnown = MirrorTicketAuthenticator.Authed.TryGetValue(conn.connectionId, out var dropper);
         if (dropperKnown && teams.Count == 1 && !teams.Contains(dropper.Team))

@@ -16,8 +16,6 @@ public class MushroomKingLauncher : MonoBehaviour
     [Min(0f)] public float delay = 1f;
     [Tooltip("Upward speed of the launch.")]
     [Min(0f)] public float launchSpeed = 24f;
-    [Tooltip("Forward speed added along the launcher's forward axis.")]
-    public float forwardSpeed = 0f;
     [Tooltip("Seconds after a launch before it can arm again.")]
     [Min(0f)] public float cooldown = 1f;
 
@@ -53,7 +51,7 @@ public class MushroomKingLauncher : MonoBehaviour
         _rider = null;
         _launchAt = -1f;
         _readyAt = Time.time + cooldown;
-        pc.LaunchWithVelocity(Vector3.up * launchSpeed + transform.forward * forwardSpeed);
+        pc.LaunchWithVelocity(Vector3.up * launchSpeed);
         OnLaunch?.Invoke(this, pc);
     }
 

@@ -11,9 +11,6 @@ public class MushroomPad : MonoBehaviour
 {
     public static readonly List<MushroomPad> All = new List<MushroomPad>();
 
-    [Tooltip("Optional point to stand on; without it the top centre of the pad's collider is used.")]
-    public Transform standPoint;
-
     Collider _col;
 
     /// <summary>The world point a hop lands on: the top centre of the cap.</summary>
@@ -21,7 +18,6 @@ public class MushroomPad : MonoBehaviour
     {
         get
         {
-            if (standPoint != null) return standPoint.position;
             if (_col == null) _col = GetComponentInChildren<Collider>();
             if (_col == null) return transform.position;
             Bounds b = _col.bounds;

@@ -37,7 +37,6 @@ public class NakamaConnection
 
     public string UserId => Session?.UserId;
     public string Username => Session?.Username;
-    public bool IsConnected => Socket != null && Socket.IsConnected;
 
     private readonly string _scope;
     private string _clientKey;

@@ -10,22 +10,22 @@ public class OnlineConfig : ScriptableObject
 {
     [Header("Laravel REST backend")]
     [Tooltip("Sign-in, profile, wallet, store and progression go through the REST backend.")]
-    public bool enableLaravel = true;
+    public bool enableLaravel;
     [Tooltip("Base URL of the REST API, e.g. http://127.0.0.1:8080/api")]
-    public string laravelBaseUrl = "http://127.0.0.1:8080/api";
+    public string laravelBaseUrl;
 
     [Header("Nakama")]
-    public string nakamaScheme = "http";
-    public string nakamaHost = "127.0.0.1";
-    public int nakamaPort = 7350;
+    public string nakamaScheme;
+    public string nakamaHost;
+    public int nakamaPort;
     [Tooltip("The Nakama server key clients authenticate with.")]
-    public string nakamaServerKey = "defaultkey";
+    public string nakamaServerKey;
     [Tooltip("The Nakama runtime HTTP key the game server uses for server-to-server RPCs.")]
-    public string nakamaHttpKey = "defaulthttpkey";
+    public string nakamaHttpKey;
 
     [Header("Match flow")]
-    public bool enableTextChat = true;
-    [Min(1f)] public float matchmakingTimeoutSeconds = 60f;
-    [Min(1f)] public float matchReadyTimeoutSeconds = 20f;
-    [Min(0f)] public float matchIntroSeconds = 5f;
+    public bool enableTextChat;
+    [Min(1f)] public float matchmakingTimeoutSeconds;
+    [Min(1f)] public float matchReadyTimeoutSeconds;
+    [Min(0f)] public float matchIntroSeconds;
 }

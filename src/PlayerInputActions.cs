@@ -35,8 +35,6 @@ public partial class @PlayerInputActions : IDisposable
         UnityEngine.Object.Destroy(asset);
     }
 
-    public bool Contains(InputAction action) => action != null && action.actionMap != null && action.actionMap.asset == asset;
-
     public void Enable() => asset.Enable();
 
     public void Disable() => asset.Disable();
@@ -53,9 +51,6 @@ public partial class @PlayerInputActions : IDisposable
         public InputAction @MouseZoom => m_Wrapper.m_CameraControls_MouseZoom;
         public InputAction @GamepadZoom => m_Wrapper.m_CameraControls_GamepadZoom;
         public InputActionMap Get() => m_Wrapper.m_CameraControls;
-        public void Enable() => Get().Enable();
-        public void Disable() => Get().Disable();
-        public bool enabled => Get().enabled;
         public static implicit operator InputActionMap(CameraControlsActions set) => set.Get();
     }
 

@@ -4,4 +4,3 @@ namespace TELVOVIO.AI { }
 namespace TELVOVIO.Progression { }
 namespace TELVOVIO.Progression.Live { }
 namespace UI { }
-namespace Kart.Matches { }

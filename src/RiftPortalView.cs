@@ -26,8 +26,6 @@ public class RiftPortalView : System.IDisposable
         if (_surface != null) _surface.SetFloat(HasViewId, 0f);
     }
 
-    public bool Rendering => _cam != null && _cam.enabled;
-
     /// <summary>
     /// Places the view camera for this frame, or turns it off when there is nothing to show.
     /// </summary>

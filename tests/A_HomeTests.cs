@@ -190,7 +190,7 @@ public class A_HomeTests : ATest
         Assert.Equal(1, completed);
         Assert.True(LaravelSession.IsGuest);
         Assert.Equal(Me.NakamaCustomId, LaravelSession.NakamaCustomId);
-        Assert.True(NakamaConnection.Instance.IsConnected);
+        Assert.True(NakamaConnection.Instance.Socket.IsConnected);
         Assert.Equal(Me.NakamaCustomId, Backend.Server.State.NakamaUsers[NakamaConnection.Instance.UserId].CustomId);
         Assert.Equal(500, Wallet.Coins);
         Assert.Equal(Me.Username, LaravelSession.Username);

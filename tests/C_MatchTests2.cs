@@ -127,8 +127,6 @@ public class C_MatchTests2 : CMatchTest
             Until(() => won.Count > 0);
             Assert.True(arbiter.Decided);
             Assert.Equal(new[] { 0 }, won);
-            Assert.True(MatchLifecycle.Instance.Ended);
-            Assert.Equal(0, MatchLifecycle.Instance.WinningTeam);
             Assert.Contains(rival.Sent.OfType<RpcMessage>(), m => m.functionName == "RpcMatchWon");
             // Later reports change nothing.
             GameManager.ReportLocalPlayerReachedGoal();

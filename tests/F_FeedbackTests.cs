@@ -13,14 +13,6 @@ public class F_FeedbackTests : EngineTest
 {
     public class Host : MonoBehaviour { }
 
-    struct Shake { public float strength; }
-
-    sealed class ShakeStrength : JuiceEventListenerWrapper<Host, float, Shake>
-    {
-        public ShakeStrength(Host owner, System.Action<float> callback) : base(owner, callback) { }
-        protected override float OnEvent(Shake e) => e.strength;
-    }
-
     [Fact]
     public void F26_JuiceChannel_MatchesByNumberOrByAsset()
     {
@@ -59,17 +51,9 @@ public class F_FeedbackTests : EngineTest
     }
 
     [Fact]
-    public void F28_JuiceEvent_WrapperListensUntilDisposedAndRangeCentreEvent()
+    public void F28_JuiceEvent_RangeCentreEventReachesListenersUntilUnregistered()
     {
         var host = new GameObject("Host").AddComponent<Host>();
-        float got = 0f;
-        var listener = new ShakeStrength(host, s => got = s);
-        JuiceEventManager.TriggerEvent(new Shake { strength = 0.7f });
-        Assert.Equal(0.7f, got);
-        listener.Dispose();
-        JuiceEventManager.TriggerEvent(new Shake { strength = 0.2f });
-        Assert.Equal(0.7f, got);
-
         Transform centre = null;
         JuiceSetFeedbackRangeCenterEvent.Delegate cb = t => centre = t;
         JuiceSetFeedbackRangeCenterEvent.Register(cb);

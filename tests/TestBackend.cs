@@ -11,7 +11,8 @@ public sealed class TestBackend : IDisposable
     TestBackend(Action<Backend.BackendSettings> configure)
     {
         Server = Backend.Server.Start(0, 0, configure);
-        Config = ScriptableObject.CreateInstance<OnlineConfig>();
+        Config = ScriptableObject.CreateInstance<OnlineConfig>();   // the game's setting, pointed at this server
+        JsonUtility.FromJsonOverwrite(System.IO.File.ReadAllText(System.IO.Path.Combine(Application.dataPath, "Resources", "OnlineConfig.json")), Config);
         Config.laravelBaseUrl = Server.RestBaseUrl;
         Config.nakamaHost = "127.0.0.1";
         Config.nakamaPort = Server.NakamaPort;

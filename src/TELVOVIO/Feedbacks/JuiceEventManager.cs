@@ -32,14 +32,5 @@ namespace TELVOVIO.Feedbacks
             list.Remove(listener);
             if (list.Count == 0) Listeners.Remove(typeof(TEvent));
         }
-
-        /// <summary>Delivers the event to every listener of its type.</summary>
-        public static void TriggerEvent<TEvent>(TEvent juiceEvent) where TEvent : struct
-        {
-            if (!Listeners.TryGetValue(typeof(TEvent), out List<object> list)) return;
-            // A copy, so a listener may unsubscribe while being called.
-            foreach (object listener in list.ToArray())
-                ((JuiceEventListener<TEvent>)listener).OnJuiceEvent(juiceEvent);
-        }
     }
 }
