@@ -1,13 +1,8 @@
 // The runner prefab (Mirror's playerPrefab and the solo runner on Map_2) and the camera rig that follows
 // it, built from the game's real components with their serialized fields set, as the prefab assets hold them.
-// The player's animator controller is data: Assets/Animation/PlayerAnimator.json (parameters, states, and
-// the root motion each locomotion state gives as its parameters select it).
-using System;
-using System.Collections.Generic;
-using System.IO;
+// The player's animator controller is the asset Assets/Animation/PlayerAnimator.json.
 using KinematicCharacterController;
 using Mirror;
-using Newtonsoft.Json;
 using TELVOVIO.Audio;
 using Unity.Cinemachine;
 using UnityEngine;
@@ -16,21 +11,15 @@ using Object = UnityEngine.Object;
 
 public static class PlayerPrefab
 {
-    /// <summary>The actions of the runner's PlayerInput, by name (what `input ACTION VALUE…` sets).</summary>
-    public static readonly string[] ActionNames =
-        { "Move", "Look", "Sprint", "Jump", "Crouch", "Dive", "Dash", "DashEnable", "Cloak", "Juice", "Sticky", "DoubleJump" };
-
     static GameObject s_prefab;
     static InputActionAsset s_actions;
-    static RuntimeAnimatorController s_controller;
-    static AnimatorData s_animData;
     static bool s_hooked;
 
     static void Hook()
     {
         if (s_hooked) return;
         s_hooked = true;
-        EngineLoop.ResetHooks += () => { s_prefab = null; s_actions = null; s_controller = null; };
+        EngineLoop.ResetHooks += () => { s_prefab = null; s_actions = null; };
     }
 
     /// <summary>The input actions asset the runner's PlayerInput and PlayerController use.</summary>
@@ -96,8 +85,7 @@ public static class PlayerPrefab
             motor.StableGroundLayers = ~ignore;
 
             var animator = root.AddComponent<Animator>();
-            animator.runtimeAnimatorController = Controller;
-            animator.RootMotionSource = RootMotion;
+            animator.runtimeAnimatorController = RuntimeAnimatorController.Load("PlayerAnimator");
             animator.applyRootMotion = true;
 
             root.AddComponent<NetworkIdentity>();
@@ -207,134 +195,5 @@ public static class PlayerPrefab
         vcamGo.AddComponent<LocalPlayerCameraBinder>();
         Serialized.Set(vcamGo.GetComponent<LocalPlayerCameraBinder>(), "cinemachineCamera", vcam);
         return tp;
-    }
-
-    // ---- the animator controller, from data ----
-
-    sealed class Axis { public string param; public string dir = "forward"; public float[][] curve; }
-    sealed class Motion { public string when; public string[] states; public Axis[] axes; }
-    sealed class StateData { public string name; public string layer; public float length = 1f; public bool loop = true; public string exit; }
-    sealed class ParamData { public string name; public string type; public float value; }
-    sealed class Transition { public string trigger; public string @bool; public string to; public string layer; public string[] group; public string back; }
-    sealed class AnimatorData
-    {
-        public ParamData[] parameters;
-        public string[] layers;
-        public StateData[] states;
-        public Transition[] transitions;
-        public Motion[] rootMotion;
-    }
-
-    static AnimatorData Data
-    {
-        get
-        {
-            if (s_animData != null) return s_animData;
-            var file = Path.Combine(Application.dataPath, "Animation", "PlayerAnimator.json");
-            return s_animData = JsonConvert.DeserializeObject<AnimatorData>(File.ReadAllText(file));
-        }
-    }
-
-    /// <summary>The player's animator controller (layers, states, parameters) from Assets/Animation/PlayerAnimator.json.</summary>
-    public static RuntimeAnimatorController Controller
-    {
-        get
-        {
-            Hook();
-            if (s_controller != null) return s_controller;
-            var d = Data;
-            var c = new RuntimeAnimatorController();
-            c.name = "PlayerAnimator";
-            foreach (var p in d.parameters)
-            {
-                var type = (AnimatorControllerParameterType)Enum.Parse(typeof(AnimatorControllerParameterType), p.type, true);
-                c.parameters.Add(new AnimatorControllerParameter { name = p.name, type = type, defaultFloat = p.value, defaultInt = (int)p.value, defaultBool = p.value != 0f });
-            }
-            foreach (var l in d.layers) c.layers.Add(new RuntimeAnimatorController.Layer { name = l, defaultWeight = 0f });
-            foreach (var s in d.states)
-            {
-                var layer = c.layers.Find(l => l.name == (s.layer ?? d.layers[0]));
-                layer.states.Add(new RuntimeAnimatorController.State { name = s.name, length = s.length, loop = s.loop });
-                if (layer.defaultState == null) layer.defaultState = s.name;
-            }
-            return s_controller = c;
-        }
-    }
-
-
-    // Once per animator update: the controller's transitions (a set trigger goes to its state and is used up;
-    // a true bool leads from a looping state into its group, a false one back out of it; a finished one-shot
-    // goes on to its exit state), then the root motion of what layer 0 plays: the first entry whose bool holds
-    // or whose states include the current one moves the root along its axes by the speed its curve gives for
-    // each parameter's value.
-    static (Vector3, Quaternion) RootMotion(Animator animator, float dt)
-    {
-        var d = Data;
-        Transitions(animator, d);
-        var info = animator.GetCurrentAnimatorStateInfo(0);
-        foreach (var m in d.rootMotion)
-        {
-            bool match = m.when != null && animator.GetBool(m.when);
-            if (!match && m.states != null)
-                foreach (var st in m.states) if (info.IsName(st)) { match = true; break; }
-            if (!match) continue;
-            Vector3 local = Vector3.zero;
-            foreach (var a in m.axes)
-            {
-                float v = animator.GetFloat(a.param);
-                float speed = Math.Sign(v) * Evaluate(a.curve, Math.Abs(v));
-                local += (a.dir == "right" ? Vector3.right : a.dir == "up" ? Vector3.up : Vector3.forward) * speed;
-            }
-            return (animator.transform.rotation * local * dt, Quaternion.identity);
-        }
-        return (Vector3.zero, Quaternion.identity);
-    }
-
-    static void Transitions(Animator animator, AnimatorData d)
-    {
-        for (int layer = 0; layer < d.layers.Length; layer++)
-        {
-            if (animator.IsInTransition(layer)) continue;
-            string layerName = d.layers[layer];
-            var info = animator.GetCurrentAnimatorStateInfo(layer);
-            StateData current = null;
-            foreach (var s in d.states)
-                if ((s.layer ?? d.layers[0]) == layerName && info.IsName(s.name)) { current = s; break; }
-
-            string go = null;
-            foreach (var t in d.transitions)
-                if (t.trigger != null && (t.layer ?? d.layers[0]) == layerName && animator.GetBool(t.trigger))
-                { animator.ResetTrigger(t.trigger); go = t.to; break; }
-            if (go == null && current != null && current.exit != null)
-            {
-                if (info.normalizedTime >= 1f) go = current.exit;
-            }
-            else if (go == null && layer == 0)
-            {
-                bool held = false, inAnyGroup = false;
-                foreach (var t in d.transitions)
-                    if (t.@bool != null && current != null && t.group != null && Array.IndexOf(t.group, current.name) >= 0)
-                    { inAnyGroup = true; if (animator.GetBool(t.@bool)) held = true; }
-                if (!held)
-                {
-                    foreach (var t in d.transitions)
-                        if (t.@bool != null && t.to != null && animator.GetBool(t.@bool)) { go = t.to; break; }
-                    if (go == null && inAnyGroup)
-                        foreach (var t in d.transitions)
-                            if (t.@bool != null && t.group != null && Array.IndexOf(t.group, current.name) >= 0) { go = t.back; break; }
-                }
-            }
-            if (go != null && (current == null || go != current.name)) animator.CrossFadeInFixedTime(go, 0.1f, layer);
-        }
-    }
-
-    static float Evaluate(float[][] curve, float x)
-    {
-        if (curve == null || curve.Length == 0) return 0f;
-        if (x <= curve[0][0]) return curve[0][1];
-        for (int i = 1; i < curve.Length; i++)
-            if (x <= curve[i][0])
-                return Mathf.Lerp(curve[i - 1][1], curve[i][1], Mathf.InverseLerp(curve[i - 1][0], curve[i][0], x));
-        return curve[curve.Length - 1][1];
     }
 }

@@ -296,18 +296,11 @@ public class F_AudioTests : EngineTest
 
     static Animator ActionAnimator(out CharacterActionAudio actions)
     {
-        var ctrl = new RuntimeAnimatorController();
-        var layer = new RuntimeAnimatorController.Layer { name = "Base", defaultState = "Idle" };
-        foreach (var s in new[] { "Idle", "Dive", "LedgeGrabbed", "Climb_Over", "Climb_Start", "Throw", "Dash", "Knockback" })
-            layer.states.Add(new RuntimeAnimatorController.State { name = s });
-        ctrl.layers.Add(layer);
-        ctrl.parameters.Add(new AnimatorControllerParameter { name = "IsClimbing", type = AnimatorControllerParameterType.Bool });
-        ctrl.parameters.Add(new AnimatorControllerParameter { name = "OnJump", type = AnimatorControllerParameterType.Bool });
         Animator anim = null;
         actions = Build<CharacterActionAudio>("Runner", Vector3.zero, a =>
         {
             anim = a.gameObject.AddComponent<Animator>();
-            anim.runtimeAnimatorController = ctrl;
+            anim.runtimeAnimatorController = RuntimeAnimatorController.Load("PlayerAnimator");   // the runner's
         });
         EngineLoop.Step();
         return anim;

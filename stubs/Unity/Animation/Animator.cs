@@ -1,62 +1,68 @@
 // Stand-in for UnityEngine.Animator and its companions (AnimatorStateInfo, AnimatorControllerParameter,
 // RuntimeAnimatorController, Avatar, HumanBodyBones, culling/update modes): parameters, layers and the
-// current/next state per layer held as state; time advances each animator update; root motion comes from
-// RootMotionSource (zero when unset) and goes to OnAnimatorMove or the transform. Poses nothing.
+// current/next state per layer held as state; time advances each animator update, the controller's transitions
+// are taken and the root motion of what it plays goes to OnAnimatorMove or the transform. Poses nothing.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum AnimatorCullingMode { AlwaysAnimate = 0, CullUpdateTransforms = 1, CullCompletely = 2 }
-    public enum AnimatorUpdateMode { Normal = 0, AnimatePhysics = 1, Fixed = 1, UnscaledTime = 2 }
-    public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
+    public enum AnimatorCullingMode { AlwaysAnimate = 0 }
+    public enum AnimatorUpdateMode { Normal = 0, AnimatePhysics = 1, UnscaledTime = 2 }
+    public enum AnimatorControllerParameterType { Float = 1, Bool = 4, Trigger = 9 }
 
     public partial class AnimatorControllerParameter
     {
         public string name;
         public AnimatorControllerParameterType type = AnimatorControllerParameterType.Float;
         public float defaultFloat;
-        public int defaultInt;
         public bool defaultBool;
         public int nameHash => Animator.StringToHash(name);
     }
 
     public partial struct AnimatorStateInfo
     {
-        internal int _fullPath, _short, _tag;
-        internal float _normalized, _length, _speed, _speedMul;
-        internal bool _loop;
-        public int fullPathHash => _fullPath;
+        internal int _fullPath, _short;
+        internal float _normalized;
         public int shortNameHash => _short;
-        public int nameHash => _fullPath;
-        public int tagHash => _tag;
         public float normalizedTime => _normalized;
-        public float length => _length;
-        public float speed => _speed;
-        public float speedMultiplier => _speedMul;
-        public bool loop => _loop;
         public bool IsName(string name) { int h = Animator.StringToHash(name); return h == _fullPath || h == _short; }
-        public bool IsTag(string tag) => Animator.StringToHash(tag) == _tag;
     }
 
     /// <summary>
-    /// The controller asset. The stand-in reads its layers (each with its states) and parameters from these
-    /// fields, which a scene builder, a test or JSON fills; a state's length is its clip's length in seconds.
+    /// The controller asset, as <see cref="Load"/> reads it from Assets/Animation/&lt;name&gt;.json (or a test fills
+    /// it): its layers (each with its states), parameters and transitions, and the root motion its clips give. A
+    /// state's length is its clip's length in seconds; a one-shot's exit is where its exit-time transition goes.
+    /// A transition goes on a set trigger to its state (and uses the trigger up), or on a true bool from a looping
+    /// state into its group (at <c>to</c>) and on a false one back out of it. A root-motion entry moves the root
+    /// while its bool holds or layer 0 plays one of its states, along each axis at the speed its curve gives for
+    /// the parameter's value (the blend of the clips' root speeds).
     /// </summary>
     public partial class RuntimeAnimatorController : Object
     {
-        [Serializable] public partial class State { public string name; public string tag; public float length = 1f; public bool loop = true; public float speed = 1f; }
+        [Serializable] public partial class State { public string name; public string tag; public float length = 1f; public bool loop = true; public float speed = 1f; public string exit; }
         [Serializable] public partial class Layer { public string name; public float defaultWeight; public string defaultState; public List<State> states = new List<State>(); }
+        [Serializable] public partial class Transition { public string trigger; public string @bool; public string to; public string layer; public string[] group; public string back; }
+        [Serializable] public partial class Axis { public string param; public string dir = "forward"; public float[][] curve; }
+        [Serializable] public partial class RootMotion { public string when; public string[] states; public Axis[] axes; }
 
         public List<Layer> layers = new List<Layer>();
         public List<AnimatorControllerParameter> parameters = new List<AnimatorControllerParameter>();
-        public AnimationClip[] animationClips = new AnimationClip[0];
-    }
+        public List<Transition> transitions = new List<Transition>();
+        public List<RootMotion> rootMotion = new List<RootMotion>();
 
-    public partial class AnimationClip : Object
-    {
-        public float length;
+        static readonly Dictionary<string, RuntimeAnimatorController> s_loaded = new Dictionary<string, RuntimeAnimatorController>();
+
+        /// <summary>The controller asset Assets/Animation/&lt;name&gt;.json, read once.</summary>
+        public static RuntimeAnimatorController Load(string name)
+        {
+            if (s_loaded.TryGetValue(name, out var c) && c != null) return c;
+            c = new RuntimeAnimatorController { name = name };
+            JsonUtility.FromJsonOverwrite(File.ReadAllText(Path.Combine(Application.dataPath, "Animation", name + ".json")), c);
+            return s_loaded[name] = c;
+        }
     }
 
     public partial struct HumanBone { public string boneName; public string humanName; }
@@ -65,15 +71,12 @@ namespace UnityEngine
     public partial class Avatar : Object
     {
         public bool isHuman;
-        public bool isValid = true;
         public HumanDescription humanDescription;
     }
 
     public enum HumanBodyBones
     {
-        Hips, LeftUpperLeg, RightUpperLeg, LeftLowerLeg, RightLowerLeg, LeftFoot, RightFoot, Spine, Chest, Neck, Head,
-        LeftShoulder, RightShoulder, LeftUpperArm, RightUpperArm, LeftLowerArm, RightLowerArm, LeftHand, RightHand,
-        LeftToes, RightToes, LeftEye, RightEye, Jaw, UpperChest = 54, LastBone = 55
+        Hips
     }
 
     public partial class Animator : Behaviour
@@ -95,8 +98,8 @@ namespace UnityEngine
         }
 
         // ---- state ----
-        class Param { public string name; public AnimatorControllerParameterType type; public float f; public int i; public bool b; public float vel; }
-        class Playing { public int full, shortHash, tag; public float length = 1f, speed = 1f, time; public bool loop = true; }
+        class Param { public float f; public bool b; public float vel; }
+        class Playing { public int full, shortHash; public float length = 1f, speed = 1f, time; public bool loop = true; }
         class LayerState
         {
             public string name; public float weight;
@@ -123,12 +126,6 @@ namespace UnityEngine
         public AnimatorCullingMode cullingMode = AnimatorCullingMode.AlwaysAnimate;
         public AnimatorUpdateMode updateMode = AnimatorUpdateMode.Normal;
         public bool keepAnimatorStateOnDisable;
-
-        /// <summary>
-        /// Where root motion comes from (the engine would read it from the playing clips). Called once per
-        /// animator update with the step; returns this step's delta position and rotation. Unset: no motion.
-        /// </summary>
-        public Func<Animator, float, (Vector3 deltaPosition, Quaternion deltaRotation)> RootMotionSource;
 
         public RuntimeAnimatorController runtimeAnimatorController { get => _controller; set { _controller = value; _built = false; } }
         public Avatar avatar { get => _avatar; set => _avatar = value; }
@@ -157,7 +154,7 @@ namespace UnityEngine
             if (_controller != null)
             {
                 foreach (var p in _controller.parameters)
-                    _params[p.nameHash] = new Param { name = p.name, type = p.type, f = p.defaultFloat, i = p.defaultInt, b = p.defaultBool };
+                    _params[p.nameHash] = new Param { f = p.defaultFloat, b = p.defaultBool };
                 for (int li = 0; li < _controller.layers.Count; li++)
                 {
                     var l = _controller.layers[li];
@@ -186,7 +183,7 @@ namespace UnityEngine
 
         static Playing Make(string layerName, RuntimeAnimatorController.State s, float time) => new Playing
         {
-            full = StringToHash(layerName + "." + s.name), shortHash = StringToHash(s.name), tag = StringToHash(s.tag ?? ""),
+            full = StringToHash(layerName + "." + s.name), shortHash = StringToHash(s.name),
             length = s.length > 0f ? s.length : 1f, loop = s.loop, speed = s.speed, time = time,
         };
 
@@ -197,7 +194,7 @@ namespace UnityEngine
             if (_params.TryGetValue(id, out var p)) return p;
             if (_controller == null && create)
             {
-                p = new Param { type = type };
+                p = new Param();
                 _params[id] = p;
                 return p;
             }
@@ -205,9 +202,7 @@ namespace UnityEngine
             return null;
         }
 
-        public void SetFloat(string name, float value) => SetFloat(StringToHash(name), value);
         public void SetFloat(int id, float value) { var p = Get(id, AnimatorControllerParameterType.Float, true); if (p != null) { p.f = value; p.vel = 0f; } }
-        public void SetFloat(string name, float value, float dampTime, float deltaTime) => SetFloat(StringToHash(name), value, dampTime, deltaTime);
         public void SetFloat(int id, float value, float dampTime, float deltaTime)
         {
             var p = Get(id, AnimatorControllerParameterType.Float, true);
@@ -218,18 +213,12 @@ namespace UnityEngine
         public float GetFloat(string name) => GetFloat(StringToHash(name));
         public float GetFloat(int id) => Get(id, AnimatorControllerParameterType.Float, false)?.f ?? 0f;
 
-        public void SetInteger(string name, int value) => SetInteger(StringToHash(name), value);
-        public void SetInteger(int id, int value) { var p = Get(id, AnimatorControllerParameterType.Int, true); if (p != null) p.i = value; }
-        public int GetInteger(string name) => GetInteger(StringToHash(name));
-        public int GetInteger(int id) => Get(id, AnimatorControllerParameterType.Int, false)?.i ?? 0;
-
         public void SetBool(string name, bool value) => SetBool(StringToHash(name), value);
         public void SetBool(int id, bool value) { var p = Get(id, AnimatorControllerParameterType.Bool, true); if (p != null) p.b = value; }
         public bool GetBool(string name) => GetBool(StringToHash(name));
         public bool GetBool(int id) => Get(id, AnimatorControllerParameterType.Bool, false)?.b ?? false;
 
-        // A trigger stays set until a script resets it (the stand-in has no transitions to consume it).
-        public void SetTrigger(string name) => SetTrigger(StringToHash(name));
+        // A trigger stays set until a transition uses it up or a script resets it.
         public void SetTrigger(int id) { var p = Get(id, AnimatorControllerParameterType.Trigger, true); if (p != null) p.b = true; }
         public void ResetTrigger(string name) => ResetTrigger(StringToHash(name));
         public void ResetTrigger(int id) { var p = Get(id, AnimatorControllerParameterType.Trigger, false); if (p != null) p.b = false; }
@@ -253,8 +242,7 @@ namespace UnityEngine
 
         static AnimatorStateInfo Info(Playing p) => new AnimatorStateInfo
         {
-            _fullPath = p.full, _short = p.shortHash, _tag = p.tag, _length = p.length, _speed = p.speed, _speedMul = 1f,
-            _loop = p.loop, _normalized = p.length > 0f ? p.time / p.length : 0f,
+            _fullPath = p.full, _short = p.shortHash, _normalized = p.length > 0f ? p.time / p.length : 0f,
         };
 
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
@@ -279,10 +267,6 @@ namespace UnityEngine
         public void Play(int stateNameHash, int layer = -1, float normalizedTime = float.NegativeInfinity)
             => Request(stateNameHash, layer, 0f, false, normalizedTime, true);
 
-        public void CrossFade(string stateName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = float.NegativeInfinity, float normalizedTransitionTime = 0f)
-            => CrossFade(StringToHash(stateName), normalizedTransitionDuration, layer, normalizedTimeOffset, normalizedTransitionTime);
-        public void CrossFade(int stateHashName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = float.NegativeInfinity, float normalizedTransitionTime = 0f)
-            => Request(stateHashName, layer, normalizedTransitionDuration, false, normalizedTimeOffset, true);
         public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f, float normalizedTransitionTime = 0f)
             => CrossFadeInFixedTime(StringToHash(stateName), fixedTransitionDuration, layer, fixedTimeOffset, normalizedTransitionTime);
         public void CrossFadeInFixedTime(int stateHashName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f, float normalizedTransitionTime = 0f)
@@ -353,18 +337,93 @@ namespace UnityEngine
                 }
             }
 
-            if (RootMotionSource != null && dt > 0f)
+            _deltaPos = Vector3.zero; _deltaRot = Quaternion.identity;
+            if (_controller != null && dt > 0f)
             {
-                var (p, r) = RootMotionSource(this, sdt);
-                _deltaPos = p; _deltaRot = r;
+                Transitions();
+                _deltaPos = RootMotion(sdt);
             }
-            else { _deltaPos = Vector3.zero; _deltaRot = Quaternion.identity; }
 
             if (!SendToScripts("OnAnimatorMove") && applyRootMotion)
             {
                 transform.position += _deltaPos;
                 transform.rotation = _deltaRot * transform.rotation;
             }
+        }
+
+        // The controller's transitions, per layer not already fading: a set trigger goes to its state and is used
+        // up; a finished one-shot goes on to its exit; on layer 0 a true bool leads from a looping state into its
+        // group, a false one back out of it. Each takes effect at the next update, as a requested state does.
+        void Transitions()
+        {
+            var c = _controller;
+            for (int layer = 0; layer < c.layers.Count; layer++)
+            {
+                if (IsInTransition(layer)) continue;
+                string layerName = c.layers[layer].name;
+                var info = GetCurrentAnimatorStateInfo(layer);
+                RuntimeAnimatorController.State current = null;
+                foreach (var s in c.layers[layer].states)
+                    if (info.IsName(s.name)) { current = s; break; }
+
+                string go = null;
+                foreach (var t in c.transitions)
+                    if (t.trigger != null && (t.layer ?? c.layers[0].name) == layerName && GetBool(t.trigger))
+                    { ResetTrigger(t.trigger); go = t.to; break; }
+                if (go == null && current != null && current.exit != null)
+                {
+                    if (info.normalizedTime >= 1f) go = current.exit;
+                }
+                else if (go == null && layer == 0)
+                {
+                    bool held = false, inAnyGroup = false;
+                    foreach (var t in c.transitions)
+                        if (t.@bool != null && current != null && t.group != null && Array.IndexOf(t.group, current.name) >= 0)
+                        { inAnyGroup = true; if (GetBool(t.@bool)) held = true; }
+                    if (!held)
+                    {
+                        foreach (var t in c.transitions)
+                            if (t.@bool != null && t.to != null && GetBool(t.@bool)) { go = t.to; break; }
+                        if (go == null && inAnyGroup)
+                            foreach (var t in c.transitions)
+                                if (t.@bool != null && t.group != null && Array.IndexOf(t.group, current.name) >= 0) { go = t.back; break; }
+                    }
+                }
+                if (go != null && (current == null || go != current.name)) CrossFadeInFixedTime(go, 0.1f, layer);
+            }
+        }
+
+        // This step's root motion: the first entry whose bool holds or whose states include what layer 0 plays.
+        Vector3 RootMotion(float dt)
+        {
+            var info = GetCurrentAnimatorStateInfo(0);
+            foreach (var m in _controller.rootMotion)
+            {
+                bool match = m.when != null && GetBool(m.when);
+                if (!match && m.states != null)
+                    foreach (var st in m.states) if (info.IsName(st)) { match = true; break; }
+                if (!match) continue;
+                Vector3 local = Vector3.zero;
+                foreach (var a in m.axes)
+                {
+                    float v = GetFloat(a.param);
+                    float speed = Math.Sign(v) * Evaluate(a.curve, Math.Abs(v));
+                    local += (a.dir == "right" ? Vector3.right : a.dir == "up" ? Vector3.up : Vector3.forward) * speed;
+                }
+                return transform.rotation * local * dt;
+            }
+            return Vector3.zero;
+        }
+
+        // The curve's points joined by straight lines, held flat past its ends.
+        static float Evaluate(float[][] curve, float x)
+        {
+            if (curve == null || curve.Length == 0) return 0f;
+            if (x <= curve[0][0]) return curve[0][1];
+            for (int i = 1; i < curve.Length; i++)
+                if (x <= curve[i][0])
+                    return Mathf.Lerp(curve[i - 1][1], curve[i][1], Mathf.InverseLerp(curve[i - 1][0], curve[i][0], x));
+            return curve[curve.Length - 1][1];
         }
 
         // Calls a message on this GameObject's enabled MonoBehaviours that define it; true when any did.
