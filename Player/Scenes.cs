@@ -19,7 +19,6 @@ public static class Scenes
     /// <summary>Makes the engine build these scenes when the game loads them (the start and the tests).</summary>
     public static void Install()
     {
-        PlatformSignIn.Install();
         SceneManager.BuildScenes = new[] { "Splash", "Home", "AvatarCustomization", "Map_2" };
         EngineLoop.SceneBuilder = name =>
         {
