@@ -3,7 +3,7 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 
 /// <summary>
-/// The blank that covers a scene change. One lives for the whole session (it is
+/// The blank (the ScreenFade) that covers a scene change. One lives for the whole session (it is
 /// kept across loads), so it is already up when the next scene's first frame
 /// runs and comes down only once that scene is ready.
 ///

@@ -384,6 +384,7 @@ public class I_VisualTests : EngineTest
         var cap = shroom.AddComponent<BoxCollider>();
         cap.isTrigger = true; cap.size = new Vector3(2f, 1f, 2f); cap.center = new Vector3(0f, 0.5f, 0f);
         shroom.AddComponent<MushroomJumperBounce>();
+        shroom.AddComponent<JumpPad>();   // the pad beside it throws the runner up
         var spores = Pool(fx, "~Pool_Spores");
         var ring = Pool(fx, "~Pool_Ring");
         var pc = Runner(Vector3.zero);
