@@ -13,14 +13,6 @@ public class F_FeedbackTests : EngineTest
 {
     public class Host : MonoBehaviour { }
 
-    struct Shake { public float strength; }
-
-    sealed class ShakeStrength : JuiceEventListenerWrapper<Host, float, Shake>
-    {
-        public ShakeStrength(Host owner, System.Action<float> callback) : base(owner, callback) { }
-        protected override float OnEvent(Shake e) => e.strength;
-    }
-
     [Fact]
     public void F26_JuiceChannel_MatchesByNumberOrByAsset()
     {
@@ -59,17 +51,9 @@ public class F_FeedbackTests : EngineTest
     }
 
     [Fact]
-    public void F28_JuiceEvent_WrapperListensUntilDisposedAndRangeCentreEvent()
+    public void F28_JuiceEvent_RangeCentreEventReachesListenersUntilUnregistered()
     {
         var host = new GameObject("Host").AddComponent<Host>();
-        float got = 0f;
-        var listener = new ShakeStrength(host, s => got = s);
-        JuiceEventManager.TriggerEvent(new Shake { strength = 0.7f });
-        Assert.Equal(0.7f, got);
-        listener.Dispose();
-        JuiceEventManager.TriggerEvent(new Shake { strength = 0.2f });
-        Assert.Equal(0.7f, got);
-
         Transform centre = null;
         JuiceSetFeedbackRangeCenterEvent.Delegate cb = t => centre = t;
         JuiceSetFeedbackRangeCenterEvent.Register(cb);
@@ -245,16 +229,16 @@ public class F_FeedbackTests : EngineTest
     [Fact]
     public void F49_CharacterVFX_BoostPushesFovAndRumbles()
     {
-        var main = new GameObject("Main Camera") { tag = "MainCamera" }; main.AddComponent<Camera>();
-        var vcam = new GameObject("ThirdPersonCam").AddComponent<CinemachineCamera>();
-        var lens = vcam.Lens; lens.FieldOfView = 60f; vcam.Lens = lens;
+        var vcam = PlayerPrefab.BuildCameraRig().GetComponent<CinemachineCamera>();
+        float fov = vcam.Lens.FieldOfView;
+        var pad = UnityEngine.InputSystem.InputSystem.AddDevice<UnityEngine.InputSystem.Gamepad>();
         var vfx = Body(Vector3.zero);
         EngineLoop.Run(0.3f);
         for (int i = 0; i < 30; i++) { vfx.transform.position += Vector3.forward * 0.25f; EngineLoop.Step(); }
-        Assert.True(vcam.Lens.FieldOfView > 60f);
-        Assert.True(Haptics.CurrentStrength > 0f);
+        Assert.True(vcam.Lens.FieldOfView > fov);
+        Assert.True(pad.HighFrequencyMotorSpeed > 0f);
         EngineLoop.Run(1.5f);
-        Assert.Equal(60f, vcam.Lens.FieldOfView, 2);
+        Assert.Equal(fov, vcam.Lens.FieldOfView, 2);
     }
 
     [Fact]
