@@ -141,7 +141,7 @@ public static class PlayerPrefab
             Serialized.Set(smoke, "ringMaterial", ProjectMaterial("TELVOVIO/NavArrow", "M_SmokeRing"));
             Serialized.Set(smoke, "trailMaterial", ProjectMaterial("Universal Render Pipeline/Particles/Unlit", "M_SmokeTrail"));
             Serialized.Set(smoke, "cloudMaterial", ProjectMaterial("Universal Render Pipeline/Particles/Unlit", "M_SmokeCloud"));
-            // The ice a frozen runner is trapped in (PlayerController.ApplyFrozen binds it).
+            // The ice a frozen runner is trapped in (PlayerController.ApplyFrozen enables it).
             var ice = root.AddComponent<FrozenIceVisual>();
             Serialized.Set(ice, "crustMaterial", ProjectMaterial("TELVOVIO/IceCrystal", "M_IceCrust"));
             Serialized.Set(ice, "shardMaterial", ProjectMaterial("TELVOVIO/IceCrystal", "M_IceShards"));
