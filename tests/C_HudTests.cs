@@ -38,6 +38,23 @@ public class C_HudTests : CMatchTest
     }
 
     [Fact]
+    public void C22_VoiceIcon_TheHudsMicIsDrawnMutedWithItsSlashUntilLive()
+    {
+        Map2();
+        var icon = Q<VoiceIcon>("VoiceIcon");
+        Assert.True(icon.Muted);                                 // no live voice: HudScreen draws it muted
+        Assert.Equal(PickingMode.Ignore, icon.pickingMode);      // the Voice button keeps the presses
+        Q<Button>("Voice").RemoveFromClassList("hud-square--gone");
+        icon.style.width = 40; icon.style.height = 40;
+        EngineLoop.Step();
+        Assert.Equal(1, Count(icon, "fill"));
+        Assert.Equal(3, Count(icon, "stroke"));                  // cradle, stand and the slash
+        icon.Muted = false;
+        EngineLoop.Step();
+        Assert.Equal(2, Count(icon, "stroke"));
+    }
+
+    [Fact]
     public void C61_HexFrame_DrawsAnInsetHexagonFilledAndStroked()
     {
         Map2();

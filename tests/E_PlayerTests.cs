@@ -273,32 +273,22 @@ public class E_PlayerTests : EngineTest
         Assert.True(pc.CurrentVelocity.z > 2f);               // stick back in control, walking again
     }
 
-    sealed class Rail : IScriptedMotion
-    {
-        public Vector3 Velocity;
-        public void ScriptedVelocity(ref Vector3 velocity, float deltaTime) => velocity = Velocity;
-        public void ScriptedRotation(ref Quaternion rotation, float deltaTime) { }
-    }
-
     [Fact]
     public void E14_PlayerController_ScriptedMotionOwnsLocomotionUntilReleased()
     {
         var pc = Runner();
-        var rail = new Rail { Velocity = new Vector3(0, 2, 0) };
-        Assert.True(pc.BeginScriptedMotion(rail));
-        Assert.False(pc.BeginScriptedMotion(new Rail()));     // one sequence at a time
+        LevelRig.Build<SnapBloomTrap>("Bloom", Vector3.zero, t => { t.warningTime = 0.2f; t.trapTime = 1.2f; });
+        Assert.True(EngineLoop.RunUntil(() => pc.IsScripted, 1f));          // the flower took him over
+        Assert.False(pc.BeginScriptedMotion(LevelRig.Build<SnapBloomTrap>("Other", new Vector3(50, 0, 0))));   // one sequence at a time
         InputDriver.Set("Move", 1, 0);
-        EngineLoop.Run(1f);
+        EngineLoop.Run(0.5f);
         Assert.True(pc.IsScripted);
-        Assert.InRange(pc.transform.position.y, 1.8f, 2.2f);
         Assert.InRange(pc.transform.position.x, -0.01f, 0.01f);   // the stick does nothing
         pc.ActivatePowerUp(PowerUp.Cloak);
         Assert.False(pc.HasPowerUp(PowerUp.Cloak));
         InputDriver.Release("Move");
-        pc.EndScriptedMotion(rail, new Vector3(0, 0, 6));
-        Assert.False(pc.IsScripted);
-        EngineLoop.Run(0.2f);
-        Assert.True(pc.transform.position.z > 0.8f);
+        Assert.True(EngineLoop.RunUntil(() => !pc.IsScripted, 1f));
+        Assert.True(pc.CurrentVelocity.y > 3f);                   // flies off with the release velocity
     }
 
     [Fact]

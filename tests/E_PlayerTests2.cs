@@ -477,33 +477,42 @@ public class E_PlayerTests2 : EngineTest
     // ---------------------------------------------------------------- E50
 
     [Fact]
-    public void E50_TapManipulator_ATapOnAChatRowCallsBackADragOrOtherButtonDoesNot()
+    public void E50_TapManipulator_ATapOnAChatRowOpensTheReportADragOrOtherButtonDoesNot()
     {
-        var ui = new GameObject("UI").AddComponent<PanelRenderer>();
-        ui.visualTreeAsset = VisualTreeAsset.Load("Hud");
+        Scenes.Install();
+        NetworkRig.BuildLan();
         EngineLoop.Step();
-        var row = new VisualElement();                                 // a row as MatchChatPanel adds them
-        row.AddToClassList("chat-row");
-        Hud("ChatPanel").Add(row);
-        int taps = 0;
-        row.AddManipulator(new TapManipulator(() => taps++));
-        Assert.True(UIText.Click(row));
-        Assert.Equal(1, taps);
-        Down(row, 1, 100, 100);                                        // up within 14 px: a tap
-        row.SendEvent(new PointerUpEvent { target = row, pointerId = 1, position = new Vector3(108, 108) });
-        Assert.Equal(2, taps);
-        Down(row, 1, 100, 100);                                        // a scroll drag is not
+        Assert.True(Screens.Click("LanHost"));
+        Assert.True(EngineLoop.RunUntil(() => { UIText.Click("SkipIntro"); return MatchUI.Instance?.Router?.Current?.ScreenName == "Hud"; }, 8f));
+        if (MatchChat.Instance == null)
+        {
+            var go = new GameObject("MatchChat", typeof(Mirror.NetworkIdentity));
+            go.AddComponent<MatchChat>();
+            Mirror.NetworkServer.Spawn(go);
+        }
+        // Another runner, known to the server by the ticket handshake, says something: a row in the chat panel.
+        var rival = new Mirror.NetworkConnectionToClient(43, "10.0.0.43");
+        Mirror.NetworkServer.ConnectRemote(rival);
+        rival.Receive(new Mirror.ReadyMessage());
+        MirrorTicketAuthenticator.Authed[43] = new MirrorTicketAuthenticator.AuthedPlayer { UserId = "u-rival", Username = "Rival" };
+        rival.SendCommand(MatchChat.Instance, "CmdSend", "race you", false);
+        VisualElement row = null;
+        Assert.True(EngineLoop.RunUntil(() => (row = Hud("ChatMessages").Q(className: "chat-row")) != null, 2f));
+        string Popup() => MatchUI.Instance.Popups.Current?.PopupName;
+        Down(row, 1, 100, 100);                                        // a scroll drag is not a tap
         row.SendEvent(new PointerUpEvent { target = row, pointerId = 1, position = new Vector3(100, 115) });
-        Assert.Equal(2, taps);
         row.SendEvent(new PointerDownEvent { target = row, pointerId = 1, button = 1, position = new Vector3(100, 100) });
         Up(row, 1);                                                    // nor a right click
-        Assert.Equal(2, taps);
         Down(row, 1, 100, 100);
         Up(row, 2);                                                    // another finger's lift is ignored
-        Assert.Equal(2, taps);
         row.SendEvent(new PointerCancelEvent { target = row, pointerId = 1 });
         Up(row, 1);                                                    // a cancelled press never taps
-        Assert.Equal(2, taps);
+        EngineLoop.Run(0.2f);
+        Assert.Null(Popup());
+        Down(row, 1, 100, 100);                                        // up within 14 px: a tap
+        row.SendEvent(new PointerUpEvent { target = row, pointerId = 1, position = new Vector3(108, 108) });
+        Assert.True(EngineLoop.RunUntil(() => Popup() == "ReportPlayer", 2f));
+        MirrorTicketAuthenticator.Authed.Clear();
     }
 
     // ---------------------------------------------------------------- E52-E53: the jump-arc guide

@@ -492,7 +492,8 @@ public class F_AudioTests : EngineTest
     {
         var lift = Build<PlatformUpDown>("Lift", new Vector3(0, 0, 5));
         var crane = Build<CraneRotator>("Crane", new Vector3(10, 0, 0));
-        MapSoundscape.Install();
+        Build<MapAudioZones>("Audio", Vector3.zero);         // the level's audio object installs the soundscape at Start
+        EngineLoop.Step();
         Assert.Equal("sfx_lift_hum", lift.GetComponent<LoopEmitter>().clip.name);
         var mover = crane.GetComponent<MoverAudio>();
         Assert.Equal("sfx_lift_motor", mover.loop.name);
