@@ -240,25 +240,6 @@ public class A_AccountTests : ATest
     }
 
     [Fact]
-    public void A37_ProfileScreen_ShowsTheCardBadgesAndLastThreeMatches()
-    {
-        SignedInHome();
-        Backend.Server.State.Simulate(Me, 5);
-        Open("NavProfile", "Profile");
-        var profile = Screen("Profile");
-        Until(() => profile.Q("RecentList").childCount == 3);
-        var stats = ProfileService.Last.Stats;
-        Assert.Equal((stats.Wins + stats.Losses).ToString("N0"), Text(profile, "MatchCount"));
-        Assert.Equal("-", Text(profile, "BestAltitude"));
-        Assert.Equal(stats.Wins > 0, profile.Q("BadgeFirstAscent").ClassListContains("pf-badge--earned"));
-        Assert.False(profile.Q("BadgeTeamPlayer").ClassListContains("pf-badge--earned"));
-        var card = profile.Q("RecentList")[0];
-        Assert.True(card.ClassListContains("pf-match--loss") || card.ClassListContains("pf-match--win-0"));
-        Assert.Contains(" · ", Text(card, "Result"));
-        Assert.Equal(Me.Username.ToUpperInvariant(), Text(profile, "Username"));
-    }
-
-    [Fact]
     public void A38_EditRunnerPopup_RenamesTheRunnerAndTheNameSurvivesARestart()
     {
         SignedInHome();

@@ -168,8 +168,9 @@ public class A_LegacyTests : ATest
     {
         BuildLegacyHome();
         _manager.Play5v5Button();
-        SceneManager.LoadScene("Home");
-        EngineLoop.Step();
-        Assert.Equal(GameMode.FiveVsFive, GlobalScript.CurrentGameMode);
+        SceneManager.LoadScene("Map_2");
+        Until(() => MatchSession.Player != null);
+        MatchResult.Capture();                               // the match's result is filed under the mode picked at home
+        Assert.Equal(GameMode.FiveVsFive, MatchResult.Mode);
     }
 }

@@ -233,8 +233,10 @@ public class A_UiTests : ATest
         Assert.True(s.Q("RestorePurchases").enabledSelf);
         CloseCurrent();
 
-        UIText.Click(s, "ShowStatus");   // the online marker follows at once
-        Assert.Equal(!GameSettings.ShowStatus, Hidden(s.Q("AccountOnline")));
+        Assert.False(Hidden(s.Q("AccountOnline")));
+        Assert.True(UIText.Click(s, "ShowStatus"));   // the online marker follows at once
+        Assert.False(GameSettings.ShowStatus);
+        Assert.True(Hidden(s.Q("AccountOnline")));
         Assert.True(UIText.Click(s, "BlockedPlayers"));
         Until(() => Router.Current.ScreenName == "BlockedPlayers" && !Router.IsSwitching);
         TELVOVIO.Audio.AudioSettings.SfxVolume = 0.2f;   // changed elsewhere: shown when the screen comes back

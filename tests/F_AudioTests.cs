@@ -101,7 +101,6 @@ public class F_AudioTests : EngineTest
     {
         var root = Audio.gameObject;
         Assert.Equal("[AudioManager]", root.name);
-        Assert.NotNull(root);
         var names = root.GetComponentsInChildren<AudioSource>(true).Select(s => s.name).ToList();
         Assert.Contains("Music A", names); Assert.Contains("Music B", names); Assert.Contains("UI", names);
         Assert.Equal(16, names.Count(n => n.StartsWith("SFX ")));
@@ -424,13 +423,12 @@ public class F_AudioTests : EngineTest
     [Fact]
     public void F14_GameplayAudio_MushroomBounceHookPlaysBounceAndWhoosh()
     {
-        var pc = PlayerPrefab.SpawnOffline(new Vector3(0, 0.5f, 0));
+        PlayerPrefab.SpawnOffline(new Vector3(0, 0.5f, 0));
         var pad = Build<MushroomJumperBounce>("GummyMushroom", new Vector3(0, 0.5f, 0), null, typeof(BoxCollider));
         var box = pad.GetComponent<BoxCollider>(); box.isTrigger = true; box.size = new Vector3(3, 3, 3);
         EngineLoop.Run(0.2f);
         Assert.NotNull(Playing("sfx_gummy_bounce"));
         Assert.NotNull(Playing("sfx_launch_whoosh"));
-        Assert.NotNull(pc);
     }
 
     [Fact]

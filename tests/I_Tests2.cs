@@ -223,15 +223,13 @@ public class I_Tests2 : EngineTest
         var dust = Pool(fx, "~Pool_Dust");
         var ring = Pool(fx, "~Pool_Ring");
         Runner(new Vector3(0, 0.05f, 10));
-        Assert.True(EngineLoop.RunUntil(() => lift.transform.position.y > 3f, 2f));
-        int riding = dust.particleCount;
-        Assert.True(EngineLoop.RunUntil(() => dust.particleCount > riding, 3f));   // at the stop
-        Assert.True(lift.transform.position.y > 11.9f);
+        Assert.True(EngineLoop.RunUntil(() => lift.transform.position.y > 11.9f && dust.particleCount > 0, 4f));   // at the stop
+        int puff = dust.particleCount;
+        Assert.InRange(puff, 10, 13);                                  // a slow lift: a small puff
         Assert.True(Near(new Vector3(0, 11.5f, 10), dust.transform.position));   // under the deck, where it stopped
-        Assert.InRange(dust.particleCount - riding, 10, 13);           // a slow lift: a small puff
         Assert.True(Near(new Vector3(0, 11.55f, 10), ring.transform.position));
         Assert.Equal(new Color(1f, 0.95f, 0.8f, 0.6f), ring.main.startColor.color);
-        EngineLoop.Run(1f);
-        Assert.True(dust.particleCount <= riding + 13);                // once per arrival
+        EngineLoop.Run(0.6f);                                          // less than a mote lives
+        Assert.Equal(puff, dust.particleCount);                        // once per arrival
     }
 }

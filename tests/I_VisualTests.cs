@@ -443,10 +443,11 @@ public class I_VisualTests : EngineTest
 
         // Landing on a mushroom adds nothing here.
         var shroomCube = Cube("MushroomCap", new Vector3(10f, 0.5f, 0f), new Vector3(3f, 1f, 3f));
-        int before = glitter.particleCount + ring.particleCount;
-        Runner(new Vector3(10f, 4f, 0f));
-        EngineLoop.Run(1.5f);
-        Assert.True(glitter.particleCount + ring.particleCount <= before);
+        Assert.True(EngineLoop.RunUntil(() => glitter.particleCount + ring.particleCount == 0, 3f));
+        var pc = Runner(new Vector3(10f, 4f, 0f));
+        Assert.True(EngineLoop.RunUntil(() => pc.transform.position.y < 1.05f, 3f));
+        EngineLoop.Run(0.2f);
+        Assert.Equal(0, glitter.particleCount + ring.particleCount);
     }
 
     [Fact]
