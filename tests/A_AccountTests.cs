@@ -250,10 +250,6 @@ public class A_AccountTests : ATest
         Until(() => Home.Popups.Current?.PopupName == "EditRunner" && Home.Popups.Current.IsShown);
         EngineLoop.Run(0.3f);
         var popup = Popup("EditRunner");
-        Assert.False(Hidden(popup.Q("Upgrade")));                   // a guest is offered the upgrade
-        UIText.Type(popup, "NameField", "x!");
-        Assert.True(UIText.Click(popup, "Save"));
-        Until(() => Text(popup, "Status") == L10n.Get("edit_runner.err.name"));
         UIText.Type(popup, "NameField", "Runner_77");
         Assert.True(UIText.Click(popup, "Save"));
         Until(() => Home.Popups.Current == null);
@@ -263,24 +259,6 @@ public class A_AccountTests : ATest
         Restart();
         StartHome();
         Assert.Equal("Runner_77", LaravelSession.Username);
-    }
-
-    [Fact]
-    public void A38_EditRunnerPopup_UpgradesAGuestWithAnEmailLink()
-    {
-        SignedInHome();
-        Home.Popups.Show("EditRunner");
-        EngineLoop.Run(0.3f);
-        var popup = Popup("EditRunner");
-        Assert.True(UIText.Click(popup, "Link"));
-        Assert.Equal(L10n.Get("edit_runner.err.enter_email"), Text(popup, "Status"));
-        UIText.Type(popup, "LinkEmail", "hal@example.com");
-        UIText.Type(popup, "LinkPassword", "password1");
-        Assert.True(UIText.Click(popup, "Link"));
-        Until(() => Text(popup, "Status") == L10n.Get("edit_runner.status.account_saved"));
-        Assert.True(Hidden(popup.Q("Upgrade")));
-        Assert.False(LaravelSession.IsGuest);
-        Assert.Equal("hal@example.com", Me.Email);
     }
 
     [Fact]

@@ -220,19 +220,11 @@ public class A_UiTests : ATest
     }
 
     [Fact]
-    public void A41_SettingScreen_RestoresPurchasesOnceAtATimeOpensBlockedPlayersAndFollowsOutsideChanges()
+    public void A41_SettingScreen_StatusToggleOpensBlockedPlayersAndFollowsOutsideChanges()
     {
         SignedIn();
         Open("NavSetting", "Setting");
         var s = Screen("Setting");
-        Assert.True(UIText.Click(s, "RestorePurchases"));
-        Assert.False(s.Q("RestorePurchases").enabledSelf);
-        ShownPopup("Message");
-        Assert.Equal(L10n.Get("settings.popup.purchases.title"), Text(Message, "Title"));
-        Assert.Equal(L10n.Get("restore.finished"), Text(Message, "Body"));
-        Assert.True(s.Q("RestorePurchases").enabledSelf);
-        CloseCurrent();
-
         Assert.False(Hidden(s.Q("AccountOnline")));
         Assert.True(UIText.Click(s, "ShowStatus"));   // the online marker follows at once
         Assert.False(GameSettings.ShowStatus);

@@ -270,7 +270,9 @@ public class B_StoreTests2 : BTest2
         StartHome();
         Open("NavSetting", "Setting");
         Press("RestorePurchases");
+        Assert.False(Screen("Setting").Q("RestorePurchases").enabledSelf);   // one restore at a time
         Until(() => Home.Popups.Current?.PopupName == "Message" && Text(Home.Popups.Current.Root, "Body") == "Purchases restored.");
+        Assert.True(Screen("Setting").Q("RestorePurchases").enabledSelf);
         Assert.Equal("RESTORE PURCHASES", Text(Home.Popups.Current.Root, "Title"));
     }
 }

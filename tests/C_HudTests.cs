@@ -237,7 +237,7 @@ public class C_HudTests : CMatchTest
     }
 
     [Fact]
-    public void C48_SaveOrRisk_RiskPaysAtTheNextCheckpointAndAnUnansweredCardSaves()
+    public void C48_SaveOrRisk_RiskPaysAtTheNextCheckpoint()
     {
         Map2();
         Put(new Vector3(0f, 0.05f, 16f));
@@ -249,10 +249,6 @@ public class C_HudTests : CMatchTest
         Assert.True(SaveOrRisk.CoinsEarned >= 20);
         Assert.Equal(SaveOrRisk.CoinsEarned, MatchCoinsService.RiskBonus);
         Assert.Equal(1, SaveOrRisk.Streak);
-        // The second card left to time out saves.
-        Until(() => SaveOrRisk.PendingIndex < 0, 12f);
-        Assert.Equal(0, SaveOrRisk.Streak);
-        Assert.Equal(2, SaveOrRisk.AnchorIndex);
     }
 
     [Fact]

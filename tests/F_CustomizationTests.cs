@@ -34,14 +34,9 @@ public class F_CustomizationTests : EngineTest
         EngineLoop.Step();
         Assert.Equal("Home", SceneManager.GetActiveScene().name);
 
-        // In the match the runner's avatar is dressed from the saved look (PlayerAvatarSync → AvatarApplier).
-        GameObject runner; AvatarApplier applier;
-        using (EngineLoop.Batch())
-        {
-            runner = new GameObject("Runner");
-            applier = CustomizerScene.AddAvatar(runner.transform, applyPrefsOnStart: true);
-        }
-        EngineLoop.Step();
+        // In the match the local runner is dressed from the saved look (PlayerAvatarSync → AvatarApplier).
+        var runner = LevelRig.HostRunner(Vector3.zero).gameObject;
+        var applier = runner.GetComponentInChildren<AvatarApplier>(true);
         var torso = runner.transform.Find("Avatar/Torso").GetComponent<SkinnedMeshRenderer>();
         Assert.Equal("Torso_Sport", torso.sharedMesh.name);
         Assert.Equal("Torso_Sport_Forest", torso.sharedMaterials[0].name);
@@ -54,18 +49,6 @@ public class F_CustomizationTests : EngineTest
         Assert.Equal(new[] { "Head_Asha_Ocean", "Face_Asha" }, runner.transform.Find("Avatar/Head").GetComponent<SkinnedMeshRenderer>().sharedMaterials.Select(m => m.name));
         Assert.False(runner.transform.Find("Avatar/Bandages").GetComponent<SkinnedMeshRenderer>().enabled);
         Assert.Equal(new Vector3(3.6f, 3.6f, 3.6f), torso.localBounds.size);
-    }
-
-    [Fact]
-    public void F29_AvatarApplier_PlayerAvatarSyncDressesTheRunnerInTheMatch()
-    {
-        PlayerPrefs.SetInt("VelvoDor.Avatar.Legs", 2);
-        var pc = PlayerPrefab.SpawnOffline(Vector3.zero);
-        var applier = pc.GetComponentInChildren<AvatarApplier>(true);
-        Assert.NotNull(applier);
-        var sync = pc.GetComponent<PlayerAvatarSync>();
-        sync.OnStartLocalPlayer();
-        Assert.Equal(2, applier.Current.variants[3]);
     }
 
     [Fact]
