@@ -385,7 +385,7 @@ public class G_LevelTests2 : EngineTest
     // ---- rules the jobs rest on ----
 
     [Fact]
-    public void BoatRide_RefusesWithoutKeyThenHullStopsAtBankWithoutEmbedding()
+    public void G4_BoatRide_RefusesWithoutKeyThenHullStopsAtBankWithoutEmbedding()
     {
         Ground(new Vector3(5, 0, 0), new Vector3(6, 1, 20), "Shore");
         Ground(new Vector3(0, 4, 14), new Vector3(20, 6, 1), "Bank");      // face at z = 13.5
@@ -414,7 +414,7 @@ public class G_LevelTests2 : EngineTest
     }
 
     [Fact]
-    public void FlowerTrap_StepOnShutsAfterWarningAndWaitsForReleasedRunnerToLeave()
+    public void G21_FlowerTrap_StepOnShutsAfterWarningAndWaitsForReleasedRunnerToLeave()
     {
         Ground(Vector3.zero, new Vector3(20, 1, 20));
         var flower = Flower(f => { f.activation = FlowerTrap.Activation.StepOn; f.stepCloseDelay = 0.8f; f.rearmDelay = 0.3f; f.closedDuration = 0.5f; });
@@ -440,7 +440,7 @@ public class G_LevelTests2 : EngineTest
     }
 
     [Fact]
-    public void DebrisRoller_WaitsForRunnerOnStripAndDropsPiecesOffTheEnd()
+    public void G12_DebrisRoller_WaitsForRunnerOnStripAndDropsPiecesOffTheEnd()
     {
         Ground(new Vector3(0, 0, 10), new Vector3(80, 1, 22), "Road");      // ends at z = -1
         GameObject rock;
