@@ -13,7 +13,6 @@ public class A_AccountTests : ATest
     void SignedInHome()
     {
         StartHome();
-        SignInAsGuest();
         DismissLanding();
     }
 
@@ -22,7 +21,7 @@ public class A_AccountTests : ATest
     {
         SignedInHome();
         Backend.Server.State.BanAccount(Me.Id, "griefing", TimeSpan.FromDays(1));
-        Await(ModerationService.RefreshBanAsync());
+        Wait(ModerationService.RefreshBanAsync());
         Until(() => Home.Popups.Current is BannedPopup && Home.Popups.Current.IsShown);
         EngineLoop.Run(0.3f);
         var popup = Popup("Banned");
@@ -46,22 +45,22 @@ public class A_AccountTests : ATest
     public void A20_ModerationService_ReportsBlocksAndUnblocksAPlayer()
     {
         StartBackend();
-        var other = Await(LaravelApi.PostAsync<object, AuthResponse>("/auth/guest", new { device_id = "other-device" }));
+        var other = Wait(LaravelApi.PostAsync<object, AuthResponse>("/auth/guest", new { device_id = "other-device" }));
         var target = Backend.Server.State.Accounts[other.User.Id];
-        LaravelSession.Save(Await(LaravelApi.PostAsync<object, AuthResponse>("/auth/guest", new { device_id = "my-device" })));
+        LaravelSession.Save(Wait(LaravelApi.PostAsync<object, AuthResponse>("/auth/guest", new { device_id = "my-device" })));
 
-        var reasons = Await(ModerationService.ReasonsAsync());
+        var reasons = Wait(ModerationService.ReasonsAsync());
         Assert.True(reasons.Ok && reasons.Data.Count > 0);
-        Assert.Equal(L10n.Get("moderation.report_no_target"), Await(ModerationService.ReportAsync(null, "cheating")).Message);
-        Assert.Equal(L10n.Get("moderation.report_no_reason"), Await(ModerationService.ReportAsync("someone", "")).Message);
-        var unknown = Await(ModerationService.ReportAsync("nobody-at-all", reasons.Data[0].Key));
+        Assert.Equal(L10n.Get("moderation.report_no_target"), Wait(ModerationService.ReportAsync(null, "cheating")).Message);
+        Assert.Equal(L10n.Get("moderation.report_no_reason"), Wait(ModerationService.ReportAsync("someone", "")).Message);
+        var unknown = Wait(ModerationService.ReportAsync("nobody-at-all", reasons.Data[0].Key));
         Assert.Equal(L10n.Get("moderation.player_not_found"), unknown.Message);
 
-        var block = Await(ModerationService.BlockByUserIdAsync(target.Id));
+        var block = Wait(ModerationService.BlockByUserIdAsync(target.Id));
         Assert.True(block.Ok);
-        Assert.Equal(new[] { target.Id }, Await(ModerationService.BlockedAsync()).Data.Select(c => c.Id));
-        Assert.True(Await(ModerationService.UnblockAsync(target.Id)).Ok);
-        Assert.Empty(Await(ModerationService.BlockedAsync()).Data);
+        Assert.Equal(new[] { target.Id }, Wait(ModerationService.BlockedAsync()).Data.Select(c => c.Id));
+        Assert.True(Wait(ModerationService.UnblockAsync(target.Id)).Ok);
+        Assert.Empty(Wait(ModerationService.BlockedAsync()).Data);
     }
 
     [Fact]
@@ -79,7 +78,7 @@ public class A_AccountTests : ATest
     [Fact]
     public void A23_L10n_SelectsArabicLooksUpAndTurnsTheDocumentRightToLeft()
     {
-        StartHome(languageChosen: false);
+        StartHome(false, languageChosen: false);
         Assert.False(L10n.HasChosenLanguage);
         Assert.Equal("OK", L10n.Get("common.ok"));
         L10n.Select("ar");
@@ -102,13 +101,13 @@ public class A_AccountTests : ATest
     [Fact]
     public void A24_LanguagePopup_ArabicChoiceIsKeptAndNotAskedAgain()
     {
-        StartHome(languageChosen: false);
+        StartHome(false, languageChosen: false);
         EngineLoop.Run(0.3f);
         Assert.True(UIText.Click(Popup("LanguagePick"), "Arabic"));
         Until(() => Home.Popups.Current == null);
         Assert.Equal(LanguageDirection.RTL, Root.languageDirection);
         Restart();
-        StartHome(languageChosen: false);
+        StartHome(false, languageChosen: false);
         Assert.Equal("ar", L10n.SelectedCode);
         Assert.Null(Home.Popups.Current);
         Assert.True(Root.Q(className: "jd-root").ClassListContains("lang--rtl"));
@@ -206,7 +205,7 @@ public class A_AccountTests : ATest
     [Fact]
     public void A33_UITKButtonFeedback_ButtonPressesClickAndPulse()
     {
-        StartHome();
+        StartHome(false);
         var ui = Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.InstanceID);
         int Clicks() => ui.Sum(s => s.OneShots.Count(o => o.clip != null && o.clip.name == "ui_click"));
         Assert.True(UIText.Click("Email"));
@@ -220,19 +219,19 @@ public class A_AccountTests : ATest
     public void A36_ProfileService_RefreshesAndSavesOnlyTheChangedFields()
     {
         StartBackend();
-        LaravelSession.Save(Await(LaravelApi.PostAsync<object, AuthResponse>("/auth/guest", new { device_id = "prof-device" })));
+        LaravelSession.Save(Wait(LaravelApi.PostAsync<object, AuthResponse>("/auth/guest", new { device_id = "prof-device" })));
         int updates = 0;
         ProfileService.Updated += _ => updates++;
-        var me = Await(ProfileService.RefreshAsync());
+        var me = Wait(ProfileService.RefreshAsync());
         Assert.Same(me, ProfileService.Last);
         Assert.NotNull(me.Stats);
         Assert.Equal(500, Wallet.Coins);
-        var saved = Await(ProfileService.UpdateAsync(country: "fr"));
+        var saved = Wait(ProfileService.UpdateAsync(country: "fr"));
         Assert.True(saved.Ok);
         Assert.Equal("FR", ProfileService.Last.Country);
         Assert.Equal(me.Username, ProfileService.Last.Username);
         Assert.Equal(2, updates);
-        var taken = Await(ProfileService.UpdateAsync(username: "ab"));
+        var taken = Wait(ProfileService.UpdateAsync(username: "ab"));
         Assert.False(taken.Ok);
         Assert.Equal("Username must be at least 3 characters.", taken.Message);
         ProfileService.Clear();
@@ -257,14 +256,14 @@ public class A_AccountTests : ATest
         Until(() => Text(Screen("Setting"), "AccountName") == "Runner_77");
 
         Restart();
-        StartHome();
+        StartHome(false);
         Assert.Equal("Runner_77", LaravelSession.Username);
     }
 
     [Fact]
     public void A40_QuitAndStopPopup_QuitsTheApp()
     {
-        StartHome();
+        StartHome(false);
         Home.Popups.Show("QuitAndStop");
         EngineLoop.Run(0.3f);
         Assert.True(UIText.Click(Popup("QuitAndStop"), "Quit"));

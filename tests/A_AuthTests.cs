@@ -12,7 +12,7 @@ public class A_AuthTests : ATest
     [Fact]
     public void A9_AuthFlow_ReportsBusyAndATryAgainLineWhenTheGameServerIsDown()
     {
-        StartHome();
+        StartHome(false);
         var busy = new List<bool>();
         AuthFlow.BusyChanged += busy.Add;
         Backend.Config.nakamaPort = 1;   // nothing listens there
@@ -31,7 +31,7 @@ public class A_AuthTests : ATest
     [Fact]
     public void A9_AuthFlow_ShowsTheServersMessageAndIgnoresASecondAttemptWhileBusy()
     {
-        StartHome();
+        StartHome(false);
         string status = null;
         AuthFlow.StatusChanged += s => status = s;
         PlatformSignIn.NextPlayerId = "not a valid id";
@@ -48,7 +48,7 @@ public class A_AuthTests : ATest
     [Fact]
     public void A13_SignInScreen_GuestButtonSignsInWithStatusWhileBusyAndProvidersHidden()
     {
-        StartHome();
+        StartHome(false);
         var screen = Screen("SignIn");
         Assert.True(Hidden(screen.Q("Google")) && Hidden(screen.Q("Apple")));
         Assert.True(Hidden(screen.Q("Status")));
@@ -64,20 +64,20 @@ public class A_AuthTests : ATest
     public void A11_EmailAuthService_RegisterCapturesTheCodeVerifyRefusesAWrongOneAndTakesTheRightOne()
     {
         StartBackend();
-        var reg = Await(EmailAuthService.RegisterAsync("ann@example.com", "password1", "Ann_1"));
+        var reg = Wait(EmailAuthService.RegisterAsync("ann@example.com", "password1", "Ann_1"));
         Assert.True(reg.Ok);
         var account = Backend.Server.State.ByEmail("ann@example.com");
         Assert.Equal(account.VerifyCode, EmailAuthService.LastDevCode);
         Assert.Equal("ann@example.com", EmailAuthService.PendingEmail);
         Assert.Equal("Ann_1", reg.Data.User.Username);
 
-        var wrong = Await(EmailAuthService.VerifyAsync("ann@example.com", "000000"));
+        var wrong = Wait(EmailAuthService.VerifyAsync("ann@example.com", "000000"));
         Assert.False(wrong.Ok);
         Assert.Equal(EmailAuthService.CodeInvalidCode, wrong.Code);
         Assert.Equal(L10n.Get("auth.email.invalid_code"), wrong.Message);
         Assert.False(account.IsVerified);
 
-        var right = Await(EmailAuthService.VerifyAsync("ann@example.com", EmailAuthService.LastDevCode));
+        var right = Wait(EmailAuthService.VerifyAsync("ann@example.com", EmailAuthService.LastDevCode));
         Assert.True(right.Ok);
         Assert.True(account.IsVerified);
     }
@@ -86,47 +86,47 @@ public class A_AuthTests : ATest
     public void A11_EmailAuthService_MapsRefusalsToTheirMessages()
     {
         StartBackend();
-        Await(EmailAuthService.RegisterAsync("bo@example.com", "password1"));
-        var again = Await(EmailAuthService.RegisterAsync("bo@example.com", "password2"));
+        Wait(EmailAuthService.RegisterAsync("bo@example.com", "password1"));
+        var again = Wait(EmailAuthService.RegisterAsync("bo@example.com", "password2"));
         Assert.Equal(L10n.Get("auth.email.already_registered"), again.Message);
-        var badLogin = Await(EmailAuthService.LoginAsync("bo@example.com", "nope-nope"));
+        var badLogin = Wait(EmailAuthService.LoginAsync("bo@example.com", "nope-nope"));
         Assert.Equal(EmailAuthService.CodeInvalidCredentials, badLogin.Code);
         Assert.Equal(L10n.Get("auth.email.invalid_credentials"), badLogin.Message);
         // A validation refusal (422) shows the server's own text.
-        var shortPassword = Await(EmailAuthService.RegisterAsync("cy@example.com", "short"));
+        var shortPassword = Wait(EmailAuthService.RegisterAsync("cy@example.com", "short"));
         Assert.Equal("The password must be at least 8 characters.", shortPassword.Message);
         // Linking needs a session; an unconfigured client is refused before anything is sent.
-        Assert.Equal(EmailAuthService.CodeNotSignedIn, Await(EmailAuthService.LinkAsync("dee@example.com", "password1")).Code);
+        Assert.Equal(EmailAuthService.CodeNotSignedIn, Wait(EmailAuthService.LinkAsync("dee@example.com", "password1")).Code);
         LaravelApi.Configure(null);
-        Assert.Equal(EmailAuthService.CodeNotConfigured, Await(EmailAuthService.LoginAsync("bo@example.com", "password1")).Code);
+        Assert.Equal(EmailAuthService.CodeNotConfigured, Wait(EmailAuthService.LoginAsync("bo@example.com", "password1")).Code);
     }
 
     [Fact]
     public void A11_EmailAuthService_LinksAGuestAndResetsAForgottenPassword()
     {
         StartBackend();
-        LaravelSession.Save(Await(LaravelApi.PostAsync<object, AuthResponse>("/auth/guest", new { device_id = "dev-1" })));
+        LaravelSession.Save(Wait(LaravelApi.PostAsync<object, AuthResponse>("/auth/guest", new { device_id = "dev-1" })));
         UserDto upgraded = null;
         EmailAuthService.Upgraded += u => upgraded = u;
-        var link = Await(EmailAuthService.LinkAsync("eve@example.com", "password1"));
+        var link = Wait(EmailAuthService.LinkAsync("eve@example.com", "password1"));
         Assert.True(link.Ok);
         Assert.Contains("email", link.Data.LinkedProviders);
         Assert.False(upgraded.IsGuest);
         Assert.False(LaravelSession.IsGuest);
-        Assert.True(Await(EmailAuthService.ResendAsync("eve@example.com")).Ok);
+        Assert.True(Wait(EmailAuthService.ResendAsync("eve@example.com")).Ok);
 
-        Assert.True(Await(EmailAuthService.ForgotAsync("eve@example.com")).Ok);
+        Assert.True(Wait(EmailAuthService.ForgotAsync("eve@example.com")).Ok);
         string code = Backend.Server.State.ByEmail("eve@example.com").ResetCode;
-        Assert.False(Await(EmailAuthService.ResetAsync("eve@example.com", "111111", "password2")).Ok);
-        var reset = Await(EmailAuthService.ResetAsync("eve@example.com", code, "password2"));
+        Assert.False(Wait(EmailAuthService.ResetAsync("eve@example.com", "111111", "password2")).Ok);
+        var reset = Wait(EmailAuthService.ResetAsync("eve@example.com", code, "password2"));
         Assert.True(reset.Ok);
-        Assert.True(Await(EmailAuthService.LoginAsync("eve@example.com", "password2")).Ok);
+        Assert.True(Wait(EmailAuthService.LoginAsync("eve@example.com", "password2")).Ok);
     }
 
     [Fact]
     public void A12_EmailLoginPopup_RefusesAnEmptyEmailThenRegistersAndSignsIn()
     {
-        StartHome();
+        StartHome(false);
         Home.Popups.Show("EmailLogin");   // nothing in the first commit opens it (SignInScreen's Email button has no handler)
         EngineLoop.Run(0.3f);
         var popup = Popup("EmailLogin");
@@ -153,8 +153,8 @@ public class A_AuthTests : ATest
     public void A12_EmailLoginPopup_ForgotPasswordMovesToResetAndTheCodeSignsIn()
     {
         StartBackend();
-        Await(EmailAuthService.RegisterAsync("gus@example.com", "password1"));
-        StartHome();
+        Wait(EmailAuthService.RegisterAsync("gus@example.com", "password1"));
+        StartHome(false);
         Home.Popups.Show("EmailLogin");
         EngineLoop.Run(0.3f);
         var popup = Popup("EmailLogin");
@@ -175,16 +175,16 @@ public class A_AuthTests : ATest
     public void A14_LaravelApi_SendsTheBearerTokenAndTurnsRefusalsIntoExceptions()
     {
         StartBackend();
-        var unauth = Assert.Throws<AggregateException>(() => Await(LaravelApi.GetAsync<MeResponse>("/me"))).InnerException as LaravelApiException;
+        var unauth = Assert.Throws<LaravelApiException>(() => Wait(LaravelApi.GetAsync<MeResponse>("/me")));
         Assert.Equal(401, unauth.StatusCode);
         Assert.Equal("unauthenticated", unauth.Code);
 
-        var auth = Await(LaravelApi.PostAsync<object, AuthResponse>("/auth/guest", new { device_id = "dev-2" }));
+        var auth = Wait(LaravelApi.PostAsync<object, AuthResponse>("/auth/guest", new { device_id = "dev-2" }));
         Assert.False(string.IsNullOrEmpty(auth.NakamaCustomId));   // snake_case on the wire
         LaravelSession.Save(auth);
-        Assert.Equal(auth.User.Id, Await(LaravelApi.GetAsync<MeResponse>("/me")).User.Id);
+        Assert.Equal(auth.User.Id, Wait(LaravelApi.GetAsync<MeResponse>("/me")).User.Id);
 
-        var invalid = Assert.Throws<AggregateException>(() => Await(LaravelApi.PatchAsync<object, MeResponse>("/me", new { country = "USA" }))).InnerException as LaravelApiException;
+        var invalid = Assert.Throws<LaravelApiException>(() => Wait(LaravelApi.PatchAsync<object, MeResponse>("/me", new { country = "USA" })));
         Assert.Equal(422, invalid.StatusCode);
         Assert.Equal("The country must be a two-letter country code.", invalid.Message);
         Assert.True(invalid.FieldErrors.ContainsKey("country"));
@@ -194,18 +194,17 @@ public class A_AuthTests : ATest
     public void A15_LaravelSession_PersistsAcrossARestartAndClearsWithWalletAndBan()
     {
         StartHome();
-        SignInAsGuest();
         long id = LaravelSession.UserId;
         string token = LaravelSession.Token;
         Restart();
         Assert.Equal(token, LaravelSession.Token);
         Assert.Equal(id, LaravelSession.UserId);
         Assert.True(LaravelSession.IsGuest);
-        StartHome();
+        StartHome(false);
         Assert.Equal("StartGame", Router.Current.ScreenName);
 
         Backend.Server.State.BanAccount(id, "spam", TimeSpan.FromHours(1));
-        Await(ModerationService.RefreshBanAsync());
+        Wait(ModerationService.RefreshBanAsync());
         Assert.True(ModerationService.IsBanned);
         LaravelSession.Clear();
         Assert.False(LaravelSession.IsLoggedIn);
@@ -217,7 +216,7 @@ public class A_AuthTests : ATest
     [Fact]
     public void A18_LoginProviders_PlatformStandInsSignInThroughAuthFlow()
     {
-        StartHome();
+        StartHome(false);
         Assert.Equal(new[] { "apple", "facebook", "google_play" }, LoginProviders.All.Select(p => p.ProviderKey).OrderBy(k => k));
         Assert.True(AuthFlow.IsProviderAvailable("apple"));
         PlatformSignIn.NextPlayerId = "player42";

@@ -12,35 +12,9 @@ using Xunit;
 using Button = UnityEngine.UIElements.Button;
 using Object = UnityEngine.Object;
 
-public abstract class ATest : EngineTest
+public abstract class ATest : HomeTest
 {
-    protected TestBackend Backend;
-    protected static HomeUI Home => HomeUI.Instance;
-    protected static UITKScreenRouter Router => Home?.Router;
     protected static VisualElement Root => Home.GetComponent<PanelRenderer>().rootVisualElement;
-
-    protected void StartBackend(Action<Backend.BackendSettings> configure = null)
-    {
-        Backend = TestBackend.Start(configure);
-        var config = Backend.Config;
-        Resources.Registered["OnlineConfig"] = () => config;
-        Scenes.Install();
-    }
-
-    /// <summary>Loads the Home scene as Splash does and waits for the menu to be up (the opening film over).</summary>
-    protected void StartHome(bool languageChosen = true)
-    {
-        if (Backend == null) StartBackend();
-        if (languageChosen) PlayerPrefs.SetInt("settings.languageChosen", 1);
-        SceneManager.LoadScene("Home");
-        Until(() => Router?.Current != null && !Root.ClassListContains("home--intro") && !Router.IsSwitching);
-    }
-
-    protected void SignInAsGuest()
-    {
-        Assert.True(UIText.Click("Guest"));
-        Until(() => LaravelSession.IsLoggedIn && Router.Current.ScreenName == "StartGame" && !Router.IsSwitching);
-    }
 
     /// <summary>Quits and starts the game again: a fresh engine on the same data folder (PlayerPrefs kept).</summary>
     protected void Restart()
@@ -65,11 +39,6 @@ public abstract class ATest : EngineTest
         Until(() => Home.Popups.Current == null);
     }
 
-    protected static void Until(Func<bool> condition, float seconds = 5f) =>
-        Assert.True(EngineLoop.RunUntil(condition, seconds), "timed out");
-
-    protected static T Await<T>(Task<T> task) { Until(() => task.IsCompleted); return task.Result; }
-
     /// <summary>Clicks a shown element by name and waits for the screen change to land.</summary>
     protected static void Open(string nav, string screen)
     {
@@ -78,17 +47,7 @@ public abstract class ATest : EngineTest
         Until(() => Router.Current?.ScreenName == screen && !Router.IsSwitching);
     }
 
-    protected static VisualElement Screen(string name) => Router.ScreenByName(name).Root;
     protected static VisualElement Popup(string name) => Home.Popups.PopupByName(name).Root;
-    protected static string Text(VisualElement root, string name) => root.Q<TextElement>(name)?.text;
-    protected static bool Hidden(VisualElement e) => e.ClassListContains("is-hidden");
-    protected Backend.Account Me => Backend.Server.State.Accounts[LaravelSession.UserId];
-
-    public override void Dispose()
-    {
-        base.Dispose();
-        Backend?.Dispose();
-    }
 }
 
 public class A_HomeTests : ATest
@@ -111,7 +70,7 @@ public class A_HomeTests : ATest
     [Fact]
     public void A4_HomeUI_BuildsDocumentRoutersChromeAndBackdropAndRebuildsInPlace()
     {
-        StartHome();
+        StartHome(false);
         Assert.Equal("SignIn", Router.Current.ScreenName);
         Assert.Same(Root.Q("Screens"), Screen("SignIn").parent);
         Assert.Same(Root.Q("Popups"), Popup("Message").parent);
@@ -135,7 +94,7 @@ public class A_HomeTests : ATest
     [Fact]
     public void A5_HomeUI_FirstRunShowsSignInWithLanguagePick()
     {
-        StartHome(languageChosen: false);
+        StartHome(false, languageChosen: false);
         Assert.Equal("SignIn", Router.Current.ScreenName);
         Assert.Equal("LanguagePick", Home.Popups.Current?.PopupName);
         Assert.True(Screen("SignIn").Q("Guest").enabledInHierarchy);
@@ -145,7 +104,6 @@ public class A_HomeTests : ATest
     public void A5_HomeUI_CachedSessionIsCheckedAndAnExpiredOneHandledByAccountKind()
     {
         StartHome();
-        SignInAsGuest();
         // Restart with the session cached: straight to the start screen, and /me refreshes the user.
         Me.Username = "Renamed_1";
         SceneManager.LoadScene("Home");
@@ -171,7 +129,6 @@ public class A_HomeTests : ATest
     public void A5_HomeUI_PendingRequeueLandsOnTheQueueScreen()
     {
         StartHome();
-        SignInAsGuest();
         GlobalScript.CurrentGameMode = GameMode.TwoVsTwo;
         MatchExit.Requeue();          // from the match's result screen: home, with a request for a new match
         SceneManager.LoadScene("Home");
@@ -183,7 +140,7 @@ public class A_HomeTests : ATest
     [Fact]
     public void A10_AuthFlow_GuestSignInSavesSessionConnectsNakamaLoadsWalletAndCompletes()
     {
-        StartHome();
+        StartHome(false);
         int completed = 0;
         AuthFlow.Completed += () => completed++;
         SignInAsGuest();
@@ -200,14 +157,13 @@ public class A_HomeTests : ATest
     public void A6_HomeUI_ReactsToBanChangesMatchmakingErrorsAndLocale()
     {
         StartHome();
-        SignInAsGuest();
         DismissLanding();
         Backend.Server.State.BanAccount(Me.Id, "cheating", TimeSpan.FromHours(2));
-        Await(ModerationService.RefreshBanAsync());
+        Wait(ModerationService.RefreshBanAsync());
         Assert.Equal("Banned", Home.Popups.Current?.PopupName);
         Assert.Equal("cheating", Text(Popup("Banned"), "Reason"));
         Backend.Server.State.Unban(Me.Id);
-        Await(ModerationService.RefreshBanAsync());
+        Wait(ModerationService.RefreshBanAsync());
         Until(() => Home.Popups.Current == null);
 
         Backend.Config.nakamaPort = 1;   // the game server is down
@@ -225,7 +181,6 @@ public class A_HomeTests : ATest
     public void A7_HomeUI_LandingShowsDailyLoginThenTheMonthsChallengeNotice()
     {
         StartHome();
-        SignInAsGuest();
         Until(() => Home.Popups.Current?.PopupName == "DailyRewards");
         Home.Popups.HideCurrent();
         Until(() => Home.Popups.Current?.PopupName == "Message" && Home.Popups.Current.IsShown);

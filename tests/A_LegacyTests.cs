@@ -104,7 +104,7 @@ public class A_LegacyTests : ATest
     public void A2_HomeManager_SessionCheckReLogsAGuestSilentlyAndSendsAnAccountToLogin()
     {
         StartBackend();
-        var guest = Await(LaravelApi.PostAsync<object, AuthResponse>("/auth/guest", new { device_id = NakamaConnection.Instance.GetOrCreateDeviceId() }));
+        var guest = Wait(LaravelApi.PostAsync<object, AuthResponse>("/auth/guest", new { device_id = NakamaConnection.Instance.GetOrCreateDeviceId() }));
         LaravelSession.Save(guest);
         Backend.Server.State.Tokens.Remove(guest.Token);
         BuildLegacyHome();

@@ -25,7 +25,6 @@ public class A_UiTests : ATest
     void SignedIn()
     {
         StartHome();
-        SignInAsGuest();
         DismissLanding();
     }
 
@@ -56,7 +55,6 @@ public class A_UiTests : ATest
     public void A39_ReportPlayerPopup_PicksAReasonAddsANoteAndReports()
     {
         StartHome();
-        SignInAsGuest();
         var rival = Rival("nk-rival");
         var popups = SoloPopups();
         MatchUI.Instance.ShowReport("nk-rival", "Rival_9", "m-42");
@@ -82,7 +80,6 @@ public class A_UiTests : ATest
     public void A39_ReportPlayerPopup_ASecondReportIsAlreadyReportedAnUnknownPlayerKeepsThePopup()
     {
         StartHome();
-        SignInAsGuest();
         Rival("nk-rival");
         var popups = SoloPopups();
         var p = popups.PopupByName("ReportPlayer").Root;
@@ -312,24 +309,24 @@ public class A_UiTests : ATest
     [Fact]
     public void A36_ProfileService_RefusesWithoutSessionOrChangeAndMapsServerRefusals()
     {
-        StartHome();
-        Assert.Equal("not_signed_in", Await(ProfileService.UpdateAsync("Someone")).Code);
+        StartHome(false);
+        Assert.Equal("not_signed_in", Wait(ProfileService.UpdateAsync("Someone")).Code);
         SignInAsGuest();
-        var r = Await(ProfileService.UpdateAsync());
+        var r = Wait(ProfileService.UpdateAsync());
         Assert.Equal(("nothing_to_do", L10n.Get("profile.nothing_to_save")), (r.Code, r.Message));
         Backend.Server.State.CreateAccount("Taken_1");
-        r = Await(ProfileService.UpdateAsync("Taken_1"));
+        r = Wait(ProfileService.UpdateAsync("Taken_1"));
         Assert.Equal("That username is already taken.", r.Message);
         Backend.Dispose();   // the server goes away
         Backend = null;
-        r = Await(ProfileService.UpdateAsync("Fresh_1"));
+        r = Wait(ProfileService.UpdateAsync("Fresh_1"));
         Assert.Equal(("connection_failed", L10n.Get("common.server_unreachable")), (r.Code, r.Message));
     }
 
     [Fact]
     public void A40_QuitAndStopPopup_CancelKeepsTheGameRunning()
     {
-        StartHome();
+        StartHome(false);
         int asked = 0;
         Application.wantsToQuit += () => { asked++; return true; };
         Home.Popups.Show("QuitAndStop");
@@ -343,7 +340,7 @@ public class A_UiTests : ATest
     [Fact]
     public void A33_UITKButtonFeedback_BackButtonsSoundBackAndDisabledOnesStaySilent()
     {
-        StartHome();
+        StartHome(false);
         var sources = Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.InstanceID);
         int Shots(string clip) => sources.Sum(s => s.OneShots.Count(o => o.clip != null && o.clip.name == clip));
         Home.Popups.Show("QuitAndStop");

@@ -9,42 +9,8 @@ using UnityEngine.SceneManagement;
 using UnityEngine.UIElements;
 using Xunit;
 
-public abstract class BTest : EngineTest
+public abstract class BTest : HomeTest
 {
-    protected TestBackend Backend;
-    protected static HomeUI Home => HomeUI.Instance;
-    protected static UITKScreenRouter Router => Home?.Router;
-
-    /// <summary>The game from its Home scene on a fresh backend; signed in as a guest unless told not to.</summary>
-    protected void StartHome(bool signIn = true, Action<Backend.BackendSettings> configure = null)
-    {
-        Backend = TestBackend.Start(configure);
-        var config = Backend.Config;
-        Resources.Registered["OnlineConfig"] = () => config;
-        Scenes.Install();
-        SceneManager.LoadScene("Home");
-        Until(() => Router?.Current != null);
-        EngineLoop.RunUntil(() => UIText.Click("English"), 1f);
-        if (!signIn) return;
-        Until(() => UIText.Click("Guest"));
-        Until(() => LaravelSession.IsLoggedIn && Router.Current.ScreenName != "SignIn" && !Router.IsSwitching);
-    }
-
-    protected static void Until(Func<bool> condition, float seconds = 5f) =>
-        Assert.True(EngineLoop.RunUntil(condition, seconds), "timed out");
-
-    protected static T Wait<T>(Task<T> task)
-    {
-        Until(() => task.IsCompleted);
-        return task.GetAwaiter().GetResult();
-    }
-
-    protected static void Wait(Task task)
-    {
-        Until(() => task.IsCompleted);
-        task.GetAwaiter().GetResult();
-    }
-
     /// <summary>Clicks a shown element by name once presses count, and waits for the screen change to land.</summary>
     protected static void Open(string nav, string screen)
     {
@@ -54,17 +20,6 @@ public abstract class BTest : EngineTest
     }
 
     protected static void Click(string name) => Until(() => UIText.Click(name));
-    protected static VisualElement Screen(string name) => Router.ScreenByName(name).Root;
-    protected static string Text(VisualElement root, string name) => root.Q<TextElement>(name)?.text;
-    protected static string Text(string name) => (UIText.Find(null, name) as TextElement)?.text;
-    protected static bool Hidden(VisualElement e) => e.resolvedStyle.display == DisplayStyle.None;
-    protected Backend.Account Me => Backend.Server.State.Accounts[LaravelSession.UserId];
-
-    public override void Dispose()
-    {
-        base.Dispose();
-        Backend?.Dispose();
-    }
 }
 
 public class B_StoreTests : BTest

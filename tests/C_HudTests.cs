@@ -8,23 +8,13 @@ using Xunit;
 
 public class C_HudTests : CMatchTest
 {
-    /// <summary>Map_2 straight from the Player's scene table (solo, offline), the intro skipped, the HUD up.</summary>
-    static void Map2()
-    {
-        Scenes.Install();
-        SceneManager.LoadScene("Map_2");
-        Until(() => Match?.Router != null && Runner != null);
-        Until(() => UIText.Click("SkipIntro") || Current == "Hud");
-        Until(() => Current == "Hud" && !Match.Router.IsSwitching);
-    }
-
     static T Q<T>(string name) where T : VisualElement => UIText.Roots.Select(r => r.Q<T>(name)).FirstOrDefault(e => e != null);
     static int Count(VisualElement e, string op) => UIText.PaintOps(e).Count(o => o.StartsWith(op));
 
     [Fact]
     public void C62_WaypointRing_PaintsItsMaskedBandAndSpinsWithTime()
     {
-        Map2();
+        StartMap();
         EngineLoop.Run(0.5f);
         var ring = UIText.Roots.SelectMany(r => r.Query<WaypointRing>().ToList()).First(r => r.ClassListContains("hud-waypoint__ring"));
         var painted = UIText.Painted(ring);
@@ -40,7 +30,7 @@ public class C_HudTests : CMatchTest
     [Fact]
     public void C22_VoiceIcon_TheHudsMicIsDrawnMutedWithItsSlashUntilLive()
     {
-        Map2();
+        StartMap();
         var icon = Q<VoiceIcon>("VoiceIcon");
         Assert.True(icon.Muted);                                 // no live voice: HudScreen draws it muted
         Assert.Equal(PickingMode.Ignore, icon.pickingMode);      // the Voice button keeps the presses
@@ -57,7 +47,7 @@ public class C_HudTests : CMatchTest
     [Fact]
     public void C61_HexFrame_DrawsAnInsetHexagonFilledAndStroked()
     {
-        Map2();
+        StartMap();
         var hex = new HexFrame { StrokeWidth = 4f };
         hex.style.position = Position.Absolute;
         hex.style.width = 100; hex.style.height = 120;
@@ -78,7 +68,7 @@ public class C_HudTests : CMatchTest
     [Fact]
     public void C60_RadialFill_StaminaRingFillsSegmentsAsFarAsItsValue()
     {
-        Map2();
+        StartMap();
         EngineLoop.Run(0.2f);
         var ring = Q<RadialFill>("StaminaRing");
         Assert.Equal(1f, ring.Value);
@@ -94,7 +84,7 @@ public class C_HudTests : CMatchTest
     [Fact]
     public void C59_AreaTitle_ToastsTheAreaNameOnceOnEntering()
     {
-        Map2();
+        StartMap();
         Put(new Vector3(5f, 3.05f, 34f));
         Until(() => Text("Toasts") != null || UIText.Dump().Contains("SUMMIT DECK"));
         Assert.Contains("SUMMIT DECK", UIText.Dump());
@@ -110,7 +100,7 @@ public class C_HudTests : CMatchTest
     [Fact]
     public void C58_TeamSpawnPoint_FindsTheMapsMarkersByTeamAndSlot()
     {
-        Map2();
+        StartMap();
         Assert.Equal(10, TeamSpawnPoint.All.Count);
         var t1s2 = TeamSpawnPoint.Find(1, 2);
         Assert.Equal("Spawn T1:2", t1s2.name);
@@ -128,7 +118,7 @@ public class C_HudTests : CMatchTest
     [Fact]
     public void C55_HeightUI_FillsTheBarWithTheRunnersHeight()
     {
-        Map2();
+        StartMap();
         var go = new GameObject("HeightUI");
         var bar = go.AddComponent<UnityEngine.UI.Image>();
         go.AddComponent<HeightUI>().heightFillBar = bar;
@@ -143,7 +133,7 @@ public class C_HudTests : CMatchTest
     [Fact]
     public void C56_CoinCounterUI_ShowsTheCountAndPunchesOnChange()
     {
-        Map2();
+        StartMap();
         var go = new GameObject("CoinCounter", typeof(RectTransform));
         go.SetActive(false);
         var text = go.AddComponent<TMPro.TextMeshProUGUI>();
@@ -168,7 +158,7 @@ public class C_HudTests : CMatchTest
     [Fact]
     public void C54_HudWaypoints_MarksTheNextCheckpointWithItsDistance()
     {
-        Map2();
+        StartMap();
         EngineLoop.Run(0.6f);
         var marker = UIText.Roots.SelectMany(r => r.Query<VisualElement>(className: "hud-waypoint--checkpoint").ToList()).First();
         Assert.True(marker.resolvedStyle.opacity > 0.9f);
@@ -183,7 +173,7 @@ public class C_HudTests : CMatchTest
     [Fact]
     public void C53_RespawnPresentation_HidesTheBodyAndGatesInputWhileItPlays()
     {
-        Map2();
+        StartMap();
         var fx = Runner.GetComponent<RespawnPresentation>();
         var jump = PlayerPrefab.Actions.FindAction("Jump");
         var body = Runner.GetComponentsInChildren<Renderer>(true).Where(r => r.gameObject.layer == LayerMask.NameToLayer("CharacterMesh")).ToList();
@@ -202,7 +192,7 @@ public class C_HudTests : CMatchTest
     [Fact]
     public void C51_PausePopup_ShowsLiveStatsAndResumes()
     {
-        Map2();
+        StartMap();
         Put(new Vector3(0f, 0.05f, 3f));
         Until(() => MatchSession.CoinsCollected == 1);
         Assert.True(UIText.Click("Pause"));
@@ -223,7 +213,7 @@ public class C_HudTests : CMatchTest
     [Fact]
     public void C50_SaveOrRiskPopup_CountsDownAndTakesTheRisk()
     {
-        Map2();
+        StartMap();
         Put(new Vector3(0f, 0.05f, 16f));                        // the first Save-or-Risk checkpoint
         Until(() => Popup == "SaveOrRisk");
         var ring = Q<RadialFill>("TimerRing");
@@ -239,7 +229,7 @@ public class C_HudTests : CMatchTest
     [Fact]
     public void C48_SaveOrRisk_RiskPaysAtTheNextCheckpoint()
     {
-        Map2();
+        StartMap();
         Put(new Vector3(0f, 0.05f, 16f));
         Until(() => Popup == "SaveOrRisk");
         Assert.Equal(20, SaveOrRisk.NextRiskCoins);
@@ -254,7 +244,7 @@ public class C_HudTests : CMatchTest
     [Fact]
     public void C47_RaceProgress_MeasuresAlongTheRouteToTheGoal()
     {
-        Map2();
+        StartMap();
         Assert.Equal(-2f, RaceProgress.Of(MatchScene.SpawnPosition), 2);   // behind the start line
         Assert.Equal(8f, RaceProgress.Of(new Vector3(1f, 0f, 8f)), 2);
         float third = 16f + new Vector3(0f, 3f, 20f).magnitude;
@@ -265,7 +255,7 @@ public class C_HudTests : CMatchTest
     [Fact]
     public void C42_MatchObjectives_JudgesTheMapsObjectivesAndTheBonus()
     {
-        Map2();
+        StartMap();
         Assert.Equal(3, MatchObjectives.Count);
         Assert.Equal("0/8", MatchObjectives.ValueOf(1));
         Assert.Equal("02:00", MatchObjectives.ValueOf(2));
@@ -284,7 +274,7 @@ public class C_HudTests : CMatchTest
     [Fact]
     public void C48_SaveOrRisk_AFallLosesTheArmedRiskAndTheSummitPaysItAtTheStreakRate()
     {
-        Map2();
+        StartMap();
         int lost = 0;                                            // (the card's Risk button, not the HUD's Risk read-out)
         SaveOrRisk.RiskLost += _ => lost++;
         Put(new Vector3(0f, 0.05f, 16f));
@@ -318,7 +308,7 @@ public class C_HudTests : CMatchTest
             new MatchObjective { type = MatchObjectiveType.ReachCheckpoint, target = 3, reward = 7 },
         };
         Resources.Registered["Map2_Objectives"] = () => set;
-        Map2();
+        StartMap();
         Assert.Equal("00:01", MatchObjectives.ValueOf(0));
         EngineLoop.Run(1.5f);
         Assert.Equal(MatchObjectiveState.Failed, MatchObjectives.StateOf(0));
@@ -338,7 +328,7 @@ public class C_HudTests : CMatchTest
     [Fact]
     public void C54_HudWaypoints_ACheckpointBehindTheCameraIsPinnedToTheEdgeWithAnArrow()
     {
-        Map2();
+        StartMap();
         EngineLoop.Run(0.6f);
         var marker = UIText.Roots.SelectMany(r => r.Query<VisualElement>(className: "hud-waypoint--checkpoint").ToList()).First();
         var arrow = marker.Q(className: "hud-waypoint__arrow");

@@ -9,29 +9,12 @@ using UnityEngine.UIElements;
 using Xunit;
 using Object = UnityEngine.Object;
 
-public abstract class CMatchTest : EngineTest
+public abstract class CMatchTest : HomeTest
 {
-    protected TestBackend Backend;
     protected static MatchUI Match => MatchUI.Instance;
     protected static string Current => MatchUI.Instance?.Router?.Current?.ScreenName;
     protected static string Popup => MatchUI.Instance?.Popups?.Current?.PopupName;
     protected static PlayerController Runner => MatchSession.Player;
-
-    protected static void Until(Func<bool> condition, float seconds = 5f) =>
-        Assert.True(EngineLoop.RunUntil(condition, seconds), "timed out");
-
-    /// <summary>Home on the in-process backend, signed in as a guest.</summary>
-    protected void StartHome()
-    {
-        Backend = TestBackend.Start();
-        var config = Backend.Config;
-        Resources.Registered["OnlineConfig"] = () => config;
-        PlayerPrefs.SetInt("settings.languageChosen", 1);
-        Scenes.Install();
-        SceneManager.LoadScene("Home");
-        Until(() => UIText.Click("Guest"));
-        Until(() => LaravelSession.IsLoggedIn && HomeUI.Instance.Router.Current?.ScreenName == "StartGame" && !HomeUI.Instance.Router.IsSwitching);
-    }
 
     /// <summary>From Home: SOLO PRACTICE, then the run once the HUD is up (the intro skipped).</summary>
     protected void StartSolo(bool skipIntro = true)
@@ -40,18 +23,6 @@ public abstract class CMatchTest : EngineTest
         Click("SoloPractice");
         Until(() => SceneManager.GetActiveScene().name == "Map_2" && Match?.Router != null && Runner != null);
         if (!skipIntro) return;
-        Until(() => UIText.Click("SkipIntro") || Current == "Hud");
-        Until(() => Current == "Hud" && !Match.Router.IsSwitching);
-    }
-
-    /// <summary>Map_2 loaded straight (no backend) in the given mode, the intro skipped, the HUD up.</summary>
-    protected static void StartMap(GameMode mode = GameMode.Solo)
-    {
-        PlayerPrefs.SetInt("settings.languageChosen", 1);
-        Scenes.Install();
-        GlobalScript.CurrentGameMode = mode;
-        SceneManager.LoadScene("Map_2");
-        Until(() => Match?.Router != null && Runner != null);
         Until(() => UIText.Click("SkipIntro") || Current == "Hud");
         Until(() => Current == "Hud" && !Match.Router.IsSwitching);
     }
@@ -83,19 +54,6 @@ public abstract class CMatchTest : EngineTest
 
     /// <summary>Puts the runner at a point of the map (a teleport, as a respawn does).</summary>
     protected static void Put(Vector3 at) => Runner.Motor.SetPosition(at);
-
-    /// <summary>The shown element called name on any live panel, front-most first; null when none is shown.</summary>
-    protected static VisualElement Shown(string name) =>
-        UIText.Roots.Reverse().Select(r => UIText.Find(r, name)).FirstOrDefault(e => e != null && UIText.Dump(e).Length > 0);
-
-    /// <summary>Text of the shown label called name.</summary>
-    protected static string Text(string name) => (Shown(name) as TextElement)?.text;
-
-    public override void Dispose()
-    {
-        base.Dispose();
-        Backend?.Dispose();
-    }
 }
 
 public class C_MatchTests : CMatchTest

@@ -5,28 +5,11 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
+using static LevelRig;
 using Object = UnityEngine.Object;
 
 public class E_PlayerTests : EngineTest
 {
-    // A floor, the camera rig and a solo runner standing on it, settled.
-    static PlayerController Runner(Vector3? at = null)
-    {
-        Box(new Vector3(0, -0.5f, 0), new Vector3(200, 1, 200));
-        PlayerPrefab.BuildCameraRig();
-        var pc = PlayerPrefab.SpawnOffline(at ?? Vector3.zero);
-        EngineLoop.Run(0.3f);
-        return pc;
-    }
-
-    static GameObject Box(Vector3 center, Vector3 size, string name = "Box")
-    {
-        var g = new GameObject(name);
-        g.transform.position = center;
-        g.AddComponent<BoxCollider>().size = size;
-        return g;
-    }
-
     // The thrower's cloud (CharacterVFX has a body-bound one of the same name).
     static ParticleSystem SmokeCloud() => Object.FindObjectsByType<ParticleSystem>(FindObjectsSortMode.None)
         .FirstOrDefault(p => p.name == "~VFX_SmokeBomb" && p.transform.parent == null);
@@ -37,7 +20,7 @@ public class E_PlayerTests : EngineTest
     [Fact]
     public void E1_PlayerController_SoloCopyBecomesLocalWithXRayLayer()
     {
-        var pc = Runner();
+        var pc = FloorRunner();
         Assert.Same(pc, PlayerController.Local);
         Assert.True(pc.IsLocalOwner);
         Assert.Equal(LayerMask.NameToLayer("LocalCharacterMesh"), pc.GetComponentInChildren<SkinnedMeshRenderer>().gameObject.layer);
@@ -47,7 +30,7 @@ public class E_PlayerTests : EngineTest
     [Fact]
     public void E2_PlayerController_MoveWalksAndSprintGoesFarther()
     {
-        var pc = Runner();
+        var pc = FloorRunner();
         var p0 = pc.transform.position;
         Hold("Move", 2f, 0, 1);
         float walked = (pc.transform.position - p0).z;
@@ -71,7 +54,7 @@ public class E_PlayerTests : EngineTest
     [Fact]
     public void E3_PlayerController_SprintDrainsStaminaUntilRefused()
     {
-        var pc = Runner();
+        var pc = FloorRunner();
         bool refused = false;
         PlayerController.OnSprintRefused += () => refused = true;
         InputDriver.Set("Move", 0, 1);
@@ -92,7 +75,7 @@ public class E_PlayerTests : EngineTest
     [Fact]
     public void E4_PlayerController_JumpLeavesGroundAndLands_DoubleJumpInAir()
     {
-        var pc = Runner();
+        var pc = FloorRunner();
         Tap("Jump");
         EngineLoop.Run(0.15f);
         Assert.False(pc.IsGrounded);
@@ -115,7 +98,7 @@ public class E_PlayerTests : EngineTest
     [Fact]
     public void E5_PlayerController_AirControlSteersTowardCruise()
     {
-        var pc = Runner();
+        var pc = FloorRunner();
         Tap("Jump");
         EngineLoop.Run(0.1f);
         Hold("Move", 0.3f, 1, 0);   // steer right in the air
@@ -127,8 +110,8 @@ public class E_PlayerTests : EngineTest
     [Fact]
     public void E6_PlayerController_LedgeGrabHangAndMantle()
     {
-        var pc = Runner(new Vector3(0, 0, 0.6f));
-        Box(new Vector3(0, 1.5f, 3f), new Vector3(6, 3, 4), "Ledge");   // face at z=1, top at y=3
+        var pc = FloorRunner(new Vector3(0, 0, 0.6f));
+        Ground(new Vector3(0, 3, 3), new Vector3(6, 3, 4), "Ledge");   // face at z=1, top at y=3
         Hold("Jump", 0.4f, 1);                                        // a full charged jump
         InputDriver.Set("Jump", 0);
         EngineLoop.RunUntil(() => pc.CurrentState == PlayerController.CharacterState.LedgeHanging, 2f);
@@ -144,8 +127,8 @@ public class E_PlayerTests : EngineTest
     [Fact]
     public void E7_PlayerController_StickyGlovesClimbWallAndTopOut()
     {
-        var pc = Runner();
-        Box(new Vector3(0, 2f, 3f), new Vector3(6, 4, 2), "Wall");    // face at z=2, top at y=4
+        var pc = FloorRunner();
+        Ground(new Vector3(0, 4, 3), new Vector3(6, 4, 2), "Wall");    // face at z=2, top at y=4
         InputDriver.Set("Move", 0, 1);
         EngineLoop.Run(1.5f);
         Assert.Equal(PlayerController.CharacterState.Default, pc.CurrentState);   // no gloves: walks into it
@@ -162,7 +145,7 @@ public class E_PlayerTests : EngineTest
     [Fact]
     public void E8_PlayerController_DashBoostsGroundSpeed()
     {
-        var pc = Runner();
+        var pc = FloorRunner();
         InputDriver.Set("Move", 0, 1);
         EngineLoop.Run(1f);
         float z = pc.transform.position.z;
@@ -186,7 +169,7 @@ public class E_PlayerTests : EngineTest
     [Fact]
     public void E9_PlayerController_GearSpendsChargeTimesOutAndRefusesEmpty()
     {
-        var pc = Runner();
+        var pc = FloorRunner();
         var activated = new List<(PowerUp, float)>();
         var changed = new List<(PowerUp, bool)>();
         var refused = new List<PowerUp>();
@@ -218,7 +201,7 @@ public class E_PlayerTests : EngineTest
     [Fact]
     public void E10_PlayerController_CloakTurnsBodyTranslucentAndJuicePinsStamina()
     {
-        var pc = Runner();
+        var pc = FloorRunner();
         var body = pc.GetComponentInChildren<SkinnedMeshRenderer>();
         var opaque = body.sharedMaterial;
         pc.ActivatePowerUp(PowerUp.Cloak);
@@ -238,7 +221,7 @@ public class E_PlayerTests : EngineTest
     [Fact]
     public void E11_PlayerController_SmokeAimThrowSpendsChargeOnRelease()
     {
-        var pc = Runner();
+        var pc = FloorRunner();
         GearCharges.Set(PowerUp.Smoke, 1);
         var thrower = pc.GetComponent<SmokeBombThrower>();
         pc.BeginSmokeAim();
@@ -260,7 +243,7 @@ public class E_PlayerTests : EngineTest
     [Fact]
     public void E13_PlayerController_KnockbackCarriesHitAndHoldsSteering()
     {
-        var pc = Runner();
+        var pc = FloorRunner();
         InputDriver.Set("Move", 0, 1);
         EngineLoop.Run(0.5f);
         Assert.True(pc.Knockback(new Vector3(-8f, 5f, 0f), 0.5f));
@@ -276,7 +259,7 @@ public class E_PlayerTests : EngineTest
     [Fact]
     public void E14_PlayerController_ScriptedMotionOwnsLocomotionUntilReleased()
     {
-        var pc = Runner();
+        var pc = FloorRunner();
         LevelRig.Build<SnapBloomTrap>("Bloom", Vector3.zero, t => { t.warningTime = 0.2f; t.trapTime = 1.2f; });
         Assert.True(EngineLoop.RunUntil(() => pc.IsScripted, 1f));          // the flower took him over
         Assert.False(pc.BeginScriptedMotion(LevelRig.Build<SnapBloomTrap>("Other", new Vector3(50, 0, 0))));   // one sequence at a time
@@ -294,8 +277,8 @@ public class E_PlayerTests : EngineTest
     [Fact]
     public void E15_PlayerController_ImpulseAndLaunchFromPads()
     {
-        var pc = Runner();
-        var trigger = Box(new Vector3(0, 0.5f, 0), Vector3.one, "Pad").GetComponent<BoxCollider>();
+        var pc = FloorRunner();
+        var trigger = Ground(Vector3.up, Vector3.one, "Pad");
         trigger.isTrigger = true;
         Assert.True(PlayerImpulse.AddImpulse(pc.GetComponent<Collider>(), new Vector3(0, 12, 0)));
         Assert.False(PlayerImpulse.AddImpulse(trigger, Vector3.up));
@@ -312,9 +295,9 @@ public class E_PlayerTests : EngineTest
     [Fact]
     public void E16_PlayerController_MushroomPadHopsToChosenPad()
     {
-        Box(new Vector3(0, -0.5f, 0), new Vector3(200, 1, 200));
-        var a = Box(new Vector3(0, 0.5f, 0), new Vector3(2, 1, 2), "PadA").AddComponent<MushroomPad>();
-        var b = Box(new Vector3(0, 1.5f, 6), new Vector3(2, 1, 2), "PadB").AddComponent<MushroomPad>();
+        Ground(Vector3.zero);
+        var a = Ground(Vector3.up, new Vector3(2, 1, 2), "PadA").gameObject.AddComponent<MushroomPad>();
+        var b = Ground(new Vector3(0, 2, 6), new Vector3(2, 1, 2), "PadB").gameObject.AddComponent<MushroomPad>();
         PlayerPrefab.BuildCameraRig();
         var pc = PlayerPrefab.SpawnOffline(new Vector3(0.5f, 2f, 0.5f));
         EngineLoop.RunUntil(() => pc.CurrentState == PlayerController.CharacterState.MushroomTraversal, 2f);
@@ -331,10 +314,10 @@ public class E_PlayerTests : EngineTest
     [Fact]
     public void E17_PlayerController_FallsIntoDeepWaterAndSwims()
     {
-        Box(new Vector3(0, -4.5f, 0), new Vector3(40, 1, 40), "PoolFloor");
-        var water = Box(new Vector3(0, -2f, 0), new Vector3(20, 4, 20), "Water");
-        water.GetComponent<BoxCollider>().isTrigger = true;
-        water.AddComponent<SwimmableWater>();
+        Ground(new Vector3(0, -4, 0), new Vector3(40, 1, 40), "PoolFloor");
+        var water = Ground(Vector3.zero, new Vector3(20, 4, 20), "Water");
+        water.isTrigger = true;
+        water.gameObject.AddComponent<SwimmableWater>();
         PlayerPrefab.BuildCameraRig();
         var pc = PlayerPrefab.SpawnOffline(new Vector3(0, 2f, 0));
         Assert.True(EngineLoop.RunUntil(() => pc.IsSwimming, 3f));
@@ -349,8 +332,8 @@ public class E_PlayerTests : EngineTest
     [Fact]
     public void E18_PlayerController_WalkingOffLedgeFallsAndLandsHard()
     {
-        Box(new Vector3(0, 11.5f, 0), new Vector3(4, 1, 4), "Roof");        // top at y=12
-        Box(new Vector3(0, -0.5f, 0), new Vector3(100, 1, 100));
+        Ground(new Vector3(0, 12, 0), new Vector3(4, 1, 4), "Roof");        // top at y=12
+        Ground(Vector3.zero, new Vector3(100, 1, 100));
         PlayerPrefab.BuildCameraRig();
         var pc = PlayerPrefab.SpawnOffline(new Vector3(0, 12f, 0));
         EngineLoop.Run(0.3f);
@@ -372,7 +355,7 @@ public class E_PlayerTests : EngineTest
     [Fact]
     public void E19_PlayerController_IdleVariationCrouchAndDive()
     {
-        var pc = Runner();
+        var pc = FloorRunner();
         var anim = Anim(pc);
         EngineLoop.RunUntil(() => anim.GetFloat("IdleID") != 0f, 8f);
         Assert.InRange(anim.GetFloat("IdleID"), 1f, 3f);
@@ -389,7 +372,7 @@ public class E_PlayerTests : EngineTest
     [Fact]
     public void E20_PlayerInputController_StoresMoveVector()
     {
-        var pc = Runner();
+        var pc = FloorRunner();
         var input = pc.GetComponent<PlayerInputController>();
         InputDriver.Set("Move", 0.5f, -1f);
         EngineLoop.Step();
@@ -399,29 +382,10 @@ public class E_PlayerTests : EngineTest
         Assert.Equal(Vector2.zero, input.MovementInputVector);
     }
 
-    // Host mode: this process's runner plus a second racer on a remote connection, both from the prefab.
-    static (PlayerController host, PlayerController other, Mirror.NetworkConnectionToClient conn) Host(Vector3 otherAt)
-    {
-        Box(new Vector3(0, -0.5f, 0), new Vector3(200, 1, 200));
-        PlayerPrefab.BuildCameraRig();
-        var nm = new GameObject("NetworkManager").AddComponent<Mirror.NetworkManager>();
-        nm.playerPrefab = PlayerPrefab.Get();
-        nm.StartHost();
-        EngineLoop.RunUntil(() => PlayerController.Local != null, 2f);
-        var conn = new Mirror.NetworkConnectionToClient(7, "10.0.0.7");
-        Mirror.NetworkServer.ConnectRemote(conn);
-        conn.Receive(new Mirror.ReadyMessage());
-        conn.Receive(new Mirror.AddPlayerMessage());
-        var other = conn.identity.GetComponent<PlayerController>();
-        other.transform.position = otherAt;
-        EngineLoop.Run(0.2f);
-        return (PlayerController.Local, other, conn);
-    }
-
     [Fact]
     public void E12_PlayerController_FreezeStopsTheNearestRacer()
     {
-        var (host, other, conn) = Host(new Vector3(3, 0, 0));
+        var (host, other, conn) = HostAndRival(new Vector3(3, 0, 0));
         Assert.False(other.IsLocalOwner);
         Assert.False(other.GetComponent<KinematicCharacterController.KinematicCharacterMotor>().enabled);
         host.ActivatePowerUp(PowerUp.Freeze);                  // no charge: a world-found gear
@@ -449,8 +413,8 @@ public class E_PlayerTests : EngineTest
     [Fact]
     public void E32_PlayerPowerUpSync_SwapTradesPlacesWithRacerAhead()
     {
-        Box(new Vector3(6, 2.5f, 0), new Vector3(2, 1, 2), "Step");
-        var (host, other, conn) = Host(new Vector3(6, 3f, 0));  // higher up: ahead without a route
+        Ground(new Vector3(6, 3, 0), new Vector3(2, 1, 2), "Step");
+        var (host, other, conn) = HostAndRival(new Vector3(6, 3f, 0));  // higher up: ahead without a route
         GearCharges.Set(PowerUp.Swap, 1);
         var notices = new List<(PowerUp, bool, string)>();
         PlayerPowerUpSync.PowerNotice += (p, me, who) => notices.Add((p, me, who));
@@ -465,7 +429,7 @@ public class E_PlayerTests : EngineTest
     [Fact]
     public void E30_PlayerPowerUpSync_ReplicatesGearAndHeldFlags()
     {
-        var (host, other, conn) = Host(new Vector3(3, 0, 0));
+        var (host, other, conn) = HostAndRival(new Vector3(3, 0, 0));
         var body = other.GetComponentInChildren<SkinnedMeshRenderer>();
         conn.SendCommand(other.GetComponent<PlayerPowerUpSync>(), "CmdSetPowerUp", (int)PowerUp.Cloak, true);
         EngineLoop.Step();                                     // SyncVars go out after LateUpdate
@@ -489,7 +453,7 @@ public class E_PlayerTests : EngineTest
     [Fact]
     public void E31_PlayerPowerUpSync_FreezeSkipsTeammatesAndPicksNearest()
     {
-        var (host, near, conn) = Host(new Vector3(2, 0, 0));
+        var (host, near, conn) = HostAndRival(new Vector3(2, 0, 0));
         var conn2 = new Mirror.NetworkConnectionToClient(8, "10.0.0.8");
         Mirror.NetworkServer.ConnectRemote(conn2);
         conn2.Receive(new Mirror.ReadyMessage());
@@ -514,7 +478,7 @@ public class E_PlayerTests : EngineTest
     [Fact]
     public void E33_PlayerPowerUpSync_SmokeReplicatesAndLonelyFreezeRefunds()
     {
-        var (host, other, conn) = Host(new Vector3(3, 0, 0));
+        var (host, other, conn) = HostAndRival(new Vector3(3, 0, 0));
         var sync = other.GetComponent<PlayerPowerUpSync>();
         conn.SendCommand(sync, "CmdThrowSmoke", new Vector3(3, 1.6f, 0), new Vector3(0, 5, 8), 1f);
         Assert.True(EngineLoop.RunUntil(() => SmokeCloud() != null && SmokeCloud().isPlaying, 2f));
@@ -536,12 +500,12 @@ public class E_PlayerTests : EngineTest
     [Fact]
     public void E34_PlayerImpulse_FindsRunnerBehindAnyChildCollider()
     {
-        var pc = Runner();
+        var pc = FloorRunner();
         var hand = new GameObject("Hand");
         hand.transform.SetParent(pc.transform, false);
         var handCol = hand.AddComponent<SphereCollider>();
         Assert.True(PlayerImpulse.IsPlayer(handCol));
-        Assert.False(PlayerImpulse.IsPlayer(Box(new Vector3(9, 0, 9), Vector3.one).GetComponent<Collider>()));
+        Assert.False(PlayerImpulse.IsPlayer(Ground(new Vector3(9, 0.5f, 9), Vector3.one)));
         Assert.False(PlayerImpulse.IsPlayer(null));
         InputDriver.Set("Move", 0, 1);
         EngineLoop.Run(1f);
@@ -598,10 +562,10 @@ public class E_PlayerTests : EngineTest
     [Fact]
     public void E46_PowerUpChargePickup_GrantsChargesToLocalRunnerAndRespawns()
     {
-        var pc = Runner();
-        var orb = Box(new Vector3(0, 1, 3), Vector3.one, "SmokeOrb");
-        orb.GetComponent<BoxCollider>().isTrigger = true;
-        var pickup = orb.AddComponent<PowerUpChargePickup>();
+        var pc = FloorRunner();
+        var orb = Ground(new Vector3(0, 1.5f, 3), Vector3.one, "SmokeOrb");
+        orb.isTrigger = true;
+        var pickup = orb.gameObject.AddComponent<PowerUpChargePickup>();
         pickup.charges = 1;
         InputDriver.Set("Move", 0, 1);
         Assert.True(EngineLoop.RunUntil(() => GearCharges.Get(PowerUp.Smoke) == 1, 2f));
@@ -625,7 +589,7 @@ public class E_PlayerTests : EngineTest
     // The legacy character the orbs were made for: a CharacterController tagged Player with a body mesh.
     static CharacterController LegacyHost()
     {
-        Box(new Vector3(0, -0.5f, 0), new Vector3(100, 1, 100));
+        Ground(Vector3.zero, new Vector3(100, 1, 100));
         var go = new GameObject("LegacyPlayer") { tag = "Player" };
         var cc = go.AddComponent<CharacterController>();
         cc.center = new Vector3(0, 1, 0);
@@ -637,10 +601,10 @@ public class E_PlayerTests : EngineTest
 
     static T Orb<T>(Vector3 at) where T : Component
     {
-        var orb = Box(at, Vector3.one, typeof(T).Name);
-        orb.GetComponent<BoxCollider>().isTrigger = true;
-        orb.AddComponent<MeshRenderer>();
-        return orb.AddComponent<T>();
+        var orb = Ground(at + Vector3.up * 0.5f, Vector3.one, typeof(T).Name);
+        orb.isTrigger = true;
+        orb.gameObject.AddComponent<MeshRenderer>();
+        return orb.gameObject.AddComponent<T>();
     }
 
     [Fact]
@@ -725,7 +689,7 @@ public class E_PlayerTests : EngineTest
     [Fact]
     public void E40_WallClimbPickup_AddsClimbingToTheRunner()
     {
-        var pc = Runner();
+        var pc = FloorRunner();
         pc.gameObject.AddComponent<PlayerTraversalController>();
         Serialized.Set(pc, "climbableMask", (LayerMask)0);
         Orb<WallClimbPickup>(new Vector3(0, 1, 0));
@@ -737,7 +701,7 @@ public class E_PlayerTests : EngineTest
     [Fact]
     public void E41_WallClimbSystem_WidensClimbableLayersForItsTime()
     {
-        var pc = Runner();
+        var pc = FloorRunner();
         var ptc = pc.gameObject.AddComponent<PlayerTraversalController>();
         ptc.climbableLayer = 1 << 9;
         var sys = pc.gameObject.AddComponent<WallClimbSystem>();
@@ -779,7 +743,7 @@ public class E_PlayerTests : EngineTest
     [Fact]
     public void E28_ThirdPersonCameraController_TurnOrbitChangesViewYaw()
     {
-        var pc = Runner();
+        var pc = FloorRunner();
         var cam = ThirdPersonCameraController.Active;
         float yaw = cam.ViewYaw;
         cam.TurnOrbit(90f);
@@ -793,7 +757,7 @@ public class E_PlayerTests : EngineTest
     [Fact]
     public void E29_LocalPlayerCameraBinder_CameraFollowsTheLocalRunner()
     {
-        var pc = Runner();
+        var pc = FloorRunner();
         var vcam = Object.FindAnyObjectByType<Unity.Cinemachine.CinemachineCamera>();
         Assert.Same(pc.playerCamLookTransform, vcam.Follow);
         Assert.Same(pc.playerCamLookTransform, vcam.LookAt);

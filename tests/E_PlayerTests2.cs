@@ -11,6 +11,7 @@ using UnityEngine.UI;
 using UnityEngine.UIElements;
 using Unity.Cinemachine;
 using Xunit;
+using static LevelRig;
 using Object = UnityEngine.Object;
 
 public class E_PlayerTests2 : EngineTest
@@ -20,23 +21,12 @@ public class E_PlayerTests2 : EngineTest
     // The settings keep their values for the session; put the camera slider back.
     public override void Dispose() { GameSettings.CameraSensitivity = GameSettings.DefaultCameraSensitivity; base.Dispose(); }
 
-    static PlayerController Runner(Vector3? at = null)
-    {
-        LevelRig.Ground(Vector3.zero, new Vector3(200, 1, 200));
-        PlayerPrefab.BuildCameraRig();
-        var pc = PlayerPrefab.SpawnOffline(at ?? Vector3.zero);
-        EngineLoop.Run(0.3f);
-        return pc;
-    }
-
-    static bool Near(Vector3 a, Vector3 b, float eps = 0.01f) => (a - b).magnitude < eps;
-
     // ---------------------------------------------------------------- E21
 
     [Fact]
     public void E21_VirtualJoystickPlayerInput_DragDrivesTheRunnerThroughAVirtualGamepad()
     {
-        var pc = Runner();
+        var pc = FloorRunner();
         var events = new GameObject("EventSystem").AddComponent<EventSystem>();
         VirtualJoystickPlayerInput joy;
         RectTransform knob;
@@ -95,7 +85,7 @@ public class E_PlayerTests2 : EngineTest
     [Fact]
     public void E47_SmokeBombThrower_AimsAnArcAlongTheCameraWithALandingRing()
     {
-        var pc = Runner();
+        var pc = FloorRunner();
         GearCharges.Set(PowerUp.Smoke, 1);
         var thrower = pc.GetComponent<SmokeBombThrower>();
         pc.BeginSmokeAim();
@@ -148,7 +138,7 @@ public class E_PlayerTests2 : EngineTest
     [Fact]
     public void E48_SmokeBombThrower_BombFliesTheArcThenBurstsIntoAHissingCloud()
     {
-        var pc = Runner();
+        var pc = FloorRunner();
         GearCharges.Set(PowerUp.Smoke, 1);
         pc.BeginSmokeAim();
         EngineLoop.Step();
@@ -184,7 +174,7 @@ public class E_PlayerTests2 : EngineTest
     [Fact]
     public void E49_SmokeBombThrower_CoverLastsTheCloudPlusItsLongestPuffAndTheThrowBlendsTheUpperBody()
     {
-        var pc = Runner();
+        var pc = FloorRunner();
         var thrower = pc.GetComponent<SmokeBombThrower>();
         var anim = pc.GetComponent<Animator>();
         int upper = anim.GetLayerIndex("UpperBody");
@@ -212,17 +202,6 @@ public class E_PlayerTests2 : EngineTest
     // ---------------------------------------------------------------- E22-E24: the HUD's touch controls
 
     // Solo practice on Map_2 as the player starts it, the intro skipped, the HUD up.
-    static PlayerController Map2()
-    {
-        Scenes.Install();
-        SceneManager.LoadScene("Map_2");
-        EngineLoop.Step();
-        Assert.True(EngineLoop.RunUntil(() => UIText.Click("SkipIntro"), 5f));
-        Assert.True(EngineLoop.RunUntil(() => MatchUI.Instance.Router.Current?.ScreenName == "Hud" && !MatchUI.Instance.Router.IsSwitching, 5f));
-        EngineLoop.Run(0.2f);
-        return MatchSession.Player;
-    }
-
     static VisualElement Hud(string name) => UIText.Roots.Select(r => r.Q(name)).First(e => e != null);
     static void Down(VisualElement e, int finger, float x, float y) => e.SendEvent(new PointerDownEvent { target = e, pointerId = finger, button = 0, pressedButtons = 1, position = new Vector3(x, y) });
     static void Drag(VisualElement e, int finger, float x, float y) => e.SendEvent(new PointerMoveEvent { target = e, pointerId = finger, pressedButtons = 1, position = new Vector3(x, y) });
@@ -231,7 +210,7 @@ public class E_PlayerTests2 : EngineTest
     [Fact]
     public void E22_UITKOnScreenButton_HudJumpButtonJumpsTheRunner()
     {
-        var pc = Map2();
+        var pc = StartMap();
         var jump = Hud("Jump");
         Assert.True(pc.IsGrounded);
         Down(jump, 1, 1740, 900);
@@ -249,7 +228,7 @@ public class E_PlayerTests2 : EngineTest
     [Fact]
     public void E24_UITKOnScreenStick_FloatingStickWalksTheRunner()
     {
-        var pc = Map2();
+        var pc = StartMap();
         var zone = Hud("MoveZone");                                    // 864 x 756 at (0, 324); the base rests at (160, 380)
         var pad = zone.Q("MoveBase");
         var knob = zone.Q("MoveKnob");
@@ -282,7 +261,7 @@ public class E_PlayerTests2 : EngineTest
     [Fact]
     public void E23_UITKOnScreenControl_OneFingerHoldsUntilUpCancelCaptureLossOrDisable()
     {
-        var pc = Map2();
+        var pc = StartMap();
         var zone = Hud("MoveZone");
         var knob = zone.Q("MoveKnob");
         var stick = Object.FindAnyObjectByType<UITKOnScreenStick>();
@@ -333,7 +312,7 @@ public class E_PlayerTests2 : EngineTest
     [Fact]
     public void E25_ThirdPersonCameraController_ZoomsByScrollGamepadAndPinch()
     {
-        Runner();
+        FloorRunner();
         var orbit = Orbit();
         Assert.Equal(6f, orbit.Radius, 2);
         Scroll(1);                                                     // a notch up: 2 m closer
@@ -366,7 +345,7 @@ public class E_PlayerTests2 : EngineTest
     [Fact]
     public void E26_ThirdPersonCameraController_TouchOrbitsAndEachDeviceHasItsSensitivity()
     {
-        Runner();
+        FloorRunner();
         var orbit = Orbit();
         var tp = ThirdPersonCameraController.Active;
         GameSettings.CameraSensitivity = 2f;                           // the settings' camera slider
@@ -426,7 +405,7 @@ public class E_PlayerTests2 : EngineTest
             l.destination = new GameObject("LiftTop").transform; l.destination.position = new Vector3(0, 12, 10);
             l.activationDelay = 0.3f; l.riseDuration = 3f; l.returnDelay = 5f;
         }, typeof(BoxCollider));
-        var pc = Runner();
+        var pc = FloorRunner();
         var orbit = Orbit();
         Scroll(-10);
         EngineLoop.Run(1.5f);
@@ -460,7 +439,7 @@ public class E_PlayerTests2 : EngineTest
     [Fact]
     public void E27_ThirdPersonCameraController_FastFlightDropsDampingUntilTheRunnerLands()
     {
-        var pc = Runner();
+        var pc = FloorRunner();
         var orbit = Orbit();
         pc.LaunchWithVelocity(new Vector3(0, 40, 0));                  // faster than 35 m/s
         EngineLoop.Run(0.3f);
@@ -553,27 +532,6 @@ public class E_PlayerTests2 : EngineTest
         Assert.InRange(step.arc.Max(p => p.y), 2.5f + 0.15f + 0.5f, 2.5f + 0.15f + 0.62f);   // apex 0.5 + 0.12 x dist over the top
         Assert.InRange(jumps[4].arc.Max(p => p.y), 0.8f + 0.15f + 2.4f, 0.8f + 0.15f + 2.51f);   // a bounce rises 2.5 m
         Assert.Empty(guide.JumpsOn(new GameObject("Stub").AddComponent<BuddyPath>()));
-    }
-
-    // Pip as the map holds it: the guide with its body parts and effects.
-    static BuddyGuide Buddy()
-    {
-        var go = new GameObject("Pip");
-        go.SetActive(false);
-        var guide = go.AddComponent<BuddyGuide>();
-        Transform Part(string n, Transform parent) { var t = new GameObject(n).transform; t.SetParent(parent, false); return t; }
-        ParticleSystem Fx(string n) { var ps = Part(n, go.transform).gameObject.AddComponent<ParticleSystem>(); var m = ps.main; m.playOnAwake = false; return ps; }
-        guide.body = Part("Body", go.transform);
-        guide.wings = new[] { Part("WingL", guide.body), Part("WingR", guide.body) };
-        guide.eyes = new[] { Part("EyeL", guide.body), Part("EyeR", guide.body) };
-        guide.core = Part("Core", guide.body).gameObject.AddComponent<MeshRenderer>();
-        guide.halo = Part("Halo", guide.body).gameObject.AddComponent<MeshRenderer>();
-        guide.glow = Part("Glow", guide.body).gameObject.AddComponent<Light>();
-        guide.trail = Part("Trail", guide.body).gameObject.AddComponent<TrailRenderer>();
-        (guide.sparkles, guide.burst, guide.confetti, guide.floorRing, guide.ring) = (Fx("Sparkles"), Fx("Burst"), Fx("Confetti"), Fx("FloorRing"), Fx("Ring"));
-        guide.emote = Part("Emote", go.transform).gameObject.AddComponent<MeshRenderer>();
-        go.SetActive(true);
-        return guide;
     }
 
     [Fact]

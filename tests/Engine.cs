@@ -1,9 +1,13 @@
-// Test helper: a clean engine per test (fresh loop, objects, time and a fresh data folder for PlayerPrefs).
+// Test helper: a clean engine per test (fresh loop, objects, time and a fresh data folder for PlayerPrefs),
+// with the waits and UI reads every area's tests use.
 using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading.Tasks;
 using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.UIElements;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -20,4 +24,41 @@ public abstract class EngineTest : IDisposable
     }
 
     public virtual void Dispose() => EngineLoop.Reset();
+
+    /// <summary>Runs the loop until the condition holds; fails the test when it does not within `seconds` of game time.</summary>
+    protected static void Until(Func<bool> condition, float seconds = 5f) =>
+        Assert.True(EngineLoop.RunUntil(condition, seconds), "timed out");
+
+    protected static T Wait<T>(Task<T> task)
+    {
+        Until(() => task.IsCompleted);
+        return task.GetAwaiter().GetResult();
+    }
+
+    protected static void Wait(Task task)
+    {
+        Until(() => task.IsCompleted);
+        task.GetAwaiter().GetResult();
+    }
+
+    /// <summary>The shown element called name on any live panel, front-most first; null when none is shown.</summary>
+    protected static VisualElement Shown(string name) =>
+        UIText.Roots.Reverse().Select(r => UIText.Find(r, name)).FirstOrDefault(e => e != null && UIText.Dump(e).Length > 0);
+
+    protected static string Text(string name) => (Shown(name) as TextElement)?.text;
+    protected static string Text(VisualElement root, string name) => root.Q<TextElement>(name)?.text;
+    protected static bool Hidden(VisualElement e) => e.resolvedStyle.display == DisplayStyle.None;
+
+    /// <summary>Map_2 from the Player's scene table (no backend) in the given mode, the intro skipped, the HUD up.</summary>
+    protected static PlayerController StartMap(GameMode mode = GameMode.Solo)
+    {
+        PlayerPrefs.SetInt("settings.languageChosen", 1);
+        Scenes.Install();
+        GlobalScript.CurrentGameMode = mode;
+        SceneManager.LoadScene("Map_2");
+        Until(() => MatchUI.Instance?.Router != null && MatchSession.Player != null);
+        Until(() => UIText.Click("SkipIntro") || MatchUI.Instance.Router.Current?.ScreenName == "Hud");
+        Until(() => MatchUI.Instance.Router.Current?.ScreenName == "Hud" && !MatchUI.Instance.Router.IsSwitching);
+        return MatchSession.Player;
+    }
 }

@@ -8,6 +8,7 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
+using static LevelRig;
 using ASettings = TELVOVIO.Audio.AudioSettings;
 
 public class F_AudioTests : EngineTest
@@ -29,29 +30,6 @@ public class F_AudioTests : EngineTest
     static AudioSource Music(string track) => Playing("mus_" + track);
     static AudioSource UiSource => GameObject.Find("[AudioManager]").transform.Find("UI").GetComponent<AudioSource>();
     static string LastUi => UiSource.OneShots.Count > 0 ? UiSource.OneShots[^1].clip.name : null;
-
-    static T Build<T>(string name, Vector3 pos, System.Action<T> set = null, params System.Type[] extra) where T : Component
-    {
-        T c;
-        using (EngineLoop.Batch())
-        {
-            var go = new GameObject(name);
-            go.transform.position = pos;
-            foreach (var t in extra) go.AddComponent(t);
-            c = go.AddComponent<T>();
-            set?.Invoke(c);
-        }
-        return c;
-    }
-
-    static BoxCollider Ground(Vector3 top, string name = "Ground")
-    {
-        var go = new GameObject(name);
-        go.transform.position = top - Vector3.up * 0.5f;
-        var b = go.AddComponent<BoxCollider>();
-        b.size = new Vector3(200f, 1f, 200f);
-        return b;
-    }
 
     [Fact]
     public void F1_AmbienceZone_PlayerEnteringSwitchesAmbienceAndMusic()

@@ -8,6 +8,7 @@ using UnityEngine.Events;
 using UnityEngine.UI;
 using Unity.Cinemachine;
 using Xunit;
+using static LevelRig;
 
 public class F_FeedbackTests : EngineTest
 {
@@ -213,20 +214,17 @@ public class F_FeedbackTests : EngineTest
 
     static int Particles(string name) => GameObject.Find(name)?.GetComponent<ParticleSystem>().particleCount ?? 0;
 
-    static bool Heard(string clip) =>
-        Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None).Any(s => s.isPlaying && s.clip != null && (s.clip.name == clip || s.clip.name.StartsWith(clip + "_")));
-
     [Fact]
     public void F48_CharacterVFX_JumpDoubleJumpLandingAndDust()
     {
         var vfx = Body(Vector3.zero);
         EngineLoop.Run(0.3f);
         for (int i = 0; i < 6; i++) { vfx.transform.position += Vector3.up * 0.1f; EngineLoop.Step(); }
-        Assert.True(Heard("sfx_jump"));
+        Assert.True(Heard("jump"));
         Assert.True(Particles("~VFX_Streaks") > 0);
         for (int i = 0; i < 4; i++) { vfx.transform.position += Vector3.up * 0.01f; EngineLoop.Step(); }
         for (int i = 0; i < 4; i++) { vfx.transform.position += Vector3.up * 0.1f; EngineLoop.Step(); }
-        Assert.True(Heard("sfx_double_jump"));
+        Assert.True(Heard("double_jump"));
         Assert.True(Particles("~VFX_Stars") > 0);
         EngineLoop.Run(1.5f);
         // A hard landing: a puff, a ring flash and stars.
@@ -264,12 +262,12 @@ public class F_FeedbackTests : EngineTest
         EngineLoop.Run(1.2f);
         pc.UpdatePowerUp(PowerUp.Juice, true);
         EngineLoop.Step();
-        Assert.True(Heard("sfx_powerup_juice"));
-        Assert.True(Heard("sfx_powerup_equip"));
+        Assert.True(Heard("powerup_juice"));
+        Assert.True(Heard("powerup_equip"));
         Assert.True(pc.GetComponentsInChildren<ParticleSystem>().First(p => p.name == "~VFX_JuiceAura").isPlaying);
         pc.UpdatePowerUp(PowerUp.Juice, false);
         EngineLoop.Step();
-        Assert.True(Heard("sfx_powerup_end"));
+        Assert.True(Heard("powerup_end"));
 
         var vfx = Body(new Vector3(50, 0, 0));
         EngineLoop.Run(1.2f);

@@ -9,10 +9,6 @@ public class G_LevelTests2 : EngineTest
 {
     public G_LevelTests2() => Listen();
 
-    // A moving deck: mover + kinematic body + box collider whose top sits at the object's origin.
-    static T Deck<T>(string name, Vector3 pos, Vector3 size, System.Action<T> set = null) where T : Component
-        => Build<T>(name, pos, c => { var b = c.GetComponent<BoxCollider>(); b.size = size; b.center = new Vector3(0, -size.y / 2, 0); set?.Invoke(c); }, typeof(BoxCollider));
-
     static AudioClip Clip(string name) => AudioClip.Create(name, 4410, 1, 44100, false);
 
     // The beanstalk crate: bottom stop at the origin, a bend, the top stop 10 m up by a ledge with a call point.

@@ -218,9 +218,6 @@ public class H_LevelTests : EngineTest
         Assert.Equal(1f, temple.weight);                                   // hard cut inside
     }
 
-    static T Deck<T>(string name, Vector3 pos, Vector3 size, System.Action<T> set = null) where T : Component
-        => Build<T>(name, pos, c => { var b = c.GetComponent<BoxCollider>(); b.size = size; b.center = new Vector3(0, -size.y / 2, 0); set?.Invoke(c); }, typeof(BoxCollider));
-
     [Fact]
     public void H6_PulleyRopes_DrawsRopesEachFrameAndTwangsWhenPlucked()
     {

@@ -4,6 +4,7 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
+using static LevelRig;
 
 public class I_GuideTests : EngineTest
 {
@@ -16,57 +17,8 @@ public class I_GuideTests : EngineTest
         return go.AddComponent<Camera>();
     }
 
-    static void Ground(float y = 0f, float size = 400f)
-    {
-        var g = new GameObject("Ground");
-        g.transform.position = new Vector3(0f, y - 0.5f, 0f);
-        g.AddComponent<BoxCollider>().size = new Vector3(size, 1f, size);
-    }
-
-    static PlayerController Runner(Vector3 at, float yaw = 0f)
-    {
-        var pc = PlayerPrefab.SpawnOffline(at, Quaternion.Euler(0f, yaw, 0f));
-        EngineLoop.Step();
-        return pc;
-    }
-
     static void Walk(float x, float z) => InputDriver.Set("Move", x, z);
     static void Halt() => InputDriver.Release("Move");
-
-    /// <summary>Pip as the map holds it: the guide with its body parts, effects, light and emote quad.</summary>
-    static BuddyGuide Buddy(bool robotRig = false)
-    {
-        var go = new GameObject("Pip");
-        go.SetActive(false);
-        var guide = go.AddComponent<BuddyGuide>();
-        Transform Part(string n, Transform parent) { var t = new GameObject(n).transform; t.SetParent(parent, false); return t; }
-        ParticleSystem Fx(string n) { var ps = Part(n, go.transform).gameObject.AddComponent<ParticleSystem>(); var m = ps.main; m.playOnAwake = false; m.maxParticles = 200; var e = ps.emission; e.rateOverTime = 0f; return ps; }
-        guide.body = Part("Body", go.transform);
-        guide.wings = new[] { Part("WingL", guide.body), Part("WingR", guide.body) };
-        guide.eyes = new[] { Part("EyeL", guide.body), Part("EyeR", guide.body) };
-        guide.core = Part("Core", guide.body).gameObject.AddComponent<MeshRenderer>();
-        guide.halo = Part("Halo", guide.body).gameObject.AddComponent<MeshRenderer>();
-        guide.glow = Part("Glow", guide.body).gameObject.AddComponent<Light>();
-        guide.trail = Part("Trail", guide.body).gameObject.AddComponent<TrailRenderer>();
-        guide.sparkles = Fx("Sparkles");
-        guide.burst = Fx("Burst");
-        guide.confetti = Fx("Confetti");
-        guide.floorRing = Fx("FloorRing");
-        guide.ring = Fx("Ring");
-        guide.emote = Part("Emote", go.transform).gameObject.AddComponent<MeshRenderer>();
-        if (robotRig)
-        {
-            var rig = go.AddComponent<BuddyRobotRig>();
-            rig.core = guide.core;
-            rig.moodLights = new Renderer[] { Part("Lamp", guide.body).gameObject.AddComponent<MeshRenderer>() };
-            rig.antenna = Part("Antenna", Part("Post", guide.body));
-            rig.eyeRig = Part("EyeRig", guide.body);
-            rig.thruster = Fx("Thruster");
-            rig.jetGlow = Part("JetGlow", guide.body).gameObject.AddComponent<MeshRenderer>();
-        }
-        go.SetActive(true);
-        return guide;
-    }
 
     /// <summary>A BuddyPath with its waypoints as children, hovering `hover` m above the given ground points.</summary>
     static BuddyPath Route(string name, params Vector3[] points)

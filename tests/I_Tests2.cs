@@ -7,6 +7,7 @@ using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
 using UnityEngine.UIElements;
 using Xunit;
+using static LevelRig;
 using Object = UnityEngine.Object;
 
 public class I_Tests2 : EngineTest
@@ -16,27 +17,12 @@ public class I_Tests2 : EngineTest
     // The ticket check's table outlives the engine; leave it as found (empty, as a stopped server does).
     public override void Dispose() { MirrorTicketAuthenticator.Authed.Clear(); base.Dispose(); }
 
-    static bool Near(Vector3 a, Vector3 b, float eps = 0.01f) => (a - b).magnitude < eps;
-
-    static PlayerController Runner(Vector3 at)
-    {
-        LevelRig.Ground(Vector3.zero, new Vector3(200, 1, 200));
-        PlayerPrefab.BuildCameraRig();
-        var pc = PlayerPrefab.SpawnOffline(at);
-        EngineLoop.Run(0.3f);
-        return pc;
-    }
-
     // ---------------------------------------------------------------- I28
 
     [Fact]
     public void I28_EdgeGlow_HudFlashPaintsTheScreenEdgesAndFades()
     {
-        Scenes.Install();
-        SceneManager.LoadScene("Map_2");
-        EngineLoop.Step();
-        Assert.True(EngineLoop.RunUntil(() => UIText.Click("SkipIntro"), 5f));
-        Assert.True(EngineLoop.RunUntil(() => MatchUI.Instance.Router.Current?.ScreenName == "Hud" && !MatchUI.Instance.Router.IsSwitching, 5f));
+        StartMap();
         var glow = (EdgeGlow)UIText.Roots.Select(r => r.Q("MistakeGlow")).First(e => e != null);
         EngineLoop.Step();
         Assert.Empty(UIText.Painted(glow));                            // off until a mistake
@@ -91,22 +77,11 @@ public class I_Tests2 : EngineTest
     [Fact]
     public void I35_FrozenIceVisual_IceGrowsRoundAFrozenRivalThenShatters()
     {
-        LevelRig.Ground(Vector3.zero, new Vector3(200, 1, 200));
-        PlayerPrefab.BuildCameraRig();
-        var nm = new GameObject("NetworkManager").AddComponent<Mirror.NetworkManager>();
-        nm.playerPrefab = PlayerPrefab.Get();
-        nm.StartHost();
-        Assert.True(EngineLoop.RunUntil(() => PlayerController.Local != null, 2f));
-        var conn = new Mirror.NetworkConnectionToClient(7, "10.0.0.7");
-        Mirror.NetworkServer.ConnectRemote(conn);
-        conn.Receive(new Mirror.ReadyMessage());
-        conn.Receive(new Mirror.AddPlayerMessage());
-        var rival = conn.identity.GetComponent<PlayerController>();
+        var (_, rival, conn) = HostAndRival(new Vector3(3, 0, 0));
         // As the ticket check leaves them: the host's runner and a rival on the other team.
         MirrorTicketAuthenticator.Authed[0] = new MirrorTicketAuthenticator.AuthedPlayer { Username = "me", Team = 0 };
         MirrorTicketAuthenticator.Authed[7] = new MirrorTicketAuthenticator.AuthedPlayer { Username = "rival", Team = 1 };
-        rival.transform.position = new Vector3(3, 0, 0);
-        EngineLoop.Run(0.3f);
+        EngineLoop.Run(0.1f);
         var ice = rival.GetComponent<FrozenIceVisual>();
         Assert.False(ice.enabled);                                     // nothing until a freeze lands
         conn.SendCommand(rival.GetComponent<PlayerAvatarSync>(), "CmdSetLoadout", 0);   // its client dresses it
@@ -148,7 +123,7 @@ public class I_Tests2 : EngineTest
     [Fact]
     public void I40_LightningAura_BoltsCrackleRoundADashingRunnerWhileTheDashLasts()
     {
-        var pc = Runner(Vector3.zero);
+        var pc = FloorRunner(Vector3.zero);
         var aura = pc.GetComponent<LightningAura>();
         var root = pc.transform.Find("~LightningAura");
         Assert.False(aura.IsOn || root.gameObject.activeSelf);
@@ -184,9 +159,6 @@ public class I_Tests2 : EngineTest
 
     // ---------------------------------------------------------------- I44-I45
 
-    static PlatformVFX Fx() => new GameObject("PlatformVFX").AddComponent<PlatformVFX>();
-    static ParticleSystem Pool(PlatformVFX fx, string name) => fx.transform.Find(name).GetComponent<ParticleSystem>();
-
     [Fact]
     public void I44_PlatformVFX_KingMushroomChargesThenLaunchesInABurst()
     {
@@ -196,7 +168,7 @@ public class I_Tests2 : EngineTest
         }, typeof(BoxCollider));
         var fx = Fx();
         var (spores, ring, streaks, glitter, flash) = (Pool(fx, "~Pool_Spores"), Pool(fx, "~Pool_Ring"), Pool(fx, "~Pool_Streaks"), Pool(fx, "~Pool_Glitter"), Pool(fx, "~Pool_Flash"));
-        var pc = Runner(new Vector3(0, 0, 4));                         // on the cap: it charges for its 1 s
+        var pc = FloorRunner(new Vector3(0, 0, 4));                         // on the cap: it charges for its 1 s
         Assert.True(streaks.particleCount > 0);
         Assert.True(Near(new Vector3(0, 1.2f, 4), streaks.transform.position));   // a column up off the cap top
         Assert.Equal(new Color(1f, 0.85f, 0.4f, 1f), glitter.main.startColor.color);
@@ -222,7 +194,7 @@ public class I_Tests2 : EngineTest
         var fx = Fx();
         var dust = Pool(fx, "~Pool_Dust");
         var ring = Pool(fx, "~Pool_Ring");
-        Runner(new Vector3(0, 0.05f, 10));
+        FloorRunner(new Vector3(0, 0.05f, 10));
         Assert.True(EngineLoop.RunUntil(() => lift.transform.position.y > 11.9f && dust.particleCount > 0, 4f));   // at the stop
         int puff = dust.particleCount;
         Assert.InRange(puff, 10, 13);                                  // a slow lift: a small puff

@@ -6,6 +6,7 @@ using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.UIElements;
 using Xunit;
+using static LevelRig;
 
 public class I_VisualTests : EngineTest
 {
@@ -30,7 +31,6 @@ public class I_VisualTests : EngineTest
 
     static MaterialPropertyBlock Block(Renderer r) { var b = new MaterialPropertyBlock(); r.GetPropertyBlock(b); return b; }
 
-    static bool Near(Vector3 a, Vector3 b, float eps = 1e-3f) => (a - b).magnitude < eps;
 
     // ---------------------------------------------------------------- I31
 
@@ -295,27 +295,10 @@ public class I_VisualTests : EngineTest
 
     // ---------------------------------------------------------------- with the runner
 
-    static void Ground(float size = 200f)
-    {
-        var g = new GameObject("Ground");
-        g.transform.position = new Vector3(0f, -0.5f, 0f);
-        g.AddComponent<BoxCollider>().size = new Vector3(size, 1f, size);
-    }
-
-    static PlayerController Runner(Vector3 at)
-    {
-        var pc = PlayerPrefab.SpawnOffline(at);
-        EngineLoop.Step();
-        return pc;
-    }
-
     static Camera FollowCam() => MainCamera(new Vector3(0f, 12f, -25f), Quaternion.Euler(20f, 0f, 0f));
 
     static void Walk(float x, float z) => UnityEngine.InputSystem.InputDriver.Set("Move", x, z);
     static void Halt() => UnityEngine.InputSystem.InputDriver.Release("Move");
-
-    static PlatformVFX Fx() => new GameObject("PlatformVFX").AddComponent<PlatformVFX>();
-    static ParticleSystem Pool(PlatformVFX fx, string name) => fx.transform.Find(name).GetComponent<ParticleSystem>();
 
     [Fact]
     public void I32_CollectibleSparkle_GlintsThenBurstsWhenTheRunnerTakesTheCoin()

@@ -1,5 +1,6 @@
-// Test helper for the level mechanics (areas G, H): builds a mechanic's object as a level holds it
-// (fields set before Awake, as the scene file does), static ground, and reads what was heard.
+// Test helper for the scene pieces (areas E to I): builds a mechanic's object as a level holds it
+// (fields set before Awake, as the scene file does), static ground, the runner (offline, or a host with a
+// rival), Pip, the platform effects' pools, and reads what was heard.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -43,6 +44,16 @@ public static class LevelRig
         return b;
     }
 
+    // Static ground: a square floor `size` across with its top at height y; or 200 m across with its top at `top`.
+    public static BoxCollider Ground(float y = 0f, float size = 400f) => Ground(new Vector3(0, y, 0), new Vector3(size, 1, size));
+    public static BoxCollider Ground(Vector3 top, string name = "Ground") => Ground(top, new Vector3(200, 1, 200), name);
+
+    // A moving deck: mover + kinematic body + box collider whose top sits at the object's origin.
+    public static T Deck<T>(string name, Vector3 pos, Vector3 size, Action<T> set = null) where T : Component
+        => Build<T>(name, pos, c => { var b = c.GetComponent<BoxCollider>(); b.size = size; b.center = new Vector3(0, -size.y / 2, 0); set?.Invoke(c); }, typeof(BoxCollider));
+
+    public static bool Near(Vector3 a, Vector3 b, float eps = 0.01f) => (a - b).magnitude < eps;
+
     // A library sound ("coin", "trap_snap" ...) was played since the test began (AudioManager plays "sfx_<name>[_n]").
     public static bool Heard(string sfx) { Listen(); Ears(); return s_heard.Any(c => c == "sfx_" + sfx || c.StartsWith("sfx_" + sfx + "_") || c == sfx); }
 
@@ -72,6 +83,73 @@ public static class LevelRig
         EngineLoop.Step();                                   // Start: it takes its input and the camera
         return pc;
     }
+
+    // The runner settled on a floor 200 m across whose top is at y = 0.
+    public static PlayerController FloorRunner(Vector3 at = default)
+    {
+        Ground(Vector3.zero);
+        var pc = Runner(at);
+        EngineLoop.Run(0.3f);
+        return pc;
+    }
+
+    // Host mode on a floor: this process's runner plus a rival racer on a remote connection (id 7), both from the prefab.
+    public static (PlayerController host, PlayerController other, Mirror.NetworkConnectionToClient conn) HostAndRival(Vector3 otherAt)
+    {
+        Ground(Vector3.zero);
+        PlayerPrefab.BuildCameraRig();
+        var nm = new GameObject("NetworkManager").AddComponent<Mirror.NetworkManager>();
+        nm.playerPrefab = PlayerPrefab.Get();
+        nm.StartHost();
+        EngineLoop.RunUntil(() => PlayerController.Local != null, 2f);
+        var conn = new Mirror.NetworkConnectionToClient(7, "10.0.0.7");
+        Mirror.NetworkServer.ConnectRemote(conn);
+        conn.Receive(new Mirror.ReadyMessage());
+        conn.Receive(new Mirror.AddPlayerMessage());
+        var other = conn.identity.GetComponent<PlayerController>();
+        other.transform.position = otherAt;
+        EngineLoop.Run(0.2f);
+        return (PlayerController.Local, other, conn);
+    }
+
+    /// <summary>Pip as the map holds it: the guide with its body parts, effects, light and emote quad.</summary>
+    public static BuddyGuide Buddy(bool robotRig = false)
+    {
+        var go = new GameObject("Pip");
+        go.SetActive(false);
+        var guide = go.AddComponent<BuddyGuide>();
+        Transform Part(string n, Transform parent) { var t = new GameObject(n).transform; t.SetParent(parent, false); return t; }
+        ParticleSystem Fx(string n) { var ps = Part(n, go.transform).gameObject.AddComponent<ParticleSystem>(); var m = ps.main; m.playOnAwake = false; m.maxParticles = 200; var e = ps.emission; e.rateOverTime = 0f; return ps; }
+        guide.body = Part("Body", go.transform);
+        guide.wings = new[] { Part("WingL", guide.body), Part("WingR", guide.body) };
+        guide.eyes = new[] { Part("EyeL", guide.body), Part("EyeR", guide.body) };
+        guide.core = Part("Core", guide.body).gameObject.AddComponent<MeshRenderer>();
+        guide.halo = Part("Halo", guide.body).gameObject.AddComponent<MeshRenderer>();
+        guide.glow = Part("Glow", guide.body).gameObject.AddComponent<Light>();
+        guide.trail = Part("Trail", guide.body).gameObject.AddComponent<TrailRenderer>();
+        guide.sparkles = Fx("Sparkles");
+        guide.burst = Fx("Burst");
+        guide.confetti = Fx("Confetti");
+        guide.floorRing = Fx("FloorRing");
+        guide.ring = Fx("Ring");
+        guide.emote = Part("Emote", go.transform).gameObject.AddComponent<MeshRenderer>();
+        if (robotRig)
+        {
+            var rig = go.AddComponent<BuddyRobotRig>();
+            rig.core = guide.core;
+            rig.moodLights = new Renderer[] { Part("Lamp", guide.body).gameObject.AddComponent<MeshRenderer>() };
+            rig.antenna = Part("Antenna", Part("Post", guide.body));
+            rig.eyeRig = Part("EyeRig", guide.body);
+            rig.thruster = Fx("Thruster");
+            rig.jetGlow = Part("JetGlow", guide.body).gameObject.AddComponent<MeshRenderer>();
+        }
+        go.SetActive(true);
+        return guide;
+    }
+
+    // The platform effects with their particle pools (children named "~Pool_*").
+    public static PlatformVFX Fx() => new GameObject("PlatformVFX").AddComponent<PlatformVFX>();
+    public static ParticleSystem Pool(PlatformVFX fx, string name) => fx.transform.Find(name).GetComponent<ParticleSystem>();
 
     // The runner as a LAN host's own player: server + local client in this process (NetworkTime runs).
     public static PlayerController HostRunner(Vector3 pos, float yaw = 0f)
