@@ -3,7 +3,6 @@
 using System.Linq;
 using Unity.Cinemachine;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using UnityEngine.UIElements;
 using Xunit;
 using Object = UnityEngine.Object;
@@ -43,9 +42,7 @@ public class A_UiTests : ATest
     static UITKPopupRouter SoloPopups()
     {
         Assert.True(UIText.Click("SoloPractice"));
-        Until(() => SceneManager.GetActiveScene().name == "Map_2" && MatchUI.Instance?.Router != null);
-        Until(() => UIText.Click("SkipIntro") || MatchUI.Instance.Router.Current?.ScreenName == "Hud");
-        Until(() => MatchUI.Instance.Router.Current?.ScreenName == "Hud" && !MatchUI.Instance.Router.IsSwitching);
+        SkipToHud();
         return MatchUI.Instance.Popups;
     }
 

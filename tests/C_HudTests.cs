@@ -2,7 +2,6 @@
 // objectives, route progress and spawn markers on the Map_2 scene as the Player builds it.
 using System.Linq;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using UnityEngine.UIElements;
 using Xunit;
 

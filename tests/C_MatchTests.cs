@@ -21,10 +21,8 @@ public abstract class CMatchTest : HomeTest
     {
         StartHome();
         Click("SoloPractice");
-        Until(() => SceneManager.GetActiveScene().name == "Map_2" && Match?.Router != null && Runner != null);
-        if (!skipIntro) return;
-        Until(() => UIText.Click("SkipIntro") || Current == "Hud");
-        Until(() => Current == "Hud" && !Match.Router.IsSwitching);
+        if (skipIntro) SkipToHud();
+        else Until(() => Match?.Router != null && Runner != null);
     }
 
     /// <summary>The runner reaches checkpoint beacon i of the route (1 and 2 ask Save or Risk).</summary>

@@ -13,17 +13,6 @@ public class C_MatchTests2 : CMatchTest
 {
     static string Scene => SceneManager.GetActiveScene().name;
 
-    /// <summary>A LAN host from the Player's discovery buttons: server and client in this process, on Map_2.</summary>
-    static void LanHost(bool autoCreatePlayer = true)
-    {
-        Scenes.Install();
-        NetworkRig.BuildLan();
-        NetworkManager.singleton.autoCreatePlayer = autoCreatePlayer;
-        EngineLoop.Step();
-        Assert.True(Screens.Click("LanHost"));
-        Until(() => NetworkClient.localPlayer != null && Scene == "Map_2");
-    }
-
     [Fact]
     public void C57_MatchCoinsService_BanksTheRunsCoinsOnceToTheWallet()
     {

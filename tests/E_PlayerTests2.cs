@@ -6,7 +6,6 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
-using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using UnityEngine.UIElements;
 using Unity.Cinemachine;
@@ -201,7 +200,6 @@ public class E_PlayerTests2 : EngineTest
 
     // ---------------------------------------------------------------- E22-E24: the HUD's touch controls
 
-    // Solo practice on Map_2 as the player starts it, the intro skipped, the HUD up.
     static VisualElement Hud(string name) => UIText.Roots.Select(r => r.Q(name)).First(e => e != null);
     static void Down(VisualElement e, int finger, float x, float y) => e.SendEvent(new PointerDownEvent { target = e, pointerId = finger, button = 0, pressedButtons = 1, position = new Vector3(x, y) });
     static void Drag(VisualElement e, int finger, float x, float y) => e.SendEvent(new PointerMoveEvent { target = e, pointerId = finger, pressedButtons = 1, position = new Vector3(x, y) });
@@ -458,11 +456,8 @@ public class E_PlayerTests2 : EngineTest
     [Fact]
     public void E50_TapManipulator_ATapOnAChatRowOpensTheReportADragOrOtherButtonDoesNot()
     {
-        Scenes.Install();
-        NetworkRig.BuildLan();
-        EngineLoop.Step();
-        Assert.True(Screens.Click("LanHost"));
-        Assert.True(EngineLoop.RunUntil(() => { UIText.Click("SkipIntro"); return MatchUI.Instance?.Router?.Current?.ScreenName == "Hud"; }, 8f));
+        LanHost();
+        SkipToHud();
         if (MatchChat.Instance == null)
         {
             var go = new GameObject("MatchChat", typeof(Mirror.NetworkIdentity));

@@ -56,8 +56,25 @@ public abstract class EngineTest : IDisposable
         Scenes.Install();
         GlobalScript.CurrentGameMode = mode;
         SceneManager.LoadScene("Map_2");
+        return SkipToHud();
+    }
+
+    /// <summary>A LAN host from the Player's discovery buttons: server and client in this process, on Map_2.</summary>
+    protected static void LanHost(bool autoCreatePlayer = true)
+    {
+        Scenes.Install();
+        NetworkRig.BuildLan();
+        Mirror.NetworkManager.singleton.autoCreatePlayer = autoCreatePlayer;
+        EngineLoop.Step();
+        Assert.True(Screens.Click("LanHost"));
+        Until(() => Mirror.NetworkClient.localPlayer != null && SceneManager.GetActiveScene().name == "Map_2");
+    }
+
+    /// <summary>The match scene loading: its runner in, the intro skipped, the HUD up.</summary>
+    protected static PlayerController SkipToHud()
+    {
         Until(() => MatchUI.Instance?.Router != null && MatchSession.Player != null);
-        Until(() => UIText.Click("SkipIntro") || MatchUI.Instance.Router.Current?.ScreenName == "Hud");
+        Until(() => UIText.Click("SkipIntro") || MatchUI.Instance.Router.Current?.ScreenName == "Hud", 8f);
         Until(() => MatchUI.Instance.Router.Current?.ScreenName == "Hud" && !MatchUI.Instance.Router.IsSwitching);
         return MatchSession.Player;
     }
