@@ -239,7 +239,7 @@ public class A_AccountTests : ATest
     }
 
     [Fact]
-    public void A38_EditRunnerPopup_RenamesTheRunnerAndTheNameSurvivesARestart()
+    public void A38_EditRunnerPopup_UpgradesTheGuestRenamesTheRunnerAndTheNameSurvivesARestart()
     {
         SignedInHome();
         Open("NavSetting", "Setting");
@@ -249,6 +249,15 @@ public class A_AccountTests : ATest
         Until(() => Home.Popups.Current?.PopupName == "EditRunner" && Home.Popups.Current.IsShown);
         EngineLoop.Run(0.3f);
         var popup = Popup("EditRunner");
+        Assert.True(UIText.Click(popup, "Link"));
+        Assert.Equal(L10n.Get("edit_runner.err.enter_email"), Text(popup, "Status"));
+        UIText.Type(popup, "LinkEmail", "hal@example.com");
+        UIText.Type(popup, "LinkPassword", "password1");
+        Assert.True(UIText.Click(popup, "Link"));
+        Until(() => Text(popup, "Status") == L10n.Get("edit_runner.status.account_saved"));
+        Assert.True(Hidden(popup.Q("Upgrade")));
+        Assert.False(LaravelSession.IsGuest);
+        Assert.Equal("hal@example.com", Me.Email);
         UIText.Type(popup, "NameField", "Runner_77");
         Assert.True(UIText.Click(popup, "Save"));
         Until(() => Home.Popups.Current == null);

@@ -191,14 +191,10 @@ public class A_UiTests : ATest
         ShownPopup("Message");
         Assert.Equal(L10n.Get("settings.popup.connect.body", "Apple ID"), Text(Message, "Body"));
         Assert.True(UIText.Click(Message, "Primary"));
-        ShownPopup("EditRunner");
-        var edit = Popup("EditRunner");
-        UIText.Type(edit, "LinkEmail", "runner@example.com");
-        UIText.Type(edit, "LinkPassword", "secret123");
-        Assert.True(UIText.Click(edit, "Link"));
-        Until(() => ProfileService.Last?.IsGuest == false);
+        ShownPopup("EditRunner");                          // the email account is offered through the runner's editor
         CloseCurrent();
-        // Linked: the connect button gives way to the list, with the email provider by its localized name.
+        // Linked (as the editor does it): the connect button gives way to the list, the email provider by its localized name.
+        ProfileService.Publish(Wait(EmailAuthService.LinkAsync("runner@example.com", "secret123")).Data.User);
         Assert.True(Hidden(s.Q("ConnectPlatform")) && !Hidden(s.Q("LinkedAccounts")));
         Assert.True(UIText.Click(s, "LinkedAccounts"));
         ShownPopup("Message");
