@@ -10,16 +10,10 @@ using Object = UnityEngine.Object;
 
 public class A_AccountTests : ATest
 {
-    void SignedInHome()
-    {
-        StartHome();
-        DismissLanding();
-    }
-
     [Fact]
     public void A19_BannedPopup_ShowsTheBanAndSendsAnAppeal()
     {
-        SignedInHome();
+        SignedIn();
         Backend.Server.State.BanAccount(Me.Id, "griefing", TimeSpan.FromDays(1));
         Wait(ModerationService.RefreshBanAsync());
         Until(() => Home.Popups.Current is BannedPopup && Home.Popups.Current.IsShown);
@@ -66,7 +60,7 @@ public class A_AccountTests : ATest
     [Fact]
     public void A22_NavButton_TopBarTabsAndBackReturnToTheScreenPushedFrom()
     {
-        SignedInHome();
+        SignedIn();
         Open("NavProfile", "Profile");
         Open("NavCoinStore", "CoinStore");           // a Push
         EngineLoop.Run(0.6f);
@@ -175,7 +169,7 @@ public class A_AccountTests : ATest
     [Fact]
     public void A30_PlaceholderScreen_ComingSoonShowsAndItsNavGoesBackToStart()
     {
-        SignedInHome();
+        SignedIn();
         Router.ShowTab(Router.ScreenByName("ComingSoon"));
         Until(() => !Router.IsSwitching);
         Assert.Equal("COMING SOON", Text(Screen("ComingSoon"), "Title"));
@@ -185,7 +179,7 @@ public class A_AccountTests : ATest
     [Fact]
     public void A31_MessagePopup_ShowsItsDataAndRunsTheChosenButtonAfterClosing()
     {
-        SignedInHome();
+        SignedIn();
         string chose = null;
         Home.Popups.Show("Message", new MessagePopupData { Title = "T", Body = "B", Primary = "YES", Secondary = "NO", Style = "update", OnPrimary = () => chose = "yes", OnSecondary = () => chose = "no" });
         EngineLoop.Run(0.3f);
@@ -241,7 +235,7 @@ public class A_AccountTests : ATest
     [Fact]
     public void A38_EditRunnerPopup_UpgradesTheGuestRenamesTheRunnerAndTheNameSurvivesARestart()
     {
-        SignedInHome();
+        SignedIn();
         Open("NavSetting", "Setting");
         Assert.True(UIText.Click("ConnectPlatform"));
         EngineLoop.Run(0.3f);
@@ -282,7 +276,7 @@ public class A_AccountTests : ATest
     [Fact]
     public void A41_SettingScreen_ChangesSettingsShowsTheAccountAndSignsOut()
     {
-        SignedInHome();
+        SignedIn();
         Open("NavSetting", "Setting");
         var screen = Screen("Setting");
         Until(() => Text(screen, "AccountName") == Me.Username && (Text(screen, "AccountMeta") ?? "").StartsWith("ID " + Me.AccountCode));

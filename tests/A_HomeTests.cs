@@ -39,6 +39,13 @@ public abstract class ATest : HomeTest
         Until(() => Home.Popups.Current == null);
     }
 
+    /// <summary>Home, signed in as a guest, the landing's popups dismissed.</summary>
+    protected void SignedIn()
+    {
+        StartHome();
+        DismissLanding();
+    }
+
     /// <summary>Clicks a shown element by name and waits for the screen change to land.</summary>
     protected static void Open(string nav, string screen)
     {

@@ -21,12 +21,6 @@ public class A_UiTests : ATest
         Until(() => Home.Popups.Current == null);
     }
 
-    void SignedIn()
-    {
-        StartHome();
-        DismissLanding();
-    }
-
     // ---- A39 ReportPlayerPopup: opened by the match overlay (scoreboard card / chat line) ----
 
     /// <summary>Another runner, known to the game server by a Nakama user id.</summary>

@@ -17,8 +17,8 @@ public class E_PlayerTests2 : EngineTest
 {
     public E_PlayerTests2() => LevelRig.Listen();
 
-    // The settings keep their values for the session; put the camera slider back.
-    public override void Dispose() { GameSettings.CameraSensitivity = GameSettings.DefaultCameraSensitivity; base.Dispose(); }
+    // The settings keep their values for the session, the ticket check's table outlives the engine: put both back.
+    public override void Dispose() { GameSettings.CameraSensitivity = GameSettings.DefaultCameraSensitivity; MirrorTicketAuthenticator.Authed.Clear(); base.Dispose(); }
 
     // ---------------------------------------------------------------- E21
 
@@ -486,7 +486,6 @@ public class E_PlayerTests2 : EngineTest
         Down(row, 1, 100, 100);                                        // up within 14 px: a tap
         row.SendEvent(new PointerUpEvent { target = row, pointerId = 1, position = new Vector3(108, 108) });
         Assert.True(EngineLoop.RunUntil(() => Popup() == "ReportPlayer", 2f));
-        MirrorTicketAuthenticator.Authed.Clear();
     }
 
     // ---------------------------------------------------------------- E52-E53: the jump-arc guide
