@@ -82,8 +82,10 @@ public class B_StoreTests : BTest
         long coins = Me.Coins;
         int charges = GearCharges.Get(PowerUp.Sticky);
 
+        int totals = 0;
+        WalletService.Refreshed += () => totals++;
         UIText.Click(grid.Query<Button>("Card").First());
-        Until(() => Me.Coins == coins - 150);
+        Until(() => Me.Coins == coins - 150 && totals > 0);    // the server's totals for it are back
         Assert.Equal(charges + 1, GearCharges.Get(PowerUp.Sticky));
         Assert.Equal((int)coins - 150, Wallet.Coins);
         Assert.Equal($"Bought 1 Glue Gloves. You have {charges + 1}.", Text(Screen("Shop"), "Status"));
