@@ -127,11 +127,7 @@ public static class LevelRig
         guide.halo = Part("Halo", guide.body).gameObject.AddComponent<MeshRenderer>();
         guide.glow = Part("Glow", guide.body).gameObject.AddComponent<Light>();
         guide.trail = Part("Trail", guide.body).gameObject.AddComponent<TrailRenderer>();
-        guide.sparkles = Fx("Sparkles");
-        guide.burst = Fx("Burst");
-        guide.confetti = Fx("Confetti");
-        guide.floorRing = Fx("FloorRing");
-        guide.ring = Fx("Ring");
+        (guide.sparkles, guide.burst, guide.confetti, guide.floorRing, guide.ring) = (Fx("Sparkles"), Fx("Burst"), Fx("Confetti"), Fx("FloorRing"), Fx("Ring"));
         guide.emote = Part("Emote", go.transform).gameObject.AddComponent<MeshRenderer>();
         if (robotRig)
         {
