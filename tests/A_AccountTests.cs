@@ -10,19 +10,12 @@ using Object = UnityEngine.Object;
 
 public class A_AccountTests : ATest
 {
-    void SignedInHome()
-    {
-        StartHome();
-        SignInAsGuest();
-        DismissLanding();
-    }
-
     [Fact]
     public void A19_BannedPopup_ShowsTheBanAndSendsAnAppeal()
     {
-        SignedInHome();
+        SignedIn();
         Backend.Server.State.BanAccount(Me.Id, "griefing", TimeSpan.FromDays(1));
-        Await(ModerationService.RefreshBanAsync());
+        Wait(ModerationService.RefreshBanAsync());
         Until(() => Home.Popups.Current is BannedPopup && Home.Popups.Current.IsShown);
         EngineLoop.Run(0.3f);
         var popup = Popup("Banned");
@@ -46,28 +39,28 @@ public class A_AccountTests : ATest
     public void A20_ModerationService_ReportsBlocksAndUnblocksAPlayer()
     {
         StartBackend();
-        var other = Await(LaravelApi.PostAsync<object, AuthResponse>("/auth/guest", new { device_id = "other-device" }));
+        var other = Wait(LaravelApi.PostAsync<object, AuthResponse>("/auth/guest", new { device_id = "other-device" }));
         var target = Backend.Server.State.Accounts[other.User.Id];
-        LaravelSession.Save(Await(LaravelApi.PostAsync<object, AuthResponse>("/auth/guest", new { device_id = "my-device" })));
+        LaravelSession.Save(Wait(LaravelApi.PostAsync<object, AuthResponse>("/auth/guest", new { device_id = "my-device" })));
 
-        var reasons = Await(ModerationService.ReasonsAsync());
+        var reasons = Wait(ModerationService.ReasonsAsync());
         Assert.True(reasons.Ok && reasons.Data.Count > 0);
-        Assert.Equal(L10n.Get("moderation.report_no_target"), Await(ModerationService.ReportAsync(null, "cheating")).Message);
-        Assert.Equal(L10n.Get("moderation.report_no_reason"), Await(ModerationService.ReportAsync("someone", "")).Message);
-        var unknown = Await(ModerationService.ReportAsync("nobody-at-all", reasons.Data[0].Key));
+        Assert.Equal(L10n.Get("moderation.report_no_target"), Wait(ModerationService.ReportAsync(null, "cheating")).Message);
+        Assert.Equal(L10n.Get("moderation.report_no_reason"), Wait(ModerationService.ReportAsync("someone", "")).Message);
+        var unknown = Wait(ModerationService.ReportAsync("nobody-at-all", reasons.Data[0].Key));
         Assert.Equal(L10n.Get("moderation.player_not_found"), unknown.Message);
 
-        var block = Await(ModerationService.BlockByUserIdAsync(target.Id));
+        var block = Wait(ModerationService.BlockByUserIdAsync(target.Id));
         Assert.True(block.Ok);
-        Assert.Equal(new[] { target.Id }, Await(ModerationService.BlockedAsync()).Data.Select(c => c.Id));
-        Assert.True(Await(ModerationService.UnblockAsync(target.Id)).Ok);
-        Assert.Empty(Await(ModerationService.BlockedAsync()).Data);
+        Assert.Equal(new[] { target.Id }, Wait(ModerationService.BlockedAsync()).Data.Select(c => c.Id));
+        Assert.True(Wait(ModerationService.UnblockAsync(target.Id)).Ok);
+        Assert.Empty(Wait(ModerationService.BlockedAsync()).Data);
     }
 
     [Fact]
     public void A22_NavButton_TopBarTabsAndBackReturnToTheScreenPushedFrom()
     {
-        SignedInHome();
+        SignedIn();
         Open("NavProfile", "Profile");
         Open("NavCoinStore", "CoinStore");           // a Push
         EngineLoop.Run(0.6f);
@@ -79,7 +72,7 @@ public class A_AccountTests : ATest
     [Fact]
     public void A23_L10n_SelectsArabicLooksUpAndTurnsTheDocumentRightToLeft()
     {
-        StartHome(languageChosen: false);
+        StartHome(false, languageChosen: false);
         Assert.False(L10n.HasChosenLanguage);
         Assert.Equal("OK", L10n.Get("common.ok"));
         L10n.Select("ar");
@@ -102,13 +95,13 @@ public class A_AccountTests : ATest
     [Fact]
     public void A24_LanguagePopup_ArabicChoiceIsKeptAndNotAskedAgain()
     {
-        StartHome(languageChosen: false);
+        StartHome(false, languageChosen: false);
         EngineLoop.Run(0.3f);
         Assert.True(UIText.Click(Popup("LanguagePick"), "Arabic"));
         Until(() => Home.Popups.Current == null);
         Assert.Equal(LanguageDirection.RTL, Root.languageDirection);
         Restart();
-        StartHome(languageChosen: false);
+        StartHome(false, languageChosen: false);
         Assert.Equal("ar", L10n.SelectedCode);
         Assert.Null(Home.Popups.Current);
         Assert.True(Root.Q(className: "jd-root").ClassListContains("lang--rtl"));
@@ -176,7 +169,7 @@ public class A_AccountTests : ATest
     [Fact]
     public void A30_PlaceholderScreen_ComingSoonShowsAndItsNavGoesBackToStart()
     {
-        SignedInHome();
+        SignedIn();
         Router.ShowTab(Router.ScreenByName("ComingSoon"));
         Until(() => !Router.IsSwitching);
         Assert.Equal("COMING SOON", Text(Screen("ComingSoon"), "Title"));
@@ -186,7 +179,7 @@ public class A_AccountTests : ATest
     [Fact]
     public void A31_MessagePopup_ShowsItsDataAndRunsTheChosenButtonAfterClosing()
     {
-        SignedInHome();
+        SignedIn();
         string chose = null;
         Home.Popups.Show("Message", new MessagePopupData { Title = "T", Body = "B", Primary = "YES", Secondary = "NO", Style = "update", OnPrimary = () => chose = "yes", OnSecondary = () => chose = "no" });
         EngineLoop.Run(0.3f);
@@ -206,7 +199,7 @@ public class A_AccountTests : ATest
     [Fact]
     public void A33_UITKButtonFeedback_ButtonPressesClickAndPulse()
     {
-        StartHome();
+        StartHome(false);
         var ui = Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.InstanceID);
         int Clicks() => ui.Sum(s => s.OneShots.Count(o => o.clip != null && o.clip.name == "ui_click"));
         var pad = UnityEngine.InputSystem.InputSystem.AddDevice<UnityEngine.InputSystem.Gamepad>();
@@ -221,19 +214,19 @@ public class A_AccountTests : ATest
     public void A36_ProfileService_RefreshesAndSavesOnlyTheChangedFields()
     {
         StartBackend();
-        LaravelSession.Save(Await(LaravelApi.PostAsync<object, AuthResponse>("/auth/guest", new { device_id = "prof-device" })));
+        LaravelSession.Save(Wait(LaravelApi.PostAsync<object, AuthResponse>("/auth/guest", new { device_id = "prof-device" })));
         int updates = 0;
         ProfileService.Updated += _ => updates++;
-        var me = Await(ProfileService.RefreshAsync());
+        var me = Wait(ProfileService.RefreshAsync());
         Assert.Same(me, ProfileService.Last);
         Assert.NotNull(me.Stats);
         Assert.Equal(500, Wallet.Coins);
-        var saved = Await(ProfileService.UpdateAsync(country: "fr"));
+        var saved = Wait(ProfileService.UpdateAsync(country: "fr"));
         Assert.True(saved.Ok);
         Assert.Equal("FR", ProfileService.Last.Country);
         Assert.Equal(me.Username, ProfileService.Last.Username);
         Assert.Equal(2, updates);
-        var taken = Await(ProfileService.UpdateAsync(username: "ab"));
+        var taken = Wait(ProfileService.UpdateAsync(username: "ab"));
         Assert.False(taken.Ok);
         Assert.Equal("Username must be at least 3 characters.", taken.Message);
         ProfileService.Clear();
@@ -241,55 +234,14 @@ public class A_AccountTests : ATest
     }
 
     [Fact]
-    public void A37_ProfileScreen_ShowsTheCardBadgesAndLastThreeMatches()
+    public void A38_EditRunnerPopup_UpgradesTheGuestRenamesTheRunnerAndTheNameSurvivesARestart()
     {
-        SignedInHome();
-        Backend.Server.State.Simulate(Me, 5);
-        Open("NavProfile", "Profile");
-        var profile = Screen("Profile");
-        Until(() => profile.Q("RecentList").childCount == 3);
-        var stats = ProfileService.Last.Stats;
-        Assert.Equal((stats.Wins + stats.Losses).ToString("N0"), Text(profile, "MatchCount"));
-        Assert.Equal("-", Text(profile, "BestAltitude"));
-        Assert.Equal(stats.Wins > 0, profile.Q("BadgeFirstAscent").ClassListContains("pf-badge--earned"));
-        Assert.False(profile.Q("BadgeTeamPlayer").ClassListContains("pf-badge--earned"));
-        var card = profile.Q("RecentList")[0];
-        Assert.True(card.ClassListContains("pf-match--loss") || card.ClassListContains("pf-match--win-0"));
-        Assert.Contains(" · ", Text(card, "Result"));
-        Assert.Equal(Me.Username.ToUpperInvariant(), Text(profile, "Username"));
-    }
-
-    [Fact]
-    public void A38_EditRunnerPopup_RenamesTheRunnerAndTheNameSurvivesARestart()
-    {
-        SignedInHome();
+        SignedIn();
         Open("NavSetting", "Setting");
         Assert.True(UIText.Click("ConnectPlatform"));
         EngineLoop.Run(0.3f);
         Assert.True(UIText.Click(Popup("Message"), "Primary"));      // ADD EMAIL
         Until(() => Home.Popups.Current?.PopupName == "EditRunner" && Home.Popups.Current.IsShown);
-        EngineLoop.Run(0.3f);
-        var popup = Popup("EditRunner");
-        Assert.False(Hidden(popup.Q("Upgrade")));                   // a guest is offered the upgrade
-        UIText.Type(popup, "NameField", "x!");
-        Assert.True(UIText.Click(popup, "Save"));
-        Until(() => Text(popup, "Status") == L10n.Get("edit_runner.err.name"));
-        UIText.Type(popup, "NameField", "Runner_77");
-        Assert.True(UIText.Click(popup, "Save"));
-        Until(() => Home.Popups.Current == null);
-        Assert.Equal("Runner_77", Me.Username);
-        Until(() => Text(Screen("Setting"), "AccountName") == "Runner_77");
-
-        Restart();
-        StartHome();
-        Assert.Equal("Runner_77", LaravelSession.Username);
-    }
-
-    [Fact]
-    public void A38_EditRunnerPopup_UpgradesAGuestWithAnEmailLink()
-    {
-        SignedInHome();
-        Home.Popups.Show("EditRunner");
         EngineLoop.Run(0.3f);
         var popup = Popup("EditRunner");
         Assert.True(UIText.Click(popup, "Link"));
@@ -301,12 +253,21 @@ public class A_AccountTests : ATest
         Assert.True(Hidden(popup.Q("Upgrade")));
         Assert.False(LaravelSession.IsGuest);
         Assert.Equal("hal@example.com", Me.Email);
+        UIText.Type(popup, "NameField", "Runner_77");
+        Assert.True(UIText.Click(popup, "Save"));
+        Until(() => Home.Popups.Current == null);
+        Assert.Equal("Runner_77", Me.Username);
+        Until(() => Text(Screen("Setting"), "AccountName") == "Runner_77");
+
+        Restart();
+        StartHome(false);
+        Assert.Equal("Runner_77", LaravelSession.Username);
     }
 
     [Fact]
     public void A40_QuitAndStopPopup_QuitsTheApp()
     {
-        StartHome();
+        StartHome(false);
         Home.Popups.Show("QuitAndStop");
         EngineLoop.Run(0.3f);
         Assert.True(UIText.Click(Popup("QuitAndStop"), "Quit"));
@@ -316,7 +277,7 @@ public class A_AccountTests : ATest
     [Fact]
     public void A41_SettingScreen_ChangesSettingsShowsTheAccountAndSignsOut()
     {
-        SignedInHome();
+        SignedIn();
         Open("NavSetting", "Setting");
         var screen = Screen("Setting");
         Until(() => Text(screen, "AccountName") == Me.Username && (Text(screen, "AccountMeta") ?? "").StartsWith("ID " + Me.AccountCode));

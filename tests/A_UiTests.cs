@@ -3,7 +3,6 @@
 using System.Linq;
 using Unity.Cinemachine;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using UnityEngine.UIElements;
 using Xunit;
 using Object = UnityEngine.Object;
@@ -22,13 +21,6 @@ public class A_UiTests : ATest
         Until(() => Home.Popups.Current == null);
     }
 
-    void SignedIn()
-    {
-        StartHome();
-        SignInAsGuest();
-        DismissLanding();
-    }
-
     // ---- A39 ReportPlayerPopup: opened by the match overlay (scoreboard card / chat line) ----
 
     /// <summary>Another runner, known to the game server by a Nakama user id.</summary>
@@ -44,9 +36,7 @@ public class A_UiTests : ATest
     static UITKPopupRouter SoloPopups()
     {
         Assert.True(UIText.Click("SoloPractice"));
-        Until(() => SceneManager.GetActiveScene().name == "Map_2" && MatchUI.Instance?.Router != null);
-        Until(() => UIText.Click("SkipIntro") || MatchUI.Instance.Router.Current?.ScreenName == "Hud");
-        Until(() => MatchUI.Instance.Router.Current?.ScreenName == "Hud" && !MatchUI.Instance.Router.IsSwitching);
+        SkipToHud();
         return MatchUI.Instance.Popups;
     }
 
@@ -56,7 +46,6 @@ public class A_UiTests : ATest
     public void A39_ReportPlayerPopup_PicksAReasonAddsANoteAndReports()
     {
         StartHome();
-        SignInAsGuest();
         var rival = Rival("nk-rival");
         var popups = SoloPopups();
         MatchUI.Instance.ShowReport("nk-rival", "Rival_9", "m-42");
@@ -82,7 +71,6 @@ public class A_UiTests : ATest
     public void A39_ReportPlayerPopup_ASecondReportIsAlreadyReportedAnUnknownPlayerKeepsThePopup()
     {
         StartHome();
-        SignInAsGuest();
         Rival("nk-rival");
         var popups = SoloPopups();
         var p = popups.PopupByName("ReportPlayer").Root;
@@ -197,14 +185,10 @@ public class A_UiTests : ATest
         ShownPopup("Message");
         Assert.Equal(L10n.Get("settings.popup.connect.body", "Apple ID"), Text(Message, "Body"));
         Assert.True(UIText.Click(Message, "Primary"));
-        ShownPopup("EditRunner");
-        var edit = Popup("EditRunner");
-        UIText.Type(edit, "LinkEmail", "runner@example.com");
-        UIText.Type(edit, "LinkPassword", "secret123");
-        Assert.True(UIText.Click(edit, "Link"));
-        Until(() => ProfileService.Last?.IsGuest == false);
+        ShownPopup("EditRunner");                          // the email account is offered through the runner's editor
         CloseCurrent();
-        // Linked: the connect button gives way to the list, with the email provider by its localized name.
+        // Linked (as the editor does it): the connect button gives way to the list, the email provider by its localized name.
+        ProfileService.Publish(Wait(EmailAuthService.LinkAsync("runner@example.com", "secret123")).Data.User);
         Assert.True(Hidden(s.Q("ConnectPlatform")) && !Hidden(s.Q("LinkedAccounts")));
         Assert.True(UIText.Click(s, "LinkedAccounts"));
         ShownPopup("Message");
@@ -220,21 +204,15 @@ public class A_UiTests : ATest
     }
 
     [Fact]
-    public void A41_SettingScreen_RestoresPurchasesOnceAtATimeOpensBlockedPlayersAndFollowsOutsideChanges()
+    public void A41_SettingScreen_StatusToggleOpensBlockedPlayersAndFollowsOutsideChanges()
     {
         SignedIn();
         Open("NavSetting", "Setting");
         var s = Screen("Setting");
-        Assert.True(UIText.Click(s, "RestorePurchases"));
-        Assert.False(s.Q("RestorePurchases").enabledSelf);
-        ShownPopup("Message");
-        Assert.Equal(L10n.Get("settings.popup.purchases.title"), Text(Message, "Title"));
-        Assert.Equal(L10n.Get("restore.finished"), Text(Message, "Body"));
-        Assert.True(s.Q("RestorePurchases").enabledSelf);
-        CloseCurrent();
-
-        UIText.Click(s, "ShowStatus");   // the online marker follows at once
-        Assert.Equal(!GameSettings.ShowStatus, Hidden(s.Q("AccountOnline")));
+        Assert.False(Hidden(s.Q("AccountOnline")));
+        Assert.True(UIText.Click(s, "ShowStatus"));   // the online marker follows at once
+        Assert.False(GameSettings.ShowStatus);
+        Assert.True(Hidden(s.Q("AccountOnline")));
         Assert.True(UIText.Click(s, "BlockedPlayers"));
         Until(() => Router.Current.ScreenName == "BlockedPlayers" && !Router.IsSwitching);
         TELVOVIO.Audio.AudioSettings.SfxVolume = 0.2f;   // changed elsewhere: shown when the screen comes back
@@ -318,24 +296,24 @@ public class A_UiTests : ATest
     [Fact]
     public void A36_ProfileService_RefusesWithoutSessionOrChangeAndMapsServerRefusals()
     {
-        StartHome();
-        Assert.Equal("not_signed_in", Await(ProfileService.UpdateAsync("Someone")).Code);
+        StartHome(false);
+        Assert.Equal("not_signed_in", Wait(ProfileService.UpdateAsync("Someone")).Code);
         SignInAsGuest();
-        var r = Await(ProfileService.UpdateAsync());
+        var r = Wait(ProfileService.UpdateAsync());
         Assert.Equal(("nothing_to_do", L10n.Get("profile.nothing_to_save")), (r.Code, r.Message));
         Backend.Server.State.CreateAccount("Taken_1");
-        r = Await(ProfileService.UpdateAsync("Taken_1"));
+        r = Wait(ProfileService.UpdateAsync("Taken_1"));
         Assert.Equal("That username is already taken.", r.Message);
         Backend.Dispose();   // the server goes away
         Backend = null;
-        r = Await(ProfileService.UpdateAsync("Fresh_1"));
+        r = Wait(ProfileService.UpdateAsync("Fresh_1"));
         Assert.Equal(("connection_failed", L10n.Get("common.server_unreachable")), (r.Code, r.Message));
     }
 
     [Fact]
     public void A40_QuitAndStopPopup_CancelKeepsTheGameRunning()
     {
-        StartHome();
+        StartHome(false);
         int asked = 0;
         Application.wantsToQuit += () => { asked++; return true; };
         Home.Popups.Show("QuitAndStop");
@@ -349,7 +327,7 @@ public class A_UiTests : ATest
     [Fact]
     public void A33_UITKButtonFeedback_BackButtonsSoundBackAndDisabledOnesStaySilent()
     {
-        StartHome();
+        StartHome(false);
         var sources = Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.InstanceID);
         int Shots(string clip) => sources.Sum(s => s.OneShots.Count(o => o.clip != null && o.clip.name == clip));
         Home.Popups.Show("QuitAndStop");

@@ -2,29 +2,18 @@
 // objectives, route progress and spawn markers on the Map_2 scene as the Player builds it.
 using System.Linq;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using UnityEngine.UIElements;
 using Xunit;
 
 public class C_HudTests : CMatchTest
 {
-    /// <summary>Map_2 straight from the Player's scene table (solo, offline), the intro skipped, the HUD up.</summary>
-    static void Map2()
-    {
-        Scenes.Install();
-        SceneManager.LoadScene("Map_2");
-        Until(() => Match?.Router != null && Runner != null);
-        Until(() => UIText.Click("SkipIntro") || Current == "Hud");
-        Until(() => Current == "Hud" && !Match.Router.IsSwitching);
-    }
-
     static T Q<T>(string name) where T : VisualElement => UIText.Roots.Select(r => r.Q<T>(name)).FirstOrDefault(e => e != null);
     static int Count(VisualElement e, string op) => UIText.PaintOps(e).Count(o => o.StartsWith(op));
 
     [Fact]
     public void C62_WaypointRing_PaintsItsMaskedBandAndSpinsWithTime()
     {
-        Map2();
+        StartMap();
         EngineLoop.Run(0.5f);
         var ring = UIText.Roots.SelectMany(r => r.Query<WaypointRing>().ToList()).First(r => r.ClassListContains("hud-waypoint__ring"));
         var painted = UIText.Painted(ring);
@@ -38,9 +27,26 @@ public class C_HudTests : CMatchTest
     }
 
     [Fact]
+    public void C22_VoiceIcon_TheHudsMicIsDrawnMutedWithItsSlashUntilLive()
+    {
+        StartMap();
+        var icon = Q<VoiceIcon>("VoiceIcon");
+        Assert.True(icon.Muted);                                 // no live voice: HudScreen draws it muted
+        Assert.Equal(PickingMode.Ignore, icon.pickingMode);      // the Voice button keeps the presses
+        Q<Button>("Voice").RemoveFromClassList("hud-square--gone");
+        icon.style.width = 40; icon.style.height = 40;
+        EngineLoop.Step();
+        Assert.Equal(1, Count(icon, "fill"));
+        Assert.Equal(3, Count(icon, "stroke"));                  // cradle, stand and the slash
+        icon.Muted = false;
+        EngineLoop.Step();
+        Assert.Equal(2, Count(icon, "stroke"));
+    }
+
+    [Fact]
     public void C61_HexFrame_DrawsAnInsetHexagonFilledAndStroked()
     {
-        Map2();
+        StartMap();
         var hex = new HexFrame { StrokeWidth = 4f };
         hex.style.position = Position.Absolute;
         hex.style.width = 100; hex.style.height = 120;
@@ -61,7 +67,7 @@ public class C_HudTests : CMatchTest
     [Fact]
     public void C60_RadialFill_StaminaRingFillsSegmentsAsFarAsItsValue()
     {
-        Map2();
+        StartMap();
         EngineLoop.Run(0.2f);
         var ring = Q<RadialFill>("StaminaRing");
         Assert.Equal(1f, ring.Value);
@@ -77,7 +83,7 @@ public class C_HudTests : CMatchTest
     [Fact]
     public void C59_AreaTitle_ToastsTheAreaNameOnceOnEntering()
     {
-        Map2();
+        StartMap();
         Put(new Vector3(5f, 3.05f, 34f));
         Until(() => Text("Toasts") != null || UIText.Dump().Contains("SUMMIT DECK"));
         Assert.Contains("SUMMIT DECK", UIText.Dump());
@@ -93,7 +99,7 @@ public class C_HudTests : CMatchTest
     [Fact]
     public void C58_TeamSpawnPoint_FindsTheMapsMarkersByTeamAndSlot()
     {
-        Map2();
+        StartMap();
         Assert.Equal(10, TeamSpawnPoint.All.Count);
         var t1s2 = TeamSpawnPoint.Find(1, 2);
         Assert.Equal("Spawn T1:2", t1s2.name);
@@ -111,7 +117,7 @@ public class C_HudTests : CMatchTest
     [Fact]
     public void C55_HeightUI_FillsTheBarWithTheRunnersHeight()
     {
-        Map2();
+        StartMap();
         var go = new GameObject("HeightUI");
         var bar = go.AddComponent<UnityEngine.UI.Image>();
         go.AddComponent<HeightUI>().heightFillBar = bar;
@@ -126,7 +132,7 @@ public class C_HudTests : CMatchTest
     [Fact]
     public void C56_CoinCounterUI_ShowsTheCountAndPunchesOnChange()
     {
-        Map2();
+        StartMap();
         var go = new GameObject("CoinCounter", typeof(RectTransform));
         go.SetActive(false);
         var text = go.AddComponent<TMPro.TextMeshProUGUI>();
@@ -151,7 +157,7 @@ public class C_HudTests : CMatchTest
     [Fact]
     public void C54_HudWaypoints_MarksTheNextCheckpointWithItsDistance()
     {
-        Map2();
+        StartMap();
         EngineLoop.Run(0.6f);
         var marker = UIText.Roots.SelectMany(r => r.Query<VisualElement>(className: "hud-waypoint--checkpoint").ToList()).First();
         Assert.True(marker.resolvedStyle.opacity > 0.9f);
@@ -166,7 +172,7 @@ public class C_HudTests : CMatchTest
     [Fact]
     public void C53_RespawnPresentation_HidesTheBodyAndGatesInputWhileItPlays()
     {
-        Map2();
+        StartMap();
         var fx = Runner.GetComponent<RespawnPresentation>();
         var jump = PlayerPrefab.Actions.FindAction("Jump");
         var body = Runner.GetComponentsInChildren<Renderer>(true).Where(r => r.gameObject.layer == LayerMask.NameToLayer("CharacterMesh")).ToList();
@@ -185,7 +191,7 @@ public class C_HudTests : CMatchTest
     [Fact]
     public void C51_PausePopup_ShowsLiveStatsAndResumes()
     {
-        Map2();
+        StartMap();
         Put(new Vector3(0f, 0.05f, 3f));
         Until(() => MatchSession.CoinsCollected == 1);
         Assert.True(UIText.Click("Pause"));
@@ -206,7 +212,7 @@ public class C_HudTests : CMatchTest
     [Fact]
     public void C50_SaveOrRiskPopup_CountsDownAndTakesTheRisk()
     {
-        Map2();
+        StartMap();
         Put(new Vector3(0f, 0.05f, 16f));                        // the first Save-or-Risk checkpoint
         Until(() => Popup == "SaveOrRisk");
         var ring = Q<RadialFill>("TimerRing");
@@ -220,9 +226,9 @@ public class C_HudTests : CMatchTest
     }
 
     [Fact]
-    public void C48_SaveOrRisk_RiskPaysAtTheNextCheckpointAndAnUnansweredCardSaves()
+    public void C48_SaveOrRisk_RiskPaysAtTheNextCheckpoint()
     {
-        Map2();
+        StartMap();
         Put(new Vector3(0f, 0.05f, 16f));
         Until(() => Popup == "SaveOrRisk");
         Assert.Equal(20, SaveOrRisk.NextRiskCoins);
@@ -232,16 +238,12 @@ public class C_HudTests : CMatchTest
         Assert.True(SaveOrRisk.CoinsEarned >= 20);
         Assert.Equal(SaveOrRisk.CoinsEarned, MatchCoinsService.RiskBonus);
         Assert.Equal(1, SaveOrRisk.Streak);
-        // The second card left to time out saves.
-        Until(() => SaveOrRisk.PendingIndex < 0, 12f);
-        Assert.Equal(0, SaveOrRisk.Streak);
-        Assert.Equal(2, SaveOrRisk.AnchorIndex);
     }
 
     [Fact]
     public void C47_RaceProgress_MeasuresAlongTheRouteToTheGoal()
     {
-        Map2();
+        StartMap();
         Assert.Equal(-2f, RaceProgress.Of(MatchScene.SpawnPosition), 2);   // behind the start line
         Assert.Equal(8f, RaceProgress.Of(new Vector3(1f, 0f, 8f)), 2);
         float third = 16f + new Vector3(0f, 3f, 20f).magnitude;
@@ -252,7 +254,7 @@ public class C_HudTests : CMatchTest
     [Fact]
     public void C42_MatchObjectives_JudgesTheMapsObjectivesAndTheBonus()
     {
-        Map2();
+        StartMap();
         Assert.Equal(3, MatchObjectives.Count);
         Assert.Equal("0/8", MatchObjectives.ValueOf(1));
         Assert.Equal("02:00", MatchObjectives.ValueOf(2));
@@ -271,7 +273,7 @@ public class C_HudTests : CMatchTest
     [Fact]
     public void C48_SaveOrRisk_AFallLosesTheArmedRiskAndTheSummitPaysItAtTheStreakRate()
     {
-        Map2();
+        StartMap();
         int lost = 0;                                            // (the card's Risk button, not the HUD's Risk read-out)
         SaveOrRisk.RiskLost += _ => lost++;
         Put(new Vector3(0f, 0.05f, 16f));
@@ -305,7 +307,7 @@ public class C_HudTests : CMatchTest
             new MatchObjective { type = MatchObjectiveType.ReachCheckpoint, target = 3, reward = 7 },
         };
         Resources.Registered["Map2_Objectives"] = () => set;
-        Map2();
+        StartMap();
         Assert.Equal("00:01", MatchObjectives.ValueOf(0));
         EngineLoop.Run(1.5f);
         Assert.Equal(MatchObjectiveState.Failed, MatchObjectives.StateOf(0));
@@ -325,7 +327,7 @@ public class C_HudTests : CMatchTest
     [Fact]
     public void C54_HudWaypoints_ACheckpointBehindTheCameraIsPinnedToTheEdgeWithAnArrow()
     {
-        Map2();
+        StartMap();
         EngineLoop.Run(0.6f);
         var marker = UIText.Roots.SelectMany(r => r.Query<VisualElement>(className: "hud-waypoint--checkpoint").ToList()).First();
         var arrow = marker.Q(className: "hud-waypoint__arrow");

@@ -6,37 +6,26 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
-using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using UnityEngine.UIElements;
 using Unity.Cinemachine;
 using Xunit;
+using static LevelRig;
 using Object = UnityEngine.Object;
 
 public class E_PlayerTests2 : EngineTest
 {
     public E_PlayerTests2() => LevelRig.Listen();
 
-    // The settings keep their values for the session; put the camera slider back.
-    public override void Dispose() { GameSettings.CameraSensitivity = GameSettings.DefaultCameraSensitivity; base.Dispose(); }
-
-    static PlayerController Runner(Vector3? at = null)
-    {
-        LevelRig.Ground(Vector3.zero, new Vector3(200, 1, 200));
-        PlayerPrefab.BuildCameraRig();
-        var pc = PlayerPrefab.SpawnOffline(at ?? Vector3.zero);
-        EngineLoop.Run(0.3f);
-        return pc;
-    }
-
-    static bool Near(Vector3 a, Vector3 b, float eps = 0.01f) => (a - b).magnitude < eps;
+    // The settings keep their values for the session, the ticket check's table outlives the engine: put both back.
+    public override void Dispose() { GameSettings.CameraSensitivity = GameSettings.DefaultCameraSensitivity; MirrorTicketAuthenticator.Authed.Clear(); base.Dispose(); }
 
     // ---------------------------------------------------------------- E21
 
     [Fact]
     public void E21_VirtualJoystickPlayerInput_DragDrivesTheRunnerThroughAVirtualGamepad()
     {
-        var pc = Runner();
+        var pc = FloorRunner();
         var events = new GameObject("EventSystem").AddComponent<EventSystem>();
         VirtualJoystickPlayerInput joy;
         RectTransform knob;
@@ -95,7 +84,7 @@ public class E_PlayerTests2 : EngineTest
     [Fact]
     public void E47_SmokeBombThrower_AimsAnArcAlongTheCameraWithALandingRing()
     {
-        var pc = Runner();
+        var pc = FloorRunner();
         GearCharges.Set(PowerUp.Smoke, 1);
         var thrower = pc.GetComponent<SmokeBombThrower>();
         pc.BeginSmokeAim();
@@ -148,7 +137,7 @@ public class E_PlayerTests2 : EngineTest
     [Fact]
     public void E48_SmokeBombThrower_BombFliesTheArcThenBurstsIntoAHissingCloud()
     {
-        var pc = Runner();
+        var pc = FloorRunner();
         GearCharges.Set(PowerUp.Smoke, 1);
         pc.BeginSmokeAim();
         EngineLoop.Step();
@@ -184,7 +173,7 @@ public class E_PlayerTests2 : EngineTest
     [Fact]
     public void E49_SmokeBombThrower_CoverLastsTheCloudPlusItsLongestPuffAndTheThrowBlendsTheUpperBody()
     {
-        var pc = Runner();
+        var pc = FloorRunner();
         var thrower = pc.GetComponent<SmokeBombThrower>();
         var anim = pc.GetComponent<Animator>();
         int upper = anim.GetLayerIndex("UpperBody");
@@ -211,18 +200,6 @@ public class E_PlayerTests2 : EngineTest
 
     // ---------------------------------------------------------------- E22-E24: the HUD's touch controls
 
-    // Solo practice on Map_2 as the player starts it, the intro skipped, the HUD up.
-    static PlayerController Map2()
-    {
-        Scenes.Install();
-        SceneManager.LoadScene("Map_2");
-        EngineLoop.Step();
-        Assert.True(EngineLoop.RunUntil(() => UIText.Click("SkipIntro"), 5f));
-        Assert.True(EngineLoop.RunUntil(() => MatchUI.Instance.Router.Current?.ScreenName == "Hud" && !MatchUI.Instance.Router.IsSwitching, 5f));
-        EngineLoop.Run(0.2f);
-        return MatchSession.Player;
-    }
-
     static VisualElement Hud(string name) => UIText.Roots.Select(r => r.Q(name)).First(e => e != null);
     static void Down(VisualElement e, int finger, float x, float y) => e.SendEvent(new PointerDownEvent { target = e, pointerId = finger, button = 0, pressedButtons = 1, position = new Vector3(x, y) });
     static void Drag(VisualElement e, int finger, float x, float y) => e.SendEvent(new PointerMoveEvent { target = e, pointerId = finger, pressedButtons = 1, position = new Vector3(x, y) });
@@ -231,7 +208,7 @@ public class E_PlayerTests2 : EngineTest
     [Fact]
     public void E22_UITKOnScreenButton_HudJumpButtonJumpsTheRunner()
     {
-        var pc = Map2();
+        var pc = StartMap();
         var jump = Hud("Jump");
         Assert.True(pc.IsGrounded);
         Down(jump, 1, 1740, 900);
@@ -249,7 +226,7 @@ public class E_PlayerTests2 : EngineTest
     [Fact]
     public void E24_UITKOnScreenStick_FloatingStickWalksTheRunner()
     {
-        var pc = Map2();
+        var pc = StartMap();
         var zone = Hud("MoveZone");                                    // 864 x 756 at (0, 324); the base rests at (160, 380)
         var pad = zone.Q("MoveBase");
         var knob = zone.Q("MoveKnob");
@@ -282,7 +259,7 @@ public class E_PlayerTests2 : EngineTest
     [Fact]
     public void E23_UITKOnScreenControl_OneFingerHoldsUntilUpCancelCaptureLossOrDisable()
     {
-        var pc = Map2();
+        var pc = StartMap();
         var zone = Hud("MoveZone");
         var knob = zone.Q("MoveKnob");
         var stick = Object.FindAnyObjectByType<UITKOnScreenStick>();
@@ -333,7 +310,7 @@ public class E_PlayerTests2 : EngineTest
     [Fact]
     public void E25_ThirdPersonCameraController_ZoomsByScrollGamepadAndPinch()
     {
-        Runner();
+        FloorRunner();
         var orbit = Orbit();
         Assert.Equal(6f, orbit.Radius, 2);
         Scroll(1);                                                     // a notch up: 2 m closer
@@ -366,7 +343,7 @@ public class E_PlayerTests2 : EngineTest
     [Fact]
     public void E26_ThirdPersonCameraController_TouchOrbitsAndEachDeviceHasItsSensitivity()
     {
-        Runner();
+        FloorRunner();
         var orbit = Orbit();
         var tp = ThirdPersonCameraController.Active;
         GameSettings.CameraSensitivity = 2f;                           // the settings' camera slider
@@ -426,7 +403,7 @@ public class E_PlayerTests2 : EngineTest
             l.destination = new GameObject("LiftTop").transform; l.destination.position = new Vector3(0, 12, 10);
             l.activationDelay = 0.3f; l.riseDuration = 3f; l.returnDelay = 5f;
         }, typeof(BoxCollider));
-        var pc = Runner();
+        var pc = FloorRunner();
         var orbit = Orbit();
         Scroll(-10);
         EngineLoop.Run(1.5f);
@@ -460,7 +437,7 @@ public class E_PlayerTests2 : EngineTest
     [Fact]
     public void E27_ThirdPersonCameraController_FastFlightDropsDampingUntilTheRunnerLands()
     {
-        var pc = Runner();
+        var pc = FloorRunner();
         var orbit = Orbit();
         pc.LaunchWithVelocity(new Vector3(0, 40, 0));                  // faster than 35 m/s
         EngineLoop.Run(0.3f);
@@ -477,33 +454,38 @@ public class E_PlayerTests2 : EngineTest
     // ---------------------------------------------------------------- E50
 
     [Fact]
-    public void E50_TapManipulator_ATapOnAChatRowCallsBackADragOrOtherButtonDoesNot()
+    public void E50_TapManipulator_ATapOnAChatRowOpensTheReportADragOrOtherButtonDoesNot()
     {
-        var ui = new GameObject("UI").AddComponent<PanelRenderer>();
-        ui.visualTreeAsset = VisualTreeAsset.Load("Hud");
-        EngineLoop.Step();
-        var row = new VisualElement();                                 // a row as MatchChatPanel adds them
-        row.AddToClassList("chat-row");
-        Hud("ChatPanel").Add(row);
-        int taps = 0;
-        row.AddManipulator(new TapManipulator(() => taps++));
-        Assert.True(UIText.Click(row));
-        Assert.Equal(1, taps);
-        Down(row, 1, 100, 100);                                        // up within 14 px: a tap
-        row.SendEvent(new PointerUpEvent { target = row, pointerId = 1, position = new Vector3(108, 108) });
-        Assert.Equal(2, taps);
-        Down(row, 1, 100, 100);                                        // a scroll drag is not
+        LanHost();
+        SkipToHud();
+        if (MatchChat.Instance == null)
+        {
+            var go = new GameObject("MatchChat", typeof(Mirror.NetworkIdentity));
+            go.AddComponent<MatchChat>();
+            Mirror.NetworkServer.Spawn(go);
+        }
+        // Another runner, known to the server by the ticket handshake, says something: a row in the chat panel.
+        var rival = new Mirror.NetworkConnectionToClient(43, "10.0.0.43");
+        Mirror.NetworkServer.ConnectRemote(rival);
+        rival.Receive(new Mirror.ReadyMessage());
+        MirrorTicketAuthenticator.Authed[43] = new MirrorTicketAuthenticator.AuthedPlayer { UserId = "u-rival", Username = "Rival" };
+        rival.SendCommand(MatchChat.Instance, "CmdSend", "race you", false);
+        VisualElement row = null;
+        Assert.True(EngineLoop.RunUntil(() => (row = Hud("ChatMessages").Q(className: "chat-row")) != null, 2f));
+        string Popup() => MatchUI.Instance.Popups.Current?.PopupName;
+        Down(row, 1, 100, 100);                                        // a scroll drag is not a tap
         row.SendEvent(new PointerUpEvent { target = row, pointerId = 1, position = new Vector3(100, 115) });
-        Assert.Equal(2, taps);
         row.SendEvent(new PointerDownEvent { target = row, pointerId = 1, button = 1, position = new Vector3(100, 100) });
         Up(row, 1);                                                    // nor a right click
-        Assert.Equal(2, taps);
         Down(row, 1, 100, 100);
         Up(row, 2);                                                    // another finger's lift is ignored
-        Assert.Equal(2, taps);
         row.SendEvent(new PointerCancelEvent { target = row, pointerId = 1 });
         Up(row, 1);                                                    // a cancelled press never taps
-        Assert.Equal(2, taps);
+        EngineLoop.Run(0.2f);
+        Assert.Null(Popup());
+        Down(row, 1, 100, 100);                                        // up within 14 px: a tap
+        row.SendEvent(new PointerUpEvent { target = row, pointerId = 1, position = new Vector3(108, 108) });
+        Assert.True(EngineLoop.RunUntil(() => Popup() == "ReportPlayer", 2f));
     }
 
     // ---------------------------------------------------------------- E52-E53: the jump-arc guide
@@ -544,27 +526,6 @@ public class E_PlayerTests2 : EngineTest
         Assert.InRange(step.arc.Max(p => p.y), 2.5f + 0.15f + 0.5f, 2.5f + 0.15f + 0.62f);   // apex 0.5 + 0.12 x dist over the top
         Assert.InRange(jumps[4].arc.Max(p => p.y), 0.8f + 0.15f + 2.4f, 0.8f + 0.15f + 2.51f);   // a bounce rises 2.5 m
         Assert.Empty(guide.JumpsOn(new GameObject("Stub").AddComponent<BuddyPath>()));
-    }
-
-    // Pip as the map holds it: the guide with its body parts and effects.
-    static BuddyGuide Buddy()
-    {
-        var go = new GameObject("Pip");
-        go.SetActive(false);
-        var guide = go.AddComponent<BuddyGuide>();
-        Transform Part(string n, Transform parent) { var t = new GameObject(n).transform; t.SetParent(parent, false); return t; }
-        ParticleSystem Fx(string n) { var ps = Part(n, go.transform).gameObject.AddComponent<ParticleSystem>(); var m = ps.main; m.playOnAwake = false; return ps; }
-        guide.body = Part("Body", go.transform);
-        guide.wings = new[] { Part("WingL", guide.body), Part("WingR", guide.body) };
-        guide.eyes = new[] { Part("EyeL", guide.body), Part("EyeR", guide.body) };
-        guide.core = Part("Core", guide.body).gameObject.AddComponent<MeshRenderer>();
-        guide.halo = Part("Halo", guide.body).gameObject.AddComponent<MeshRenderer>();
-        guide.glow = Part("Glow", guide.body).gameObject.AddComponent<Light>();
-        guide.trail = Part("Trail", guide.body).gameObject.AddComponent<TrailRenderer>();
-        (guide.sparkles, guide.burst, guide.confetti, guide.floorRing, guide.ring) = (Fx("Sparkles"), Fx("Burst"), Fx("Confetti"), Fx("FloorRing"), Fx("Ring"));
-        guide.emote = Part("Emote", go.transform).gameObject.AddComponent<MeshRenderer>();
-        go.SetActive(true);
-        return guide;
     }
 
     [Fact]

@@ -8,6 +8,7 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
+using static LevelRig;
 using ASettings = TELVOVIO.Audio.AudioSettings;
 
 public class F_AudioTests : EngineTest
@@ -29,29 +30,6 @@ public class F_AudioTests : EngineTest
     static AudioSource Music(string track) => Playing("mus_" + track);
     static AudioSource UiSource => GameObject.Find("[AudioManager]").transform.Find("UI").GetComponent<AudioSource>();
     static string LastUi => UiSource.OneShots.Count > 0 ? UiSource.OneShots[^1].clip.name : null;
-
-    static T Build<T>(string name, Vector3 pos, System.Action<T> set = null, params System.Type[] extra) where T : Component
-    {
-        T c;
-        using (EngineLoop.Batch())
-        {
-            var go = new GameObject(name);
-            go.transform.position = pos;
-            foreach (var t in extra) go.AddComponent(t);
-            c = go.AddComponent<T>();
-            set?.Invoke(c);
-        }
-        return c;
-    }
-
-    static BoxCollider Ground(Vector3 top, string name = "Ground")
-    {
-        var go = new GameObject(name);
-        go.transform.position = top - Vector3.up * 0.5f;
-        var b = go.AddComponent<BoxCollider>();
-        b.size = new Vector3(200f, 1f, 200f);
-        return b;
-    }
 
     [Fact]
     public void F1_AmbienceZone_PlayerEnteringSwitchesAmbienceAndMusic()
@@ -101,7 +79,6 @@ public class F_AudioTests : EngineTest
     {
         var root = Audio.gameObject;
         Assert.Equal("[AudioManager]", root.name);
-        Assert.NotNull(root);
         var names = root.GetComponentsInChildren<AudioSource>(true).Select(s => s.name).ToList();
         Assert.Contains("Music A", names); Assert.Contains("Music B", names); Assert.Contains("UI", names);
         Assert.Equal(16, names.Count(n => n.StartsWith("SFX ")));
@@ -417,13 +394,12 @@ public class F_AudioTests : EngineTest
     [Fact]
     public void F14_GameplayAudio_MushroomBounceHookPlaysBounceAndWhoosh()
     {
-        var pc = PlayerPrefab.SpawnOffline(new Vector3(0, 0.5f, 0));
+        PlayerPrefab.SpawnOffline(new Vector3(0, 0.5f, 0));
         var pad = Build<MushroomJumperBounce>("GummyMushroom", new Vector3(0, 0.5f, 0), null, typeof(BoxCollider));
         var box = pad.GetComponent<BoxCollider>(); box.isTrigger = true; box.size = new Vector3(3, 3, 3);
         EngineLoop.Run(0.2f);
         Assert.NotNull(Playing("sfx_gummy_bounce"));
         Assert.NotNull(Playing("sfx_launch_whoosh"));
-        Assert.NotNull(pc);
     }
 
     [Fact]
@@ -485,7 +461,8 @@ public class F_AudioTests : EngineTest
     {
         var lift = Build<PlatformUpDown>("Lift", new Vector3(0, 0, 5));
         var crane = Build<CraneRotator>("Crane", new Vector3(10, 0, 0));
-        MapSoundscape.Install();
+        Build<MapAudioZones>("Audio", Vector3.zero);         // the level's audio object installs the soundscape at Start
+        EngineLoop.Step();
         Assert.Equal("sfx_lift_hum", lift.GetComponent<LoopEmitter>().clip.name);
         var mover = crane.GetComponent<MoverAudio>();
         Assert.Equal("sfx_lift_motor", mover.loop.name);

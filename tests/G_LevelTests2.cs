@@ -9,10 +9,6 @@ public class G_LevelTests2 : EngineTest
 {
     public G_LevelTests2() => Listen();
 
-    // A moving deck: mover + kinematic body + box collider whose top sits at the object's origin.
-    static T Deck<T>(string name, Vector3 pos, Vector3 size, System.Action<T> set = null) where T : Component
-        => Build<T>(name, pos, c => { var b = c.GetComponent<BoxCollider>(); b.size = size; b.center = new Vector3(0, -size.y / 2, 0); set?.Invoke(c); }, typeof(BoxCollider));
-
     static AudioClip Clip(string name) => AudioClip.Create(name, 4410, 1, 44100, false);
 
     // The beanstalk crate: bottom stop at the origin, a bend, the top stop 10 m up by a ledge with a call point.
@@ -385,7 +381,7 @@ public class G_LevelTests2 : EngineTest
     // ---- rules the jobs rest on ----
 
     [Fact]
-    public void BoatRide_RefusesWithoutKeyThenHullStopsAtBankWithoutEmbedding()
+    public void G4_BoatRide_RefusesWithoutKeyThenHullStopsAtBankWithoutEmbedding()
     {
         Ground(new Vector3(5, 0, 0), new Vector3(6, 1, 20), "Shore");
         Ground(new Vector3(0, 4, 14), new Vector3(20, 6, 1), "Bank");      // face at z = 13.5
@@ -414,7 +410,7 @@ public class G_LevelTests2 : EngineTest
     }
 
     [Fact]
-    public void FlowerTrap_StepOnShutsAfterWarningAndWaitsForReleasedRunnerToLeave()
+    public void G21_FlowerTrap_StepOnShutsAfterWarningAndWaitsForReleasedRunnerToLeave()
     {
         Ground(Vector3.zero, new Vector3(20, 1, 20));
         var flower = Flower(f => { f.activation = FlowerTrap.Activation.StepOn; f.stepCloseDelay = 0.8f; f.rearmDelay = 0.3f; f.closedDuration = 0.5f; });
@@ -440,7 +436,7 @@ public class G_LevelTests2 : EngineTest
     }
 
     [Fact]
-    public void DebrisRoller_WaitsForRunnerOnStripAndDropsPiecesOffTheEnd()
+    public void G12_DebrisRoller_WaitsForRunnerOnStripAndDropsPiecesOffTheEnd()
     {
         Ground(new Vector3(0, 0, 10), new Vector3(80, 1, 22), "Road");      // ends at z = -1
         GameObject rock;
