@@ -21,12 +21,6 @@ public class B_StoreTests2 : BTest2
         base.Dispose();
     }
 
-    static void SignIn()
-    {
-        Until(() => UIText.Click("Guest"));
-        Until(() => LaravelSession.IsLoggedIn && Router.Current.ScreenName != "SignIn" && !Router.IsSwitching);
-    }
-
     static string Tmp(Transform t, string path) => t.Find(path).GetComponent<TMP_Text>().text;
 
     [Fact]
@@ -182,7 +176,7 @@ public class B_StoreTests2 : BTest2
         Wait(CurrencyPackService.EnsureLoadedAsync());
         Assert.False(CurrencyPackService.IsLoaded);
         Assert.Equal("Sign in first.", Wait(CurrencyPackService.PurchaseAsync("coins_gold")).Message);
-        SignIn();
+        SignInAsGuest();
 
         // Grants off: the store shows prices and its own footer, and refuses every pack without asking the server.
         Open("NavCoinStore", "CoinStore");

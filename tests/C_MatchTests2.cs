@@ -109,7 +109,7 @@ public class C_MatchTests2 : CMatchTest
         GameManager.OnMatchWon += won.Add;
         try
         {
-            var rival = new NetworkConnectionToClient(41, "10.0.0.41");
+            var rival = new NetworkConnectionToClient(41, "127.0.0.41");
             Assert.True(NetworkServer.ConnectRemote(rival));
             rival.Receive(new ReadyMessage());
             rival.SendCommand(arbiter, "CmdReportGoal");        // no ticket on a LAN host: team 0
@@ -139,7 +139,7 @@ public class C_MatchTests2 : CMatchTest
             Assert.Equal(1, started);
             Assert.NotNull(NetworkClient.localPlayer.GetComponent<PlayerNetworkEvents>());
             // A remote runner spawning is not the local player.
-            var rival = new NetworkConnectionToClient(42, "10.0.0.42");
+            var rival = new NetworkConnectionToClient(42, "127.0.0.42");
             NetworkServer.ConnectRemote(rival);
             rival.Receive(new ReadyMessage());
             rival.Receive(new AddPlayerMessage());
@@ -225,7 +225,7 @@ public class C_MatchTests2 : CMatchTest
         Until(() => UIText.Click("ChatClose"));
         Until(() => Shown("ChatPanel") == null);
         // Another runner's line while the drawer is shut: counted as unread on the Chat button.
-        var rival = new NetworkConnectionToClient(43, "10.0.0.43");
+        var rival = new NetworkConnectionToClient(43, "127.0.0.43");
         NetworkServer.ConnectRemote(rival);
         rival.Receive(new ReadyMessage());
         rival.SendCommand(MatchChat.Instance, "CmdSend", "race you", false);

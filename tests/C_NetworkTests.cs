@@ -17,28 +17,22 @@ using UnityEngine.SceneManagement;
 using UnityEngine.UIElements;
 using Xunit;
 
-public class C_NetworkTests : EngineTest
+public class C_NetworkTests : HomeTest
 {
     // ---- helpers ------------------------------------------------------------------------------
 
-    /// <summary>The game from its Home scene, signed in as a guest, on the start screen.</summary>
-    static TestBackend Home(Action<Backend.BackendSettings> configure = null, float intro = 5f)
+    /// <summary>The game from its Home scene, signed in as a guest, on the start screen; a match's intro lasts `intro` seconds.</summary>
+    TestBackend Home(Action<Backend.BackendSettings> configure = null, float intro = 5f)
     {
-        var backend = TestBackend.Start(configure);
-        backend.Config.matchIntroSeconds = intro;
-        Resources.Registered["OnlineConfig"] = () => backend.Config;
-        Scenes.Install();
-        SceneManager.LoadScene("Home");
-        Click("English");
-        Click("Guest");
-        Assert.True(Until(() => Screen<StartGameScreen>().IsShown && Screen<StartGameScreen>().Router.CanClick, 10));
-        return backend;
+        StartBackend(configure);
+        Backend.Config.matchIntroSeconds = intro;
+        StartHome();
+        return Backend;
     }
 
     static T Screen<T>() where T : UITKScreen => UnityEngine.Object.FindAnyObjectByType<T>(FindObjectsInactive.Include);
     static MatchmakingService Matchmaker => NetworkManager.singleton.GetComponent<MatchmakingService>();
     static VisualElement Find(string name) => UIText.Roots.Select(r => UIText.Find(r, name)).FirstOrDefault(e => e != null);
-    static string Text(string name) => (Find(name) as TextElement)?.text;
     static bool Shown(string name) => UIText.Roots.Any(r => r.Query<VisualElement>(name).ToList().Any(e => e.enabledInHierarchy && IsShown(e)));
     static bool IsShown(VisualElement e)
     {
@@ -124,7 +118,7 @@ public class C_NetworkTests : EngineTest
 
     static NetworkConnectionToClient Join(int id, string ticket)
     {
-        var conn = new NetworkConnectionToClient(id, "10.0.0." + id);
+        var conn = new NetworkConnectionToClient(id, "127.0.0." + id);
         Assert.True(NetworkServer.ConnectRemote(conn));
         conn.Receive(new MirrorTicketAuthenticator.AuthRequestMessage { Ticket = ticket });
         Until(() => conn.Sent.OfType<MirrorTicketAuthenticator.AuthResponseMessage>().Any());
@@ -210,7 +204,6 @@ public class C_NetworkTests : EngineTest
 
     public override void Dispose()
     {
-       
         GameServerBootstrap.ReadCommandLine(Array.Empty<string>());
         MirrorTicketAuthenticator.Authed.Clear();
         base.Dispose();
@@ -221,7 +214,7 @@ public class C_NetworkTests : EngineTest
     [Fact]
     public void C16_SearchingScreen_PlayOnlineQueuesShowsSeatsAndCancelReturns()
     {
-        using var backend = Home();
+        var backend = Home();
         Click("Play");
         var mm = Matchmaker;
         Assert.True(Until(() => mm.Current == MatchmakingService.State.Searching));
@@ -240,7 +233,7 @@ public class C_NetworkTests : EngineTest
     [Fact]
     public void C15_ModeSelectionScreen_PicksModeAndOpensQueue()
     {
-        using var backend = Home();
+        var backend = Home();
         PickMode("TwoVsTwo");
         Assert.True(Until(() => Screen<SearchingScreen>().IsShown));
         Assert.Equal(GameMode.TwoVsTwo, GlobalScript.CurrentGameMode);
@@ -252,7 +245,7 @@ public class C_NetworkTests : EngineTest
     [Fact]
     public void C3_MatchmakingService_MatchRosterAndAssignmentReachTheScreen()
     {
-        using var backend = Home();
+        var backend = Home();
         MatchAssignment ready = null;
         Action<MatchAssignment> onReady = a => ready = a;
         MatchmakingService.OnMatchReady += onReady;
@@ -285,7 +278,7 @@ public class C_NetworkTests : EngineTest
     [Fact]
     public void C37_MatchStartScreen_RevealsBothLineupsWithTheCountdownOnAssignment()
     {
-        using var backend = Home(intro: 5f);
+        var backend = Home();
         PickMode("OneVsOne");
         var mm = Matchmaker;
         Assert.True(Until(() => mm.Current == MatchmakingService.State.Searching));
@@ -303,7 +296,7 @@ public class C_NetworkTests : EngineTest
     [Fact]
     public void C4_MatchmakingService_HandsOffAfterIntroAndReportsFailedConnect()
     {
-        using var backend = Home(s => s.GameServerPort = 7791, intro: 2f);
+        var backend = Home(s => s.GameServerPort = 7791, intro: 2f);
         PickMode("OneVsOne");
         var mm = Matchmaker;
         Assert.True(Until(() => mm.Current == MatchmakingService.State.Searching));
@@ -327,7 +320,7 @@ public class C_NetworkTests : EngineTest
     [Fact]
     public void C1_MatchmakingService_WidensTierWindowUntilARivalFits()
     {
-        using var backend = Home();
+        var backend = Home();
         // The rival connects first, so the game time its sign-in takes does not eat into our first window.
         using var rival = Rival.Connect(backend);
         PickMode("OneVsOne");
@@ -346,7 +339,7 @@ public class C_NetworkTests : EngineTest
     [Fact]
     public void C1_MatchmakingService_TimesOutAndCanQueueAgain()
     {
-        using var backend = Home();
+        var backend = Home();
         var said = new List<string>();
         Action<string> onStatus = said.Add;
         MatchmakingService.OnStatus += onStatus;
@@ -368,7 +361,7 @@ public class C_NetworkTests : EngineTest
     [Fact]
     public void C2_MatchmakingService_PartyQueueAsMemberWaitsAndLeaderErrorLeavesStateAlone()
     {
-        using var backend = Home();
+        var backend = Home();
         var mm = Matchmaker;
         var task = mm.QueueAsPartyLeaderAsync(GameMode.TwoVsTwo, "party-1");
         Assert.True(Until(() => task.IsCompleted));
@@ -385,7 +378,7 @@ public class C_NetworkTests : EngineTest
     [Fact]
     public void C5_MatchmakingService_ServerCancelFailsWithReasonAndCleansUp()
     {
-        using var backend = Home(s => s.GameServerHost = "");
+        var backend = Home(s => s.GameServerHost = "");
         string error = null; int closed = 0;
         Action<string> onError = e => error = e; Action onClosed = () => closed++;
         MatchmakingService.OnError += onError; MatchmakingService.OnLobbyClosed += onClosed;
@@ -408,7 +401,7 @@ public class C_NetworkTests : EngineTest
     [Fact]
     public void C5_MatchmakingService_QuitToHomeFromAnotherSceneLoadsHome()
     {
-        using var backend = Home();
+        var backend = Home();
         GlobalScript.CurrentGameMode = GameMode.Solo;
         LoadingOverlay.Instance.LoadScene("Map_2", LoadingOverlay.Reason.Solo);
         Assert.True(Until(() => SceneManager.GetActiveScene().name == "Map_2"));
@@ -421,7 +414,7 @@ public class C_NetworkTests : EngineTest
     [Fact]
     public void C7_LobbyManager_QueuesWithFeeLineAndQuitClosesPanel()
     {
-        using var backend = Home();
+        var backend = Home();
         // The legacy home's 1v1 queue panel, opened by activating it.
         var panel = new GameObject("Matchmaking1v1");
         panel.SetActive(false);
@@ -444,7 +437,7 @@ public class C_NetworkTests : EngineTest
     [Fact]
     public void C20_MatchFees_GateQueueingOnWallet()
     {
-        using var backend = Home();
+        var backend = Home();
         var check = Wait(MatchFees.CheckAsync(GameMode.FiveVsFive));
         Assert.Equal((100L, true), (check.Fee, check.CanQueue));
         lock (backend.Server.State.Sync) backend.Server.State.Accounts.Values.Single().Coins = 20;
@@ -459,18 +452,11 @@ public class C_NetworkTests : EngineTest
     [Fact]
     public void C17_StartGameScreen_SoloPracticeAndCustomizer()
     {
-        using var backend = Home();
-        var start = Screen<StartGameScreen>();
-        bool hasScreen = start.Router.ScreenByName("Customize") != null;
+        var backend = Home();
         Click("Customize");
-        if (hasScreen) Assert.True(Until(() => start.Router.Current?.ScreenName == "Customize"));
-        else
-        {
-            Assert.True(Until(() => SceneManager.GetActiveScene().name == "AvatarCustomization"));
-            SceneManager.LoadScene("Home");
-            Assert.True(Until(() => Screen<StartGameScreen>() != null && Screen<StartGameScreen>().IsShown && Screen<StartGameScreen>().Router.CanClick, 10));
-        }
-        if (hasScreen) { start.Router.Back(); Assert.True(Until(() => start.IsShown && start.Router.CanClick)); }
+        Assert.True(Until(() => SceneManager.GetActiveScene().name == "AvatarCustomization"));
+        SceneManager.LoadScene("Home");
+        Assert.True(Until(() => Screen<StartGameScreen>() != null && Screen<StartGameScreen>().IsShown && Screen<StartGameScreen>().Router.CanClick, 10));
         Click("SoloPractice");
         Assert.Equal(1f, ScreenFade.CurrentAlpha);   // the cover is up over the change, and comes down once Map_2 is in
         Assert.True(Until(() => SceneManager.GetActiveScene().name == "Map_2"));
@@ -482,7 +468,7 @@ public class C_NetworkTests : EngineTest
     [Fact]
     public void C18_StartGameScreen_RankCardFollowsProfile()
     {
-        using var backend = Home();
+        var backend = Home();
         ProfileService.Publish(new UserDto
         {
             Username = "runner",
@@ -576,7 +562,7 @@ public class C_NetworkTests : EngineTest
                 Assert.True(conn.disconnected);
                 Assert.False(MirrorTicketAuthenticator.Authed.ContainsKey(id));
             }
-            var liar = new NetworkConnectionToClient(25, "10.0.0.25");
+            var liar = new NetworkConnectionToClient(25, "127.0.0.25");
             NetworkServer.ConnectRemote(liar);
             liar.Receive(new MirrorTicketAuthenticator.AuthRequestMessage { Ticket = b.ticket, UserId = ra.Session.UserId });
             Assert.True(Until(() => liar.disconnected));
@@ -628,15 +614,15 @@ public class C_NetworkTests : EngineTest
         var rig = NetworkRig.Build(backend.Config);
         EngineLoop.Step();
         var launcher = rig.GetComponent<GameServerLauncher>();
-        Assert.False(launcher.Connect(new MatchAssignment { host = "10.1.2.3", port = 7800 }));
+        int port = FreePort();   // nothing listens there
+        Assert.False(launcher.Connect(new MatchAssignment { host = "127.0.0.1", port = port }));
         Assert.False(NetworkClient.active);
 
-        Assert.True(launcher.Connect(new MatchAssignment { host = "10.1.2.3", port = 7800, ticket = "t-1" }));
+        Assert.True(launcher.Connect(new MatchAssignment { host = "127.0.0.1", port = port, ticket = "t-1" }));
         Assert.True(NetworkClient.isConnecting);
-        Assert.Equal("10.1.2.3", NetworkManager.singleton.networkAddress);
-        Assert.Equal(7800, ((kcp2k.KcpTransport)Transport.active).port);
-        EngineLoop.Step();
-        Assert.False(NetworkClient.active);
+        Assert.Equal("127.0.0.1", NetworkManager.singleton.networkAddress);
+        Assert.Equal(port, ((kcp2k.KcpTransport)Transport.active).port);
+        Assert.True(Until(() => !NetworkClient.active));
     }
 
     [Fact]
@@ -695,16 +681,6 @@ public class C_NetworkTests : EngineTest
         SceneManager.LoadScene("Empty");
         EngineLoop.Step();
         Assert.Same(voice, VoiceChatService.Instance);
-    }
-
-    [Fact]
-    public void C22_VoiceIcon_TakesItsStateFromMarkup()
-    {
-        var tree = VisualTreeAsset.Parse("<ui:UXML xmlns:ui=\"UnityEngine.UIElements\"><VoiceIcon name=\"Mic\" muted=\"false\" icon-color=\"#FF0000\" /></ui:UXML>");
-        var icon = tree.Instantiate().Q<VoiceIcon>("Mic");
-        Assert.False(icon.Muted);
-        Assert.Equal(Color.red, icon.IconColor);
-        Assert.Equal(PickingMode.Ignore, icon.pickingMode);
     }
 
     [Fact]

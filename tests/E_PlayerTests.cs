@@ -454,7 +454,7 @@ public class E_PlayerTests : EngineTest
     public void E31_PlayerPowerUpSync_FreezeSkipsTeammatesAndPicksNearest()
     {
         var (host, near, conn) = HostAndRival(new Vector3(2, 0, 0));
-        var conn2 = new Mirror.NetworkConnectionToClient(8, "10.0.0.8");
+        var conn2 = new Mirror.NetworkConnectionToClient(8, "127.0.0.8");
         Mirror.NetworkServer.ConnectRemote(conn2);
         conn2.Receive(new Mirror.ReadyMessage());
         conn2.Receive(new Mirror.AddPlayerMessage());

@@ -458,14 +458,8 @@ public class E_PlayerTests2 : EngineTest
     {
         LanHost();
         SkipToHud();
-        if (MatchChat.Instance == null)
-        {
-            var go = new GameObject("MatchChat", typeof(Mirror.NetworkIdentity));
-            go.AddComponent<MatchChat>();
-            Mirror.NetworkServer.Spawn(go);
-        }
         // Another runner, known to the server by the ticket handshake, says something: a row in the chat panel.
-        var rival = new Mirror.NetworkConnectionToClient(43, "10.0.0.43");
+        var rival = new Mirror.NetworkConnectionToClient(43, "127.0.0.43");
         Mirror.NetworkServer.ConnectRemote(rival);
         rival.Receive(new Mirror.ReadyMessage());
         MirrorTicketAuthenticator.Authed[43] = new MirrorTicketAuthenticator.AuthedPlayer { UserId = "u-rival", Username = "Rival" };
