@@ -1,13 +1,12 @@
 // Stand-in for Mirror.Discovery (NetworkDiscovery, NetworkDiscoveryHUD, ServerRequest/ServerResponse): LAN discovery
 // within this process. AdvertiseServer registers the discovery as a host; StartDiscovery asks every advertising host
-// on the next network update and then every ActiveDiscoveryInterval seconds, raising OnServerFound and the static
+// on the next network update and then every ActiveDiscoveryInterval seconds, raising the static
 // NetworkDiscoveryHUD.OnDiscoverServerAction with a Uri such as kcp://127.0.0.1:7777.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using UnityEngine;
-using UnityEngine.Events;
 
 namespace Mirror.Discovery
 {
@@ -19,9 +18,6 @@ namespace Mirror.Discovery
         public Uri uri;
         public long serverId;
     }
-
-    [Serializable]
-    public class ServerFoundUnityEvent<TResponseType> : UnityEvent<TResponseType> { }
 
     [DisallowMultipleComponent]
     public partial class NetworkDiscovery : MonoBehaviour
@@ -35,7 +31,6 @@ namespace Mirror.Discovery
         public bool enableActiveDiscovery = true;
         public float ActiveDiscoveryInterval = 3f;
         public Transport transport;
-        public readonly ServerFoundUnityEvent<ServerResponse> OnServerFound = new ServerFoundUnityEvent<ServerResponse>();
 
         long _serverId;
         double _nextRequest;
@@ -96,7 +91,6 @@ namespace Mirror.Discovery
             response.EndPoint = endpoint;
             if (response.uri != null)
                 response.uri = new UriBuilder(response.uri) { Host = endpoint.Address.ToString() }.Uri;
-            OnServerFound.Invoke(response);
             NetworkDiscoveryHUD.RaiseDiscovered(response);
         }
 
@@ -131,12 +125,7 @@ namespace Mirror.Discovery
     [DisallowMultipleComponent]
     public partial class NetworkDiscoveryHUD : MonoBehaviour
     {
-        public NetworkDiscovery networkDiscovery;
         public static event Action<ServerResponse> OnDiscoverServerAction;
-        readonly Dictionary<long, ServerResponse> discoveredServers = new Dictionary<long, ServerResponse>();
-
-        public void OnDiscoveredServer(ServerResponse info) => discoveredServers[info.serverId] = info;
-
         internal static void RaiseDiscovered(ServerResponse info) => OnDiscoverServerAction?.Invoke(info);
         internal static void ResetStatics() => OnDiscoverServerAction = null;
     }

@@ -10,23 +10,19 @@ namespace Mirror
 
     public enum NetworkManagerMode { Offline, ServerOnly, ClientOnly, Host }
     public enum SceneOperation : byte { Normal, LoadAdditive, UnloadAdditive }
-    public enum PlayerSpawnMethod { Random, RoundRobin }
-    public enum SyncMode { Observers, Owner }
-    public enum SyncDirection { ServerToClient, ClientToServer }
-    public enum TransportError : byte { DnsResolve, Refused, Timeout, Congestion, InvalidReceive, InvalidSend, ConnectionClosed, Unexpected }
+    public enum PlayerSpawnMethod { Random }
 
     public static class Channels
     {
         public const int Reliable = 0;
-        public const int Unreliable = 1;
     }
 
     [AttributeUsage(AttributeTargets.Method)]
-    public class CommandAttribute : Attribute { public int channel = Channels.Reliable; public bool requiresAuthority = true; }
+    public class CommandAttribute : Attribute { public bool requiresAuthority = true; }
     [AttributeUsage(AttributeTargets.Method)]
-    public class ClientRpcAttribute : Attribute { public int channel = Channels.Reliable; public bool includeOwner = true; }
+    public class ClientRpcAttribute : Attribute { public bool includeOwner = true; }
     [AttributeUsage(AttributeTargets.Method)]
-    public class TargetRpcAttribute : Attribute { public int channel = Channels.Reliable; }
+    public class TargetRpcAttribute : Attribute { }
     [AttributeUsage(AttributeTargets.Field)]
     public class SyncVarAttribute : PropertyAttribute { public string hook; }
     [AttributeUsage(AttributeTargets.Method | AttributeTargets.Constructor)]

@@ -13,10 +13,6 @@ namespace Mirror
 {
     public abstract partial class NetworkBehaviour : MonoBehaviour
     {
-        public SyncMode syncMode = SyncMode.Observers;
-        public SyncDirection syncDirection = SyncDirection.ServerToClient;
-        [Range(0, 2)] public float syncInterval;
-
         NetworkIdentity _identity;
         internal readonly List<SyncSlot> _syncSlots = new List<SyncSlot>();
 
@@ -24,12 +20,8 @@ namespace Mirror
         public bool isServer => netIdentity != null && netIdentity.isServer;
         public bool isClient => netIdentity != null && netIdentity.isClient;
         public bool isLocalPlayer => netIdentity != null && netIdentity.isLocalPlayer;
-        public bool isServerOnly => isServer && !isClient;
-        public bool isClientOnly => isClient && !isServer;
         public bool isOwned => netIdentity != null && netIdentity.isOwned;
-        public bool hasAuthority => isOwned;
         public uint netId => netIdentity != null ? netIdentity.netId : 0;
-        public NetworkConnection connectionToServer => netIdentity?.connectionToServer;
         public NetworkConnectionToClient connectionToClient => netIdentity?.connectionToClient;
         static NetworkBehaviour() => Weaver.Install();
 

@@ -2,7 +2,7 @@
 // StartServer + StartClient toward this machine at the listening port) directly, and a server of another process on
 // this machine over the transport's loopback wire (Wire.cs), where it keeps its own copies of the spawned objects; a
 // connect that finds no server, or toward another machine, is reported on the next frame as a failed connect
-// (OnErrorEvent, then OnDisconnectedEvent).
+// (OnDisconnectedEvent).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -26,7 +26,6 @@ namespace Mirror
         public static bool active => s_state == ConnectState.Connecting || s_state == ConnectState.Connected;
         public static bool isConnecting => s_state == ConnectState.Connecting;
         public static bool isConnected => s_state == ConnectState.Connected;
-        public static bool activeHost => connection is NetworkConnectionToServer c && c.connectionToClient != null && NetworkServer.localConnection == c.connectionToClient;
         public static bool ready { get; internal set; }
         public static bool isLoadingScene;
         public static NetworkConnection connection { get; internal set; }
@@ -36,7 +35,6 @@ namespace Mirror
         public static readonly Dictionary<uint, GameObject> prefabs = new Dictionary<uint, GameObject>();
         public static Action OnConnectedEvent;
         public static Action OnDisconnectedEvent;
-        public static Action<TransportError, string> OnErrorEvent;
 
         // ---- connecting ----------------------------------------------------------------------------------
         public static void Connect(string address)
@@ -101,9 +99,7 @@ namespace Mirror
                 OnConnectedEvent?.Invoke();
                 return;
             }
-            string why = $"Client: could not connect to {serverAddress}:{s_port}: no server answered.";
-            Debug.LogWarning(why);
-            OnErrorEvent?.Invoke(TransportError.Timeout, why);
+            Debug.LogWarning($"Client: could not connect to {serverAddress}:{s_port}: no server answered.");
             OnTransportDisconnected();
         }
 
@@ -170,7 +166,6 @@ namespace Mirror
             localPlayer = null;
             OnConnectedEvent = null;
             OnDisconnectedEvent = null;
-            OnErrorEvent = null;
         }
 
         internal static void ResetStatics()
@@ -178,7 +173,7 @@ namespace Mirror
             s_handlers.Clear(); s_fromServer.Clear(); s_toServer.Clear(); spawned.Clear(); prefabs.Clear();
             s_state = ConnectState.None; s_pendingConnect = false; ready = false; isLoadingScene = false;
             connection = null; localPlayer = null; serverAddress = "";
-            OnConnectedEvent = null; OnDisconnectedEvent = null; OnErrorEvent = null;
+            OnConnectedEvent = null; OnDisconnectedEvent = null;
         }
 
         // ---- messages ------------------------------------------------------------------------------------
@@ -197,8 +192,6 @@ namespace Mirror
         {
             s_handlers[typeof(T)] = new Handler { invoke = m => handler((T)m), requireAuthentication = requireAuthentication };
         }
-        public static void ReplaceHandler<T>(Action<T> handler, bool requireAuthentication = true) where T : struct, NetworkMessage
-            => RegisterHandler(handler, requireAuthentication);
         public static bool UnregisterHandler<T>() where T : struct, NetworkMessage => s_handlers.Remove(typeof(T));
 
         public static void Send<T>(T message, int channelId = Channels.Reliable) where T : struct, NetworkMessage
@@ -262,7 +255,6 @@ namespace Mirror
                 Disconnect();
                 return;
             }
-            if (connection != null) connection.lastMessageTime = Time.unscaledTimeAsDouble;
             handler.invoke(message);
         }
 

@@ -14,12 +14,9 @@ namespace Mirror
         public const int LocalConnectionId = 0;
         public readonly int connectionId;
         public bool isAuthenticated;
-        public object authenticationData;
         public bool isReady;
-        public double lastMessageTime;
         public NetworkIdentity identity { get; internal set; }
         public readonly HashSet<NetworkIdentity> owned = new HashSet<NetworkIdentity>();
-        public virtual string address => "localhost";
 
         protected NetworkConnection(int networkConnectionId) { connectionId = networkConnectionId; }
         protected NetworkConnection() : this(0) { }
@@ -32,17 +29,12 @@ namespace Mirror
 
     public partial class NetworkConnectionToClient : NetworkConnection
     {
-        readonly string _address;
-        public override string address => _address;
         /// <summary>Every message the server sent this client, in order.</summary>
         public readonly List<NetworkMessage> Sent = new List<NetworkMessage>();
         /// <summary>True once the connection was dropped (by either side).</summary>
         public bool disconnected { get; internal set; }
 
-        public NetworkConnectionToClient(int networkConnectionId, string clientAddress = "localhost") : base(networkConnectionId)
-        {
-            _address = clientAddress;
-        }
+        public NetworkConnectionToClient(int networkConnectionId, string clientAddress = "localhost") : base(networkConnectionId) { }
 
         internal override void Deliver(NetworkMessage message)
         {
@@ -103,7 +95,6 @@ namespace Mirror
         internal LocalConnectionToClient connectionToClient;
         /// <summary>The wire to a server of another process.</summary>
         internal WireLink link;
-        public override string address => NetworkClient.serverAddress;
 
         internal override void Deliver(NetworkMessage message)
         {

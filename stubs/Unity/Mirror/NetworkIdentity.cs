@@ -24,10 +24,7 @@ namespace Mirror
         public bool isClient { get; internal set; }
         public bool isOwned { get; internal set; }
         public bool isLocalPlayer => NetworkClient.localPlayer == (object)this;
-        public bool isServerOnly => isServer && !isClient;
-        public bool isClientOnly => isClient && !isServer;
         public NetworkConnectionToClient connectionToClient { get; internal set; }
-        public NetworkConnection connectionToServer => isClient && isOwned ? NetworkClient.connection : null;
 
         internal bool isSceneObject => !_runtimeClone && !EngineLoop.IsPrefab(gameObject);
 
@@ -118,20 +115,6 @@ namespace Mirror
             isOwned = false;
         }
 
-        internal void HostClientLosePlayer()
-        {
-            foreach (var b in NetworkBehaviours) Call(b, b.OnStopLocalPlayer);
-            NetworkClient.localPlayer = null;
-        }
-
-        internal void HostClientBecomePlayer()
-        {
-            NetworkClient.localPlayer = this;
-            if (NetworkClient.connection != null) NetworkClient.connection.identity = this;
-            if (!isOwned) { isOwned = true; foreach (var b in NetworkBehaviours) Call(b, b.OnStartAuthority); }
-            foreach (var b in NetworkBehaviours) Call(b, b.OnStartLocalPlayer);
-        }
-
         /// <summary>Stops the object on the host's client and on the server (idempotent).</summary>
         internal void Teardown()
         {
@@ -154,42 +137,6 @@ namespace Mirror
             if ((object)b == null) return;
             try { callback(); }
             catch (Exception e) { Debug.LogException(e, b); }
-        }
-
-        // ---- authority ------------------------------------------------------------------------------------
-        public bool AssignClientAuthority(NetworkConnectionToClient conn)
-        {
-            if (!isServer) { Debug.LogError("AssignClientAuthority can only be called on the server for spawned objects."); return false; }
-            if (conn == null) { Debug.LogError($"AssignClientAuthority for {gameObject} owner cannot be null. Use RemoveClientAuthority() instead."); return false; }
-            if (connectionToClient != null && conn != connectionToClient)
-            {
-                Debug.LogError($"AssignClientAuthority for {gameObject} already has an owner. Use RemoveClientAuthority() first");
-                return false;
-            }
-            connectionToClient = conn;
-            conn.owned.Add(this);
-            if (conn is LocalConnectionToClient && isClient && !isOwned)
-            {
-                isOwned = true;
-                foreach (var b in NetworkBehaviours) Call(b, b.OnStartAuthority);
-            }
-            else if (conn.isReady && !(conn is LocalConnectionToClient))
-                conn.Send(new SpawnMessage { netId = netId, isOwner = true, isLocalPlayer = conn.identity == this, sceneId = sceneId, assetId = assetId, position = transform.localPosition, rotation = transform.localRotation, scale = transform.localScale });
-            return true;
-        }
-
-        public void RemoveClientAuthority()
-        {
-            if (!isServer) { Debug.LogError("RemoveClientAuthority can only be called on the server for spawned objects."); return; }
-            if (connectionToClient?.identity == this) { Debug.LogError("RemoveClientAuthority cannot remove authority for a player object"); return; }
-            if (connectionToClient == null) return;
-            connectionToClient.owned.Remove(this);
-            connectionToClient = null;
-            if (isOwned)
-            {
-                foreach (var b in NetworkBehaviours) Call(b, b.OnStopAuthority);
-                isOwned = false;
-            }
         }
     }
 }

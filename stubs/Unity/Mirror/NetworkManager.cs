@@ -4,7 +4,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
@@ -15,7 +14,6 @@ namespace Mirror
     {
         public bool dontDestroyOnLoad = true;
         public bool runInBackground = true;
-        public int sendRate = 60;
         public string offlineScene = "";
         public string onlineScene = "";
         public Transport transport;
@@ -34,8 +32,6 @@ namespace Mirror
         public static AsyncOperation loadingSceneAsync;
 
         public NetworkManagerMode mode { get; private set; }
-        public bool isNetworkActive => NetworkServer.active || NetworkClient.active;
-        public int numPlayers => NetworkServer.connections.Count(kv => kv.Value.identity != null);
         protected bool clientLoadedScene;
 
         bool _finishStartHostPending;
@@ -49,11 +45,6 @@ namespace Mirror
         }
         public virtual void Start() { }
         public virtual void OnDestroy() { }
-        public virtual void OnApplicationQuit()
-        {
-            if (NetworkClient.isConnected) StopClient();
-            if (NetworkServer.active) StopServer();
-        }
 
         bool InitializeSingleton()
         {
@@ -373,13 +364,6 @@ namespace Mirror
         }
 
         // ---- start positions -----------------------------------------------------------------------------
-        public static void RegisterStartPosition(Transform start)
-        {
-            startPositions.Add(start);
-            startPositions = startPositions.OrderBy(t => t.GetSiblingIndex()).ToList();
-        }
-        public static void UnRegisterStartPosition(Transform start) => startPositions.Remove(start);
-
         public virtual Transform GetStartPosition()
         {
             startPositions.RemoveAll(t => t == null);
@@ -435,13 +419,5 @@ namespace Mirror
             if (_clientSceneOperation == SceneOperation.Normal && autoCreatePlayer && NetworkClient.localPlayer == null)
                 NetworkClient.AddPlayer();
         }
-    }
-
-    /// <summary>Registers its transform with NetworkManager.startPositions while it lives.</summary>
-    [DisallowMultipleComponent]
-    public partial class NetworkStartPosition : MonoBehaviour
-    {
-        public void Awake() => NetworkManager.RegisterStartPosition(transform);
-        public void OnDestroy() => NetworkManager.UnRegisterStartPosition(transform);
     }
 }

@@ -21,7 +21,6 @@ namespace Mirror
         public static bool isLoadingScene;
         public static int maxConnections;
         public static LocalConnectionToClient localConnection { get; private set; }
-        public static bool localClientActive => localConnection != null;
         public static readonly Dictionary<int, NetworkConnectionToClient> connections = new Dictionary<int, NetworkConnectionToClient>();
         public static readonly Dictionary<uint, NetworkIdentity> spawned = new Dictionary<uint, NetworkIdentity>();
         public static Action<NetworkConnectionToClient> OnConnectedEvent;
@@ -159,7 +158,6 @@ namespace Mirror
                 conn.Disconnect();
                 return;
             }
-            conn.lastMessageTime = Time.unscaledTimeAsDouble;
             handler.invoke(conn, message);
         }
 
@@ -169,8 +167,6 @@ namespace Mirror
             foreach (var conn in connections.Values.ToList())
                 if (!sendToReadyOnly || conn.isReady) conn.Send(message, channelId);
         }
-        public static void SendToReady<T>(T message, int channelId = Channels.Reliable) where T : struct, NetworkMessage
-            => SendToAll(message, channelId, true);
 
         static void OnCommandMessage(NetworkConnectionToClient conn, CommandMessage msg)
         {
@@ -266,13 +262,6 @@ namespace Mirror
                 if (conn.isReady) ShowTo(conn, identity);
         }
 
-        public static void Spawn(GameObject obj, GameObject ownerPlayer)
-        {
-            var owner = ownerPlayer != null ? ownerPlayer.GetComponent<NetworkIdentity>() : null;
-            if (owner == null || owner.connectionToClient == null) { Debug.LogError("Player object has no NetworkIdentity or no connection"); return; }
-            Spawn(obj, owner.connectionToClient);
-        }
-
         /// <summary>Spawns the scene's NetworkIdentity objects that are not spawned yet (activating them, as Mirror does).</summary>
         public static bool SpawnObjects()
         {
@@ -311,33 +300,6 @@ namespace Mirror
             return true;
         }
 
-        public static bool ReplacePlayerForConnection(NetworkConnectionToClient conn, GameObject player, bool keepAuthority = false)
-        {
-            if (player == null || !player.TryGetComponent(out NetworkIdentity identity))
-            {
-                Debug.LogError($"ReplacePlayer: playerGameObject has no NetworkIdentity. Please add a NetworkIdentity to {player}");
-                return false;
-            }
-            if (identity.connectionToClient != null && identity.connectionToClient != conn)
-            {
-                Debug.LogError($"Cannot replace player for connection. New player is already owned by a different connection{player}");
-                return false;
-            }
-            var previous = conn.identity;
-            if (previous != null && previous.isClient && previous.isLocalPlayer) previous.HostClientLosePlayer();
-            conn.identity = identity;
-            identity.connectionToClient = conn;
-            if (identity.isServer)
-            {
-                conn.owned.Add(identity);
-                foreach (var c in connections.Values.ToList()) if (c.isReady) ShowTo(c, identity);
-                if (identity.isClient && conn is LocalConnectionToClient) identity.HostClientBecomePlayer();
-            }
-            else Spawn(player, conn);
-            if (previous != null && !keepAuthority) previous.RemoveClientAuthority();
-            return true;
-        }
-
         public static void DestroyPlayerForConnection(NetworkConnectionToClient conn)
         {
             foreach (var identity in conn.owned.ToList())
@@ -353,13 +315,6 @@ namespace Mirror
                 identity.Teardown();
             }
             UnityEngine.Object.Destroy(obj);
-        }
-
-        public static void UnSpawn(GameObject obj)
-        {
-            if (obj == null || !obj.TryGetComponent(out NetworkIdentity identity) || !identity.isServer) return;
-            identity.Teardown();
-            identity.ResetState();
         }
 
         internal static void Forget(NetworkIdentity identity)

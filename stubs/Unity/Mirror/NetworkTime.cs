@@ -1,5 +1,5 @@
 // Stand-in for Mirror.NetworkTime: the server clock is the loop's unscaled time since the server started; the client
-// of this process reads the same clock (no latency, so rtt and offset are zero).
+// of this process reads the same clock.
 using UnityEngine;
 
 namespace Mirror
@@ -8,8 +8,5 @@ namespace Mirror
     {
         public static double localTime => Time.unscaledTimeAsDouble;
         public static double time => NetworkServer.active ? Time.unscaledTimeAsDouble - NetworkServer.startTime : localTime;
-        public static double predictedTime => time;
-        public static double offset => 0;
-        public static double rtt => 0;
     }
 }
