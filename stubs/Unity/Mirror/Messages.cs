@@ -10,7 +10,6 @@ namespace Mirror
 
     public enum NetworkManagerMode { Offline, ServerOnly, ClientOnly, Host }
     public enum SceneOperation : byte { Normal, LoadAdditive, UnloadAdditive }
-    public enum PlayerSpawnMethod { Random }
 
     public static class Channels
     {

@@ -22,13 +22,11 @@ namespace Mirror
         public NetworkAuthenticator authenticator;
         public GameObject playerPrefab;
         public bool autoCreatePlayer = true;
-        public PlayerSpawnMethod playerSpawnMethod;
         public List<GameObject> spawnPrefabs = new List<GameObject>();
 
         public static NetworkManager singleton { get; internal set; }
         public static string networkSceneName { get; protected set; } = "";
         public static List<Transform> startPositions = new List<Transform>();
-        public static int startPositionIndex;
         public static AsyncOperation loadingSceneAsync;
 
         public NetworkManagerMode mode { get; private set; }
@@ -74,7 +72,6 @@ namespace Mirror
             singleton = null;
             networkSceneName = "";
             startPositions.Clear();
-            startPositionIndex = 0;
             loadingSceneAsync = null;
         }
 
@@ -200,7 +197,6 @@ namespace Mirror
             NetworkServer.Shutdown();
             mode = NetworkManagerMode.Offline;
             if (!string.IsNullOrWhiteSpace(offlineScene)) ServerChangeScene(offlineScene);
-            startPositionIndex = 0;
             networkSceneName = "";
         }
 
@@ -292,7 +288,6 @@ namespace Mirror
             NetworkServer.isLoadingScene = true;
             LoadScene(newSceneName);
             if (NetworkServer.active) NetworkServer.SendToAll(new SceneMessage { sceneName = newSceneName });
-            startPositionIndex = 0;
             startPositions.Clear();
         }
 
@@ -368,10 +363,7 @@ namespace Mirror
         {
             startPositions.RemoveAll(t => t == null);
             if (startPositions.Count == 0) return null;
-            if (playerSpawnMethod == PlayerSpawnMethod.Random) return startPositions[UnityEngine.Random.Range(0, startPositions.Count)];
-            var start = startPositions[startPositionIndex % startPositions.Count];
-            startPositionIndex = (startPositionIndex + 1) % startPositions.Count;
-            return start;
+            return startPositions[UnityEngine.Random.Range(0, startPositions.Count)];
         }
 
         // ---- virtual callbacks ---------------------------------------------------------------------------
