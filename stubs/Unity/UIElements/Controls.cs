@@ -20,11 +20,6 @@ namespace UnityEngine.UIElements
             if (control is CallbackEventHandler h) { h.RegisterCallback(callback); return true; }
             return false;
         }
-        public static bool UnregisterValueChangedCallback<T>(this INotifyValueChanged<T> control, EventCallback<ChangeEvent<T>> callback)
-        {
-            if (control is CallbackEventHandler h) { h.UnregisterCallback(callback); return true; }
-            return false;
-        }
     }
 
     public partial class TextElement : BindableElement, INotifyValueChanged<string>
@@ -56,9 +51,6 @@ namespace UnityEngine.UIElements
         }
         public bool enableRichText { get; set; } = true;
         public bool parseEscapeSequences { get; set; }
-        public bool displayTooltipWhenElided { get; set; } = true;
-        public bool emojiFallbackSupport { get; set; } = true;
-        public bool isElided => false;
 
         internal override Vector2 MeasureContent() => string.IsNullOrEmpty(text) ? Vector2.zero : MeasureText(text, resolvedStyle.fontSize);
 
@@ -74,7 +66,6 @@ namespace UnityEngine.UIElements
 
     public partial class BindableElement : VisualElement
     {
-        public string bindingPath { get; set; }
     }
 
     public partial class Label : TextElement
@@ -110,11 +101,6 @@ namespace UnityEngine.UIElements
         }
     }
 
-    public partial class Box : VisualElement
-    {
-        public Box() { AddToClassList("unity-box"); }
-    }
-
     public abstract partial class BaseField<TValueType> : BindableElement, INotifyValueChanged<TValueType>
     {
         TValueType _value;
@@ -137,7 +123,6 @@ namespace UnityEngine.UIElements
         }
 
         protected TValueType rawValue { get => _value; set => _value = value; }
-        public Label labelElement => _label;
         public string label
         {
             get => _label.text;
@@ -147,7 +132,6 @@ namespace UnityEngine.UIElements
                 _label.style.display = string.IsNullOrEmpty(value) ? DisplayStyle.None : DisplayStyle.Flex;
             }
         }
-        public bool showMixedValue { get; set; }
 
         public virtual TValueType value
         {
@@ -238,12 +222,9 @@ namespace UnityEngine.UIElements
 
         public TValueType lowValue { get => _low; set { _low = value; ClampValue(); } }
         public TValueType highValue { get => _high; set { _high = value; ClampValue(); } }
-        public abstract TValueType range { get; }
         public float pageSize { get; set; }
         public SliderDirection direction { get; set; }
         public bool inverted { get; set; }
-        public bool showInputField { get; set; }
-        public bool fill { get; set; }
 
         internal abstract float ToFloat(TValueType v);
         internal abstract TValueType FromFloat(float f);
@@ -284,11 +265,8 @@ namespace UnityEngine.UIElements
     public partial class Slider : BaseSlider<float>
     {
         public Slider() : this(null, 0f, 10f) { }
-        public Slider(float start, float end, SliderDirection direction = SliderDirection.Horizontal, float pageSize = 0f)
-            : this(null, start, end, direction, pageSize) { }
         public Slider(string label, float start = 0f, float end = 10f, SliderDirection direction = SliderDirection.Horizontal, float pageSize = 0f)
             : base(label, start, end, direction, pageSize) { AddToClassList("unity-slider"); }
-        public override float range => Math.Abs(highValue - lowValue);
         internal override float ToFloat(float v) => v;
         internal override float FromFloat(float f) => f;
     }
@@ -296,26 +274,16 @@ namespace UnityEngine.UIElements
     public partial class SliderInt : BaseSlider<int>
     {
         public SliderInt() : this(null, 0, 10) { }
-        public SliderInt(int start, int end, SliderDirection direction = SliderDirection.Horizontal, float pageSize = 0f)
-            : this(null, start, end, direction, pageSize) { }
         public SliderInt(string label, int start = 0, int end = 10, SliderDirection direction = SliderDirection.Horizontal, float pageSize = 0f)
             : base(label, start, end, direction, pageSize) { AddToClassList("unity-slider-int"); }
-        public override int range => Math.Abs(highValue - lowValue);
         internal override float ToFloat(int v) => v;
         internal override int FromFloat(float f) => Mathf.RoundToInt(f);
     }
 
     public partial interface ITextEdition
     {
-        bool isReadOnly { get; set; }
-        int maxLength { get; set; }
-        bool isDelayed { get; set; }
-        char maskChar { get; set; }
-        bool isPassword { get; set; }
         string placeholder { get; set; }
         bool hidePlaceholderOnFocus { get; set; }
-        bool autoCorrection { get; set; }
-        bool hideMobileInput { get; set; }
     }
 
     public abstract partial class TextInputBaseField<TValueType> : BaseField<TValueType>, ITextEdition
@@ -350,17 +318,11 @@ namespace UnityEngine.UIElements
         public char maskChar { get; set; } = '*';
         public bool isReadOnly { get; set; }
         public bool isDelayed { get; set; }
-        public bool autoCorrection { get; set; }
-        public bool hideMobileInput { get; set; }
-        public bool selectAllOnFocus { get; set; } = true;
-        public bool selectAllOnMouseUp { get; set; } = true;
         public TouchScreenKeyboard touchScreenKeyboard => null;
         public ITextEdition textEdition => this;
-        bool ITextEdition.isPassword { get => isPasswordField; set => isPasswordField = value; }
         public string placeholder { get; set; } = string.Empty;
         public bool hidePlaceholderOnFocus { get; set; }
         string ITextEdition.placeholder { get => placeholder; set => placeholder = value; }
-        public void SelectAll() { }
 
         internal abstract TValueType FromText(string s);
         internal abstract string ToText(TValueType v);
@@ -403,7 +365,6 @@ namespace UnityEngine.UIElements
     {
         public TextField() : this(null) { }
         public TextField(string label) : this(label, -1, false, false, '*') { }
-        public TextField(int maxLength, bool multiline, bool isPasswordField, char maskChar) : this(null, maxLength, multiline, isPasswordField, maskChar) { }
         public TextField(string label, int maxLength, bool multiline, bool isPasswordField, char maskChar)
             : base(label, maxLength, isPasswordField, maskChar)
         {
@@ -423,9 +384,7 @@ namespace UnityEngine.UIElements
         internal override string ToText(string v) => v ?? string.Empty;
     }
 
-    public enum ScrollViewMode { Vertical, Horizontal, VerticalAndHorizontal }
-    public enum ScrollerVisibility { Auto, AlwaysVisible, Hidden }
-    public enum TouchScrollBehavior { Unrestricted, Elastic, Clamped }
+    public enum ScrollViewMode { Vertical, Horizontal }
 
     public partial class Scroller : VisualElement
     {
@@ -453,8 +412,6 @@ namespace UnityEngine.UIElements
                 valueChanged?.Invoke(_value);
             }
         }
-        public void ScrollPageUp() => value -= 20f;
-        public void ScrollPageDown() => value += 20f;
     }
 
     public partial class ScrollView : VisualElement
@@ -487,14 +444,6 @@ namespace UnityEngine.UIElements
         public override VisualElement contentContainer => _content;
         public Scroller verticalScroller { get; }
         public Scroller horizontalScroller { get; }
-        public ScrollerVisibility verticalScrollerVisibility { get; set; }
-        public ScrollerVisibility horizontalScrollerVisibility { get; set; }
-        public TouchScrollBehavior touchScrollBehavior { get; set; } = TouchScrollBehavior.Clamped;
-        public float elasticity { get; set; } = 0.1f;
-        public float scrollDecelerationRate { get; set; } = 0.135f;
-        public float mouseWheelScrollSize { get; set; } = 18f;
-        public float horizontalPageSize { get; set; } = -1f;
-        public float verticalPageSize { get; set; } = -1f;
 
         public Vector2 scrollOffset
         {
@@ -504,17 +453,6 @@ namespace UnityEngine.UIElements
                 horizontalScroller.value = value.x;
                 verticalScroller.value = value.y;
             }
-        }
-
-        public void ScrollTo(VisualElement child)
-        {
-            if (child == null || !_content.Contains(child)) throw new ArgumentException("Cannot scroll to a VisualElement that's not a child of the ScrollView content-container.");
-            float top = child.worldBound.yMin - _content.worldBound.yMin;
-            float view = _viewport.layout.height;
-            float y = scrollOffset.y;
-            if (top < y) y = top;
-            else if (top + child.layout.height > y + view) y = top + child.layout.height - view;
-            scrollOffset = new Vector2(scrollOffset.x, y);
         }
 
         // The scrollers' ranges follow the content's size against the viewport's.
@@ -531,7 +469,6 @@ namespace UnityEngine.UIElements
         public TemplateContainer() : this(null) { }
         public TemplateContainer(string templateId) { this.templateId = templateId; AddToClassList("unity-template-container"); }
         public string templateId { get; private set; }
-        public VisualTreeAsset templateSource { get; internal set; }
         public override VisualElement contentContainer => _contentContainer ?? this;
     }
 }

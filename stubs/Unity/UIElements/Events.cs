@@ -7,7 +7,6 @@ using System.Collections.Generic;
 namespace UnityEngine.UIElements
 {
     public delegate void EventCallback<in TEventType>(TEventType evt);
-    public delegate void EventCallback<in TEventType, in TCallbackArgs>(TEventType evt, TCallbackArgs userArgs);
 
     public enum TrickleDown { NoTrickleDown = 0, TrickleDown = 1 }
     public enum PropagationPhase { None = 0, TrickleDown = 1, AtTarget = 2, BubbleUp = 3 }
@@ -22,11 +21,7 @@ namespace UnityEngine.UIElements
 
     public abstract partial class EventBase : IDisposable
     {
-        static long s_nextTypeId;
-        internal static long NextTypeId() => ++s_nextTypeId;
 
-        public virtual long eventTypeId => -1;
-        public long timestamp { get; private set; } = (long)(Time.realtimeSinceStartup * 1000f);
         public bool bubbles { get; protected set; }
         public bool tricklesDown { get; protected set; }
         public IEventHandler target { get; set; }
@@ -41,50 +36,24 @@ namespace UnityEngine.UIElements
 
         public void StopPropagation() => isPropagationStopped = true;
         public void StopImmediatePropagation() { isPropagationStopped = true; isImmediatePropagationStopped = true; }
-        public void PreventDefault() => isDefaultPrevented = true;
         public void Dispose() { }
     }
 
     public abstract partial class EventBase<T> : EventBase where T : EventBase<T>, new()
     {
-        static readonly long s_typeId = NextTypeId();
-        public static long TypeId() => s_typeId;
-        public override long eventTypeId => s_typeId;
-        public static T GetPooled() => new T();
     }
 
     public static partial class PointerId
     {
-        public static readonly int maxPointers = 32;
         public static readonly int invalidPointerId = -1;
         public static readonly int mousePointerId = 0;
-        public static readonly int touchPointerIdBase = 1;
-        public static readonly int touchPointerCount = 20;
-        public static readonly int penPointerIdBase = 21;
-        public static readonly int penPointerCount = 2;
-    }
-
-    public static partial class PointerType
-    {
-        public static readonly string mouse = "mouse";
-        public static readonly string touch = "touch";
-        public static readonly string pen = "pen";
-        public static readonly string unknown = "";
     }
 
     public partial interface IPointerEvent
     {
         int pointerId { get; }
-        string pointerType { get; }
-        bool isPrimary { get; }
         int button { get; }
-        int pressedButtons { get; }
-        Vector3 position { get; }
-        Vector3 localPosition { get; }
-        Vector3 deltaPosition { get; }
-        float deltaTime { get; }
         int clickCount { get; }
-        float pressure { get; }
     }
 
     public abstract partial class PointerEventBase<T> : EventBase<T>, IPointerEvent where T : PointerEventBase<T>, new()
@@ -92,8 +61,6 @@ namespace UnityEngine.UIElements
         protected PointerEventBase() { bubbles = true; tricklesDown = true; }
         internal override bool IsInput => true;
         public int pointerId { get; set; } = PointerId.mousePointerId;
-        public string pointerType { get; set; } = PointerType.mouse;
-        public bool isPrimary { get; set; } = true;
         public int button { get; set; } = -1;
         public int pressedButtons { get; set; }
         public Vector3 position { get; set; }
@@ -107,39 +74,21 @@ namespace UnityEngine.UIElements
             }
         }
         public Vector3 deltaPosition { get; set; }
-        public float deltaTime { get; set; }
         public int clickCount { get; set; }
-        public float pressure { get; set; }
-        public float tangentialPressure { get; set; }
-        public float altitudeAngle { get; set; }
-        public float azimuthAngle { get; set; }
-        public float twist { get; set; }
-        public Vector2 tilt { get; set; }
-        public Vector2 radius { get; set; }
-        public Vector2 radiusVariance { get; set; }
-        public bool shiftKey { get; set; }
-        public bool ctrlKey { get; set; }
-        public bool altKey { get; set; }
-        public bool commandKey { get; set; }
     }
 
     public sealed partial class PointerDownEvent : PointerEventBase<PointerDownEvent> { }
     public sealed partial class PointerUpEvent : PointerEventBase<PointerUpEvent> { }
     public sealed partial class PointerMoveEvent : PointerEventBase<PointerMoveEvent> { }
     public sealed partial class PointerCancelEvent : PointerEventBase<PointerCancelEvent> { }
-    public sealed partial class PointerOverEvent : PointerEventBase<PointerOverEvent> { }
-    public sealed partial class PointerOutEvent : PointerEventBase<PointerOutEvent> { }
-    public sealed partial class PointerEnterEvent : PointerEventBase<PointerEnterEvent> { public PointerEnterEvent() { bubbles = false; } }
-    public sealed partial class PointerLeaveEvent : PointerEventBase<PointerLeaveEvent> { public PointerLeaveEvent() { bubbles = false; } }
     public sealed partial class ClickEvent : PointerEventBase<ClickEvent> { }
 
     public abstract partial class PointerCaptureEventBase<T> : EventBase<T> where T : PointerCaptureEventBase<T>, new()
     {
         protected PointerCaptureEventBase() { bubbles = true; tricklesDown = true; }
-        public IEventHandler relatedTarget { get; set; }
         public int pointerId { get; set; }
         public static T GetPooled(IEventHandler target, IEventHandler related, int pointerId)
-            => new T { target = target, relatedTarget = related, pointerId = pointerId };
+            => new T { target = target, pointerId = pointerId };
     }
     public sealed partial class PointerCaptureEvent : PointerCaptureEventBase<PointerCaptureEvent> { }
     public sealed partial class PointerCaptureOutEvent : PointerCaptureEventBase<PointerCaptureOutEvent> { }
@@ -150,19 +99,13 @@ namespace UnityEngine.UIElements
         internal override bool IsInput => true;
         public KeyCode keyCode { get; set; }
         public char character { get; set; }
-        public bool shiftKey { get; set; }
-        public bool ctrlKey { get; set; }
-        public bool altKey { get; set; }
-        public bool commandKey { get; set; }
         public static T GetPooled(char c, KeyCode keyCode) => new T { character = c, keyCode = keyCode };
     }
     public sealed partial class KeyDownEvent : KeyboardEventBase<KeyDownEvent> { }
-    public sealed partial class KeyUpEvent : KeyboardEventBase<KeyUpEvent> { }
 
     public abstract partial class FocusEventBase<T> : EventBase<T> where T : FocusEventBase<T>, new()
     {
-        public Focusable relatedTarget { get; set; }
-        public static T GetPooled(IEventHandler target, Focusable related) => new T { target = target, relatedTarget = related };
+        public static T GetPooled(IEventHandler target, Focusable related) => new T { target = target };
     }
     public sealed partial class FocusEvent : FocusEventBase<FocusEvent> { }
     public sealed partial class BlurEvent : FocusEventBase<BlurEvent> { }
@@ -175,29 +118,23 @@ namespace UnityEngine.UIElements
         internal override bool IsInput => true;
     }
     public sealed partial class NavigationSubmitEvent : NavigationEventBase<NavigationSubmitEvent> { }
-    public sealed partial class NavigationCancelEvent : NavigationEventBase<NavigationCancelEvent> { }
 
     public partial interface IChangeEvent { }
     public partial class ChangeEvent<T> : EventBase<ChangeEvent<T>>, IChangeEvent
     {
         public ChangeEvent() { bubbles = true; tricklesDown = true; }
-        public T previousValue { get; set; }
         public T newValue { get; set; }
-        public static ChangeEvent<T> GetPooled(T previousValue, T newValue) => new ChangeEvent<T> { previousValue = previousValue, newValue = newValue };
+        public static ChangeEvent<T> GetPooled(T previousValue, T newValue) => new ChangeEvent<T> { newValue = newValue };
     }
 
     public sealed partial class GeometryChangedEvent : EventBase<GeometryChangedEvent>
     {
-        public Rect oldRect { get; set; }
-        public Rect newRect { get; set; }
-        public static GeometryChangedEvent GetPooled(Rect oldRect, Rect newRect) => new GeometryChangedEvent { oldRect = oldRect, newRect = newRect };
+        public static GeometryChangedEvent GetPooled(Rect oldRect, Rect newRect) => new GeometryChangedEvent();
     }
 
     public abstract partial class PanelChangedEventBase<T> : EventBase<T> where T : PanelChangedEventBase<T>, new()
     {
-        public IPanel originPanel { get; set; }
-        public IPanel destinationPanel { get; set; }
-        public static T GetPooled(IPanel originPanel, IPanel destinationPanel) => new T { originPanel = originPanel, destinationPanel = destinationPanel };
+        public static T GetPooled(IPanel originPanel, IPanel destinationPanel) => new T();
     }
     public sealed partial class AttachToPanelEvent : PanelChangedEventBase<AttachToPanelEvent> { }
     public sealed partial class DetachFromPanelEvent : PanelChangedEventBase<DetachFromPanelEvent> { }
@@ -211,7 +148,7 @@ namespace UnityEngine.UIElements
     {
         sealed class Entry
         {
-            public Type EventType; public Delegate Callback; public bool Trickle; public object Args; public bool Removed;
+            public Type EventType; public Delegate Callback; public bool Trickle; public bool Removed;
             public Action<EventBase, Entry> Invoke;
         }
         List<Entry> _callbacks;
@@ -228,25 +165,7 @@ namespace UnityEngine.UIElements
             });
         }
 
-        public void RegisterCallback<TEventType, TUserArgsType>(EventCallback<TEventType, TUserArgsType> callback, TUserArgsType userArgs,
-                                                                TrickleDown useTrickleDown = TrickleDown.NoTrickleDown)
-            where TEventType : EventBase<TEventType>, new()
-        {
-            if (callback == null) throw new ArgumentException("callback parameter is null");
-            var existing = Find(typeof(TEventType), callback, useTrickleDown);
-            if (existing != null) { existing.Args = userArgs; return; }
-            (_callbacks ??= new List<Entry>()).Add(new Entry
-            {
-                EventType = typeof(TEventType), Callback = callback, Trickle = useTrickleDown == TrickleDown.TrickleDown, Args = userArgs,
-                Invoke = (e, entry) => callback((TEventType)e, (TUserArgsType)entry.Args),
-            });
-        }
-
         public void UnregisterCallback<TEventType>(EventCallback<TEventType> callback, TrickleDown useTrickleDown = TrickleDown.NoTrickleDown)
-            where TEventType : EventBase<TEventType>, new() => Remove(typeof(TEventType), callback, useTrickleDown);
-
-        public void UnregisterCallback<TEventType, TUserArgsType>(EventCallback<TEventType, TUserArgsType> callback,
-                                                                  TrickleDown useTrickleDown = TrickleDown.NoTrickleDown)
             where TEventType : EventBase<TEventType>, new() => Remove(typeof(TEventType), callback, useTrickleDown);
 
         Entry Find(Type type, Delegate cb, TrickleDown td)

@@ -6,7 +6,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine.UIElements
 {
-    public enum MouseButton { LeftMouse = 0, RightMouse = 1, MiddleMouse = 2 }
+    public enum MouseButton { LeftMouse = 0 }
 
     public partial interface IManipulator
     {
@@ -38,8 +38,6 @@ namespace UnityEngine.UIElements
         public bool Equals(ManipulatorActivationFilter o) => button == o.button && clickCount == o.clickCount;
         public override bool Equals(object obj) => obj is ManipulatorActivationFilter f && Equals(f);
         public override int GetHashCode() => (int)button ^ clickCount;
-        public static bool operator ==(ManipulatorActivationFilter a, ManipulatorActivationFilter b) => a.Equals(b);
-        public static bool operator !=(ManipulatorActivationFilter a, ManipulatorActivationFilter b) => !a.Equals(b);
     }
 
     public abstract partial class PointerManipulator : Manipulator
@@ -63,13 +61,9 @@ namespace UnityEngine.UIElements
         int _upFrame = -1;
         IVisualElementScheduledItem _repeater;
 
-        public event Action<EventBase> clickedWithEventInfo;
         public event Action clicked;
         protected bool active { get; set; }
-        public Vector2 lastMousePosition { get; private set; }
 
-        public Clickable(Action handler, long delay, long interval) : this(handler) { _delay = delay; _interval = interval; }
-        public Clickable(Action<EventBase> handler) : this((Action)null) { if (handler != null) clickedWithEventInfo += handler; }
         public Clickable(Action handler)
         {
             if (handler != null) clicked += handler;
@@ -100,7 +94,6 @@ namespace UnityEngine.UIElements
         protected void Invoke(EventBase evt)
         {
             clicked?.Invoke();
-            clickedWithEventInfo?.Invoke(evt);
         }
 
         void OnPointerDown(PointerDownEvent evt)
@@ -108,7 +101,6 @@ namespace UnityEngine.UIElements
             if (active || !CanStartManipulation(evt)) return;
             active = true;
             _pointerId = evt.pointerId;
-            lastMousePosition = evt.localPosition;
             target.CapturePointer(evt.pointerId);
             if (_interval > 0)
                 _repeater = target.schedule.Execute(() => { if (active) Invoke(null); }).Every(_interval).StartingIn(_delay);
@@ -165,21 +157,6 @@ namespace UnityEngine.UIElements
             => PanelOf(handler)?.GetCapturingElement(pointerId) == handler && handler != null;
         public static void CapturePointer(this IEventHandler handler, int pointerId) => PanelOf(handler)?.Capture(handler, pointerId);
         public static void ReleasePointer(this IEventHandler handler, int pointerId) => PanelOf(handler)?.Release(handler, pointerId);
-        public static IEventHandler GetCapturingElement(this IPanel panel, int pointerId) => (panel as Panel)?.GetCapturingElement(pointerId);
-        public static void ReleasePointer(this IPanel panel, int pointerId)
-        {
-            var p = panel as Panel;
-            var h = p?.GetCapturingElement(pointerId);
-            if (h != null) p.Release(h, pointerId);
-        }
-    }
-
-    public static partial class MouseCaptureController
-    {
-        public static bool IsMouseCaptured() { foreach (var p in Panel.Live) if (p.GetCapturingElement(PointerId.mousePointerId) != null) return true; return false; }
-        public static bool HasMouseCapture(this IEventHandler handler) => handler.HasPointerCapture(PointerId.mousePointerId);
-        public static void CaptureMouse(this IEventHandler handler) => handler.CapturePointer(PointerId.mousePointerId);
-        public static void ReleaseMouse(this IEventHandler handler) => handler.ReleasePointer(PointerId.mousePointerId);
     }
 
     public static partial class VisualElementExtensions
@@ -193,16 +170,5 @@ namespace UnityEngine.UIElements
             if (manipulator != null && manipulator.target == ele) manipulator.target = null;
         }
         public static Vector2 WorldToLocal(this VisualElement ele, Vector2 p) => p - ele.worldBound.position;
-        public static Vector2 LocalToWorld(this VisualElement ele, Vector2 p) => p + ele.worldBound.position;
-        public static Rect WorldToLocal(this VisualElement ele, Rect r) => new Rect(r.position - ele.worldBound.position, r.size);
-        public static Rect LocalToWorld(this VisualElement ele, Rect r) => new Rect(r.position + ele.worldBound.position, r.size);
-        public static Vector2 ChangeCoordinatesTo(this VisualElement src, VisualElement dest, Vector2 point) => dest.WorldToLocal(src.LocalToWorld(point));
-        public static Rect ChangeCoordinatesTo(this VisualElement src, VisualElement dest, Rect rect) => dest.WorldToLocal(src.LocalToWorld(rect));
-        public static void StretchToParentSize(this VisualElement elem)
-        {
-            var s = elem.style;
-            s.position = Position.Absolute;
-            s.left = 0; s.top = 0; s.right = 0; s.bottom = 0;
-        }
     }
 }

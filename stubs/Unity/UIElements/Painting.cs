@@ -7,9 +7,9 @@ using System.Collections.Generic;
 namespace UnityEngine.UIElements
 {
     public enum LineCap { Butt, Round }
-    public enum LineJoin { Miter, Bevel, Round }
+    public enum LineJoin { Miter }
     public enum ArcDirection { Clockwise, CounterClockwise }
-    public enum FillRule { NonZero, OddEven }
+    public enum FillRule { NonZero }
 
     public partial struct Vertex
     {
@@ -23,17 +23,14 @@ namespace UnityEngine.UIElements
     {
         internal readonly Vertex[] Vertices;
         internal readonly ushort[] Indices;
-        internal readonly Texture Texture;
         int _nextVertex, _nextIndex;
 
         internal MeshWriteData(int vertexCount, int indexCount, Texture texture)
         {
-            Vertices = new Vertex[vertexCount]; Indices = new ushort[indexCount]; Texture = texture;
+            Vertices = new Vertex[vertexCount]; Indices = new ushort[indexCount];
         }
 
         public int vertexCount => Vertices.Length;
-        public int indexCount => Indices.Length;
-        public Rect uvRegion => new Rect(0, 0, 1, 1);
 
         public void SetNextVertex(Vertex vertex)
         {
@@ -46,25 +43,14 @@ namespace UnityEngine.UIElements
             if (index >= Vertices.Length) throw new ArgumentOutOfRangeException(nameof(index), "Index refers past the allocated vertices.");
             Indices[_nextIndex++] = index;
         }
-        public void SetAllVertices(Vertex[] vertices)
-        {
-            if (vertices == null || vertices.Length != Vertices.Length) throw new ArgumentException("Vertex count does not match the allocation.");
-            Array.Copy(vertices, Vertices, vertices.Length); _nextVertex = vertices.Length;
-        }
-        public void SetAllIndices(ushort[] indices)
-        {
-            if (indices == null || indices.Length != Indices.Length) throw new ArgumentException("Index count does not match the allocation.");
-            Array.Copy(indices, Indices, indices.Length); _nextIndex = indices.Length;
-        }
     }
 
     public sealed partial class MeshGenerationContext
     {
         internal readonly List<MeshWriteData> Meshes = new List<MeshWriteData>();
         Painter2D _painter;
-        internal MeshGenerationContext(VisualElement element) { visualElement = element; }
+        internal MeshGenerationContext(VisualElement element) { }
 
-        public VisualElement visualElement { get; }
         public Painter2D painter2D => _painter ??= new Painter2D();
 
         public MeshWriteData Allocate(int vertexCount, int indexCount, Texture texture = null)
@@ -89,13 +75,11 @@ namespace UnityEngine.UIElements
         public Color fillColor { get; set; } = Color.white;
         public LineJoin lineJoin { get; set; } = LineJoin.Miter;
         public LineCap lineCap { get; set; } = LineCap.Butt;
-        public float miterLimit { get; set; } = 10f;
 
         public void BeginPath() { PathPoints.Clear(); Ops.Add("begin"); }
         public void ClosePath() { if (PathPoints.Count > 0) PathPoints.Add(PathPoints[0]); Ops.Add("close"); }
         public void MoveTo(Vector2 pos) { PathPoints.Add(pos); Ops.Add("move " + pos); }
         public void LineTo(Vector2 pos) { PathPoints.Add(pos); Ops.Add("line " + pos); }
-        public void ArcTo(Vector2 p1, Vector2 p2, float radius) { PathPoints.Add(p1); PathPoints.Add(p2); Ops.Add($"arcto {p1} {p2} {radius}"); }
         public void Arc(Vector2 center, float radius, Angle startAngle, Angle endAngle, ArcDirection direction = ArcDirection.Clockwise)
         {
             float a = startAngle.ToRadians(), b = endAngle.ToRadians();
@@ -103,11 +87,8 @@ namespace UnityEngine.UIElements
             PathPoints.Add(center + new Vector2(Mathf.Cos(b), Mathf.Sin(b)) * radius);
             Ops.Add($"arc {center} {radius} {startAngle} {endAngle} {direction}");
         }
-        public void BezierCurveTo(Vector2 p1, Vector2 p2, Vector2 p3) { PathPoints.Add(p3); Ops.Add($"bezier {p1} {p2} {p3}"); }
-        public void QuadraticCurveTo(Vector2 p1, Vector2 p2) { PathPoints.Add(p2); Ops.Add($"quad {p1} {p2}"); }
         public void Stroke() { Strokes++; Ops.Add($"stroke {strokeColor} {lineWidth}"); }
         public void Fill(FillRule fillRule = FillRule.NonZero) { Fills++; Ops.Add($"fill {fillColor} {fillRule}"); }
-        public void Clear() { Ops.Clear(); PathPoints.Clear(); Strokes = Fills = 0; }
         public void Dispose() { }
     }
 }

@@ -7,15 +7,11 @@ using System.Linq;
 
 namespace UnityEngine.UIElements
 {
-    public enum ContextType { Player = 0, Editor = 1 }
 
     public partial interface IPanel : IDisposable
     {
         VisualElement visualTree { get; }
         FocusController focusController { get; }
-        ContextType contextType { get; }
-        float scaledPixelsPerPoint { get; }
-        VisualElement Pick(Vector2 point);
     }
 
     internal sealed partial class Panel : IPanel
@@ -25,7 +21,6 @@ namespace UnityEngine.UIElements
         static int s_created;
 
         readonly Dictionary<int, IEventHandler> _captures = new Dictionary<int, IEventHandler>();
-        internal readonly Object Owner;
         internal float SortingOrder;
         internal readonly int CreatedIndex = ++s_created;
         internal Vector2? Size;
@@ -35,12 +30,9 @@ namespace UnityEngine.UIElements
 
         public VisualElement visualTree { get; }
         public FocusController focusController { get; }
-        public ContextType contextType => ContextType.Player;
-        public float scaledPixelsPerPoint => 1f;
 
         internal Panel(string name, Object owner)
         {
-            Owner = owner;
             focusController = new FocusController(this);
             visualTree = new VisualElement { name = name, pickingMode = PickingMode.Ignore };
             Hook();
@@ -102,21 +94,6 @@ namespace UnityEngine.UIElements
                 _captures.Remove(kv.Key);
                 e.SendEvent(PointerCaptureOutEvent.GetPooled(e, null, kv.Key));
             }
-        }
-
-        // ---- picking ----------------------------------------------------------------------------------
-        public VisualElement Pick(Vector2 point) => PickIn(visualTree, point);
-
-        static VisualElement PickIn(VisualElement e, Vector2 point)
-        {
-            if (e.resolvedStyle.display == DisplayStyle.None) return null;
-            for (int i = e.hierarchy.childCount - 1; i >= 0; i--)
-            {
-                var hit = PickIn(e.hierarchy[i], point);
-                if (hit != null) return hit;
-            }
-            if (e.pickingMode == PickingMode.Ignore || e.resolvedStyle.visibility != Visibility.Visible) return null;
-            return e.worldBound.Contains(point) ? e : null;
         }
 
         // ---- the frame ----------------------------------------------------------------------------------
@@ -210,7 +187,6 @@ namespace UnityEngine.UIElements
     public partial class PanelSettings : ScriptableObject
     {
         public float sortingOrder { get; set; }
-        public Vector2Int referenceResolution { get; set; } = new Vector2Int(1920, 1080);
         public ThemeStyleSheet themeStyleSheet { get; set; }
     }
 
@@ -236,11 +212,7 @@ namespace UnityEngine.UIElements
             get => m_VisualTreeAsset;
             set { if (m_VisualTreeAsset == value) return; m_VisualTreeAsset = value; if (_panel != null) Build(); }
         }
-        public PanelSettings panelSettings { get => m_PanelSettings; set => m_PanelSettings = value; }
-        public float sortingOrder { get => m_SortingOrder; set { m_SortingOrder = value; if (_panel != null) _panel.SortingOrder = Order; } }
         public VisualElement rootVisualElement => _root;
-        public IPanel panel => _panel;
-        public int version => _version;
         float Order => m_SortingOrder + (m_PanelSettings != null ? m_PanelSettings.sortingOrder : 0f);
 
         public void RegisterUIReloadCallback(VersionedUIReloadCallback callback)

@@ -16,7 +16,6 @@ namespace UnityEngine.UIElements
         public static VisualElement Q(this VisualElement e, string name = null, string className = null)
             => e.Query<VisualElement>(name, className).First();
 
-        public static UQueryBuilder<VisualElement> Query(this VisualElement e) => new UQueryBuilder<VisualElement>(e);
         public static UQueryBuilder<T> Query<T>(this VisualElement e, string name = null, params string[] classes) where T : VisualElement
         {
             if (e == null) throw new ArgumentNullException(nameof(e));
@@ -29,7 +28,6 @@ namespace UnityEngine.UIElements
             if (e == null) throw new ArgumentNullException(nameof(e));
             return new UQueryBuilder<T>(e).Name(name).Class(className);
         }
-        public static UQueryBuilder<VisualElement> Query(this VisualElement e, string name = null, params string[] classes) => e.Query<VisualElement>(name, classes);
         public static UQueryBuilder<VisualElement> Query(this VisualElement e, string name = null, string className = null) => e.Query<VisualElement>(name, className);
     }
 
@@ -48,30 +46,17 @@ namespace UnityEngine.UIElements
         }
         public UQueryBuilder<T> Name(string name) => string.IsNullOrEmpty(name) ? this : With(e => e.name == name);
         public UQueryBuilder<T> Class(string classname) => string.IsNullOrEmpty(classname) ? this : With(e => e.ClassListContains(classname));
-        public UQueryBuilder<T> Where(Func<T, bool> selectorPredicate) => With(e => e is T t && selectorPredicate(t));
-        public UQueryBuilder<T> Visible() => With(e => e.visible);
-        public UQueryBuilder<T> Enabled() => With(e => e.enabledInHierarchy);
-        public UQueryBuilder<T2> OfType<T2>(string name = null, params string[] classes) where T2 : VisualElement
-        {
-            var b = new UQueryBuilder<T2>(_root, new List<Func<VisualElement, bool>>(_tests ?? new List<Func<VisualElement, bool>>())).Name(name);
-            if (classes != null) foreach (var c in classes) b = b.Class(c);
-            return b;
-        }
 
         public UQueryState<T> Build() => new UQueryState<T>(_root, _tests == null ? Array.Empty<Func<VisualElement, bool>>() : _tests.ToArray());
         public T First() => Build().First();
-        public T Last() => Build().Last();
         public T AtIndex(int index) => Build().AtIndex(index);
         public List<T> ToList() => Build().ToList();
-        public void ToList(List<T> results) => Build().ToList(results);
         public void ForEach(Action<T> funcCall) => Build().ForEach(funcCall);
         public List<T2> ForEach<T2>(Func<T, T2> funcCall) => Build().ForEach(funcCall);
 
         public bool Equals(UQueryBuilder<T> o) => _root == o._root && _tests == o._tests;
         public override bool Equals(object obj) => obj is UQueryBuilder<T> b && Equals(b);
         public override int GetHashCode() => _root?.GetHashCode() ?? 0;
-        public static bool operator ==(UQueryBuilder<T> a, UQueryBuilder<T> b) => a.Equals(b);
-        public static bool operator !=(UQueryBuilder<T> a, UQueryBuilder<T> b) => !a.Equals(b);
     }
 
     public partial struct UQueryState<T> : IEnumerable<T>, IEquatable<UQueryState<T>> where T : VisualElement
@@ -79,8 +64,6 @@ namespace UnityEngine.UIElements
         readonly VisualElement _root;
         readonly Func<VisualElement, bool>[] _tests;
         internal UQueryState(VisualElement root, Func<VisualElement, bool>[] tests) { _root = root; _tests = tests; }
-
-        public UQueryState<T> RebuildOn(VisualElement element) => new UQueryState<T>(element, _tests);
 
         bool Match(VisualElement e)
         {
@@ -103,10 +86,8 @@ namespace UnityEngine.UIElements
         }
 
         public T First() { foreach (var e in Walk()) return e; return null; }
-        public T Last() { T last = null; foreach (var e in Walk()) last = e; return last; }
         public T AtIndex(int index) { int i = 0; foreach (var e in Walk()) if (i++ == index) return e; return null; }
         public List<T> ToList() => new List<T>(Walk());
-        public void ToList(List<T> results) => results.AddRange(Walk());
         public void ForEach(Action<T> funcCall) { foreach (var e in ToList()) funcCall(e); }
         public List<T2> ForEach<T2>(Func<T, T2> funcCall) { var r = new List<T2>(); foreach (var e in ToList()) r.Add(funcCall(e)); return r; }
         public IEnumerator<T> GetEnumerator() => Walk().GetEnumerator();
@@ -115,7 +96,5 @@ namespace UnityEngine.UIElements
         public bool Equals(UQueryState<T> o) => _root == o._root && _tests == o._tests;
         public override bool Equals(object obj) => obj is UQueryState<T> s && Equals(s);
         public override int GetHashCode() => _root?.GetHashCode() ?? 0;
-        public static bool operator ==(UQueryState<T> a, UQueryState<T> b) => a.Equals(b);
-        public static bool operator !=(UQueryState<T> a, UQueryState<T> b) => !a.Equals(b);
     }
 }

@@ -8,15 +8,10 @@ namespace UnityEngine.UIElements
 {
     public partial interface IVisualElementScheduledItem
     {
-        VisualElement element { get; }
-        bool isActive { get; }
         void Resume();
         void Pause();
-        void ExecuteLater(long delayMs);
         IVisualElementScheduledItem StartingIn(long delayMs);
         IVisualElementScheduledItem Every(long intervalMs);
-        IVisualElementScheduledItem Until(Func<bool> stopCondition);
-        IVisualElementScheduledItem ForDuration(long durationMs);
     }
 
     public partial interface IVisualElementScheduler
@@ -65,11 +60,8 @@ namespace UnityEngine.UIElements
             isActive = false;
             Home.Remove(this);
         }
-        public void ExecuteLater(long delayMs) { _delay = delayMs; Pause(); Resume(); }
         public IVisualElementScheduledItem StartingIn(long delayMs) { _delay = delayMs; return this; }
         public IVisualElementScheduledItem Every(long intervalMs) { _interval = intervalMs < 0 ? 0 : intervalMs; _repeat = true; return this; }
-        public IVisualElementScheduledItem Until(Func<bool> stopCondition) { _until = stopCondition; _repeat = true; return this; }
-        public IVisualElementScheduledItem ForDuration(long durationMs) { _duration = durationMs; _repeat = true; return this; }
         bool _repeat;
 
         // Called once a frame while the element is on a panel.

@@ -9,61 +9,24 @@ namespace UnityEngine.UIElements
 {
     public partial interface IStyle
     {
-        StyleEnum<Align> alignContent { get; set; }
-        StyleEnum<Align> alignItems { get; set; }
-        StyleEnum<Align> alignSelf { get; set; }
-        StyleColor backgroundColor { get; set; }
         StyleBackground backgroundImage { get; set; }
-        StyleColor borderBottomColor { get; set; }
-        StyleColor borderLeftColor { get; set; }
-        StyleColor borderRightColor { get; set; }
-        StyleColor borderTopColor { get; set; }
-        StyleFloat borderBottomWidth { get; set; }
-        StyleFloat borderLeftWidth { get; set; }
-        StyleFloat borderRightWidth { get; set; }
-        StyleFloat borderTopWidth { get; set; }
-        StyleLength borderBottomLeftRadius { get; set; }
-        StyleLength borderBottomRightRadius { get; set; }
-        StyleLength borderTopLeftRadius { get; set; }
-        StyleLength borderTopRightRadius { get; set; }
         StyleLength bottom { get; set; }
         StyleLength left { get; set; }
         StyleLength right { get; set; }
         StyleLength top { get; set; }
-        StyleColor color { get; set; }
         StyleEnum<DisplayStyle> display { get; set; }
-        StyleLength flexBasis { get; set; }
-        StyleEnum<FlexDirection> flexDirection { get; set; }
-        StyleFloat flexGrow { get; set; }
-        StyleFloat flexShrink { get; set; }
-        StyleEnum<Wrap> flexWrap { get; set; }
-        StyleLength fontSize { get; set; }
         StyleLength height { get; set; }
         StyleLength width { get; set; }
-        StyleLength maxHeight { get; set; }
-        StyleLength maxWidth { get; set; }
-        StyleLength minHeight { get; set; }
-        StyleLength minWidth { get; set; }
-        StyleEnum<Justify> justifyContent { get; set; }
-        StyleLength letterSpacing { get; set; }
-        StyleLength marginBottom { get; set; }
-        StyleLength marginLeft { get; set; }
-        StyleLength marginRight { get; set; }
-        StyleLength marginTop { get; set; }
         StyleLength paddingBottom { get; set; }
         StyleLength paddingLeft { get; set; }
         StyleLength paddingRight { get; set; }
         StyleLength paddingTop { get; set; }
         StyleFloat opacity { get; set; }
-        StyleEnum<Overflow> overflow { get; set; }
         StyleEnum<Position> position { get; set; }
         StyleRotate rotate { get; set; }
         StyleScale scale { get; set; }
         StyleTranslate translate { get; set; }
-        StyleEnum<TextOverflow> textOverflow { get; set; }
-        StyleColor unityBackgroundImageTintColor { get; set; }
         StyleEnum<Visibility> visibility { get; set; }
-        StyleEnum<WhiteSpace> whiteSpace { get; set; }
     }
 
     // The element's inline style: each property held under its USS name; absent means StyleKeyword.Null.
@@ -81,64 +44,26 @@ namespace UnityEngine.UIElements
         }
         StyleLength L(string p) => Get(p, new StyleLength(StyleKeyword.Null));
         StyleFloat F(string p) => Get(p, new StyleFloat(StyleKeyword.Null));
-        StyleColor C(string p) => Get(p, new StyleColor(StyleKeyword.Null));
         StyleEnum<T> E<T>(string p) where T : struct, IConvertible => Get(p, new StyleEnum<T>(StyleKeyword.Null));
 
-        public StyleEnum<Align> alignContent { get => E<Align>("align-content"); set => Set("align-content", value); }
-        public StyleEnum<Align> alignItems { get => E<Align>("align-items"); set => Set("align-items", value); }
-        public StyleEnum<Align> alignSelf { get => E<Align>("align-self"); set => Set("align-self", value); }
-        public StyleColor backgroundColor { get => C("background-color"); set => Set("background-color", value); }
         public StyleBackground backgroundImage { get => Get("background-image", new StyleBackground(StyleKeyword.Null)); set => Set("background-image", value); }
-        public StyleColor borderBottomColor { get => C("border-bottom-color"); set => Set("border-bottom-color", value); }
-        public StyleColor borderLeftColor { get => C("border-left-color"); set => Set("border-left-color", value); }
-        public StyleColor borderRightColor { get => C("border-right-color"); set => Set("border-right-color", value); }
-        public StyleColor borderTopColor { get => C("border-top-color"); set => Set("border-top-color", value); }
-        public StyleFloat borderBottomWidth { get => F("border-bottom-width"); set => Set("border-bottom-width", value); }
-        public StyleFloat borderLeftWidth { get => F("border-left-width"); set => Set("border-left-width", value); }
-        public StyleFloat borderRightWidth { get => F("border-right-width"); set => Set("border-right-width", value); }
-        public StyleFloat borderTopWidth { get => F("border-top-width"); set => Set("border-top-width", value); }
-        public StyleLength borderBottomLeftRadius { get => L("border-bottom-left-radius"); set => Set("border-bottom-left-radius", value); }
-        public StyleLength borderBottomRightRadius { get => L("border-bottom-right-radius"); set => Set("border-bottom-right-radius", value); }
-        public StyleLength borderTopLeftRadius { get => L("border-top-left-radius"); set => Set("border-top-left-radius", value); }
-        public StyleLength borderTopRightRadius { get => L("border-top-right-radius"); set => Set("border-top-right-radius", value); }
         public StyleLength bottom { get => L("bottom"); set => Set("bottom", value); }
         public StyleLength left { get => L("left"); set => Set("left", value); }
         public StyleLength right { get => L("right"); set => Set("right", value); }
         public StyleLength top { get => L("top"); set => Set("top", value); }
-        public StyleColor color { get => C("color"); set => Set("color", value); }
         public StyleEnum<DisplayStyle> display { get => E<DisplayStyle>("display"); set => Set("display", value); }
-        public StyleLength flexBasis { get => L("flex-basis"); set => Set("flex-basis", value); }
-        public StyleEnum<FlexDirection> flexDirection { get => E<FlexDirection>("flex-direction"); set => Set("flex-direction", value); }
-        public StyleFloat flexGrow { get => F("flex-grow"); set => Set("flex-grow", value); }
-        public StyleFloat flexShrink { get => F("flex-shrink"); set => Set("flex-shrink", value); }
-        public StyleEnum<Wrap> flexWrap { get => E<Wrap>("flex-wrap"); set => Set("flex-wrap", value); }
-        public StyleLength fontSize { get => L("font-size"); set => Set("font-size", value); }
         public StyleLength height { get => L("height"); set => Set("height", value); }
         public StyleLength width { get => L("width"); set => Set("width", value); }
-        public StyleLength maxHeight { get => L("max-height"); set => Set("max-height", value); }
-        public StyleLength maxWidth { get => L("max-width"); set => Set("max-width", value); }
-        public StyleLength minHeight { get => L("min-height"); set => Set("min-height", value); }
-        public StyleLength minWidth { get => L("min-width"); set => Set("min-width", value); }
-        public StyleEnum<Justify> justifyContent { get => E<Justify>("justify-content"); set => Set("justify-content", value); }
-        public StyleLength letterSpacing { get => L("letter-spacing"); set => Set("letter-spacing", value); }
-        public StyleLength marginBottom { get => L("margin-bottom"); set => Set("margin-bottom", value); }
-        public StyleLength marginLeft { get => L("margin-left"); set => Set("margin-left", value); }
-        public StyleLength marginRight { get => L("margin-right"); set => Set("margin-right", value); }
-        public StyleLength marginTop { get => L("margin-top"); set => Set("margin-top", value); }
         public StyleLength paddingBottom { get => L("padding-bottom"); set => Set("padding-bottom", value); }
         public StyleLength paddingLeft { get => L("padding-left"); set => Set("padding-left", value); }
         public StyleLength paddingRight { get => L("padding-right"); set => Set("padding-right", value); }
         public StyleLength paddingTop { get => L("padding-top"); set => Set("padding-top", value); }
         public StyleFloat opacity { get => F("opacity"); set => Set("opacity", value); }
-        public StyleEnum<Overflow> overflow { get => E<Overflow>("overflow"); set => Set("overflow", value); }
         public StyleEnum<Position> position { get => E<Position>("position"); set => Set("position", value); }
         public StyleRotate rotate { get => Get("rotate", new StyleRotate(StyleKeyword.Null)); set => Set("rotate", value); }
         public StyleScale scale { get => Get("scale", new StyleScale(StyleKeyword.Null)); set => Set("scale", value); }
         public StyleTranslate translate { get => Get("translate", new StyleTranslate(StyleKeyword.Null)); set => Set("translate", value); }
-        public StyleEnum<TextOverflow> textOverflow { get => E<TextOverflow>("text-overflow"); set => Set("text-overflow", value); }
-        public StyleColor unityBackgroundImageTintColor { get => C("-unity-background-image-tint-color"); set => Set("-unity-background-image-tint-color", value); }
         public StyleEnum<Visibility> visibility { get => E<Visibility>("visibility"); set => Set("visibility", value); }
-        public StyleEnum<WhiteSpace> whiteSpace { get => E<WhiteSpace>("white-space"); set => Set("white-space", value); }
 
         // Applies one USS declaration (from a UXML style="" attribute) as an inline value.
         internal void SetFromUss(string prop, string text)
@@ -170,46 +95,21 @@ namespace UnityEngine.UIElements
 
     public partial interface IResolvedStyle
     {
-        Align alignContent { get; }
-        Align alignItems { get; }
-        Align alignSelf { get; }
-        Color backgroundColor { get; }
-        Background backgroundImage { get; }
         float borderBottomWidth { get; }
         float borderLeftWidth { get; }
         float borderRightWidth { get; }
         float borderTopWidth { get; }
-        float bottom { get; }
-        float left { get; }
-        float right { get; }
         float top { get; }
-        float width { get; }
         float height { get; }
-        Color color { get; }
         DisplayStyle display { get; }
-        FlexDirection flexDirection { get; }
-        float flexGrow { get; }
-        float flexShrink { get; }
-        Wrap flexWrap { get; }
         float fontSize { get; }
-        Justify justifyContent { get; }
-        float marginBottom { get; }
-        float marginLeft { get; }
-        float marginRight { get; }
-        float marginTop { get; }
         float paddingBottom { get; }
         float paddingLeft { get; }
         float paddingRight { get; }
         float paddingTop { get; }
         float opacity { get; }
-        Position position { get; }
-        Rotate rotate { get; }
-        Scale scale { get; }
         Vector3 translate { get; }
-        TextOverflow textOverflow { get; }
-        Color unityBackgroundImageTintColor { get; }
         Visibility visibility { get; }
-        WhiteSpace whiteSpace { get; }
     }
 
     internal sealed partial class ResolvedStyle : IResolvedStyle
@@ -223,29 +123,14 @@ namespace UnityEngine.UIElements
             return kw == StyleKeyword.Undefined && val is Length l ? l.Resolve(reference) : 0f;
         }
         float ParentW => _e.hierarchy.parent?.layout.width ?? 0f;
-        float ParentH => _e.hierarchy.parent?.layout.height ?? 0f;
 
-        public Align alignContent => V<Align>("align-content");
-        public Align alignItems => V<Align>("align-items");
-        public Align alignSelf => V<Align>("align-self");
-        public Color backgroundColor => V<Color>("background-color");
-        public Background backgroundImage => V<Background>("background-image");
         public float borderBottomWidth => V<float>("border-bottom-width");
         public float borderLeftWidth => V<float>("border-left-width");
         public float borderRightWidth => V<float>("border-right-width");
         public float borderTopWidth => V<float>("border-top-width");
-        public float bottom => Len("bottom", ParentH);
-        public float left => _e.layout.x;
-        public float right => Len("right", ParentW);
         public float top => _e.layout.y;
-        public float width => _e.layout.width;
         public float height => _e.layout.height;
-        public Color color => V<Color>("color");
         public DisplayStyle display => V<DisplayStyle>("display");
-        public FlexDirection flexDirection => V<FlexDirection>("flex-direction");
-        public float flexGrow => V<float>("flex-grow");
-        public float flexShrink => V<float>("flex-shrink");
-        public Wrap flexWrap => V<Wrap>("flex-wrap");
         public float fontSize
         {
             get
@@ -255,19 +140,11 @@ namespace UnityEngine.UIElements
                 return l.unit == LengthUnit.Percent ? l.Resolve(_e.hierarchy.parent?.resolvedStyle.fontSize ?? 12f) : l.value;
             }
         }
-        public Justify justifyContent => V<Justify>("justify-content");
-        public float marginBottom => Len("margin-bottom", ParentW);
-        public float marginLeft => Len("margin-left", ParentW);
-        public float marginRight => Len("margin-right", ParentW);
-        public float marginTop => Len("margin-top", ParentW);
         public float paddingBottom => Len("padding-bottom", ParentW);
         public float paddingLeft => Len("padding-left", ParentW);
         public float paddingRight => Len("padding-right", ParentW);
         public float paddingTop => Len("padding-top", ParentW);
         public float opacity => V<float>("opacity");
-        public Position position => V<Position>("position");
-        public Rotate rotate => V<Rotate>("rotate");
-        public Scale scale => V<Scale>("scale");
         public Vector3 translate
         {
             get
@@ -276,21 +153,15 @@ namespace UnityEngine.UIElements
                 return new Vector3(t.x.Resolve(_e.layout.width), t.y.Resolve(_e.layout.height), t.z);
             }
         }
-        public TextOverflow textOverflow => V<TextOverflow>("text-overflow");
-        public Color unityBackgroundImageTintColor => V<Color>("-unity-background-image-tint-color");
         public Visibility visibility => V<Visibility>("visibility");
-        public WhiteSpace whiteSpace => V<WhiteSpace>("white-space");
     }
 
     public partial interface ICustomStyle
     {
         bool TryGetValue(CustomStyleProperty<float> property, out float value);
-        bool TryGetValue(CustomStyleProperty<int> property, out int value);
-        bool TryGetValue(CustomStyleProperty<bool> property, out bool value);
         bool TryGetValue(CustomStyleProperty<Color> property, out Color value);
         bool TryGetValue(CustomStyleProperty<Texture2D> property, out Texture2D value);
         bool TryGetValue(CustomStyleProperty<Sprite> property, out Sprite value);
-        bool TryGetValue(CustomStyleProperty<string> property, out string value);
     }
 
     public partial struct CustomStyleProperty<T> : IEquatable<CustomStyleProperty<T>>
@@ -305,8 +176,6 @@ namespace UnityEngine.UIElements
         public bool Equals(CustomStyleProperty<T> o) => name == o.name;
         public override bool Equals(object obj) => obj is CustomStyleProperty<T> p && Equals(p);
         public override int GetHashCode() => name?.GetHashCode() ?? 0;
-        public static bool operator ==(CustomStyleProperty<T> a, CustomStyleProperty<T> b) => a.Equals(b);
-        public static bool operator !=(CustomStyleProperty<T> a, CustomStyleProperty<T> b) => !a.Equals(b);
     }
 
     // The custom (--name) properties matched for an element, read as the type asked for.
@@ -319,18 +188,6 @@ namespace UnityEngine.UIElements
         public bool TryGetValue(CustomStyleProperty<float> p, out float value)
         {
             value = 0; return Raw(p.name, out var t) && StyleProps.TryNumber(t, out value, out _);
-        }
-        public bool TryGetValue(CustomStyleProperty<int> p, out int value)
-        {
-            value = 0; if (!Raw(p.name, out var t) || !StyleProps.TryNumber(t, out var f, out _)) return false;
-            value = (int)f; return true;
-        }
-        public bool TryGetValue(CustomStyleProperty<bool> p, out bool value)
-        {
-            value = false; if (!Raw(p.name, out var t)) return false;
-            t = t.Trim().ToLowerInvariant();
-            if (t == "true" || t == "1") { value = true; return true; }
-            return t == "false" || t == "0";
         }
         public bool TryGetValue(CustomStyleProperty<Color> p, out Color value)
         {
@@ -345,11 +202,6 @@ namespace UnityEngine.UIElements
         {
             value = null; if (!Raw(p.name, out var t) || !StyleProps.TryAssetPath(t, out var path, out _)) return false;
             value = UssAssets.Sprite(path); return value != null;
-        }
-        public bool TryGetValue(CustomStyleProperty<string> p, out string value)
-        {
-            value = null; if (!Raw(p.name, out var t)) return false;
-            value = t.Trim().Trim('"', '\''); return true;
         }
     }
 

@@ -299,15 +299,10 @@ namespace UnityEngine.UIElements
         readonly VisualElement _e;
         internal VisualElementStyleSheetSet(VisualElement e) { _e = e; }
         List<StyleSheet> List => _e._styleSheets ??= new List<StyleSheet>();
-        public int count => _e._styleSheets?.Count ?? 0;
-        public StyleSheet this[int index] => List[index];
         public void Add(StyleSheet sheet)
         {
             if (sheet == null) throw new ArgumentNullException(nameof(sheet));
             if (!List.Contains(sheet)) { List.Add(sheet); StyleSheet.Touch(_e); }
         }
-        public bool Remove(StyleSheet sheet) { bool r = _e._styleSheets != null && _e._styleSheets.Remove(sheet); if (r) StyleSheet.Touch(_e); return r; }
-        public bool Contains(StyleSheet sheet) => _e._styleSheets != null && _e._styleSheets.Contains(sheet);
-        public void Clear() { _e._styleSheets?.Clear(); StyleSheet.Touch(_e); }
     }
 }

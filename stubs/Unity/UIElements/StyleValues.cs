@@ -12,13 +12,13 @@ namespace UnityEngine.UIElements
     public enum Visibility { Visible, Hidden }
     public enum Position { Relative, Absolute }
     public enum FlexDirection { Column, ColumnReverse, Row, RowReverse }
-    public enum Wrap { NoWrap, Wrap, WrapReverse }
+    public enum Wrap { NoWrap }
     public enum Align { Auto, FlexStart, Center, FlexEnd, Stretch }
     public enum Justify { FlexStart, Center, FlexEnd, SpaceBetween, SpaceAround, SpaceEvenly }
-    public enum Overflow { Visible, Hidden }
-    public enum WhiteSpace { Normal, NoWrap, Pre, PreWrap }
-    public enum TextOverflow { Clip, Ellipsis }
-    public enum LanguageDirection { Inherit, LTR, RTL }
+    public enum Overflow { Visible }
+    public enum WhiteSpace { Normal }
+    public enum TextOverflow { Clip }
+    public enum LanguageDirection { LTR = 1, RTL }
 
     public partial struct Length : IEquatable<Length>
     {
@@ -28,8 +28,6 @@ namespace UnityEngine.UIElements
         public Length(float value) : this(value, LengthUnit.Pixel) { }
         public Length(float value, LengthUnit unit) { this.value = value; this.unit = unit; _auto = _none = false; }
         public static Length Percent(float value) => new Length(value, LengthUnit.Percent);
-        public static Length Auto() => new Length { _auto = true };
-        public static Length None() => new Length { _none = true };
         public bool IsAuto() => _auto;
         public bool IsNone() => _none;
         public static implicit operator Length(float value) => new Length(value);
@@ -47,7 +45,6 @@ namespace UnityEngine.UIElements
     {
         public float value { get; set; }
         public AngleUnit unit { get; set; }
-        public Angle(float value) : this(value, AngleUnit.Degree) { }
         public Angle(float value, AngleUnit unit) { this.value = value; this.unit = unit; }
         public static Angle Degrees(float value) => new Angle(value, AngleUnit.Degree);
         public static Angle Radians(float value) => new Angle(value, AngleUnit.Radian);
@@ -61,7 +58,6 @@ namespace UnityEngine.UIElements
             _ => value,
         };
         public float ToRadians() => ToDegrees() * MathF.PI / 180f;
-        public static implicit operator Angle(float value) => new Angle(value);
         public bool Equals(Angle o) => ToDegrees() == o.ToDegrees();
         public override bool Equals(object obj) => obj is Angle a && Equals(a);
         public override int GetHashCode() => ToDegrees().GetHashCode();
@@ -77,7 +73,6 @@ namespace UnityEngine.UIElements
         public float z { get; set; }
         public Translate(Length x, Length y) : this(x, y, 0f) { }
         public Translate(Length x, Length y, float z) { this.x = x; this.y = y; this.z = z; }
-        public static Translate None() => new Translate(0, 0, 0);
         public bool Equals(Translate o) => x == o.x && y == o.y && z == o.z;
         public override bool Equals(object obj) => obj is Translate t && Equals(t);
         public override int GetHashCode() => x.GetHashCode() ^ y.GetHashCode();
@@ -92,8 +87,6 @@ namespace UnityEngine.UIElements
         public Vector3 axis { get; set; }
         public Rotate(Angle angle) : this(angle, new Vector3(0, 0, 1)) { }
         public Rotate(Angle angle, Vector3 axis) { this.angle = angle; this.axis = axis; }
-        public static Rotate None() => new Rotate(Angle.Degrees(0));
-        public Quaternion ToQuaternion() => Quaternion.AngleAxis(angle.ToDegrees(), axis);
         public bool Equals(Rotate o) => angle == o.angle && axis == o.axis;
         public override bool Equals(object obj) => obj is Rotate r && Equals(r);
         public override int GetHashCode() => angle.GetHashCode();
@@ -107,7 +100,6 @@ namespace UnityEngine.UIElements
         public Vector3 value { get; set; }
         public Scale(Vector2 scale) { value = new Vector3(scale.x, scale.y, 1f); }
         public Scale(Vector3 scale) { value = scale; }
-        public static Scale None() => new Scale(new Vector3(1, 1, 1));
         public bool Equals(Scale o) => value == o.value;
         public override bool Equals(object obj) => obj is Scale s && Equals(s);
         public override int GetHashCode() => value.GetHashCode();
@@ -125,8 +117,6 @@ namespace UnityEngine.UIElements
         public static Background FromRenderTexture(RenderTexture rt) => new Background { renderTexture = rt };
         public static Background FromSprite(Sprite s) => new Background { sprite = s };
         public Object GetSelectedImage() => (Object)texture ?? (Object)sprite ?? renderTexture;
-        public bool IsEmpty() => texture == null && sprite == null && renderTexture == null;
-        public static implicit operator Background(Texture2D v) => FromTexture2D(v);
         public bool Equals(Background o) => texture == o.texture && sprite == o.sprite && renderTexture == o.renderTexture;
         public override bool Equals(object obj) => obj is Background b && Equals(b);
         public override int GetHashCode() => 0;
@@ -145,7 +135,6 @@ namespace UnityEngine.UIElements
         public StyleLength(float v) : this(new Length(v)) { }
         public StyleLength(Length v) { value = v; keyword = v.IsAuto() ? StyleKeyword.Auto : v.IsNone() ? StyleKeyword.None : StyleKeyword.Undefined; }
         public StyleLength(StyleKeyword k) { value = default; keyword = k; }
-        public static implicit operator StyleLength(StyleKeyword k) => new StyleLength(k);
         public static implicit operator StyleLength(float v) => new StyleLength(v);
         public static implicit operator StyleLength(Length v) => new StyleLength(v);
         StyleKeyword IStyleValueBox.Keyword => keyword;
@@ -153,8 +142,6 @@ namespace UnityEngine.UIElements
         public bool Equals(StyleLength o) => keyword == o.keyword && value == o.value;
         public override bool Equals(object obj) => obj is StyleLength s && Equals(s);
         public override int GetHashCode() => value.GetHashCode() ^ (int)keyword;
-        public static bool operator ==(StyleLength a, StyleLength b) => a.Equals(b);
-        public static bool operator !=(StyleLength a, StyleLength b) => !a.Equals(b);
         public override string ToString() => keyword == StyleKeyword.Undefined ? value.ToString() : keyword.ToString();
     }
 
@@ -164,33 +151,13 @@ namespace UnityEngine.UIElements
         public StyleKeyword keyword { get; set; }
         public StyleFloat(float v) { value = v; keyword = StyleKeyword.Undefined; }
         public StyleFloat(StyleKeyword k) { value = 0; keyword = k; }
-        public static implicit operator StyleFloat(StyleKeyword k) => new StyleFloat(k);
         public static implicit operator StyleFloat(float v) => new StyleFloat(v);
         StyleKeyword IStyleValueBox.Keyword => keyword;
         object IStyleValueBox.Boxed => value;
         public bool Equals(StyleFloat o) => keyword == o.keyword && value == o.value;
         public override bool Equals(object obj) => obj is StyleFloat s && Equals(s);
         public override int GetHashCode() => value.GetHashCode();
-        public static bool operator ==(StyleFloat a, StyleFloat b) => a.Equals(b);
-        public static bool operator !=(StyleFloat a, StyleFloat b) => !a.Equals(b);
         public override string ToString() => keyword == StyleKeyword.Undefined ? value.ToString(CultureInfo.InvariantCulture) : keyword.ToString();
-    }
-
-    public partial struct StyleInt : IEquatable<StyleInt>, IStyleValueBox
-    {
-        public int value { get; set; }
-        public StyleKeyword keyword { get; set; }
-        public StyleInt(int v) { value = v; keyword = StyleKeyword.Undefined; }
-        public StyleInt(StyleKeyword k) { value = 0; keyword = k; }
-        public static implicit operator StyleInt(StyleKeyword k) => new StyleInt(k);
-        public static implicit operator StyleInt(int v) => new StyleInt(v);
-        StyleKeyword IStyleValueBox.Keyword => keyword;
-        object IStyleValueBox.Boxed => value;
-        public bool Equals(StyleInt o) => keyword == o.keyword && value == o.value;
-        public override bool Equals(object obj) => obj is StyleInt s && Equals(s);
-        public override int GetHashCode() => value;
-        public static bool operator ==(StyleInt a, StyleInt b) => a.Equals(b);
-        public static bool operator !=(StyleInt a, StyleInt b) => !a.Equals(b);
     }
 
     public partial struct StyleColor : IEquatable<StyleColor>, IStyleValueBox
@@ -199,15 +166,11 @@ namespace UnityEngine.UIElements
         public StyleKeyword keyword { get; set; }
         public StyleColor(Color v) { value = v; keyword = StyleKeyword.Undefined; }
         public StyleColor(StyleKeyword k) { value = default; keyword = k; }
-        public static implicit operator StyleColor(StyleKeyword k) => new StyleColor(k);
-        public static implicit operator StyleColor(Color v) => new StyleColor(v);
         StyleKeyword IStyleValueBox.Keyword => keyword;
         object IStyleValueBox.Boxed => value;
         public bool Equals(StyleColor o) => keyword == o.keyword && value == o.value;
         public override bool Equals(object obj) => obj is StyleColor s && Equals(s);
         public override int GetHashCode() => value.GetHashCode();
-        public static bool operator ==(StyleColor a, StyleColor b) => a.Equals(b);
-        public static bool operator !=(StyleColor a, StyleColor b) => !a.Equals(b);
     }
 
     public partial struct StyleEnum<T> : IEquatable<StyleEnum<T>>, IStyleValueBox where T : struct, IConvertible
@@ -216,15 +179,12 @@ namespace UnityEngine.UIElements
         public StyleKeyword keyword { get; set; }
         public StyleEnum(T v) { value = v; keyword = StyleKeyword.Undefined; }
         public StyleEnum(StyleKeyword k) { value = default; keyword = k; }
-        public static implicit operator StyleEnum<T>(StyleKeyword k) => new StyleEnum<T>(k);
         public static implicit operator StyleEnum<T>(T v) => new StyleEnum<T>(v);
         StyleKeyword IStyleValueBox.Keyword => keyword;
         object IStyleValueBox.Boxed => value;
         public bool Equals(StyleEnum<T> o) => keyword == o.keyword && value.Equals(o.value);
         public override bool Equals(object obj) => obj is StyleEnum<T> s && Equals(s);
         public override int GetHashCode() => value.GetHashCode();
-        public static bool operator ==(StyleEnum<T> a, StyleEnum<T> b) => a.Equals(b);
-        public static bool operator !=(StyleEnum<T> a, StyleEnum<T> b) => !a.Equals(b);
         public override string ToString() => keyword == StyleKeyword.Undefined ? value.ToString() : keyword.ToString();
     }
 
@@ -234,15 +194,12 @@ namespace UnityEngine.UIElements
         public StyleKeyword keyword { get; set; }
         public StyleTranslate(Translate v) { value = v; keyword = StyleKeyword.Undefined; }
         public StyleTranslate(StyleKeyword k) { value = default; keyword = k; }
-        public static implicit operator StyleTranslate(StyleKeyword k) => new StyleTranslate(k);
         public static implicit operator StyleTranslate(Translate v) => new StyleTranslate(v);
         StyleKeyword IStyleValueBox.Keyword => keyword;
         object IStyleValueBox.Boxed => value;
         public bool Equals(StyleTranslate o) => keyword == o.keyword && value == o.value;
         public override bool Equals(object obj) => obj is StyleTranslate s && Equals(s);
         public override int GetHashCode() => value.GetHashCode();
-        public static bool operator ==(StyleTranslate a, StyleTranslate b) => a.Equals(b);
-        public static bool operator !=(StyleTranslate a, StyleTranslate b) => !a.Equals(b);
     }
 
     public partial struct StyleRotate : IEquatable<StyleRotate>, IStyleValueBox
@@ -251,15 +208,12 @@ namespace UnityEngine.UIElements
         public StyleKeyword keyword { get; set; }
         public StyleRotate(Rotate v) { value = v; keyword = StyleKeyword.Undefined; }
         public StyleRotate(StyleKeyword k) { value = default; keyword = k; }
-        public static implicit operator StyleRotate(StyleKeyword k) => new StyleRotate(k);
         public static implicit operator StyleRotate(Rotate v) => new StyleRotate(v);
         StyleKeyword IStyleValueBox.Keyword => keyword;
         object IStyleValueBox.Boxed => value;
         public bool Equals(StyleRotate o) => keyword == o.keyword && value == o.value;
         public override bool Equals(object obj) => obj is StyleRotate s && Equals(s);
         public override int GetHashCode() => value.GetHashCode();
-        public static bool operator ==(StyleRotate a, StyleRotate b) => a.Equals(b);
-        public static bool operator !=(StyleRotate a, StyleRotate b) => !a.Equals(b);
     }
 
     public partial struct StyleScale : IEquatable<StyleScale>, IStyleValueBox
@@ -275,8 +229,6 @@ namespace UnityEngine.UIElements
         public bool Equals(StyleScale o) => keyword == o.keyword && value == o.value;
         public override bool Equals(object obj) => obj is StyleScale s && Equals(s);
         public override int GetHashCode() => value.GetHashCode();
-        public static bool operator ==(StyleScale a, StyleScale b) => a.Equals(b);
-        public static bool operator !=(StyleScale a, StyleScale b) => !a.Equals(b);
     }
 
     public partial struct StyleBackground : IEquatable<StyleBackground>, IStyleValueBox
@@ -284,18 +236,12 @@ namespace UnityEngine.UIElements
         public Background value { get; set; }
         public StyleKeyword keyword { get; set; }
         public StyleBackground(Background v) { value = v; keyword = StyleKeyword.Undefined; }
-        public StyleBackground(Texture2D v) : this(Background.FromTexture2D(v)) { }
-        public StyleBackground(Sprite v) : this(Background.FromSprite(v)) { }
         public StyleBackground(StyleKeyword k) { value = default; keyword = k; }
-        public static implicit operator StyleBackground(StyleKeyword k) => new StyleBackground(k);
         public static implicit operator StyleBackground(Background v) => new StyleBackground(v);
-        public static implicit operator StyleBackground(Texture2D v) => new StyleBackground(v);
         StyleKeyword IStyleValueBox.Keyword => keyword;
         object IStyleValueBox.Boxed => value;
         public bool Equals(StyleBackground o) => keyword == o.keyword && value == o.value;
         public override bool Equals(object obj) => obj is StyleBackground s && Equals(s);
         public override int GetHashCode() => value.GetHashCode();
-        public static bool operator ==(StyleBackground a, StyleBackground b) => a.Equals(b);
-        public static bool operator !=(StyleBackground a, StyleBackground b) => !a.Equals(b);
     }
 }

@@ -16,10 +16,7 @@ namespace UnityEngine.UIElements
     public sealed partial class UxmlElementAttribute : Attribute
     {
         public readonly string name;
-        public string libraryPath { get; set; }
-        public string[] visibility { get; set; }
         public UxmlElementAttribute() { }
-        public UxmlElementAttribute(string uxmlName) { name = uxmlName; }
     }
 
     [AttributeUsage(AttributeTargets.Property | AttributeTargets.Field)]
@@ -28,8 +25,6 @@ namespace UnityEngine.UIElements
         public string name { get; set; }
         public string[] obsoleteNames { get; set; }
         public UxmlAttributeAttribute() { }
-        public UxmlAttributeAttribute(string name) { this.name = name; }
-        public UxmlAttributeAttribute(string name, params string[] obsoleteNames) { this.name = name; this.obsoleteNames = obsoleteNames; }
     }
 
     public partial class VisualTreeAsset : ScriptableObject
@@ -63,19 +58,13 @@ namespace UnityEngine.UIElements
             return a;
         }
 
-        public IEnumerable<StyleSheet> stylesheets =>
-            Document == null ? Enumerable.Empty<StyleSheet>()
-                : Document.Elements().Where(x => x.Name.LocalName == "Style").Select(x => UxmlLoader.LoadStyle(x, this)).Where(s => s != null).ToArray();
-
         public TemplateContainer Instantiate()
         {
-            var tc = new TemplateContainer(name) { templateSource = this };
+            var tc = new TemplateContainer(name);
             CloneTree(tc);
             return tc;
         }
-        public TemplateContainer Instantiate(string bindingPath) { var tc = Instantiate(); tc.bindingPath = bindingPath; return tc; }
         public TemplateContainer CloneTree() => Instantiate();
-        public TemplateContainer CloneTree(string bindingPath) => Instantiate(bindingPath);
         public void CloneTree(VisualElement target) => CloneTree(target, out _, out _);
         public void CloneTree(VisualElement target, out int firstElementIndex, out int elementAddedCount)
         {
@@ -169,7 +158,7 @@ namespace UnityEngine.UIElements
                     Debug.LogWarning($"UXML {owner.name}: no template '{alias}'.");
                     return null;
                 }
-                var tc = new TemplateContainer(alias) { templateSource = tpl };
+                var tc = new TemplateContainer(alias);
                 tpl.CloneTree(tc);
                 foreach (var ov in x.Elements().Where(c => c.Name.LocalName == "AttributeOverrides"))
                 {

@@ -11,8 +11,6 @@ namespace UnityEngine.UIElements
     public abstract partial class Focusable : CallbackEventHandler
     {
         public virtual bool focusable { get; set; }
-        public int tabIndex { get; set; }
-        public bool delegatesFocus { get; set; }
         public virtual bool canGrabFocus => focusable;
         public abstract FocusController focusController { get; }
         public virtual void Focus()
@@ -29,8 +27,7 @@ namespace UnityEngine.UIElements
 
     public partial class FocusController
     {
-        readonly IPanel _panel;
-        internal FocusController(IPanel panel) { _panel = panel; }
+        internal FocusController(IPanel panel) { }
         public Focusable focusedElement { get; private set; }
 
         internal void SwitchFocus(Focusable next)
@@ -53,37 +50,6 @@ namespace UnityEngine.UIElements
         }
     }
 
-    public partial interface ITransform
-    {
-        Vector3 position { get; set; }
-        Quaternion rotation { get; set; }
-        Vector3 scale { get; set; }
-        Matrix4x4 matrix { get; }
-    }
-
-    // transform reads and writes the element's translate/rotate/scale styles.
-    internal sealed partial class ElementTransform : ITransform
-    {
-        readonly VisualElement _e;
-        public ElementTransform(VisualElement e) { _e = e; }
-        public Vector3 position
-        {
-            get => _e.resolvedStyle.translate;
-            set => _e.style.translate = new Translate(value.x, value.y, value.z);
-        }
-        public Quaternion rotation
-        {
-            get => _e.resolvedStyle.rotate.ToQuaternion();
-            set { value.ToAngleAxis(out float angle, out Vector3 axis); _e.style.rotate = new Rotate(Angle.Degrees(angle), axis); }
-        }
-        public Vector3 scale
-        {
-            get => _e.resolvedStyle.scale.value;
-            set => _e.style.scale = new Scale(value);
-        }
-        public Matrix4x4 matrix => Matrix4x4.TRS(position, rotation, scale);
-    }
-
     public partial class VisualElement : Focusable
     {
         string _name;
@@ -95,7 +61,6 @@ namespace UnityEngine.UIElements
         InlineStyle _inline;
         ResolvedStyle _resolved;
         CustomStyle _custom;
-        ElementTransform _transform;
         ElementScheduler _scheduler;
         internal List<StyleSheet> _styleSheets;
         // Values the element type gives itself, as the default theme would (below the sheets, above initial).
@@ -115,11 +80,8 @@ namespace UnityEngine.UIElements
         }
         public string tooltip { get; set; }
         public object userData { get; set; }
-        public object dataSource { get; set; }
-        public string viewDataKey { get; set; }
         public PickingMode pickingMode { get; set; }
         public LanguageDirection languageDirection { get; set; }
-        public string typeName => GetType().Name;
         public override string ToString() => $"{GetType().Name} {name}";
 
         // ---- classes --------------------------------------------------------------------------------
@@ -139,9 +101,7 @@ namespace UnityEngine.UIElements
         }
         public void ToggleInClassList(string className) => EnableInClassList(className, !ClassListContains(className));
         public bool ClassListContains(string cls) => cls != null && _classes.Contains(cls);
-        public IEnumerable<string> GetClasses() => _classes.ToArray();
         internal List<string> ClassesRaw => _classes;
-        public void ClearClassList() { if (_classes.Count == 0) return; _classes.Clear(); StyleSheet.Touch(this); }
 
         // ---- hierarchy ------------------------------------------------------------------------------
         public partial struct Hierarchy
@@ -152,23 +112,7 @@ namespace UnityEngine.UIElements
             public int childCount => _owner._children.Count;
             public VisualElement this[int key] => _owner._children[key];
             public void Add(VisualElement child) => _owner.PhysicalInsert(_owner._children.Count, child);
-            public void Insert(int index, VisualElement child) => _owner.PhysicalInsert(index, child);
-            public void Remove(VisualElement child)
-            {
-                int i = child == null ? -1 : _owner._children.IndexOf(child);
-                if (i < 0) throw new ArgumentException("This VisualElement is not my child");
-                _owner.PhysicalRemoveAt(i);
-            }
-            public void RemoveAt(int index)
-            {
-                if (index < 0 || index >= _owner._children.Count) throw new ArgumentOutOfRangeException(nameof(index));
-                _owner.PhysicalRemoveAt(index);
-            }
             public void Clear() { while (_owner._children.Count > 0) _owner.PhysicalRemoveAt(_owner._children.Count - 1); }
-            public int IndexOf(VisualElement element) => _owner._children.IndexOf(element);
-            public VisualElement ElementAt(int index) => _owner._children[index];
-            public IEnumerable<VisualElement> Children() => _owner._children.ToArray();
-            public void Sort(Comparison<VisualElement> comp) { _owner._children.Sort(comp); LayoutEngine.Epoch++; }
         }
 
         public Hierarchy hierarchy => new Hierarchy(this);
@@ -228,21 +172,6 @@ namespace UnityEngine.UIElements
             var c = contentContainer;
             if (c == this || c == null) PhysicalInsert(_children.Count, child); else c.Add(child);
         }
-        public void Insert(int index, VisualElement element)
-        {
-            var c = contentContainer;
-            if (c == this || c == null) PhysicalInsert(index, element); else c.Insert(index, element);
-        }
-        public void Remove(VisualElement element)
-        {
-            var c = contentContainer;
-            if (c == this || c == null) hierarchy.Remove(element); else c.Remove(element);
-        }
-        public void RemoveAt(int index)
-        {
-            var c = contentContainer;
-            if (c == this || c == null) hierarchy.RemoveAt(index); else c.RemoveAt(index);
-        }
         public void Clear()
         {
             var c = contentContainer;
@@ -253,48 +182,11 @@ namespace UnityEngine.UIElements
         List<VisualElement> Content => (contentContainer ?? this)._children;
         public int childCount => Content.Count;
         public VisualElement this[int key] => Content[key];
-        public int IndexOf(VisualElement element) => Content.IndexOf(element);
-        public VisualElement ElementAt(int index) => Content[index];
         public IEnumerable<VisualElement> Children() => Content.ToArray();
-        public void Sort(Comparison<VisualElement> comp) { Content.Sort(comp); LayoutEngine.Epoch++; }
 
-        public void BringToFront() { if (_parent != null) _parent.PhysicalInsert(_parent._children.Count, this); }
-        public void SendToBack() { if (_parent != null) _parent.PhysicalInsert(0, this); }
-        public void PlaceBehind(VisualElement sibling)
-        {
-            if (sibling == null || sibling._parent == null) throw new ArgumentException("sibling has no parent");
-            var p = sibling._parent;
-            if (_parent == p) { p._children.Remove(this); p._children.Insert(p._children.IndexOf(sibling), this); LayoutEngine.Epoch++; }
-            else p.PhysicalInsert(p._children.IndexOf(sibling), this);
-        }
-        public void PlaceInFront(VisualElement sibling)
-        {
-            if (sibling == null || sibling._parent == null) throw new ArgumentException("sibling has no parent");
-            var p = sibling._parent;
-            if (_parent == p) { p._children.Remove(this); p._children.Insert(p._children.IndexOf(sibling) + 1, this); LayoutEngine.Epoch++; }
-            else p.PhysicalInsert(p._children.IndexOf(sibling) + 1, this);
-        }
-
-        // True when child is this element's descendant.
-        public bool Contains(VisualElement child)
-        {
-            for (var p = child; p != null; p = p._parent) if (p == this) return true;
-            return false;
-        }
         public T GetFirstAncestorOfType<T>() where T : class
         {
             for (var p = _parent; p != null; p = p._parent) if (p is T t) return t;
-            return null;
-        }
-        public T GetFirstOfType<T>() where T : class => this as T ?? GetFirstAncestorOfType<T>();
-        public VisualElement FindCommonAncestor(VisualElement other)
-        {
-            for (var a = this; a != null; a = a._parent) if (a.Contains(other)) return a;
-            return null;
-        }
-        public object FindAncestorUserData()
-        {
-            for (var p = _parent; p != null; p = p._parent) if (p.userData != null) return p.userData;
             return null;
         }
 
@@ -410,16 +302,6 @@ namespace UnityEngine.UIElements
                 return new Rect(l, t, Mathf.Max(0, w), Mathf.Max(0, h));
             }
         }
-        public Rect paddingRect
-        {
-            get
-            {
-                var rs = resolvedStyle;
-                return new Rect(rs.borderLeftWidth, rs.borderTopWidth,
-                                Mathf.Max(0, _layout.width - rs.borderLeftWidth - rs.borderRightWidth),
-                                Mathf.Max(0, _layout.height - rs.borderTopWidth - rs.borderBottomWidth));
-            }
-        }
         internal Vector2 TranslatePx
         {
             get
@@ -429,7 +311,6 @@ namespace UnityEngine.UIElements
                 return new Vector2(t.x.Resolve(_layout.width), t.y.Resolve(_layout.height));
             }
         }
-        public Rect localBound => new Rect(_layout.position + TranslatePx, _layout.size);
         public Rect worldBound
         {
             get
@@ -439,10 +320,6 @@ namespace UnityEngine.UIElements
                 return new Rect(origin, _layout.size);
             }
         }
-        public ITransform transform => _transform ??= new ElementTransform(this);
-        public virtual bool ContainsPoint(Vector2 localPoint) =>
-            localPoint.x >= 0 && localPoint.y >= 0 && localPoint.x <= _layout.width && localPoint.y <= _layout.height;
-        public virtual bool Overlaps(Rect rectangle) => new Rect(0, 0, _layout.width, _layout.height).Overlaps(rectangle);
 
         // ---- panel, focus, events ---------------------------------------------------------------------
         public IPanel panel => _panel;
