@@ -1,12 +1,10 @@
-// Stand-in for the Input System's gamepad rumble and UnityEngine.Handheld vibration: they hold their state
-// (motor speeds, vibration count) and shake nothing.
+// Stand-in for the Input System's gamepad rumble and UnityEngine.Handheld vibration: they hold
+// the vibration count and shake nothing.
 namespace UnityEngine.InputSystem
 {
     public partial class Gamepad
     {
-        public float LowFrequencyMotorSpeed { get; private set; }
-        public float HighFrequencyMotorSpeed { get; private set; }
-        public void SetMotorSpeeds(float lowFrequency, float highFrequency) { LowFrequencyMotorSpeed = lowFrequency; HighFrequencyMotorSpeed = highFrequency; }
+        public void SetMotorSpeeds(float lowFrequency, float highFrequency) { }
         public void ResetHaptics() => SetMotorSpeeds(0f, 0f);
     }
 }

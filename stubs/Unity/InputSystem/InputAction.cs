@@ -44,7 +44,7 @@ namespace UnityEngine.InputSystem
         object m_Value;
         float m_Magnitude;
         bool m_Pressed;
-        int m_PressedUpdate = -1, m_ReleasedUpdate = -1, m_PerformedUpdate = -1;
+        int m_PressedUpdate = -1;
         double m_StartTime;
 
         public string name { get; }
@@ -53,11 +53,9 @@ namespace UnityEngine.InputSystem
         public string processors { get; }
         public string interactions { get; }
         public InputActionMap actionMap { get; internal set; }
-        public IReadOnlyList<InputBinding> bindings => m_Bindings;
         public bool enabled { get; private set; }
         public InputActionPhase phase { get; private set; } = InputActionPhase.Disabled;
         public InputControl activeControl { get; private set; }
-        public bool triggered => WasPerformedThisFrame();
 
         public event Action<CallbackContext> started;
         public event Action<CallbackContext> performed;
@@ -104,10 +102,7 @@ namespace UnityEngine.InputSystem
 
         public TValue ReadValue<TValue>() where TValue : struct => enabled ? InputValueConvert.To<TValue>(m_Value) : default;
         public object ReadValueAsObject() => enabled ? m_Value : null;
-        public bool IsPressed() => enabled && m_Pressed;
         public bool WasPressedThisFrame() => enabled && m_PressedUpdate == InputSystem.updateCount;
-        public bool WasReleasedThisFrame() => enabled && m_ReleasedUpdate == InputSystem.updateCount;
-        public bool WasPerformedThisFrame() => enabled && m_PerformedUpdate == InputSystem.updateCount;
 
         public BindingSyntax AddBinding(string path, string interactions = null, string processors = null, string groups = null)
         {
@@ -137,8 +132,6 @@ namespace UnityEngine.InputSystem
             }
             s_Enabled.Clear();
         }
-
-        internal static List<InputAction> EnabledActions() => new List<InputAction>(s_Enabled);
 
         internal static void UpdateAll()
         {
@@ -176,7 +169,6 @@ namespace UnityEngine.InputSystem
             bool wasPressed = m_Pressed;
             m_Pressed = wasPressed ? mag >= press * InputSystem.buttonReleaseThreshold : mag >= press;
             if (m_Pressed && !wasPressed) m_PressedUpdate = InputSystem.updateCount;
-            if (!m_Pressed && wasPressed) m_ReleasedUpdate = InputSystem.updateCount;
 
             switch (type)
             {
@@ -230,7 +222,6 @@ namespace UnityEngine.InputSystem
         void Fire(InputActionPhase newPhase, InputControl control)
         {
             phase = newPhase;
-            if (newPhase == InputActionPhase.Performed) m_PerformedUpdate = InputSystem.updateCount;
             var ctx = new CallbackContext(this, newPhase, control, m_Value, Now, m_StartTime);
             Action<CallbackContext> handler = newPhase switch
             {
@@ -416,39 +407,19 @@ namespace UnityEngine.InputSystem
             public InputControl control { get; }
             public double time { get; }
             public double startTime { get; }
-            public double duration => time - startTime;
-            public bool started => phase == InputActionPhase.Started;
             public bool performed => phase == InputActionPhase.Performed;
             public bool canceled => phase == InputActionPhase.Canceled;
 
             public TValue ReadValue<TValue>() where TValue : struct => InputValueConvert.To<TValue>(m_Value);
             public object ReadValueAsObject() => m_Value;
-            public bool ReadValueAsButton() => InputValueConvert.Magnitude(m_Value) >= InputSystem.defaultButtonPressPoint;
 
             public override string ToString() => $"{{ action={action} phase={phase} value={m_Value} }}";
         }
 
         public partial struct BindingSyntax
         {
-            readonly InputAction m_Action;
-            readonly int m_Index;
-            internal BindingSyntax(InputAction action, int index) { m_Action = action; m_Index = index; }
+            internal BindingSyntax(InputAction action, int index) { }
 
-            public BindingSyntax WithProcessor(string processor)
-            {
-                var b = m_Action.m_Bindings[m_Index];
-                b.processors = string.IsNullOrEmpty(b.processors) ? processor : b.processors + "," + processor;
-                m_Action.m_Bindings[m_Index] = b;
-                return this;
-            }
-
-            public BindingSyntax WithGroup(string group)
-            {
-                var b = m_Action.m_Bindings[m_Index];
-                b.groups = string.IsNullOrEmpty(b.groups) ? group : b.groups + ";" + group;
-                m_Action.m_Bindings[m_Index] = b;
-                return this;
-            }
         }
 
         public partial struct CompositeSyntax

@@ -26,9 +26,7 @@ namespace UnityEngine.InputSystem
         }
 
         public abstract object ReadValueAsObject();
-        internal abstract object ReadPreviousValueAsObject();
         public virtual float EvaluateMagnitude() => 0f;
-        internal virtual float EvaluatePreviousMagnitude() => 0f;
 
         // Writes a value (float, bool, int, double, Vector2, Vector3 or float[]) into this control's leaves.
         internal abstract void WriteValue(object value);
@@ -53,9 +51,7 @@ namespace UnityEngine.InputSystem
     public abstract partial class InputControl<TValue> : InputControl where TValue : struct
     {
         public abstract TValue ReadValue();
-        internal abstract TValue ReadPreviousValue();
         public override object ReadValueAsObject() => ReadValue();
-        internal override object ReadPreviousValueAsObject() => ReadPreviousValue();
     }
 
     internal static class InputValueConvert
@@ -138,9 +134,7 @@ namespace UnityEngine.InputSystem.Controls
         internal bool resetsEachUpdate;
 
         public override float ReadValue() => m_Value;
-        internal override float ReadPreviousValue() => m_Previous;
         public override float EvaluateMagnitude() => Mathf.Abs(m_Value);
-        internal override float EvaluatePreviousMagnitude() => Mathf.Abs(m_Previous);
         internal override void WriteValue(object value) => m_Value = InputValueConvert.ToFloat(value);
     }
 
@@ -148,12 +142,10 @@ namespace UnityEngine.InputSystem.Controls
     {
         public bool isPressed => m_Value >= InputSystem.defaultButtonPressPoint;
         public bool wasPressedThisFrame => isPressed && !(m_Previous >= InputSystem.defaultButtonPressPoint);
-        public bool wasReleasedThisFrame => !isPressed && m_Previous >= InputSystem.defaultButtonPressPoint;
     }
 
     public partial class KeyControl : ButtonControl
     {
-        public Key keyCode { get; internal set; }
     }
 
     public partial class Vector2Control : InputControl<Vector2>
@@ -168,9 +160,7 @@ namespace UnityEngine.InputSystem.Controls
         }
 
         public override Vector2 ReadValue() => new Vector2(x.m_Value, y.m_Value);
-        internal override Vector2 ReadPreviousValue() => new Vector2(x.m_Previous, y.m_Previous);
         public override float EvaluateMagnitude() => ReadValue().magnitude;
-        internal override float EvaluatePreviousMagnitude() => ReadPreviousValue().magnitude;
 
         internal override void WriteValue(object value)
         {

@@ -8,16 +8,14 @@ namespace UnityEngine.InputSystem
 {
     public enum Key
     {
-        None, Space, Enter, Tab, Backquote, Quote, Semicolon, Comma, Period, Slash, Backslash, LeftBracket,
-        RightBracket, Minus, Equals,
-        A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-        Digit1, Digit2, Digit3, Digit4, Digit5, Digit6, Digit7, Digit8, Digit9, Digit0,
-        LeftShift, RightShift, LeftAlt, RightAlt, LeftCtrl, RightCtrl, LeftMeta, RightMeta, ContextMenu,
-        Escape, LeftArrow, RightArrow, UpArrow, DownArrow, Backspace, PageDown, PageUp, Home, End, Insert,
-        Delete, CapsLock, NumLock, PrintScreen, ScrollLock, Pause, NumpadEnter, NumpadDivide, NumpadMultiply,
-        NumpadPlus, NumpadMinus, NumpadPeriod, NumpadEquals,
-        Numpad0, Numpad1, Numpad2, Numpad3, Numpad4, Numpad5, Numpad6, Numpad7, Numpad8, Numpad9,
-        F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
+        None, Space, Enter, Tab,
+        A = 15, C = 17, D = 18, F = 20, Q = 31, S = 33, W = 37, Z = 40,
+        Digit1 = 41, Digit9 = 49, Digit0 = 50,
+        LeftShift, RightShift, LeftAlt, RightAlt, LeftCtrl, RightCtrl,
+        Escape = 60, LeftArrow, RightArrow, UpArrow, DownArrow, Backspace,
+        Delete = 71, NumpadEnter = 77,
+        Numpad0 = 84, Numpad9 = 93,
+        F1 = 94, F12 = 105,
     }
 
     public partial class InputDevice : InputControl
@@ -31,7 +29,6 @@ namespace UnityEngine.InputSystem
         }
 
         public override object ReadValueAsObject() => null;
-        internal override object ReadPreviousValueAsObject() => null;
         internal override void WriteValue(object value) { }
 
         // Recomputes controls derived from others (stick directions, any key).
@@ -77,7 +74,7 @@ namespace UnityEngine.InputSystem
                 if (k == Key.None) continue;
                 string n = k.ToString();
                 n = n.StartsWith("Digit") ? n.Substring(5) : char.ToLowerInvariant(n[0]) + n.Substring(1);
-                m_Keys[k] = Add(new KeyControl { keyCode = k }, n);
+                m_Keys[k] = Add(new KeyControl(), n);
             }
         }
 
@@ -112,13 +109,11 @@ namespace UnityEngine.InputSystem
     {
         public static Pointer current { get; private set; }
 
-        public Vector2Control position { get; }
         public Vector2Control delta { get; }
         public ButtonControl press { get; }
 
         public Pointer()
         {
-            position = Add(new Vector2Control(), "position");
             delta = Add(new Vector2Control(), "delta");
             delta.resetsEachUpdate = true;
             press = Add(new ButtonControl(), "press");
@@ -135,16 +130,12 @@ namespace UnityEngine.InputSystem
 
         public Vector2Control scroll { get; }
         public ButtonControl leftButton { get; }
-        public ButtonControl rightButton { get; }
-        public ButtonControl middleButton { get; }
 
         public Mouse()
         {
             scroll = Add(new Vector2Control(), "scroll");
             scroll.resetsEachUpdate = true;
             leftButton = Add(new ButtonControl(), "leftButton");
-            rightButton = Add(new ButtonControl(), "rightButton");
-            middleButton = Add(new ButtonControl(), "middleButton");
         }
 
         internal override void Sync()
@@ -164,32 +155,16 @@ namespace UnityEngine.InputSystem
         static readonly List<Gamepad> s_All = new List<Gamepad>();
 
         public StickControl leftStick { get; }
-        public StickControl rightStick { get; }
         public ButtonControl buttonSouth { get; }
-        public ButtonControl buttonEast { get; }
-        public ButtonControl buttonWest { get; }
-        public ButtonControl buttonNorth { get; }
-        public ButtonControl leftShoulder { get; }
-        public ButtonControl rightShoulder { get; }
-        public ButtonControl leftTrigger { get; }
-        public ButtonControl rightTrigger { get; }
-        public ButtonControl startButton { get; }
-        public ButtonControl selectButton { get; }
 
         public Gamepad()
         {
             leftStick = Add(new StickControl(), "leftStick");
-            rightStick = Add(new StickControl(), "rightStick");
+            Add(new StickControl(), "rightStick");
             buttonSouth = Add(new ButtonControl(), "buttonSouth");
-            buttonEast = Add(new ButtonControl(), "buttonEast");
-            buttonWest = Add(new ButtonControl(), "buttonWest");
-            buttonNorth = Add(new ButtonControl(), "buttonNorth");
-            leftShoulder = Add(new ButtonControl(), "leftShoulder");
-            rightShoulder = Add(new ButtonControl(), "rightShoulder");
-            leftTrigger = Add(new ButtonControl(), "leftTrigger");
-            rightTrigger = Add(new ButtonControl(), "rightTrigger");
-            startButton = Add(new ButtonControl(), "start");
-            selectButton = Add(new ButtonControl(), "select");
+            Add(new ButtonControl(), "buttonEast");
+            Add(new ButtonControl(), "buttonWest");
+            Add(new ButtonControl(), "rightShoulder");
             Add(new StickControl(), "dpad");   // the d-pad: up/down/left/right read off its two axes
         }
 
@@ -208,12 +183,10 @@ namespace UnityEngine.InputSystem
         public static Joystick current { get; private set; }
 
         public StickControl stick { get; }
-        public ButtonControl trigger { get; }
 
         public Joystick()
         {
             stick = Add(new StickControl(), "stick");
-            trigger = Add(new ButtonControl(), "trigger");
         }
 
         public override void MakeCurrent() => current = this;

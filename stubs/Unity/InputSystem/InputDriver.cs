@@ -32,10 +32,6 @@ namespace UnityEngine.InputSystem
             lock (InputSystem.s_Lock) s_Overrides.Clear();
         }
 
-        // Names of every enabled action (as "Map/Action" where the action is in a map), for a help listing.
-        public static IReadOnlyList<string> EnabledActionNames()
-            => InputAction.EnabledActions().Select(a => a.ToString()).Distinct().ToList();
-
         // Writes values into every control the path names, e.g. SetControl("<Keyboard>/space", 1) or
         // SetControl("<Gamepad>/leftStick", 0, 1).
         public static int SetControl(string controlPath, params float[] values)

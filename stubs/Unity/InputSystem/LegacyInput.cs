@@ -13,10 +13,7 @@ namespace UnityEngine
         static readonly HashSet<KeyCode> s_Up = new HashSet<KeyCode>();
         static readonly List<(KeyCode key, bool down)> s_Queue = new List<(KeyCode, bool)>();
 
-        // A key reads as held when set through InputDriver.SetKey or held on the keyboard device.
-        public static bool GetKey(KeyCode key) => s_Held.Contains(key) || (DeviceKey(key)?.isPressed ?? false);
         public static bool GetKeyDown(KeyCode key) => s_Down.Contains(key) || (DeviceKey(key)?.wasPressedThisFrame ?? false);
-        public static bool GetKeyUp(KeyCode key) => s_Up.Contains(key) || (DeviceKey(key)?.wasReleasedThisFrame ?? false);
 
         static KeyControl DeviceKey(KeyCode key)
         {

@@ -16,19 +16,7 @@ namespace UnityEngine.InputSystem.OnScreen
         InputControl m_Control;
         string m_Layout;
 
-        public string controlPath
-        {
-            get => controlPathInternal;
-            set
-            {
-                controlPathInternal = value;
-                if (m_Layout != null) { Unhook(); Hook(); }
-            }
-        }
-
         protected abstract string controlPathInternal { get; set; }
-
-        public InputControl control => m_Control;
 
         protected virtual void OnEnable() => Hook();
 
@@ -46,12 +34,6 @@ namespace UnityEngine.InputSystem.OnScreen
         {
             if (m_Control == null) return;
             InputSystem.QueueValue(m_Control, value);
-        }
-
-        protected void SentDefaultValueToControl()
-        {
-            if (m_Control == null) return;
-            foreach (var leaf in m_Control.Leaves()) InputSystem.QueueValue(leaf, 0f);
         }
 
         void Hook()
@@ -113,8 +95,5 @@ namespace UnityEngine.InputSystem.Layouts
     public sealed partial class InputControlAttribute : Attribute
     {
         public string layout { get; set; }
-        public string name { get; set; }
-        public string usage { get; set; }
-        public string processors { get; set; }
     }
 }

@@ -10,7 +10,7 @@ using UnityEngine.InputSystem.Users;
 
 namespace UnityEngine.InputSystem
 {
-    public enum PlayerNotifications { SendMessages, BroadcastMessages, InvokeUnityEvents, InvokeCSharpEvents }
+    public enum PlayerNotifications { SendMessages, BroadcastMessages }
 
     public partial class InputValue
     {
@@ -18,8 +18,6 @@ namespace UnityEngine.InputSystem
         internal InputValue(object value) { m_Value = value; }
 
         public TValue Get<TValue>() where TValue : struct => InputValueConvert.To<TValue>(m_Value);
-        public object Get() => m_Value;
-        public bool isPressed => InputValueConvert.Magnitude(m_Value) >= InputSystem.defaultButtonPressPoint;
     }
 
     public partial class PlayerInput : MonoBehaviour
@@ -31,8 +29,6 @@ namespace UnityEngine.InputSystem
         InputActionAsset m_Hooked;
         InputUser m_User;
         bool m_Live;
-
-        public event Action<InputAction.CallbackContext> onActionTriggered;
 
         public InputActionAsset actions
         {
@@ -48,7 +44,6 @@ namespace UnityEngine.InputSystem
         }
 
         public string defaultActionMap { get => m_DefaultActionMap; set => m_DefaultActionMap = value; }
-        public PlayerNotifications notificationBehavior { get => m_NotificationBehavior; set => m_NotificationBehavior = value; }
         public InputActionMap currentActionMap { get; private set; }
         public string currentControlScheme { get; private set; }
         public InputUser user => m_User;
@@ -74,7 +69,6 @@ namespace UnityEngine.InputSystem
             m_User = default;
             currentActionMap = null;
             currentControlScheme = null;
-            onActionTriggered = null;
         }
 
         void Activate()
@@ -111,14 +105,6 @@ namespace UnityEngine.InputSystem
             m_Hooked = null;
         }
 
-        public void SwitchCurrentActionMap(string mapNameOrId)
-        {
-            var map = m_Actions != null ? m_Actions.FindActionMap(mapNameOrId, true) : null;
-            if (m_Live) currentActionMap?.Disable();
-            currentActionMap = map;
-            if (m_Live) map?.Enable();
-        }
-
         // Switches to the named scheme and pairs just the given devices with the user.
         public bool SwitchCurrentControlScheme(string controlScheme, params InputDevice[] devices)
         {
@@ -134,7 +120,6 @@ namespace UnityEngine.InputSystem
         void OnTriggered(InputAction.CallbackContext ctx)
         {
             if (currentActionMap != null && ctx.action.actionMap != currentActionMap) return;
-            onActionTriggered?.Invoke(ctx);
             if (m_NotificationBehavior != PlayerNotifications.SendMessages && m_NotificationBehavior != PlayerNotifications.BroadcastMessages)
                 return;
             // Performed always reports; a value returning to rest reports too, so a stick released
@@ -166,7 +151,7 @@ namespace UnityEngine.InputSystem
 
 namespace UnityEngine.InputSystem.Users
 {
-    public enum InputUserPairingOptions { None = 0, ForcePlatformUserAccountSelection = 1, ForceNoPlatformUserAccountSelection = 2, UnpairCurrentDevicesFromUser = 8 }
+    public enum InputUserPairingOptions { None = 0, UnpairCurrentDevicesFromUser = 8 }
 
     // A user and the devices paired with it; a default InputUser is not valid.
     public partial struct InputUser : IEquatable<InputUser>
@@ -177,7 +162,6 @@ namespace UnityEngine.InputSystem.Users
         readonly uint m_Id;
         InputUser(uint id) { m_Id = id; }
 
-        public uint id => m_Id;
         public bool valid => m_Id != 0 && s_Users.ContainsKey(m_Id);
         public IReadOnlyList<InputDevice> pairedDevices => valid ? s_Users[m_Id] : (IReadOnlyList<InputDevice>)Array.Empty<InputDevice>();
 
@@ -206,8 +190,6 @@ namespace UnityEngine.InputSystem.Users
         public bool Equals(InputUser other) => m_Id == other.m_Id;
         public override bool Equals(object obj) => obj is InputUser u && Equals(u);
         public override int GetHashCode() => (int)m_Id;
-        public static bool operator ==(InputUser a, InputUser b) => a.m_Id == b.m_Id;
-        public static bool operator !=(InputUser a, InputUser b) => a.m_Id != b.m_Id;
         public override string ToString() => valid ? "User #" + m_Id : "<Invalid>";
     }
 }

@@ -4,15 +4,12 @@ namespace UnityEngine
 {
     public partial class TouchScreenKeyboard
     {
-        public enum Status { Visible, Done, Canceled, LostFocus }
+        public enum Status { Visible, Done }
 
         public static bool isSupported => Application.isMobilePlatform;
 
         public string text { get; set; }
         public Status status { get; set; } = Status.Visible;
 
-        internal TouchScreenKeyboard(string text) { this.text = text ?? string.Empty; }
-
-        public static TouchScreenKeyboard Open(string text) => new TouchScreenKeyboard(text);
     }
 }
