@@ -11,7 +11,6 @@ namespace UnityEngine
         readonly Task _task;
         Awaitable(Task task) { _task = task; }
         public TaskAwaiter GetAwaiter() => _task.GetAwaiter();
-        public bool IsCompleted => _task.IsCompleted;
 
         public static Awaitable NextFrameAsync(CancellationToken cancellationToken = default)
         {
@@ -25,19 +24,5 @@ namespace UnityEngine
             EngineLoop.PostLateUpdate += Check;
             return new Awaitable(tcs.Task);
         }
-        public static Awaitable WaitForSecondsAsync(float seconds, CancellationToken cancellationToken = default)
-        {
-            var tcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-            float until = Time.time + seconds;
-            void Check()
-            {
-                if (cancellationToken.IsCancellationRequested) { EngineLoop.PostLateUpdate -= Check; tcs.TrySetCanceled(); return; }
-                if (Time.time >= until) { EngineLoop.PostLateUpdate -= Check; tcs.TrySetResult(true); }
-            }
-            EngineLoop.PostLateUpdate += Check;
-            return new Awaitable(tcs.Task);
-        }
-        public static Awaitable EndOfFrameAsync(CancellationToken cancellationToken = default) => NextFrameAsync(cancellationToken);
-        public static Awaitable FixedUpdateAsync(CancellationToken cancellationToken = default) => NextFrameAsync(cancellationToken);
     }
 }

@@ -11,15 +11,13 @@ namespace UnityEngine
     {
         internal enum Phase { Update, Fixed, EndOfFrame }
         internal readonly MonoBehaviour _owner;
-        internal readonly IEnumerator _root;
-        internal string _methodName;
         internal bool _done;
         readonly Stack<IEnumerator> _stack = new Stack<IEnumerator>();
         object _waitingOn;
         float _waitUntil;
         bool _realtime;
 
-        internal Coroutine(MonoBehaviour owner, IEnumerator root) { _owner = owner; _root = root; _stack.Push(root); }
+        internal Coroutine(MonoBehaviour owner, IEnumerator root) { _owner = owner; _stack.Push(root); }
 
         internal void Stop() { _done = true; EngineLoop.Forget(this); }
 
@@ -93,18 +91,6 @@ namespace UnityEngine
         public override bool keepWaiting => Time.unscaledTime < _until;
         public override void Reset() { _until = Time.unscaledTime + waitTime; }
     }
-    public sealed partial class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> _p;
-        public WaitUntil(Func<bool> predicate) { _p = predicate; }
-        public override bool keepWaiting => !_p();
-    }
-    public sealed partial class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> _p;
-        public WaitWhile(Func<bool> predicate) { _p = predicate; }
-        public override bool keepWaiting => _p();
-    }
 
     public partial class AsyncOperation : YieldInstruction
     {
@@ -112,7 +98,6 @@ namespace UnityEngine
         Action<AsyncOperation> _completed;
         public bool isDone => _done;
         public float progress { get; protected internal set; }
-        public int priority { get; set; }
         public bool allowSceneActivation { get; set; } = true;
         public event Action<AsyncOperation> completed
         {
@@ -125,12 +110,6 @@ namespace UnityEngine
             _done = true; progress = 1f;
             var c = _completed; _completed = null;
             c?.Invoke(this);
-        }
-        public System.Runtime.CompilerServices.TaskAwaiter GetAwaiter()
-        {
-            var tcs = new System.Threading.Tasks.TaskCompletionSource<bool>();
-            completed += _ => tcs.TrySetResult(true);
-            return ((System.Threading.Tasks.Task)tcs.Task).GetAwaiter();
         }
     }
 }

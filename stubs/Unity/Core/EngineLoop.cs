@@ -244,7 +244,6 @@ namespace UnityEngine
         internal static void AddInvoke(MonoBehaviour mb, string method, float delay, float repeat)
             => s_invokes.Add(new Invocation { owner = mb, method = method, at = Time.time + Mathf.Max(0, delay), repeat = repeat });
         internal static void CancelInvoke(MonoBehaviour mb, string method) => s_invokes.RemoveAll(i => i.owner == (object)mb && (method == null || i.method == method));
-        internal static bool IsInvoking(MonoBehaviour mb, string method) => s_invokes.Any(i => i.owner == (object)mb && (method == null || i.method == method));
         static void RunInvokes()
         {
             foreach (var i in s_invokes.ToArray())
@@ -336,7 +335,6 @@ namespace UnityEngine
                 }
             }
         }
-        public static SynchronizationContext Context => s_context;
         public static void Post(Action action) => s_context.Post(_ => action(), null);
 
         /// <summary>Makes the calling thread the main thread and installs the loop's SynchronizationContext.</summary>

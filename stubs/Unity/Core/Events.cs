@@ -7,15 +7,10 @@ namespace UnityEngine.Events
 {
     public delegate void UnityAction();
     public delegate void UnityAction<T0>(T0 arg0);
-    public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
-    public delegate void UnityAction<T0, T1, T2>(T0 arg0, T1 arg1, T2 arg2);
-    public delegate void UnityAction<T0, T1, T2, T3>(T0 arg0, T1 arg1, T2 arg2, T3 arg3);
 
     [Serializable]
     public abstract class UnityEventBase
     {
-        public int GetPersistentEventCount() => 0;
-        public abstract void RemoveAllListeners();
     }
 
     [Serializable]
@@ -24,7 +19,7 @@ namespace UnityEngine.Events
         [NonSerialized] readonly List<UnityAction> _calls = new List<UnityAction>();
         public void AddListener(UnityAction call) => _calls.Add(call);
         public void RemoveListener(UnityAction call) => _calls.Remove(call);
-        public override void RemoveAllListeners() => _calls.Clear();
+        public void RemoveAllListeners() => _calls.Clear();
         public void Invoke() { foreach (var c in _calls.ToArray()) c(); }
     }
     [Serializable]
@@ -33,25 +28,7 @@ namespace UnityEngine.Events
         [NonSerialized] readonly List<UnityAction<T0>> _calls = new List<UnityAction<T0>>();
         public void AddListener(UnityAction<T0> call) => _calls.Add(call);
         public void RemoveListener(UnityAction<T0> call) => _calls.Remove(call);
-        public override void RemoveAllListeners() => _calls.Clear();
+        public void RemoveAllListeners() => _calls.Clear();
         public void Invoke(T0 a) { foreach (var c in _calls.ToArray()) c(a); }
-    }
-    [Serializable]
-    public class UnityEvent<T0, T1> : UnityEventBase
-    {
-        [NonSerialized] readonly List<UnityAction<T0, T1>> _calls = new List<UnityAction<T0, T1>>();
-        public void AddListener(UnityAction<T0, T1> call) => _calls.Add(call);
-        public void RemoveListener(UnityAction<T0, T1> call) => _calls.Remove(call);
-        public override void RemoveAllListeners() => _calls.Clear();
-        public void Invoke(T0 a, T1 b) { foreach (var c in _calls.ToArray()) c(a, b); }
-    }
-    [Serializable]
-    public class UnityEvent<T0, T1, T2> : UnityEventBase
-    {
-        [NonSerialized] readonly List<UnityAction<T0, T1, T2>> _calls = new List<UnityAction<T0, T1, T2>>();
-        public void AddListener(UnityAction<T0, T1, T2> call) => _calls.Add(call);
-        public void RemoveListener(UnityAction<T0, T1, T2> call) => _calls.Remove(call);
-        public override void RemoveAllListeners() => _calls.Clear();
-        public void Invoke(T0 a, T1 b, T2 c3) { foreach (var c in _calls.ToArray()) c(a, b, c3); }
     }
 }

@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+    public enum HideFlags { DontSave = 52, HideAndDontSave = 61 }
     public enum FindObjectsSortMode { None, InstanceID }
     public enum FindObjectsInactive { Exclude, Include }
 
@@ -45,10 +45,6 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
             => (T)CloneWith(original, parent, true, position, rotation);
         public static Object Instantiate(Object original) => CloneWith(original, null, true, null, null);
-        public static Object Instantiate(Object original, Transform parent) => CloneWith(original, parent, false, null, null);
-        public static Object Instantiate(Object original, Transform parent, bool worldPositionStays) => CloneWith(original, parent, worldPositionStays, null, null);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => CloneWith(original, null, true, position, rotation);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) => CloneWith(original, parent, true, position, rotation);
 
         static Object CloneWith(Object original, Transform parent, bool worldStays, Vector3? pos, Quaternion? rot)
         {
@@ -119,19 +115,9 @@ namespace UnityEngine
         }
         public static T[] FindObjectsByType<T>() where T : Object => FindObjectsByType<T>(FindObjectsInactive.Exclude, FindObjectsSortMode.None);
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive) where T : Object => FindObjectsByType<T>(findObjectsInactive, FindObjectsSortMode.None);
-        public static Object[] FindObjectsByType(Type type, FindObjectsSortMode sortMode) => AllLive(false).Where(type.IsInstanceOfType).ToArray();
-        public static Object[] FindObjectsByType(Type type, FindObjectsInactive inactive, FindObjectsSortMode sortMode) => AllLive(inactive == FindObjectsInactive.Include).Where(type.IsInstanceOfType).ToArray();
         public static T FindFirstObjectByType<T>() where T : Object => AllLive(false).OfType<T>().FirstOrDefault();
         public static T FindFirstObjectByType<T>(FindObjectsInactive inactive) where T : Object => AllLive(inactive == FindObjectsInactive.Include).OfType<T>().FirstOrDefault();
         public static T FindAnyObjectByType<T>() where T : Object => FindFirstObjectByType<T>();
         public static T FindAnyObjectByType<T>(FindObjectsInactive inactive) where T : Object => FindFirstObjectByType<T>(inactive);
-        public static Object FindAnyObjectByType(Type type) => AllLive(false).FirstOrDefault(type.IsInstanceOfType);
-        public static Object FindFirstObjectByType(Type type) => AllLive(false).FirstOrDefault(type.IsInstanceOfType);
-        public static T FindObjectOfType<T>() where T : Object => FindFirstObjectByType<T>();
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => AllLive(includeInactive).OfType<T>().FirstOrDefault();
-        public static Object FindObjectOfType(Type type) => FindFirstObjectByType(type);
-        public static T[] FindObjectsOfType<T>() where T : Object => AllLive(false).OfType<T>().ToArray();
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => AllLive(includeInactive).OfType<T>().ToArray();
-        public static Object[] FindObjectsOfType(Type type) => AllLive(false).Where(type.IsInstanceOfType).ToArray();
     }
 }

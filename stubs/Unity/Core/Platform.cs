@@ -9,14 +9,9 @@ using Newtonsoft.Json;
 
 namespace UnityEngine
 {
-    public enum LogType { Error = 0, Assert = 1, Warning = 2, Log = 3, Exception = 4 }
-    public enum RuntimePlatform { OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, IPhonePlayer = 8, Android = 11, LinuxPlayer = 13, LinuxEditor = 16, WebGLPlayer = 17, LinuxServer = 21 }
-    public enum NetworkReachability { NotReachable, ReachableViaCarrierDataNetwork, ReachableViaLocalAreaNetwork }
-    public enum SystemLanguage { Arabic = 1, English = 10, French = 14, German = 15, Spanish = 34, Unknown = 42 }
-    public enum ScreenOrientation { Portrait = 1, PortraitUpsideDown = 2, LandscapeLeft = 3, LandscapeRight = 4, AutoRotation = 5, Unknown = 0 }
-    public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
-    public enum CursorLockMode { None, Locked, Confined }
-    public enum DeviceType { Unknown, Handheld, Console, Desktop }
+    public enum LogType { Error = 0, Warning = 2, Log = 3, Exception = 4 }
+    public enum ScreenOrientation { LandscapeLeft = 3 }
+    public enum CursorLockMode { Locked = 1 }
 
     public static partial class Application
     {
@@ -24,28 +19,16 @@ namespace UnityEngine
         public static event Action quitting;
         public static event Func<bool> wantsToQuit;
         public static event Action<bool> focusChanged;
-        public static event Action lowMemory;
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
         public static event LogCallback logMessageReceived;
-        public static event LogCallback logMessageReceivedThreaded;
         /// <summary>Set when Application.Quit was called (the start ends its loop).</summary>
         public static bool QuitRequested { get; private set; }
 
         public static bool isPlaying => true;
-        public static bool isEditor => false;
-        public static bool isFocused { get; private set; } = true;
         public static bool isBatchMode { get; set; }
         public static bool isMobilePlatform { get; set; }
         public static bool runInBackground { get; set; } = true;
-        public static int targetFrameRate { get; set; } = -1;
-        public static RuntimePlatform platform { get; set; } = RuntimePlatform.LinuxPlayer;
         public static string version { get; set; } = "1.0.0";
-        public static string unityVersion => "6000.0.0f1";
-        public static string productName { get; set; } = "Game";
-        public static string companyName { get; set; } = "Studio";
-        public static string identifier { get; set; } = "com.studio.game";
-        public static SystemLanguage systemLanguage { get; set; } = SystemLanguage.English;
-        public static NetworkReachability internetReachability { get; set; } = NetworkReachability.ReachableViaLocalAreaNetwork;
 
         /// <summary>The project's Assets folder: $GAME_ASSETS, else the nearest Assets folder above the program.</summary>
         public static string dataPath
@@ -77,8 +60,6 @@ namespace UnityEngine
             }
             set { s_persistent = value; Directory.CreateDirectory(value); }
         }
-        public static string temporaryCachePath => Path.GetTempPath();
-        public static string absoluteURL => "";
 
         public static void Quit() => Quit(0);
         public static void Quit(int exitCode)
@@ -88,20 +69,13 @@ namespace UnityEngine
             quitting?.Invoke();
             PlayerPrefs.Save();
         }
-        /// <summary>Opened URLs (the device has no browser; tests read them).</summary>
-        public static readonly List<string> OpenedUrls = new List<string>();
-        public static void OpenURL(string url) { OpenedUrls.Add(url); Debug.Log("[OpenURL] " + url); }
-        public static void SetFocus(bool focused) { isFocused = focused; focusChanged?.Invoke(focused); }
-        internal static void RaiseLog(string msg, string stack, LogType type) { logMessageReceived?.Invoke(msg, stack, type); logMessageReceivedThreaded?.Invoke(msg, stack, type); }
-        internal static void ResetQuit() { QuitRequested = false; }
+        internal static void RaiseLog(string msg, string stack, LogType type) { logMessageReceived?.Invoke(msg, stack, type); }
     }
 
     public static partial class Debug
     {
         /// <summary>Where log lines go (the start prints them; tests may capture them).</summary>
         public static Action<LogType, string> LogHandler = (t, m) => Console.WriteLine(t == LogType.Log ? m : $"[{t}] {m}");
-        public static bool isDebugBuild => true;
-        public static bool developerConsoleVisible { get; set; }
         static void Write(LogType t, object message, Object context = null)
         {
             var msg = message?.ToString() ?? "Null";
@@ -110,24 +84,12 @@ namespace UnityEngine
         }
         public static void Log(object message) => Write(LogType.Log, message);
         public static void Log(object message, Object context) => Write(LogType.Log, message, context);
-        public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args));
-        public static void LogFormat(Object context, string format, params object[] args) => Write(LogType.Log, string.Format(format, args), context);
         public static void LogWarning(object message) => Write(LogType.Warning, message);
         public static void LogWarning(object message, Object context) => Write(LogType.Warning, message, context);
-        public static void LogWarningFormat(string format, params object[] args) => Write(LogType.Warning, string.Format(format, args));
-        public static void LogWarningFormat(Object context, string format, params object[] args) => Write(LogType.Warning, string.Format(format, args), context);
         public static void LogError(object message) => Write(LogType.Error, message);
         public static void LogError(object message, Object context) => Write(LogType.Error, message, context);
-        public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, string.Format(format, args));
-        public static void LogErrorFormat(Object context, string format, params object[] args) => Write(LogType.Error, string.Format(format, args), context);
         public static void LogException(Exception exception) => Write(LogType.Exception, exception);
         public static void LogException(Exception exception, Object context) => Write(LogType.Exception, exception, context);
-        public static void Assert(bool condition) { if (!condition) Write(LogType.Assert, "Assertion failed"); }
-        public static void Assert(bool condition, object message) { if (!condition) Write(LogType.Assert, message); }
-        public static void Assert(bool condition, object message, Object context) { if (!condition) Write(LogType.Assert, message, context); }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color = default, float duration = 0f, bool depthTest = true) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color = default, float duration = 0f, bool depthTest = true) { }
-        public static void Break() { }
     }
 
     public static partial class PlayerPrefs
@@ -157,11 +119,9 @@ namespace UnityEngine
         public static int GetInt(string key, int defaultValue) => Values.TryGetValue(key, out var v) && v is int i ? i : defaultValue;
         public static float GetFloat(string key) => GetFloat(key, 0f);
         public static float GetFloat(string key, float defaultValue) => Values.TryGetValue(key, out var v) && v is float f ? f : defaultValue;
-        public static string GetString(string key) => GetString(key, "");
         public static string GetString(string key, string defaultValue) => Values.TryGetValue(key, out var v) && v is string s ? s : defaultValue;
         public static bool HasKey(string key) => Values.ContainsKey(key);
         public static void DeleteKey(string key) => Values.Remove(key);
-        public static void DeleteAll() => Values.Clear();
         public static void Save()
         {
             try { File.WriteAllText(FilePath, JsonConvert.SerializeObject(Values, Formatting.Indented)); }
@@ -171,47 +131,24 @@ namespace UnityEngine
         internal static void ResetInMemory() => s_values = null;
     }
 
-    public sealed partial class Resolution { public int width; public int height; public RefreshRate refreshRateRatio; }
-    public partial struct RefreshRate { public uint numerator; public uint denominator; public double value => denominator == 0 ? 0 : (double)numerator / denominator; }
-
     public static partial class Screen
     {
         public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
-        public static float dpi { get; set; } = 160f;
         public static Rect safeArea { get; set; } = new Rect(0, 0, 1920, 1080);
         public static ScreenOrientation orientation { get; set; } = ScreenOrientation.LandscapeLeft;
-        public static bool autorotateToPortrait { get; set; }
-        public static bool autorotateToPortraitUpsideDown { get; set; }
-        public static bool autorotateToLandscapeLeft { get; set; } = true;
-        public static bool autorotateToLandscapeRight { get; set; } = true;
-        public static int sleepTimeout { get; set; }
-        public static bool fullScreen { get; set; }
-        public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.Windowed;
-        public static Rect[] cutouts => Array.Empty<Rect>();
-        public static Resolution currentResolution => new Resolution { width = width, height = height };
-        public static void SetResolution(int w, int h, bool full) { width = w; height = h; fullScreen = full; }
+        public static void SetResolution(int w, int h, bool full) { width = w; height = h; }
     }
-    public static class SleepTimeout { public const int NeverSleep = -1; public const int SystemSetting = -2; }
 
     public static partial class SystemInfo
     {
-        public static string deviceUniqueIdentifier { get; set; } = Guid.NewGuid().ToString("N");
-        public static string deviceModel => "Text device";
-        public static string deviceName => Environment.MachineName;
-        public static string operatingSystem => Environment.OSVersion.ToString();
         public static int systemMemorySize => 24000;
-        public static int graphicsMemorySize => 0;
         public static int processorCount => Environment.ProcessorCount;
-        public static DeviceType deviceType => DeviceType.Desktop;
-        public static bool supportsVibration => false;
-        public const string unsupportedIdentifier = "n/a";
     }
 
     public static partial class Cursor
     {
         public static CursorLockMode lockState { get; set; }
-        public static bool visible { get; set; } = true;
     }
 
     public partial class GUIUtility

@@ -15,8 +15,6 @@ namespace UnityEngine
         public TextAsset(string text) { _bytes = System.Text.Encoding.UTF8.GetBytes(text ?? ""); }
         internal TextAsset(byte[] bytes) { _bytes = bytes; }
         public string text => System.Text.Encoding.UTF8.GetString(_bytes);
-        public byte[] bytes => _bytes;
-        public long dataSize => _bytes.LongLength;
         public override string ToString() => text;
     }
 
@@ -29,7 +27,6 @@ namespace UnityEngine
         static string Root => Path.Combine(Application.dataPath, "Resources");
 
         public static T Load<T>(string path) where T : Object => (T)Load(path, typeof(T));
-        public static Object Load(string path) => Load(path, typeof(Object));
         public static Object Load(string path, Type type)
         {
             if (string.IsNullOrEmpty(path)) return null;
@@ -44,25 +41,7 @@ namespace UnityEngine
             if (result != null) { if (string.IsNullOrEmpty(result.name)) result.name = Path.GetFileName(path); s_cache[(path, type)] = result; }
             return result;
         }
-        public static T[] LoadAll<T>(string path) where T : Object
-        {
-            var dir = Path.Combine(Root, path ?? "");
-            var list = new List<T>();
-            if (Directory.Exists(dir))
-                foreach (var f in Directory.GetFiles(dir).OrderBy(f => f))
-                {
-                    var rel = Path.GetRelativePath(Root, f);
-                    rel = Path.ChangeExtension(rel, null).Replace('\\', '/');
-                    if (Load(rel, typeof(T)) is T t) list.Add(t);
-                }
-            foreach (var kv in Registered.Where(k => k.Key.StartsWith((path ?? "").TrimEnd('/') + "/", StringComparison.OrdinalIgnoreCase)))
-                if (kv.Value() is T t && !list.Contains(t)) list.Add(t);
-            return list.ToArray();
-        }
         public static AsyncOperation UnloadUnusedAssets() { var op = new AsyncOperation(); op.Complete(); return op; }
-        public static void UnloadAsset(Object asset) { }
-        public static ResourceRequest LoadAsync<T>(string path) where T : Object => LoadAsync(path, typeof(T));
-        public static ResourceRequest LoadAsync(string path, Type type) { var r = new ResourceRequest(Load(path, type)); r.Complete(); return r; }
 
         static string FindFile(string path)
         {
@@ -112,10 +91,4 @@ namespace UnityEngine
         internal static void Reset() { s_cache.Clear(); Registered.Clear(); }
     }
 
-    public partial class ResourceRequest : AsyncOperation
-    {
-        readonly Object _asset;
-        internal ResourceRequest(Object asset) { _asset = asset; }
-        public Object asset => _asset;
-    }
 }

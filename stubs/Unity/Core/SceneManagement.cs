@@ -7,7 +7,6 @@ using System.Linq;
 namespace UnityEngine.SceneManagement
 {
     public enum LoadSceneMode { Single, Additive }
-    public enum UnloadSceneOptions { None, UnloadAllEmbeddedSceneObjects }
 
     public partial struct Scene : IEquatable<Scene>
     {
@@ -16,17 +15,10 @@ namespace UnityEngine.SceneManagement
         public int handle => m_Handle;
         public string name => SceneManager.NameOf(m_Handle);
         public string path => "Assets/Scenes/" + name + ".unity";
-        public int buildIndex => Array.IndexOf(SceneManager.BuildScenes, name);
-        public bool isLoaded => SceneManager.s_loaded.Contains(m_Handle);
-        public bool IsValid() => m_Handle != 0;
-        public int rootCount => GetRootGameObjects().Length;
         public GameObject[] GetRootGameObjects() { int h = m_Handle; return EngineLoop.AllGameObjects().Where(g => g._sceneHandle == h && g.transform._parent == null && !g._dontDestroy).ToArray(); }
-        public void GetRootGameObjects(List<GameObject> list) { list.Clear(); list.AddRange(GetRootGameObjects()); }
         public bool Equals(Scene other) => m_Handle == other.m_Handle;
         public override bool Equals(object o) => o is Scene s && Equals(s);
         public override int GetHashCode() => m_Handle;
-        public static bool operator ==(Scene a, Scene b) => a.m_Handle == b.m_Handle;
-        public static bool operator !=(Scene a, Scene b) => a.m_Handle != b.m_Handle;
     }
 
     public static partial class SceneManager
@@ -41,38 +33,20 @@ namespace UnityEngine.SceneManagement
         sealed class Pending { public string name; public LoadSceneMode mode; public AsyncOperation op; }
         static readonly List<Pending> s_pending = new List<Pending>();
 
-        public static event Action<Scene, LoadSceneMode> sceneLoaded;
-        public static event Action<Scene> sceneUnloaded;
         public static event Action<Scene, Scene> activeSceneChanged;
 
         internal static string NameOf(int handle) => s_names.TryGetValue(handle, out var n) ? n : "";
         internal static Scene SceneForHandle(int handle) => new Scene(handle);
-        public static int sceneCount => s_loaded.Count;
-        public static int sceneCountInBuildSettings => BuildScenes.Length;
-        public static int loadedSceneCount => s_loaded.Count;
         public static Scene GetActiveScene()
         {
             if (s_active == 0) { s_active = s_nextHandle++; s_names[s_active] = "Untitled"; s_loaded.Add(s_active); }
             return new Scene(s_active);
         }
-        public static bool SetActiveScene(Scene scene)
-        {
-            if (!scene.isLoaded) return false;
-            var old = GetActiveScene(); s_active = scene.handle;
-            activeSceneChanged?.Invoke(old, scene);
-            return true;
-        }
-        public static Scene GetSceneAt(int index) => new Scene(s_loaded.OrderBy(h => h).ElementAt(index));
         public static Scene GetSceneByName(string name) => new Scene(s_loaded.FirstOrDefault(h => NameOf(h) == name));
-        public static Scene GetSceneByBuildIndex(int index) => index >= 0 && index < BuildScenes.Length ? GetSceneByName(BuildScenes[index]) : default;
 
         public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
-        public static void LoadScene(int sceneBuildIndex) => LoadScene(BuildScenes[sceneBuildIndex], LoadSceneMode.Single);
-        public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode) => LoadScene(BuildScenes[sceneBuildIndex], mode);
         public static void LoadScene(string sceneName, LoadSceneMode mode) => s_pending.Add(new Pending { name = sceneName, mode = mode });
         public static AsyncOperation LoadSceneAsync(string sceneName) => LoadSceneAsync(sceneName, LoadSceneMode.Single);
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex) => LoadSceneAsync(BuildScenes[sceneBuildIndex], LoadSceneMode.Single);
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex, LoadSceneMode mode) => LoadSceneAsync(BuildScenes[sceneBuildIndex], mode);
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode)
         {
             var op = new AsyncOperation();
@@ -85,7 +59,6 @@ namespace UnityEngine.SceneManagement
             var op = new AsyncOperation();
             foreach (var g in scene.GetRootGameObjects()) EngineLoop.DestroyNow(g);
             s_loaded.Remove(scene.handle);
-            sceneUnloaded?.Invoke(scene);
             op.Complete();
             return op;
         }
@@ -115,7 +88,6 @@ namespace UnityEngine.SceneManagement
                     var s = new Scene(h);
                     foreach (var g in s.GetRootGameObjects()) EngineLoop.DestroyNow(g);
                     s_loaded.Remove(h);
-                    sceneUnloaded?.Invoke(s);
                 }
             }
             int handle = s_nextHandle++;
@@ -137,7 +109,6 @@ namespace UnityEngine.SceneManagement
             Time.LevelLoaded();
             var scene = new Scene(handle);
             if (p.mode == LoadSceneMode.Single && old != handle) activeSceneChanged?.Invoke(new Scene(old), scene);
-            sceneLoaded?.Invoke(scene, p.mode);
             if (!s_firstLoadDone) { s_firstLoadDone = true; RuntimeInit.Run(RuntimeInitializeLoadType.AfterSceneLoad); }
             p.op?.Complete();
         }

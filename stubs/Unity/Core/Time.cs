@@ -9,7 +9,6 @@ namespace UnityEngine
         internal static bool s_inFixed;
         static float s_timeScale = 1f;
         static int s_frame;
-        static readonly System.Diagnostics.Stopwatch s_real = System.Diagnostics.Stopwatch.StartNew();
         static double s_realOffset;
 
         public static float time => (float)timeAsDouble;
@@ -18,22 +17,16 @@ namespace UnityEngine
         public static double unscaledTimeAsDouble => s_unscaled;
         public static float deltaTime => s_inFixed ? fixedDeltaTime : s_dt;
         public static float unscaledDeltaTime => s_udt;
-        public static float smoothDeltaTime => s_dt;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedUnscaledDeltaTime => fixedDeltaTime;
         public static float fixedTime => (float)s_fixedTime;
-        public static double fixedTimeAsDouble => s_fixedTime;
-        public static float fixedUnscaledTime => (float)s_fixedUnscaled;
         public static float maximumDeltaTime { get; set; } = 0.3333333f;
         public static float timeScale { get => s_timeScale; set => s_timeScale = Mathf.Max(0f, value); }
         public static int frameCount => s_frame;
-        public static bool inFixedTimeStep => s_inFixed;
         public static float timeSinceLevelLoad => (float)timeSinceLevelLoadAsDouble;
         public static double timeSinceLevelLoadAsDouble => s_time - s_levelLoad;
         /// <summary>Loop time (unscaled) plus the real seconds that passed since the frame began, as a wall clock would.</summary>
         public static float realtimeSinceStartup => (float)realtimeSinceStartupAsDouble;
         public static double realtimeSinceStartupAsDouble => s_unscaled + s_realOffset;
-        public static int captureFramerate { get; set; }
 
         internal static void BeginFrame(float dt)
         {

@@ -30,17 +30,15 @@ namespace UnityEngine
             _children.Clear();
         }
 
-        public bool hasChanged { get; set; } = true;
         public Transform parent { get => _parent; set => SetParent(value, true); }
         public Transform root { get { var t = this; while (t._parent != null) t = t._parent; return t; } }
         public int childCount => _children.Count;
         public Transform GetChild(int index) => _children[index];
         public IEnumerator GetEnumerator() => _children.ToArray().GetEnumerator();
-        public int hierarchyCount => 1 + _children.Count;
 
-        public Vector3 localPosition { get => _localPosition; set { _localPosition = value; hasChanged = true; } }
-        public Quaternion localRotation { get => _localRotation; set { _localRotation = Quaternion.Normalize(value); hasChanged = true; } }
-        public Vector3 localScale { get => _localScale; set { _localScale = value; hasChanged = true; } }
+        public Vector3 localPosition { get => _localPosition; set { _localPosition = value; } }
+        public Quaternion localRotation { get => _localRotation; set { _localRotation = Quaternion.Normalize(value); } }
+        public Vector3 localScale { get => _localScale; set { _localScale = value; } }
         public Vector3 localEulerAngles { get => _localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
 
         public Matrix4x4 localToWorldMatrix => _parent == null ? Matrix4x4.TRS(_localPosition, _localRotation, _localScale) : _parent.localToWorldMatrix * Matrix4x4.TRS(_localPosition, _localRotation, _localScale);
@@ -112,14 +110,6 @@ namespace UnityEngine
             if (relativeTo == Space.Self) localRotation = _localRotation * Quaternion.AngleAxis(angle, axis);
             else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
         }
-        public void RotateAround(Vector3 point, Vector3 axis, float angle)
-        {
-            var q = Quaternion.AngleAxis(angle, axis);
-            position = point + q * (position - point);
-            rotation = q * rotation;
-        }
-        public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
-        public void LookAt(Transform target, Vector3 worldUp) => LookAt(target.position, worldUp);
         public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
         public void LookAt(Vector3 worldPosition, Vector3 worldUp)
         {
@@ -141,10 +131,8 @@ namespace UnityEngine
                 var ps = p != null ? p.lossyScale : Vector3.one;
                 _localScale = Div(ws, ps);
             }
-            hasChanged = true;
             if (gameObject != null) EngineLoop.Refresh(gameObject);
         }
-        public void DetachChildren() { foreach (var c in _children.ToArray()) c.SetParent(null, true); }
         public bool IsChildOf(Transform parent) { for (var t = this; t != null; t = t._parent) if (t == parent) return true; return false; }
         public Transform Find(string n)
         {
@@ -160,22 +148,11 @@ namespace UnityEngine
             }
             return t;
         }
-        public Transform FindChild(string n) => Find(n);
         public int GetSiblingIndex() => _parent != null ? _parent._children.IndexOf(this) : EngineLoop.RootIndex(this);
-        public void SetSiblingIndex(int index)
-        {
-            if (_parent == null) return;
-            _parent._children.Remove(this);
-            _parent._children.Insert(Mathf.Clamp(index, 0, _parent._children.Count), this);
-        }
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public void SetAsLastSibling() { if (_parent != null) SetSiblingIndex(_parent._children.Count); }
     }
 
     public partial class RectTransform : Transform
     {
-        public enum Edge { Left, Right, Top, Bottom }
-        public enum Axis { Horizontal, Vertical }
 
         public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
@@ -186,7 +163,6 @@ namespace UnityEngine
             get => new Vector2(localPosition.x, localPosition.y);
             set => localPosition = new Vector3(value.x, value.y, localPosition.z);
         }
-        public Vector3 anchoredPosition3D { get => localPosition; set => localPosition = value; }
         Vector2 ParentSize => _parent is RectTransform p ? p.rect.size : new Vector2(Screen.width, Screen.height);
         public Rect rect
         {
@@ -206,27 +182,6 @@ namespace UnityEngine
         {
             get => anchoredPosition + Vector2.Scale(sizeDelta, Vector2.one - pivot);
             set { var d = value - offsetMax; sizeDelta += d; anchoredPosition += Vector2.Scale(d, pivot); }
-        }
-        public void SetSizeWithCurrentAnchors(Axis axis, float size)
-        {
-            var ps = ParentSize;
-            var s = sizeDelta;
-            if (axis == Axis.Horizontal) s.x = size - (anchorMax.x - anchorMin.x) * ps.x;
-            else s.y = size - (anchorMax.y - anchorMin.y) * ps.y;
-            sizeDelta = s;
-        }
-        public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float size)
-        {
-            bool h = edge == Edge.Left || edge == Edge.Right;
-            bool end = edge == Edge.Right || edge == Edge.Top;
-            var amin = anchorMin; var amax = anchorMax;
-            if (h) { amin.x = amax.x = end ? 1 : 0; } else { amin.y = amax.y = end ? 1 : 0; }
-            anchorMin = amin; anchorMax = amax;
-            var s = sizeDelta; if (h) s.x = size; else s.y = size; sizeDelta = s;
-            var p = anchoredPosition;
-            float v = end ? -inset - size * (1 - (h ? pivot.x : pivot.y)) : inset + size * (h ? pivot.x : pivot.y);
-            if (h) p.x = v; else p.y = v;
-            anchoredPosition = p;
         }
         public void GetLocalCorners(Vector3[] corners)
         {
