@@ -17,7 +17,6 @@ namespace UnityEngine.EventSystems
         internal static readonly List<BaseRaycaster> s_live = new List<BaseRaycaster>();
         public abstract Camera eventCamera { get; }
         public virtual int sortOrderPriority => int.MinValue;
-        public virtual int renderOrderPriority => int.MinValue;
         public abstract void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList);
 
         internal override void OnEngineEnable() { base.OnEngineEnable(); if (!s_live.Contains(this)) s_live.Add(this); }
@@ -40,14 +39,8 @@ namespace UnityEngine.EventSystems
             }
         }
 
-        GameObject m_Selected;
-        bool m_SelectionGuard;
         readonly Dictionary<int, PointerEventData> m_Pointers = new Dictionary<int, PointerEventData>();
 
-        public GameObject firstSelectedGameObject { get; set; }
-        public GameObject currentSelectedGameObject => m_Selected;
-        public bool alreadySelecting => m_SelectionGuard;
-        public bool sendNavigationEvents { get; set; } = true;
         public int pixelDragThreshold { get; set; } = 10;
 
         internal override void OnEngineEnable()
@@ -57,15 +50,6 @@ namespace UnityEngine.EventSystems
             if (!s_systems.Contains(this)) s_systems.Add(this);
         }
         internal override void OnEngineDisable() { s_systems.Remove(this); base.OnEngineDisable(); }
-
-        public void SetSelectedGameObject(GameObject selected) => SetSelectedGameObject(selected, null);
-        public void SetSelectedGameObject(GameObject selected, BaseEventData pointer)
-        {
-            if (m_SelectionGuard || selected == m_Selected) return;
-            m_SelectionGuard = true;
-            m_Selected = selected;
-            m_SelectionGuard = false;
-        }
 
         // Hits of every live raycaster, front-most first: higher sort order, then deeper in the
         // drawing order, then nearer.
@@ -91,15 +75,11 @@ namespace UnityEngine.EventSystems
             });
         }
 
-        public bool IsPointerOverGameObject() => IsPointerOverGameObject(-1);
-        public bool IsPointerOverGameObject(int pointerId)
-            => m_Pointers.TryGetValue(pointerId, out var p) && p.pointerEnter != null;
-
         // ---- pointer input (the input module's part) ------------------------------------------------
 
         PointerEventData Pointer(int id)
         {
-            if (!m_Pointers.TryGetValue(id, out var p)) m_Pointers[id] = p = new PointerEventData(this) { pointerId = id };
+            if (!m_Pointers.TryGetValue(id, out var p)) m_Pointers[id] = p = new PointerEventData(this);
             return p;
         }
 

@@ -6,19 +6,15 @@ using Newtonsoft.Json;
 
 namespace UnityEngine
 {
-    public enum WeightedMode { None = 0, In = 1, Out = 2, Both = 3 }
-
     [Serializable, JsonObject(MemberSerialization.Fields)]
     public partial struct Keyframe
     {
-        public float time, value, inTangent, outTangent, inWeight, outWeight;
-        public WeightedMode weightedMode;
+        public float time, value, inTangent, outTangent;
 
         public Keyframe(float time, float value) : this(time, value, 0f, 0f) { }
         public Keyframe(float time, float value, float inTangent, float outTangent)
         {
             this.time = time; this.value = value; this.inTangent = inTangent; this.outTangent = outTangent;
-            inWeight = outWeight = 1f / 3f; weightedMode = WeightedMode.None;
         }
     }
 
@@ -51,16 +47,6 @@ namespace UnityEngine
             m_Keys.Insert(at, key);
             return at;
         }
-        public int MoveKey(int index, Keyframe key)
-        {
-            m_Keys.RemoveAt(index);
-            int at = 0;
-            while (at < m_Keys.Count && m_Keys[at].time < key.time) at++;
-            m_Keys.Insert(at, key);
-            return at;
-        }
-        public void RemoveKey(int index) => m_Keys.RemoveAt(index);
-        public void ClearKeys() => m_Keys.Clear();
 
         public float Evaluate(float time)
         {

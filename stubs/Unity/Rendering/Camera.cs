@@ -9,13 +9,12 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum CameraType { Game = 1, SceneView = 2, Preview = 4, VR = 8, Reflection = 16 }
-    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
+    public enum CameraType { Game = 1, SceneView = 2, Preview = 4, Reflection = 16 }
+    public enum CameraClearFlags { Skybox = 1 }
 
     public partial class Camera : Behaviour
     {
-        public enum GateFitMode { None = 0, Vertical = 1, Horizontal = 2, Fill = 3, Overscan = 4 }
-        public enum MonoOrStereoscopicEye { Left = 0, Right = 1, Mono = 2 }
+        public enum GateFitMode { Vertical = 1, Horizontal = 2 }
 
         static readonly List<Camera> s_cameras = new List<Camera>();
 
@@ -42,11 +41,6 @@ namespace UnityEngine
         public GateFitMode gateFit = GateFitMode.Horizontal;
 
         public float fieldOfView { get => _fov; set => _fov = Mathf.Clamp(value, 1e-5f, 179f); }
-        public float focalLength
-        {
-            get => sensorSize.y * 0.5f / Mathf.Tan(_fov * 0.5f * Mathf.Deg2Rad);
-            set => _fov = 2f * Mathf.Atan(sensorSize.y * 0.5f / Mathf.Max(1e-4f, value)) * Mathf.Rad2Deg;
-        }
         public float aspect { get => _aspect ?? (pixelHeight > 0 ? pixelWidth / (float)pixelHeight : 1f); set => _aspect = value; }
 
         // ---- the list of cameras ----
@@ -83,7 +77,6 @@ namespace UnityEngine
             get => Matrix4x4.Scale(new Vector3(1f, 1f, -1f)) * Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one).inverse;
             set { }
         }
-        public Matrix4x4 cameraToWorldMatrix => worldToCameraMatrix.inverse;
         public Matrix4x4 projectionMatrix
         {
             get
@@ -100,7 +93,6 @@ namespace UnityEngine
             }
             set => _projection = value;
         }
-        public void ResetProjectionMatrix() => _projection = null;
 
         // ---- conversions ----
         public Vector3 WorldToViewportPoint(Vector3 position)
@@ -126,15 +118,7 @@ namespace UnityEngine
             return near + dir * t;
         }
 
-        public Vector3 WorldToScreenPoint(Vector3 position)
-        {
-            var v = WorldToViewportPoint(position);
-            var r = pixelRect;
-            return new Vector3(r.x + v.x * r.width, r.y + v.y * r.height, v.z);
-        }
         public Vector3 ScreenToViewportPoint(Vector3 position) { var r = pixelRect; return new Vector3((position.x - r.x) / r.width, (position.y - r.y) / r.height, position.z); }
-        public Vector3 ViewportToScreenPoint(Vector3 position) { var r = pixelRect; return new Vector3(r.x + position.x * r.width, r.y + position.y * r.height, position.z); }
-        public Vector3 ScreenToWorldPoint(Vector3 position) => ViewportToWorldPoint(ScreenToViewportPoint(position));
 
         public Ray ViewportPointToRay(Vector3 position)
         {
@@ -143,13 +127,6 @@ namespace UnityEngine
             return new Ray(near, far - near);
         }
         public Ray ScreenPointToRay(Vector3 position) => ViewportPointToRay(ScreenToViewportPoint(position));
-
-        public void CalculateFrustumCorners(Rect viewport, float z, MonoOrStereoscopicEye eye, Vector3[] outCorners)
-        {
-            var pts = new[] { new Vector2(viewport.xMin, viewport.yMin), new Vector2(viewport.xMin, viewport.yMax), new Vector2(viewport.xMax, viewport.yMax), new Vector2(viewport.xMax, viewport.yMin) };
-            for (int i = 0; i < 4 && i < outCorners.Length; i++)
-                outCorners[i] = Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one).inverse.MultiplyPoint3x4(ViewportToWorldPoint(new Vector3(pts[i].x, pts[i].y, z)));
-        }
 
         // ---- copying and rendering ----
         public void CopyFrom(Camera other)
@@ -165,9 +142,6 @@ namespace UnityEngine
             transform.SetPositionAndRotation(other.transform.position, other.transform.rotation);
             gameObject.layer = other.gameObject.layer;
         }
-
-        /// <summary>Renders this camera now: raises the pipeline's begin/end camera events for it.</summary>
-        public void Render() => FrameRendering.RenderCamera(this);
 
         internal static Camera SetCurrent(Camera c) { var prev = current; current = c; return prev; }
     }
@@ -202,8 +176,6 @@ namespace UnityEngine
             foreach (var c in cams) RenderCamera(c, context);
             Graphics.EndFrame();
         }
-
-        internal static void RenderCamera(Camera c) => RenderCamera(c, new ScriptableRenderContext());
 
         static void RenderCamera(Camera c, ScriptableRenderContext context)
         {

@@ -17,14 +17,10 @@ namespace UnityEngine
         public bool receiveShadows;
         public Bounds worldBounds;
         public int layer;
-        public uint renderingLayerMask;
-        public LightProbeUsage lightProbeUsage;
-        public ReflectionProbeUsage reflectionProbeUsage;
         public RenderParams(Material mat)
         {
             material = mat; camera = null; matProps = null; shadowCastingMode = ShadowCastingMode.On; receiveShadows = true; worldBounds = default;
-            layer = 0; renderingLayerMask = 1; lightProbeUsage = LightProbeUsage.BlendProbes;
-            reflectionProbeUsage = ReflectionProbeUsage.BlendProbes;
+            layer = 0;
         }
     }
 
@@ -35,15 +31,11 @@ namespace UnityEngine
         {
             public string method;
             public Mesh mesh;
-            public int submeshIndex;
-            public Material material;
             public Matrix4x4[] matrices;
             public MaterialPropertyBlock properties;
             public ShadowCastingMode castShadows;
             public bool receiveShadows;
-            public int layer;
             public Camera camera;
-            public Camera renderingCamera;
             public int instanceCount => matrices?.Length ?? 0;
         }
 
@@ -51,12 +43,8 @@ namespace UnityEngine
         static List<DrawCall> s_last = new List<DrawCall>();
         static List<Camera> s_renderedNow = new List<Camera>(), s_renderedLast = new List<Camera>();
 
-        /// <summary>Draws recorded since the last frame rendered.</summary>
-        public static IReadOnlyList<DrawCall> FrameDraws => s_frame;
         /// <summary>Draws of the last frame that rendered.</summary>
         public static IReadOnlyList<DrawCall> LastFrameDraws => s_last;
-        /// <summary>The cameras that rendered in the last frame, in order.</summary>
-        public static IReadOnlyList<Camera> LastFrameCameras => s_renderedLast;
 
         internal static void RecordCamera(Camera c) => s_renderedNow.Add(c);
         internal static void EndFrame()
@@ -74,16 +62,12 @@ namespace UnityEngine
             if (props != null) { copy = new MaterialPropertyBlock(); copy.CopyFrom(props); }
             s_frame.Add(new DrawCall
             {
-                method = method, mesh = mesh, submeshIndex = sub, material = mat, matrices = matrices, properties = copy,
-                castShadows = cast, receiveShadows = receive, layer = layer, camera = camera, renderingCamera = Camera.current,
+                method = method, mesh = mesh, matrices = matrices, properties = copy,
+                castShadows = cast, receiveShadows = receive, camera = camera,
             });
         }
 
         static Matrix4x4[] Take(Matrix4x4[] m, int count) { count = count < 0 ? m.Length : Math.Min(count, m.Length); var r = new Matrix4x4[count]; Array.Copy(m, r, count); return r; }
-
-        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera = null, int submeshIndex = 0,
-            MaterialPropertyBlock properties = null, bool castShadows = true, bool receiveShadows = true, bool useLightProbes = true)
-            => Record("DrawMesh", mesh, submeshIndex, material, new[] { matrix }, properties, castShadows ? ShadowCastingMode.On : ShadowCastingMode.Off, receiveShadows, layer, camera);
 
         public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, Matrix4x4[] matrices, int count = -1,
             MaterialPropertyBlock properties = null, ShadowCastingMode castShadows = ShadowCastingMode.On, bool receiveShadows = true,
@@ -126,9 +110,6 @@ namespace UnityEngine
                     else px[y * w + x] = source.Sample((x + 0.5f) / w, (y + 0.5f) / h);
                 }
         }
-        public static void Blit(Texture source, RenderTexture dest, Material mat) => Blit(source, dest);
-        public static void Blit(Texture source, RenderTexture dest, Material mat, int pass) => Blit(source, dest);
-        public static void Blit(Texture source, RenderTexture dest, Vector2 scale, Vector2 offset) => Blit(source, dest);
     }
 
     // Gizmos draw only in the editor; the stand-in keeps the state scripts set.
@@ -142,9 +123,8 @@ namespace UnityEngine
         public static void DrawWireCube(Vector3 center, Vector3 size) { }
     }
 
-    public enum LightType { Spot = 0, Directional = 1, Point = 2, Area = 3, Rectangle = 3, Disc = 4 }
-    public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
-    public enum FogMode { Linear = 1, Exponential = 2, ExponentialSquared = 3 }
+    public enum LightType { Directional = 1, Point = 2 }
+    public enum LightShadows { None = 0 }
 
     public partial class Light : Behaviour
     {
@@ -152,20 +132,12 @@ namespace UnityEngine
         public Color color = Color.white;
         public float intensity = 1f;
         public float range = 10f;
-        public float spotAngle = 30f;
         public LightShadows shadows = LightShadows.None;
-        public float shadowStrength = 1f;
     }
 
     public static partial class RenderSettings
     {
-        public static bool fog { get; set; }
         public static Color fogColor { get; set; } = new Color(0.5f, 0.5f, 0.5f, 1f);
-        public static FogMode fogMode { get; set; } = FogMode.ExponentialSquared;
-        public static float fogDensity { get; set; } = 0.01f;
-        public static AmbientMode ambientMode { get; set; } = AmbientMode.Skybox;
-        public static Color ambientLight { get; set; } = new Color(0.2f, 0.2f, 0.2f, 1f);
-        public static Material skybox { get; set; }
         /// <summary>The sun: the set light, else the brightest enabled directional light in the scene.</summary>
         public static Light sun
         {
@@ -185,5 +157,4 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
 }

@@ -104,22 +104,10 @@ namespace UnityEngine
             return s;
         }
 
-        // ---- globals ----
-        public static void SetGlobalFloat(string name, float value) => SetGlobalFloat(PropertyToID(name), value);
         public static void SetGlobalFloat(int id, float value) { Hook(); s_globals[id] = value; }
-        public static void SetGlobalVector(string name, Vector4 value) => SetGlobalVector(PropertyToID(name), value);
         public static void SetGlobalVector(int id, Vector4 value) { Hook(); s_globals[id] = value; }
-        public static void SetGlobalColor(string name, Color value) => SetGlobalColor(PropertyToID(name), value);
-        public static void SetGlobalColor(int id, Color value) { Hook(); s_globals[id] = value; }
-        public static float GetGlobalFloat(string name) => GetGlobalFloat(PropertyToID(name));
-        public static float GetGlobalFloat(int id) => s_globals.TryGetValue(id, out var v) ? MaterialValues.ToFloat(v) : 0f;
         public static Vector4 GetGlobalVector(string name) => GetGlobalVector(PropertyToID(name));
         public static Vector4 GetGlobalVector(int id) => s_globals.TryGetValue(id, out var v) ? MaterialValues.ToVector(v) : Vector4.zero;
-        public static Color GetGlobalColor(string name) => GetGlobalVector(PropertyToID(name));
-        public static Color GetGlobalColor(int id) => GetGlobalVector(id);
-        public static void EnableKeyword(string keyword) { Hook(); s_globalKeywords.Add(keyword); }
-        public static void DisableKeyword(string keyword) => s_globalKeywords.Remove(keyword);
-        public static bool IsKeywordEnabled(string keyword) => s_globalKeywords.Contains(keyword);
     }
 
     internal sealed class ShaderNameConverter : JsonConverter
@@ -210,10 +198,6 @@ namespace UnityEngine
         public void SetFloat(int nameID, float value) => _values[nameID] = value;
         public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
         public float GetFloat(int nameID) => MaterialValues.ToFloat(Raw(nameID));
-        public void SetInt(string name, int value) => SetFloat(name, value);
-        public void SetInt(int nameID, int value) => SetFloat(nameID, value);
-        public int GetInt(string name) => (int)GetFloat(name);
-        public int GetInt(int nameID) => (int)GetFloat(nameID);
         public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
         public void SetTexture(int nameID, Texture value) => _values[nameID] = value;
         public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
@@ -222,15 +206,10 @@ namespace UnityEngine
         // Texture offset/scale live in the "<name>_ST" vector (xy scale, zw offset), as the engine keeps them.
         Vector4 ST(int nameID) { string n = Shader.IDToName(nameID); int id = Shader.PropertyToID(n + "_ST"); return _values.TryGetValue(id, out var v) ? (Vector4)v : new Vector4(1f, 1f, 0f, 0f); }
         void SetST(int nameID, Vector4 st) => _values[Shader.PropertyToID(Shader.IDToName(nameID) + "_ST")] = st;
-        public void SetTextureOffset(string name, Vector2 value) => SetTextureOffset(Shader.PropertyToID(name), value);
         public void SetTextureOffset(int nameID, Vector2 value) { var st = ST(nameID); SetST(nameID, new Vector4(st.x, st.y, value.x, value.y)); }
-        public Vector2 GetTextureOffset(string name) => GetTextureOffset(Shader.PropertyToID(name));
         public Vector2 GetTextureOffset(int nameID) { var st = ST(nameID); return new Vector2(st.z, st.w); }
 
-        // The main colour/texture: URP's _BaseColor/_BaseMap when the shader has them, else _Color/_MainTex.
-        string MainColorName => HasProperty("_BaseColor") ? "_BaseColor" : "_Color";
         string MainTexName => HasProperty("_BaseMap") ? "_BaseMap" : "_MainTex";
-        public Color color { get => GetColor(MainColorName); set => SetColor(MainColorName, value); }
         public Texture mainTexture { get => GetTexture(MainTexName); set => SetTexture(MainTexName, value); }
 
         // ---- keywords and tags ----
@@ -238,8 +217,6 @@ namespace UnityEngine
         public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
         public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
         public void SetOverrideTag(string tag, string val) { if (string.IsNullOrEmpty(val)) _tags.Remove(tag); else _tags[tag] = val; }
-        public string GetTag(string tag, bool searchFallbacks) => GetTag(tag, searchFallbacks, "");
-        public string GetTag(string tag, bool searchFallbacks, string defaultValue) => _tags.TryGetValue(tag, out var v) ? v : defaultValue;
 
     }
 
@@ -252,13 +229,11 @@ namespace UnityEngine
         internal void CopyFrom(MaterialPropertyBlock other) { _values.Clear(); foreach (var kv in other._values) _values[kv.Key] = kv.Value; }
 
         public bool HasProperty(string name) => _values.ContainsKey(Shader.PropertyToID(name));
-        public bool HasProperty(int nameID) => _values.ContainsKey(nameID);
 
         public void SetColor(string name, Color value) => _values[Shader.PropertyToID(name)] = value;
         public void SetColor(int nameID, Color value) => _values[nameID] = value;
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public Color GetColor(int nameID) => _values.TryGetValue(nameID, out var v) ? (Color)MaterialValues.ToVector(v) : Color.clear;
-        public void SetVector(string name, Vector4 value) => _values[Shader.PropertyToID(name)] = value;
         public void SetVector(int nameID, Vector4 value) => _values[nameID] = value;
         public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
         public Vector4 GetVector(int nameID) => _values.TryGetValue(nameID, out var v) ? MaterialValues.ToVector(v) : Vector4.zero;
@@ -267,7 +242,6 @@ namespace UnityEngine
         public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
         public float GetFloat(int nameID) => _values.TryGetValue(nameID, out var v) ? MaterialValues.ToFloat(v) : 0f;
         public void SetTexture(string name, Texture value) => _values[Shader.PropertyToID(name)] = value;
-        public void SetTexture(int nameID, Texture value) => _values[nameID] = value;
         public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
         public Texture GetTexture(int nameID) => _values.TryGetValue(nameID, out var v) ? v as Texture : null;
         public void SetFloatArray(int nameID, float[] values) => _values[nameID] = (float[])values.Clone();

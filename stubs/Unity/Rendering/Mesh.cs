@@ -13,7 +13,7 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine
 {
-    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
+    public enum MeshTopology { Triangles = 0 }
 
     public partial struct BoneWeight
     {
@@ -45,10 +45,8 @@ namespace UnityEngine
 
         public Vector3[] vertices { get => (Vector3[])_vertices.Clone(); set => _vertices = value != null ? (Vector3[])value.Clone() : new Vector3[0]; }
         public Vector3[] normals { get => (Vector3[])_normals.Clone(); set => _normals = value != null ? (Vector3[])value.Clone() : new Vector3[0]; }
-        public Vector4[] tangents { get => (Vector4[])_tangents.Clone(); set => _tangents = value != null ? (Vector4[])value.Clone() : new Vector4[0]; }
         public Color[] colors { get => (Color[])_colors.Clone(); set => _colors = value != null ? (Color[])value.Clone() : new Color[0]; }
         public Vector2[] uv { get => GetUV2(0); set => SetUV(0, value?.Select(v => (Vector4)v), 2); }
-        public Vector2[] uv2 { get => GetUV2(1); set => SetUV(1, value?.Select(v => (Vector4)v), 2); }
         public Matrix4x4[] bindposes { get => (Matrix4x4[])_bindposes.Clone(); set => _bindposes = value != null ? (Matrix4x4[])value.Clone() : new Matrix4x4[0]; }
         public BoneWeight[] boneWeights { get => (BoneWeight[])_boneWeights.Clone(); set => _boneWeights = value != null ? (BoneWeight[])value.Clone() : new BoneWeight[0]; }
 
@@ -82,30 +80,14 @@ namespace UnityEngine
 
         // ---- list setters/getters ----
         public void SetVertices(List<Vector3> inVertices) => _vertices = inVertices.ToArray();
-        public void SetVertices(Vector3[] inVertices) => vertices = inVertices;
-        public void SetVertices(List<Vector3> inVertices, int start, int length) => _vertices = inVertices.Skip(start).Take(length).ToArray();
         public void GetVertices(List<Vector3> list) { list.Clear(); list.AddRange(_vertices); }
         public void SetNormals(List<Vector3> inNormals) => _normals = inNormals.ToArray();
-        public void SetNormals(Vector3[] inNormals) => normals = inNormals;
         public void GetNormals(List<Vector3> list) { list.Clear(); list.AddRange(_normals); }
-        public void SetColors(List<Color> inColors) => _colors = inColors.ToArray();
-        public void SetColors(Color[] inColors) => colors = inColors;
         public void SetUVs(int channel, List<Vector2> uvs) => SetUV(channel, uvs.Select(v => (Vector4)v), 2);
         public void SetUVs(int channel, List<Vector3> uvs) => SetUV(channel, uvs.Select(v => (Vector4)v), 3);
-        public void SetUVs(int channel, List<Vector4> uvs) => SetUV(channel, uvs, 4);
-        public void SetUVs(int channel, Vector2[] uvs) => SetUV(channel, uvs.Select(v => (Vector4)v), 2);
-        public void SetUVs(int channel, Vector3[] uvs) => SetUV(channel, uvs.Select(v => (Vector4)v), 3);
-        public void SetUVs(int channel, Vector4[] uvs) => SetUV(channel, uvs, 4);
 
-        public void SetTriangles(int[] triangles, int submesh) => SetTriangles(triangles, submesh, true, 0);
-        public void SetTriangles(int[] triangles, int submesh, bool calculateBounds) => SetTriangles(triangles, submesh, calculateBounds, 0);
         public void SetTriangles(int[] triangles, int submesh, bool calculateBounds, int baseVertex) => SetIndices(triangles, MeshTopology.Triangles, submesh, calculateBounds, baseVertex);
         public void SetTriangles(List<int> triangles, int submesh) => SetTriangles(triangles.ToArray(), submesh, true, 0);
-        public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds) => SetTriangles(triangles.ToArray(), submesh, calculateBounds, 0);
-        public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds, int baseVertex) => SetTriangles(triangles.ToArray(), submesh, calculateBounds, baseVertex);
-        public void SetIndices(int[] indices, MeshTopology topology, int submesh) => SetIndices(indices, topology, submesh, true, 0);
-        public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds) => SetIndices(indices, topology, submesh, calculateBounds, 0);
-        public void SetIndices(List<int> indices, MeshTopology topology, int submesh, bool calculateBounds = true, int baseVertex = 0) => SetIndices(indices.ToArray(), topology, submesh, calculateBounds, baseVertex);
         public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds, int baseVertex)
         {
             if (submesh < 0) throw new IndexOutOfRangeException("submesh");
@@ -113,14 +95,9 @@ namespace UnityEngine
             _subMeshes[submesh] = new SubMesh { indices = indices.Select(i => i + baseVertex).ToArray(), topology = topology };
             if (calculateBounds) RecalculateBounds();
         }
-        public int[] GetTriangles(int submesh) => _subMeshes[submesh].topology == MeshTopology.Triangles ? (int[])_subMeshes[submesh].indices.Clone() : new int[0];
-        public void GetTriangles(List<int> triangles, int submesh) { triangles.Clear(); triangles.AddRange(GetTriangles(submesh)); }
-        public int[] GetIndices(int submesh) => (int[])_subMeshes[submesh].indices.Clone();
 
         // ---- blend shapes (held as data) ----
         public int blendShapeCount => _blendShapes.Count;
-        public void AddBlendShapeFrame(string shapeName, float frameWeight, Vector3[] deltaVertices, Vector3[] deltaNormals, Vector3[] deltaTangents)
-            => _blendShapes.Add((shapeName, frameWeight, (Vector3[])deltaVertices.Clone()));
         internal Vector3[] BlendDeltas(int i) => _blendShapes[i].deltas;
 
         // ---- computed data ----
@@ -308,20 +285,8 @@ namespace UnityEngine
     public partial class MeshFilter : Component
     {
         Mesh _shared;
-        bool _instanced;
 
-        public Mesh sharedMesh { get => _shared; set { _shared = value; _instanced = false; } }
+        public Mesh sharedMesh { get => _shared; set { _shared = value; } }
 
-        // Reading `mesh` gives this filter its own copy of the shared mesh once, as the engine does.
-        public Mesh mesh
-        {
-            get
-            {
-                if (_shared == null) { _shared = new Mesh(); _instanced = true; }
-                else if (!_instanced) { var copy = _shared.CopyInto(new Mesh { name = _shared.name + " Instance" }); _shared = copy; _instanced = true; }
-                return _shared;
-            }
-            set { _shared = value; _instanced = value != null; }
-        }
     }
 }

@@ -9,11 +9,11 @@ using System.Reflection;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
-    public enum LightProbeUsage { Off = 0, BlendProbes = 1, UseProxyVolume = 2, CustomProvided = 4 }
-    public enum ReflectionProbeUsage { Off = 0, BlendProbes = 1, BlendProbesAndSkybox = 2, Simple = 3 }
-    public enum BlendMode { Zero = 0, One = 1, DstColor = 2, SrcColor = 3, OneMinusDstColor = 4, SrcAlpha = 5, OneMinusSrcColor = 6, DstAlpha = 7, OneMinusDstAlpha = 8, SrcAlphaSaturate = 9, OneMinusSrcAlpha = 10 }
-    public enum RenderQueue { Background = 1000, Geometry = 2000, AlphaTest = 2450, GeometryLast = 2500, Transparent = 3000, Overlay = 4000 }
+    public enum ShadowCastingMode { Off = 0, On = 1 }
+    public enum LightProbeUsage { Off = 0, BlendProbes = 1 }
+    public enum ReflectionProbeUsage { Off = 0, BlendProbes = 1 }
+    public enum BlendMode { SrcAlpha = 5, OneMinusSrcAlpha = 10 }
+    public enum RenderQueue { Transparent = 3000 }
 
     public partial struct ScriptableRenderContext { }
 
@@ -39,7 +39,6 @@ namespace UnityEngine.Rendering
     {
         public bool overrideState;
         public abstract object BoxedValue { get; set; }
-        public virtual void SetValue(VolumeParameter parameter) => BoxedValue = parameter.BoxedValue;
     }
 
     public partial class VolumeParameter<T> : VolumeParameter
@@ -50,11 +49,9 @@ namespace UnityEngine.Rendering
         public virtual T value { get => m_Value; set => m_Value = value; }
         public override object BoxedValue { get => value; set => this.value = (T)value; }
         public void Override(T x) { overrideState = true; value = x; }
-        public static implicit operator T(VolumeParameter<T> prop) => prop.m_Value;
         public override string ToString() => $"{value} ({overrideState})";
     }
 
-    public partial class BoolParameter : VolumeParameter<bool> { public BoolParameter(bool value, bool overrideState = false) : base(value, overrideState) { } }
     public partial class FloatParameter : VolumeParameter<float>
     {
         public FloatParameter(float value, bool overrideState = false) : base(value, overrideState) { }
@@ -79,7 +76,6 @@ namespace UnityEngine.Rendering
     public partial class VolumeComponent : ScriptableObject
     {
         public bool active = true;
-        public string displayName { get; protected set; } = "";
 
         public IEnumerable<VolumeParameter> parameters
             => GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
@@ -87,7 +83,6 @@ namespace UnityEngine.Rendering
                 .Select(f => (VolumeParameter)f.GetValue(this)).Where(p => p != null);
 
         public void SetAllOverridesTo(bool state) { foreach (var p in parameters) p.overrideState = state; }
-        public virtual void Override(VolumeComponent state, float interpFactor) { }
     }
 
     public partial class VolumeProfile : ScriptableObject
@@ -103,17 +98,11 @@ namespace UnityEngine.Rendering
             components.Add(c);
             return c;
         }
-        public bool Has<T>() where T : VolumeComponent => Has(typeof(T));
         public bool Has(Type type) => components.Any(c => c != null && c.GetType() == type);
         public bool TryGet<T>(out T component) where T : VolumeComponent => TryGet(typeof(T), out component);
         public bool TryGet<T>(Type type, out T component) where T : VolumeComponent
         {
             component = (T)components.FirstOrDefault(c => c != null && c.GetType() == type);
-            return component != null;
-        }
-        public bool TryGetSubclassOf<T>(Type type, out T component) where T : VolumeComponent
-        {
-            component = (T)components.FirstOrDefault(c => c != null && type.IsAssignableFrom(c.GetType()));
             return component != null;
         }
 

@@ -11,7 +11,7 @@ using UnityEngine.Rendering;
 namespace UnityEngine
 {
     public enum LineAlignment { View = 0, TransformZ = 1 }
-    public enum LineTextureMode { Stretch = 0, Tile = 1, DistributePerSegment = 2, RepeatPerSegment = 3, Static = 4 }
+    public enum LineTextureMode { Stretch = 0, Tile = 1 }
 
     public partial class Renderer : Component
     {
@@ -24,9 +24,6 @@ namespace UnityEngine
         public bool enabled = true;
         public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
         public bool receiveShadows = true;
-        public int sortingOrder;
-        public string sortingLayerName = "Default";
-        public uint renderingLayerMask = 1;
         public LightProbeUsage lightProbeUsage = LightProbeUsage.BlendProbes;
         public ReflectionProbeUsage reflectionProbeUsage = ReflectionProbeUsage.BlendProbes;
         public bool allowOcclusionWhenDynamic = true;
@@ -44,11 +41,6 @@ namespace UnityEngine
         {
             get { if (_materials.Length == 0 || _materials[0] == null) return null; Own(0); return _materials[0]; }
             set { sharedMaterial = value; if (value != null) _owned.Add(value); }
-        }
-        public Material[] materials
-        {
-            get { for (int i = 0; i < _materials.Length; i++) Own(i); return (Material[])_materials.Clone(); }
-            set { sharedMaterials = value; if (value != null) foreach (var m in value) if (m != null) _owned.Add(m); }
         }
         void Own(int i)
         {
@@ -81,10 +73,6 @@ namespace UnityEngine
         }
         public bool HasPropertyBlock() => (_block != null && !_block.isEmpty) || _blocksPerMaterial.Count > 0;
 
-        // ---- bounds and visibility ----
-        public Matrix4x4 localToWorldMatrix => transform.localToWorldMatrix;
-        public Matrix4x4 worldToLocalMatrix => transform.worldToLocalMatrix;
-
         internal virtual Bounds ComputeLocalBounds()
         {
             var mf = GetComponent<MeshFilter>();
@@ -102,19 +90,6 @@ namespace UnityEngine
             Vector3 ax = m.MultiplyVector(new Vector3(e.x, 0f, 0f)), ay = m.MultiplyVector(new Vector3(0f, e.y, 0f)), az = m.MultiplyVector(new Vector3(0f, 0f, e.z));
             var ext = new Vector3(Mathf.Abs(ax.x) + Mathf.Abs(ay.x) + Mathf.Abs(az.x), Mathf.Abs(ax.y) + Mathf.Abs(ay.y) + Mathf.Abs(az.y), Mathf.Abs(ax.z) + Mathf.Abs(ay.z) + Mathf.Abs(az.z));
             return new Bounds(c, ext * 2f);
-        }
-
-        /// <summary>True when the renderer is on and inside the frustum of an enabled camera that renders its layer.</summary>
-        public bool isVisible
-        {
-            get
-            {
-                if (!enabled || gameObject == null || !gameObject.activeInHierarchy) return false;
-                var b = bounds;
-                foreach (var cam in Camera.allCameras)
-                    if ((cam.cullingMask & (1 << gameObject.layer)) != 0 && GeometryUtility.TestPlanesAABB(GeometryUtility.CalculateFrustumPlanes(cam), b)) return true;
-                return false;
-            }
         }
 
         internal override void CopyStateFrom(Component source, Func<object, object> remap)
@@ -141,13 +116,8 @@ namespace UnityEngine
 
         public Transform[] bones { get => (Transform[])_bones.Clone(); set => _bones = value != null ? (Transform[])value.Clone() : new Transform[0]; }
 
-        public void SetBlendShapeWeight(int index, float value) => _blendWeights[index] = value;
-        public float GetBlendShapeWeight(int index) => _blendWeights.TryGetValue(index, out var w) ? w : 0f;
-
         internal override Bounds ComputeLocalBounds() => sharedMesh != null ? sharedMesh.bounds : default;
         internal override Transform BoundsSpace => rootBone != null ? rootBone : transform;
-
-        public void BakeMesh(Mesh mesh) => BakeMesh(mesh, false);
 
         /// <summary>The mesh as posed now: blend shapes applied and vertices skinned by the bones' current transforms,
         /// in this renderer's space (scaled by it only when useScale).</summary>
@@ -191,7 +161,6 @@ namespace UnityEngine
         internal Gradient _gradient = new Gradient();
 
         public bool useWorldSpace = true;
-        public bool loop;
         public float widthMultiplier = 1f;
         public LineAlignment alignment = LineAlignment.View;
         public LineTextureMode textureMode = LineTextureMode.Stretch;
@@ -207,7 +176,6 @@ namespace UnityEngine
         public void SetPosition(int index, Vector3 position) { if (index >= 0 && index < _points.Count) _points[index] = position; }
         public Vector3 GetPosition(int index) => _points[index];
         public void SetPositions(Vector3[] positions) { for (int i = 0; i < positions.Length && i < _points.Count; i++) _points[i] = positions[i]; }
-        public int GetPositions(Vector3[] positions) { int n = Math.Min(positions.Length, _points.Count); for (int i = 0; i < n; i++) positions[i] = _points[i]; return n; }
 
         public AnimationCurve widthCurve { get => _width; set => _width = value ?? AnimationCurve.Linear(0f, 1f, 1f, 1f); }
         public float startWidth { get => _width.Evaluate(0f) * widthMultiplier; set => _width = AnimationCurve.Linear(0f, value / Nz(widthMultiplier), 1f, _width.Evaluate(1f)); }
@@ -253,24 +221,12 @@ namespace UnityEngine
         public bool emitting = true;
         public bool autodestruct;
         public float widthMultiplier = 1f;
-        public LineAlignment alignment = LineAlignment.View;
-        public LineTextureMode textureMode = LineTextureMode.Stretch;
-        public Vector2 textureScale = Vector2.one;
-        public int numCornerVertices;
-        public int numCapVertices;
 
         public AnimationCurve widthCurve { get => _width; set => _width = value ?? AnimationCurve.Linear(0f, 1f, 1f, 1f); }
         public float startWidth { get => _width.Evaluate(0f) * widthMultiplier; set => _width = AnimationCurve.Linear(0f, value / LineRenderer.Nz(widthMultiplier), 1f, _width.Evaluate(1f)); }
         public float endWidth { get => _width.Evaluate(1f) * widthMultiplier; set => _width = AnimationCurve.Linear(0f, _width.Evaluate(0f), 1f, value / LineRenderer.Nz(widthMultiplier)); }
         public Gradient colorGradient { get => _gradient; set => _gradient = value ?? new Gradient(); }
-        public Color startColor { get => _gradient.Evaluate(0f); set => _gradient = LineRenderer.TwoColor(value, endColor); }
-        public Color endColor { get => _gradient.Evaluate(1f); set => _gradient = LineRenderer.TwoColor(startColor, value); }
 
-        public int positionCount => _points.Count;
-        public Vector3 GetPosition(int index) => _points[index].p;
-        public int GetPositions(Vector3[] positions) { int n = Math.Min(positions.Length, _points.Count); for (int i = 0; i < n; i++) positions[i] = _points[i].p; return n; }
-        public void AddPosition(Vector3 position) { _points.Add((position, Time.time)); Hook(); }
-        public void SetPosition(int index, Vector3 position) => _points[index] = (position, _points[index].t);
         public void Clear() => _points.Clear();
 
         internal override Bounds ComputeBounds()

@@ -8,11 +8,11 @@ using Newtonsoft.Json;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, ARGB4444 = 2, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, R16 = 9, DXT1 = 10, DXT5 = 12, RGBA4444 = 13, BGRA32 = 14, RHalf = 15, RGHalf = 16, RGBAHalf = 17, RFloat = 18, RGFloat = 19, RGBAFloat = 20, R8 = 63, RG16 = 62 }
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Shadowmap = 3, RGB565 = 4, ARGB4444 = 5, ARGB1555 = 6, Default = 7, ARGB2101010 = 8, DefaultHDR = 9, ARGBFloat = 11, RGFloat = 12, RGHalf = 13, RFloat = 14, RHalf = 15, R8 = 16, RG16 = 25 }
-    public enum RenderTextureReadWrite { Default = 0, Linear = 1, sRGB = 2 }
-    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
-    public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum RenderTextureFormat { ARGB32 = 0, ARGBHalf = 2, Default = 7 }
+    public enum RenderTextureReadWrite { Default = 0, sRGB = 2 }
+    public enum FilterMode { Point = 0, Bilinear = 1 }
+    public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2 }
 
     public partial class Texture : Object
     {
@@ -25,7 +25,6 @@ namespace UnityEngine
         [JsonIgnore] public virtual int height { get => _height; set => _height = value; }
         public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
-        public int mipmapCount { get; protected set; } = 1;
 
         // The pixel buffer, made on first use (filled with the placeholder colour, if any).
         internal Color[] Pixels
@@ -71,36 +70,24 @@ namespace UnityEngine
 
     public partial class Texture2D : Texture
     {
-        public TextureFormat format { get; private set; } = TextureFormat.RGBA32;
 
         public Texture2D() { }
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
         {
-            _width = width; _height = height; format = textureFormat;
-            mipmapCount = mipChain ? 1 + (int)Math.Floor(Math.Log(Math.Max(1, Math.Max(width, height)), 2)) : 1;
+            _width = width; _height = height;
             _fill = new Color(0.8039216f, 0.8039216f, 0.8039216f, 1f);
         }
-
-        static Texture2D s_white, s_black;
-        static Texture2D Solid(string name, Color c) => new Texture2D(4, 4) { name = name, _fill = c };
-        public static Texture2D whiteTexture => s_white ??= Solid("UnityWhite", Color.white);
-        public static Texture2D blackTexture => s_black ??= Solid("UnityBlack", new Color(0f, 0f, 0f, 0f));
 
         public void SetPixel(int x, int y, Color color)
         {
             if (x < 0 || y < 0 || x >= width || y >= height) return;
             Pixels[y * width + x] = color;
         }
-        public void SetPixel(int x, int y, Color color, int mipLevel) => SetPixel(x, y, color);
         public Color GetPixel(int x, int y) => Texel(x, y);
-        public Color GetPixel(int x, int y, int mipLevel) => Texel(x, y);
-        public Color GetPixelBilinear(float u, float v) => Sample(u, v);
-        public Color GetPixelBilinear(float u, float v, int mipLevel) => Sample(u, v);
 
         public void SetPixels(Color[] colors) => SetPixels(0, 0, width, height, colors);
-        public void SetPixels(Color[] colors, int miplevel) => SetPixels(colors);
         public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
         {
             var px = Pixels;
@@ -111,24 +98,10 @@ namespace UnityEngine
                     if (k < colors.Length && tx >= 0 && ty >= 0 && tx < width && ty < height) px[ty * width + tx] = colors[k];
                 }
         }
-        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors, int miplevel) => SetPixels(x, y, blockWidth, blockHeight, colors);
         public Color[] GetPixels() => (Color[])Pixels.Clone();
-        public Color[] GetPixels(int miplevel) => GetPixels();
-        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
-        {
-            var result = new Color[blockWidth * blockHeight];
-            for (int j = 0; j < blockHeight; j++) for (int i = 0; i < blockWidth; i++) result[j * blockWidth + i] = Texel(x + i, y + j);
-            return result;
-        }
-        public void SetPixels32(Color32[] colors) { var c = new Color[colors.Length]; for (int i = 0; i < c.Length; i++) c[i] = colors[i]; SetPixels(c); }
-        public void SetPixels32(Color32[] colors, int miplevel) => SetPixels32(colors);
-        public Color32[] GetPixels32() { var px = Pixels; var c = new Color32[px.Length]; for (int i = 0; i < c.Length; i++) c[i] = px[i]; return c; }
-        public Color32[] GetPixels32(int miplevel) => GetPixels32();
 
         public void Apply() => Apply(true, false);
-        public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
-
 
         /// <summary>Copies pixels from RenderTexture.active (the screen when none is active reads nothing).</summary>
         public void ReadPixels(Rect source, int destX, int destY) => ReadPixels(source, destX, destY, true);
@@ -162,7 +135,6 @@ namespace UnityEngine
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(width, height, depth, format, RenderTextureReadWrite.Default) { }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite)
         { _width = width; _height = height; this.depth = depth; this.format = format; this.readWrite = readWrite; }
-        public RenderTexture(RenderTexture other) : this(other.width, other.height, other.depth, other.format, other.readWrite) { }
 
         public static RenderTexture active { get => s_active; set => s_active = value; }
 
@@ -199,30 +171,14 @@ namespace UnityEngine
     public partial class Sprite : Object
     {
         Texture2D _texture;
-        Rect _rect;
-        Vector2 _pivot;
-        float _ppu = 100f;
 
         public Sprite() { }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
-            => new Sprite { _texture = texture, _rect = rect, _pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), _ppu = pixelsPerUnit, name = texture != null ? texture.name : "" };
+            => new Sprite { _texture = texture, name = texture != null ? texture.name : "" };
 
         public Texture2D texture => _texture;
-        public Rect rect => _rect;
-        public Rect textureRect => _rect;
-        public Vector2 pivot => _pivot;
-        public float pixelsPerUnit => _ppu;
-        public Bounds bounds
-        {
-            get
-            {
-                var size = new Vector3(_rect.width / _ppu, _rect.height / _ppu, 0f);
-                var center = new Vector3((_rect.width * 0.5f - _pivot.x) / _ppu, (_rect.height * 0.5f - _pivot.y) / _ppu, 0f);
-                return new Bounds(center, size);
-            }
-        }
     }
 
 }

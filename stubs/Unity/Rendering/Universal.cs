@@ -6,9 +6,9 @@ using System.Collections.Generic;
 
 namespace UnityEngine.Rendering.Universal
 {
-    public enum DepthOfFieldMode { Off = 0, Gaussian = 1, Bokeh = 2 }
-    public enum AntialiasingMode { None = 0, FastApproximateAntialiasing = 1, SubpixelMorphologicalAntiAliasing = 2, TemporalAntiAliasing = 3 }
-    public enum CameraOverrideOption { Off = 0, On = 1, UsePipelineSettings = 2 }
+    public enum DepthOfFieldMode { Off = 0 }
+    public enum AntialiasingMode { None = 0 }
+    public enum CameraOverrideOption { Off = 0, UsePipelineSettings = 2 }
 
     public partial class DepthOfFieldModeParameter : VolumeParameter<DepthOfFieldMode>
     {
@@ -63,9 +63,7 @@ namespace UnityEngine.Rendering.Universal
 
     public partial class ScriptableRendererFeature : ScriptableObject
     {
-        bool _active = true;
-        public bool isActive => _active;
-        public void SetActive(bool active) => _active = active;
+        public void SetActive(bool active) { }
     }
 
     public partial class ScriptableRendererData : ScriptableObject

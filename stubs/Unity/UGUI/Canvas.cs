@@ -15,15 +15,10 @@ namespace UnityEngine
         [SerializeField] int m_SortingOrder;
         [SerializeField] Camera m_Camera;
         [SerializeField] float m_ScaleFactor = 1f;
-        [SerializeField] float m_PlaneDistance = 100f;
-        [SerializeField] bool m_OverrideSorting;
 
         public RenderMode renderMode { get => m_RenderMode; set { m_RenderMode = value; UpdateRootRect(); } }
         public int sortingOrder { get => m_SortingOrder; set => m_SortingOrder = value; }
         public Camera worldCamera { get => m_Camera; set => m_Camera = value; }
-        public float scaleFactor { get => m_ScaleFactor; set { m_ScaleFactor = Mathf.Max(0.0001f, value); UpdateRootRect(); } }
-        public float planeDistance { get => m_PlaneDistance; set => m_PlaneDistance = value; }
-        public bool overrideSorting { get => m_OverrideSorting; set => m_OverrideSorting = value; }
         public bool isRootCanvas => transform.parent == null || transform.parent.GetComponentInParent<Canvas>() == null;
         public Canvas rootCanvas
         {
@@ -95,12 +90,6 @@ namespace UnityEngine
             return true;
         }
 
-        internal static float EffectiveAlpha(Transform t)
-        {
-            float a = 1f;
-            All(t, g => { a *= g.alpha; return true; });
-            return a;
-        }
     }
 
     public static partial class RectTransformUtility
@@ -132,11 +121,5 @@ namespace UnityEngine
             return true;
         }
 
-        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint) => RectangleContainsScreenPoint(rect, screenPoint, null);
-        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam)
-            => ScreenPointToLocalPointInRectangle(rect, screenPoint, cam, out var local) && rect.rect.Contains(local);
-
-        public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint)
-            => cam == null ? new Vector2(worldPoint.x, worldPoint.y) : (Vector2)cam.WorldToScreenPoint(worldPoint);
     }
 }

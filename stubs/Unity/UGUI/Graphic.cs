@@ -39,13 +39,11 @@ namespace UnityEngine.UI
 
     public abstract partial class MaskableGraphic : Graphic
     {
-        [SerializeField] bool m_Maskable = true;
-        public bool maskable { get => m_Maskable; set => m_Maskable = value; }
     }
 
     public partial class Image : MaskableGraphic
     {
-        public enum Type { Simple = 0, Sliced = 1, Tiled = 2, Filled = 3 }
+        public enum Type { Simple = 0, Sliced = 1 }
 
         [SerializeField] Sprite m_Sprite;
         [SerializeField] Type m_Type = Type.Simple;
@@ -118,9 +116,6 @@ namespace UnityEngine.UI
                     index = resultAppendList.Count,
                     depth = depth,
                     sortingOrder = canvas.sortingOrder,
-                    worldPosition = world,
-                    worldNormal = g.rectTransform.rotation * Vector3.back,
-                    screenPosition = sp,
                 });
             }
         }
