@@ -1,10 +1,9 @@
-// Stand-in for UnityEngine.AudioClip: name, length and a real sample buffer (Create/SetData/GetData); also
+// Stand-in for UnityEngine.AudioClip: name, length and a real sample buffer (Create/SetData); also
 // constructible from JSON placeholders such as {"name":"Click","length":0.4}.
 using Newtonsoft.Json;
 
 namespace UnityEngine
 {
-    public enum AudioDataLoadState { Unloaded, Loading, Loaded, Failed }
 
     public partial class AudioClip : Object
     {
@@ -19,7 +18,6 @@ namespace UnityEngine
         [JsonIgnore] public int samples => _data != null ? _data.Length / Mathf.Max(1, _channels) : (int)(_length * _frequency);
         [JsonIgnore] public int frequency => _frequency;
         [JsonIgnore] public int channels => _channels;
-        public AudioDataLoadState loadState => AudioDataLoadState.Loaded;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
@@ -37,13 +35,5 @@ namespace UnityEngine
             return true;
         }
 
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            if (data == null) return false;
-            int start = offsetSamples * _channels;
-            for (int i = 0; i < data.Length; i++)
-                data[i] = _data != null && start + i < _data.Length ? _data[start + i] : 0f;
-            return true;
-        }
     }
 }

@@ -5,11 +5,11 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
+    public enum AudioRolloffMode { Logarithmic, Linear }
 
     public partial class AudioSource : Behaviour
     {
-        public partial struct OneShot { public AudioClip clip; public float volumeScale; public float startTime; }
+        public partial struct OneShot { public AudioClip clip; }
 
         static readonly List<AudioSource> s_live = new List<AudioSource>();
         static bool s_hooked;
@@ -25,17 +25,13 @@ namespace UnityEngine
         public float volume = 1f;
         public float pitch = 1f;
         public bool loop;
-        public bool mute;
         public bool playOnAwake = true;
         public float spatialBlend;
         public float minDistance = 1f;
         public float maxDistance = 500f;
         public AudioRolloffMode rolloffMode = AudioRolloffMode.Logarithmic;
         public float dopplerLevel = 1f;
-        public float spread;
-        public int priority = 128;
         public bool ignoreListenerPause;
-        public Audio.AudioMixerGroup outputAudioMixerGroup;
 
         public AudioClip clip { get => _clip; set { if (_clip != value) { _clip = value; _time = 0f; } } }
 
@@ -56,8 +52,6 @@ namespace UnityEngine
             Hook();
         }
 
-        public void PlayScheduled(double time) => Play();
-
         public void Stop() { _playing = false; _paused = false; _time = 0f; _shots.Clear(); }
         public void Pause() { if (_playing) _paused = true; }
         public void UnPause() { if (_playing) _paused = false; else if (_clip != null && _time > 0f) { _playing = true; _paused = false; Hook(); } }
@@ -67,24 +61,9 @@ namespace UnityEngine
         public void PlayOneShot(AudioClip clip, float volumeScale)
         {
             if (clip == null || !isActiveAndEnabled) return;
-            OneShots.Add(new OneShot { clip = clip, volumeScale = volumeScale, startTime = Time.time });
+            OneShots.Add(new OneShot { clip = clip });
             _shots.Add((clip, clip.length));
             Hook();
-        }
-
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position) => PlayClipAtPoint(clip, position, 1f);
-
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume)
-        {
-            if (clip == null) return;
-            var go = new GameObject("One shot audio");
-            go.transform.position = position;
-            var src = go.AddComponent<AudioSource>();
-            src.clip = clip;
-            src.spatialBlend = 1f;
-            src.volume = volume;
-            src.Play();
-            Object.Destroy(go, clip.length * (Time.timeScale < 0.01f ? 0.01f : Time.timeScale));
         }
 
         void Hook()
@@ -151,7 +130,6 @@ namespace UnityEngine
 
     public partial class AudioListener : Behaviour
     {
-        public static float volume = 1f;
         public static bool pause;
     }
 }

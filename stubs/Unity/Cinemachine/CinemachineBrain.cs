@@ -25,8 +25,6 @@ namespace Unity.Cinemachine
         CameraState m_Output = CameraState.Default;
 
         public Camera OutputCamera => GetComponent<Camera>();
-        public ICinemachineCamera ActiveVirtualCamera => m_Active != null ? m_Active : null;
-        public bool IsBlending => m_Blending;
 
         internal override void OnEngineEnable()
         {

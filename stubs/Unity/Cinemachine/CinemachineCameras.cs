@@ -14,7 +14,7 @@ namespace Unity.Cinemachine
 {
     public static partial class CinemachineCore
     {
-        public enum Stage { Body, Aim, Noise, Finalize }
+        public enum Stage { Body, Finalize = 3 }
 
         internal static readonly List<CinemachineVirtualCameraBase> s_Cameras = new List<CinemachineVirtualCameraBase>();
         internal static readonly List<CinemachineBrain> s_Brains = new List<CinemachineBrain>();
@@ -55,13 +55,9 @@ namespace Unity.Cinemachine
         CameraState m_State = CameraState.Default;
 
         public abstract Transform Follow { get; set; }
-        public abstract Transform LookAt { get; set; }
 
-        public string Name => name;
-        public bool IsValid => this != null;
         public CameraState State => m_State;
         public bool PreviousStateIsValid { get; set; }
-        public bool IsLive => CinemachineCore.s_Brains.Any(b => b != null && b.IsLiveChild(this));
 
         internal override void OnEngineEnable()
         {
@@ -112,7 +108,7 @@ namespace Unity.Cinemachine
             set => Target.TrackingTarget = value;
         }
 
-        public override Transform LookAt
+        public Transform LookAt
         {
             get => Target.CustomLookAtTarget ? Target.LookAtTarget : Target.TrackingTarget;
             set { Target.CustomLookAtTarget = value != null; Target.LookAtTarget = value; }
@@ -143,7 +139,6 @@ namespace Unity.Cinemachine
         public abstract CinemachineCore.Stage Stage { get; }
         public CinemachineVirtualCameraBase VirtualCamera => GetComponent<CinemachineVirtualCameraBase>();
         public Transform FollowTarget => VirtualCamera != null ? VirtualCamera.Follow : null;
-        public Transform LookAtTarget => VirtualCamera != null ? VirtualCamera.LookAt : null;
 
         public abstract void MutateCameraState(ref CameraState curState, float deltaTime);
         public virtual void OnTargetObjectWarped(Transform target, Vector3 positionDelta) { }
@@ -164,9 +159,9 @@ namespace Unity.Cinemachine
         public TrackerSettings TrackerSettings = TrackerSettings.Default;
         public Vector3 TargetOffset;
         public float Radius = 10f;
-        public InputAxis HorizontalAxis = new InputAxis { Value = 0f, Center = 0f, Range = new Vector2(-180f, 180f), Wrap = true };
-        public InputAxis VerticalAxis = new InputAxis { Value = 17.5f, Center = 17.5f, Range = new Vector2(-10f, 45f) };
-        public InputAxis RadialAxis = new InputAxis { Value = 1f, Center = 1f, Range = new Vector2(1f, 1f) };
+        public InputAxis HorizontalAxis = new InputAxis { Value = 0f, Range = new Vector2(-180f, 180f), Wrap = true };
+        public InputAxis VerticalAxis = new InputAxis { Value = 17.5f, Range = new Vector2(-10f, 45f) };
+        public InputAxis RadialAxis = new InputAxis { Value = 1f, Range = new Vector2(1f, 1f) };
 
         Vector3 m_TrackedPoint;
         bool m_HasTracked;

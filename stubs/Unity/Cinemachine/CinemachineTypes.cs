@@ -8,15 +8,12 @@ namespace Unity.Cinemachine
 {
     public interface ICinemachineCamera
     {
-        string Name { get; }
-        bool IsValid { get; }
-        CameraState State { get; }
     }
 
     [Serializable]
     public partial struct LensSettings
     {
-        public enum OverrideModes { None = 0, Orthographic, Perspective, Physical }
+        public enum OverrideModes { None = 0, Orthographic, Physical = 3 }
 
         [Serializable]
         public partial struct PhysicalSettings
@@ -69,7 +66,6 @@ namespace Unity.Cinemachine
     public partial struct CameraState
     {
         public LensSettings Lens;
-        public Vector3 ReferenceUp;
         public Vector3 ReferenceLookAt;
         public Vector3 RawPosition;
         public Quaternion RawOrientation;
@@ -88,7 +84,6 @@ namespace Unity.Cinemachine
         public static CameraState Default => new CameraState
         {
             Lens = LensSettings.Default,
-            ReferenceUp = Vector3.up,
             ReferenceLookAt = kNoPoint,
             RawPosition = Vector3.zero,
             RawOrientation = Quaternion.identity,
@@ -137,7 +132,6 @@ namespace Unity.Cinemachine
     public partial struct InputAxis
     {
         public float Value;
-        public float Center;
         public Vector2 Range;
         public bool Wrap;
 
@@ -200,29 +194,22 @@ namespace Unity.Cinemachine.TargetTracking
         LockToTargetOnAssign = 0,
         LockToTargetWithWorldUp = 1,
         LockToTargetNoRoll = 2,
-        LockToTarget = 3,
         WorldSpace = 4,
         LazyFollow = 5,
     }
 
-    public enum AngularDampingMode { Euler, Quaternion }
+    public enum AngularDampingMode { Euler }
 
     [Serializable]
     public partial struct TrackerSettings
     {
         public BindingMode BindingMode;
         public Vector3 PositionDamping;
-        public AngularDampingMode AngularDampingMode;
-        public Vector3 RotationDamping;
-        public float QuaternionDamping;
 
         public static TrackerSettings Default => new TrackerSettings
         {
             BindingMode = BindingMode.WorldSpace,
             PositionDamping = Vector3.one,
-            AngularDampingMode = AngularDampingMode.Euler,
-            RotationDamping = Vector3.one,
-            QuaternionDamping = 1f,
         };
     }
 }

@@ -46,7 +46,6 @@ namespace KinematicCharacterController
         public Quaternion TransientRotation { get { Sync(); return _rot; } }
         public Vector3 CharacterUp => TransientRotation * Vector3.up;
         public Vector3 CharacterForward => TransientRotation * Vector3.forward;
-        public Vector3 CharacterRight => TransientRotation * Vector3.right;
         public Rigidbody AttachedRigidbody { get; private set; }
         public Vector3 Velocity => BaseVelocity + _attachedVelocity;
 

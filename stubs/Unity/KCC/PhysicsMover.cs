@@ -1,5 +1,5 @@
 // Stand-in for Kinematic Character Controller's PhysicsMover: a kinematic body that asks its IMoverController
-// for a goal pose every fixed step, moves there and reports the velocity that took; characters standing on it
+// for a goal pose every fixed step and moves there; characters standing on it
 // are carried by the same displacement (see KinematicCharacterSystem).
 using UnityEngine;
 
@@ -19,14 +19,10 @@ namespace KinematicCharacterController
         internal bool MovedThisStep;
         bool _teleported;
 
-        public Rigidbody Rigidbody => GetComponent<Rigidbody>();
         public Vector3 TransientPosition { get { Sync(); return _pos; } }
         public Quaternion TransientRotation { get { Sync(); return _rot; } }
-        public Vector3 Velocity { get; private set; }
-        public Vector3 AngularVelocity { get; private set; }
 
         public void SetPosition(Vector3 position) { Sync(); _pos = position; Write(); _teleported = true; }
-        public void SetRotation(Quaternion rotation) { Sync(); _rot = rotation; Write(); _teleported = true; }
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { Sync(); _pos = position; _rot = rotation; Write(); _teleported = true; }
 
         // The transient pose follows the transform whenever something else moved the transform.
@@ -65,13 +61,6 @@ namespace KinematicCharacterController
             StepStartPosition = from;
             StepDeltaRotation = goalRot * Quaternion.Inverse(fromRot);
             MovedThisStep = goal != from || goalRot != fromRot;
-            if (dt > 0f)
-            {
-                Velocity = (goal - from) / dt;
-                StepDeltaRotation.ToAngleAxis(out float angle, out Vector3 axis);
-                if (angle > 180f) angle -= 360f;
-                AngularVelocity = float.IsNaN(axis.x) || float.IsInfinity(axis.x) ? Vector3.zero : axis * (angle * Mathf.Deg2Rad / dt);
-            }
             _pos = goal; _rot = goalRot;
             Write();
         }

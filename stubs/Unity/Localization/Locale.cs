@@ -12,14 +12,12 @@ namespace UnityEngine.Localization
         {
             get { try { return CultureInfo.GetCultureInfo(Code); } catch (CultureNotFoundException) { return null; } }
         }
-        public static implicit operator LocaleIdentifier(string code) => new LocaleIdentifier(code);
         public override string ToString() => $"{CultureInfo?.EnglishName ?? "Custom"}({Code})";
     }
 
     public partial class Locale : ScriptableObject
     {
         public LocaleIdentifier Identifier { get; set; }
-        public string LocaleName { get => name; set => name = value; }
 
         public static Locale CreateLocale(string code)
         {

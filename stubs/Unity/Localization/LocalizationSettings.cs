@@ -14,12 +14,10 @@ namespace UnityEngine.Localization.Tables
 {
     public partial class StringTableEntry
     {
-        internal StringTableEntry(StringTable table, string key, string value) { Table = table; Key = key; Value = value; }
+        internal StringTableEntry(StringTable table, string key, string value) { Table = table; Value = value; }
 
         public StringTable Table { get; }
-        public string Key { get; }
         public string Value { get; set; }
-        public string LocalizedValue => Value;
 
         public string GetLocalizedString() => Value;
         public string GetLocalizedString(params object[] args) => StringTable.Format(Value, Table?.LocaleIdentifier.CultureInfo, args);
@@ -31,13 +29,10 @@ namespace UnityEngine.Localization.Tables
 
         public StringTable(string tableCollectionName, LocaleIdentifier localeIdentifier)
         {
-            TableCollectionName = tableCollectionName;
             LocaleIdentifier = localeIdentifier;
         }
 
-        public string TableCollectionName { get; }
         public LocaleIdentifier LocaleIdentifier { get; }
-        public ICollection<StringTableEntry> Values => m_Entries.Values;
 
         public StringTableEntry GetEntry(string key) => key != null && m_Entries.TryGetValue(key, out var e) ? e : null;
 
@@ -68,7 +63,6 @@ namespace UnityEngine.Localization.Settings
     {
         public List<Locale> Locales { get; } = new List<Locale>();
 
-        public Locale GetLocale(LocaleIdentifier id) => GetLocale(id.Code);
         public Locale GetLocale(string code)
         {
             if (string.IsNullOrEmpty(code)) return null;
@@ -81,14 +75,12 @@ namespace UnityEngine.Localization.Settings
     {
         public partial struct TableEntryResult
         {
-            public TableEntryResult(StringTable table, StringTableEntry entry) { Table = table; Entry = entry; }
-            public StringTable Table { get; }
+            public TableEntryResult(StringTable table, StringTableEntry entry) { Entry = entry; }
             public StringTableEntry Entry { get; }
         }
 
         readonly Dictionary<(string, string), StringTable> m_Tables = new Dictionary<(string, string), StringTable>();
 
-        public StringTable GetTable(string tableReference) => GetTable(tableReference, null);
         public StringTable GetTable(string tableReference, Locale locale)
         {
             locale = locale ?? LocalizationSettings.SelectedLocale;
@@ -115,7 +107,6 @@ namespace UnityEngine.Localization.Settings
             return result.Entry.GetLocalizedString(arguments);
         }
 
-        internal void Clear() => m_Tables.Clear();
     }
 
     public partial class LocalizationSettings : ScriptableObject
@@ -134,7 +125,6 @@ namespace UnityEngine.Localization.Settings
 
         public static LocalesProvider AvailableLocales { get { Init(); return s_Locales; } }
         public static LocalizedStringDatabase StringDatabase { get { Init(); return s_StringDatabase; } }
-        public static Locale ProjectLocale { get { Init(); return s_Locales.GetLocale(DefaultCode); } }
 
         public static Locale SelectedLocale
         {

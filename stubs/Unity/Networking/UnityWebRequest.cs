@@ -14,7 +14,6 @@ namespace UnityEngine.Networking
     public partial class DownloadHandler : IDisposable
     {
         internal byte[] m_Data;
-        public byte[] data => m_Data;
         public string text => m_Data == null ? null : Encoding.UTF8.GetString(m_Data);
         public bool isDone { get; internal set; }
         public void Dispose() { }
@@ -40,7 +39,6 @@ namespace UnityEngine.Networking
 
     public partial class UnityWebRequestAsyncOperation : AsyncOperation
     {
-        public UnityWebRequest webRequest { get; internal set; }
         internal void Finish() => Complete();
     }
 
@@ -56,18 +54,12 @@ namespace UnityEngine.Networking
         };
 
         readonly Dictionary<string, string> _headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        Dictionary<string, string> _responseHeaders;
         CancellationTokenSource _cts;
         UnityWebRequestAsyncOperation _op;
         bool _disposed;
 
         public UnityWebRequest() { method = kHttpVerbGET; }
-        public UnityWebRequest(string url) { this.url = url; method = kHttpVerbGET; }
         public UnityWebRequest(string url, string method) { this.url = url; this.method = method; }
-        public UnityWebRequest(string url, string method, DownloadHandler downloadHandler, UploadHandler uploadHandler)
-        {
-            this.url = url; this.method = method; this.downloadHandler = downloadHandler; this.uploadHandler = uploadHandler;
-        }
 
         public string url { get; set; }
         public string method { get; set; }
@@ -85,8 +77,6 @@ namespace UnityEngine.Networking
             if (value == null) throw new ArgumentException("Cannot set a Request header with a null value");
             _headers[name] = value;
         }
-        public string GetResponseHeader(string name) => _responseHeaders != null && _responseHeaders.TryGetValue(name, out var v) ? v : null;
-        public Dictionary<string, string> GetResponseHeaders() => _responseHeaders;
 
         public static string EscapeURL(string s) => s == null ? null : WebUtility.UrlEncode(s);
 
@@ -94,7 +84,7 @@ namespace UnityEngine.Networking
         {
             if (_disposed) throw new ObjectDisposedException(nameof(UnityWebRequest));
             if (_op != null) throw new InvalidOperationException("UnityWebRequest has already been sent; its field cannot be altered");
-            _op = new UnityWebRequestAsyncOperation { webRequest = this };
+            _op = new UnityWebRequestAsyncOperation();
 
             HttpRequestMessage msg;
             try { msg = BuildMessage(); }
@@ -174,7 +164,7 @@ namespace UnityEngine.Networking
         void Finish(Result r, long code, string err, byte[] body, Dictionary<string, string> headers)
         {
             if (isDone) return;
-            result = r; responseCode = code; error = err; _responseHeaders = headers;
+            result = r; responseCode = code; error = err;
             if (downloadHandler != null)
             {
                 downloadHandler.m_Data = body ?? Array.Empty<byte>();
@@ -182,13 +172,6 @@ namespace UnityEngine.Networking
             }
             isDone = true;
             _op?.Finish();
-        }
-
-        public void Abort()
-        {
-            if (isDone || _cts == null) return;
-            _cts.Cancel();
-            Finish(Result.ConnectionError, 0, "Request aborted", null, null);
         }
 
         public void Dispose()

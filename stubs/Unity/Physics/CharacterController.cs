@@ -12,12 +12,8 @@ namespace UnityEngine
         public Vector3 center { get; set; } = Vector3.zero;
         public float radius { get; set; } = 0.5f;
         public float height { get; set; } = 2f;
-        public float slopeLimit { get; set; } = 45f;
-        public float stepOffset { get; set; } = 0.3f;
         public float skinWidth { get; set; } = 0.08f;
         public bool isGrounded { get; private set; }
-        public Vector3 velocity { get; private set; }
-        public CollisionFlags collisionFlags { get; private set; }
 
         internal override bool TryGetShape(out WorldShape shape) { shape = LocalCapsule(center, radius, height, 1); return true; }
 
@@ -64,9 +60,6 @@ namespace UnityEngine
                 if (!pushed) break;
             }
             t.position = pos;
-            float dt = Time.deltaTime;
-            velocity = dt > 0f ? (pos - start) / dt : Vector3.zero;
-            collisionFlags = flags;
             isGrounded = (flags & CollisionFlags.Below) != 0;
             return flags;
         }

@@ -45,7 +45,6 @@ namespace UnityEngine
         public Bounds bounds => TryGetShape(out var s) ? s.Bounds : new Bounds(transform != null ? transform.position : Vector3.zero, Vector3.zero);
 
         public Vector3 ClosestPoint(Vector3 position) => TryGetShape(out var s) ? s.ClosestPoint(position) : position;
-        public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
 
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {

@@ -43,11 +43,6 @@ namespace UnityEngine
             }
         }
 
-        public WorldShape Translated(Vector3 d)
-        {
-            var s = this; s.Center += d; s.A += d; s.B += d; return s;
-        }
-
         Vector3 Axis(int i) => i == 0 ? AxisX : i == 1 ? AxisY : AxisZ;
         float HalfOf(int i) => i == 0 ? Half.x : i == 1 ? Half.y : Half.z;
 

@@ -11,20 +11,12 @@ namespace UnityEngine
     public partial struct ContactPoint
     {
         public Vector3 point { get; internal set; }
-        public Vector3 normal { get; internal set; }
     }
 
     public partial class Collision
     {
-        internal Collider _collider;
-        internal Rigidbody _rigidbody;
         internal ContactPoint[] _contacts = Array.Empty<ContactPoint>();
-        public Collider collider => _collider;
-        public Rigidbody rigidbody => _rigidbody;
-        public GameObject gameObject => _rigidbody != null ? _rigidbody.gameObject : _collider != null ? _collider.gameObject : null;
-        public Transform transform => gameObject != null ? gameObject.transform : null;
         public Vector3 relativeVelocity { get; internal set; }
-        public int contactCount => _contacts.Length;
         public ContactPoint GetContact(int index) => _contacts[index];
     }
 
@@ -254,8 +246,8 @@ namespace UnityEngine
             if (s_impacts.TryGetValue(Key(self, other), out var hit)) rel = rs != null && rs.IsDynamic ? hit : -hit;
             return new Collision
             {
-                _collider = other, _rigidbody = ro, relativeVelocity = rel,
-                _contacts = new[] { new ContactPoint { point = point, normal = normal } },
+                relativeVelocity = rel,
+                _contacts = new[] { new ContactPoint { point = point } },
             };
         }
     }

@@ -16,17 +16,6 @@ namespace UnityEngine
         float[,,] _alpha = new float[16, 16, 0];
 
         public Vector3 size { get; set; } = new Vector3(1000f, 600f, 1000f);
-        // Resolution and SetAlphamaps are not called by src; they let a scene or test paint the splat map.
-        public int alphamapResolution
-        {
-            get => _alphaRes;
-            set
-            {
-                _alphaRes = Math.Max(1, value);
-                _alpha = new float[_alphaRes, _alphaRes, _layers.Length];
-                terrainLayers = _layers;
-            }
-        }
         public int alphamapWidth => _alphaRes;
         public int alphamapHeight => _alphaRes;
         public int alphamapLayers => _alpha.GetLength(2);
@@ -63,17 +52,6 @@ namespace UnityEngine
             return r;
         }
 
-        public void SetAlphamaps(int x, int y, float[,,] map)
-        {
-            int layers = Math.Min(map.GetLength(2), _alpha.GetLength(2));
-            for (int j = 0; j < map.GetLength(0); j++)
-                for (int i = 0; i < map.GetLength(1); i++)
-                {
-                    int yy = y + j, xx = x + i;
-                    if (yy < 0 || xx < 0 || yy >= _alphaRes || xx >= _alphaRes) continue;
-                    for (int l = 0; l < layers; l++) _alpha[yy, xx, l] = map[j, i, l];
-                }
-        }
     }
 
     public partial class Terrain : Behaviour

@@ -10,7 +10,7 @@ namespace PrimeTween
 {
     public enum Ease
     {
-        Custom = -1, Default = 0, Linear = 1,
+        Default = 0, Linear = 1,
         InSine, OutSine, InOutSine,
         InQuad, OutQuad, InOutQuad,
         InCubic, OutCubic, InOutCubic,
@@ -33,17 +33,6 @@ namespace PrimeTween
         internal Tween(TweenRunner runner) { m_Runner = runner; m_Id = runner.id; }
 
         public bool isAlive => m_Runner != null && m_Runner.id == m_Id && m_Runner.alive;
-
-        public void Stop() { if (isAlive) m_Runner.Kill(); }
-
-        // Jumps to the end value and runs the completion callbacks.
-        public void Complete() { if (isAlive) m_Runner.Finish(); }
-
-        public Tween OnComplete(Action onComplete, bool warnIfTargetDestroyed = true)
-        {
-            if (isAlive && onComplete != null) m_Runner.onComplete.Add(onComplete);
-            return this;
-        }
 
         // The callback gets target, and is skipped if target has been destroyed meanwhile.
         public Tween OnComplete<T>(T target, Action<T> onComplete, bool warnIfTargetDestroyed = true) where T : class

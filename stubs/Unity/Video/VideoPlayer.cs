@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine.Video (VideoPlayer, VideoClip, VideoSource, VideoAudioOutputMode): a player with its own clock that
-// prepares, plays, loops and raises its events each frame; the length of a URL file is read from its MP4
-// header ('mvhd'). A URL whose file is missing or unreadable raises errorReceived. Draws nothing.
+// prepares, plays, loops and raises loopPointReached each frame; the length of a URL file is read from its MP4
+// header ('mvhd'). A URL whose file is missing or unreadable does not play. Draws nothing.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -8,7 +8,7 @@ using System.IO;
 namespace UnityEngine.Video
 {
     public enum VideoSource { VideoClip, Url }
-    public enum VideoAudioOutputMode { None, AudioSource, Direct, APIOnly }
+    public enum VideoAudioOutputMode { Direct = 2 }
 
     public partial class VideoClip : Object
     {
@@ -20,10 +20,7 @@ namespace UnityEngine.Video
         public delegate void EventHandler(VideoPlayer source);
         public delegate void ErrorEventHandler(VideoPlayer source, string message);
 
-        public event EventHandler prepareCompleted;
-        public event EventHandler started;
         public event EventHandler loopPointReached;
-        public event ErrorEventHandler errorReceived;
 
         static readonly List<VideoPlayer> s_live = new List<VideoPlayer>();
         static bool s_hooked;
@@ -43,12 +40,8 @@ namespace UnityEngine.Video
         public ushort controlledAudioTrackCount = 1;
 
         public string url { get => _url; set { if (_url != value) { _url = value; source = VideoSource.Url; Unload(); } } }
-        public VideoClip clip { get => _clip; set { if (_clip != value) { _clip = value; source = VideoSource.VideoClip; Unload(); } } }
 
         public bool isPlaying => _wantPlay && !_paused && isActiveAndEnabled;
-        public bool isPrepared => _prepared;
-        public double length => _prepared ? _length : (source == VideoSource.VideoClip && _clip != null ? _clip.length : 0);
-        public double time { get => _time; set => _time = Math.Max(0, value); }
 
         public void Prepare()
         {
@@ -129,15 +122,13 @@ namespace UnityEngine.Video
                 if (error != null)
                 {
                     _wantPlay = false;
-                    errorReceived?.Invoke(this, error);
                     return;
                 }
                 _prepared = true;
-                prepareCompleted?.Invoke(this);
                 return;   // playback starts on the frame after preparation
             }
             if (!_prepared || !_wantPlay || _paused) return;
-            if (!_startedRaised) { _startedRaised = true; started?.Invoke(this); return; }
+            if (!_startedRaised) { _startedRaised = true; return; }
             _time += dt * playbackSpeed;
             if (_time >= _length)
             {
