@@ -13,7 +13,6 @@ namespace UnityEngine
             public float duration { get => D.duration; set => D.duration = Mathf.Max(0.05f, value); }
             public bool loop { get => D.loop; set => D.loop = value; }
             public bool prewarm { get => D.prewarm; set => D.prewarm = value; }
-            public MinMaxCurve startDelay { get => D.startDelay; set => D.startDelay = value; }
             public MinMaxCurve startLifetime { get => D.startLifetime; set => D.startLifetime = value; }
             public MinMaxCurve startSpeed { get => D.startSpeed; set => D.startSpeed = value; }
             public bool startSize3D { get => D.startSize3D; set => D.startSize3D = value; }
@@ -55,12 +54,10 @@ namespace UnityEngine
             public float radius { get => D.radius; set => D.radius = value; }
             public float radiusThickness { get => D.radiusThickness; set => D.radiusThickness = Mathf.Clamp01(value); }
             public float arc { get => D.arc; set => D.arc = value; }
-            public float length { get => D.length; set => D.length = value; }
             public Vector3 position { get => D.position; set => D.position = value; }
             public Vector3 rotation { get => D.rotation; set => D.rotation = value; }
             public Vector3 scale { get => D.scale; set => D.scale = value; }
             public Vector3 boxThickness { get => D.boxThickness; set => D.boxThickness = value; }
-            public Mesh mesh { get => D.mesh; set => D.mesh = value; }
         }
 
         public partial struct VelocityOverLifetimeModule
@@ -84,11 +81,9 @@ namespace UnityEngine
             LimitData D => _ps._limit;
             public bool enabled { get => D.enabled; set => D.enabled = value; }
             public MinMaxCurve limit { get => D.limit; set => D.limit = value; }
-            public bool separateAxes { get => D.separateAxes; set => D.separateAxes = value; }
             public float dampen { get => D.dampen; set => D.dampen = value; }
             public MinMaxCurve drag { get => D.drag; set => D.drag = value; }
             public bool multiplyDragByParticleSize { get => D.multiplyDragByParticleSize; set => D.multiplyDragByParticleSize = value; }
-            public ParticleSystemSimulationSpace space { get => D.space; set => D.space = value; }
         }
 
         public partial struct ColorOverLifetimeModule
@@ -104,10 +99,6 @@ namespace UnityEngine
             SizeData D => _ps._size;
             public bool enabled { get => D.enabled; set => D.enabled = value; }
             public MinMaxCurve size { get => D.x; set => D.x = value; }
-            public MinMaxCurve x { get => D.x; set => D.x = value; }
-            public MinMaxCurve y { get => D.y; set => D.y = value; }
-            public MinMaxCurve z { get => D.z; set => D.z = value; }
-            public bool separateAxes { get => D.separateAxes; set => D.separateAxes = value; }
         }
 
         public partial struct RotationOverLifetimeModule
@@ -121,13 +112,11 @@ namespace UnityEngine
             public bool separateAxes { get => D.separateAxes; set => D.separateAxes = value; }
         }
 
-
         public partial struct NoiseModule
         {
             readonly ParticleSystem _ps; internal NoiseModule(ParticleSystem ps) { _ps = ps; }
             NoiseData D => _ps._noise;
             public bool enabled { get => D.enabled; set => D.enabled = value; }
-            public bool separateAxes { get => D.separateAxes; set => D.separateAxes = value; }
             public MinMaxCurve strength { get => D.strength; set => D.strength = value; }
             public float frequency { get => D.frequency; set => D.frequency = value; }
             public MinMaxCurve scrollSpeed { get => D.scrollSpeed; set => D.scrollSpeed = value; }

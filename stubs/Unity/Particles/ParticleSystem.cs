@@ -15,12 +15,10 @@ namespace UnityEngine
         {
             public float duration = 5f, gravityModifierMultiplier = 1f, simulationSpeed = 1f, startLifetimeMultiplier = 1f;
             public bool loop = true, prewarm, startSize3D, startRotation3D, useUnscaledTime, playOnAwake = true;
-            public MinMaxCurve startDelay = 0f, startLifetime = 5f, startSpeed = 5f, startSizeX = 1f, startSizeY = 1f, startSizeZ = 1f,
+            public MinMaxCurve startLifetime = 5f, startSpeed = 5f, startSizeX = 1f, startSizeY = 1f, startSizeZ = 1f,
                 startRotationX = 0f, startRotationY = 0f, startRotationZ = 0f, gravityModifier = 0f;
-            public float flipRotation;
             public MinMaxGradient startColor = Color.white;
             public ParticleSystemSimulationSpace simulationSpace = ParticleSystemSimulationSpace.Local;
-            public Transform customSimulationSpace;
             public ParticleSystemScalingMode scalingMode = ParticleSystemScalingMode.Local;
             public int maxParticles = 1000;
         }
@@ -35,29 +33,28 @@ namespace UnityEngine
         }
         [Serializable] internal class VelocityData
         {
-            public bool enabled; public MinMaxCurve x = 0f, y = 0f, z = 0f, orbitalX = 0f, orbitalY = 0f, orbitalZ = 0f, orbitalOffsetX = 0f, orbitalOffsetY = 0f, orbitalOffsetZ = 0f, radial = 0f, speedModifier = 1f;
+            public bool enabled; public MinMaxCurve x = 0f, y = 0f, z = 0f, orbitalX = 0f, orbitalY = 0f, orbitalZ = 0f, radial = 0f, speedModifier = 1f;
             public ParticleSystemSimulationSpace space = ParticleSystemSimulationSpace.Local;
         }
         [Serializable] internal class LimitData
         {
-            public bool enabled, separateAxes, multiplyDragByParticleSize = true, multiplyDragByParticleVelocity;
-            public MinMaxCurve limit = 1f, limitX = 1f, limitY = 1f, limitZ = 1f, drag = 0f; public float dampen = 1f;
-            public ParticleSystemSimulationSpace space = ParticleSystemSimulationSpace.Local;
+            public bool enabled, multiplyDragByParticleSize = true;
+            public MinMaxCurve limit = 1f, drag = 0f; public float dampen = 1f;
         }
         [Serializable] internal class ColorData { public bool enabled; public MinMaxGradient color = Color.white; }
-        [Serializable] internal class SizeData { public bool enabled, separateAxes; public MinMaxCurve x = 1f, y = 1f, z = 1f; }
+        [Serializable] internal class SizeData { public bool enabled; public MinMaxCurve x = 1f; }
         [Serializable] internal class RotationData { public bool enabled, separateAxes; public MinMaxCurve x = 0f, y = 0f, z = 0.7853982f; }
         [Serializable] internal class NoiseData
         {
-            public bool enabled, separateAxes, damping = true, remapEnabled;
-            public MinMaxCurve strength = 1f, scrollSpeed = 0f, positionAmount = 1f, rotationAmount = 0f, sizeAmount = 0f;
-            public float frequency = 0.5f, octaveMultiplier = 0.5f, octaveScale = 2f; public int octaveCount = 1;
+            public bool enabled, damping = true;
+            public MinMaxCurve strength = 1f, scrollSpeed = 0f;
+            public float frequency = 0.5f; public int octaveCount = 1;
             public ParticleSystemNoiseQuality quality = ParticleSystemNoiseQuality.High;
         }
         [Serializable] internal class SheetData
         {
             public bool enabled; public ParticleSystemAnimationMode mode; public ParticleSystemAnimationType animation;
-            public int numTilesX = 1, numTilesY = 1, cycleCount = 1, rowIndex; public MinMaxCurve frameOverTime = new MinMaxCurve(1f, AnimationCurve.Linear(0f, 0f, 1f, 1f)), startFrame = 0f;
+            public int numTilesX = 1, numTilesY = 1, cycleCount = 1; public MinMaxCurve frameOverTime = new MinMaxCurve(1f, AnimationCurve.Linear(0f, 0f, 1f, 1f));
         }
         [Serializable] internal class CustomDataData
         {
@@ -96,14 +93,10 @@ namespace UnityEngine
 
         public bool useAutoRandomSeed = true;
         uint _seed;
-        public uint randomSeed { get => _seed; set { _seed = value; _rng = null; } }
 
         public bool isPlaying => _playing && !_paused;
         public bool isEmitting => _playing && _emitting && !_paused;
-        public bool isStopped => !_playing && !_paused;
-        public bool isPaused => _paused;
         public int particleCount => _particles.Count;
-        public float time { get => _time; set => _time = Mathf.Max(0f, value); }
 
         public MainModule main => new MainModule(this);
         public EmissionModule emission => new EmissionModule(this);
@@ -153,28 +146,8 @@ namespace UnityEngine
             }
         }
 
-        public void Pause() => Pause(true);
-        public void Pause(bool withChildren) { foreach (var ps in Systems(withChildren)) if (ps._playing) ps._paused = true; }
         public void Clear() => Clear(true);
         public void Clear(bool withChildren) { foreach (var ps in Systems(withChildren)) ps._particles.Clear(); }
-        public bool IsAlive() => IsAlive(true);
-        public bool IsAlive(bool withChildren) { foreach (var ps in Systems(withChildren)) if (ps._playing || ps._particles.Count > 0) return true; return false; }
-
-        public void Simulate(float t) => Simulate(t, true, true, true);
-        public void Simulate(float t, bool withChildren) => Simulate(t, withChildren, true, true);
-        public void Simulate(float t, bool withChildren, bool restart) => Simulate(t, withChildren, restart, true);
-        public void Simulate(float t, bool withChildren, bool restart, bool fixedTimeStep)
-        {
-            foreach (var ps in Systems(withChildren))
-            {
-                if (restart) { ps._particles.Clear(); ps._time = 0f; ps._cycle = 0; ps.ResetBursts(); ps._playing = true; ps._emitting = true; }
-                else if (!ps._playing) { ps._playing = true; ps._emitting = true; }
-                float step = 1f / 30f;
-                for (float left = t; left > 0f; left -= step) ps.Advance(Mathf.Min(step, left));
-                ps._paused = true;
-                ps.Hook();
-            }
-        }
 
         // ---- emission ----
         public void Emit(int count)
@@ -190,23 +163,11 @@ namespace UnityEngine
         }
 
         public int GetParticles(Particle[] particles) => GetParticles(particles, particles.Length, 0);
-        public int GetParticles(Particle[] particles, int size) => GetParticles(particles, size, 0);
         public int GetParticles(Particle[] particles, int size, int offset)
         {
             int n = 0;
             for (int i = offset; i < _particles.Count && n < size && n < particles.Length; i++) particles[n++] = _particles[i];
             return n;
-        }
-
-        public void SetParticles(Particle[] particles) => SetParticles(particles, particles.Length, 0);
-        public void SetParticles(Particle[] particles, int size) => SetParticles(particles, size, 0);
-        public void SetParticles(Particle[] particles, int size, int offset)
-        {
-            var list = new List<Particle>();
-            for (int i = 0; i < offset && i < _particles.Count; i++) list.Add(_particles[i]);
-            for (int i = 0; i < size && i < particles.Length; i++) if (particles[i].remainingLifetime > 0f) list.Add(particles[i]);
-            _particles = list;
-            Hook();
         }
 
         float NormTime => _main.duration > 0f ? Mathf.Clamp01(_time / _main.duration) : 0f;
@@ -440,13 +401,12 @@ namespace UnityEngine
 
     public partial class ParticleSystemRenderer : Renderer
     {
-        List<ParticleSystemVertexStream> _streams = new List<ParticleSystemVertexStream> { ParticleSystemVertexStream.Position, ParticleSystemVertexStream.Normal, ParticleSystemVertexStream.Color, ParticleSystemVertexStream.UV };
         public ParticleSystemRenderMode renderMode = ParticleSystemRenderMode.Billboard;
         public ParticleSystemRenderSpace alignment = ParticleSystemRenderSpace.View;
         public ParticleSystemSortMode sortMode;
-        public float sortingFudge, minParticleSize, maxParticleSize = 0.5f, velocityScale, lengthScale = 2f, cameraVelocityScale, normalDirection = 1f, shadowBias;
+        public float sortingFudge, maxParticleSize = 0.5f, velocityScale, lengthScale = 2f;
         public Mesh mesh;
-        public void SetActiveVertexStreams(List<ParticleSystemVertexStream> streams) => _streams = new List<ParticleSystemVertexStream>(streams);
+        public void SetActiveVertexStreams(List<ParticleSystemVertexStream> streams) { }
 
         internal override Bounds ComputeBounds()
         {

@@ -4,26 +4,23 @@ using System;
 
 namespace UnityEngine
 {
-    public enum ParticleSystemSimulationSpace { Local = 0, World = 1, Custom = 2 }
-    public enum ParticleSystemScalingMode { Hierarchy = 0, Local = 1, Shape = 2 }
-    public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Mesh = 6, ConeVolume = 8, Circle = 10, SingleSidedEdge = 12, MeshRenderer = 13, SkinnedMeshRenderer = 14, BoxShell = 15, BoxEdge = 16, Donut = 17, Rectangle = 18, Sprite = 19, SpriteRenderer = 20 }
+    public enum ParticleSystemSimulationSpace { Local = 0, World = 1 }
+    public enum ParticleSystemScalingMode { Hierarchy = 0, Local = 1 }
+    public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, ConeVolume = 8, Circle = 10, SingleSidedEdge = 12, BoxShell = 15, BoxEdge = 16, Donut = 17, Rectangle = 18 }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0, StopEmitting = 1 }
-    public enum ParticleSystemRenderMode { Billboard = 0, Stretch = 1, HorizontalBillboard = 2, VerticalBillboard = 3, Mesh = 4, None = 5 }
-    public enum ParticleSystemRenderSpace { View = 0, World = 1, Local = 2, Facing = 3, Velocity = 4 }
-    public enum ParticleSystemSortMode { None = 0, Distance = 1, OldestInFront = 2, YoungestInFront = 3, Depth = 4 }
-    public enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoCurves = 2, TwoConstants = 3 }
-    public enum ParticleSystemGradientMode { Color = 0, Gradient = 1, TwoColors = 2, TwoGradients = 3, RandomColor = 4 }
-    public enum ParticleSystemNoiseQuality { Low = 0, Medium = 1, High = 2 }
-    public enum ParticleSystemAnimationMode { Grid = 0, Sprites = 1 }
-    public enum ParticleSystemAnimationType { WholeSheet = 0, SingleRow = 1 }
-    public enum ParticleSystemCustomData { Custom1 = 0, Custom2 = 1 }
-    public enum ParticleSystemCustomDataMode { Disabled = 0, Vector = 1, Color = 2 }
+    public enum ParticleSystemRenderMode { Billboard = 0, Stretch = 1, HorizontalBillboard = 2, Mesh = 4 }
+    public enum ParticleSystemRenderSpace { View = 0, World = 1, Local = 2, Velocity = 4 }
+    public enum ParticleSystemSortMode { Distance = 1 }
+    public enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoConstants = 3 }
+    public enum ParticleSystemGradientMode { Color = 0, Gradient = 1, TwoColors = 2, RandomColor = 4 }
+    public enum ParticleSystemNoiseQuality { Low = 0, High = 2 }
+    public enum ParticleSystemAnimationMode { Grid = 0 }
+    public enum ParticleSystemAnimationType { WholeSheet = 0 }
+    public enum ParticleSystemCustomData { Custom1 = 0 }
+    public enum ParticleSystemCustomDataMode { Vector = 1 }
     public enum ParticleSystemVertexStream
     {
-        Position, Normal, Tangent, Color, UV, UV2, UV3, UV4, AnimBlend, AnimFrame, Center, VertexID, SizeX, SizeXY, SizeXYZ,
-        Rotation, Rotation3D, RotationSpeed, Rotation3DSpeed, Velocity, Speed, AgePercent, InvStartLifetime,
-        StableRandomX, StableRandomXY, StableRandomXYZ, StableRandomXYZW, VaryingRandomX, VaryingRandomXY, VaryingRandomXYZ, VaryingRandomXYZW,
-        Custom1X, Custom1XY, Custom1XYZ, Custom1XYZW, Custom2X, Custom2XY, Custom2XYZ, Custom2XYZW,
+        Position, Normal, Color = 3, UV, UV2, Custom1XYZW = 34,
     }
 
     public partial class ParticleSystem
@@ -39,12 +36,9 @@ namespace UnityEngine
             public MinMaxCurve(float constant) { mode = ParticleSystemCurveMode.Constant; constantMin = constantMax = constant; curveMin = curveMax = null; curveMultiplier = 1f; }
             public MinMaxCurve(float min, float max) { mode = ParticleSystemCurveMode.TwoConstants; constantMin = min; constantMax = max; curveMin = curveMax = null; curveMultiplier = 1f; }
             public MinMaxCurve(float multiplier, AnimationCurve curve) { mode = ParticleSystemCurveMode.Curve; constantMin = constantMax = 0f; curveMin = null; curveMax = curve; curveMultiplier = multiplier; }
-            public MinMaxCurve(float multiplier, AnimationCurve min, AnimationCurve max) { mode = ParticleSystemCurveMode.TwoCurves; constantMin = constantMax = 0f; curveMin = min; curveMax = max; curveMultiplier = multiplier; }
 
             public float constant { get => constantMax; set { constantMax = value; constantMin = value; } }
-            public AnimationCurve curve { get => curveMax; set => curveMax = value; }
 
-            public float Evaluate(float time) => Evaluate(time, 1f);
             public float Evaluate(float time, float lerpFactor)
             {
                 switch (mode)
@@ -71,12 +65,9 @@ namespace UnityEngine
             public MinMaxGradient(Color color) { mode = ParticleSystemGradientMode.Color; colorMin = colorMax = color; gradientMin = gradientMax = null; }
             public MinMaxGradient(Color min, Color max) { mode = ParticleSystemGradientMode.TwoColors; colorMin = min; colorMax = max; gradientMin = gradientMax = null; }
             public MinMaxGradient(Gradient gradient) { mode = ParticleSystemGradientMode.Gradient; colorMin = colorMax = Color.white; gradientMin = null; gradientMax = gradient; }
-            public MinMaxGradient(Gradient min, Gradient max) { mode = ParticleSystemGradientMode.TwoGradients; colorMin = colorMax = Color.white; gradientMin = min; gradientMax = max; }
 
             public Color color { get => colorMax; set { colorMax = value; colorMin = value; } }
-            public Gradient gradient { get => gradientMax; set => gradientMax = value; }
 
-            public Color Evaluate(float time) => Evaluate(time, 1f);
             public Color Evaluate(float time, float lerpFactor)
             {
                 switch (mode)
@@ -105,9 +96,6 @@ namespace UnityEngine
             public float probability;
 
             public Burst(float time, short count) : this(time, new MinMaxCurve(count)) { }
-            public Burst(float time, short minCount, short maxCount) : this(time, new MinMaxCurve(minCount, maxCount)) { }
-            public Burst(float time, short minCount, short maxCount, int cycleCount, float repeatInterval)
-                : this(time, new MinMaxCurve(minCount, maxCount), cycleCount, repeatInterval) { }
             public Burst(float time, MinMaxCurve count, int cycleCount = 1, float repeatInterval = 0.01f)
             { this.time = time; this.count = count; this.cycleCount = cycleCount; this.repeatInterval = repeatInterval; probability = 1f; }
 
@@ -127,7 +115,6 @@ namespace UnityEngine
             public Vector3 velocity { get => _velocity; set { _velocity = value; _hasVelocity = true; } }
             public float startLifetime { get => _startLifetime; set { _startLifetime = value; _hasLifetime = true; } }
             public float startSize { get => _startSize; set { _startSize = value; _hasSize = true; _hasSize3D = false; } }
-            public Vector3 startSize3D { get => _startSize3D; set { _startSize3D = value; _hasSize3D = true; } }
             public float rotation { get => _rotation; set { _rotation = value; _hasRotation = true; } }
             public Vector3 rotation3D { get => _rotation3D; set { _rotation3D = value; _hasRotation3D = true; } }
             public Color32 startColor { get => _startColor; set { _startColor = value; _hasColor = true; } }
@@ -142,7 +129,6 @@ namespace UnityEngine
             public uint randomSeed;
             public float startSize { get => startSize3D.x; set => startSize3D = new Vector3(value, value, value); }
             internal float random;
-            internal Vector4 custom1;
         }
     }
 }
