@@ -76,7 +76,7 @@ namespace UnityEngine
                     if (f.IsStatic) continue;
                     if (IsEngineField(f))
                     {
-                        if (f.Name == "_gameObject" || f.Name == "_live" || f.Name == "_order" || f.Name.StartsWith("_awoken") || f.Name == "_started" || f.Name == "_onEnableCalled" || f.Name == "_coroutines" || f.Name == "_cts" || f.Name == "_parent" || f.Name == "_children" || f.Name == "_instanceId" || f.Name == "_destroyed" || f.Name == "_destroyQueued") continue;
+                        if (f.Name == "_gameObject" || f.Name == "_live" || f.Name == "_order" || f.Name.StartsWith("_awoken") || f.Name == "_started" || f.Name == "_onEnableCalled" || f.Name == "_coroutines" || f.Name == "_parent" || f.Name == "_children" || f.Name == "_instanceId" || f.Name == "_destroyed" || f.Name == "_destroyQueued") continue;
                         if (f.IsInitOnly) continue;
                         f.SetValue(dst, CopyValue(f.GetValue(src), remap, false));
                     }

@@ -2,7 +2,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Threading;
 
 namespace UnityEngine
 {
@@ -52,9 +51,6 @@ namespace UnityEngine
     {
         internal bool _awoken, _started, _onEnableCalled;
         internal readonly List<Coroutine> _coroutines = new List<Coroutine>();
-        CancellationTokenSource _cts;
-
-        internal void CancelDestroyToken() { _cts?.Cancel(); }
 
         public static void print(object message) => Debug.Log(message);
 

@@ -307,7 +307,6 @@ namespace UnityEngine
                 StopCoroutines(mb);
                 s_invokes.RemoveAll(i => i.owner == (object)mb);
                 if (mb._awoken) SendMessageTo(mb, "OnDestroy", null);
-                mb.CancelDestroyToken();
             }
             SetLive(c, false);
             try { c.OnEngineDestroy(); } catch (Exception e) { Debug.LogException(e); }

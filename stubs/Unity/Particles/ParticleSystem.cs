@@ -29,7 +29,6 @@ namespace UnityEngine
             public ParticleSystemShapeType shapeType = ParticleSystemShapeType.Cone;
             public float angle = 25f, radius = 1f, radiusThickness = 1f, arc = 360f, length = 5f;
             public Vector3 position, rotation, scale = Vector3.one, boxThickness;
-            public Mesh mesh;
         }
         [Serializable] internal class VelocityData
         {
@@ -92,7 +91,6 @@ namespace UnityEngine
         System.Random _rng;
 
         public bool useAutoRandomSeed = true;
-        uint _seed;
 
         public bool isPlaying => _playing && !_paused;
         public bool isEmitting => _playing && _emitting && !_paused;
@@ -110,7 +108,7 @@ namespace UnityEngine
         public TextureSheetAnimationModule textureSheetAnimation => new TextureSheetAnimationModule(this);
         public CustomDataModule customData => new CustomDataModule(this);
 
-        System.Random Rng => _rng ??= new System.Random(useAutoRandomSeed ? ++s_seedCounter * 7919 : (int)_seed);
+        System.Random Rng => _rng ??= new System.Random(useAutoRandomSeed ? ++s_seedCounter * 7919 : 0);
         float Rand() => (float)Rng.NextDouble();
 
         IEnumerable<ParticleSystem> Systems(bool withChildren)
@@ -191,8 +189,7 @@ namespace UnityEngine
             }
             p.position = pos; p.velocity = vel;
 
-            if (useParams && ep._hasSize3D) p.startSize3D = ep._startSize3D;
-            else if (useParams && ep._hasSize) p.startSize = ep._startSize;
+            if (useParams && ep._hasSize) p.startSize = ep._startSize;
             else if (_main.startSize3D) p.startSize3D = new Vector3(_main.startSizeX.Evaluate(nt, Rand()), _main.startSizeY.Evaluate(nt, Rand()), _main.startSizeZ.Evaluate(nt, Rand()));
             else p.startSize = _main.startSizeX.Evaluate(nt, Rand());
 
@@ -253,7 +250,6 @@ namespace UnityEngine
                     dir = Vector3.up;
                     break;
                 default:
-                    if (s.mesh != null && s.mesh.vertexCount > 0) pos = s.mesh.vertices[Rng.Next(s.mesh.vertexCount)];
                     dir = RandomUnit();
                     break;
             }

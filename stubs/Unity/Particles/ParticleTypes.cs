@@ -104,17 +104,17 @@ namespace UnityEngine
         /// <summary>Overrides for one Emit call; only the members that are set replace the system's start values.</summary>
         public partial struct EmitParams
         {
-            internal Vector3 _position, _velocity, _rotation3D, _startSize3D;
+            internal Vector3 _position, _velocity, _rotation3D;
             internal float _startLifetime, _startSize, _rotation;
             internal Color32 _startColor;
-            internal bool _hasPosition, _hasVelocity, _hasLifetime, _hasSize, _hasSize3D, _hasRotation, _hasRotation3D, _hasColor;
+            internal bool _hasPosition, _hasVelocity, _hasLifetime, _hasSize, _hasRotation, _hasRotation3D, _hasColor;
             bool _noShape;
 
             public Vector3 position { get => _position; set { _position = value; _hasPosition = true; } }
             public bool applyShapeToPosition { get => !_noShape; set => _noShape = !value; }
             public Vector3 velocity { get => _velocity; set { _velocity = value; _hasVelocity = true; } }
             public float startLifetime { get => _startLifetime; set { _startLifetime = value; _hasLifetime = true; } }
-            public float startSize { get => _startSize; set { _startSize = value; _hasSize = true; _hasSize3D = false; } }
+            public float startSize { get => _startSize; set { _startSize = value; _hasSize = true; } }
             public float rotation { get => _rotation; set { _rotation = value; _hasRotation = true; } }
             public Vector3 rotation3D { get => _rotation3D; set { _rotation3D = value; _hasRotation3D = true; } }
             public Color32 startColor { get => _startColor; set { _startColor = value; _hasColor = true; } }

@@ -119,9 +119,6 @@ namespace UnityEngine.UI
     {
         public partial class SliderEvent : UnityEvent<float> { }
 
-        [SerializeField] float m_MinValue;
-        [SerializeField] float m_MaxValue = 1f;
-        [SerializeField] bool m_WholeNumbers;
         [SerializeField] protected float m_Value;
         readonly SliderEvent m_OnValueChanged = new SliderEvent();
 
@@ -130,11 +127,7 @@ namespace UnityEngine.UI
 
         public virtual void SetValueWithoutNotify(float input) => Set(input, false);
 
-        float Clamp(float v)
-        {
-            v = Mathf.Clamp(v, Mathf.Min(m_MinValue, m_MaxValue), Mathf.Max(m_MinValue, m_MaxValue));
-            return m_WholeNumbers ? Mathf.Round(v) : v;
-        }
+        float Clamp(float v) => Mathf.Clamp01(v);
 
         protected virtual void Set(float input, bool sendCallback)
         {
@@ -148,10 +141,9 @@ namespace UnityEngine.UI
     public partial class ScrollRect : UIBehaviour
     {
         [SerializeField] RectTransform m_Content;
-        [SerializeField] RectTransform m_Viewport;
 
         public RectTransform content { get => m_Content; set => m_Content = value; }
-        RectTransform View => m_Viewport != null ? m_Viewport : transform as RectTransform;
+        RectTransform View => transform as RectTransform;
 
         public float verticalNormalizedPosition { get => GetNormalized(1); set => SetNormalized(value, 1); }
 

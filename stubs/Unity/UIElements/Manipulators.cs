@@ -56,10 +56,8 @@ namespace UnityEngine.UIElements
 
     public partial class Clickable : PointerManipulator
     {
-        readonly long _delay, _interval;
         int _pointerId = PointerId.invalidPointerId;
         int _upFrame = -1;
-        IVisualElementScheduledItem _repeater;
 
         public event Action clicked;
         protected bool active { get; set; }
@@ -102,8 +100,6 @@ namespace UnityEngine.UIElements
             active = true;
             _pointerId = evt.pointerId;
             target.CapturePointer(evt.pointerId);
-            if (_interval > 0)
-                _repeater = target.schedule.Execute(() => { if (active) Invoke(null); }).Every(_interval).StartingIn(_delay);
         }
 
         void OnPointerUp(PointerUpEvent evt)
@@ -112,7 +108,6 @@ namespace UnityEngine.UIElements
             var t = target;
             Stop();
             if (t.HasPointerCapture(evt.pointerId)) t.ReleasePointer(evt.pointerId);
-            if (_interval > 0) return;
             var wb = t.worldBound;
             bool inside = wb.width <= 0 || wb.height <= 0
                           || (evt.position.x >= wb.xMin && evt.position.x <= wb.xMax && evt.position.y >= wb.yMin && evt.position.y <= wb.yMax);
@@ -145,8 +140,6 @@ namespace UnityEngine.UIElements
         {
             active = false;
             _pointerId = PointerId.invalidPointerId;
-            _repeater?.Pause();
-            _repeater = null;
         }
     }
 

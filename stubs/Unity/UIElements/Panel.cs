@@ -200,7 +200,6 @@ namespace UnityEngine.UIElements
 
         [SerializeField] VisualTreeAsset m_VisualTreeAsset;
         [SerializeField] PanelSettings m_PanelSettings;
-        [SerializeField] float m_SortingOrder;
 
         List<VersionedUIReloadCallback> _callbacks = new List<VersionedUIReloadCallback>();
         Panel _panel;
@@ -213,7 +212,7 @@ namespace UnityEngine.UIElements
             set { if (m_VisualTreeAsset == value) return; m_VisualTreeAsset = value; if (_panel != null) Build(); }
         }
         public VisualElement rootVisualElement => _root;
-        float Order => m_SortingOrder + (m_PanelSettings != null ? m_PanelSettings.sortingOrder : 0f);
+        float Order => m_PanelSettings != null ? m_PanelSettings.sortingOrder : 0f;
 
         public void RegisterUIReloadCallback(VersionedUIReloadCallback callback)
         {

@@ -34,8 +34,7 @@ namespace UnityEngine.UIElements
     internal sealed partial class ScheduledItem : IVisualElementScheduledItem
     {
         readonly Action _action;
-        long _delay, _interval, _duration = -1;
-        Func<bool> _until;
+        long _delay, _interval;
         long _startMs, _lastMs;
         bool _ran;
 
@@ -68,13 +67,6 @@ namespace UnityEngine.UIElements
         internal void Tick(long now)
         {
             if (!isActive) return;
-            if (_until != null)
-            {
-                bool stop;
-                try { stop = _until(); } catch (Exception e) { Debug.LogException(e); stop = true; }
-                if (stop) { Pause(); return; }
-            }
-            if (_duration >= 0 && now - _startMs > _delay + _duration) { Pause(); return; }
             if (!_ran) { if (now - _startMs < _delay) return; }
             else if (now - _lastMs < _interval) return;
             _lastMs = now;

@@ -26,7 +26,6 @@ namespace UnityEngine.Video
         static bool s_hooked;
 
         string _url;
-        VideoClip _clip;
         bool _preparing, _prepared, _wantPlay, _paused, _startedRaised;
         double _time, _length;
         readonly Dictionary<ushort, float> _volumes = new Dictionary<ushort, float>();
@@ -88,7 +87,7 @@ namespace UnityEngine.Video
         internal override void OnEngineEnable()
         {
             base.OnEngineEnable();
-            if (playOnAwake && (source == VideoSource.Url ? !string.IsNullOrEmpty(_url) : _clip != null)) Play();
+            if (playOnAwake && source == VideoSource.Url && !string.IsNullOrEmpty(_url)) Play();
         }
 
         internal override void OnEngineDisable()
@@ -141,12 +140,7 @@ namespace UnityEngine.Video
         string ResolveLength(out double seconds)
         {
             seconds = 0;
-            if (source == VideoSource.VideoClip)
-            {
-                if (_clip == null) return "VideoPlayer has no clip";
-                seconds = _clip.length;
-                return null;
-            }
+            if (source == VideoSource.VideoClip) return "VideoPlayer has no clip";
             if (string.IsNullOrEmpty(_url)) return "VideoPlayer has no URL";
             string path = _url.StartsWith("file://", StringComparison.OrdinalIgnoreCase) ? new Uri(_url).LocalPath : _url;
             if (!File.Exists(path)) return "Cannot read file " + _url;
