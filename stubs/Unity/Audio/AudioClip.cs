@@ -4,7 +4,6 @@ using Newtonsoft.Json;
 
 namespace UnityEngine
 {
-
     public partial class AudioClip : Object
     {
         [JsonProperty("length")] float _length;
@@ -34,6 +33,5 @@ namespace UnityEngine
             for (int i = 0; i < data.Length && start + i < _data.Length; i++) _data[start + i] = data[i];
             return true;
         }
-
     }
 }

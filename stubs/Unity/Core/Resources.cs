@@ -90,5 +90,4 @@ namespace UnityEngine
         }
         internal static void Reset() { s_cache.Clear(); Registered.Clear(); }
     }
-
 }

@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine.EventSystems (UIBehaviour, BaseRaycaster, EventSystem): raycasts the UI of
-// every live raycaster, keeps the selection, and turns pointer input (fed by whoever plays the input
+// every live raycaster and turns pointer input (fed by whoever plays the input
 // module: the player or a test) into enter/exit, down/up/click and drag calls on the handler components.
 using System;
 using System.Collections.Generic;

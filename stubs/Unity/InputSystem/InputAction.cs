@@ -419,7 +419,6 @@ namespace UnityEngine.InputSystem
         public partial struct BindingSyntax
         {
             internal BindingSyntax(InputAction action, int index) { }
-
         }
 
         public partial struct CompositeSyntax

@@ -1,7 +1,6 @@
 // Stand-in for UnityEngine.InputSystem.PlayerInput (+ InputValue, PlayerNotifications) and
 // UnityEngine.InputSystem.Users.InputUser: a PlayerInput enables its actions while live, pairs devices with
-// its user, and reports its actions as "On<Action>" messages with an InputValue (Send/Broadcast Messages)
-// or through onActionTriggered.
+// its user, and reports its actions as "On<Action>" messages with an InputValue (Send/Broadcast Messages).
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -10,6 +10,5 @@ namespace UnityEngine
 
         public string text { get; set; }
         public Status status { get; set; } = Status.Visible;
-
     }
 }

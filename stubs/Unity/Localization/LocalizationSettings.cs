@@ -106,7 +106,6 @@ namespace UnityEngine.Localization.Settings
                 return $"No translation found for '{tableEntryReference}' in {tableReference}";
             return result.Entry.GetLocalizedString(arguments);
         }
-
     }
 
     public partial class LocalizationSettings : ScriptableObject

@@ -74,6 +74,5 @@ namespace UnityEngine
                 return new Vector2(r * (float)Math.Cos(a), r * (float)Math.Sin(a));
             }
         }
-
     }
 }

@@ -101,8 +101,6 @@ namespace UnityEngine
             return a * s;
         }
 
-        // Spherical interpolation: direction by angle, length linearly.
-
         public static Vector3 SmoothDamp(Vector3 current, Vector3 target, ref Vector3 currentVelocity, float smoothTime, float maxSpeed, float deltaTime)
         {
             // Critically damped spring (closed-form approximation of exp).

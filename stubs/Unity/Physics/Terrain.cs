@@ -51,7 +51,6 @@ namespace UnityEngine
                         r[j, i, l] = _alpha[Mathf.Clamp(y + j, 0, _alphaRes - 1), Mathf.Clamp(x + i, 0, _alphaRes - 1), l];
             return r;
         }
-
     }
 
     public partial class Terrain : Behaviour

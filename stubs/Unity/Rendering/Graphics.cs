@@ -1,7 +1,6 @@
 // Stand-in for UnityEngine.Graphics, RenderParams, Gizmos, Light (LightType, LightShadows), RenderSettings:
-// immediate draws are recorded (Graphics.FrameDraws this frame, Graphics.LastFrameDraws once the frame has
-// rendered) so tests can read what would be drawn; Blit resamples real pixels; lights, fog and gizmos hold
-// their values.
+// immediate draws are recorded (Graphics.LastFrameDraws once the frame has rendered) so tests can read what
+// would be drawn; Blit resamples real pixels; lights, fog and gizmos hold their values.
 using System;
 using System.Collections.Generic;
 using UnityEngine.Rendering;

@@ -287,6 +287,5 @@ namespace UnityEngine
         Mesh _shared;
 
         public Mesh sharedMesh { get => _shared; set { _shared = value; } }
-
     }
 }

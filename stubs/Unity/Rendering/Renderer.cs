@@ -1,8 +1,7 @@
 // Stand-in for UnityEngine.Renderer and its family (MeshRenderer, SkinnedMeshRenderer, LineRenderer,
 // TrailRenderer, LineAlignment, LineTextureMode): what would be drawn is held as state (materials with Unity's
-// instance-on-read `material`, property blocks, shadow and sorting settings, line points, trail points);
-// bounds are computed from the mesh, bones, points or particles and the transform; isVisible tests the
-// enabled cameras' frustums. Nothing is drawn.
+// instance-on-read `material`, property blocks, shadow settings, line points, trail points);
+// bounds are computed from the mesh, bones, points or particles and the transform. Nothing is drawn.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -70,7 +70,6 @@ namespace UnityEngine
 
     public partial class Texture2D : Texture
     {
-
         public Texture2D() { }
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }

@@ -89,7 +89,6 @@ namespace UnityEngine
             }
             return true;
         }
-
     }
 
     public static partial class RectTransformUtility
@@ -120,6 +119,5 @@ namespace UnityEngine
             localPoint = rect.InverseTransformPoint(world);
             return true;
         }
-
     }
 }

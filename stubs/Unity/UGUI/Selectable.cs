@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine.UI controls: Selectable (interactable, honouring parent CanvasGroups), Button
 // (onClick; a click invokes it), Toggle + ToggleGroup (isOn, onValueChanged, one-on-per-group), Slider
-// (clamped/whole-number value, onValueChanged) and ScrollRect (normalized position moves the content).
+// (value clamped to 0..1, onValueChanged) and ScrollRect (normalized position moves the content).
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 using System.Collections.Generic;

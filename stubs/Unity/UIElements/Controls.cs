@@ -1,7 +1,7 @@
 // Stand-in for UnityEngine.UIElements (UI Toolkit): controls — TextElement/Label/Button (clicked through its
 // Clickable), BaseField<T> with ChangeEvent<T> on value changes, Toggle, Slider/SliderInt (range-clamped, with
 // the tracker/dragger children), TextField (typing from KeyDownEvents, maxLength, isDelayed), ScrollView with
-// its viewport, content container and scrollers, TemplateContainer, Box.
+// its viewport, content container and scrollers, TemplateContainer.
 using System;
 using System.Collections.Generic;
 

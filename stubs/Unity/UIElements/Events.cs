@@ -21,7 +21,6 @@ namespace UnityEngine.UIElements
 
     public abstract partial class EventBase : IDisposable
     {
-
         public bool bubbles { get; protected set; }
         public bool tricklesDown { get; protected set; }
         public IEventHandler target { get; set; }

@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine.UIElements (UI Toolkit): manipulators (Manipulator, PointerManipulator with activation
-// filters, Clickable — a press and release on its target, a ClickEvent, or a submit invokes it), pointer and
-// mouse capture helpers, and the VisualElement extension methods.
+// filters, Clickable — a press and release on its target, a ClickEvent, or a submit invokes it), pointer
+// capture helpers, and the VisualElement extension methods.
 using System;
 using System.Collections.Generic;
 

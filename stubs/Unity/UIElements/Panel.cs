@@ -7,7 +7,6 @@ using System.Linq;
 
 namespace UnityEngine.UIElements
 {
-
     public partial interface IPanel : IDisposable
     {
         VisualElement visualTree { get; }
