@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine.Shader, Material and MaterialPropertyBlock: real key-value state keyed by
-// Shader.PropertyToID (stable per name), keywords, tags and render queue; shaders know the properties of the
+// Shader.PropertyToID (stable per name), keywords and render queue; shaders know the properties of the
 // built-in URP shaders so HasProperty answers as the engine would. Materials can be read from JSON
 // ({"name":..,"shader":"Universal Render Pipeline/Lit","colors":{"_BaseColor":{"r":1,..}},"floats":{..}}).
 using System;
@@ -130,7 +130,6 @@ namespace UnityEngine
         Shader _shader;
         internal Dictionary<int, object> _values = new Dictionary<int, object>();
         internal HashSet<string> _keywords = new HashSet<string>();
-        internal Dictionary<string, string> _tags = new Dictionary<string, string>();
         int _renderQueue = -1;
 
         [JsonProperty("colors")] Dictionary<string, Color> _jsonColors;
@@ -169,7 +168,6 @@ namespace UnityEngine
         {
             _values = new Dictionary<int, object>(mat._values);
             _keywords = new HashSet<string>(mat._keywords);
-            _tags = new Dictionary<string, string>(mat._tags);
             _renderQueue = mat._renderQueue;
             enableInstancing = mat.enableInstancing;
         }
@@ -216,7 +214,7 @@ namespace UnityEngine
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
         public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
         public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
-        public void SetOverrideTag(string tag, string val) { if (string.IsNullOrEmpty(val)) _tags.Remove(tag); else _tags[tag] = val; }
+        public void SetOverrideTag(string tag, string val) { }
 
     }
 

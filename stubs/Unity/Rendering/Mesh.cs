@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine.Mesh, MeshFilter, MeshTopology, BoneWeight and UnityEngine.Rendering.IndexFormat:
-// a mesh holds real vertex, index and sub-mesh data; bounds, normals and tangents are computed from it.
+// a mesh holds real vertex, index and sub-mesh data; bounds and normals are computed from it.
 // Also builds the meshes of GameObject.CreatePrimitive (with a MeshFilter and MeshRenderer, as the engine does).
 using System;
 using System.Collections.Generic;
@@ -26,7 +26,6 @@ namespace UnityEngine
         class SubMesh { public int[] indices = new int[0]; public MeshTopology topology = MeshTopology.Triangles; }
 
         Vector3[] _vertices = new Vector3[0], _normals = new Vector3[0];
-        Vector4[] _tangents = new Vector4[0];
         Color[] _colors = new Color[0];
         readonly List<Vector4>[] _uvs = new List<Vector4>[8];
         readonly List<int> _uvDims = Enumerable.Repeat(2, 8).ToList();
@@ -68,7 +67,7 @@ namespace UnityEngine
         public void Clear() => Clear(true);
         public void Clear(bool keepVertexLayout)
         {
-            _vertices = new Vector3[0]; _normals = new Vector3[0]; _tangents = new Vector4[0]; _colors = new Color[0];
+            _vertices = new Vector3[0]; _normals = new Vector3[0]; _colors = new Color[0];
             for (int i = 0; i < _uvs.Length; i++) _uvs[i] = null;
             _subMeshes = new List<SubMesh> { new SubMesh() };
             _boneWeights = new BoneWeight[0];
@@ -127,39 +126,11 @@ namespace UnityEngine
             _normals = n;
         }
 
-        public void RecalculateTangents()
-        {
-            var uv0 = _uvs[0];
-            var t = new Vector4[_vertices.Length];
-            var acc = new Vector3[_vertices.Length];
-            if (uv0 != null && uv0.Count == _vertices.Length)
-                foreach (var sm in _subMeshes)
-                {
-                    if (sm.topology != MeshTopology.Triangles) continue;
-                    for (int i = 0; i + 2 < sm.indices.Length; i += 3)
-                    {
-                        int a = sm.indices[i], b = sm.indices[i + 1], c = sm.indices[i + 2];
-                        Vector3 e1 = _vertices[b] - _vertices[a], e2 = _vertices[c] - _vertices[a];
-                        float du1 = uv0[b].x - uv0[a].x, dv1 = uv0[b].y - uv0[a].y, du2 = uv0[c].x - uv0[a].x, dv2 = uv0[c].y - uv0[a].y;
-                        float r = du1 * dv2 - du2 * dv1;
-                        if (Mathf.Abs(r) < 1e-12f) continue;
-                        var dir = (e1 * dv2 - e2 * dv1) / r;
-                        acc[a] += dir; acc[b] += dir; acc[c] += dir;
-                    }
-                }
-            for (int i = 0; i < t.Length; i++)
-            {
-                var nrm = i < _normals.Length ? _normals[i] : Vector3.up;
-                var tan = (acc[i] - nrm * Vector3.Dot(nrm, acc[i])).normalized;
-                if (tan == Vector3.zero) tan = Vector3.Cross(nrm, Mathf.Abs(nrm.y) < 0.99f ? Vector3.up : Vector3.right).normalized;
-                t[i] = new Vector4(tan.x, tan.y, tan.z, 1f);
-            }
-            _tangents = t;
-        }
+        public void RecalculateTangents() { }
 
         internal Mesh CopyInto(Mesh dst)
         {
-            dst._vertices = (Vector3[])_vertices.Clone(); dst._normals = (Vector3[])_normals.Clone(); dst._tangents = (Vector4[])_tangents.Clone();
+            dst._vertices = (Vector3[])_vertices.Clone(); dst._normals = (Vector3[])_normals.Clone();
             dst._colors = (Color[])_colors.Clone();
             for (int i = 0; i < _uvs.Length; i++) { dst._uvs[i] = _uvs[i]?.ToList(); dst._uvDims[i] = _uvDims[i]; }
             dst._subMeshes = _subMeshes.Select(s => new SubMesh { indices = (int[])s.indices.Clone(), topology = s.topology }).ToList();
