@@ -15,7 +15,7 @@ namespace UnityEngine.UIElements
     public enum Wrap { NoWrap }
     public enum Align { Auto, FlexStart, Center, FlexEnd, Stretch }
     public enum Justify { FlexStart, Center, FlexEnd, SpaceBetween, SpaceAround, SpaceEvenly }
-    public enum Overflow { Visible }
+    public enum Overflow { Visible, Hidden }
     public enum WhiteSpace { Normal }
     public enum TextOverflow { Clip }
     public enum LanguageDirection { LTR = 1, RTL }
