@@ -8,15 +8,10 @@ namespace UnityEngine.UIElements
 {
     public partial interface IVisualElementScheduledItem
     {
-        VisualElement element { get; }
-        bool isActive { get; }
         void Resume();
         void Pause();
-        void ExecuteLater(long delayMs);
         IVisualElementScheduledItem StartingIn(long delayMs);
         IVisualElementScheduledItem Every(long intervalMs);
-        IVisualElementScheduledItem Until(Func<bool> stopCondition);
-        IVisualElementScheduledItem ForDuration(long durationMs);
     }
 
     public partial interface IVisualElementScheduler
@@ -39,8 +34,7 @@ namespace UnityEngine.UIElements
     internal sealed partial class ScheduledItem : IVisualElementScheduledItem
     {
         readonly Action _action;
-        long _delay, _interval, _duration = -1;
-        Func<bool> _until;
+        long _delay, _interval;
         long _startMs, _lastMs;
         bool _ran;
 
@@ -65,24 +59,14 @@ namespace UnityEngine.UIElements
             isActive = false;
             Home.Remove(this);
         }
-        public void ExecuteLater(long delayMs) { _delay = delayMs; Pause(); Resume(); }
         public IVisualElementScheduledItem StartingIn(long delayMs) { _delay = delayMs; return this; }
         public IVisualElementScheduledItem Every(long intervalMs) { _interval = intervalMs < 0 ? 0 : intervalMs; _repeat = true; return this; }
-        public IVisualElementScheduledItem Until(Func<bool> stopCondition) { _until = stopCondition; _repeat = true; return this; }
-        public IVisualElementScheduledItem ForDuration(long durationMs) { _duration = durationMs; _repeat = true; return this; }
         bool _repeat;
 
         // Called once a frame while the element is on a panel.
         internal void Tick(long now)
         {
             if (!isActive) return;
-            if (_until != null)
-            {
-                bool stop;
-                try { stop = _until(); } catch (Exception e) { Debug.LogException(e); stop = true; }
-                if (stop) { Pause(); return; }
-            }
-            if (_duration >= 0 && now - _startMs > _delay + _duration) { Pause(); return; }
             if (!_ran) { if (now - _startMs < _delay) return; }
             else if (now - _lastMs < _interval) return;
             _lastMs = now;
