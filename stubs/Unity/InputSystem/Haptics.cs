@@ -1,10 +1,11 @@
-// Stand-in for the Input System's gamepad rumble and UnityEngine.Handheld vibration: they hold
-// the vibration count and shake nothing.
+// Stand-in for the Input System's gamepad rumble and UnityEngine.Handheld vibration: they hold their state
+// (the high-frequency motor's speed, vibration count) and shake nothing.
 namespace UnityEngine.InputSystem
 {
     public partial class Gamepad
     {
-        public void SetMotorSpeeds(float lowFrequency, float highFrequency) { }
+        public float HighFrequencyMotorSpeed { get; private set; }
+        public void SetMotorSpeeds(float lowFrequency, float highFrequency) => HighFrequencyMotorSpeed = highFrequency;
         public void ResetHaptics() => SetMotorSpeeds(0f, 0f);
     }
 }
