@@ -35,18 +35,6 @@ namespace UnityEngine
                 m_Keys.Sort((a, b) => a.time.CompareTo(b.time));
             }
         }
-        public int length => m_Keys.Count;
-        public Keyframe this[int index] => m_Keys[index];
-
-        public int AddKey(float time, float value) => AddKey(new Keyframe(time, value));
-        public int AddKey(Keyframe key)
-        {
-            for (int i = 0; i < m_Keys.Count; i++) if (m_Keys[i].time == key.time) return -1;
-            int at = 0;
-            while (at < m_Keys.Count && m_Keys[at].time < key.time) at++;
-            m_Keys.Insert(at, key);
-            return at;
-        }
 
         public float Evaluate(float time)
         {
