@@ -45,22 +45,13 @@ public class C_NetworkTests : HomeTest
         bool clicked = false;
         Assert.True(EngineLoop.RunUntil(() => clicked || (clicked = UIText.Click(name)), 3), "click " + name);
     }
-    // The backend's matchmaker forms matches on its own clock (a tick every 250 ms), so a wait gives it real time: a
-    // frame at most every millisecond keeps the game's clock within about 17 times the wall clock.
-    static bool Until(Func<bool> cond, float seconds = 5) => EngineLoop.RunUntil(() => { Thread.Sleep(1); return cond(); }, seconds);
 
     /// <summary>Start screen → Modes → the mode's button, once the router takes clicks.</summary>
     static void PickMode(string button)
     {
         Click("Modes");
-        Assert.True(Until(() => Screen<ModeSelectionScreen>().IsShown && Screen<ModeSelectionScreen>().Router.CanClick));
+        Until(() => Screen<ModeSelectionScreen>().IsShown && Screen<ModeSelectionScreen>().Router.CanClick);
         Click(button);
-    }
-
-    static T Wait<T>(Task<T> task)
-    {
-        Assert.True(Until(() => task.IsCompleted, 5), "timed out");
-        return task.GetAwaiter().GetResult();
     }
 
     /// <summary>Another player: a Nakama session and socket of its own, as a second device holds them.</summary>
@@ -98,7 +89,7 @@ public class C_NetworkTests : HomeTest
         var rb = Rival.Connect(backend);
         ra.Queue("1v1", 2);
         rb.Queue("1v1", 2);
-        Assert.True(Until(() => ra.Assignment != null && rb.Assignment != null));
+        Until(() => ra.Assignment != null && rb.Assignment != null);
         return (ra.Assignment, rb.Assignment, ra, rb);
     }
 
@@ -112,7 +103,7 @@ public class C_NetworkTests : HomeTest
         EngineLoop.Step();
         // What GameServerBootstrap's load hook adds once the first scene is in (it runs once a process).
         new GameObject("GameServerBootstrap").AddComponent<GameServerBootstrap>();
-        Assert.True(Until(() => SceneManager.GetActiveScene().name == "Map_2" && NetworkServer.active && !NetworkServer.isLoadingScene));
+        Until(() => SceneManager.GetActiveScene().name == "Map_2" && NetworkServer.active && !NetworkServer.isLoadingScene);
         return (JDNetworkManager)NetworkManager.singleton;
     }
 
@@ -217,7 +208,7 @@ public class C_NetworkTests : HomeTest
         var backend = Home();
         Click("Play");
         var mm = Matchmaker;
-        Assert.True(Until(() => mm.Current == MatchmakingService.State.Searching));
+        Until(() => mm.Current == MatchmakingService.State.Searching);
         Assert.Equal(1, backend.Server.Realtime.WaitingCount);
         Assert.Equal("Searching for a Free-for-all match...", Text("Status"));
         Assert.Equal("FREE-FOR-ALL · ENTRY 50", Text("Detail"));
@@ -225,7 +216,7 @@ public class C_NetworkTests : HomeTest
         Assert.Equal(4, Find("Seats").childCount);
 
         Click("Cancel");
-        Assert.True(Until(() => Screen<StartGameScreen>().IsShown));
+        Until(() => Screen<StartGameScreen>().IsShown);
         Assert.Equal(MatchmakingService.State.Idle, mm.Current);
         Assert.Equal(0, backend.Server.Realtime.WaitingCount);
     }
@@ -235,10 +226,10 @@ public class C_NetworkTests : HomeTest
     {
         var backend = Home();
         PickMode("TwoVsTwo");
-        Assert.True(Until(() => Screen<SearchingScreen>().IsShown));
+        Until(() => Screen<SearchingScreen>().IsShown);
         Assert.Equal(GameMode.TwoVsTwo, GlobalScript.CurrentGameMode);
         Assert.Equal(4, Find("Seats").childCount);
-        Assert.True(Until(() => Matchmaker.Current == MatchmakingService.State.Searching));
+        Until(() => Matchmaker.Current == MatchmakingService.State.Searching);
         Assert.Equal(GameMode.TwoVsTwo, Matchmaker.QueuedMode);
     }
 
@@ -253,11 +244,11 @@ public class C_NetworkTests : HomeTest
         {
             PickMode("OneVsOne");
             var mm = Matchmaker;
-            Assert.True(Until(() => mm.Current == MatchmakingService.State.Searching));
+            Until(() => mm.Current == MatchmakingService.State.Searching);
             using var rival = Rival.Connect(backend);
             rival.Queue("1v1", 2);
 
-            Assert.True(Until(() => ready != null));
+            Until(() => ready != null);
             Assert.Equal(MatchmakingService.State.Launching, mm.Current);
             Assert.Equal(2, mm.LastRoster.Count);
             Assert.Equal("2/2", Text("Found"));
@@ -268,7 +259,7 @@ public class C_NetworkTests : HomeTest
 
             Assert.Same(ready, mm.Assignment);
             Assert.Equal(("127.0.0.1", 7777, "1v1", "Map_2"), (ready.host, ready.port, ready.mode, ready.scene));
-            Assert.True(Until(() => rival.Assignment != null));
+            Until(() => rival.Assignment != null);
             Assert.NotEqual(ready.ticket, rival.Assignment.ticket);
             Assert.NotEqual(ready.team, rival.Assignment.team);
         }
@@ -281,11 +272,11 @@ public class C_NetworkTests : HomeTest
         var backend = Home();
         PickMode("OneVsOne");
         var mm = Matchmaker;
-        Assert.True(Until(() => mm.Current == MatchmakingService.State.Searching));
+        Until(() => mm.Current == MatchmakingService.State.Searching);
         using var rival = Rival.Connect(backend);
         rival.Queue("1v1", 2);
 
-        Assert.True(Until(() => HomeUI.Instance.Router.Current?.ScreenName == "MatchStart" && !HomeUI.Instance.Router.IsSwitching));
+        Until(() => HomeUI.Instance.Router.Current?.ScreenName == "MatchStart" && !HomeUI.Instance.Router.IsSwitching);
         Assert.Equal(GameMode.OneVsOne.DisplayName(), Text("ModeName"));
         Assert.Matches(@"^STARTS IN 0:0[1-5]$", Text("Countdown"));
         var names = Find("LeftLineup").Query<Label>("Name").ToList().Concat(Find("RightLineup").Query<Label>("Name").ToList()).Select(l => l.text).ToList();
@@ -299,22 +290,22 @@ public class C_NetworkTests : HomeTest
         var backend = Home(s => s.GameServerPort = 7791, intro: 2f);
         PickMode("OneVsOne");
         var mm = Matchmaker;
-        Assert.True(Until(() => mm.Current == MatchmakingService.State.Searching));
+        Until(() => mm.Current == MatchmakingService.State.Searching);
         using var rival = Rival.Connect(backend);
         rival.Queue("1v1", 2);
-        Assert.True(Until(() => mm.Current == MatchmakingService.State.Launching));
+        Until(() => mm.Current == MatchmakingService.State.Launching);
         float launchAt = mm.LaunchAt;
 
-        Assert.True(Until(() => mm.Current != MatchmakingService.State.Launching));
+        Until(() => mm.Current != MatchmakingService.State.Launching);
         Assert.True(Time.realtimeSinceStartup >= launchAt);
         Assert.Equal(MatchmakingService.State.Failed, mm.Current);
         // The line-up screen gives way and the failure is told in the home's message popup.
-        Assert.True(Until(() => Text("Body") == "Could not reach 127.0.0.1:7791."));
+        Until(() => Text("Body") == "Could not reach 127.0.0.1:7791.");
         Assert.Equal("127.0.0.1", NetworkManager.singleton.networkAddress);
         Assert.Equal(7791, ((kcp2k.KcpTransport)Transport.active).port);
         Assert.False(NetworkClient.active);
         // The line-up screen hands back to its exit screen.
-        Assert.True(Until(() => HomeUI.Instance.Router.Current?.ScreenName == "StartGame"));
+        Until(() => HomeUI.Instance.Router.Current?.ScreenName == "StartGame");
     }
 
     [Fact]
@@ -325,15 +316,15 @@ public class C_NetworkTests : HomeTest
         using var rival = Rival.Connect(backend);
         PickMode("OneVsOne");
         var mm = Matchmaker;
-        Assert.True(Until(() => mm.Current == MatchmakingService.State.Searching));
+        Until(() => mm.Current == MatchmakingService.State.Searching);
         // A rival two tiers up whose own query takes any tier: only a window of ±2 around ours (tier 0) lets it in.
         rival.Queue("1v1", 2, tier: 2);
-        Assert.True(Until(() => backend.Server.Realtime.WaitingCount == 2));
+        Until(() => backend.Server.Realtime.WaitingCount == 2);
         EngineLoop.Run(8f, 0.1f);
         Assert.Equal(2, backend.Server.Realtime.WaitingCount);
-        Assert.True(Until(() => Text("Status") == "Widening the search...", 8));
+        Until(() => Text("Status") == "Widening the search...", 8);
         Assert.Equal(MatchmakingService.State.Searching, mm.Current);
-        Assert.True(Until(() => mm.Current == MatchmakingService.State.Launching, 25));
+        Until(() => mm.Current == MatchmakingService.State.Launching, 25);
     }
 
     [Fact]
@@ -347,13 +338,13 @@ public class C_NetworkTests : HomeTest
         {
             PickMode("OneVsOne");
             var mm = Matchmaker;
-            Assert.True(Until(() => mm.Current == MatchmakingService.State.Searching));
-            Assert.True(Until(() => mm.Current == MatchmakingService.State.Failed, 70));
+            Until(() => mm.Current == MatchmakingService.State.Searching);
+            Until(() => mm.Current == MatchmakingService.State.Failed, 70);
             Assert.Equal(new[] { "Connecting...", "Searching for a 1v1 match...", "Widening the search...", "Widening the search...",
                 "Searching all ranks...", "No match found. Try again in a moment." }, said);
-            Assert.True(Until(() => backend.Server.Realtime.WaitingCount == 0));
+            Until(() => backend.Server.Realtime.WaitingCount == 0);
             mm.Queue(GameMode.OneVsOne);
-            Assert.True(Until(() => mm.Current == MatchmakingService.State.Searching));
+            Until(() => mm.Current == MatchmakingService.State.Searching);
         }
         finally { MatchmakingService.OnStatus -= onStatus; }
     }
@@ -364,7 +355,7 @@ public class C_NetworkTests : HomeTest
         var backend = Home();
         var mm = Matchmaker;
         var task = mm.QueueAsPartyLeaderAsync(GameMode.TwoVsTwo, "party-1");
-        Assert.True(Until(() => task.IsCompleted));
+        Until(() => task.IsCompleted);
         Assert.True(task.IsFaulted);
         Assert.Equal(MatchmakingService.State.Idle, mm.Current);
 
@@ -386,10 +377,10 @@ public class C_NetworkTests : HomeTest
         {
             PickMode("OneVsOne");
             var mm = Matchmaker;
-            Assert.True(Until(() => mm.Current == MatchmakingService.State.Searching));
+            Until(() => mm.Current == MatchmakingService.State.Searching);
             using var rival = Rival.Connect(backend);
             rival.Queue("1v1", 2);
-            Assert.True(Until(() => mm.Current == MatchmakingService.State.Failed));
+            Until(() => mm.Current == MatchmakingService.State.Failed);
             Assert.Equal("No game server is free right now.", error);
             Assert.Equal(1, closed);
             Assert.Equal(error, Text("Status"));
@@ -404,10 +395,10 @@ public class C_NetworkTests : HomeTest
         var backend = Home();
         GlobalScript.CurrentGameMode = GameMode.Solo;
         LoadingOverlay.Instance.LoadScene("Map_2", LoadingOverlay.Reason.Solo);
-        Assert.True(Until(() => SceneManager.GetActiveScene().name == "Map_2"));
+        Until(() => SceneManager.GetActiveScene().name == "Map_2");
         EngineLoop.Run(1f);
         Matchmaker.QuitToHome();
-        Assert.True(Until(() => SceneManager.GetActiveScene().name == "Home"));
+        Until(() => SceneManager.GetActiveScene().name == "Home");
         Assert.Equal(MatchmakingService.State.Idle, Matchmaker.Current);
     }
 
@@ -423,14 +414,14 @@ public class C_NetworkTests : HomeTest
         lobby.statusText = new GameObject("Status").AddComponent<TMPro.TextMeshProUGUI>();
         lobby.entryFeeText = new GameObject("Fee").AddComponent<TMPro.TextMeshProUGUI>();
         panel.SetActive(true);
-        Assert.True(Until(() => Matchmaker.Current == MatchmakingService.State.Searching));
+        Until(() => Matchmaker.Current == MatchmakingService.State.Searching);
         Assert.True(lobby.player1.activeSelf);
         Assert.False(lobby.player2.activeSelf);
         Assert.Equal("Entry costs 50 coins", lobby.entryFeeText.text);
         Assert.Equal("Searching for a 1v1 match...", lobby.statusText.text);
 
         lobby.QuitButton();
-        Assert.True(Until(() => !panel.activeSelf));
+        Until(() => !panel.activeSelf);
         Assert.Equal(0, backend.Server.Realtime.WaitingCount);
     }
 
@@ -443,7 +434,7 @@ public class C_NetworkTests : HomeTest
         lock (backend.Server.State.Sync) backend.Server.State.Accounts.Values.Single().Coins = 20;
         Assert.True(Wait(WalletService.RefreshAsync()));
         PickMode("OneVsOne");
-        Assert.True(Until(() => Text("Status") == "Entry costs 50 coins for 1v1; you have 20."));
+        Until(() => Text("Status") == "Entry costs 50 coins for 1v1; you have 20.");
         EngineLoop.Run(0.5f);
         Assert.Equal(MatchmakingService.State.Idle, Matchmaker.Current);
         Assert.Equal(0, backend.Server.Realtime.WaitingCount);
@@ -454,13 +445,13 @@ public class C_NetworkTests : HomeTest
     {
         var backend = Home();
         Click("Customize");
-        Assert.True(Until(() => SceneManager.GetActiveScene().name == "AvatarCustomization"));
+        Until(() => SceneManager.GetActiveScene().name == "AvatarCustomization");
         SceneManager.LoadScene("Home");
-        Assert.True(Until(() => Screen<StartGameScreen>() != null && Screen<StartGameScreen>().IsShown && Screen<StartGameScreen>().Router.CanClick, 10));
+        Until(() => Screen<StartGameScreen>() != null && Screen<StartGameScreen>().IsShown && Screen<StartGameScreen>().Router.CanClick, 10);
         Click("SoloPractice");
         Assert.Equal(1f, ScreenFade.CurrentAlpha);   // the cover is up over the change, and comes down once Map_2 is in
-        Assert.True(Until(() => SceneManager.GetActiveScene().name == "Map_2"));
-        Assert.True(Until(() => ScreenFade.CurrentAlpha == 0f));
+        Until(() => SceneManager.GetActiveScene().name == "Map_2");
+        Until(() => ScreenFade.CurrentAlpha == 0f);
         Assert.Equal(GameMode.Solo, GlobalScript.CurrentGameMode);
         Assert.Equal(MatchmakingService.State.Idle, Matchmaker.Current);
     }
@@ -521,7 +512,7 @@ public class C_NetworkTests : HomeTest
             Assert.True(player == null);
 
             server.ServerChangeScene("Home");
-            Assert.True(Until(() => SceneManager.GetActiveScene().name == "Home" && !NetworkServer.isLoadingScene));
+            Until(() => SceneManager.GetActiveScene().name == "Home" && !NetworkServer.isLoadingScene);
             Assert.Equal("", NetworkManager.networkSceneName);
             var late = Join(22, b.ticket);
             Assert.Equal(100, Code(late));
@@ -565,7 +556,7 @@ public class C_NetworkTests : HomeTest
             var liar = new NetworkConnectionToClient(25, "127.0.0.25");
             NetworkServer.ConnectRemote(liar);
             liar.Receive(new MirrorTicketAuthenticator.AuthRequestMessage { Ticket = b.ticket, UserId = ra.Session.UserId });
-            Assert.True(Until(() => liar.disconnected));
+            Until(() => liar.disconnected);
             Assert.Equal("identity mismatch", liar.Sent.OfType<MirrorTicketAuthenticator.AuthResponseMessage>().Single().Message);
         }
     }
@@ -586,7 +577,7 @@ public class C_NetworkTests : HomeTest
             ((kcp2k.KcpTransport)manager.transport).port = (ushort)port;
             manager.networkAddress = a.host;
             manager.StartClient();
-            Assert.True(Until(() => NetworkClient.localPlayer != null, 20), server.Log);
+            Until(() => NetworkClient.localPlayer != null, 20);
             Assert.Equal("Map_2", SceneManager.GetActiveScene().name);
             Assert.True(NetworkClient.connection.isAuthenticated);
             var runner = NetworkClient.localPlayer;
@@ -595,14 +586,14 @@ public class C_NetworkTests : HomeTest
             // The rival joins as a bare client of the wire and watches the server's copy of our runner.
             using var rival = new WireClient(port);
             rival.Send(new MirrorTicketAuthenticator.AuthRequestMessage { Ticket = b.ticket });
-            Assert.True(Until(() => rival.Got.Any(m => m.type.Contains("AuthResponseMessage")), 10), server.Log);
+            Until(() => rival.Got.Any(m => m.type.Contains("AuthResponseMessage")), 10);
             rival.Send(new ReadyMessage());
-            Assert.True(Until(() => rival.Got.Any(m => m.type.Contains("SpawnMessage") && (uint)m.body["netId"] == runner.netId), 10));
+            Until(() => rival.Got.Any(m => m.type.Contains("SpawnMessage") && (uint)m.body["netId"] == runner.netId), 10);
 
             Screens.Input("Move", new[] { "0", "1" });
             float startZ = runner.transform.position.z;
-            Assert.True(Until(() => runner.transform.position.z > startZ + 2f && rival.Got.Any(m =>
-                m.type.Contains("TransformMessage") && (uint)m.body["netId"] == runner.netId && (float)m.body["position"]["z"] > startZ + 1f), 10), server.Log);
+            Until(() => runner.transform.position.z > startZ + 2f && rival.Got.Any(m =>
+                m.type.Contains("TransformMessage") && (uint)m.body["netId"] == runner.netId && (float)m.body["position"]["z"] > startZ + 1f), 10);
         }
     }
 
@@ -622,7 +613,7 @@ public class C_NetworkTests : HomeTest
         Assert.True(NetworkClient.isConnecting);
         Assert.Equal("127.0.0.1", NetworkManager.singleton.networkAddress);
         Assert.Equal(port, ((kcp2k.KcpTransport)Transport.active).port);
-        Assert.True(Until(() => !NetworkClient.active));
+        Until(() => !NetworkClient.active);
     }
 
     [Fact]
@@ -636,12 +627,12 @@ public class C_NetworkTests : HomeTest
         buttons.OnServersUpdated = new UnityEngine.Events.UnityEvent();
         buttons.OnServersUpdated.AddListener(() => updates++);
         Assert.True(Screens.Click("LanHost"));
-        Assert.True(Until(() => NetworkClient.localPlayer != null));
+        Until(() => NetworkClient.localPlayer != null);
         Assert.Equal("Map_2", SceneManager.GetActiveScene().name);
         Assert.True(NetworkServer.active);
 
         buttons.FindServers();
-        Assert.True(Until(() => buttons.DiscoveredCount == 1));
+        Until(() => buttons.DiscoveredCount == 1);
         var found = buttons.DiscoveredServers.Single();
         Assert.Equal(7777, found.uri.Port);
         var list = lan.transform.Find("LanPanel/LanServers");

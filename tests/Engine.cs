@@ -25,9 +25,10 @@ public abstract class EngineTest : IDisposable
 
     public virtual void Dispose() => EngineLoop.Reset();
 
-    /// <summary>Runs the loop until the condition holds; fails the test when it does not within `seconds` of game time.</summary>
+    /// <summary>Runs the loop until the condition holds; fails the test when it does not within `seconds` of game time.
+    /// A frame at most every millisecond gives the backend's own clock (its matchmaker ticks every 250 ms) real time.</summary>
     protected static void Until(Func<bool> condition, float seconds = 5f) =>
-        Assert.True(EngineLoop.RunUntil(condition, seconds), "timed out");
+        Assert.True(EngineLoop.RunUntil(() => { System.Threading.Thread.Sleep(1); return condition(); }, seconds), "timed out");
 
     protected static T Wait<T>(Task<T> task)
     {
