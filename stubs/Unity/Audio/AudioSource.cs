@@ -11,8 +11,7 @@ namespace UnityEngine
     {
         public partial struct OneShot { public AudioClip clip; }
 
-        static readonly List<AudioSource> s_live = new List<AudioSource>();
-        static bool s_hooked;
+        static readonly LiveSet<AudioSource> s_live = new LiveSet<AudioSource>(s => s.Tick(Time.deltaTime));
 
         AudioClip _clip;
         float _time;
@@ -49,12 +48,12 @@ namespace UnityEngine
             // A stopped source starts at `time` (0 unless set); Play on a playing or paused source restarts it.
             if (_playing || _time >= _clip.length) _time = 0f;
             _playing = true; _paused = false;
-            Hook();
+            s_live.Add(this);
         }
 
         public void Stop() { _playing = false; _paused = false; _time = 0f; _shots.Clear(); }
         public void Pause() { if (_playing) _paused = true; }
-        public void UnPause() { if (_playing) _paused = false; else if (_clip != null && _time > 0f) { _playing = true; _paused = false; Hook(); } }
+        public void UnPause() { if (_playing) _paused = false; else if (_clip != null && _time > 0f) { _playing = true; _paused = false; s_live.Add(this); } }
 
         public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
 
@@ -63,16 +62,7 @@ namespace UnityEngine
             if (clip == null || !isActiveAndEnabled) return;
             OneShots.Add(new OneShot { clip = clip });
             _shots.Add((clip, clip.length));
-            Hook();
-        }
-
-        void Hook()
-        {
-            if (!s_live.Contains(this)) s_live.Add(this);
-            if (s_hooked) return;
-            s_hooked = true;
-            EngineLoop.PreLateUpdate += TickAll;
-            EngineLoop.ResetHooks += () => s_live.Clear();
+            s_live.Add(this);
         }
 
         internal override void OnEngineEnable()
@@ -92,18 +82,6 @@ namespace UnityEngine
         {
             Cloner.CopyAllFields(source, this, remap);
             _playing = false; _paused = false; _time = 0f;   // a copy starts silent (playOnAwake starts it)
-        }
-
-        static void TickAll()
-        {
-            float dt = Time.deltaTime;
-            for (int i = s_live.Count - 1; i >= 0; i--)
-            {
-                if (i >= s_live.Count) continue;
-                var s = s_live[i];
-                if (s == null) { s_live.RemoveAt(i); continue; }
-                s.Tick(dt);
-            }
         }
 
         void Tick(float dt)

@@ -423,4 +423,35 @@ namespace UnityEngine
             RuntimeInit.ResetForPlay();
         }
     }
+
+    /// <summary>Components that tick once a frame before LateUpdate while they are in the set, as the engine's audio,
+    /// video and particle systems run; a destroyed one drops out, and the set empties when the engine resets.</summary>
+    internal sealed class LiveSet<T> where T : Object
+    {
+        readonly List<T> _live = new List<T>();
+        readonly Action<T> _tick;
+        bool _hooked;
+
+        public LiveSet(Action<T> tick) => _tick = tick;
+
+        public void Add(T item)
+        {
+            if (!_live.Contains(item)) _live.Add(item);
+            if (_hooked) return;
+            _hooked = true;
+            EngineLoop.PreLateUpdate += TickAll;
+            EngineLoop.ResetHooks += _live.Clear;
+        }
+
+        public void Remove(T item) => _live.Remove(item);
+
+        void TickAll()
+        {
+            foreach (var item in _live.ToArray())
+            {
+                if (item == null) { _live.Remove(item); continue; }
+                _tick(item);
+            }
+        }
+    }
 }

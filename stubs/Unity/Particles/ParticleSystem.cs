@@ -77,8 +77,7 @@ namespace UnityEngine
         internal CustomDataData _custom = new CustomDataData();
 
         // ---- playback state ----
-        static readonly List<ParticleSystem> s_live = new List<ParticleSystem>();
-        static bool s_hooked;
+        static readonly LiveSet<ParticleSystem> s_live = new LiveSet<ParticleSystem>(ps => ps.Step());
         static int s_seedCounter = 12345;
 
         List<Particle> _particles = new List<Particle>();
@@ -127,7 +126,7 @@ namespace UnityEngine
             if (_playing && _emitting) return;
             if (!_playing) { _time = 0f; _cycle = 0; ResetBursts(); }
             _playing = true; _emitting = true; _hasLastPos = false;
-            Hook();
+            s_live.Add(this);
             _prewarmDue = true;   // at the system's first update, as Unity does, so settings made after Play count
         }
 
@@ -151,13 +150,13 @@ namespace UnityEngine
         public void Emit(int count)
         {
             for (int i = 0; i < count && _particles.Count < _main.maxParticles; i++) Spawn(default, false);
-            Hook();
+            s_live.Add(this);
         }
 
         public void Emit(EmitParams emitParams, int count)
         {
             for (int i = 0; i < count && _particles.Count < _main.maxParticles; i++) Spawn(emitParams, true);
-            Hook();
+            s_live.Add(this);
         }
 
         public int GetParticles(Particle[] particles) => GetParticles(particles, particles.Length, 0);
@@ -271,30 +270,17 @@ namespace UnityEngine
         }
 
         // ---- simulation ----
-        void Hook()
+        void Step()
         {
-            if (!s_live.Contains(this)) s_live.Add(this);
-            if (s_hooked) return;
-            s_hooked = true;
-            EngineLoop.PreLateUpdate += TickAll;
-            EngineLoop.ResetHooks += () => s_live.Clear();
-        }
-
-        static void TickAll()
-        {
-            foreach (var ps in s_live.ToArray())
+            if (_paused || !gameObject.activeInHierarchy) return;
+            if (_prewarmDue)
             {
-                if (ps == null) { s_live.Remove(ps); continue; }
-                if (ps._paused || !ps.gameObject.activeInHierarchy) continue;
-                if (ps._prewarmDue)
-                {
-                    ps._prewarmDue = false;
-                    if (ps._main.prewarm && ps._main.loop && ps._playing)
-                        for (float t = 0f; t < ps._main.duration; t += 1f / 30f) ps.Advance(1f / 30f);
-                }
-                ps.Advance((ps._main.useUnscaledTime ? Time.unscaledDeltaTime : Time.deltaTime) * ps._main.simulationSpeed);
-                if (!ps._playing && ps._particles.Count == 0) s_live.Remove(ps);
+                _prewarmDue = false;
+                if (_main.prewarm && _main.loop && _playing)
+                    for (float t = 0f; t < _main.duration; t += 1f / 30f) Advance(1f / 30f);
             }
+            Advance((_main.useUnscaledTime ? Time.unscaledDeltaTime : Time.deltaTime) * _main.simulationSpeed);
+            if (!_playing && _particles.Count == 0) s_live.Remove(this);
         }
 
         void Advance(float dt)

@@ -22,8 +22,7 @@ namespace UnityEngine.Video
 
         public event EventHandler loopPointReached;
 
-        static readonly List<VideoPlayer> s_live = new List<VideoPlayer>();
-        static bool s_hooked;
+        static readonly LiveSet<VideoPlayer> s_live = new LiveSet<VideoPlayer>(p => p.Tick(Time.deltaTime));
 
         string _url;
         bool _preparing, _prepared, _wantPlay, _paused, _startedRaised;
@@ -46,7 +45,7 @@ namespace UnityEngine.Video
         {
             if (_prepared || _preparing) return;
             _preparing = true;
-            Hook();
+            s_live.Add(this);
         }
 
         public void Play()
@@ -55,12 +54,12 @@ namespace UnityEngine.Video
             _wantPlay = true;
             _paused = false;
             if (!_prepared) Prepare();
-            Hook();
+            s_live.Add(this);
         }
 
         public void Pause()
         {
-            if (!_wantPlay) { _wantPlay = true; if (!_prepared) Prepare(); Hook(); }
+            if (!_wantPlay) { _wantPlay = true; if (!_prepared) Prepare(); s_live.Add(this); }
             _paused = true;
         }
 
@@ -74,15 +73,6 @@ namespace UnityEngine.Video
         public float GetDirectAudioVolume(ushort trackIndex) => _volumes.TryGetValue(trackIndex, out var v) ? v : 1f;
 
         void Unload() { bool play = _wantPlay; Stop(); if (play) Play(); }
-
-        void Hook()
-        {
-            if (!s_live.Contains(this)) s_live.Add(this);
-            if (s_hooked) return;
-            s_hooked = true;
-            EngineLoop.PreLateUpdate += TickAll;
-            EngineLoop.ResetHooks += () => s_live.Clear();
-        }
 
         internal override void OnEngineEnable()
         {
@@ -101,15 +91,6 @@ namespace UnityEngine.Video
         {
             Cloner.CopyAllFields(source, this, remap);
             Stop();
-        }
-
-        static void TickAll()
-        {
-            foreach (var p in s_live.ToArray())
-            {
-                if (p == null) { s_live.Remove(p); continue; }
-                p.Tick(Time.deltaTime);
-            }
         }
 
         void Tick(float dt)
