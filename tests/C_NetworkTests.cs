@@ -54,6 +54,16 @@ public class C_NetworkTests : HomeTest
         Click(button);
     }
 
+    /// <summary>1 VS 1 picked and searching, and another player queued for it.</summary>
+    Rival QueueAgainstRival()
+    {
+        PickMode("OneVsOne");
+        Until(() => Matchmaker.Current == MatchmakingService.State.Searching);
+        var rival = Rival.Connect(Backend);
+        rival.Queue("1v1", 2);
+        return rival;
+    }
+
     /// <summary>Another player: a Nakama session and socket of its own, as a second device holds them.</summary>
     sealed class Rival : IDisposable
     {
@@ -224,7 +234,7 @@ public class C_NetworkTests : HomeTest
     [Fact]
     public void C15_ModeSelectionScreen_PicksModeAndOpensQueue()
     {
-        var backend = Home();
+        Home();
         PickMode("TwoVsTwo");
         Until(() => Screen<SearchingScreen>().IsShown);
         Assert.Equal(GameMode.TwoVsTwo, GlobalScript.CurrentGameMode);
@@ -236,17 +246,14 @@ public class C_NetworkTests : HomeTest
     [Fact]
     public void C3_MatchmakingService_MatchRosterAndAssignmentReachTheScreen()
     {
-        var backend = Home();
+        Home();
         MatchAssignment ready = null;
         Action<MatchAssignment> onReady = a => ready = a;
         MatchmakingService.OnMatchReady += onReady;
         try
         {
-            PickMode("OneVsOne");
+            using var rival = QueueAgainstRival();
             var mm = Matchmaker;
-            Until(() => mm.Current == MatchmakingService.State.Searching);
-            using var rival = Rival.Connect(backend);
-            rival.Queue("1v1", 2);
 
             Until(() => ready != null);
             Assert.Equal(MatchmakingService.State.Launching, mm.Current);
@@ -269,12 +276,9 @@ public class C_NetworkTests : HomeTest
     [Fact]
     public void C37_MatchStartScreen_RevealsBothLineupsWithTheCountdownOnAssignment()
     {
-        var backend = Home();
-        PickMode("OneVsOne");
+        Home();
+        using var rival = QueueAgainstRival();
         var mm = Matchmaker;
-        Until(() => mm.Current == MatchmakingService.State.Searching);
-        using var rival = Rival.Connect(backend);
-        rival.Queue("1v1", 2);
 
         Until(() => HomeUI.Instance.Router.Current?.ScreenName == "MatchStart" && !HomeUI.Instance.Router.IsSwitching);
         Assert.Equal(GameMode.OneVsOne.DisplayName(), Text("ModeName"));
@@ -287,12 +291,9 @@ public class C_NetworkTests : HomeTest
     [Fact]
     public void C4_MatchmakingService_HandsOffAfterIntroAndReportsFailedConnect()
     {
-        var backend = Home(s => s.GameServerPort = 7791, intro: 2f);
-        PickMode("OneVsOne");
+        Home(s => s.GameServerPort = 7791, intro: 2f);
+        using var rival = QueueAgainstRival();
         var mm = Matchmaker;
-        Until(() => mm.Current == MatchmakingService.State.Searching);
-        using var rival = Rival.Connect(backend);
-        rival.Queue("1v1", 2);
         Until(() => mm.Current == MatchmakingService.State.Launching);
         float launchAt = mm.LaunchAt;
 
@@ -352,7 +353,7 @@ public class C_NetworkTests : HomeTest
     [Fact]
     public void C2_MatchmakingService_PartyQueueAsMemberWaitsAndLeaderErrorLeavesStateAlone()
     {
-        var backend = Home();
+        Home();
         var mm = Matchmaker;
         var task = mm.QueueAsPartyLeaderAsync(GameMode.TwoVsTwo, "party-1");
         Until(() => task.IsCompleted);
@@ -369,17 +370,14 @@ public class C_NetworkTests : HomeTest
     [Fact]
     public void C5_MatchmakingService_ServerCancelFailsWithReasonAndCleansUp()
     {
-        var backend = Home(s => s.GameServerHost = "");
+        Home(s => s.GameServerHost = "");
         string error = null; int closed = 0;
         Action<string> onError = e => error = e; Action onClosed = () => closed++;
         MatchmakingService.OnError += onError; MatchmakingService.OnLobbyClosed += onClosed;
         try
         {
-            PickMode("OneVsOne");
+            using var rival = QueueAgainstRival();
             var mm = Matchmaker;
-            Until(() => mm.Current == MatchmakingService.State.Searching);
-            using var rival = Rival.Connect(backend);
-            rival.Queue("1v1", 2);
             Until(() => mm.Current == MatchmakingService.State.Failed);
             Assert.Equal("No game server is free right now.", error);
             Assert.Equal(1, closed);
@@ -392,7 +390,7 @@ public class C_NetworkTests : HomeTest
     [Fact]
     public void C5_MatchmakingService_QuitToHomeFromAnotherSceneLoadsHome()
     {
-        var backend = Home();
+        Home();
         GlobalScript.CurrentGameMode = GameMode.Solo;
         LoadingOverlay.Instance.LoadScene("Map_2", LoadingOverlay.Reason.Solo);
         Until(() => SceneManager.GetActiveScene().name == "Map_2");
@@ -443,7 +441,7 @@ public class C_NetworkTests : HomeTest
     [Fact]
     public void C17_StartGameScreen_SoloPracticeAndCustomizer()
     {
-        var backend = Home();
+        Home();
         Click("Customize");
         Until(() => SceneManager.GetActiveScene().name == "AvatarCustomization");
         SceneManager.LoadScene("Home");
@@ -459,7 +457,7 @@ public class C_NetworkTests : HomeTest
     [Fact]
     public void C18_StartGameScreen_RankCardFollowsProfile()
     {
-        var backend = Home();
+        Home();
         ProfileService.Publish(new UserDto
         {
             Username = "runner",
