@@ -397,12 +397,7 @@ public class E_PlayerTests2 : EngineTest
     [Fact]
     public void E27_ThirdPersonCameraController_PullsInLookingUpAndDropsDampingOnARide()
     {
-        var lift = LevelRig.Build<LiftController>("Lift", new Vector3(0, 0, 10), l =>
-        {
-            var b = l.GetComponent<BoxCollider>(); b.size = new Vector3(4, 0.5f, 4); b.center = new Vector3(0, -0.25f, 0);
-            l.destination = new GameObject("LiftTop").transform; l.destination.position = new Vector3(0, 12, 10);
-            l.activationDelay = 0.3f; l.riseDuration = 3f; l.returnDelay = 5f;
-        }, typeof(BoxCollider));
+        var lift = LevelRig.Lift(new Vector3(0, 0, 10), new Vector3(0, 12, 10), l => { l.activationDelay = 0.3f; l.riseDuration = 3f; l.returnDelay = 5f; });
         var pc = FloorRunner();
         var orbit = Orbit();
         Scroll(-10);

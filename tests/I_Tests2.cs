@@ -184,12 +184,7 @@ public class I_Tests2 : EngineTest
     [Fact]
     public void I45_PlatformVFX_ALiftThatArrivesKicksUpDust()
     {
-        var lift = LevelRig.Build<LiftController>("Lift", new Vector3(0, 0, 10), l =>
-        {
-            var b = l.GetComponent<BoxCollider>(); b.size = new Vector3(4, 0.5f, 4); b.center = new Vector3(0, -0.25f, 0);
-            l.destination = new GameObject("LiftTop").transform; l.destination.position = new Vector3(0, 12, 10);
-            l.activationDelay = 0.3f; l.riseDuration = 2f; l.returnDelay = 5f;
-        }, typeof(BoxCollider));
+        var lift = LevelRig.Lift(new Vector3(0, 0, 10), new Vector3(0, 12, 10), l => { l.activationDelay = 0.3f; l.riseDuration = 2f; l.returnDelay = 5f; });
         var fx = Fx();
         var dust = Pool(fx, "~Pool_Dust");
         var ring = Pool(fx, "~Pool_Ring");

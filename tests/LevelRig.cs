@@ -52,6 +52,14 @@ public static class LevelRig
     public static T Deck<T>(string name, Vector3 pos, Vector3 size, Action<T> set = null) where T : Component
         => Build<T>(name, pos, c => { var b = c.GetComponent<BoxCollider>(); b.size = size; b.center = new Vector3(0, -size.y / 2, 0); set?.Invoke(c); }, typeof(BoxCollider));
 
+    // A lift deck that rises to dest once boarded.
+    public static LiftController Lift(Vector3 at, Vector3 dest, Action<LiftController> set = null) => Deck<LiftController>("Lift", at, new Vector3(4, 0.5f, 4), l =>
+    {
+        l.destination = new GameObject("LiftTop").transform; l.destination.position = dest;
+        l.activationDelay = 0.5f; l.riseDuration = 1.5f; l.returnDelay = 0.5f; l.returnDuration = 1f;
+        set?.Invoke(l);
+    });
+
     public static bool Near(Vector3 a, Vector3 b, float eps = 0.01f) => (a - b).magnitude < eps;
 
     // A library sound ("coin", "trap_snap" ...) was played since the test began (AudioManager plays "sfx_<name>[_n]").
