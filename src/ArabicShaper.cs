@@ -138,7 +138,8 @@ public static class ArabicShaper
 
             // Only letters in JoinsLeft can connect forward, so alef followed by beh stays final
             // or isolated, never medial.
-            bool nextJoins = JoinsLeft.Contains(c) && i + 1 < pruned.Count && IsArabicLetter(pruned[i + 1]);
+            bool nextJoins = JoinsLeft.Contains(c) && i + 1 < pruned.Count && IsArabicLetter(pruned[i + 1])
+                && pruned[i + 1] != 'ء';
             // Form index: bit 0 for a joining previous letter, bit 1 for a joining next one. A
             // letter between two joiners gives 1 + 2 = 3, medial.
             int form = (prevJoins ? 1 : 0) + (nextJoins ? 2 : 0); // isolated, final, initial, medial
@@ -190,7 +191,7 @@ public static class ArabicShaper
     {
         return (c >= '\uFE70' && c <= '\uFEFF')
             || c == '\u0640' // tatweel
-            || (c >= '\u0600' && c <= '\u06FF');
+            || (c >= '\u0600' && c <= '\u06FF' && !char.IsDigit(c));
     }
 
     /// <summary>Whitespace ends a reversed run and stays where it is.</summary>
