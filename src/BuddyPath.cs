@@ -39,7 +39,14 @@ public class BuddyPath : MonoBehaviour
         forkFrom != null && forkFrom.parent != null ? forkFrom.parent.GetComponent<BuddyPath>() : null;
     public float ForkDistanceOnParent
     {
-        get { BuddyPath parent = ParentPath; return parent == null ? 0f : parent.PointDistance(forkFrom.GetSiblingIndex()); }
+        get
+        {
+            BuddyPath parent = ParentPath;
+            if (parent == null) return 0f;
+            parent.Rebuild(false);
+            int i = parent._points.IndexOf(forkFrom);
+            return i >= 0 ? parent.PointDistance(i) : parent.Project(forkFrom.position, out _);
+        }
     }
 
     /// <summary>A waypoint where the buddy pauses until the player is close.</summary>
@@ -54,7 +61,7 @@ public class BuddyPath : MonoBehaviour
     public IReadOnlyList<Stop> Stops { get { Rebuild(false); return _stops; } }
     public IReadOnlyList<Transform> Points { get { Rebuild(false); return _points; } }
 
-    /// <summary>Cumulative distance along the path at child index i (0 if unknown).</summary>
+    /// <summary>Cumulative distance along the path at active point i (0 if unknown).</summary>
     public float PointDistance(int i)
     {
         Rebuild(false);
