@@ -134,6 +134,8 @@ public class CharacterVFX : MonoBehaviour
     {
         if (_pc != null)
             _pc.OnBoostActivation -= OnBoostActivation;
+        if (_overlay != null) Destroy(_overlay.gameObject);
+        if (_overlayInst != null) Destroy(_overlayInst);
     }
 
     void OnBoostActivation(float length)
