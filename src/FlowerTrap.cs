@@ -228,8 +228,8 @@ public class FlowerTrap : MonoBehaviour
         foreach (var pl in _inside)
         {
             // Skips a player already swallowed so their renderers are not hidden or recorded a
-            // second time.
-            if (_swallowed.Contains(pl)) continue;
+            // second time, and any further local player once one is held, since only one can be held.
+            if (_swallowed.Contains(pl) || (pl.IsLocalOwner && _trapped != null)) continue;
             _swallowed.Add(pl);
             // hide the whole body straight away (release then only un-hides, never toggles)
             foreach (var r in pl.GetComponentsInChildren<Renderer>())
