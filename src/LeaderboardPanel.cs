@@ -57,6 +57,7 @@ public class LeaderboardPanel : MonoBehaviour
     private string _scope = "global";
     private int    _page  = 1;
     private bool   _busy;
+    private int    _requestId;
 
     /// <summary>Current scope value, for other panels that want to match it.</summary>
     public string Scope => _scope;
@@ -146,10 +147,11 @@ public class LeaderboardPanel : MonoBehaviour
 
     private async System.Threading.Tasks.Task FetchInternalAsync(bool append)
     {
-        // A second request while one is in flight is dropped, not queued. Scope switches during a
-        // fetch are therefore lost until the next refresh.
-        if (_busy) return;
+        // A Load More while a request is in flight is dropped, not queued. A fresh load replaces
+        // the in-flight request, whose result is then discarded.
+        if (_busy && append) return;
         _busy = true;
+        int request = ++_requestId;
 
         SetActiveSafe(loadingIndicator, true);
         SetActiveSafe(emptyState, false);
@@ -157,6 +159,9 @@ public class LeaderboardPanel : MonoBehaviour
         if (loadMoreButton != null) SetActiveSafe(loadMoreButton.gameObject, false);
 
         var result = await LeaderboardService.FetchAsync(_scope, window, _page);
+
+        // A newer request has replaced this one; its result belongs to an older scope or page.
+        if (request != _requestId) return;
 
         // Cleared before the liveness check so a panel closed mid-request does not stay locked
         // when it reopens.
@@ -178,6 +183,7 @@ public class LeaderboardPanel : MonoBehaviour
             // An append bumped the page before fetching; stepping it back means Load More asks for
             // the same page again rather than skipping one.
             if (append) _page--; // let them retry the same page
+            if (append && loadMoreButton != null) SetActiveSafe(loadMoreButton.gameObject, true);
             return;
         }
 
