@@ -96,7 +96,7 @@ public class LiftController : MonoBehaviour, IMoverController, IRideablePlatform
             if (!_playerOn) return false;
             // Counts as aboard only once the lift has moved off the start (going up) or not yet
             // reached it (coming down); a 0.001 margin absorbs the ease's float tail.
-            return _goingUp ? _progress < 0.999f : _progress > 0.001f;
+            return _progress > 0.001f;
         }
     }
 
