@@ -170,9 +170,17 @@ public class MatchmakingService : MonoBehaviour
             };
 
             // Min and max are both the mode's player count, so only full matches form.
-            _ticket = await Socket.AddMatchmakerAsync(
+            Nakama.IMatchmakerTicket ticket = await Socket.AddMatchmakerAsync(
                 BuildQuery(modeKey, QueueRandom, _tierRank, TierSpreads[0].spread),
                 count, count, _stringProps, _numericProps);
+
+            // A cancel or failure while connecting drops the new ticket instead of searching.
+            if (Current != State.Connecting)
+            {
+                await RemoveStrayTicketAsync(ticket);
+                return;
+            }
+            _ticket = ticket;
 
             SetState(State.Searching, L10n.Get("matchmaking.searching", mode.DisplayName()));
             OnPlayerCount?.Invoke(1);
@@ -377,9 +385,22 @@ public class MatchmakingService : MonoBehaviour
                 await Socket.RemoveMatchmakerAsync(_ticket);
             }
 
-            _ticket = await Socket.AddMatchmakerAsync(
+            // A cancel, match or failure during the removal ends the reissue.
+            if (Current != State.Searching)
+            {
+                return;
+            }
+
+            Nakama.IMatchmakerTicket ticket = await Socket.AddMatchmakerAsync(
                 BuildQuery(modeKey, QueueRandom, _tierRank, spread),
                 count, count, _stringProps, _numericProps);
+
+            if (Current != State.Searching)
+            {
+                await RemoveStrayTicketAsync(ticket);
+                return;
+            }
+            _ticket = ticket;
 
             // Status text switches to "all tiers" once the widest spread is reached.
             SetState(State.Searching, L10n.Get(spread >= TierSpreads[TierSpreads.Length - 1].spread
@@ -538,6 +559,13 @@ public class MatchmakingService : MonoBehaviour
         {
             IMatch session = await Socket.JoinMatchAsync(matched.MatchId);
             _sessionMatchId = session.Id;
+
+            // A cancel or failure during the join leaves the session match again.
+            if (Current != State.Matched)
+            {
+                await SafeLeaveSessionMatchAsync();
+                return;
+            }
 
             // Wait for the server to assign a game server.
             StartTimeout(config.matchReadyTimeoutSeconds, L10n.Get("matchmaking.start_failed"));
@@ -778,6 +806,18 @@ public class MatchmakingService : MonoBehaviour
         finally
         {
             _ticket = null;
+        }
+    }
+
+    private async Task RemoveStrayTicketAsync(Nakama.IMatchmakerTicket ticket)
+    {
+        try
+        {
+            await Socket.RemoveMatchmakerAsync(ticket);
+        }
+        catch (Exception e)
+        {
+            Debug.LogWarning("Matchmaking: could not remove ticket (" + e.Message + ").");
         }
     }
 

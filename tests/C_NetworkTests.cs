@@ -229,6 +229,14 @@ public class C_NetworkTests : HomeTest
         Until(() => Screen<StartGameScreen>().IsShown);
         Assert.Equal(MatchmakingService.State.Idle, mm.Current);
         Assert.Equal(0, backend.Server.Realtime.WaitingCount);
+
+        // A cancel while the queue is still connecting leaves no ticket behind.
+        mm.Queue(GameMode.OneVsOne);
+        Assert.Equal(MatchmakingService.State.Connecting, mm.Current);
+        mm.Cancel();
+        var settle = System.Diagnostics.Stopwatch.StartNew();
+        Until(() => settle.ElapsedMilliseconds > 1000, 60f);
+        Until(() => mm.Current == MatchmakingService.State.Idle && backend.Server.Realtime.WaitingCount == 0);
     }
 
     [Fact]
