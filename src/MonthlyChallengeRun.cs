@@ -32,7 +32,7 @@ public static class MonthlyChallengeRun
 
     /// <summary>True while the round is waiting, running, or in its last state.</summary>
     public static bool Active => State is ChallengeRunState.Waiting or ChallengeRunState.Started
-                              or ChallengeRunState.Dodged;
+                              or ChallengeRunState.Dodged or ChallengeRunState.Completed;
 
     /// <summary>Where the compass and the waypoint triangle should point, or nothing to show.</summary>
     public static Vector3? MarkerTarget => Area == null ? null
