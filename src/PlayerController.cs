@@ -729,6 +729,8 @@ public class PlayerController : MonoBehaviour, ICharacterController, IStamina
 
         // Boost only exists while the power-up is active; the ramp eases in and out
         if (!hasDash) _boostOn = false;
+        // Hold mode: a release the action missed while it was suspended still ends the boost
+        if (useControllableBoost && !boostIsToggle && _boostOn && !DashHeld()) _boostOn = false;
         float targetBoost = useControllableBoost && _boostOn && hasDash ? boostMultiplier : 1f;
         // The ramp moves at (1.8 − 1) / 0.35 ≈ 2.29 per second, so switching the boost on or off
         // takes boostRampTime whatever the multiplier.
@@ -938,7 +940,7 @@ public class PlayerController : MonoBehaviour, ICharacterController, IStamina
             Local = null;
         if (_cloakMaterials != null)
             for (int i = 0; i < _cloakMaterials.Length; i++)
-                if (_cloakMaterials[i] != null)
+                if (_cloakMaterials[i] != null && _cloakMaterials[i] != cloakMaterial)
                     Destroy(_cloakMaterials[i]);
     }
 
@@ -1732,6 +1734,13 @@ public class PlayerController : MonoBehaviour, ICharacterController, IStamina
         _boostSuspended.Clear();
         _boostActivating = false;
         if (hasDash) _boostOn = true;
+    }
+
+    private bool DashHeld()
+    {
+        foreach (InputControl control in dashAction.action.controls)
+            if (control.IsPressed()) return true;
+        return false;
     }
 
     private void OnDashReleased(InputAction.CallbackContext obj)

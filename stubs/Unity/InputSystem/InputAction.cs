@@ -57,6 +57,18 @@ namespace UnityEngine.InputSystem
         public InputActionPhase phase { get; private set; } = InputActionPhase.Disabled;
         public InputControl activeControl { get; private set; }
 
+        // The controls the bindings resolve to, composite parts included.
+        public List<InputControl> controls
+        {
+            get
+            {
+                var list = new List<InputControl>();
+                foreach (var b in m_Bindings)
+                    if (!b.isComposite) list.AddRange(InputSystem.ResolvePath(b.effectivePath));
+                return list;
+            }
+        }
+
         public event Action<CallbackContext> started;
         public event Action<CallbackContext> performed;
         public event Action<CallbackContext> canceled;

@@ -27,6 +27,7 @@ namespace UnityEngine.InputSystem
 
         public abstract object ReadValueAsObject();
         public virtual float EvaluateMagnitude() => 0f;
+        public bool IsPressed() => EvaluateMagnitude() >= InputSystem.defaultButtonPressPoint;
 
         // Writes a value (float, bool, int, double, Vector2, Vector3 or float[]) into this control's leaves.
         internal abstract void WriteValue(object value);
