@@ -47,7 +47,14 @@ public static class ProgressionConfig
 
         // With _inFlight cleared once a fetch ends, a fetch that left _config null is started
         // again on the next call.
-        return _inFlight ?? (_inFlight = FetchAsync());
+        var task = _inFlight ?? (_inFlight = FetchAsync());
+        if (task.IsCompleted)
+        {
+            // A fetch that finished synchronously ran its finally before being stored here.
+            _inFlight = null;
+        }
+
+        return task;
     }
 
     /// <summary>The XP for a level, or 0 if the level is out of range or the config has not landed.</summary>

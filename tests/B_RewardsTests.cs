@@ -53,7 +53,11 @@ public class B_RewardsTests : BTest2
     [Fact]
     public void B16_ProgressionConfig_LeaderboardFetchesTierLadderAndLevelCurve()
     {
-        StartHome();
+        // Asked for before sign-in, the config is still fetched once the player is signed in.
+        StartHome(signIn: false);
+        Wait(ProgressionConfig.EnsureLoadedAsync());
+        Assert.False(ProgressionConfig.IsLoaded);
+        SignInAsGuest();
         Open("NavLeaderboard", "Leaderboard");
         Until(() => ProgressionConfig.IsLoaded);
         Assert.Equal(new[] { "noob", "pro", "legend", "titan" }, ProgressionConfig.Tiers.Select(t => t.Key));
