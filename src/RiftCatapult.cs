@@ -217,7 +217,13 @@ public class RiftCatapult : MonoBehaviour, IScriptedMotion
         L10n.Changed -= OnLocaleChanged;
         HudScreen.WithdrawAction(this);
         _offered = false;
-        if (_busy) EndCinematic();
+        if (_busy)
+        {
+            if (_flyer != null) { _flyer.EndScriptedMotion(this, Vector3.zero); _flyer = null; }
+            EndCinematic();
+            SetBowlOffset(Vector3.zero);
+            _busy = false;
+        }
     }
 
     void OnLocaleChanged(Locale locale)
