@@ -288,7 +288,7 @@ public class RiftCatapultRig {
     }
 
     /// <summary>The sheave's centre, set so the rope over its top runs at the jib's upper face.</summary>
-    public Vector3 SheaveCentre => At(D(3.67f), D(2.92f) + mainRopeRadius - SheaveRadius, 0f);
+    public Vector3 SheaveCentre => At(D(3.67f), D(2.92f) - SheaveRadius, 0f);
 
     // ------------------------------------------------------------------ //
     // Mesh craft -- boxes, cylinders, tori, spheres and swept profiles,
