@@ -104,7 +104,13 @@ public class SearchingScreen : UITKScreen
     private void Quit()
     {
         MatchmakingService mm = Matchmaker;
-        if (mm != null)
+        if (_failed)
+        {
+            // After a failure the lobby closing does not navigate, so go back here.
+            if (mm != null) mm.Cancel();
+            Router?.Back();
+        }
+        else if (mm != null)
             mm.Cancel();           // the lobby closing is what navigates back
         else
             Router?.Back();

@@ -391,6 +391,8 @@ public class C_NetworkTests : HomeTest
             Assert.Equal(1, closed);
             Assert.Equal(error, Text("Status"));
             Assert.True(Screen<SearchingScreen>().IsShown);
+            Click("Cancel");
+            Until(() => !Screen<SearchingScreen>().IsShown);
         }
         finally { MatchmakingService.OnError -= onError; MatchmakingService.OnLobbyClosed -= onClosed; }
     }
