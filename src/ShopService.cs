@@ -67,9 +67,14 @@ public static class ShopService
             return Task.CompletedTask;
         }
 
-        // _inFlight is cleared when a fetch ends, so a fetch that left the catalogue empty is
-        // tried again on the next call.
-        return _inFlight ??= FetchAsync();
+        // _inFlight is cleared or replaced once a fetch ends, so a fetch that left the catalogue
+        // empty is tried again on the next call.
+        if (_inFlight == null || _inFlight.IsCompleted)
+        {
+            _inFlight = FetchAsync();
+        }
+
+        return _inFlight;
     }
 
     /// <summary>

@@ -27,7 +27,11 @@ public class B_StoreTests : BTest
     [Fact]
     public void B1_ShopService_FetchesCatalogueAndLooksUpPricesBySku()
     {
-        StartHome();
+        // Asked for before sign-in, the catalogue is still fetched once the player is signed in.
+        StartHome(signIn: false);
+        Wait(ShopService.EnsureLoadedAsync());
+        Assert.False(ShopService.IsLoaded);
+        SignInAsGuest();
         int loaded = 0;
         ShopService.Loaded += () => loaded++;
         Wait(ShopService.EnsureLoadedAsync());
