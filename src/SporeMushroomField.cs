@@ -133,7 +133,7 @@ public class SporeMushroomField : MonoBehaviour
         foreach (var m in FindMushrooms())
         {
             var name = m.name + "_Trigger";
-            var c = holder.Find(name);
+            var c = FindTrigger(holder, m);
             if (c == null)
             {
                 c = new GameObject(name).transform;
@@ -194,11 +194,19 @@ public class SporeMushroomField : MonoBehaviour
                 capRadius = Mathf.Max(b.extents.x, b.extents.z),
             };
             // A mushroom without a built trigger is still collected, with col left null.
-            var child = holder != null ? holder.Find(t.name + "_Trigger") : null;
+            var child = holder != null ? FindTrigger(holder, t) : null;
             if (child != null) m.col = child.GetComponent<Collider>();
             _mush.Add(m);
             _byT[t] = m;
         }
+    }
+
+    // Matches a trigger to its mushroom by the relay's reference, so equal names never share one.
+    static Transform FindTrigger(Transform holder, Transform mushroom)
+    {
+        foreach (var r in holder.GetComponentsInChildren<SporeMushroomRelay>(true))
+            if (r.mushroom == mushroom) return r.transform;
+        return null;
     }
 
     class Mush
