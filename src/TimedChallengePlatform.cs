@@ -1164,7 +1164,7 @@ public class TimedChallengePlatform : MonoBehaviour
         if (zoneVisual == null || _zoneMat == null) return;
 
         // Grows up on activation; holds full height while failing so the player sees what they closed; retracts after success.
-        bool show = State == ChallengeState.Active || State == ChallengeState.Failed;
+        bool show = State == ChallengeState.Active || (State == ChallengeState.Failed && _failClock >= 0f);
         // Grows in over zoneExpandTime but always retracts at 3 per second, about a third of a
         // second.
         float speed = show ? (zoneExpandTime > 0f ? 1f / zoneExpandTime : 99f) : 3f;
@@ -1226,8 +1226,8 @@ public class TimedChallengePlatform : MonoBehaviour
                 if (blast >= 1f)
                 {
                     _failClock = -1f;
-                    // Once the blast ends, the wall is cut to hidden immediately, even though
-                    // Failed would otherwise hold it at full height.
+                    // Once the blast ends, the wall is cut to hidden immediately and stays
+                    // hidden for the rest of the fail.
                     _zoneAmount = 0f;
                 }
             }
