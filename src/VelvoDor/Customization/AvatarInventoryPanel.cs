@@ -155,7 +155,7 @@ namespace VelvoDor.Customization
             int count = ItemCount(tab);
             // A header tween still running from the last switch is stopped so it cannot finish
             // after the new title is set.
-            if (_header != null) StopCoroutine(_header);
+            if (first && _header != null) StopCoroutine(_header);
             titleText.text = tabs[tab].title;
             countText.text = count + (count == 1 ? " ITEM" : " ITEMS");
 
@@ -192,6 +192,8 @@ namespace VelvoDor.Customization
         {
             // Every rebuild destroys and recreates all tiles; Destroy is deferred to the end of
             // the frame, so old tiles briefly sit next to the new ones.
+            foreach (var c in _cascade) if (c != null) StopCoroutine(c);
+            _cascade.Clear();
             foreach (Transform t in grid) Destroy(t.gameObject);
             _tiles.Clear();
 
@@ -224,14 +226,14 @@ namespace VelvoDor.Customization
                     cg.alpha = 0f;
                     rt.localScale = Vector3.one * 0.6f;
 
-                    StartCoroutine(UiTween.Run(0.34f, t =>
+                    _cascade.Add(StartCoroutine(UiTween.Run(0.34f, t =>
                     {
                         // The card is fully opaque by t ≈ 0.45, while the scale overshoot goes on
                         // until the tween ends.
                         cg.alpha = Mathf.Clamp01(t * 2.2f);                 // fades in early, settles after
                         rt.localScale = Vector3.one * Mathf.LerpUnclamped(0.6f, 1f,
                             UiTween.OutBack(t, 2.4f));
-                    }, 0.03f + i * 0.035f));
+                    }, 0.03f + i * 0.035f)));
                 }
             }
 
@@ -508,6 +510,7 @@ namespace VelvoDor.Customization
         }
 
         readonly List<TileView> _tiles = new List<TileView>();
+        readonly List<Coroutine> _cascade = new List<Coroutine>();
         float _underlineWidth = 70f;
     }
 }
