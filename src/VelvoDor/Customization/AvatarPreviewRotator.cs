@@ -31,6 +31,7 @@ namespace VelvoDor.Customization
 
         bool dragging;
         float velocity;
+        int lastDragFrame;
 
         void Update()
         {
@@ -68,6 +69,7 @@ namespace VelvoDor.Customization
         public void DragBy(float degrees)
         {
             Turn(degrees);
+            lastDragFrame = Time.frameCount;
 
             // Track how fast the finger/button is moving so letting go keeps the spin going.
             var dt = Mathf.Max(Time.unscaledDeltaTime, 0.001f);
@@ -79,6 +81,8 @@ namespace VelvoDor.Customization
         public void Release()
         {
             dragging = false;
+            // A finger that stopped moving before letting go leaves no momentum behind.
+            if (Time.frameCount - lastDragFrame > 1) velocity = 0f;
         }
 
         /// Cuts the spin dead.
