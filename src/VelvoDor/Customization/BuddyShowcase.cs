@@ -126,6 +126,7 @@ namespace VelvoDor.Customization
         {
             if (_inst) Destroy(_inst);
             _inst = null;
+            _body = null; _wings = _eyes = null; _core = _halo = null; _glow = null; _sparkles = _burst = _confetti = null;
         }
 
         static T GuideField<T>(string name, object guide, Type type) where T : class
