@@ -710,12 +710,11 @@ public class RiftCatapult : MonoBehaviour, IScriptedMotion
                 Vector3 ax = _tunnelAxis;
                 Vector3 up = Vector3.ProjectOnPlane(Vector3.up, ax).normalized;
                 Vector3 side = Vector3.Cross(up, ax).normalized;
-                Vector3 body2 = BodyCentre(runner);
                 if (_buddy == null) _buddy = FindAnyObjectByType<BuddyGuide>();
                 var buddyBody = _buddy != null ? (_buddy.body != null ? _buddy.body : _buddy.transform) : null;
                 // The camera is flipped to the side away from the buddy so the buddy does not
                 // block the shot.
-                if (buddyBody != null && Vector3.Dot(buddyBody.position - body2, side) > 0f)
+                if (buddyBody != null && Vector3.Dot(buddyBody.position - body, side) > 0f)
                     side = -side;     // keep the camera on the side away from the buddy
                 // A small Perlin drift of up to 3 cm gives the tunnel shots a handheld feel.
                 Vector3 drift = (side * (Mathf.PerlinNoise(t * 3.1f, 0.3f) - 0.5f)
@@ -723,16 +722,16 @@ public class RiftCatapult : MonoBehaviour, IScriptedMotion
                 if (f < tunnelCut)
                 {
                     float s = Smooth(f / tunnelCut);
-                    pos = body2 + ax * Mathf.Lerp(3.6f, 4.4f, s) + side * Mathf.Lerp(2f, 2.3f, s)
+                    pos = body + ax * Mathf.Lerp(3.6f, 4.4f, s) + side * Mathf.Lerp(2f, 2.3f, s)
                           - up * 0.45f + drift;
-                    look = body2 + ax * 0.4f;
+                    look = body + ax * 0.4f;
                     fov = 52f;
                 }
                 else
                 {
                     float s = Smooth((f - tunnelCut) / (1f - tunnelCut));
-                    pos = body2 - ax * Mathf.Lerp(4.2f, 3.6f, s) + side * 1.6f - up * 0.55f + drift;
-                    look = body2 + ax * 30f + side * 0.6f;
+                    pos = body - ax * Mathf.Lerp(4.2f, 3.6f, s) + side * 1.6f - up * 0.55f + drift;
+                    look = body + ax * 30f + side * 0.6f;
                     fov = Mathf.Lerp(60f, 66f, s);
                 }
                 // The tunnel shot uses its own up (the axis-relative one) and returns early,
@@ -872,10 +871,10 @@ public class RiftCatapult : MonoBehaviour, IScriptedMotion
         // vOut*T - dy = 0. With vOut 3, g 20, dy 5: (3 + sqrt(9 + 200)) / 20 = 0.87 s. When the
         // landing is above the exit (dy < 0) the square root is floored at 0, so T is vOut/g and
         // the arc does not reach the landing's height.
-        float vz = (vOut + Mathf.Sqrt(Mathf.Max(0f, vOut * vOut + 2f * g * dy))) / g;   // y(T) = dy
+        float fallTime = (vOut + Mathf.Sqrt(Mathf.Max(0f, vOut * vOut + 2f * g * dy))) / g;   // y(T) = dy
         // The 0.2 s floor keeps the divide below from blowing up when gravity is strong and the
         // drop is small.
-        time = Mathf.Max(0.2f, vz);
+        time = Mathf.Max(0.2f, fallTime);
         Vector3 flat = to - from;
         flat.y = 0f;
         return flat / time + Vector3.up * vOut;
@@ -921,8 +920,7 @@ public class RiftCatapult : MonoBehaviour, IScriptedMotion
 
     static float WrapAngle(float a)
     {
-        a = Mathf.Repeat(a + 180f, 360f) - 180f;
-        return a;
+        return Mathf.Repeat(a + 180f, 360f) - 180f;
     }
 
     // A global volume with depth of field switched off for the cinematic, so everything
@@ -1191,7 +1189,7 @@ public class RiftCatapult : MonoBehaviour, IScriptedMotion
         // the bowl.
         Vector3 ring = bowlTop + (sheave - bowlTop).normalized * bridleLength;
         // One texture repeat per rope circumference keeps texels square on the 0.075 m bridles.
-        const float chord = 1f / (2f * Mathf.PI * 0.075f);
+        const float bridleVPerMetre = 1f / (2f * Mathf.PI * RiftCatapultRig.BridleRopeRadius);
         foreach (var dir in TieDirections())
         {
             Vector3 knot = _bowl.position + dir * (bowlRadius + 0.05f) + Vector3.up * 1.0f;
@@ -1201,7 +1199,7 @@ public class RiftCatapult : MonoBehaviour, IScriptedMotion
                 float u = i / 10f;
                 pts.Add(local(Vector3.Lerp(knot, ring, u) + Vector3.down * (0.25f * 4f * u * (1f - u))));
             }
-            batch.Sweep(pts, false, RiftCatapultRig.Circle(0.075f, 6), null, 1f, chord, false);
+            batch.Sweep(pts, false, RiftCatapultRig.Circle(RiftCatapultRig.BridleRopeRadius, 6), null, 1f, bridleVPerMetre, false);
         }
         var ropePts = _rig.MainRope(ring, 0f);
         // Points 0 and 18 are taken as the ends of the main rope's span; its rest length is set
@@ -1209,9 +1207,9 @@ public class RiftCatapult : MonoBehaviour, IScriptedMotion
         float between = Vector3.Distance(ropePts[0], ropePts[18]);
         if (_mainRest <= 0f) _mainRest = between * 1.004f;
         float sag = Mathf.Clamp(0.5f * Mathf.Sqrt(Mathf.Max(0f, _mainRest * _mainRest - between * between)), 0.15f, 8f);
-        var local2 = _rig.MainRope(ring, sag);
-        for (int i = 0; i < local2.Count; i++) local2[i] = local(local2[i]);
-        batch.Sweep(local2, false, RiftCatapultRig.Circle(_rig.mainRopeRadius, 8), null, 1f,
+        var mainRope = _rig.MainRope(ring, sag);
+        for (int i = 0; i < mainRope.Count; i++) mainRope[i] = local(mainRope[i]);
+        batch.Sweep(mainRope, false, RiftCatapultRig.Circle(_rig.mainRopeRadius, 8), null, 1f,
             1f / (2f * Mathf.PI * _rig.mainRopeRadius), false);
         batch.ToMesh(null, _ropeMesh);
         if (_ring != null)
@@ -1224,17 +1222,17 @@ public class RiftCatapult : MonoBehaviour, IScriptedMotion
         var uvs = new List<Vector2>();
         var tris = new List<int>();
         float acc = 0f;
-        var accc = new float[profile.Length];
-        // accc holds the running length along the profile, so V follows the surface and does not
+        var lengthAlong = new float[profile.Length];
+        // lengthAlong holds the running length along the profile, so V follows the surface and does not
         // stretch on steep parts.
-        for (int i = 1; i < profile.Length; i++) { acc += Vector2.Distance(profile[i], profile[i - 1]); accc[i] = acc; }
+        for (int i = 1; i < profile.Length; i++) { acc += Vector2.Distance(profile[i], profile[i - 1]); lengthAlong[i] = acc; }
         for (int p = 0; p < profile.Length; p++)
         {
             for (int s = 0; s <= sides; s++)
             {
                 float ang = s / (float)sides * Mathf.PI * 2f;
                 verts.Add(new Vector3(Mathf.Cos(ang) * profile[p].x, profile[p].y, Mathf.Sin(ang) * profile[p].x));
-                uvs.Add(new Vector2(s / (float)sides * uRepeats, accc[p] * vPerMetre));
+                uvs.Add(new Vector2(s / (float)sides * uRepeats, lengthAlong[p] * vPerMetre));
             }
         }
         for (int p = 0; p < profile.Length - 1; p++)
