@@ -473,20 +473,19 @@ public class ThirdPersonCameraController : MonoBehaviour
         Vector2 delta = touch.delta;
         if (delta == Vector2.zero) return;
 
-        // The local is named fov but holds the global camera sensitivity scale, shared with mouse
-        // and gamepad look.
-        float fov = GameSettings.CameraSensitivityScale;
+        // The global camera sensitivity scale, shared with mouse and gamepad look.
+        float sensitivityScale = GameSettings.CameraSensitivityScale;
 
         // Horizontal — wraps around, no limit
         _orbitalFollow.HorizontalAxis.Value =
             _orbitalFollow.HorizontalAxis.ClampValue(
-                _orbitalFollow.HorizontalAxis.Value + delta.x * touchOrbitSensitivityX * fov);
+                _orbitalFollow.HorizontalAxis.Value + delta.x * touchOrbitSensitivityX * sensitivityScale);
 
         // Vertical — respect existing axis limits
         float invertSign = invertTouchY ? 1f : -1f;
         _orbitalFollow.VerticalAxis.Value =
             _orbitalFollow.VerticalAxis.ClampValue(
-                _orbitalFollow.VerticalAxis.Value + delta.y * touchOrbitSensitivityY * fov * invertSign);
+                _orbitalFollow.VerticalAxis.Value + delta.y * touchOrbitSensitivityY * sensitivityScale * invertSign);
     }
 
     private static bool IsOverUI(Vector2 screenPosition)

@@ -32,8 +32,8 @@ public class WindGustLane : MonoBehaviour
     public AudioClip windClip;
     public bool hideStreaks;
 
-    private enum S { Calm, Warn, Gust }
-    private S _s;
+    private enum GustPhase { Calm, Warn, Gust }
+    private GustPhase _phase;
     private float _until;
     private float _level;          // 0..1 smoothed gust strength for audio/visual lerping
     private ParticleSystem _streaks;
@@ -41,12 +41,12 @@ public class WindGustLane : MonoBehaviour
     private AudioSource _audio;
     private AudioChannelSource _audioTag;
 
-    public bool IsGusting => _s == S.Gust;
-    public bool IsWarning => _s == S.Warn;
+    public bool IsGusting => _phase == GustPhase.Gust;
+    public bool IsWarning => _phase == GustPhase.Warn;
 
     private void Start()
     {
-        _s = S.Calm;
+        _phase = GustPhase.Calm;
         // The first calm is longer by phaseOffset; later calms are not offset.
         _until = Time.time + Random.Range(calmTime.x, calmTime.y) + phaseOffset;
 
@@ -99,22 +99,22 @@ public class WindGustLane : MonoBehaviour
         // At most one state change per frame, even after a long hitch.
         if (now >= _until)
         {
-            switch (_s)
+            switch (_phase)
             {
-                case S.Calm: _s = S.Warn; _until = now + warnTime; break;
-                case S.Warn:
-                    _s = S.Gust; _until = now + gustTime;
+                case GustPhase.Calm: _phase = GustPhase.Warn; _until = now + warnTime; break;
+                case GustPhase.Warn:
+                    _phase = GustPhase.Gust; _until = now + gustTime;
                     // Leaves burst on every gust.
                     if (_leavesRoot != null)
                         foreach (ParticleSystem ps in _leavesRoot.GetComponentsInChildren<ParticleSystem>())
                             ps.Play();
                     GameplayAudio.PlayAt("wind_gust", transform.position);
                     break;
-                default: _s = S.Calm; _until = now + Random.Range(calmTime.x, calmTime.y); break;
+                default: _phase = GustPhase.Calm; _until = now + Random.Range(calmTime.x, calmTime.y); break;
             }
         }
 
-        float target = _s == S.Gust ? 1f : 0f;
+        float target = _phase == GustPhase.Gust ? 1f : 0f;
         // Strength rises at 3 per second and falls at 1.5, so a gust peaks after about 0.33 s and
         // the push lingers about 0.67 s past its end.
         _level = Mathf.MoveTowards(_level, target, Time.deltaTime * (target > _level ? 3f : 1.5f));
@@ -130,17 +130,17 @@ public class WindGustLane : MonoBehaviour
         if (_streaks != null)
         {
             var em = _streaks.emission;
-            em.rateOverTime = _s == S.Warn ? 22f : (_s == S.Gust ? 130f : 3f);
+            em.rateOverTime = _phase == GustPhase.Warn ? 22f : (_phase == GustPhase.Gust ? 130f : 3f);
             var m = _streaks.main;
             m.startSpeed = new ParticleSystem.MinMaxCurve(
-                _s == S.Gust ? 22f : 9f, _s == S.Gust ? 30f : 13f);
+                _phase == GustPhase.Gust ? 22f : 9f, _phase == GustPhase.Gust ? 30f : 13f);
         }
 
         if (_audio != null)
         {
             // The warn phase holds the level at 0.35 for sound, and calm never drops below 15
             // percent: with windVolume 0.6 the range is 0.09 to 0.6.
-            _audioTag.baseVolume = windVolume * (0.15f + 0.85f * Mathf.Max(_level, _s == S.Warn ? 0.35f : 0f));
+            _audioTag.baseVolume = windVolume * (0.15f + 0.85f * Mathf.Max(_level, _phase == GustPhase.Warn ? 0.35f : 0f));
             _audioTag.Apply();
             _audio.pitch = 0.85f + 0.3f * _level;
         }

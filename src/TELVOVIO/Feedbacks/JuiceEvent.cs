@@ -71,9 +71,9 @@ namespace TELVOVIO.Feedbacks
             _callback?.Invoke(data);
         }
 		
-        void RegisterCallbacks(bool b)
+        void RegisterCallbacks(bool register)
         {
-            if (b)
+            if (register)
             {
                 this.JuiceEventStartListening<TEvent>();
                 return;
