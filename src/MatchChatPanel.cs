@@ -149,7 +149,7 @@ public sealed class MatchChatPanel : IDisposable
         {
             // Caps typed input at 200 characters. Keyboard text read in PendingText is not held to
             // this cap.
-            _input.maxLength = 200;
+            _input.maxLength = MatchChat.MaxLength;
             _input.textEdition.hidePlaceholderOnFocus = true;
             // TrickleDown sees Enter before the text field does, so StopPropagation keeps the
             // field from also taking the newline.
@@ -450,7 +450,7 @@ public sealed class MatchChatPanel : IDisposable
     // An unset packed value shows the default portrait.
     static int PortraitFor(int packedAvatar)
     {
-        if (packedAvatar == -1)
+        if (packedAvatar == MatchChat.UnknownAvatar)
             return 0;
 
         AvatarLoadout avatar = AvatarLoadout.Unpack(packedAvatar);

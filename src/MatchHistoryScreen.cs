@@ -231,7 +231,7 @@ public class MatchHistoryScreen : UITKScreen
                 AuthFlow.ConfigureApi();
         }
 
-        ApiResult<RecentMatchesResponse> result = await RecentMatchesService.FetchAsync(page, 20);
+        ApiResult<RecentMatchesResponse> result = await RecentMatchesService.FetchAsync(page, RecentMatchesService.HistoryPageSize);
 
         // The screen may be destroyed or hidden, or a newer reload may have started, while
         // awaiting; any of these drops the result. _loading stays set in that case until the newer

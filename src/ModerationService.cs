@@ -166,7 +166,7 @@ public static class ModerationService
         try
         {
             AppealResponse response = await LaravelApi.PostAsync<object, AppealResponse>(
-                "/moderation/appeal", (object)new { message = text });
+                "/moderation/appeal", new { message = text });
 
             // Read again after a successful appeal because an accepted appeal may already have
             // lifted the ban.

@@ -253,7 +253,7 @@ public class PlayerController : MonoBehaviour, ICharacterController, IStamina
     private const float MaxStamina = 100f;
 
     // Initializes at max
-    private float _currentStamina = 100f;
+    private float _currentStamina = MaxStamina;
     private float _timeSinceStaminaDrain = 999f;
     #endregion
 

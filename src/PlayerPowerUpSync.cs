@@ -182,7 +182,7 @@ public class PlayerPowerUpSync : NetworkBehaviour
         if ((origin - transform.position).sqrMagnitude > MaxThrowOriginOffset * MaxThrowOriginOffset) return;
         if (velocity.sqrMagnitude > MaxThrowSpeed * MaxThrowSpeed) return;
         if (!(flightTime >= 0f)) return; 
-        RpcSmokeThrown(origin, velocity, Mathf.Min(flightTime, 3f));
+        RpcSmokeThrown(origin, velocity, Mathf.Min(flightTime, SmokeBombThrower.MaxFlightSeconds));
     }
 
     [ClientRpc(includeOwner = false)]

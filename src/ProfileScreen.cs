@@ -112,7 +112,7 @@ public class ProfileScreen : UITKScreen
         // Both calls run at once: the card needs neither before the other.
         SetRecentNote(L10n.Get("profile.loading_matches"));
         // The fetch starts before the profile refresh is awaited, so both are in flight together.
-        var matches = RecentMatchesService.FetchAsync(1, 3);
+        var matches = RecentMatchesService.FetchAsync(1, RecentMatchesService.ProfileCount);
 
         await ProfileService.RefreshAsync();
         if (!Current(token))

@@ -118,7 +118,7 @@ public class RiftCatapultRig {
         iron.Box(U(3.13f, 2.568f, 0f), rigid, Size(0.37f, 0.025f, 0.2f), 0.8f);
         // --- the sheave: a wooden wheel with iron rims, axle caps, brackets to the jib and an axle ---
         var sheaveC = SheaveCentre;
-        float sw = D(0.26f * 0.5f);
+        float sw = D(SheaveW * 0.5f);
         // The wheel's half-width here uses the SheaveW value directly. The rims, axle caps and
         // brackets below are all placed from sw.
         wood.Cylinder(sheaveC - side * sw, sheaveC + side * sw, SheaveRadius, 22, 1.2f, false, true);
