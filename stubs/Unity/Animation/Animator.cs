@@ -366,15 +366,15 @@ namespace UnityEngine
                 foreach (var s in c.layers[layer].states)
                     if (info.IsName(s.name)) { current = s; break; }
 
-                string go = null;
+                string nextState = null;
                 foreach (var t in c.transitions)
                     if (t.trigger != null && (t.layer ?? c.layers[0].name) == layerName && GetBool(t.trigger))
-                    { ResetTrigger(t.trigger); go = t.to; break; }
-                if (go == null && current != null && current.exit != null)
+                    { ResetTrigger(t.trigger); nextState = t.to; break; }
+                if (nextState == null && current != null && current.exit != null)
                 {
-                    if (info.normalizedTime >= 1f) go = current.exit;
+                    if (info.normalizedTime >= 1f) nextState = current.exit;
                 }
-                else if (go == null && layer == 0)
+                else if (nextState == null && layer == 0)
                 {
                     bool held = false, inAnyGroup = false;
                     foreach (var t in c.transitions)
@@ -383,13 +383,13 @@ namespace UnityEngine
                     if (!held)
                     {
                         foreach (var t in c.transitions)
-                            if (t.@bool != null && t.to != null && GetBool(t.@bool)) { go = t.to; break; }
-                        if (go == null && inAnyGroup)
+                            if (t.@bool != null && t.to != null && GetBool(t.@bool)) { nextState = t.to; break; }
+                        if (nextState == null && inAnyGroup)
                             foreach (var t in c.transitions)
-                                if (t.@bool != null && t.group != null && Array.IndexOf(t.group, current.name) >= 0) { go = t.back; break; }
+                                if (t.@bool != null && t.group != null && Array.IndexOf(t.group, current.name) >= 0) { nextState = t.back; break; }
                     }
                 }
-                if (go != null && (current == null || go != current.name)) CrossFadeInFixedTime(go, 0.1f, layer);
+                if (nextState != null && (current == null || nextState != current.name)) CrossFadeInFixedTime(nextState, 0.1f, layer);
             }
         }
 

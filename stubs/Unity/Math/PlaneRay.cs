@@ -88,8 +88,7 @@ namespace UnityEngine
             var n = new Vector3(v.x, v.y, v.z);
             float len = n.magnitude;
             if (len < 1e-12f) return new Plane(Vector3.up, 0f);
-            var p = new Plane { normal = n / len, distance = v.w / len };
-            return p;
+            return new Plane { normal = n / len, distance = v.w / len };
         }
 
         // True unless the box lies wholly outside one of the planes.

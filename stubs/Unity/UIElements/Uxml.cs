@@ -149,7 +149,6 @@ namespace UnityEngine.UIElements
         {
             string local = x.Name.LocalName;
             VisualElement e;
-            var pending = new List<(VisualElement, XElement)>();
             if (local == "Instance")
             {
                 string alias = (string)x.Attribute("template");
