@@ -226,9 +226,9 @@ public class A_AccountTests : ATest
         Assert.Equal("FR", ProfileService.Last.Country);
         Assert.Equal(me.Username, ProfileService.Last.Username);
         Assert.Equal(2, updates);
-        var taken = Wait(ProfileService.UpdateAsync(username: "ab"));
-        Assert.False(taken.Ok);
-        Assert.Equal("Username must be at least 3 characters.", taken.Message);
+        var tooShort = Wait(ProfileService.UpdateAsync(username: "ab"));
+        Assert.False(tooShort.Ok);
+        Assert.Equal("Username must be at least 3 characters.", tooShort.Message);
         ProfileService.Clear();
         Assert.Null(ProfileService.Last);
     }

@@ -118,7 +118,7 @@ public class A_LegacyTests : ATest
         Me.IsGuest = false;
         LaravelSession.UpdateUser(new UserDto { Id = Me.Id, Username = Me.Username, IsGuest = false });
         Backend.Server.State.Tokens.Remove(LaravelSession.Token);
-        var manager = Object.Instantiate(_manager);
+        Object.Instantiate(_manager);
         EngineLoop.Step();
         Until(() => !LaravelSession.IsLoggedIn && _login.activeSelf);
         Assert.False(_home.activeSelf);

@@ -246,8 +246,8 @@ public class C_HudTests : CMatchTest
         StartMap();
         Assert.Equal(-2f, RaceProgress.Of(MatchScene.SpawnPosition), 2);   // behind the start line
         Assert.Equal(8f, RaceProgress.Of(new Vector3(1f, 0f, 8f)), 2);
-        float third = 16f + new Vector3(0f, 3f, 20f).magnitude;
-        Assert.Equal(third, RaceProgress.Of(new Vector3(0f, 3f, 36f)), 2);
+        float third = 16f + new Vector3(0f, MatchScene.SummitHeight, 20f).magnitude;
+        Assert.Equal(third, RaceProgress.Of(new Vector3(0f, MatchScene.SummitHeight, 36f)), 2);
         Assert.Equal(third + new Vector3(0f, 1f, 8f).magnitude, RaceProgress.Of(MatchScene.GoalPosition + Vector3.up), 2);
     }
 

@@ -22,7 +22,7 @@ public class C_NetworkTests : HomeTest
     // ---- helpers ------------------------------------------------------------------------------
 
     /// <summary>The game from its Home scene, signed in as a guest, on the start screen; a match's intro lasts `intro` seconds.</summary>
-    TestBackend Home(Action<Backend.BackendSettings> configure = null, float intro = 5f)
+    TestBackend SignedInHome(Action<Backend.BackendSettings> configure = null, float intro = 5f)
     {
         StartBackend(configure);
         Backend.Config.matchIntroSeconds = intro;
@@ -215,7 +215,7 @@ public class C_NetworkTests : HomeTest
     [Fact]
     public void C16_SearchingScreen_PlayOnlineQueuesShowsSeatsAndCancelReturns()
     {
-        var backend = Home();
+        var backend = SignedInHome();
         Click("Play");
         var mm = Matchmaker;
         Until(() => mm.Current == MatchmakingService.State.Searching);
@@ -242,7 +242,7 @@ public class C_NetworkTests : HomeTest
     [Fact]
     public void C15_ModeSelectionScreen_PicksModeAndOpensQueue()
     {
-        Home();
+        SignedInHome();
         PickMode("TwoVsTwo");
         Until(() => Screen<SearchingScreen>().IsShown);
         Assert.Equal(GameMode.TwoVsTwo, GlobalScript.CurrentGameMode);
@@ -254,7 +254,7 @@ public class C_NetworkTests : HomeTest
     [Fact]
     public void C3_MatchmakingService_MatchRosterAndAssignmentReachTheScreen()
     {
-        Home();
+        SignedInHome();
         MatchAssignment ready = null;
         Action<MatchAssignment> onReady = a => ready = a;
         MatchmakingService.OnMatchReady += onReady;
@@ -284,9 +284,8 @@ public class C_NetworkTests : HomeTest
     [Fact]
     public void C37_MatchStartScreen_RevealsBothLineupsWithTheCountdownOnAssignment()
     {
-        Home();
+        SignedInHome();
         using var rival = QueueAgainstRival();
-        var mm = Matchmaker;
 
         Until(() => HomeUI.Instance.Router.Current?.ScreenName == "MatchStart" && !HomeUI.Instance.Router.IsSwitching);
         Assert.Equal(GameMode.OneVsOne.DisplayName(), Text("ModeName"));
@@ -299,7 +298,7 @@ public class C_NetworkTests : HomeTest
     [Fact]
     public void C4_MatchmakingService_HandsOffAfterIntroAndReportsFailedConnect()
     {
-        Home(s => s.GameServerPort = 7791, intro: 2f);
+        SignedInHome(s => s.GameServerPort = 7791, intro: 2f);
         using var rival = QueueAgainstRival();
         var mm = Matchmaker;
         Until(() => mm.Current == MatchmakingService.State.Launching);
@@ -320,7 +319,7 @@ public class C_NetworkTests : HomeTest
     [Fact]
     public void C1_MatchmakingService_WidensTierWindowUntilARivalFits()
     {
-        var backend = Home();
+        var backend = SignedInHome();
         // The rival connects first, so the game time its sign-in takes does not eat into our first window.
         using var rival = Rival.Connect(backend);
         PickMode("OneVsOne");
@@ -339,7 +338,7 @@ public class C_NetworkTests : HomeTest
     [Fact]
     public void C1_MatchmakingService_TimesOutAndCanQueueAgain()
     {
-        var backend = Home();
+        var backend = SignedInHome();
         var said = new List<string>();
         Action<string> onStatus = said.Add;
         MatchmakingService.OnStatus += onStatus;
@@ -361,7 +360,7 @@ public class C_NetworkTests : HomeTest
     [Fact]
     public void C2_MatchmakingService_PartyQueueAsMemberWaitsAndLeaderErrorLeavesStateAlone()
     {
-        Home();
+        SignedInHome();
         var mm = Matchmaker;
         var task = mm.QueueAsPartyLeaderAsync(GameMode.TwoVsTwo, "party-1");
         Until(() => task.IsCompleted);
@@ -378,7 +377,7 @@ public class C_NetworkTests : HomeTest
     [Fact]
     public void C5_MatchmakingService_ServerCancelFailsWithReasonAndCleansUp()
     {
-        Home(s => s.GameServerHost = "");
+        SignedInHome(s => s.GameServerHost = "");
         string error = null; int closed = 0;
         Action<string> onError = e => error = e; Action onClosed = () => closed++;
         MatchmakingService.OnError += onError; MatchmakingService.OnLobbyClosed += onClosed;
@@ -400,7 +399,7 @@ public class C_NetworkTests : HomeTest
     [Fact]
     public void C5_MatchmakingService_QuitToHomeFromAnotherSceneLoadsHome()
     {
-        Home();
+        SignedInHome();
         GlobalScript.CurrentGameMode = GameMode.Solo;
         LoadingOverlay.Instance.LoadScene("Map_2", LoadingOverlay.Reason.Solo);
         Until(() => SceneManager.GetActiveScene().name == "Map_2");
@@ -413,7 +412,7 @@ public class C_NetworkTests : HomeTest
     [Fact]
     public void C7_LobbyManager_QueuesWithFeeLineAndQuitClosesPanel()
     {
-        var backend = Home();
+        var backend = SignedInHome();
         // The legacy home's 1v1 queue panel, opened by activating it.
         var panel = new GameObject("Matchmaking1v1");
         panel.SetActive(false);
@@ -436,7 +435,7 @@ public class C_NetworkTests : HomeTest
     [Fact]
     public void C20_MatchFees_GateQueueingOnWallet()
     {
-        var backend = Home();
+        var backend = SignedInHome();
         var check = Wait(MatchFees.CheckAsync(GameMode.FiveVsFive));
         Assert.Equal((100L, true), (check.Fee, check.CanQueue));
         lock (backend.Server.State.Sync) backend.Server.State.Accounts.Values.Single().Coins = 20;
@@ -451,7 +450,7 @@ public class C_NetworkTests : HomeTest
     [Fact]
     public void C17_StartGameScreen_SoloPracticeAndCustomizer()
     {
-        Home();
+        SignedInHome();
         Click("Customize");
         Until(() => SceneManager.GetActiveScene().name == "AvatarCustomization");
         SceneManager.LoadScene("Home");
@@ -467,7 +466,7 @@ public class C_NetworkTests : HomeTest
     [Fact]
     public void C18_StartGameScreen_RankCardFollowsProfile()
     {
-        Home();
+        SignedInHome();
         ProfileService.Publish(new UserDto
         {
             Username = "runner",

@@ -565,7 +565,7 @@ public class F_AudioTests : EngineTest
         Button button = null; Toggle toggle = null; Slider slider = null;
         using (EngineLoop.Batch())
         {
-            button = Control<Button>("Play"); var s1 = button.gameObject.AddComponent<UIButtonSound>(); s1.playHover = true;
+            button = Control<Button>("Play"); var buttonSound = button.gameObject.AddComponent<UIButtonSound>(); buttonSound.playHover = true;
             toggle = Control<Toggle>("Vibrate"); toggle.gameObject.AddComponent<UIButtonSound>();
             slider = Control<Slider>("Volume"); slider.gameObject.AddComponent<UIButtonSound>();
         }

@@ -618,10 +618,10 @@ public class H_LevelTests2 : EngineTest
             t.landing = new GameObject("Landing").transform;
             t.landing.position = new Vector3(0, 2, 14);
             t.arcHeight = 2f;
-            var ledge = GameObject.CreatePrimitive(PrimitiveType.Cube).transform;   // a second toadstool under the arc
-            ledge.name = "Mushroom_LP_02"; ledge.SetParent(m.parent, false);
-            ledge.position = new Vector3(0.8f, 4f, 8.5f); ledge.localScale = new Vector3(2, 1, 2);
-            Object.DestroyImmediate(ledge.GetComponent<Collider>());
+            var secondMushroom = GameObject.CreatePrimitive(PrimitiveType.Cube).transform;   // a second toadstool under the arc
+            secondMushroom.name = "Mushroom_LP_02"; secondMushroom.SetParent(m.parent, false);
+            secondMushroom.position = new Vector3(0.8f, 4f, 8.5f); secondMushroom.localScale = new Vector3(2, 1, 2);
+            Object.DestroyImmediate(secondMushroom.GetComponent<Collider>());
         });
         int bounces = 0;
         System.Action<SporeMushroomField, Transform, PlayerController> on = (f, m, p) => bounces++;

@@ -97,12 +97,12 @@ public class I_VisualTests : EngineTest
         EngineLoop.Step();
         var draws = Graphics.LastFrameDraws.Where(d => d.method == "RenderMeshInstanced").ToList();
         Assert.Equal(2, draws.Count);
-        var d0 = draws[1];
+        var band6Draw = draws[1];
         Assert.Equal(band5, draws[0].matrices);
-        Assert.Equal(band6, d0.matrices);
-        Assert.Same(cam, d0.camera);
-        Assert.Equal(ShadowCastingMode.Off, d0.castShadows);
-        Assert.False(d0.receiveShadows);
+        Assert.Equal(band6, band6Draw.matrices);
+        Assert.Same(cam, band6Draw.camera);
+        Assert.Equal(ShadowCastingMode.Off, band6Draw.castShadows);
+        Assert.False(band6Draw.receiveShadows);
 
         cam.transform.rotation = Quaternion.Euler(0f, 180f, 0f);
         EngineLoop.Step();
