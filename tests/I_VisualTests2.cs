@@ -9,9 +9,9 @@ using Xunit;
 using static LevelRig;
 using Object = UnityEngine.Object;
 
-public class I_Tests2 : EngineTest
+public class I_VisualTests2 : EngineTest
 {
-    public I_Tests2() => LevelRig.Listen();
+    public I_VisualTests2() => LevelRig.Listen();
 
     // The ticket check's table outlives the engine; leave it as found (empty, as a stopped server does).
     public override void Dispose() { MirrorTicketAuthenticator.Authed.Clear(); base.Dispose(); }
