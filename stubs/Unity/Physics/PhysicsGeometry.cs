@@ -233,19 +233,19 @@ namespace UnityEngine
             const float g = 0.618034f;
             float lo = 0f, hi = 1f;
             float x1 = hi - g * (hi - lo), x2 = lo + g * (hi - lo);
-            float f1 = D2(box, Vector3.LerpUnclamped(p0, p1, x1)), f2 = D2(box, Vector3.LerpUnclamped(p0, p1, x2));
+            float f1 = SqrDistanceToBox(box, Vector3.LerpUnclamped(p0, p1, x1)), f2 = SqrDistanceToBox(box, Vector3.LerpUnclamped(p0, p1, x2));
             for (int i = 0; i < 32; i++)
             {
-                if (f1 <= f2) { hi = x2; x2 = x1; f2 = f1; x1 = hi - g * (hi - lo); f1 = D2(box, Vector3.LerpUnclamped(p0, p1, x1)); }
-                else { lo = x1; x1 = x2; f1 = f2; x2 = lo + g * (hi - lo); f2 = D2(box, Vector3.LerpUnclamped(p0, p1, x2)); }
+                if (f1 <= f2) { hi = x2; x2 = x1; f2 = f1; x1 = hi - g * (hi - lo); f1 = SqrDistanceToBox(box, Vector3.LerpUnclamped(p0, p1, x1)); }
+                else { lo = x1; x1 = x2; f1 = f2; x2 = lo + g * (hi - lo); f2 = SqrDistanceToBox(box, Vector3.LerpUnclamped(p0, p1, x2)); }
             }
-            float best = (lo + hi) * 0.5f, fb = D2(box, Vector3.LerpUnclamped(p0, p1, best));
-            if (D2(box, p0) < fb) { best = 0f; fb = D2(box, p0); }
-            if (D2(box, p1) < fb) best = 1f;
+            float best = (lo + hi) * 0.5f, fb = SqrDistanceToBox(box, Vector3.LerpUnclamped(p0, p1, best));
+            if (SqrDistanceToBox(box, p0) < fb) { best = 0f; fb = SqrDistanceToBox(box, p0); }
+            if (SqrDistanceToBox(box, p1) < fb) best = 1f;
             return Vector3.LerpUnclamped(p0, p1, best);
         }
 
-        static float D2(in WorldShape box, Vector3 p) => (p - box.BoxClosest(p)).sqrMagnitude;
+        static float SqrDistanceToBox(in WorldShape box, Vector3 p) => (p - box.BoxClosest(p)).sqrMagnitude;
 
         const float Eps = 5e-4f;
 

@@ -177,13 +177,13 @@ namespace UnityEngine
         public void SetPositions(Vector3[] positions) { for (int i = 0; i < positions.Length && i < _points.Count; i++) _points[i] = positions[i]; }
 
         public AnimationCurve widthCurve { get => _width; set => _width = value ?? AnimationCurve.Linear(0f, 1f, 1f, 1f); }
-        public float startWidth { get => _width.Evaluate(0f) * widthMultiplier; set => _width = AnimationCurve.Linear(0f, value / Nz(widthMultiplier), 1f, _width.Evaluate(1f)); }
-        public float endWidth { get => _width.Evaluate(1f) * widthMultiplier; set => _width = AnimationCurve.Linear(0f, _width.Evaluate(0f), 1f, value / Nz(widthMultiplier)); }
+        public float startWidth { get => _width.Evaluate(0f) * widthMultiplier; set => _width = AnimationCurve.Linear(0f, value / NonZero(widthMultiplier), 1f, _width.Evaluate(1f)); }
+        public float endWidth { get => _width.Evaluate(1f) * widthMultiplier; set => _width = AnimationCurve.Linear(0f, _width.Evaluate(0f), 1f, value / NonZero(widthMultiplier)); }
         public Gradient colorGradient { get => _gradient; set => _gradient = value ?? new Gradient(); }
         public Color startColor { get => _gradient.Evaluate(0f); set => _gradient = TwoColor(value, endColor); }
         public Color endColor { get => _gradient.Evaluate(1f); set => _gradient = TwoColor(startColor, value); }
 
-        internal static float Nz(float v) => Mathf.Abs(v) < 1e-6f ? 1f : v;
+        internal static float NonZero(float v) => Mathf.Abs(v) < 1e-6f ? 1f : v;
         internal static Gradient TwoColor(Color a, Color b)
         {
             var g = new Gradient();
@@ -222,8 +222,8 @@ namespace UnityEngine
         public float widthMultiplier = 1f;
 
         public AnimationCurve widthCurve { get => _width; set => _width = value ?? AnimationCurve.Linear(0f, 1f, 1f, 1f); }
-        public float startWidth { get => _width.Evaluate(0f) * widthMultiplier; set => _width = AnimationCurve.Linear(0f, value / LineRenderer.Nz(widthMultiplier), 1f, _width.Evaluate(1f)); }
-        public float endWidth { get => _width.Evaluate(1f) * widthMultiplier; set => _width = AnimationCurve.Linear(0f, _width.Evaluate(0f), 1f, value / LineRenderer.Nz(widthMultiplier)); }
+        public float startWidth { get => _width.Evaluate(0f) * widthMultiplier; set => _width = AnimationCurve.Linear(0f, value / LineRenderer.NonZero(widthMultiplier), 1f, _width.Evaluate(1f)); }
+        public float endWidth { get => _width.Evaluate(1f) * widthMultiplier; set => _width = AnimationCurve.Linear(0f, _width.Evaluate(0f), 1f, value / LineRenderer.NonZero(widthMultiplier)); }
         public Gradient colorGradient { get => _gradient; set => _gradient = value ?? new Gradient(); }
 
         public void Clear() => _points.Clear();
