@@ -103,15 +103,14 @@ public class BannedPopup : UITKPopup
             _strike.EnableInClassList("is-hidden", strike == null);
         }
 
-        // Despite its name, this is true when an appeal exists, and it switches the form off and
-        // the outcome on.
-        bool permanentApplied = ban?.Appeal != null;
+        // An appeal switches the form off and the outcome on.
+        bool hasAppeal = ban?.Appeal != null;
 
-        _form?.EnableInClassList("is-hidden", permanentApplied);
-        _send?.EnableInClassList("is-hidden", permanentApplied);
-        _state?.EnableInClassList("is-hidden", !permanentApplied);
+        _form?.EnableInClassList("is-hidden", hasAppeal);
+        _send?.EnableInClassList("is-hidden", hasAppeal);
+        _state?.EnableInClassList("is-hidden", !hasAppeal);
 
-        if (_state != null && permanentApplied)
+        if (_state != null && hasAppeal)
         {
             _state.text = AppealLine(ban.Appeal);
         }

@@ -753,14 +753,14 @@ public class BoatRide : MonoBehaviour, IMoverController
     bool Aboard(Vector3 feet)
     {
         Vector3 local = transform.InverseTransformPoint(feet);
-        float invScale = Mathf.Max(0.01f, transform.lossyScale.x);
+        float scale = Mathf.Max(0.01f, transform.lossyScale.x);
         // The margin is in metres but the test runs in local space, so it is divided by the x
         // scale. Non-uniform scaling would make it inexact on y and z.
-        float m = aboardMargin / invScale;
+        float m = aboardMargin / scale;
         return local.x > _hull.min.x - m && local.x < _hull.max.x + m
             && local.z > _hull.min.z - m && local.z < _hull.max.z + m
             // soles within the hull and a humanoid's reach above it
-            && local.y > _hull.min.y - m && local.y < _hull.max.y + 2.5f / invScale;
+            && local.y > _hull.min.y - m && local.y < _hull.max.y + 2.5f / scale;
     }
 
     /// <summary>
@@ -865,11 +865,11 @@ public class BoatRide : MonoBehaviour, IMoverController
     float Progress(Vector3 pos, float s, float target)
     {
         pos.y = 0f;
-        bool sailing = target >= s;
+        bool outbound = target >= s;
         // The window runs 15 m ahead of s toward the target and 3 m behind it. For a homeward leg
         // (target below s) the same window is mirrored.
-        float from = sailing ? s - 3f : Mathf.Max(target, s - 15f);
-        float to = sailing ? Mathf.Min(target, s + 15f) : s + 3f;
+        float from = outbound ? s - 3f : Mathf.Max(target, s - 15f);
+        float to = outbound ? Mathf.Min(target, s + 15f) : s + 3f;
 
         float bestDist = float.MaxValue;
         float bestS = s;
@@ -885,7 +885,7 @@ public class BoatRide : MonoBehaviour, IMoverController
 
         // Progress never retreats and never passes the target, so the dist < 1.2 test is always
         // reached.
-        return sailing ? Mathf.Min(Mathf.Max(s, bestS), target) : Mathf.Max(Mathf.Min(s, bestS), target);
+        return outbound ? Mathf.Min(Mathf.Max(s, bestS), target) : Mathf.Max(Mathf.Min(s, bestS), target);
     }
 
     int Index(float s)

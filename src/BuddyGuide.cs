@@ -545,22 +545,22 @@ public class BuddyGuide : MonoBehaviour
         Vector3 eye = ppos + Vector3.up * 1.2f;
         // The search window grows with the player's along-route speed so a fast run can't outrun it.
         float window = 12f + Mathf.Abs(_sRate) * 0.6f;
-        float sGlobal = _path.Project(eye, out float dGlobal, _sPlayer - window, _sPlayer + window + 6f, 2f);
-        float s = sGlobal, dp = dGlobal;
+        float sWindow = _path.Project(eye, out float dWindow, _sPlayer - window, _sPlayer + window + 6f, 2f);
+        float s = sWindow, dp = dWindow;
         bool snap = false;
         // Only when the windowed match is more than 4.5 m off is the whole route searched, which
         // keeps the usual case cheap.
-        if (dGlobal > 4.5f)
+        if (dWindow > 4.5f)
         {
             float sAll = _path.Project(eye, out float dAll);
             // A full-route match within 20 m of the windowed one is ordinary drift, not a
             // relocation, so it is taken at once if closer and no jump is pending.
-            if (Mathf.Abs(sAll - sGlobal) <= 20f)
+            if (Mathf.Abs(sAll - sWindow) <= 20f)
             {
-                if (dAll < dGlobal) { s = sAll; dp = dAll; }
+                if (dAll < dWindow) { s = sAll; dp = dAll; }
                 _jumpCand = -1f;
             }
-            else if (dAll < dGlobal - 3f)
+            else if (dAll < dWindow - 3f)
             {
                 // The candidate must stay within 10 m of where it was first seen for 0.6 s in
                 // total, so a route that only brushes past the player does not pull progress
@@ -912,15 +912,15 @@ public class BuddyGuide : MonoBehaviour
         tan.y = 0f;
         float tanm = tan.magnitude;
         if (tanm > 0.001f) tan /= tanm;
-        float mismatch = 0f;
+        float alignment = 0f;
         // Heading counts only above stopSpeed. A standing player keeps the current direction on
         // the active route, and other routes default to +1.
         if (speed > stopSpeed && tanm > 0.001f)
         {
-            mismatch = Vector3.Dot(flat / speed, tan);
-            // On a two-way route either direction fits, so the mismatch becomes the absolute
+            alignment = Vector3.Dot(flat / speed, tan);
+            // On a two-way route either direction fits, so the alignment becomes the absolute
             // alignment and dir follows the heading.
-            if (p.twoWay) { dir = mismatch >= 0f ? 1 : -1; mismatch = Mathf.Abs(mismatch); }
+            if (p.twoWay) { dir = alignment >= 0f ? 1 : -1; alignment = Mathf.Abs(alignment); }
         }
         else if (p == _path) dir = _dir;
 
@@ -930,7 +930,7 @@ public class BuddyGuide : MonoBehaviour
         p.Project(ahead, out float dAhead, s - 15f, s + 15f, 2f);
         float score = 0.5f * d + 0.5f * dAhead;
         // Moving against a one-way route costs up to 8 (dot -1); along it, nothing.
-        if (speed > stopSpeed) score += (1f - mismatch) * 4f;
+        if (speed > stopSpeed) score += (1f - alignment) * 4f;
 
         // A one-way route offers nothing past its far end.
         if (!p.twoWay && s > p.Length - 1.5f) score += 6f;
@@ -1076,7 +1076,7 @@ public class BuddyGuide : MonoBehaviour
         _moodSmooth = Color.Lerp(_moodSmooth, _mood, 1f - Mathf.Exp(-(celeb ? 14f : 6f) * dt));
 
         // Danger mood flashes between 125 % and 80 % about twice a second.
-        float pumse = mood == BuddyPoint.Mood.Danger ? (Mathf.Sin(t * 14f) > 0f ? 1.25f : 0.8f) : 1f;
+        float pulse = mood == BuddyPoint.Mood.Danger ? (Mathf.Sin(t * 14f) > 0f ? 1.25f : 0.8f) : 1f;
         float bob = 1f + Mathf.Sin(t * (celeb ? 9f : 4.2f) + _seed) * (celeb ? 0.12f : 0.07f);
 
         Vector3 faceDir = lookAtPlayer
@@ -1150,7 +1150,7 @@ public class BuddyGuide : MonoBehaviour
         {
             core.GetPropertyBlock(_mpb);
             _mpb.SetColor("_EmissionColor", Color.Lerp(new Color(0.45f, 0.85f, 0.95f), _moodSmooth, 0.6f) *
-                                            (celeb ? 1.6f : 1.1f) * pumse);
+                                            (celeb ? 1.6f : 1.1f) * pulse);
             _mpb.SetColor("_BaseColor", Color.Lerp(new Color(0.85f, 0.98f, 1f), _moodSmooth, 0.3f));
             core.SetPropertyBlock(_mpb);
         }
@@ -1159,7 +1159,7 @@ public class BuddyGuide : MonoBehaviour
             if (cam) halo.transform.rotation = Quaternion.LookRotation(
                 halo.transform.position - cam.transform.position, cam.transform.up);
             halo.transform.localScale = Vector3.one * (size * (1.05f + Mathf.Sin(t * 3.3f) * 0.08f) *
-                                        (_state == State.Wait ? 1.25f : celeb ? 1.4f : 1f) * pumse);
+                                        (_state == State.Wait ? 1.25f : celeb ? 1.4f : 1f) * pulse);
             halo.GetPropertyBlock(_mpb);
             Color hc = _moodSmooth; hc.a = 0.85f;
             _mpb.SetColor("_BaseColor", hc);
@@ -1168,7 +1168,7 @@ public class BuddyGuide : MonoBehaviour
         if (glow)
         {
             glow.color = _moodSmooth;
-            glow.intensity = (1.1f + Mathf.Sin(t * 4f) * 0.15f) * pumse * (celeb ? 1.6f : 1f);
+            glow.intensity = (1.1f + Mathf.Sin(t * 4f) * 0.15f) * pulse * (celeb ? 1.6f : 1f);
         }
         if (trail)
         {

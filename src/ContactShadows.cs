@@ -100,20 +100,20 @@ public class ContactShadows : MonoBehaviour
 		if (!p.isActiveAndEnabled || p.HasInvisibilityCloak || !AnyVisible(b.body) || !Ground(p, out RaycastHit ground)) { b.renderer.enabled = false; return; }
 		float drop = p.transform.position.y - ground.point.y;
 		// A blob in the air beside you is what the realtime shadow never is, so hovering over a platform edge asks for one.
-		float airy = 1f - Mathf.SmoothStep(0, 1, Mathf.InverseLerp(0.4f, fadeHeight, drop));
-		if (airy <= 0.01f) { b.renderer.enabled = false; return; } // faded out: too high above the ground for a blob
+		float groundFade = 1f - Mathf.SmoothStep(0, 1, Mathf.InverseLerp(0.4f, fadeHeight, drop));
+		if (groundFade <= 0.01f) { b.renderer.enabled = false; return; } // faded out: too high above the ground for a blob
 		// Realtime shadow where there is any to give: the player in sun, or with something overhead to cast one on the ground (a roof).
-		bool overcast = !Physics.Raycast(ground.point + ground.normal * 0.1f, toSun, 300f, ~0, QueryTriggerInteraction.Ignore);
+		bool inSun = !Physics.Raycast(ground.point + ground.normal * 0.1f, toSun, 300f, ~0, QueryTriggerInteraction.Ignore);
 		// Eased at 3 units per second, so moving into or out of shade fades the opacity over about
 		// a third of a second rather than popping.
-		b.sun = Mathf.MoveTowards(b.sun, overcast ? 1f : 0f, Time.deltaTime * 3f);
+		b.sun = Mathf.MoveTowards(b.sun, inSun ? 1f : 0f, Time.deltaTime * 3f);
 		// The blob widens as the player rises, up to 1.7 times its radius at fadeHeight.
 		float r = radius * Mathf.Lerp(1f, 1.7f, Mathf.Clamp01(drop / fadeHeight));
 		// Lifted 2 cm off the surface to avoid z-fighting with the ground.
 		b.transform.SetPositionAndRotation(ground.point + ground.normal * 0.02f, Quaternion.FromToRotation(Vector3.up, ground.normal));
 		b.transform.localScale = new Vector3(r * 2f, 1f, r * 2f);
 		b.renderer.GetPropertyBlock(_mpb);
-		_mpb.SetFloat(OpacityId, Mathf.Lerp(shadeOpacity, sunOpacity, b.sun) * airy);
+		_mpb.SetFloat(OpacityId, Mathf.Lerp(shadeOpacity, sunOpacity, b.sun) * groundFade);
 		b.renderer.SetPropertyBlock(_mpb);
 		b.renderer.enabled = true;
 	}
