@@ -114,12 +114,12 @@ public class CharacterVFX : MonoBehaviour
         _lHand = Find("CC_Base_L_Hand"); _rHand = Find("CC_Base_R_Hand");
         _chest = Find("CC_Base_Spine02") ?? Find("CC_Base_Spine01");
 
-        int materialiseLayer = LayerMask.NameToLayer("CharacterMesh");
-        int serverMeshLayer = LayerMask.NameToLayer("Player");
-        if (materialiseLayer >= 0) groundProbeMask &= ~(1 << materialiseLayer);
+        int characterMeshLayer = LayerMask.NameToLayer("CharacterMesh");
+        int playerLayer = LayerMask.NameToLayer("Player");
+        if (characterMeshLayer >= 0) groundProbeMask &= ~(1 << characterMeshLayer);
         // The authoritative root/collider also lives on the Player layer; never let
         // that own-root collider make VFX think its character is grounded.
-        if (serverMeshLayer >= 0) groundProbeMask &= ~(1 << serverMeshLayer);
+        if (playerLayer >= 0) groundProbeMask &= ~(1 << playerLayer);
         groundProbeMask &= ~LayerMask.GetMask("LocalCharacterMesh");
         Build();
         _lastPos = transform.position;

@@ -38,7 +38,7 @@ public static class CoinLanes
     private const float MinLaneRun = 6f;
 
     /// <summary>How far either side of a row to look for walls.</summary>
-    private const float FloorProbe = 20f;
+    private const float WallProbe = 20f;
 
     /// <summary>
     /// MaxDev is not read by any code in this class.
@@ -49,7 +49,7 @@ public static class CoinLanes
     /// Largest turn, in degrees, the line fitted between the walls may take away from the run's
     /// own line.
     /// </summary>
-    private const float MaxTurnToFloor = 15f;
+    private const float MaxTurnToWalls = 15f;
 
     /// <summary>Resets the per-run mix counters.</summary>
     public static void ResetStats()
@@ -119,8 +119,8 @@ public static class CoinLanes
             standUp[i] = Ground(dense[i], out float groundY) ? dense[i].y - groundY : float.NaN;
         var resampled = new List<Vector3>();
         var resampledAbove = new List<float>();
-        var right = new List<bool>();
-        var heightAt = new List<float>();
+        var keepSingleRow = new List<bool>();
+        var distanceAt = new List<float>();
         var fromSegment = new List<int>();
         float travelled = 0f, wanted = 0f;
 
@@ -142,10 +142,9 @@ public static class CoinLanes
                 // neither end has ground.
                 resampledAbove.Add(float.IsNaN(a) ? b : (float.IsNaN(b) ? a : Mathf.Lerp(a, b, u)));
                 // A sample takes the keep-single flag of the nearer of its two source points.
-                right.Add(keepSingle != null && keepSingle[u < 0.5f ? i - 1 : Mathf.Min(i, keepSingle.Count - 1)]);
-                // heightAt holds distance along the line, not height; the burst pattern is
-                // measured with it.
-                heightAt.Add(wanted);
+                keepSingleRow.Add(keepSingle != null && keepSingle[u < 0.5f ? i - 1 : Mathf.Min(i, keepSingle.Count - 1)]);
+                // The burst pattern is measured with the distance along the line.
+                distanceAt.Add(wanted);
                 fromSegment.Add(i);
                 wanted += s.rowStep;
             }
@@ -164,7 +163,7 @@ public static class CoinLanes
             // dropped, and the pattern repeats.
             float period = s.burstOn + s.burstOff;
             for (int i = 0; i < final.Count; i++)
-                if (Mathf.Repeat(heightAt[i], period) > s.burstOn) ok[i] = false;
+                if (Mathf.Repeat(distanceAt[i], period) > s.burstOn) ok[i] = false;
         }
 
         for (int i = 0; i < final.Count; i++)
@@ -201,7 +200,7 @@ public static class CoinLanes
         var side = new Vector3[final.Count];
         for (int i = 0; i < final.Count; i++)
         {
-            if (!ok[i] || right[i] || !hasFloor[i]) continue;
+            if (!ok[i] || keepSingleRow[i] || !hasFloor[i]) continue;
             int lo = Mathf.Max(0, i - guard);
             int hi = Mathf.Min(final.Count - 1, i + guard);
             // Rows near the ends have a window cut short by the list bounds; with fewer than guard
@@ -245,7 +244,7 @@ public static class CoinLanes
         // than their lane-bearing rows.
         for (int i = 0; i < final.Count; i++)
         {
-            if (!ok[i] || right[i] || !hasFloor[i]) continue;
+            if (!ok[i] || keepSingleRow[i] || !hasFloor[i]) continue;
             int lo = Mathf.Max(0, i - guard);
             int hi = Mathf.Min(final.Count - 1, i + guard);
             Vector3 toRow = final[i] - final[lo];
@@ -386,9 +385,9 @@ public static class CoinLanes
         for (int k = a; k <= b; k++)
         {
             float lo = FreeWidth(route[k], -width, floor[k]), hi = FreeWidth(route[k], width, floor[k]);
-            // A side that reached FloorProbe has no wall within range, so that row gives no
+            // A side that reached WallProbe has no wall within range, so that row gives no
             // midpoint.
-            if (lo >= FloorProbe || hi >= FloorProbe) continue;
+            if (lo >= WallProbe || hi >= WallProbe) continue;
             across[k - a] = route[k] + width * ((hi - lo) * 0.5f);
             reads[k - a] = true;
             narrow++;
@@ -399,17 +398,17 @@ public static class CoinLanes
         {
             // Fit a line through the midpoints, dropping those more than a metre off it, up to
             // three times; the third fit is the one kept.
-            bool held = false;
-            Vector3 held1 = axis;
+            bool wallFitFound = false;
+            Vector3 wallAxis = axis;
             for (int pass = 0; pass < 3; pass++)
             {
                 FitLine(across, 0, b - a, reads, out Vector3 spine, out Vector3 lie);
                 if (pass == 2)
                 {
                     // The direction from the third fit is kept; an earlier break because fewer
-                    // than three points remain leaves held false and the wall line unused.
-                    held1 = Vector3.Dot(lie, axis) < 0f ? -lie : lie;
-                    held = true;
+                    // than three points remain leaves the wall line unused.
+                    wallAxis = Vector3.Dot(lie, axis) < 0f ? -lie : lie;
+                    wallFitFound = true;
                     break;
                 }
                 int kept = 0;
@@ -423,9 +422,9 @@ public static class CoinLanes
                 if (kept < 3) break;
             }
 
-            // A wall line turned more than MaxTurnToFloor from the run's own line is ignored as a
+            // A wall line turned more than MaxTurnToWalls from the run's own line is ignored as a
             // misreading.
-            if (held && Vector3.Angle(held1, axis) <= MaxTurnToFloor) axis = held1;
+            if (wallFitFound && Vector3.Angle(wallAxis, axis) <= MaxTurnToWalls) axis = wallAxis;
 
             width = Vector3.Cross(Vector3.up, axis);
 
@@ -437,7 +436,7 @@ public static class CoinLanes
             {
                 float at = Vector3.Dot(Flat(route[k]) - mean, width);
                 float lo = FreeWidth(route[k], -width, floor[k]), hi = FreeWidth(route[k], width, floor[k]);
-                if (lo >= FloorProbe || hi >= FloorProbe) continue;
+                if (lo >= WallProbe || hi >= WallProbe) continue;
                 side.Add(at - lo);
                 oppo.Add(at + hi);
             }
@@ -518,19 +517,19 @@ public static class CoinLanes
 
     /// <summary>
     /// How far from <paramref name="mid"/> along <paramref name="dir"/> a lane still fits, found in
-    /// half-metre steps. FloorProbe means nothing stopped it within range.
+    /// half-metre steps. WallProbe means nothing stopped it within range.
     /// </summary>
     private static float FreeWidth(Vector3 mid, Vector3 dir, float midGround)
     {
         float free = 0f;
-        for (float step = 0.5f; step <= FloorProbe; step += 0.5f)
+        for (float step = 0.5f; step <= WallProbe; step += 0.5f)
         {
             // The last step that fitted is returned, so the result undershoots a wall by up to
             // half a metre.
             if (!Fit(mid, dir, step, true, midGround, out Vector3 at)) return free;
             free = step;
         }
-        return FloorProbe;
+        return WallProbe;
     }
 
     /// <summary>Whether <paramref name="p"/> overlaps any scenery.</summary>

@@ -200,8 +200,8 @@ public class FloatingTile : MonoBehaviour, IMoverController
         var horiz = new Vector2(localOffset.x, localOffset.z);
         // Landing near the centre barely rocks the tile, and a landing at 1.6 m or more out gives
         // the full kick.
-        float near = Mathf.Clamp01(horiz.magnitude / 1.6f);
-        _wobVel += horiz.normalized * landingWobble * 8f * near * k;
+        float offCentre = Mathf.Clamp01(horiz.magnitude / 1.6f);
+        _wobVel += horiz.normalized * landingWobble * 8f * offCentre * k;
     }
 
 

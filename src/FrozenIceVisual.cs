@@ -174,12 +174,12 @@ public class FrozenIceVisual : MonoBehaviour
         SetHeightRange();
 
         // Hide the ice while none of its source meshes is drawn.
-        bool baked = false;
+        bool anySourceDrawn = false;
         foreach (SkinnedMeshRenderer r in _sources)
-            if (r != null && r.enabled) { baked = true; break; }
+            if (r != null && r.enabled) { anySourceDrawn = true; break; }
         // Toggled every frame, so ice hidden this way comes back as soon as a source is drawn
         // again.
-        _iceRoot.gameObject.SetActive(baked);
+        _iceRoot.gameObject.SetActive(anySourceDrawn);
     }
 
     private void UpdateTint()
