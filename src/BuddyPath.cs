@@ -306,9 +306,8 @@ public class BuddyPath : MonoBehaviour
             return;
         }
 
-        bool active = false;
         Color c = gizmoColor;
-        c.a = active ? 1f : 0.45f;
+        c.a = 0.45f;
         Gizmos.color = c;
 
         for (int i = 1; i < _samples.Count; i++)

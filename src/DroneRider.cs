@@ -108,8 +108,7 @@ public class DroneRider : MonoBehaviour, IRideablePlatform, IMoverController
         }
         if (tiltNode == null)
         {
-            var t = transform.Find("DroneTilt");
-            if (t != null) tiltNode = t;
+            tiltNode = transform.Find("DroneTilt");
         }
         if (tiltNode != null) _restTilt = tiltNode.localRotation;
     }
@@ -227,13 +226,11 @@ public class DroneRider : MonoBehaviour, IRideablePlatform, IMoverController
 
     System.Collections.Generic.List<Vector3> FlightControlPoints(Vector3 start, Vector3 end)
     {
+        // The start point stays first and waypoints follow in child order.
         var pts = new System.Collections.Generic.List<Vector3> { start };
-        // Both names refer to the same list, so the start point stays first and waypoints follow
-        // in child order.
-        var wps = pts;
-        if (pathRoot != null) foreach (Transform wp in pathRoot) wps.Add(wp.position);
-        wps.Add(end);
-        return wps;
+        if (pathRoot != null) foreach (Transform wp in pathRoot) pts.Add(wp.position);
+        pts.Add(end);
+        return pts;
     }
 
     void BuildFlightPath()

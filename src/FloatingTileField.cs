@@ -101,7 +101,7 @@ public class FloatingTileField : MonoBehaviour
             }
             // Collapsing weight is left out here, so, for example, with the defaults r falls in
             // [0, 0.85) and below 0.28 gives Stable.
-            float r = (float)rng.NextDouble() * (float)(stableWeight + mildWeight + strongWeight);
+            float r = (float)rng.NextDouble() * (stableWeight + mildWeight + strongWeight);
             behaviours[t] =
                 r < stableWeight ? FloatingTile.Behaviour.Stable :
                 r < stableWeight + mildWeight ? FloatingTile.Behaviour.Mild :

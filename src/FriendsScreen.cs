@@ -156,9 +156,7 @@ public class FriendsScreen : UITKScreen
 
         foreach (var person in results)
         {
-            // Keeps a separate copy per row for the closure that captures it.
-            var p = person;
-            _results.Add(Row(p, L10n.Get("friends.add"), () => AddAsync(p), blockable: true));
+            _results.Add(Row(person, L10n.Get("friends.add"), () => AddAsync(person), blockable: true));
         }
     }
 

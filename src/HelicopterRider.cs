@@ -121,11 +121,7 @@ public class HelicopterRider : MonoBehaviour, IRideablePlatform, IMoverControlle
 
         if (tiltNode == null)
         {
-            Transform t = transform.Find("HeliTilt");
-            if (t != null)
-            {
-                tiltNode = t;
-            }
+            tiltNode = transform.Find("HeliTilt");
         }
         if (deck == null)
         {
