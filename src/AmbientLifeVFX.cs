@@ -20,7 +20,7 @@ public class AmbientLifeVFX : MonoBehaviour
     [SerializeField] private int    moteCount  = 200;
     [SerializeField] private Color  moteColour = new Color(1f, 0.92f, 0.65f, 1f);
     [Header("Motes")]
-    [Tooltip("Off by default: the motes follow the camera, so they read as particles hanging round the player (the user's call, 2026-10-07).")]
+    [Tooltip("Off by default: the motes follow the camera, so they read as particles hanging round the player.")]
     [SerializeField] private bool   enableMotes = false;
 
     [Header("Butterflies")]

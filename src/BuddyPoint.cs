@@ -26,7 +26,7 @@ public class BuddyPoint : MonoBehaviour
     /// </summary>
     [Tooltip("Reaching this stop is celebrated (a lap round the player, a heart, confetti). "
              + "Off for routine stops, like the wait before each mushroom bounce: a party on every "
-             + "one distracted the player (the user's call, 2026-10-14).")]
+             + "one distracted the player.")]
     public bool celebrate = true;
 
     /// <summary>

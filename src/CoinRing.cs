@@ -39,7 +39,7 @@ public class CoinRing : MonoBehaviour
 	[Tooltip("Leave out the first coin: this piece carries on from the end of another, which has a coin there already.")]
 	public bool continuesTrail;
 
-	[Tooltip("Coin strings: metres of coins, then metres without (0: one continuous line, the default; the user wants lines unbroken and consistent).")]
+	[Tooltip("Coin strings: metres of coins, then metres without (0: one continuous line, the default, so lines stay unbroken and consistent).")]
 	[Min(0)] public float stringOn;
 	[Min(0)] public float stringOff;
 

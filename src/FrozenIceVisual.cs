@@ -15,7 +15,7 @@ using UnityEngine;
 ///   ~VFX_IceShatter a ParticleSystem that bursts the ice into pieces when the freeze ends.
 ///
 /// The ice renderers use no light or reflection probes: with light probes the body's own
-/// lighting carried to the shell, which washed out the cold blue and made it grey (v30).
+/// lighting carried to the shell, which washed out the cold blue and made it grey.
 /// While frozen, the body's own materials are tinted cold as well (UpdateTint).
 /// </summary>
 public class FrozenIceVisual : MonoBehaviour
@@ -28,7 +28,7 @@ public class FrozenIceVisual : MonoBehaviour
     [Tooltip("One-shot burst when the freeze lands.")]
     [SerializeField] private GameObject freezeBurstPrefab;
 
-    [Tooltip("Draw the thick ice shell over the whole body. Off (the user's call, 2026-10-12): at its 3.5 cm it read as a bubble hiding the character. The crust is still baked either way: the shards are placed on it and the frost glaze below is drawn with it.")]
+    [Tooltip("Draw the thick ice shell over the whole body. Off: at its 3.5 cm it read as a bubble hiding the character. The crust is still baked either way: the shards are placed on it and the frost glaze below is drawn with it.")]
     [SerializeField] private bool showCrust = false;
 
     [Header("Frozen body")]
@@ -39,7 +39,7 @@ public class FrozenIceVisual : MonoBehaviour
     [SerializeField] private float glazeMeltSeconds = 0.25f;
     [SerializeField, Range(0f, 0.02f)] private float glazeThickness = 0.006f;
     [SerializeField, Range(0f, 1f)] private float glazeOpacity = 0.3f;
-    [Tooltip("Multiplied into the body's own colour while frozen. Between the two the user rejected (2026-10-12): (0.45, 0.72, 1) read as a recolour, (0.82, 0.9, 1) as barely cold.")]
+    [Tooltip("Multiplied into the body's own colour while frozen. Between two rejected values: (0.45, 0.72, 1) read as a recolour, (0.82, 0.9, 1) as barely cold.")]
     [SerializeField] private Color frozenTint = new Color(0.5f, 0.72f, 1f, 1f);
     [Tooltip("Multiplied into the body's emission while frozen. The avatars emit their own albedo (20-46%), warm and untinted, which washed the cold cast out. Keep every channel at or under 1: pushed past it, the body blooms into a glowing ball - the bubble this replaced.")]
     [SerializeField] private Color frozenEmissionTint = new Color(0.3f, 0.6f, 1f, 1f);
@@ -289,7 +289,7 @@ public class FrozenIceVisual : MonoBehaviour
         if (freezeBurstPrefab != null)
         {
             GameObject fx = Instantiate(freezeBurstPrefab, pos, Quaternion.identity);
-            // The freeze sound is owned by GameplayAudio (v28): the prefab's own
+            // The freeze sound is owned by GameplayAudio: the prefab's own
             // AudioSource used to play it here as a local effect, once, for everyone.
             foreach (AudioSource src in fx.GetComponentsInChildren<AudioSource>(true)) src.enabled = false;
             // Removed after 3 seconds whatever the prefab's own length.
@@ -374,7 +374,7 @@ public class FrozenIceVisual : MonoBehaviour
         r.sharedMaterial = mat;
         r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
         r.receiveShadows = false;
-        // No probes, so the body's lighting does not wash out the cold blue (v30).
+        // No probes, so the body's lighting does not wash out the cold blue.
         r.lightProbeUsage = UnityEngine.Rendering.LightProbeUsage.Off;
         r.reflectionProbeUsage = UnityEngine.Rendering.ReflectionProbeUsage.Off;
         return r;

@@ -24,7 +24,7 @@ public class HelicopterRider : MonoBehaviour, IRideablePlatform, IMoverControlle
     public Transform pathRoot;
 
     [Header("Timing")]
-    [Tooltip("Seconds the player must stand on it before it starts up. This is the requested delay.")]
+    [Tooltip("Seconds the player must stand on it before it starts up.")]
     public float activationDelay = 2f;
     [Tooltip("Seconds for the rotors to reach full speed.")]
     public float spinUpTime = 1.6f;
