@@ -793,8 +793,8 @@ public class BoatRide : MonoBehaviour, IMoverController
             // Cast off once a rider has been aboard for `departDelay`, if they
             // boarded after it docked or it has waited `dwellSeconds`; an empty
             // boat away from home sails back after `returnHomeAfter`.
-            bool cleared = _aboardFor < _dockedFor;
-            if (aboard && _aboardFor >= departDelay && (cleared || _dockedFor >= dwellSeconds))
+            bool boardedAfterDocking = _aboardFor < _dockedFor;
+            if (aboard && _aboardFor >= departDelay && (boardedAfterDocking || _dockedFor >= dwellSeconds))
                 SetSail(_stop + _dir);
             else if (!aboard && _stop != 0 && _emptyFor >= returnHomeAfter)
                 SetSail(0);

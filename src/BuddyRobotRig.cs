@@ -69,10 +69,10 @@ public class BuddyRobotRig : MonoBehaviour
         Camera cam = Camera.main;
 
         // Travel speed, smoothed.
-        Vector3 delta = (transform.position - _lastPos) / dt;
+        Vector3 velocity = (transform.position - _lastPos) / dt;
         _lastPos = transform.position;
         // Frame-rate independent smoothing with a time constant of about 1/6 s.
-        _speed = Mathf.Lerp(_speed, delta.magnitude, 1f - Mathf.Exp(-6f * dt));
+        _speed = Mathf.Lerp(_speed, velocity.magnitude, 1f - Mathf.Exp(-6f * dt));
 
         // The mood the flight script last set on the core's property block.
         if (core && core.HasPropertyBlock())
@@ -99,7 +99,7 @@ public class BuddyRobotRig : MonoBehaviour
         if (antenna && antenna.parent)
         {
             Transform post = antenna.parent;
-            Vector3 localVel = post.InverseTransformDirection(delta);
+            Vector3 localVel = post.InverseTransformDirection(velocity);
             // Frame-to-frame turn of the post; the angle is folded into -180..180 so a small turn
             // never reads as nearly a full spin.
             Quaternion rot = post.rotation * Quaternion.Inverse(_lastRot);

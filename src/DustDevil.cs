@@ -46,10 +46,10 @@ public class DustDevil : MonoBehaviour
         {
             var leaves = Instantiate(leavesTemplate, transform);
             leaves.transform.localPosition = Vector3.up * 1.5f;
-            foreach (var ps2 in leaves.GetComponentsInChildren<ParticleSystem>())
+            foreach (var ps in leaves.GetComponentsInChildren<ParticleSystem>())
             {
-                var mm = ps2.main; mm.loop = true; mm.simulationSpace = ParticleSystemSimulationSpace.Local;
-                ps2.Play();
+                var mm = ps.main; mm.loop = true; mm.simulationSpace = ParticleSystemSimulationSpace.Local;
+                ps.Play();
             }
         }
         // hum + hiss: a catalog loop if one exists, else the assigned clip
@@ -62,8 +62,8 @@ public class DustDevil : MonoBehaviour
     void Die()
     {
         _dying = true;
-        foreach (var ps2 in GetComponentsInChildren<ParticleSystem>())
-            ps2.Stop(true, ParticleSystemStopBehavior.StopEmitting);   // let the tail of the vortex die off
+        foreach (var ps in GetComponentsInChildren<ParticleSystem>())
+            ps.Stop(true, ParticleSystemStopBehavior.StopEmitting);   // let the tail of the vortex die off
         if (_audio != null) _audio.enabled = false;
         // Three seconds outlasts the longest particle lifetime here (height/4.5, about 1.6 s at
         // the default height), so the tail fades before removal.
@@ -166,16 +166,16 @@ public class DustDevil : MonoBehaviour
         g.SetKeys(new[] { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) },
                   new[] { new GradientAlphaKey(0f, 0f), new GradientAlphaKey(1f, 0.2f), new GradientAlphaKey(0.6f, 0.7f), new GradientAlphaKey(0f, 1f) });
         col.color = g;
-        var r2 = go.GetComponent<ParticleSystemRenderer>();
+        var psRenderer = go.GetComponent<ParticleSystemRenderer>();
         // stretched streaks for the column, billboards for the core and base dust
-        r2.renderMode = orbit && !smoky ? ParticleSystemRenderMode.Stretch : ParticleSystemRenderMode.Billboard;
-        r2.velocityScale = 0.08f;
-        r2.lengthScale = 2f;
+        psRenderer.renderMode = orbit && !smoky ? ParticleSystemRenderMode.Stretch : ParticleSystemRenderMode.Billboard;
+        psRenderer.velocityScale = 0.08f;
+        psRenderer.lengthScale = 2f;
         // Core and base use the dust material when one is set; otherwise every module falls back
         // to the streak material.
-        r2.sharedMaterial = ((!orbit || smoky) && dustMaterial != null) ? dustMaterial : streakMaterial;
-        r2.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
-        r2.receiveShadows = false;
+        psRenderer.sharedMaterial = ((!orbit || smoky) && dustMaterial != null) ? dustMaterial : streakMaterial;
+        psRenderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+        psRenderer.receiveShadows = false;
         ps.Play();
         return ps;
     }

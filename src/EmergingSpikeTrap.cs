@@ -176,9 +176,9 @@ public class EmergingSpikeTrap : MonoBehaviour
         var box = _blade.bounds;
         // The blade counts as out 5 cm above the trap's origin. The box is clipped to that height
         // before the test.
-        float out1 = transform.position.y + 0.05f;
-        if (box.max.y <= out1) return false;
-        if (box.min.y < out1) box.SetMinMax(new Vector3(box.min.x, out1, box.min.z), box.max);
+        float bladeOutY = transform.position.y + 0.05f;
+        if (box.max.y <= bladeOutY) return false;
+        if (box.min.y < bladeOutY) box.SetMinMax(new Vector3(box.min.x, bladeOutY, box.min.z), box.max);
         return box.Intersects(runnerBox);
     }
 

@@ -84,13 +84,13 @@ public class FreeJewelsPopup : UITKPopup
         if (ads?.Steps == null || ads.Steps.Count == 0) return;
 
         int steps = ads.Steps.Count;
-        bool booked = ads.Next == null;
+        bool allRoundsDone = ads.Next == null;
         // Once the day's rounds are all done there is no next step, so the last round is shown
         // full. Rounds is clamped to at least 1 so a zero count still reads "round 1 of 1".
-        int round = booked ? Mathf.Max(1, ads.Rounds) : ads.Next.Round;
+        int round = allRoundsDone ? Mathf.Max(1, ads.Rounds) : ads.Next.Round;
         // Watched counts the whole day, so the steps of earlier rounds are taken off. With 3
         // steps, 7 watched and Next.Round 3, this gives 7 - 2*3 = 1 done in the current round.
-        int watched = booked ? steps : ads.Watched - (round - 1) * steps;
+        int watched = allRoundsDone ? steps : ads.Watched - (round - 1) * steps;
 
         for (int i = 0; i < ads.Steps.Count; i++)
         {
@@ -142,7 +142,7 @@ public class FreeJewelsPopup : UITKPopup
             {
                 ShowInfo(L10n.Get("rewards.ads.unavailable"));
             }
-            else if (booked)
+            else if (allRoundsDone)
             {
                 ShowInfo(L10n.Get("rewards.ads.done_today"));
             }

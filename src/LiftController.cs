@@ -282,7 +282,7 @@ public class LiftController : MonoBehaviour, IMoverController, IRideablePlatform
     // turn's own progress - so it never outruns the lift.
     private bool _camSwing;
     private float _camFrom;     // view yaw at the moment the swing began
-    private float _camE0;       // turn progress then: the remaining arc maps onto 0..1
+    private float _camStartEase;       // turn progress then: the remaining arc maps onto 0..1
     private float _camApplied;  // degrees already turned
 
     private void SwingCamera()
@@ -306,13 +306,13 @@ public class LiftController : MonoBehaviour, IMoverController, IRideablePlatform
             if (e >= 0.999f) return;
             _camSwing = true;
             _camFrom = cam.ViewYaw;
-            _camE0 = e;
+            _camStartEase = e;
             _camApplied = 0f;
         }
         // Maps the rest of the lift's ease onto 0..1 from wherever the swing joined: joining at e
         // = 0.5, e = 0.75 gives frac 0.5. Joining at e >= 0.999 is refused above, which keeps this
         // divisor from reaching zero.
-        float frac = Mathf.Clamp01((e - _camE0) / (1f - _camE0));
+        float frac = Mathf.Clamp01((e - _camStartEase) / (1f - _camStartEase));
         float total = Mathf.DeltaAngle(_camFrom, _rideYaw + cameraSideYaw) * frac;
         // Only the change since the last frame is applied, so mouse input made mid-ride stays on
         // top of the swing instead of being overwritten.
