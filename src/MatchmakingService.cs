@@ -170,17 +170,16 @@ public class MatchmakingService : MonoBehaviour
             };
 
             // Min and max are both the mode's player count, so only full matches form.
-            Nakama.IMatchmakerTicket ticket = await Socket.AddMatchmakerAsync(
+            _ticket = await Socket.AddMatchmakerAsync(
                 BuildQuery(modeKey, QueueRandom, _tierRank, TierSpreads[0].spread),
                 count, count, _stringProps, _numericProps);
 
             // A cancel or failure while connecting drops the new ticket instead of searching.
             if (Current != State.Connecting)
             {
-                await RemoveStrayTicketAsync(ticket);
+                await SafeRemoveTicketAsync();
                 return;
             }
-            _ticket = ticket;
 
             SetState(State.Searching, L10n.Get("matchmaking.searching", mode.DisplayName()));
             OnPlayerCount?.Invoke(1);
@@ -391,16 +390,15 @@ public class MatchmakingService : MonoBehaviour
                 return;
             }
 
-            Nakama.IMatchmakerTicket ticket = await Socket.AddMatchmakerAsync(
+            _ticket = await Socket.AddMatchmakerAsync(
                 BuildQuery(modeKey, QueueRandom, _tierRank, spread),
                 count, count, _stringProps, _numericProps);
 
             if (Current != State.Searching)
             {
-                await RemoveStrayTicketAsync(ticket);
+                await SafeRemoveTicketAsync();
                 return;
             }
-            _ticket = ticket;
 
             // Status text switches to "all tiers" once the widest spread is reached.
             SetState(State.Searching, L10n.Get(spread >= TierSpreads[TierSpreads.Length - 1].spread
@@ -806,18 +804,6 @@ public class MatchmakingService : MonoBehaviour
         finally
         {
             _ticket = null;
-        }
-    }
-
-    private async Task RemoveStrayTicketAsync(Nakama.IMatchmakerTicket ticket)
-    {
-        try
-        {
-            await Socket.RemoveMatchmakerAsync(ticket);
-        }
-        catch (Exception e)
-        {
-            Debug.LogWarning("Matchmaking: could not remove ticket (" + e.Message + ").");
         }
     }
 
