@@ -45,16 +45,14 @@ public static class ProgressionConfig
             return Task.CompletedTask;
         }
 
-        // With _inFlight cleared once a fetch ends, a fetch that left _config null is started
-        // again on the next call.
-        var task = _inFlight ?? (_inFlight = FetchAsync());
-        if (task.IsCompleted)
+        // With _inFlight cleared or replaced once a fetch ends, a fetch that left _config null is
+        // started again on the next call.
+        if (_inFlight == null || _inFlight.IsCompleted)
         {
-            // A fetch that finished synchronously ran its finally before being stored here.
-            _inFlight = null;
+            _inFlight = FetchAsync();
         }
 
-        return task;
+        return _inFlight;
     }
 
     /// <summary>The XP for a level, or 0 if the level is out of range or the config has not landed.</summary>
