@@ -9,6 +9,10 @@ public class MatchGoalArbiter : NetworkBehaviour
 {
     public static MatchGoalArbiter Instance { get; private set; }
 
+    // how far (m) the server's copy of the sender's runner may stand from the goal volume: its capsule, and the
+    // poses still on their way from its owner.
+    const float GoalReachSlack = 2f;
+
     [SyncVar] bool _decided;
 
     public bool Decided => _decided;
@@ -23,6 +27,10 @@ public class MatchGoalArbiter : NetworkBehaviour
     public void CmdReportGoal(NetworkConnectionToClient sender = null)
     {
         if (_decided || sender == null) return;
+        //the sender's own runner must be at the goal on the server too, so a report alone ends nothing.
+        var goal = FindAnyObjectByType<VPlatformGoal>();
+        if (goal == null || sender.identity == null
+            || goal.GetComponent<Collider>().bounds.SqrDistance(sender.identity.transform.position) > GoalReachSlack * GoalReachSlack) return;
 
         //team comes from the sender's AUTHENTICATED ticket via MirrorTicketAuthenticator.Authed, never
         //from a client-supplied value, so a peer cannot end the match for another team.

@@ -112,6 +112,14 @@ public class C_MatchTests2 : CMatchTest
             var rival = new NetworkConnectionToClient(41, "127.0.0.41");
             Assert.True(NetworkServer.ConnectRemote(rival));
             rival.Receive(new ReadyMessage());
+            rival.Receive(new AddPlayerMessage());
+            EngineLoop.Step();
+            // A report from a runner still at the start decides nothing.
+            rival.SendCommand(arbiter, "CmdReportGoal");
+            EngineLoop.Step();
+            Assert.False(arbiter.Decided);
+            var pose = rival.identity.GetComponent<NetworkTransform>();
+            rival.Receive(new TransformMessage { netId = pose.netId, componentIndex = (byte)pose.ComponentIndex, position = MatchScene.GoalPosition + Vector3.up * 0.1f, rotation = Quaternion.identity });
             rival.SendCommand(arbiter, "CmdReportGoal");        // no ticket on a LAN host: team 0
             Until(() => won.Count > 0);
             Assert.True(arbiter.Decided);
