@@ -474,14 +474,29 @@ public class I_GuideTests : EngineTest
 
         // A runner dropping 30 m off the ledge lands nearest the second beacon: the chain retargets to it.
         var pc = Runner(new Vector3(0f, 30.05f, 0f));
-        EngineLoop.Run(0.5f);
-        Walk(0f, 1f);
-        Assert.True(EngineLoop.RunUntil(() => pc.transform.position.y < 20f, 6f));
-        Halt();
-        Assert.True(EngineLoop.RunUntil(() => pc.IsGrounded && pc.transform.position.y < 1f, 6f));
-        EngineLoop.Step();
+        void DropOffTheLedge()
+        {
+            EngineLoop.Run(0.5f);
+            Walk(0f, 1f);
+            Assert.True(EngineLoop.RunUntil(() => pc.transform.position.y < 20f, 6f));
+            Halt();
+            Assert.True(EngineLoop.RunUntil(() => pc.IsGrounded && pc.transform.position.y < 1f, 6f));
+            EngineLoop.Step();
+        }
+        DropOffTheLedge();
         Assert.Equal(1, nav.ActiveIndex);
         Assert.True(nav.chain[1].IsActive && !nav.chain[0].IsActive);
+
+        // The same drop after the chain is done reopens it there.
+        nav.SkipTo(3);
+        EngineLoop.Run(0.3f);
+        nav.Claim(nav.chain[3]);
+        Assert.True(nav.Completed);
+        pc.Motor.SetPosition(new Vector3(0f, 30.05f, 0f));
+        DropOffTheLedge();
+        Assert.False(nav.Completed);
+        Assert.Equal(1, nav.ActiveIndex);
+        Assert.True(nav.chain[1].IsActive);
     }
 
     [Fact]
