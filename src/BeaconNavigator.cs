@@ -79,9 +79,9 @@ public class BeaconNavigator : MonoBehaviour
 
         TrackFall();
 
-        // TrackFall runs before the completion and busy checks, so landings still retarget during the
-        // window, and a completed chain is reopened.
-        if (Completed || Time.time < _busyUntil || ActiveIndex < 0) return;
+        // TrackFall runs before the busy check, so landings still retarget during the window and
+        // after completion is reopened.
+        if (Time.time < _busyUntil || ActiveIndex < 0) return;
 
         NavBeacon b = chain[ActiveIndex];
         // A destroyed beacon is skipped without raising BeaconReached, so checkpoints never see
